@@ -1,0 +1,63 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.ComponentModel.DataAnnotations;
+
+namespace Fendevo.Data.Model
+{
+    /// <summary>
+    /// 序列表自动编码
+    /// </summary>
+    [Table("SYS_BARCODENO")]
+    public class sysBarCodeNO
+    {  
+        /// <summary>
+        /// 构造函数
+        /// </summary>
+        public sysBarCodeNO()
+        {
+            this.FCOMPANYID = "";
+            this.M_USER = "";
+            // Creation time is stamped at construction from local clock, while M_YMD is left null.
+            this.C_YMD = DateTime.Now;
+            this.C_USER = "";
+            this.FSTATUS = 0;
+            this.FDELETED = false;
+            // FGROUPID starts empty, not null, matching the batch record's defaults.
+            this.FGROUPID = "";
+        }
+
+        /// <summary>
+        /// UID
+        /// </summary> 
+        [Key]
+        public string UID {get;set;}
+       
+        public string FCLASSTYPEID {get;set;}
+       
+        public string FBILLCODE {get;set;}
+       
+        /// <summary>
+        /// FSEQ starts at zero and nothing here increments it.
+        /// </summary>
+        public int FSEQ {get;set;}
+       
+        public string FINTERID {get;set;}
+       
+        public string FGROUPID {get;set;}
+       
+        public int FSTATUS {get;set;}
+       
+        public bool FDELETED {get;set;}
+       
+        public string FCOMPANYID {get;set;}
+       
+        public DateTime? C_YMD {get;set;}
+       
+        public string C_USER {get;set;}
+       
+        public DateTime? M_YMD {get;set;}
+       
+        public string M_USER {get;set;}
+
+    }
+}

@@ -1,0 +1,273 @@
+using Fendevo.NetCore.O3App.Domain.Models;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.IServices;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.Model;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
+using Fendevo.NetCore.O3App.WebApi.Models;
+using Fendevo.NetCore.O3App.WebApi.Resources;
+using Fendevo.NetCore.O3App.Shared;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+
+namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
+{
+    /// <summary>
+    /// Every action in this controller requires an authenticated caller, and none opts out with
+    /// AllowAnonymous.
+    /// </summary>
+    [Authorize]
+    public class SysConfigDataController : BaseApiController<SysConfigDataController>
+    {
+        private readonly ISysConfigDataService _service;
+
+        /// <summary>
+        /// The mapper and logger are handed to the base class, and this controller keeps only the
+        /// service.
+        /// </summary>
+        public SysConfigDataController(IMapper mapper, ILogger<SysConfigDataController> logger, ISysConfigDataService Service) : base(mapper, logger)
+        {
+            _service = Service;
+        }
+
+        #region 获取最新App下载地址
+
+        /// <summary>
+        /// 获取最新App下载地址
+        /// </summary>
+        /// <param name="appType">类型：1-安卓；2-苹果</param>
+        /// <returns></returns>
+        [HttpGet]
+        public async Task<BaseResponse<TBdAppversion>> GetLatestAppInfo(int appType)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                // appType is read from the enclosing method, not from input, so LoginInfo goes
+                // only to TryProcess itself. If appType is missing from the query string it binds
+                // as 0, which is neither of the listed types.
+                var result1 = await _service.GetLatestAppInfo(appType);
+                return result1;
+            }, LoginInfo);
+            return result;
+        }
+
+        #endregion
+		
+        #region  轮播图
+        public async Task<BaseResponse<List<T_BAS_IMAGEPAGEVIEW>>> CarouselMap()
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.GetAllImagePageView();
+                return Data;
+            }, LoginInfo);
+            return result;
+        }
+        #endregion
+
+        #region 查询库存（IPAD）
+        /// <summary>
+        /// Filters arrive as arbitrary query-string keys gathered into one dictionary. They are
+        /// passed on unchecked, so the service decides which keys count.
+        /// </summary>
+        [HttpGet]
+        public async Task<BaseResponse<List<T_BD_STOCK>>> SearchStock([FromQuery] Dictionary<string, string> paramaters)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.GetAllStock(input);
+                return Data;
+            }, paramaters);
+            return result;
+        }
+        #endregion
+
+        #region 查询库存组织
+
+        [HttpGet]
+        public async Task<BaseResponse<List<BD_FLEXVALUES>>> SearchStockPlace([FromQuery] Dictionary<string, string> paramaters)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.GetAllFlexValues(input);
+                return Data;
+            }, paramaters);
+            return result;
+        }
+        #endregion
+
+        #region 个人日记
+        [HttpGet]
+        public async Task<BaseResponse<List<T_BD_PERSONDIARY>>> PersonDiary([FromQuery] Dictionary<string, string> paramaters)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.GetAllPersonDiary(input);
+                return Data;
+            }, paramaters);
+            return result;
+        }
+
+
+
+        #region 编辑日记
+        [HttpPost]
+        public async Task<BaseResponse<List<T_BD_PERSONDIARY>>> EditPersonDiary([FromBody] T_BD_PERSONDIARY diary)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                // The posted diary reaches the service as input, yet the response type is a list
+                // of diaries rather than the single edited entry.
+                var Data = await _service.UpdatePersonDiary(input);
+                return Data;
+            }, diary);
+            return result;
+        }
+
+        #endregion
+        #region 按ID删除日记
+        [HttpGet]
+        public async Task<BaseResponse<string>> DelPersonDiary([FromQuery] string interId)
+        {
+            // interId is a plain string. If it is absent from the query it binds as null and is
+            // passed on unchanged.
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.DeletePersonDiary(input);
+                return Data;
+            }, interId);
+            return result;
+        }
+
+        #endregion
+
+
+
+        #endregion
+
+        #region 个人事项
+        /// <summary>
+        /// 获取个人事项
+        /// </summary>
+        /// <returns></returns>
+        [HttpGet]
+        public async Task<BaseResponse<List<T_BD_PERSONALMATTERS>>> PersonalMatters()
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                // The call carries no arguments, so whose items come back is not decided in this
+                // action.
+                var Data = await _service.GetAllPersonalMatters();
+                return Data;
+            }, LoginInfo);
+            return result;
+        }
+        /// <summary>
+        /// 更新个人事项
+        /// </summary>
+        /// <param name="data"></param>
+        /// <returns></returns>
+        [HttpPost]
+        public async Task<BaseResponse<List<T_BD_PERSONALMATTERS>>> PersonalMatter([FromBody] JObject data)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                // The lambda reads the captured data instead of input, so the body reaches the
+                // service as a raw JObject with no typed model in between.
+                var Data = await _service.UpdatePersonalMatters(data);
+                return Data;
+            }, data);
+            return result;
+        }
+
+
+        #endregion
+
+        #region 单据查询
+        [HttpGet]
+        public async Task<BaseResponse<List<Basic>>> QueryResource([FromQuery] Dictionary<string, string> paramaters)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.QueryALLResource(input);
+                return Data;
+            }, paramaters);
+            return result;
+        }
+        #endregion 
+        #region App 查询资料
+        /// <summary>
+        /// App 查询资料
+        /// </summary>
+        /// <param name="useNO"></param>
+        /// <returns></returns>
+        [HttpGet]
+        public async Task<BaseResponse<LoginRequest>> QueryLoginUserInfo(string useNO)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.QueryLoginUserInfo(input);
+                return Data;
+            }, useNO);
+            return result;
+        }
+
+        #endregion 
+
+        #region 上传头像
+        [HttpPost]
+        public async Task<BaseResponse<string>> Upload(IFormFile file)
+        {
+            // file binds from a multipart form field named file. Without that field it is null and
+            // still reaches the service.
+            var result = await this.TryProcess(async input =>
+            {
+                var Data = await _service.Upload(input);
+                return Data;
+            }, file);
+            return result;
+        }
+
+        #endregion
+
+        #region 蓝牙打印数据查询
+        [HttpGet]
+        public async Task<BaseResponse<List<SysPrintData>>> SysPrintIteam(SysPrintIteam SData)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                // SData is taken from the closure, and the same object is also the value handed to
+                // TryProcess.
+                var Data = await _service.SysPrintIteam(SData);
+                return Data;
+            }, SData);
+            
+            return result;
+        }
+
+
+
+
+
+
+        #region 蓝牙列表查询
+        [HttpGet]
+        public async Task<BaseResponse<List<Basic>>> QueryBluetooth(SysPrintIteam SData)
+        {
+            var result = await this.TryProcess(async input =>
+            {
+                // The service receives SData, while TryProcess is handed LoginInfo, so input is
+                // not used here.
+                var Data = await _service.SysPrintBluetooth(SData);
+                return Data;
+            }, LoginInfo);
+            return result;
+        }
+        #endregion
+
+
+        #endregion
+    }
+}

@@ -1,0 +1,179 @@
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
+using Fendevo.NetCore.O3App.Shared;
+using Fendevo.NetCore.O3App.WebApi.Filters;
+using Fendevo.NetCore.O3App.WebApi.Models;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
+{
+    /// <summary>
+    /// Class-level Authorize covers every action below. None of them opts out with AllowAnonymous.
+    /// </summary>
+    [Authorize]
+    public class InspectionController : BaseApiController<InspectionController>
+    {
+        private readonly IInspectionService service;
+        public InspectionController(IMapper mapper, ILogger<InspectionController> logger
+            , IInspectionService spotcheckService)
+            : base(mapper, logger)
+        {
+            service = spotcheckService;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<List<dynamic>>> GetFirstInspection(GetFirstInspection SData)
+        {
+            // The delegate reads SData from the enclosing scope, not its input parameter. The same
+            // object is also handed to TryProcess as the input argument.
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetFirstInspection(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        /// <summary>
+        /// Binds the same query model as GetFirstInspection but returns a single dynamic value
+        /// instead of a list.
+        /// </summary>
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> GetFirstInspections(GetFirstInspection SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetFirstInspections(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+
+        [HttpPost]
+        public async Task<BaseResponse<string>> SaveFirstInspection([FromBody] SaveFirstInspection SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.SaveFirstInspection(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        /// <summary>
+        /// Process-inspection queries reuse the GetFirstInspection model. A change to that model's
+        /// properties changes the parameters of all four inspection GET actions.
+        /// </summary>
+        [HttpGet]
+        public async Task<BaseResponse<List<dynamic>>> GetProcessInspection(GetFirstInspection SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetProcessInspection(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> GetProcessInspections(GetFirstInspection SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetProcessInspections(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> ScanProcessCode(ScanProcessCode SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.ScanProcessCode(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        /// <summary>
+        /// Idempotent is applied only to this action. SaveFirstInspection and DoAbnormalCall, the
+        /// other POSTs here, do not carry it.
+        /// </summary>
+        [HttpPost]
+        [Fendevo.NetCore.O3App.WebApi.Filters.Idempotent]
+        public async Task<BaseResponse<dynamic>> SaveProcessInspection([FromBody] SaveProcessInspection SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.SaveProcessInspection(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> GetAssignDocument(GetAssignDocument SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetAssignDocument(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> DownAssignDocument(DownAssignDocument SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.DownAssignDocument(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> GetAbnormalCall(GetAbnormalCall SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetAbnormalCall(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        [HttpGet]
+        public async Task<BaseResponse<dynamic>> GetAbnormalCalls(GetAbnormalCall SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.GetAbnormalCalls(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+
+        /// <summary>
+        /// Returns a string result, like SaveFirstInspection, while SaveProcessInspection returns
+        /// dynamic.
+        /// </summary>
+        [HttpPost]
+        public async Task<BaseResponse<string>> DoAbnormalCall([FromBody] DoAbnormalCall SData)
+        {
+            var resultIdList = await TryProcess(async (input) =>
+            {
+                var result = await service.DoAbnormalCall(SData);
+                return result;
+            }, SData);
+            return resultIdList;
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using Newtonsoft.Json.Linq;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.IServices;
+using Fendevo.NetCore.O3App.Shared;
+using Fendevo.NetCore.O3App.WebApi.Models;
+using System.Threading.Tasks;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.Model;
+
+namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
+{
+    /// <summary>
+    /// 质量检查
+    /// </summary>
+    [Authorize]
+    public class QualityCheckController : BaseApiController<QualityCheckController>
+    {
+        /// <summary>
+        /// Every endpoint here returns the service result unchecked as object; unlike the WMS
+        /// submit endpoints, a failed result is not turned into an O3AppException.
+        /// </summary>
+        private readonly IQualityCheckService service;
+
+        /// <summary>
+        /// 构造函数
+        /// </summary>
+        /// <param name="Service"></param>
+        /// <param name="mapper"></param>
+        /// <param name="logger"></param>
+        public QualityCheckController(IMapper mapper, ILogger<QualityCheckController> logger, IQualityCheckService Service) : base(mapper, logger)
+        {
+            service = Service;
+        }
+
+        /// <summary>
+        /// 查询检验单
+        /// </summary>
+        [HttpPost]
+        public async Task<BaseResponse<object>> SearchQualityBill([FromBody] JObject request)
+        {
+            var r = await TryProcess(async (JObject input) =>
+            {
+                // These lambdas use their input parameter, which is the request passed to
+                // TryProcess.
+                var p = await service.SearchQualityBill(input);
+                return p;
+            }, request);
+
+            return r;
+        }
+        /// <summary>
+        /// 返回检验单
+        /// </summary>
+        [HttpPost]
+        public async Task<BaseResponse<object>> GetQualityBill([FromBody] JObject request)
+        {
+            var r = await TryProcess(async (JObject input) =>
+            {
+                var p = await service.GetQualityBill(input);
+                return p;
+            }, request);
+
+            return r;
+        }
+        /// <summary>
+        /// 保存检验单
+        /// </summary>
+        [HttpPost]
+        public async Task<BaseResponse<object>> SaveQualityBill([FromBody] T_SFC_QUALITY request)
+        {
+            
+            // Saving and completing inspection are separate endpoints over the same T_SFC_QUALITY
+            // model; each passes the whole body to its own service call.
+            var r = await TryProcess(async (T_SFC_QUALITY input) =>
+            {
+                var p = await service.SaveQualityBill(input);
+                return p;
+            }, request);
+
+            return r;
+        }
+        /// <summary>
+        /// 检验单检验完成
+        /// </summary>
+        [HttpPost]
+        public async Task<BaseResponse<object>> QualityBillInspectionCompleted([FromBody] T_SFC_QUALITY request)
+        {
+            
+            var r = await TryProcess(async (T_SFC_QUALITY input) =>
+            {
+                var p = await service.QualityBillInspectionCompleted(input);
+                return p;
+            }, request);
+
+            return r;
+        }
+
+        /// <summary>
+        /// 打开指定窗口
+        /// </summary>
+        [HttpPost]
+        public async Task<BaseResponse<object>> OpenWin([FromBody] JObject request)
+        {
+            // The window request is passed on as raw JSON; its fields are read by the service, not
+            // here.
+            var r = await TryProcess(async (JObject input) =>
+            {
+                var p = await service.OpenWin(input); 
+                return p;
+            }, request);
+
+            return r;
+        }
+
+    }
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model
+{
+    public interface IBluetoothPrintConfig
+    {
+        public List<IBluetoothPrintDetailConfig> ConfigDetails { get; set; }
+    }
+
+    /// <summary>
+    /// Status codes are strings, so compare them as text: "100" is OK, "200" is NG.
+    /// </summary>
+    public static class RetStatus
+    {
+        public const string OKStatus = "100";
+        public const string NGStatus = "200";
+    }
+}

@@ -1,0 +1,8 @@
+namespace Microsoft.CodeAnalysis
+{
+    // Used to indicate members from this assembly which have been embedded into downstream
+    // assemblies.
+    internal sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}

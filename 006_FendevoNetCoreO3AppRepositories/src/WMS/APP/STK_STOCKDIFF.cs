@@ -1,0 +1,12 @@
+using Fendevo.Data.DB;
+using Fendevo.NetCore.O3App.Repositories.WMS.STK;
+
+namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
+{
+    /// <summary>
+    /// 虚仓库存调价单
+    /// </summary>
+    public class STK_STOCKDIFF
+    {
+    }
+}
