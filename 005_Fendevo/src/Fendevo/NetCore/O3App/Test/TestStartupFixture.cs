@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Test
 
             // The path is relative to the working directory. A missing TestDatas folder makes
             // enumeration throw.
-            var jsonFileNames = Directory.EnumerateFiles(".\\TestDatas", "*.json", SearchOption.TopDirectoryOnly);
+            var jsonFileNames = Directory.EnumerateFiles(Path.Combine(".", "TestDatas"), "*.json", SearchOption.TopDirectoryOnly);
 
             if (jsonFileNames.NotNullOrEmpty())
             {
