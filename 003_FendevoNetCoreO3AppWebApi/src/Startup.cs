@@ -29,6 +29,7 @@ namespace Fendevo.NetCore.O3App.WebApi
                     .AddSkynetLogger()
                     .AddTraceId()
                     .AddDataSource(builder => builder.UseConfiguration(Configuration));
+            services.AddHttpContextAccessor();
             services.AddMemoryCache();
             services.AddScoped<IdempotentAttributeFilter>();
             services.AddScoped<IUserService, UserService>();
