@@ -13,6 +13,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore.SqlServer.Storage.Internal;
 using Oracle.ManagedDataAccess.Client;
+using MySql.EntityFrameworkCore.Extensions;
 namespace Fendevo.Data
 {
     public static class EntityFrameworkCoreExtension
@@ -91,12 +92,12 @@ namespace Fendevo.Data
             List<string> tableNames = new List<string>();
 
             //组装查询语句
-            if (facade.IsSqlServer())
+            if (facade.IsSqlServer() || facade.IsMySql())
             {
                 int i = 1;
                 foreach (var item in listsql)
                 {
-                    // SQL Server returns one result set per statement, named TableName1,
+                    // SQL Server and MySQL return one result set per statement, named TableName1,
                     // TableName2, ... in order.
                     PackSQL += item + ";\r\n";
                     tableNames.Add(string.Format("TableName{0}", i));

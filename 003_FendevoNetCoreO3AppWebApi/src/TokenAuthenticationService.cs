@@ -12,9 +12,12 @@ using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Models;
+using Fendevo.NetCore.O3App.Shared;
+using Microsoft.Extensions.DependencyInjection;
 using Fendevo.NetCore.O3App.WebApi.Model;
 namespace Fendevo.NetCore.O3App.WebApi
 {
+    [MapTo(typeof(IAuthenticateService), ServiceLifetime.Transient)]
     public class TokenAuthenticationService : IAuthenticateService
     {
         private readonly IUserService _userService;

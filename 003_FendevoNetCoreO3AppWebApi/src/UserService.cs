@@ -8,8 +8,11 @@ using Fendevo.Data;
 using Fendevo.Data.Model;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Models;
+using Fendevo.NetCore.O3App.Shared;
+using Microsoft.Extensions.DependencyInjection;
 namespace Fendevo.NetCore.O3App.WebApi
 {
+    [MapTo(typeof(IUserService), ServiceLifetime.Transient)]
     public class UserService : IUserService
     {
         public bool IsValid(LoginRequest req)

@@ -1,5 +1,5 @@
 using Fendevo.Data;
-using Fendevo.NetCore.O3App.Domain.Enums;
+using Fendevo.NetCore.O3App.Domain.Enums.CommonEnum;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.Models;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
@@ -1813,13 +1813,13 @@ namespace Fendevo.NetCore.O3App.Repositories
                         {
                             switch (p.pType)
                             {
-                                case CommonEnum.tagParType.pBool:
+                                case tagParType.Logic:
                                     if (dr["FVALUE"].ToStringEx().ToUpper() == "TRUE" || dr["FVALUE"].ToStringEx().ToUpper() == "Y")
                                         p.ParValue = true;
                                     else
                                         p.ParValue = false;
                                     break;
-                                case CommonEnum.tagParType.pNumber:
+                                case tagParType.Number:
                                     try
                                     {
                                         p.ParValue = dr["FVALUE"].ToDecimal();
@@ -1829,7 +1829,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                         p.ParValue = 0;
                                     }
                                     break;
-                                case CommonEnum.tagParType.pString:
+                                case tagParType.String:
                                     p.ParValue = dr["FVALUE"].ToStringEx();
                                     break;
                             }

@@ -1,10 +1,5 @@
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.Interface.MongoDB;
-using Fendevo.NetCore.O3App.Domain.Interface.MongoDB.Model;
-using Fendevo.NetCore.O3App.Domain.O3Enum;
-using Fendevo.NetCore.O3App.Repository;
-using Fendevo.NetCore.O3App.Repository.MongoDB.O3AppLog;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Shared.Util;
 using System;
@@ -13,17 +8,11 @@ using Fendevo.NetCore.O3App.Domain.Models;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using Newtonsoft.Json;
-using Fendevo.NetCore.O3App.Shared.Util.File;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
-using Fendevo.Data.Util;
-using static Fendevo.NetCore.O3App.Shared.RedisService;
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Shared.Util.JwtToken;
 using System.Security.Claims;
-using Fendevo.NetCore.O3App.Shared.Util.Helper;
 using Microsoft.AspNetCore.Http;
-using Fendevo.NetCore.O3App.Domain.Interface.O3App;
 
 namespace Fendevo.NetCore.O3App.Services
 {

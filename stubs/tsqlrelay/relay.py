@@ -6,10 +6,15 @@
 # the relay computes nothing itself.
 # Covered: SELECT TOP n / TOP (n) (also in sub-queries) -> LIMIT n, table hints ((nolock),
 # WITH (NOLOCK)), dbo. prefixes, [names], N'...', -- comments, ISNULL, GETDATE, GETUTCDATE, NEWID,
-# SCOPE_IDENTITY, @@IDENTITY, LEN, DATALENGTH, CHARINDEX, CONVERT(type, x[, style]), CAST(x AS type),
+# SCOPE_IDENTITY, @@IDENTITY, "quoted" identifiers, LEN, DATALENGTH, CHARINDEX, CONVERT(type, x[, style]), CAST(x AS type),
 # DATEADD, DATEDIFF, DATEPART, '+' string concatenation with a literal, UPDATE a SET .. FROM ..,
 # DELETE t WHERE, statements not separated by ';', IF [NOT] EXISTS (...) stmt [ELSE stmt].
-# Not covered: DECLARE / EXEC / OPENXML, FOR XML PATH, string_split, BEGIN..END blocks, MERGE, OUTPUT.
+# Also: date literals in the .NET invariant form (M/d/yyyy H:mm:ss) -> ISO, Unicode spaces -> " ".
+# Also: DECLARE @v type (dropped) and SELECT @v = x [FROM ..] -> SELECT x INTO @v FROM .. / SET @v = x,
+# string_split(s, sep) -> JSON_TABLE, SELECT list .. FOR XML PATH('') -> GROUP_CONCAT(CONCAT(list) SEPARATOR '').
+# Also: empty statements (";;") dropped; OPENXML(@h, 'path', 0) WITH (col type 'xpath', ..) on a document prepared with EXEC
+# sp_xml_preparedocument (values without spaces), EXEC sp_xml_removedocument.
+# Not covered: other EXEC / OPENXML forms, BEGIN..END blocks, MERGE, OUTPUT.
 # String literals follow T-SQL rules ('' escapes a quote, backslash is plain): MariaDB runs with
 # sql_mode NO_BACKSLASH_ESCAPES (see stubs/mariadb/start.sh). TSQLRELAY_LOG=1 logs rewrites to stderr.
 import os
@@ -82,14 +87,35 @@ class Group(list):
     """A parenthesised run: the items between "(" and ")"."""
 
 
+# A date literal in the .NET invariant form (M/d/yyyy H:mm:ss), which SQL Server reads as
+# month/day/year, -> 'yyyy-mm-dd hh:mm:ss', which MariaDB reads.
+US_DATE = re.compile(r"^'(\d{1,2})/(\d{1,2})/(\d{4})(?: (\d{1,2}):(\d{2}):(\d{2})(?: ([AaPp])[Mm])?)?'$")
+
+
+def us_date(m):
+    mo, d, y, h, mi, se, ap = m.groups()
+    if h is None:
+        return "'%s-%02d-%02d'" % (y, int(mo), int(d))
+    h = int(h) % 12 + (12 if ap and ap in "Pp" else 0) if ap else int(h)
+    return "'%s-%02d-%02d %02d:%s:%s'" % (y, int(mo), int(d), h, mi, se)
+
+
 def tokenize(sql):
     items, stack = [], []
     for m in TOKEN.finditer(sql):
         kind, text = m.lastgroup, m.group()
         if kind == "str" and text[0] in "Nn":
             text = text[1:]
+        if kind == "str":
+            text = US_DATE.sub(us_date, text)
+        elif kind == "ws" and not text.isascii():
+            # SQL Server takes any Unicode space (e.g. U+3000) between words; MariaDB only ASCII
+            text = re.sub(r"[^\x00-\x7f]", " ", text)
         elif kind == "qid" and text[0] == "[":
             text = "`" + text[1:-1].replace("]]", "]").replace("`", "``") + "`"
+        elif kind == "qid" and text[0] == '"':
+            # T-SQL reads "name" as an identifier (QUOTED_IDENTIFIER ON); MariaDB as a string
+            text = "`" + text[1:-1].replace('""', '"').replace("`", "``") + "`"
         elif kind == "comment" and text.startswith("--"):
             # a block comment cannot swallow what is added after it on the same line
             text = "/* " + text[2:].replace("*/", "* /") + " */"
@@ -254,6 +280,9 @@ def function(name, args):
         parts = split(args[0], "AS")
         target = type_of(parts[1])[0] if len(parts) == 2 else None
         return "CAST(%s AS %s)" % (src(parts[0]), target) if target else None
+    if name == "STRING_SPLIT" and n == 2:  # table of one column "value"
+        return ("JSON_TABLE(CONCAT('[\"', REPLACE(REPLACE(%s, '\"', '\\\"'), %s, '\",\"'), '\"]'), "
+                "'$[*]' COLUMNS(value VARCHAR(4000) PATH '$'))") % (src(args[0]), src(args[1]))
     part = PARTS.get(src(args[0]).upper()) if name in ("DATEADD", "DATEDIFF", "DATEPART") else None
     if part is None:
         return None
@@ -270,9 +299,42 @@ def function(name, args):
     return None
 
 
+def for_xml(items):
+    """SELECT list FROM .. FOR XML PATH('') -> SELECT GROUP_CONCAT(CONCAT(list) SEPARATOR '') FROM ..
+    (the list's text run together; "*" gives one empty <row/> element per row)."""
+    f = next((n for n in range(len(items)) if up(items, n) == "FOR" and up(items, sig(items, n + 1)) == "XML"), -1)
+    s = next((n for n in range(len(items)) if up(items, n) == "SELECT"), -1)
+    m = next((n for n in range(s + 1, len(items)) if up(items, n) == "FROM"), -1) if s >= 0 else -1
+    if f < 0 or m < 0 or m > f:
+        return items
+    cols = src(items[s + 1:m])
+    text = "'<row/>'" if cols == "*" else "CONCAT(%s)" % cols
+    return items[:s + 1] + [raw(" GROUP_CONCAT(%s SEPARATOR '') " % text)] + items[m:f]
+
+
+def openxml(args, cols):
+    """OPENXML(@doc, 'path', flags) WITH (col type ['xpath'], ..) -> a derived table with one row per
+    node: each column's values are read with one ExtractValue over all nodes (MariaDB takes constant
+    XPath only; it returns them space-separated) and cut out by the row number."""
+    if len(args) < 2 or strip(args[1])[0].kind != "str":
+        return None
+    doc, path = src(args[0]), strip(args[1])[0].text[1:-1].rstrip("/")
+    count = "ExtractValue(%s, 'count(%s)')" % (doc, path)
+    sel = []
+    for col in cols:
+        col = strip(col)
+        xp = next((t.text[1:-1] for t in col if isinstance(t, Tok) and t.kind == "str"), "@" + col[0].text)
+        target = type_of([t for t in col[1:] if isinstance(t, Group) or t.kind != "str"])[0] or "CHAR"
+        sel.append("CAST(SUBSTRING_INDEX(SUBSTRING_INDEX(ExtractValue(%s, '%s/%s'), ' ', _i), ' ', -1) AS %s) AS %s"
+                   % (doc, path, xp, target, col[0].text))
+    return ("(WITH RECURSIVE _n(_i) AS (SELECT 1 UNION ALL SELECT _i + 1 FROM _n WHERE _i < %s) "
+            "SELECT %s FROM _n WHERE %s > 0) _openxml" % (count, ", ".join(sel), count))
+
+
 def rewrite_level(items):
     """Rewrites one parenthesis level (inner levels first)."""
     items = [Group(rewrite_level(list(it))) if isinstance(it, Group) else it for it in items]
+    items = for_xml(items)
     out, i = [], 0
     while i < len(items):
         it = items[i]
@@ -290,6 +352,16 @@ def rewrite_level(items):
             continue
         elif it.up() == "@@IDENTITY":
             it = raw("LAST_INSERT_ID()")
+        elif it.up() == "OPENXML" and is_call(items, i):
+            nxt = sig(items, i + 1)
+            w = sig(items, nxt + 1)
+            g = sig(items, w + 1)
+            text = openxml(split(list(items[nxt])), split(list(items[g]))) \
+                if up(items, w) == "WITH" and g > 0 and isinstance(items[g], Group) else None
+            if text is not None:
+                out.append(raw(text))
+                i = g + 1
+                continue
         elif is_call(items, i):
             nxt = sig(items, i + 1)
             text = function(it.up(), split(list(items[nxt])))
@@ -371,6 +443,9 @@ def statements(items):
             elif up(cur, last) not in ("KEY", "FOR"):
                 stmts.append(cur)
                 cur, if_state, case_depth = [], None, 0
+        if name == "SELECT" and assigns(cur):
+            stmts.append(cur)
+            cur, if_state, case_depth = [], None, 0
         if name == "IF" and not is_call(items, i) and sig(cur, 0) < 0:
             if_state = "cond"
         cur.append(it)
@@ -378,10 +453,42 @@ def statements(items):
     return stmts
 
 
+def assigns(items):
+    """The run is SELECT @var = ... (a variable assignment)."""
+    i = sig(items, 0)
+    j = sig(items, i + 1)
+    k = sig(items, j + 1)
+    return up(items, i) == "SELECT" and j > 0 and items[j].kind == "word" and items[j].text[:1] == "@" \
+        and items[j].text[:2] != "@@" and k > 0 and isinstance(items[k], Tok) and items[k].text == "="
+
+
 def statement(items):
-    """Statement forms: IF [NOT] EXISTS (..) a [ELSE b], UPDATE a SET .. FROM .., DELETE t WHERE."""
+    """Statement forms: IF [NOT] EXISTS (..) a [ELSE b], UPDATE a SET .. FROM .., DELETE t WHERE,
+    DECLARE @v type (dropped: MariaDB's @v needs none), SELECT @v = x [FROM ..]."""
     i = sig(items, 0)
     first = up(items, i)
+    if first == "DECLARE":
+        return render(items[:i]) + "DO 0"
+    if first in ("EXEC", "EXECUTE"):
+        j = sig(items, i + 1)
+        name = items[j].text.lower() if j > 0 and isinstance(items[j], Tok) else ""
+        if name == "sp_xml_preparedocument":  # the handle holds the document
+            a = sig(items, j + 1)
+            c = next((n for n in range(a + 1, len(items)) if isinstance(items[n], Tok) and items[n].text == ","), -1)
+            d = sig(items, c + 1) if c > 0 else -1
+            if d > 0:
+                rest = items[d + 1:]  # a statement that follows with no ';'
+                return render(items[:i]) + "SET %s = %s" % (items[a].text, items[d].text) + \
+                    (";" + statement(rest) if sig(rest, 0) >= 0 else "")
+        if name == "sp_xml_removedocument":
+            return render(items[:i]) + "DO 0"
+    if assigns(items):
+        j = sig(items, i + 1)
+        rest = items[sig(items, j + 1) + 1:]
+        f = next((n for n in range(len(rest)) if up(rest, n) == "FROM"), -1)
+        if f < 0:
+            return render(items[:i]) + "SET %s = %s" % (items[j].text, src(rest))
+        return render(items[:i]) + "SELECT %s INTO %s %s" % (src(rest[:f]), items[j].text, src(rest[f:]))
     if first == "IF":
         j = sig(items, i + 1)
         if up(items, j) == "NOT":
@@ -417,9 +524,12 @@ def statement(items):
 def translate(sql):
     """T-SQL text -> MariaDB text. Text it cannot read is returned unchanged."""
     try:
-        out = []
-        for part in statements(tokenize(sql)):
-            out.append(statement(rewrite_level(top_to_limit(part))) if sig(part, 0) >= 0 else render(part))
+        out, parts = [], statements(tokenize(sql))
+        for k, part in enumerate(parts):
+            if sig(part, 0) >= 0:
+                out.append(statement(rewrite_level(top_to_limit(part))))
+            elif k == len(parts) - 1 and out:  # T-SQL takes empty statements (";;"), MariaDB does not
+                out.append(render(part))
         return ";".join(out)
     except Exception:  # a query the translator cannot follow goes to MariaDB as it came
         return sql

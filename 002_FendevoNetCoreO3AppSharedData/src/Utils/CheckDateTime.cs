@@ -24,5 +24,15 @@ namespace Fendevo.NetCore.O3App.Shared.Utils
             DateTime.TryParse(value2, out var time2);
             return DateTime.Compare(time1, time2);
         }
+
+        /// <summary>
+        /// 两个日期之间的分钟数（结束减开始）；任一个不能解析为日期时为 0
+        /// </summary>
+        public static decimal CalculateMaintTime(object start, object end)
+        {
+            if (!DateTime.TryParse(start?.ToString(), out var startTime) || !DateTime.TryParse(end?.ToString(), out var endTime))
+                return 0;
+            return (decimal)(endTime - startTime).TotalMinutes;
+        }
     }
 }

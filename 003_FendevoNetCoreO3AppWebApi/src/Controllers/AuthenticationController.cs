@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Mvc;
 using Fendevo.NetCore.O3App.Domain.Models;
 using System;
-using Fendevo.NetCore.O3App.Domain.Dtos;
 
 namespace Fendevo.NetCore.O3App.WebApi.Controllers
 {

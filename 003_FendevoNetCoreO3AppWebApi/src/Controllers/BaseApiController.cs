@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
+using StatusCodes = Microsoft.AspNetCore.Http.StatusCodes;
 using Fendevo.Data;
 using Fendevo.Data.Model;
 using Fendevo.NetCore.O3App.Domain;

@@ -1,16 +1,11 @@
 using System;
 using System.Threading.Tasks;
-using Fendevo.NetCore.O3App.Domain.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.AdminSetup.Models;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.AdminSetup.Repositories.Interfaces;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.AdminSetup.Services;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.WebApi.Models;
 using Newtonsoft.Json.Linq;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.AdminSetup.Services.Interfaces;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Public.IServices;
 
 namespace Fendevo.NetCore.O3App.WebApi.Controllers

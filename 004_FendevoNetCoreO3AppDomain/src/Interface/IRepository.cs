@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Fendevo.NetCore.O3App.Domain.Models;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.Common;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
 

@@ -1,3 +1,4 @@
+using Fendevo.Data;
 using Fendevo.NetCore.O3App.Shared;
 
 namespace Fendevo.NetCore.O3App.Domain.Models

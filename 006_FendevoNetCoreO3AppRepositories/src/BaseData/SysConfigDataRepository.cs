@@ -8,7 +8,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Domain.Enums;
+using ReportCodes = Fendevo.NetCore.O3App.Domain.Enums.ReportCodes;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.Models;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.IRepositories;

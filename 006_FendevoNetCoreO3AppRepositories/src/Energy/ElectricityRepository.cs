@@ -527,7 +527,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
             await using var dbContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {
-                return CreateBilllNO(dbContext, billInfoJson, "STK_BARCODESPLIT", "T_BD_BARCODERSCHANGE", "FBILLNO");
+                return CreateBilllNO(dbContext, billInfoJson, "STK_BARCODESPLIT", "T_BD_BARCODERSCHANGE", "FBILLNO", "", "");
             }
             catch (Exception e)
             {
@@ -540,7 +540,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
             await using var dbContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {
-                return CreateBarCodeNo(dbContext, billDataJson, prgKey, "T_BD_BARCODERS", "FBARCODE");
+                return CreateBarCodeNo(dbContext, billDataJson, prgKey, "T_BD_BARCODERS", "FBARCODE", "", "");
             }
             catch (Exception e)
             {

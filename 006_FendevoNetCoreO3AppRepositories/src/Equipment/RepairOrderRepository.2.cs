@@ -14,7 +14,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
     {
         public async Task<List<GetEquipmentBasic>> GetEquipmentBasicData(object data)
         {
-            dynamic getData = JsonOperator.JsonDeserialize(data.ToString());
+            dynamic getData = JsonOperator.JsonDeserialize<object>(data.ToString());
             var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {

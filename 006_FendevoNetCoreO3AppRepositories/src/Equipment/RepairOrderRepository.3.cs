@@ -23,7 +23,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
         /// <returns></returns>
         public async Task<List<GetRpairOrder>> RepairOrder(dynamic data)
         {
-            dynamic getData = JsonOperator.JsonDeserialize(data.ToString());
+            dynamic getData = JsonOperator.JsonDeserialize<object>(data.ToString());
             using var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             var SQL = string.Empty;
             var whereSQL = string.Empty;
@@ -55,7 +55,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                         whereSQL += " AND　ISNULL(T1.FREPAIRPERSON,'')=''";
                     }
                     // This filters by machine number only when fNO is non-empty.
-                    if (getData.fNO.ToString().IsNullOrEmpty() == false)
+                    if (!string.IsNullOrEmpty(getData.fNO.ToString()))
                         whereSQL += string.Format(" AND T2.FNUMBER='{0}'", EscapeSqlValue(getData.fNO));
                     // The page covers rows (PageNumber-1)*BarNumber+1 through
                     // PageNumber*BarNumber. For example, page 3 with 10 per page gives rows 21–30.
@@ -110,7 +110,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     {
                         whereSQL += " AND　ISNULL(T1.FREPAIRPERSON,'')=''";
                     }
-                    if (getData.fNO.ToString().IsNullOrEmpty() == false)
+                    if (!string.IsNullOrEmpty(getData.fNO.ToString()))
                         whereSQL += string.Format(" AND T2.FNUMBER='{0}'", EscapeSqlValue(getData.fNO));
                     // The sort uses the raw FMAINTDATE, and it is formatted as style 23 only in
                     // the outer select. This keeps the order by date rather than by text.

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using Fendevo.Business.Common;
-using Fendevo.Business.Common.Models.Enums;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Equipment.IRepositories;
@@ -9,7 +7,6 @@ using Fendevo.NetCore.O3App.Domain.UnitOfWork.Equipment.Model;
 using Fendevo.NetCore.O3App.Shared;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Threading.Tasks;
 
 namespace Fendevo.NetCore.O3App.Repositories.Equipment
@@ -17,12 +14,11 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
     /// <summary>
     /// 保养申请单-工厂环境/园林管理-->设备管理
     /// </summary>
-    [MapTo(typeof(IRepairOrderRepository), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Transient)]
-    public class RepairOrderRepository : RepositoryBase<Domain.Interface.BaseEntity>, IRepairOrderRepository
+    public partial class RepairOrderRepository : RepositoryBase<Domain.Interface.BaseEntity>, IRepairOrderRepository
     {
         public async Task<List<GetMaintenanceOrder>> MaintenanceOrder(dynamic data)
         {
-            dynamic getData = JsonOperator.JsonDeserialize(data.ToString());
+            dynamic getData = JsonOperator.JsonDeserialize<object>(data.ToString());
             APPServerContext context = new(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {

@@ -4,7 +4,6 @@ using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Equipment.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Equipment.Model;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.Sys.IRepositories;
 using Fendevo.NetCore.O3App.Shared;
 using System;
 using System.Collections.Generic;
@@ -87,7 +86,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                     // now. A start 90 minutes ago gives 90. If the order had no
                                     // start time, it was set to now just above, so the cost is
                                     // close to 0.
-                                    TimeSpan FAMANUALCOST = DateTime.Now - startTime.ToDateTime();
+                                    TimeSpan FAMANUALCOST = DateTime.Now - startTime.ToDateTime().Value;
                                     decimal FMAMIN = FAMANUALCOST.TotalMinutes.ToDecimal();
                                     if (isAutoCheck)
                                     {
@@ -123,7 +122,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                         // only.
                         if (repair[0]["IsNew"].ToBoolean())                        
                         {
-                            object obj= context.Database.SqlQuery(@$"SELECT MAX(FENTRYID) 
+                            object obj= context.Database.SqlQueryString(@$"SELECT MAX(FENTRYID) 
                                                                    FROM T_ENG_EPMTWOMANAGEENTRY1
                                                                    WHERE FInterID='{SqlText(repair[0]["FInterID"])}'");
 
@@ -277,7 +276,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 DataTable dt = context.Database.SqlQuery($"SELECT FDETAILID FROM T_ENG_WORKORDERMANAGEENTRY1 WHERE FORDERSTATUS<>2 AND FINTERID='{SqlText(repair[0]["FInterID"])}' AND FDETAILID<>'{SqlText(repair[0]["FDetailID"])}'");
                                 if (dt == null || dt.Rows.Count < 1)
                                 {
-                                    TimeSpan FAMANUALCOST = DateTime.Now - startTime.ToDateTime();
+                                    TimeSpan FAMANUALCOST = DateTime.Now - startTime.ToDateTime().Value;
                                     decimal FMAMIN = FAMANUALCOST.TotalMinutes.ToDecimal();
                                     if (isAutoCheck)
                                     {
@@ -465,7 +464,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                         }
                         if (sqlList.Count > 0)
                         {
-                            await context.Database.SqlNonQueryAsync((sqlList.ToStringEx()));
+                            await context.Database.SqlNonQueryAsync(sqlList.ToJoinStr(";"));
                         }
                         context.Database.CommitTransaction();
 
@@ -490,15 +489,6 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                 // transaction began.
                 context?.Dispose();
             }
-        }
-
-        /// <summary>
-        /// This doubles single quotes so a value can sit inside a quoted SQL literal, for example
-        /// it's becomes it''s. Every text value placed in these statements goes through it.
-        /// </summary>
-        private static string SqlText(object value)
-        {
-            return value.ToStringEx().Replace("'", "''");
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
         /// <returns></returns>
         public async Task<string> PartReportAcceptance(UpdatePartReportAcceptance SData)
         {
-            using (var context = new APPServerContext(DBAias: LoginInfo.DBAias, UserID: LoginInfo.UserID))
+            using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 string retMsg = string.Empty;
                 DataTable dtResult;
@@ -131,7 +131,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
         /// <returns></returns>
         public async Task<string> OrderReportAcceptance(UpdatePartReportAcceptance SData)
         {
-            using (var context = new APPServerContext(DBAias: LoginInfo.DBAias, UserID: LoginInfo.UserID))
+            using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 string retMsg = string.Empty, sqlAdd = string.Empty;
                 DataTable dtResult;
@@ -259,7 +259,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
         public async Task<string> DelBodyAndSparePart(DeleteBill SData)
         {
             string retMsg;
-            using (var context = new APPServerContext(DBAias: LoginInfo.DBAias, UserID: LoginInfo.UserID))
+            using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 retMsg = string.Empty;
                 string sqlAdd = string.Empty;
@@ -348,7 +348,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
         public async Task<string> DelOrderService(DeleteBill SData)
         {
             string retMsg;
-            using (var context = new APPServerContext(DBAias: LoginInfo.DBAias, UserID: LoginInfo.UserID))
+            using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 retMsg = string.Empty;
                 string sqlAdd = string.Empty;
@@ -428,7 +428,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
         public async Task<string> CreateOrder(CreateOrder SData)
         {
             string retMsg;
-            using (var context = new APPServerContext(DBAias: LoginInfo.DBAias, UserID: LoginInfo.UserID))
+            using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 retMsg = string.Empty;
                 string sqlAdd = string.Empty;

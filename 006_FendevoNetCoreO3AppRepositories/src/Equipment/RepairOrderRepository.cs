@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Domain.Interface;  
-using Fendevo.NetCore.O3App.Domain.ViewQuery;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Equipment.IRepositories;
 
 namespace Fendevo.NetCore.O3App.Repositories.Equipment

@@ -242,7 +242,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     foreach (var item in head)
                     {
                         FInterID = System.Guid.NewGuid().ToString();
-                        FBillNO = CreateBilllNO(context, JsonOperator.JsonSerialize(new { clr = DateTime.Now }), "ENG_EPMTWOMANAGE", "T_ENG_EPMTWOMANAGE", "FBILLNO");
+                        FBillNO = CreateBilllNO(context, JsonOperator.JsonSerialize(new { clr = DateTime.Now }), "ENG_EPMTWOMANAGE", "T_ENG_EPMTWOMANAGE", "FBILLNO", "", "");
                         SQL = @"INSERT INTO T_ENG_EPMTWOMANAGE
                                                (FINTERID,FBILLNO,FNAME,FORDERSTATUS,FORDERTYPE,FORDERFROM,
                                                FPRIORITY,FACCIDENTDATE,FAPPLYFORDATE,FMAINTDATE,FMACHINEID,FCASESKETCH,UID,C_USER,C_YMD)

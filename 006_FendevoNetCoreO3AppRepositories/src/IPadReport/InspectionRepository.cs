@@ -8,7 +8,6 @@ using System.Web;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Domain.Repository;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Microsoft.Extensions.DependencyInjection;
 using System.Text;

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Input;
 
 namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 {

@@ -1,8 +1,6 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPad.PO;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Entity;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model; 
 using System.Collections.Generic;
 using System;
@@ -15,7 +13,6 @@ using System.Linq;
 using System.Text;
 using System.Collections;
 using Microsoft.Extensions.DependencyInjection;
-using Subject = Fendevo.NetCore.O3App.Shared.Subject;
 
 namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 {

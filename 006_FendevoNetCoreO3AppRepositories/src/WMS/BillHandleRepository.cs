@@ -12,7 +12,6 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Shared.Logs;
 using Fendevo.NetCore.O3App.Shared.Utils;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS
@@ -420,7 +419,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         if (!CheckDateTime.IsDate(myTable.Rows[0]["FUSEFULDATE"].ToStringEx()))
                         {
                             //计算有效期
-                            usefulDate = GetExpiryDate(context, myTable.Rows[0]["FKFDATE"].ToStringEx().ToDateTime(), myTable.Rows[0]["FKFUNIT"].ToInt(), myTable.Rows[0]["FKFPERIOD"].ToInt());
+                            usefulDate = GetExpiryDate(context, myTable.Rows[0]["FKFDATE"].ToStringEx().ToDateTime().GetValueOrDefault(), myTable.Rows[0]["FKFUNIT"].ToInt(), myTable.Rows[0]["FKFPERIOD"].ToInt());
                         }
                         else
                         {
@@ -597,7 +596,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                             if (!CheckDateTime.IsDate(selectDr["FUSEFULDATE"].ToStringEx()))
                             {
-                                usefulDate = GetExpiryDate(context, selectDr["FKFDATE"].ToStringEx().ToDateTime(), selectDr["FKFUNIT"].ToInt(), selectDr["FKFPERIOD"].ToInt());
+                                usefulDate = GetExpiryDate(context, selectDr["FKFDATE"].ToStringEx().ToDateTime().GetValueOrDefault(), selectDr["FKFUNIT"].ToInt(), selectDr["FKFPERIOD"].ToInt());
                             }
                             else
                             {
@@ -1002,7 +1001,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 string fITEMNAME = TypeExtend.ToStringEx(item["FMATERIALNAME"]);
                                 string fAUXPROPNAME = TypeExtend.ToStringEx(item["FAUXPROPNAME"]);
                                 string fLOT = TypeExtend.ToStringEx(item["FLOT"]);
-                                DateTime fKFDATE = TypeExtend.ToStringEx(item["FKFDATE"]).ToDateTime();
+                                DateTime fKFDATE = TypeExtend.ToStringEx(item["FKFDATE"]).ToDateTime().GetValueOrDefault();
                                 decimal pickQty = TypeExtend.ToDecimal(item["FQTY"]);
                                 bool FISKFPERIOD = TypeExtend.ToBoolean(item["FISKFPERIOD"]);
                                 var verification = material.Where(o =>

@@ -6,10 +6,8 @@ using Fendevo.Data;
 using Fendevo.NetCore.O3App.Repositories;
 
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
-using Fendevo.NetCore.O3App.Shared.Consts;
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Shared.Utils;
-using Fendevo.Data.Results;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS
 {

@@ -5,14 +5,11 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Fendevo.Data;
-using Fendevo.NetCore.O3App.Domain.Entity;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Shared.Utils;
-using Fendevo.NetCore.O3APP.Shared;
-using Fendevo.NetCore.O3App.Shared.Mapper;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore.Internal;
 
@@ -62,10 +59,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         }
                         else
                         {
-                            o.FSRCENTRYID = o.FBARCODE.Split("#")[2].ToInt();
                             barcodeEntry2.Add(o);
                         }
-                        o.FSRCENTRYID = o.FBARCODE.Split("#")[2].ToInt();
                         barcodeEntry1.Add(o);
                     });
                     //2.条码检验
@@ -761,7 +756,7 @@ VALUES(
 
                             //单据头
                             sub.Value.FDATE = DateTime.Today;
-                            sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_PRD_INSTOCK", "FBILLNO");
+                            sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_PRD_INSTOCK", "FBILLNO", null, null);
                             strSQL = @"INSERT INTO T_PRD_INSTOCK(
          UID
         ,FINTERID

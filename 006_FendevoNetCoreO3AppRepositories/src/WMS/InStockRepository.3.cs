@@ -4,17 +4,13 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.BOS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Repositories.Extend;
-using Fendevo.NetCore.O3App.Domain.Extend;
 using Fendevo.NetCore.O3App.Shared.Utils;
 using Microsoft.EntityFrameworkCore;
 using Fendevo.Data;
 using Microsoft.Extensions.DependencyInjection;
-using Fendevo.Data.Extend;
 using Fendevo.NetCore.O3App.Domain.Interface;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS
@@ -725,7 +721,7 @@ VALUES(
                             }
                         });
                         sub.Value.FDATE = DateTime.Today;
-                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_PRD_INSTOCK", "FBILLNO");
+                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_PRD_INSTOCK", "FBILLNO", null, null);
                         #endregion
                         #region 单据表
                         strSQL = $@"INSERT INTO T_PRD_RESTOCK(

@@ -5,8 +5,6 @@ using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
-using Fendevo.NetCore.O3App.Repositories.Common.WMS.PickingService.Model;
-using Fendevo.NetCore.O3App.Repositories.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Shared.Utils;
 using System;
@@ -346,7 +344,7 @@ VALUES(
                         }
                         // 表头保存
                         sub.Value.FDATE = DateTime.Today;
-                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_MISCELLANEOUS");
+                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_MISCELLANEOUS", "FBILLNO", null, null);
                         strSQL = @$"INSERT INTO T_STK_MISCELLANEOUS(
          UID
         ,FINTERID

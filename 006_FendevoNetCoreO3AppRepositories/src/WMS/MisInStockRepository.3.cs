@@ -827,7 +827,7 @@ VALUES(
 
                         #region 生成目标单单头
                         sub.Value.FDATE = DateTime.Today;
-                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_MISDELIVERY");
+                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_MISDELIVERY", "FBILLNO", null, null);
                         var stockDirect = "GENERAL";
                         if (sub.Value.FSRCFORMID.ToUpper() == "STK_MISDELIVERY")
                             stockDirect = "RETURN";

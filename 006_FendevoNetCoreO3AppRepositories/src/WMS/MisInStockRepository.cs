@@ -2,9 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Models;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.ModelViews;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Queries;
 using Fendevo.NetCore.O3App.Shared;
 using System.Linq.Expressions;
 

@@ -12,6 +12,8 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 
+using Utils = Fendevo.NetCore.O3App.Shared.Utils;
+
 namespace Fendevo.NetCore.O3App.Repositories.WMS
 {
     public partial class OEMInStockRepository : RepositoryBase<BaseEntity>, IOEMInStockRepository
@@ -651,7 +653,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         //单据头
 
                         head.Value.FDATE = DateTime.Today;
-                        head.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(head.Value), request.TranType, "T_STK_OEMINSTOCK", "FBILLNO");
+                        head.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(head.Value), request.TranType, "T_STK_OEMINSTOCK", "FBILLNO", null, null);
                         strSQL = $@"INSERT INTO T_STK_OEMOUTSTOCK(
                                       UID
                                      ,FINTERID

@@ -84,10 +84,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     switch (billType)
                     {
                         case (int)BILL_TYPE.ProduceDispatchingBill: //生产领料单
-                            strBillNo = CreateBilllNO(dbContext, strJson, "PRD_PICKMTRL", "T_PRD_PICKMTRL", "FBILLNO");
+                            strBillNo = CreateBilllNO(dbContext, strJson, "PRD_PICKMTRL", "T_PRD_PICKMTRL", "FBILLNO", null, null);
                             break;
                         case (int)BILL_TYPE.ProduceReturnBill: //生产退料单
-                            strBillNo = CreateBilllNO(dbContext, strJson, "PRD_RETURNMTRL", "T_PRD_RETURNMTRL", "FBILLNO");
+                            strBillNo = CreateBilllNO(dbContext, strJson, "PRD_RETURNMTRL", "T_PRD_RETURNMTRL", "FBILLNO", null, null);
                             break;
                         default:
                             strBillNo = "";

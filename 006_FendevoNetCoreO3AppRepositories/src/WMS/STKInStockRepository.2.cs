@@ -869,7 +869,7 @@ VALUES(
                             FDEMANDORGID = sub.Value.FCOMPANYID;
                         }
                         sub.Value.FDATE = DateTime.Today;
-                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_INSTOCK", "FBILLNO");
+                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_INSTOCK", "FBILLNO", null, null);
                         strSQL = @"INSERT INTO T_STK_INSTOCK(
          UID
         ,FINTERID

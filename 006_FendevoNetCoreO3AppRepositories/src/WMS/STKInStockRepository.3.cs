@@ -11,6 +11,8 @@ using System.Data;
 using System.Linq;
 using Fendevo.NetCore.O3App.Repositories;
 
+using Utils = Fendevo.NetCore.O3App.Shared.Utils;
+
 namespace Fendevo.NetCore.O3App.Repositories.WMS
 {
     public partial class STKInStockRepository : RepositoryBase<BaseEntity>, ISTKInStockRepository, IRepository<BaseEntity>

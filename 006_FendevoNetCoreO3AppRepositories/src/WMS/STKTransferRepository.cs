@@ -1126,7 +1126,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         #region 保存单据信息
                         string fTransFerbiztype = sub.Value.FCOMPANYID == sub.Value.FSTOCKORGID ? "0" : "1";
                         sub.Value.FDATE = DateTime.Today;
-                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_STKTRANSFERIN", "FBILLNO");
+                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_STK_STKTRANSFERIN", "FBILLNO", null, null);
                         strSQL = $@"INSERT INTO T_STK_STKTRANSFERIN(
                                          UID
                                         ,FINTERID

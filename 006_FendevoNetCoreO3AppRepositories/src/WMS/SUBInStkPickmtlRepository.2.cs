@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.DataModel;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;

@@ -8,7 +8,6 @@ using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Shared.Http;
 using Fendevo.NetCore.O3App.Shared.Utils;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS
@@ -710,7 +709,7 @@ VALUES(
                     #region 更新头部信息
 
                     sub.Value.FDATE = DateTime.Today;
-                    sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_SUB_INSTKPICKMTL");
+                    sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_SUB_INSTKPICKMTL", "FBILLNO", null, null);
 
                     strSQL = $@"INSERT INTO T_SUB_OUTSTKPICKMTL(
          UID

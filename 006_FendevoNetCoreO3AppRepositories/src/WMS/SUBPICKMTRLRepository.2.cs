@@ -953,7 +953,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     foreach (var v in dicHead)
                     {
                         v.Value.FDATE = DateTime.Today;
-                        v.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(v.Value), "SUB_PICKMTRL", "T_SUB_PICKMTRL", "FBILLNO");
+                        v.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(v.Value), "SUB_PICKMTRL", "T_SUB_PICKMTRL", "FBILLNO", null, null);
 
                         sqlStr = string.Format(@"INSERT INTO T_SUB_PICKMTRL
                            (

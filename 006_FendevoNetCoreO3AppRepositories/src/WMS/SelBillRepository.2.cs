@@ -11,7 +11,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Common;
 using Fendevo.Data;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS

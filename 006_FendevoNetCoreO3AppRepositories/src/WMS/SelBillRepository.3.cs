@@ -55,7 +55,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 jsonRet.Message = $"出入库流程信息未找到";
                 return jsonRet;
             }
-            BOS_SELBILL selBill = selBillList.FirstOrDefault(a => a.FENTRYID == sourceTranType);
+            BOS_SELBILL selBill = selBillList.FirstOrDefault(a => a.FSRCFORMID == sourceTranType);
             if (selBill == null)
             {
                 jsonRet.Message = $"源单类型【{(sourceTranType.IsNullOrEmpty() ? "无源单" : sourceTranType)}】在出入库流程信息未找到";
@@ -396,7 +396,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                     if (!CheckDateTime.IsDate(myTable.Rows[0]["FUSEFULDATE"].ToStringEx()))
                     {
-                        usefulDate = GetExpiryDate(context, myTable.Rows[0]["FKFDATE"].ToStringEx().ToDateTime(), myTable.Rows[0]["FKFUNIT"].ToInt(), myTable.Rows[0]["FKFPERIOD"].ToInt());
+                        usefulDate = GetExpiryDate(context, myTable.Rows[0]["FKFDATE"].ToStringEx().ToDateTime().GetValueOrDefault(), myTable.Rows[0]["FKFUNIT"].ToInt(), myTable.Rows[0]["FKFPERIOD"].ToInt());
                     }
                     else
                     {
@@ -843,7 +843,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                         if (!CheckDateTime.IsDate(selectDr2["FUSEFULDATE"].ToStringEx()))
                         {
-                            usefulDate = GetExpiryDate(context, selectDr2["FKFDATE"].ToStringEx().ToDateTime(), selectDr2["FKFUNIT"].ToInt(), selectDr2["FKFPERIOD"].ToInt());
+                            usefulDate = GetExpiryDate(context, selectDr2["FKFDATE"].ToStringEx().ToDateTime().GetValueOrDefault(), selectDr2["FKFUNIT"].ToInt(), selectDr2["FKFPERIOD"].ToInt());
                         }
                         else
                         {

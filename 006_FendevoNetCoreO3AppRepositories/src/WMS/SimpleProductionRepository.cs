@@ -74,10 +74,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             // empty bill number.
             switch (billType)
             {
-                case 1: return CreateBilllNO(dbContext, strJson, "SP_PICKMTRL", "T_SP_PICKMTRL", "FBILLNO");
-                case 2: return CreateBilllNO(dbContext, strJson, "SP_RETURNMTRL", "T_SP_RETURNMTRL", "FBILLNO");
-                case 3: return CreateBilllNO(dbContext, strJson, "SP_INSTOCK", "T_SP_INSTOCK", "FBILLNO");
-                case 4: return CreateBilllNO(dbContext, strJson, "SP_OUTSTOCK", "T_SP_OUTSTOCK", "FBILLNO");
+                case 1: return CreateBilllNO(dbContext, strJson, "SP_PICKMTRL", "T_SP_PICKMTRL", "FBILLNO", null, null);
+                case 2: return CreateBilllNO(dbContext, strJson, "SP_RETURNMTRL", "T_SP_RETURNMTRL", "FBILLNO", null, null);
+                case 3: return CreateBilllNO(dbContext, strJson, "SP_INSTOCK", "T_SP_INSTOCK", "FBILLNO", null, null);
+                case 4: return CreateBilllNO(dbContext, strJson, "SP_OUTSTOCK", "T_SP_OUTSTOCK", "FBILLNO", null, null);
                 default: return "";
 
             }
@@ -843,7 +843,7 @@ VALUES(
                         sub.Value.FDATE = DateTime.Today;
                         // The bill number is generated per header only now, after the line SQL is
                         // built. The sync task and the result message both use it.
-                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_PRD_INSTOCK", "FBILLNO");
+                        sub.Value.FBILLNO = CreateBilllNO(context, CheckBill.NewDataRow(sub.Value), request.TranType, "T_PRD_INSTOCK", "FBILLNO", null, null);
                         //出库单表头
                         strSQL = @"INSERT INTO T_SP_OUTSTOCK(
          UID

@@ -281,7 +281,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                     await file.CopyToAsync(stream);
                 }
                 //本地文件存储路径
-                string filePath = Directory.GetCurrentDirectory() + "\\" + uploadPath + "\\" + newFileName;
+                string filePath = Path.Combine(Directory.GetCurrentDirectory(), uploadPath, newFileName);
                 string pcpath = GetCompleteUrl() + "/" + uploadPath + "/" + newFileName;
 
                 string FileServerUrl = context.Database.SqlQueryString(@"SELECT FVALUE FROM SYS_DEPARAMETERS WHERE FNUMBER = 'FileServerUrl' ");
@@ -297,7 +297,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                     FileUpDownInfo uploadInfo = new FileUpDownInfo()
                     {
                         SourceFileName = newFileName,
-                        SourceFilePath = Directory.GetCurrentDirectory() + "\\" + uploadPath,
+                        SourceFilePath = Path.Combine(Directory.GetCurrentDirectory(), uploadPath),
                         TargetFileName = newFileName,
                         TargetFilePath = Path.Combine(EQPICUpload, uploadPath),
                         ServerIP = FileServerUrl

@@ -37,7 +37,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
         {
             // Login info is refreshed from the current user before the query, so the repository
             // works with that user's data.
-            this.repository.UpdataLoginInfo(await _sysConfigDataRepository.QueryLoginUserInfo(this.LoginInfo.UserID));
+            UpdataLoginInfo(repository, await _sysConfigDataRepository.QueryLoginUserInfo(this.LoginInfo.UserID));
 
             var _data = JsonOperator.JsonDeserialize<object>(data.ToString());
 

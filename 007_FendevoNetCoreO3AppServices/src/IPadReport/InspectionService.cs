@@ -9,7 +9,6 @@ using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
 using Fendevo.NetCore.O3App.Repositories;
 using Fendevo.NetCore.O3App.Services.CommonFunction;
-using Fendevo.NetCore.O3App.Services.ReportBasedata;
 using Fendevo.NetCore.O3App.Shared;
 using System;
 using System.Collections.Generic;
@@ -281,7 +280,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // This local copy acts as a cache. The file server is contacted only when the file
                 // is not already here, so a file that has already been downloaded is served as is
                 // on later calls.
-                string fileFullPath = Directory.GetCurrentDirectory() + @"\wwwroot\DownAssignDocument\" + fileNumber + @"\" + sourceFileName;//被下载文件全路径
+                string fileFullPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DownAssignDocument", fileNumber, sourceFileName);//被下载文件全路径
                 // Built from the same two names as the local path, so the link and the file
                 // location must stay in step if either layout changes.
                 string returnUrl = GetCompleteUrl() + "/src/DownAssignDocument/" + fileNumber + "/" + sourceFileName; //拼接下载链接
@@ -305,7 +304,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         SourceFileName = sourceFileName,
                         SourceFilePath = Path.Combine(upFilePath, fileNumber),
                         TargetFileName = sourceFileName,
-                        TargetFilePath = Directory.GetCurrentDirectory() + @"\wwwroot\DownAssignDocument\" + fileNumber,
+                        TargetFilePath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DownAssignDocument", fileNumber),
                         ServerIP = fileServerIP
                     });
                 }

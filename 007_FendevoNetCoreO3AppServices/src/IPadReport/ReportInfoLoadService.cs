@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Domain.Enums.Formats;
 using Fendevo.NetCore.O3App.Domain.Enums.ReportCodes;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories;
@@ -390,7 +389,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             if (idList.Count > 0)
             {
                 // 获取对应的工序信息数据集
-                string cacheNameProcess = LoginInfo.DBAias + BasicTableName.CRU00006;
+                string cacheNameProcess = LoginInfo.DBAias + BasicTableName.T_ENG_RESOURCE;
                 if (_cache.TryGetValue(cacheNameProcess, out List<Basic> processList))
                 {
                     foreach (string sub in resourceList)
@@ -456,7 +455,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             Dictionary<string, List<string>> returnData = await (repository as IReportInfoLoadRepository).DeleteResources(paramaters["phoneID"].ToStringEx(), resourceList);
             // 操作210108 工序资源对应表中的绑定人记录
             // 获取对应的工序信息数据集
-            string cacheNameProcess = LoginInfo.DBAias + BasicTableName.CRU00006;
+            string cacheNameProcess = LoginInfo.DBAias + BasicTableName.T_ENG_RESOURCE;
             if (_cache.TryGetValue(cacheNameProcess, out List<Basic> processList))
             {
                 foreach (string sub in resourceList)

@@ -96,7 +96,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             Basic teamData = null;
             if (!teamNO.IsNullOrEmpty())
             {
-                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.TEAM.ToString(), out listData);
+                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_PRD_SHIFTGROUP.ToString(), out listData);
 
                 if (listData == null)
                 {
@@ -128,7 +128,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             Basic shiftData = null;
             if (!shiftNO.IsNullOrEmpty())
             {
-                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.SHIFT.ToString(), out listData);
+                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_ENG_SHIFTSLICE.ToString(), out listData);
 
                 if (listData == null)
                 {
@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             }
 
             List<Basic> emplistData = new List<Basic>();
-            _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.EMPLOYEE.ToString(), out listData);
+            _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_HR_EMPINFO.ToString(), out listData);
 
             if (listData == null)
             {

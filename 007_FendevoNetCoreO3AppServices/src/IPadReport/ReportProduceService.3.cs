@@ -4,7 +4,6 @@ using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Enums;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.Stock;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
@@ -22,13 +21,8 @@ using Microsoft.Extensions.Caching.Memory;
 using System.Net.Http;
 using System.Data;
 using System.Dynamic;
-using Fendevo.NetCore.O3App.Domain.Logs;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.IRepositories;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.PublicModel;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.SCENEOPERATION.Model;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadCommData.Model;
 using System.Linq.Expressions;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.SCENEOPERATION.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.Model;
 
 namespace Fendevo.NetCore.O3App.Services.IPadReport
@@ -94,7 +88,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 List<Basic> listData = new List<Basic>();
                 //先找缓存
-                _cache.TryGetValue(LoginInfo.DBAias + ReportCodes.BasicTableName.T_PREN_EQUIPMENT.ToString(), out listData);
+                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_ENG_EQUIPMENT.ToString(), out listData);
                 // On a cache miss TryGetValue leaves listData null, so it is reset to an empty
                 // list and every number falls through to the query.
                 if (listData == null) listData = new List<Basic>();

@@ -128,7 +128,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // Mould master data comes from the cache for this database. On a cache miss the
                 // list is empty, so every mould number is looked up through the configuration
                 // query.
-                _cache.TryGetValue(LoginInfo.DBAias + ReportCodes.BasicTableName.Mould.ToString(), out listData);
+                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_ENG_MOULDANDJIG.ToString(), out listData);
                 if (listData == null)
                 {
                     listData = new List<Basic>();

@@ -10,8 +10,6 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
-using Fendevo.NetCore.O3App.Repositories.UnitOfWork.BaseData;
-using Fendevo.NetCore.O3App.Repositories.UnitOfWork.IPadReport;
 using Fendevo.NetCore.O3App.Shared;
 using System;
 using System.Collections.Generic;
@@ -114,7 +112,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 if (!TypeExtend.ToStringEx(paramaters["callNO"]).IsNullOrEmpty())
                 {
-                    _cache.TryGetValue(LoginInfo.DBAias + ReportCodes.BasicTableName.Txt14Text.ToString(), out warningCalls);
+                    _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_AS_WARNINGEVENT.ToString(), out warningCalls);
                     if (warningCalls == null)
                     {
                         warningCalls = new List<Basic>();
@@ -219,7 +217,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // A failure is logged only once the call type has been resolved. Failures in
                 // parameter checks, the resource check or the call-code lookup throw without a log
                 // entry.
-                if (!TypeExtend.IsNullOrEmpty(callData))
+                if (!TypeExtend.IsNullOrEmpty(callData.ToStringEx()))
                 {
                     await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, "安灯呼叫：" + callData.FNAME,
                                            TypeExtend.ToStringEx(ex.Message), TypeExtend.ToStringEx(paramaters["phoneID"]));

@@ -10,11 +10,9 @@ using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.Entities.OnlyBaseData;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadMaterial.Model;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.IRepositories;
 
 using Fendevo.NetCore.O3App.Domain.Enums;
@@ -24,7 +22,6 @@ using Fendevo.NetCore.O3App.Shared;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Enums;
 
 namespace Fendevo.NetCore.O3App.Services.IPadReport
 {
@@ -102,7 +99,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     // The team list comes from the cache first. If it is missing or lacks this
                     // code, a query with basic type 8 replaces it, but the result is not written
                     // back to the cache.
-                    _cache.TryGetValue(LoginInfo.DBAias + Fendevo.NetCore.O3App.Domain.Enums.ReportCodes.BasicTableName.TeamGroup.ToString(), out compList);
+                    _cache.TryGetValue(LoginInfo.DBAias + Fendevo.NetCore.O3App.Domain.Enums.ReportCodes.BasicTableName.T_PRD_SHIFTGROUP.ToString(), out compList);
                     if (compList == null)
                     {
                         compList = new List<Basic>();
@@ -126,7 +123,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 {
                     // The shift lookup mirrors the team lookup, with basic type 9, and reuses
                     // compList.
-                    _cache.TryGetValue(LoginInfo.DBAias + Fendevo.NetCore.O3App.Domain.Enums.ReportCodes.BasicTableName.Shift.ToString(), out compList);
+                    _cache.TryGetValue(LoginInfo.DBAias + Fendevo.NetCore.O3App.Domain.Enums.ReportCodes.BasicTableName.T_ENG_SHIFTSLICE.ToString(), out compList);
                     if (compList == null)
                     {
                         compList = new List<Basic>();
@@ -256,7 +253,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         {
                             // Any material inventory line with a quantity of zero or less blocks
                             // setup. For example, lines with 5 and 0 are rejected.
-                            if (!TypeExtend.IsNullOrEmpty(reportMsg.MatInventorys.FirstOrDefault(s => s.FQty <= 0.0M)))
+                            if (!TypeExtend.IsNullOrEmpty(reportMsg.MatInventorys.FirstOrDefault(s => s.FQty <= 0.0M).ToStringEx()))
                             {
                                 throw new Exception("工序所投料不齐全");
                             }

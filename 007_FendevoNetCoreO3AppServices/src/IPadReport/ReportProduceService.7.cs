@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using StatusCodes = Microsoft.AspNetCore.Http.StatusCodes;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -18,12 +19,8 @@ using System.Threading.Tasks;
 
 namespace Fendevo.NetCore.O3App.Services.IPadReport
 {
-    [MapTo(typeof(IReportProduceService), ServiceLifetime.Transient)]
-    public class ReportProduceService : ServiceBase<BaseEntity, IReportProduceRepository>, IReportProduceService
+    public partial class ReportProduceService : ServiceBase<BaseEntity, IReportProduceRepository>, IReportProduceService
     {
-        private IMemoryCache _cache;
-        private IReportCheckRepository _iReportCheck;
-        private IReportInfoLoadRepository _iReportInfoLoad;
 
         #region 批量完工注销
         /// <summary>

@@ -104,7 +104,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 				Basic teamData = null;
 				if (!teamNO.IsNullOrEmpty())
 				{
-					_cache.TryGetValue(LoginInfo.DBAias + BasicTableName.Z033.ToString(), out basicDataList);
+					_cache.TryGetValue(LoginInfo.DBAias + BasicTableName.T_PRD_SHIFTGROUP.ToString(), out basicDataList);
 					if (basicDataList == null)
 					{
 						basicDataList = new List<Basic>();
@@ -135,7 +135,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 				Basic shiftData = null;
 				if (!shiftNO.IsNullOrEmpty())
 				{
-					_cache.TryGetValue(LoginInfo.DBAias + BasicTableName.Z034.ToString(), out basicDataList);
+					_cache.TryGetValue(LoginInfo.DBAias + BasicTableName.T_ENG_SHIFTSLICE.ToString(), out basicDataList);
 					if (basicDataList == null)
 					{
 						basicDataList = new List<Basic>();
@@ -190,7 +190,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 				{
 					throw new O3AppException("资源中汇报ID和缓存中汇报ID不同", 400);
 				}
-				DataTable dtFlowCard = _iReportCheck.CheckFlowCardInfo(reportMsg.FCode, 0, paramaters["resource"].ToStringEx(), byInputBar: true, reportClass);
+				DataTable dtFlowCard = _iReportCheck.CheckFlowCardInfo(reportMsg.FCode, 0, paramaters["resource"].ToStringEx(), IsReport: true, reportClass);
 				if (teamData != null)
 				{
 					reportMsg.TeamID = teamData.FID;

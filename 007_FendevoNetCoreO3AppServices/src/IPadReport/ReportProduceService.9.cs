@@ -8,7 +8,6 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
-using Fendevo.NetCore.O3App.Repositories.IPad;
 using Fendevo.NetCore.O3App.Shared;
 using System;
 using System.Collections.Generic;
@@ -19,7 +18,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 {
     public partial class ReportProduceService : ServiceBase<BaseEntity, IReportProduceRepository>, IReportProduceService
     {
-        public async Task<ProductionAct> ProcessStartAction(JObject paramaters)
+        public async Task<ProductionAct> ProcessStartServices(JObject paramaters)
         {
             // Created up front so the logging in the outer catch always has an object, even when
             // validation fails before the cached entry is found.
@@ -98,7 +97,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 #region 判断资源是否已被占用；
                 Dictionary<string, string> judge = _iReportCheck.JudgeResourceIsUsed(paramaters["phoneID"].ToStringEx(), paramaters["resource"].ToStringEx());
-                productionAct.resourceID = judge["resourceID"];
+                productionAct.ResourcesID = judge["resourceID"];
                 string reportID = judge["reportID"];
                 #endregion
 
@@ -108,7 +107,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // leaves the team fields blank.
                 if (!teamNO.IsNullOrEmpty())
                 {
-                    _cache.TryGetValue(LoginInfo.DBAias + BasicTableName.Team, out bizBasics);
+                    _cache.TryGetValue(LoginInfo.DBAias + BasicTableName.T_PRD_SHIFTGROUP, out bizBasics);
                     if (bizBasics == null)
                     {
                         bizBasics = new List<Basic>();
@@ -133,7 +132,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // An empty shift value skips the lookup and leaves the shift fields blank.
                 if (!shiftNO.IsNullOrEmpty())
                 {
-                    _cache.TryGetValue(LoginInfo.DBAias + BasicTableName.Shift, out bizBasics);
+                    _cache.TryGetValue(LoginInfo.DBAias + BasicTableName.T_ENG_SHIFTSLICE, out bizBasics);
                     if (bizBasics == null)
                     {
                         bizBasics = new List<Basic>();
@@ -163,9 +162,9 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 }
                 // If this phone's cached report lacks the resource, only the first row loaded from
                 // the database is added.
-                if (!aReportData.AllReport.Exists(c => c.resource == paramaters["resource"].ToStringEx()))
+                if (!aReportData.AllReport.Exists(c => c.ResourcesNO == paramaters["resource"].ToStringEx()))
                 {
-                    List<ProductionAct> aDatas = await _iReportInfoLoad.GetReportDataFromDB(paramaters["phoneID"].ToStringEx(), productionAct.resourceID);
+                    List<ProductionAct> aDatas = await _iReportInfoLoad.GetReportDataFromDB(paramaters["phoneID"].ToStringEx(), productionAct.ResourcesID);
                     if (aDatas == null || aDatas.Count == 0)
                     {
                         throw new O3AppException("当前资源汇报信息未找到，请重新加载", 404);
@@ -175,7 +174,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // From here productionAct is the entry held inside aReportData.AllReport, not the
                 // object created at the top. The field updates below therefore change the cached
                 // report itself, and the cache refresh at the end stores them.
-                productionAct = aReportData.AllReport.FirstOrDefault(c => c.resource == paramaters["resource"].ToStringEx());
+                productionAct = aReportData.AllReport.FirstOrDefault(c => c.ResourcesNO == paramaters["resource"].ToStringEx());
                 if (productionAct == null)
                 {
                     throw new O3AppException("当前资源汇报信息未找到，请重新加载", 404);
@@ -201,14 +200,14 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         reportQty = _iReportCheck.CheckFcode(paramaters["barCode"].ToStringEx(), paramaters["resource"].ToStringEx());
                         break;
                     case 2:
-                        sn = _iReportCheck.CheckSNAndReturnFlowDetailId(productionAct.resourceID, paramaters["barCode"].ToStringEx(), 1, paramaters["resource"].ToStringEx());
+                        sn = _iReportCheck.CheckSNAndReturnFlowDetailId(productionAct.ResourcesID, paramaters["barCode"].ToStringEx(), 1, paramaters["resource"].ToStringEx());
                         reportQty = 1;
                         break;
                     case 3:
-                        sn = _iReportCheck.CheckTCAndReturnFlowDetailId(productionAct.resourceID, paramaters["barCode"].ToStringEx(), 1, paramaters["resource"].ToStringEx(), ref reportQty);
+                        sn = _iReportCheck.CheckTCAndReturnFlowDetailId(productionAct.ResourcesID, paramaters["barCode"].ToStringEx(), 1, paramaters["resource"].ToStringEx(), out reportQty);
                         break;
                     case 4:
-                        sn = _iReportCheck.CheckWIPAndReturnFlowDetailId(productionAct.resourceID, paramaters["barCode"].ToStringEx(), productionAct, ref reportQty);
+                        sn = _iReportCheck.CheckWIPAndReturnFlowDetailId(productionAct.ResourcesID, paramaters["barCode"].ToStringEx(), productionAct, out reportQty);
                         break;
                     default:
                         throw new O3AppException("当前条码对应的开工模式未定义", 400);
@@ -218,11 +217,11 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // Otherwise it uses the returned ID (kind 2).
                 if (sn.IsNullOrEmpty())
                 {
-                    _iReportCheck.CanResourceUse(1, paramaters["barCode"].ToStringEx(), productionAct.resourceID, paramaters["resource"].ToStringEx());
+                    _iReportCheck.CanResourceUse(1, paramaters["barCode"].ToStringEx(), productionAct.ResourcesID, paramaters["resource"].ToStringEx());
                 }
                 else
                 {
-                    _iReportCheck.CanResourceUse(2, sn, productionAct.resourceID, paramaters["resource"].ToStringEx());
+                    _iReportCheck.CanResourceUse(2, sn, productionAct.ResourcesID, paramaters["resource"].ToStringEx());
                 }
                 #endregion
 

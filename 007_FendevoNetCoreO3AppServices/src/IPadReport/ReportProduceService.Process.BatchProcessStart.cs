@@ -22,7 +22,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
         /// <param name="paramaters">{"phoneID":"SOP10001","barCodeInfo":[{"resource":"PROCESSA03A01","barType":"1","barCode":"MSOP2206043","reportQty":"0","flowcardDetailID":"","resourceId":"","lastqty":"0","lineADD":"0","team":"WH_7","shift":"SHIFT-2","remark":null}]}</param>
         /// <returns></returns>
         /// <exception cref="O3AppException"></exception>
-        async Task<string> Domain.UnitOfWork.IPadReport.IServices.IReportProduceService.BatchProcessStart(JObject paramaters)
+        async Task<string> Domain.UnitOfWork.IPadReport.IServices.IReportProduceService.ProcessStartServicesWeb(JObject paramaters)
         {
             //1、判断手机识别号和批量开工信息是否为空
             //<json>: { "phoneID":"SOP10001","barCodeInfo":[{"resource":"PROCESSA03A01","barType":"1","barCode":"MSOP2206043","reportQty":"0","flowcardDetailID":"","resourceId":"","lastqty":"0","lineADD":"0","team":"WH_7","shift":"SHIFT-2","remark":null}] }
@@ -36,7 +36,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             // reporting state per database. The same key is reset at the end.
             string strCache = this.LoginInfo.DBAias + paramaters["phoneID"].ToStringEx();
             // A state that is built here reaches the cache only after the whole batch commits.
-            if (!_cache.TryGetValue(strCache, out ReportData rData)) rData = new ReportData(phoneId: paramaters["phoneID"].ToStringEx(), _iOperatorID: this.LoginInfo.UserID, DateTime.Now);
+            if (!_cache.TryGetValue(strCache, out ReportData rData)) rData = new ReportData(phoneID: paramaters["phoneID"].ToStringEx(), userID: this.LoginInfo.UserID, DateTime.Now);
             //3、循环开工信息
             using APPServerContext entity = new APPServerContext(this.LoginInfo.DBAias, this.LoginInfo.UserID);
             string flag = "批次开工成功";
@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     Basic _team = null;
                     if (!processStart.team.IsNullOrEmpty())
                     {
-                        _cache.TryGetValue(this.LoginInfo.DBAias + ReportCodes.BasicTableName.BasicTeamNo, out _basicCache);
+                        _cache.TryGetValue(this.LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_PRD_SHIFTGROUP, out _basicCache);
                         if (_basicCache == null) _basicCache = new List<Basic>();
                         // The cached list is searched first. The database is queried only when the
                         // code is missing, and that result is not written back to the memory
@@ -75,7 +75,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     Basic _shift = null;
                     if (!processStart.shift.IsNullOrEmpty())
                     {
-                        _cache.TryGetValue(this.LoginInfo.DBAias + ReportCodes.BasicTableName.BasicShiftNo, out _basicCache);
+                        _cache.TryGetValue(this.LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_ENG_SHIFTSLICE, out _basicCache);
                         if (_basicCache == null) _basicCache = new List<Basic>();
                         if (!(_basicCache.Count > 0 && _basicCache.Exists(t => t.FNO == processStart.shift)))
                         {
@@ -85,7 +85,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     }
                     //2、生产开工信息
                     //(1)校验资源是否正确
-                    if (!(rData.AllReport.Exists(c => c.FResourceID == _resourceID)))
+                    if (!(rData.AllReport.Exists(c => c.ResourcesID == _resourceID)))
                     {
                         // Only the first returned row is added for this resource.
                         var re1 = await this._iReportInfoLoad.GetReportDataFromDB(paramaters["phoneID"].ToStringEx(), _resourceID);
@@ -98,7 +98,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                             rData.AllReport.Add(re1[0]);
                         }
                     }
-                    _productionAct = rData.AllReport.FirstOrDefault(c => c.FResourceID == _resourceID);
+                    _productionAct = rData.AllReport.FirstOrDefault(c => c.ResourcesID == _resourceID);
                     if (_productionAct == null)
                     {
                         throw new O3AppException($"当前资源【{processStart.resource}】汇报信息未找到，请重新加载", 404);
@@ -119,8 +119,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         case 1: _parLotQty = this._iReportCheck.CheckFcode(processStart.barCode, processStart.resource); break;
                         // A serial number always counts as a quantity of 1.
                         case 2: _flowDetailID = this._iReportCheck.CheckSNAndReturnFlowDetailId(_resourceID, processStart.barCode, 1, processStart.resource); _parLotQty = 1; break;
-                        case 3: _flowDetailID = this._iReportCheck.CheckTCAndReturnFlowDetailId(_resourceID, processStart.barCode, 1, processStart.resource, ref _parLotQty); break;
-                        case 4: _flowDetailID = this._iReportCheck.CheckWIPAndReturnFlowDetailId(_resourceID, processStart.barCode, _productionAct, ref _parLotQty); break;
+                        case 3: _flowDetailID = this._iReportCheck.CheckTCAndReturnFlowDetailId(_resourceID, processStart.barCode, 1, processStart.resource, out _parLotQty); break;
+                        case 4: _flowDetailID = this._iReportCheck.CheckWIPAndReturnFlowDetailId(_resourceID, processStart.barCode, _productionAct, out _parLotQty); break;
                         default: throw new O3AppException($"资源【{processStart.resource}】：当前条码对应的开工模式未定义", 400);
                     }
                     //(3)1使用中、该条码是否可用， flowcardID="", flowcardDetailID=""  特殊的开工模式无效
@@ -175,7 +175,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 {
                     // The lookup uses the resourceId stored on each item during validation. Every
                     // item that reaches here has already matched an entry in rData.AllReport.
-                    ProductionAct _productionAct = rData.AllReport.FirstOrDefault(c => c.FResourceID == processStart.resourceId);
+                    ProductionAct _productionAct = rData.AllReport.FirstOrDefault(c => c.ResourcesID == processStart.resourceId);
                     try
                     {
                         // The success log gets the context, so its entry commits or rolls back

@@ -25,6 +25,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
         private ISysConfigDataRepository _iSysConfigData;
         private IReportInfoLoadRepository _iReportInfoLoad;
         private IInspectionRepository _iInspection;
+        // The base keeps the repository as IRepository<BaseEntity>; the production calls need its own interface.
+        private new IReportProduceRepository repository => (IReportProduceRepository)base.repository;
 
         public ReportProduceService(IReportProduceRepository repository, IMemoryCache memoryCache
             , IReportCheckRepository iReportCheckRepository
@@ -118,7 +120,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 Basic teamData = null;
                 if (!teamNO.IsNullOrEmpty())
                 {
-                    _cache.TryGetValue(LoginInfo.DBAias + ReportCodes.BasicTableName.FBasicTeam.ToString(), out listData);
+                    _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_PRD_SHIFTGROUP.ToString(), out listData);
                     if (listData == null)
                     {
                         listData = new List<Basic>();
@@ -144,7 +146,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 Basic shiftData = null;
                 if (!shiftNO.IsNullOrEmpty())
                 {
-                    _cache.TryGetValue(LoginInfo.DBAias + ReportCodes.BasicTableName.FBasicShift.ToString(), out listData);
+                    _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_ENG_SHIFTSLICE.ToString(), out listData);
                     if (listData == null)
                     {
                         listData = new List<Basic>();
@@ -165,7 +167,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 // The output keeps the request order. A number sent twice yields two entries, and
                 // an unknown number aborts the whole request with 404.
-                _cache.TryGetValue(LoginInfo.DBAias + ReportCodes.BasicTableName.FBasicEmployee.ToString(), out listData);
+                _cache.TryGetValue(LoginInfo.DBAias + Domain.Enums.ReportCodes.BasicTableName.T_HR_EMPINFO.ToString(), out listData);
                 if (listData == null)
                 {
                     listData = new List<Basic>();

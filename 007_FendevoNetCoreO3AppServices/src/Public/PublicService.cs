@@ -1,18 +1,14 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.O3Enum;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Shared;
 using System.Threading.Tasks;
 
 using Microsoft.AspNetCore.Http;
 
-using Fendevo.NetCore.O3App.Domain.Interface.MongoDB;
-using Fendevo.NetCore.O3App.Domain.Interface.O3App;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Fendevo.Data;
-using static TORBELOR.WPF.Helper.TypeExtend;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.IRepositories;
 using Microsoft.Extensions.DependencyInjection;

@@ -4,7 +4,7 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Shared;
 using Newtonsoft.Json.Linq;
-using static TORBELOR.WPF.Helper.TypeExtend;
+using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.IRepositories;
 using Microsoft.Extensions.DependencyInjection;

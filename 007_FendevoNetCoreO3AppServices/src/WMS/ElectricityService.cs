@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
-using Fendevo.Data.EntityFramework;
+using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Energy.IRepositories;
@@ -287,8 +287,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // When it is interpolated into the SQL, DateTime.ToString() uses the process
                 // culture's general pattern, not yyyy-MM-dd HH:mm:ss. The literal MySQL receives
                 // therefore depends on the server culture.
-                DateTime minTime = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime();
-                DateTime maxTime = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime();
+                DateTime minTime = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
+                DateTime maxTime = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 // BETWEEN is inclusive at both ends, so the window covers midnight through
                 // 23:59:59 of the current local day.
                 strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
@@ -296,8 +296,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 // Same window shifted back one calendar day with AddDays(-1). On the first of a
                 // month this lands on the last day of the previous month.
-                minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime();
-                maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime();
+                minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
+                maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
                 var infoTable3 = await _barcodeRepository.GetDataTale(strSql);
 
@@ -516,13 +516,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 // Bounds are read from DateTime.Now separately for each day, with the same
                 // culture-dependent formatting in the SQL as in getGasOverView.
-                DateTime minTime = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime();
-                DateTime maxTime = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime();
+                DateTime minTime = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
+                DateTime maxTime = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 var strSql = $"SELECT * FROM T_EC_HISTORYDATA where FBOXNBR='{EscapeSql(boxNbr)}' AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
                 var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
 
-                minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime();
-                maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime();
+                minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
+                maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 strSql = $"SELECT * FROM T_EC_HISTORYDATA where FBOXNBR='{EscapeSql(boxNbr)}' AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
 
                 var infoTable3 = await _barcodeRepository.GetDataTale(strSql);

@@ -7,13 +7,8 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
-using Fendevo.NetCore.O3App.Repositories.Entity;
 using Fendevo.NetCore.O3App.Repositories.WMS;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Shared.Enum;
-using Fendevo.NetCore.O3App.Shared.Extensions;
-using Fendevo.NetCore.O3App.Shared.Helpers;
-using Fendevo.NetCore.O3App.Shared.Structs;
 using Fendevo.NetCore.O3App.Shared.Utils;
 
 namespace Fendevo.NetCore.O3App.Services.WMS
@@ -21,7 +16,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     public partial class PickMtrlService : ServiceBase<BaseEntity, IPickMtrlRepository>, IPickMtrlService
     {
      
-        public async Task<RetMessage> SubmitBillAsync(InputBarCode<BD_BARCODERS2> request)
+        public async Task<RetMessage> FeedMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
             RetMessage ret;
             string billType = String.Empty;
@@ -154,7 +149,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     foreach (var noSourceGroup in groupList.ToList())
                     {
                         var t = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
-                        retMsg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, ref billTypeID);
+                        retMsg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(retMsg.Message))
                         {
                             ret = retMsg;
@@ -287,7 +282,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         companyId = lotStr;
 
-                        retMsg.Message = _pickMtrlRepository.GetBillType(haveSourceGroup.Key.FSRCFORMID, boms.First().FBILLTYPEID, selBillList, ref billTypeID);
+                        retMsg.Message = _pickMtrlRepository.GetBillType(haveSourceGroup.Key.FSRCFORMID, boms.First().FBILLTYPEID, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(retMsg.Message))
                         {
                             ret = retMsg;
@@ -1010,7 +1005,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                             barrs.Value.ForEach(o =>
                             {
-                                o.FENTRYID = entryID;
+                                o.FENTRYID = entryID.ToString();
                             });
 
 

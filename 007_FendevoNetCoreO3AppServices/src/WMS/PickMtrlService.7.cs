@@ -19,7 +19,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     public partial class PickMtrlService : ServiceBase<BaseEntity, IPickMtrlRepository>, IPickMtrlService
     {
 
-        public async Task<RetMessage> CreatePickMtrl(InputBarCode<BD_BARCODERS2> request)
+        public async Task<RetMessage> ReturnMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
 
             string billType = request.billTypeID;
@@ -155,7 +155,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var currSelBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
 
                     ////根据源单据类型*当前单据类型匹配当前单据类型下的对应的值生成单号信息
-                    msg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, ref billType);
+                    msg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billType);
                     if (!string.IsNullOrEmpty(msg.Message))
                     {
                         return msg;
@@ -282,7 +282,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         orgId = request.orgID;
                     }
 
-                    msg.Message = _pickMtrlRepository.GetBillType(barcodeGroup.Key.FSRCFORMID, sourceBillInfoList.First().FBILLTYPEID, selBillList, ref billType);
+                    msg.Message = _pickMtrlRepository.GetBillType(barcodeGroup.Key.FSRCFORMID, sourceBillInfoList.First().FBILLTYPEID, selBillList, out billType);
                     if (!string.IsNullOrEmpty(msg.Message))
                     {
                         return msg;

@@ -23,7 +23,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// 0 means rejected, with the reason in Message. Status 1 means the bills were written,
         /// with the result text in Data["data"].
         /// </summary>
-        public async Task<RetMessage> Submit(pickMtrlRequest request)
+        public async Task<RetMessage> PickMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
             // The context lives only for this call and is used here for the raw BOM and picker
             // lookups.
@@ -148,7 +148,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         var item = selBillList.FirstOrDefault(t => t.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
                         //单据类型
-                        ret.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, ref billTypeID);
+                        ret.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(ret.Message))
                         {
                             return ret;
@@ -295,8 +295,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 {
                                     if (!item2.FCONVEYDATE.IsNullOrEmpty())
                                     {
-                                        var yyyyMMdd = item2.FCONVEYDATE.ToDateTime().ToString("yyyy-MM-dd");
-                                        if (DateTime.Compare(yyyyMMdd.ToDateTime(), request.FDate.ToDateTime()) > 0)
+                                        var yyyyMMdd = item2.FCONVEYDATE.ToDateTime().GetValueOrDefault().ToString("yyyy-MM-dd");
+                                        if (DateTime.Compare(yyyyMMdd.ToDateTime().GetValueOrDefault(), request.FDate.ToDateTime().GetValueOrDefault()) > 0)
                                         {
                                             ret.Message = $"生产领料异常:生产任务单【{item2.FMOBILLNO}】行号【{item2.FMOENTRYID}】下达日期【{yyyyMMdd}】晚于领料日期【{request.FDate}】";
                                             return ret;
@@ -319,7 +319,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         }
 
                         //单据类型
-                        ret.Message = _pickMtrlRepository.GetBillType(haveSourceGroup.Key.FSRCFORMID, sourceInfoList.First().FBILLTYPEID, selBillList, ref billTypeID);
+                        ret.Message = _pickMtrlRepository.GetBillType(haveSourceGroup.Key.FSRCFORMID, sourceInfoList.First().FBILLTYPEID, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(ret.Message))
                         {
                             return ret;

@@ -1,3 +1,4 @@
+using Fendevo.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using ODK.WPF.Helper;

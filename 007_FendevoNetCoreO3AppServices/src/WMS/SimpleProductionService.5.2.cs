@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Fendevo.Data;
@@ -15,5 +16,39 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     [MapTo(typeof(ISimpleProductionService), ServiceLifetime.Transient)]
     public partial class SimpleProductionService : ServiceBase<BaseEntity, ISimpleProductionRepository>, ISimpleProductionService
     {
+        private readonly ISimpleProductionRepository _simpleProductionRepository;
+        private readonly ISelBillRepository _selBillRepository;
+        private readonly IBarcodeService _barcodeService;
+
+        public SimpleProductionService(ISimpleProductionRepository simpleProductionRepository, ISelBillRepository selBillRepository, IBarcodeService barcodeService) : base(simpleProductionRepository)
+        {
+            Init(simpleProductionRepository);
+            Init(selBillRepository);
+
+            this._simpleProductionRepository = simpleProductionRepository;
+            this._selBillRepository = selBillRepository;
+            this._barcodeService = barcodeService;
+        }
+
+        /// <summary>
+        /// 简单生产提交(出库)(SimpleProductionOutStockDll)
+        /// </summary>
+        /// <param name="request"></param>
+        /// <returns></returns>
+        public async Task<RetMessage> SimpleOutStockSubmit(InputBarCode<BD_BARCODERS2> request)
+        {
+            if (request.barcodeList == null || request.barcodeList.Count <= 0)
+            {
+                return new RetMessage { Status = 0, Message = "提交信息为空" };
+            }
+            string tranType = "SP_OUTSTOCK";
+            var e = await this._selBillRepository.QuerySelBill(request.orgID, tranType);
+            if (e == null || e.Count <= 0)
+            {
+                return new RetMessage { Status = 0, Message = "简单生产退库对应的出入库流程信息未找到" };
+            }
+            request.TranType = tranType;
+            return await this._simpleProductionRepository.SimpleOutStockSubmit(request, e);
+        }
     }
 }

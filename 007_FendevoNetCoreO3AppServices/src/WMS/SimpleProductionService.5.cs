@@ -17,7 +17,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 {
     public partial class SimpleProductionService : ServiceBase<BaseEntity, ISimpleProductionRepository>, ISimpleProductionService
     {
-        public async Task<RetMessage> SimpleProductionOfWorkingProcedure(InputBarCode<BD_BARCODERS2> request)
+        public async Task<RetMessage> SimpleInStockSubmit(InputBarCode<BD_BARCODERS2> request)
         {
             var billTypeID = request.billTypeID;
             RetMessage retInfo = new RetMessage()
@@ -184,7 +184,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var groupBills = request.barcodeList.GroupBy(o => new { o.FDEPTID }).ToList();
                     foreach (var sub in groupBills)
                     {
-                        var createRetInfo = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, selBillList, ref billTypeID);
+                        var createRetInfo = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, selBillList, out billTypeID);
                         retInfo.Message = createRetInfo;
                         if (!string.IsNullOrEmpty(retInfo.Message))
                         {

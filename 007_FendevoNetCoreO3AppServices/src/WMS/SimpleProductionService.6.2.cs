@@ -14,7 +14,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 {
     public partial class SimpleProductionService : ServiceBase<Domain.Interface.BaseEntity, ISimpleProductionRepository>, ISimpleProductionService
     {
-        public async Task<RetMessage> BarcodeInputAsync(SimpleProductionInput request)
+        public async Task<RetMessage> SimplePickMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
             RetMessage retJson;
             //记录新条码
@@ -269,7 +269,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         .GroupBy(b => new { b.FSRCFORMID, b.FDEPTID }).ToList();
                     foreach (var item in noSourceGroupByFORM)
                     {
-                        res.Message = _simpleProductionRepository.GetBillType(item.Key.FSRCFORMID, string.Empty, selBList, ref billType);
+                        res.Message = _simpleProductionRepository.GetBillType(item.Key.FSRCFORMID, string.Empty, selBList, out billType);
                         if (!string.IsNullOrEmpty(res.Message))
                         {
                             retJson = res;
@@ -344,7 +344,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         head.Value.FDATE = request.FDate.IsNullOrEmpty() ? DateTime.Now : Convert.ToDateTime(request.FDate);
 
-                        head.Value.FBILLNO = _simpleProductionRepository.CreateBillNo(cst,CheckBill.NewDataRow(head.Value));
+                        head.Value.FBILLNO = _simpleProductionRepository.CreateBillNo(cst,CheckBill.NewDataRow(head.Value), 1);
 
                         sqlStr = $@"INSERT INTO T_SP_PICKMTRL
                            (
@@ -413,7 +413,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         if (needNowSyn.Count > 0)
                         {
-                            WMSResult wmsRet = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
+                            ToERPResult wmsRet = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                             if (wmsRet == null || wmsRet.ExecuteResult == false)
                             {
                                 res.Status = 1; //保存成功
@@ -438,11 +438,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             //返回
             return retJson;
-        }
-
-        private static string EscapeSqlText(string value)
-        {
-            return value == null ? null : global::MySql.Data.MySqlClient.MySqlHelper.EscapeString(value);
         }
     }
 }

@@ -6,13 +6,9 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.IRepositories;
-using Fendevo.NetCore.O3App.Domain.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
-using Fendevo.NetCore.O3App.Repositories.Query.HR;
-using Fendevo.NetCore.O3App.Services.Query.HR;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Shared.Utils;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,7 +24,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public async Task<RetMessage> SimpleProdictionReturn(InputBarCode<BD_BARCODERS2> request)
+        public async Task<RetMessage> SimpleReturnMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
             var type = request.billTypeID;
 
@@ -178,7 +174,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         var _billType = lstbillType.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
 
-                        message.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, lstbillType, ref type);
+                        message.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, lstbillType, out type);
 
                         if (!string.IsNullOrEmpty(message.Message))
                         {
@@ -278,7 +274,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 orgID = _fForOrg;
                         }
 
-                        message.Message = _simpleProductionRepository.GetBillType(sub.Key.FSRCFORMID, queryData.First().FBILLTYPEID, lstbillType, ref type);
+                        message.Message = _simpleProductionRepository.GetBillType(sub.Key.FSRCFORMID, queryData.First().FBILLTYPEID, lstbillType, out type);
 
                         if (!string.IsNullOrEmpty(message.Message))
                         {
@@ -736,7 +732,7 @@ VALUES(
                             entryID = 1;
                             tmp.Value.ForEach(o =>
                             {
-                                o.FENTRYID = entryID++;
+                                o.FENTRYID = (entryID++).ToString();
                             });
                         }
 
@@ -801,7 +797,11 @@ VALUES(
                     #region 7.查看是否有需要ERP及时同步的
 
                     List<string> needNowSyn = new List<string>();
-                    noSourceGroups.Where(o => o.Value.FISSYNTOERP).ForEach(SubMitErp);
+                    noSourceGroups.Where(o => o.Value.FISSYNTOERP).ForEach(o =>
+                    {
+                        exeSqlStrList.Add(CheckBill.GetSynTask(billType, o.Value.FBILLNO, o.Key, o.Value.FISNOWSYNERP));
+                        if (o.Value.FISNOWSYNERP) needNowSyn.Add(o.Key);
+                    });
 
                     #endregion
 

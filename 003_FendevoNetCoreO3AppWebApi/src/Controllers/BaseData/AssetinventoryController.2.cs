@@ -36,7 +36,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
                 pageCount
             };
             return await TryProcess((input) => _service.GetAllAssetinventoryUnRead(data.ToJson()),
-               data, method: nameof(GetAllAssetinventoryUnRead));
+               data, callerName: nameof(GetAllAssetinventoryUnRead));
         }
     }
 }

@@ -1,6 +1,5 @@
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.Model;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.Energy.Model;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.WebApi.Models;
 using Microsoft.AspNetCore.Authorization;
@@ -36,7 +35,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
                 pageCount
             };
             return await TryProcess((input) => _service.GetAllPersonalMessage(data.ToJson()),
-               data, method: nameof(GetAllPersonalMessage));
+               data, callerName: nameof(GetAllPersonalMessage));
         }
 
         /// <summary>
@@ -46,7 +45,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         public async Task<BaseResponse<GetPersonalMessage>> UpdatePersonalMessage([FromBody] UpdatePersonalMeaasge data)
         {
             return await TryProcess(async (input) =>
-            await _service.UpdatePersonalMessage(data), data, method: nameof(UpdatePersonalMessage)
+            await _service.UpdatePersonalMessage(data), data, callerName: nameof(UpdatePersonalMessage)
             );
         }
 
@@ -60,7 +59,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
                 userId
             };
             return await TryProcess((input) => _service.GetCountUnReadPersonalMessage(data.ToJson()),
-               data, method: nameof(GetCountUnReadPersonalMessage));
+               data, callerName: nameof(GetCountUnReadPersonalMessage));
         }
     }
 }

@@ -6,7 +6,6 @@ using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.Model;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
 using Fendevo.NetCore.O3App.WebApi.Models;
-using Fendevo.NetCore.O3App.WebApi.Resources;
 using Fendevo.NetCore.O3App.Shared;
 using System.Collections.Generic;
 using System.Threading.Tasks;

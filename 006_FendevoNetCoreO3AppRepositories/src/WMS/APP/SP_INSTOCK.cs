@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Shared.WMS;
 using Fendevo.Data;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS.APP

@@ -1,10 +1,5 @@
-using Fendevo.NetCore.O3App.Domain.Entities;
-using Fendevo.NetCore.O3App.Domain.Entities.WMS.REQ;
-using Fendevo.NetCore.O3App.Domain.IRepositories;
-using Fendevo.NetCore.O3App.Shared.DTO;
 using System;
 using Fendevo.Data;
-using Fendevo.NetCore.O3App.Domain.Entities.WMS.APP;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
 {

@@ -1,5 +1,3 @@
-using Fendevo.Data.DB;
-using Fendevo.NetCore.O3App.Repositories.WMS.STK;
 using System;
 using System.Text;
 

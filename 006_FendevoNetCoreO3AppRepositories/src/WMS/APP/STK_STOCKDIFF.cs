@@ -1,5 +1,3 @@
-using Fendevo.Data.DB;
-using Fendevo.NetCore.O3App.Repositories.WMS.STK;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
 {

@@ -1,9 +1,3 @@
-using Fendevo.NetCore.O3App.Domain.WMS.APP;
-using Fendevo.NetCore.O3App.Domain.WMS.Interfaces;
-using Fendevo.NetCore.O3App.Repositories.Context;
-using Fendevo.NetCore.O3App.Repositories.DapperHelper;
-using Fendevo.NetCore.O3App.Shared.Helper;
-using Fendevo.NetCore.O3App.Shared.Options;
 using System;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS.APP

@@ -1,5 +1,4 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.Energy.Model;
 using Fendevo.NetCore.O3App.Shared;
 using System.Threading.Tasks;
 

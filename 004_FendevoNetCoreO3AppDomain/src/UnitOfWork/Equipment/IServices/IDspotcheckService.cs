@@ -1,4 +1,5 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
+using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Equipment.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;

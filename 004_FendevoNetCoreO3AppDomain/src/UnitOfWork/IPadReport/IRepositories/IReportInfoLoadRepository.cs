@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.ViewModels;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IRepositories
 {

@@ -4,8 +4,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
 using Fendevo.NetCore.O3App.Domain.Interface;
+using Fendevo.NetCore.O3App.Shared;
 using Fendevo.Data;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.ViewModels;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices
 {

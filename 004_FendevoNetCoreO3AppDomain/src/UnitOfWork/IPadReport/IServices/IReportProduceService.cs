@@ -2,10 +2,10 @@ using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
 using System.Threading.Tasks;
 using Fendevo.Data;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.ViewModels;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
 using Fendevo.NetCore.O3App.Domain.Interface;
+using Fendevo.NetCore.O3App.Shared;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices
 {
@@ -100,5 +100,12 @@ namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices
         /// <param name="paramaters"></param>
         /// <returns></returns>
         Task<ProductionAct> ProcessReportServices(JObject paramaters);
+
+        /// <summary>
+        /// 批量开工
+        /// </summary>
+        /// <param name="paramaters"></param>
+        /// <returns></returns>
+        Task<string> BatchProcessStart(JObject paramaters);
     }
 }

@@ -1,6 +1,5 @@
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model
 {
-    using Fendevo.NetCore.O3App.Domain.UnitOfWork.Basic.Basic;
     using System;
     using System.Collections.Generic;
 

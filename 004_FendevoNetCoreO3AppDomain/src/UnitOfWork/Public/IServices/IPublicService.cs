@@ -1,4 +1,5 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
+using Fendevo.NetCore.O3App.Shared;
 using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 

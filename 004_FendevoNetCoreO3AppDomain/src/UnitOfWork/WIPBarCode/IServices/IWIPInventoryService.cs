@@ -4,8 +4,6 @@ using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.Model;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.ViewModels;
-using Fendevo.NetCore.O3App.Domain.Utility;
 using Fendevo.NetCore.O3App.Shared;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.IServices

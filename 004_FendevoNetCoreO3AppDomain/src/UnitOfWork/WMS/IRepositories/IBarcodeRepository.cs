@@ -6,8 +6,6 @@ using Fendevo.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Shared.Consts;
-using Fendevo.NetCore.O3App.Shared.Utility;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model.ViewModel;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories
 {

@@ -1,13 +1,10 @@
 using Newtonsoft.Json;
-using Fendevo.NetCore.O3App.Shared.Consts;
-using Fendevo.NetCore.O3App.Shared.Extensions;
 using Fendevo.Data;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
-using Fendevo.NetCore.O3App.Shared.Utility;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories
 {

@@ -1,4 +1,3 @@
-using Fendevo.NetCore.O3App.Domain.Infrastructure;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,4 +1,3 @@
-using Fendevo.NetCore.O3App.Domain.Infrastructure;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;

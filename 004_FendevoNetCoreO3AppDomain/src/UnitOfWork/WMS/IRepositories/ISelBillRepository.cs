@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using Fendevo.NetCore.O3App.Domain.Infrastructure;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
