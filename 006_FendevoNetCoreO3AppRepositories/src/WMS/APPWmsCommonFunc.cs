@@ -25,10 +25,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         /// </summary>
         public static string CalculateInventory<T>(APPServerContext context, string orgID, List<BarCodeMsg<T>> barcodeList, bool isIn, ref List<string> exeSqlList)
         {
-            return CalculateInventory(context, orgID, barcodeList.Cast<BarCodeMsg>().ToList(), isIn, false, ref exeSqlList);
+            return CalculateInventory(context, orgID, barcodeList.Cast<BarCodeMsg>().ToList(), isIn, ref exeSqlList);
         }
 
-        private static string CalculateInventory(APPServerContext context, string orgID, List<BarCodeMsg> barcodeList, bool isIn, bool isVirtual, ref List<string> exeSqlList)
+        private static string CalculateInventory(APPServerContext context, string orgID, List<BarCodeMsg> barcodeList, bool isIn, ref List<string> exeSqlList)
         {
             var groups = barcodeList.GroupBy(o => new
             {
@@ -73,7 +73,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     BaseQty = isIn ? baseQty : -baseQty,
                     SecUnitQty = secQty
                 };
-                var control = new STKInventoryControl { ControlStockQty = !isIn, IsVirtual = isVirtual, FIsUseInventory = false };
+                var control = new STKInventoryControl { ControlStockQty = !isIn, FIsUseInventory = false };
                 string message = CheckBill.UpdateInventoryQty(context, value, control, out string strSQL);
                 if (!string.IsNullOrEmpty(message))
                 {
@@ -114,7 +114,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 FBASEQTY = o.FBASEQTY,
                 FSECUNITQTY = o.FSECUNITQTY
             }).ToList();
-            return CalculateInventory(context, orgID, list, convertType == 1, false, ref sqlList);
+            return CalculateInventory(context, orgID, list, convertType == 1, ref sqlList);
         }
 
         /// <summary>

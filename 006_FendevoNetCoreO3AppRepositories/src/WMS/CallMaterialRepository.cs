@@ -5,19 +5,10 @@ using Fendevo.Data;
 using Fendevo.NetCore.O3App.Repositories;
 using Fendevo.NetCore.O3App.Shared.Utils;
 using Fendevo.NetCore.O3App.Shared;
-using Fendevo.NetCore.O3App.Shared.Cache;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Microsoft.Extensions.DependencyInjection;
-using Fendevo.NetCore.O3App.Shared.Consts;
-using Fendevo.Data.Interface;
-using Fendevo.Data.Common;
 using System.Threading.Tasks;
-using Fendevo.NetCore.O3App.Domain.O3Form.Entities;
-using Fendevo.NetCore.O3App.Domain.Helper;
-using Fendevo.NetCore.O3App.Domain.O3Form.ViewModels;
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Domain.Extension;
-using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Entities;
 using Microsoft.AspNetCore.Http;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS
@@ -209,7 +200,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 // stock-picking documents; billInfoJson is passed through unchanged.
                 return CreateBilllNO(dbContext,billInfoJson,"STK_PICKINVENTORY"
                                                            , "T_STK_PICKINVENTORY",
-                                                           "FBILLNO");
+                                                           "FBILLNO", "", "");
             }
             catch (Exception ex)
             {

@@ -133,7 +133,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             await using var dbContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {
-               return this.CreateBilllNO(dbContext, billInfoJson, "STK_PICKINVENTORY", "T_STK_PICKINVENTORY", "FBILLNO");
+               return this.CreateBilllNO(dbContext, billInfoJson, "STK_PICKINVENTORY", "T_STK_PICKINVENTORY", "FBILLNO", "", "");
             }
             catch (Exception ex)
             {

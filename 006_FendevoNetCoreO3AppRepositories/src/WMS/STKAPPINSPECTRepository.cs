@@ -1040,7 +1040,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 {
                     { "FDATE", date }
                 };
-                return CreateBilllNO(dbContext, json.ToString(Newtonsoft.Json.Formatting.None), tranType, tableName, "FBILLNO");
+                return CreateBilllNO(dbContext, json.ToString(Newtonsoft.Json.Formatting.None), tranType, tableName, "FBILLNO", "", "");
             }
             catch (Exception e)
             {

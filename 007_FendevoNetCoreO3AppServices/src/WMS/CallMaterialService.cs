@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Domain.Pager;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IServices;

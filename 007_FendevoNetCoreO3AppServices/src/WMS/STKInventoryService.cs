@@ -1,5 +1,4 @@
 using Fendevo.NetCore.O3App.Domain;
-using Fendevo.NetCore.O3App.Domain.Filter.Common;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IServices;
 using Microsoft.Extensions.DependencyInjection;
@@ -63,9 +62,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             #endregion
             
-            // The result is cast to the dictionary task type, so the repository must return
-            // exactly that task type.
-            return await (Task<Dictionary<string, object>>) repository.QueryInventory(paramaters);
+            return await (repository as ISTKInventoryRepository).QueryInventory(paramaters);
         }
     }
 }

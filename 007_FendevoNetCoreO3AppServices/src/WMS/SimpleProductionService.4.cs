@@ -232,7 +232,7 @@ VALUES(
                     }
                     #endregion
                 }
-                                
+                strResult = exeSqlList.Concat(CheckBill.UpdateBarStatus("SP_INSTOCK", updateBarcodeList)).ToArray();
                 return strResult;
             }
             catch (Exception exp)

@@ -260,6 +260,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     }
 
+                    var entrySqlList = SaveSimpleProductionInstock(allBills, dicEntry1, dicEntry2, out string entryMessage);
+                    if (entrySqlList == null)
+                    {
+                        retInfo.Message = entryMessage;
+                        return retInfo;
+                    }
+                    exeSqlList.AddRange(entrySqlList);
                     exeSqlList.AddRange(CheckBill.UpdateBarStatus(billType, updateBarcodeList));
                     var needNowSyn = new List<string>();
 

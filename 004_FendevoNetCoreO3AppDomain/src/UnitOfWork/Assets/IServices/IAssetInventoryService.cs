@@ -1,5 +1,4 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Shared;
 using System.Collections.Generic;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Assets.Model;
 using System.Threading.Tasks;

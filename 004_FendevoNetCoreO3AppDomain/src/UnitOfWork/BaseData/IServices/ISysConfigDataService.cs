@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Domain.Models;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.Model;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;

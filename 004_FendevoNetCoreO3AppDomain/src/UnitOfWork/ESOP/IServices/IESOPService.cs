@@ -1,5 +1,4 @@
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Domain.Models.ESOP;
 using System.Threading.Tasks;
 using ESOP_ESOP = Fendevo.NetCore.O3App.Domain.UnitOfWork.ESOP.ESOP.ESOPRequest;

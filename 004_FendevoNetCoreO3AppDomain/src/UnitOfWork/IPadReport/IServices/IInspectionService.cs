@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.Model;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Shared;
 using Fendevo.Data;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices

@@ -5,7 +5,6 @@ using Fendevo.Data;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Shared;
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices
 {

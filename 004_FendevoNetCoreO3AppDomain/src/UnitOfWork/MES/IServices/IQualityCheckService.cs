@@ -1,7 +1,6 @@
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.IServices
 {
     using global::Fendevo.NetCore.O3App.Domain.Interface;
-    using global::Fendevo.NetCore.O3App.Shared;
     using global::Fendevo.NetCore.O3App.Domain.UnitOfWork.MES.Model;
     using Newtonsoft.Json.Linq;
     using System.Threading.Tasks;

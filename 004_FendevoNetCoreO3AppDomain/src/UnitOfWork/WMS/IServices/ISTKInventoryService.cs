@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Domain.Interface;
-using Fendevo.NetCore.O3App.Shared;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,0 +1,31 @@
+using Xunit;
+
+namespace Fendevo.NetCore.O3App.Test.Jobs
+{
+    public class STKInStockControllerTest
+    {
+        [Fact]
+        public void A_purchase_receipt_and_a_purchase_return_move_the_barcode_in_and_out()
+        {
+            var p = WmsRows.Prefix("STKInStock");
+            WmsRows.Flow(p, "STK_INSTOCK");
+            WmsRows.Flow(p, "PUR_MRB");
+            WmsRows.Barcode(p, 0, 0);
+
+            Assert.Contains("外购入库成功", (string)WmsRows.Post(p, "STKInStock/STKInStockSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["data"]);
+            Assert.Equal((5m, 1), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
+            Assert.Contains("外购退料成功", (string)WmsRows.Post(p, "STKInStock/PURRetStockSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["data"]);
+            Assert.Equal((0m, 0), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
+        }
+
+        [Fact]
+        public void A_disabled_barcode_is_refused()
+        {
+            var p = WmsRows.Prefix("STKInStock");
+            WmsRows.Flow(p, "STK_INSTOCK");
+            WmsRows.Barcode(p, 0, 0);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
+            Assert.Contains("已禁用", (string)WmsRows.Post(p, "STKInStock/STKInStockSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["message"]);
+        }
+    }
+}

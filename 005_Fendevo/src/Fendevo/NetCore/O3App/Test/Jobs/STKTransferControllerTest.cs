@@ -1,0 +1,41 @@
+using Xunit;
+
+namespace Fendevo.NetCore.O3App.Test.Jobs
+{
+    public class STKTransferControllerTest
+    {
+        private static object Transfer(string p)
+        {
+            var scan = WmsRows.Scan(p, p + "S2");
+            scan["FSRCSTOCKID"] = p + "S1";
+            scan["FSRCSTOCKLOCID"] = "";
+            scan["FSRCSTOCKSTATUSID"] = "KCZT01_SYS";
+            scan["InOwnerID"] = p;
+            scan["OutOwnerID"] = p;
+            scan["InOwnerTypeID"] = "ORG_Organizations";
+            scan["OutOwnerTypeID"] = "ORG_Organizations";
+            return WmsRows.Request(p, scan);
+        }
+
+        [Fact]
+        public void A_transfer_moves_the_stock_and_the_barcode_to_the_other_stock()
+        {
+            var p = WmsRows.Prefix("STKTransfer");
+            WmsRows.Flow(p, "STK_TransferManage");
+            WmsRows.Barcode(p, 1, 5);
+
+            Assert.Contains("调拨成功", (string)WmsRows.Post(p, "STKTransfer/STKTransferSubmit", Transfer(p))["data"]);
+            Assert.Equal((0m, 5m), (WmsRows.Stock(p, "S1"), WmsRows.Stock(p, "S2")));
+            Assert.Equal(p + "S2", (string)TestDb.Run("SELECT FSTOCKID FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "B").Rows[0][0]);
+        }
+
+        [Fact]
+        public void A_barcode_not_in_stock_is_not_transferred()
+        {
+            var p = WmsRows.Prefix("STKTransfer");
+            WmsRows.Flow(p, "STK_TransferManage");
+            WmsRows.Barcode(p, 0, 0);
+            Assert.Contains("未处于入库状态", (string)WmsRows.Post(p, "STKTransfer/STKTransferSubmit", Transfer(p))["message"]);
+        }
+    }
+}
