@@ -20,7 +20,7 @@ namespace Fendevo.NetCore.O3App.Services
         where T : BaseEntity
         where TRepository : IRepository<T>
     {
-        protected IRepository<T> repository;
+        protected TRepository repository;
         public HttpContext Context => HttpContextConfig.Current;
         public string TokenKey => Context.Request.Headers["Authorization"].FirstOrDefault()?.Substring(7);
         private LoginRequest _loginInfo = null;

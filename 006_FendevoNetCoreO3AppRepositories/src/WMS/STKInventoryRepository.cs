@@ -49,7 +49,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         throw new O3AppException(string.Format("条码【{0}】信息未找到", paramaters["barCodeNum"].ToStringEx()), 400);
 
                     string strLocation = string.Empty;                    
-                    if (string.IsNullOrEmpty(cursor.Rows[0]["FSCSTOCKNUMBER"].ToStringEx()))
+                    if (!string.IsNullOrEmpty(cursor.Rows[0]["FSCSTOCKNUMBER"].ToStringEx()))
                     {
                         Hashtable sysParams = context.PBValue("STOCKCHAR,C;" +
                                                          "FLEXCHAR,C;");

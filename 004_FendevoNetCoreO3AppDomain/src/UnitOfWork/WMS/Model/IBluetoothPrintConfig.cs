@@ -14,5 +14,10 @@ namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model
     {
         public const string OKStatus = "100";
         public const string NGStatus = "200";
+        /// <summary>
+        /// RetMessage.Status: 1 成功, 0 失败
+        /// </summary>
+        public const int Success = 1;
+        public const int Failure = 0;
     }
 }

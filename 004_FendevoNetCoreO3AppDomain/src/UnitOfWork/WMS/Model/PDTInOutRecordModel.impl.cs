@@ -463,6 +463,14 @@ namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model
         /// </summary>
         public int FISBOX = 0;
         /// <summary>
+        /// 所属单据内码(生成单据时填写)
+        /// </summary>
+        public string FPARENTID { get; set; }
+        /// <summary>
+        /// 所属单据分录号(生成单据时填写)
+        /// </summary>
+        public string FENTRYID { get; set; }
+        /// <summary>
         /// 出入库锁库记录， 出库给指定锁库数量
         /// </summary>
         public string FSCSPNUMBER { get; set; }

@@ -41,6 +41,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var latest = Jobs9Http.Get(client, "SysConfigData/GetLatestAppInfo?appType=71")["data"];
             Assert.Equal(("1.0.3", "new", "u2"), ((string)latest["fversioncode"], (string)latest["fversiondownloadurl"], (string)latest["uid"]));
 
+            TestDb.Run("DELETE FROM T_BD_PERSONALMATTERS WHERE C_USER=@p0", User);
             var matter = "J9SC matter " + Guid.NewGuid();
             Jobs9Http.Post(client, "SysConfigData/PersonalMatter", new { FINFO = matter, FPERSONALDATE = "2031-01-01" });
             Assert.Contains(Jobs9Http.Get(client, "SysConfigData/PersonalMatters")["data"], m => (string)m["finfo"] == matter);
