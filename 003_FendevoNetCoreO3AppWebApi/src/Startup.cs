@@ -1,13 +1,13 @@
 using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using Fendevo.NetCore.O3App.Infrastructure;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.Shared.Data;
-using Fendevo.NetCore.O3App.WebApi.Filters;
 using Fendevo.NetCore.O3App.WebApi.Model;
 
 namespace Fendevo.NetCore.O3App.WebApi
@@ -31,9 +31,8 @@ namespace Fendevo.NetCore.O3App.WebApi
                     .AddDataSource(builder => builder.UseConfiguration(Configuration));
             services.AddHttpContextAccessor();
             services.AddMemoryCache();
-            services.AddScoped<IdempotentAttributeFilter>();
-            services.AddScoped<IUserService, UserService>();
-            services.AddScoped<IAuthenticateService, TokenAuthenticationService>();
+            // IdempotentAttributeFilter reads the request body synchronously.
+            services.Configure<KestrelServerOptions>(options => options.AllowSynchronousIO = true);
 
             var tokenSection = Configuration.GetSection("tokenManagement");
             services.Configure<TokenManagement>(tokenSection);

@@ -14,6 +14,7 @@ namespace System.Runtime.CompilerServices
         Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
         /// <summary>
         /// Single-byte form: one flag applies to the type and all its type arguments.
         /// </summary>

@@ -12,6 +12,7 @@ namespace System.Runtime.CompilerServices
         Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
         /// <summary>
         /// Default nullability flag for members in this scope that carry no NullableAttribute of
         /// their own.
