@@ -308,7 +308,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         var fileUrl = GetCompleteUrl() + $"/src/DownAssignDocument/StandardFile/{FDATEFILENAME}/{name}";
 
                         //本地服务器下载文件(用于app)
-                        if (!File.Exists(Directory.GetCurrentDirectory() + $@"\wwwroot\DownAssignDocument\StandardFile\{FDATEFILENAME}\" + name))
+                        if (!File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DownAssignDocument", "StandardFile", FDATEFILENAME, name)))
                         {
                             string FS_ADRESSCONFIG = context.Database.SqlQueryString(@"SELECT FVALUE FROM SYS_DEPARAMETERS WHERE FNUMBER = 'FileServerUrl' ");
                             if (FS_ADRESSCONFIG.IsNullOrEmpty())
@@ -326,7 +326,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 SourceFileName = name,
                                 SourceFilePath = System.IO.Path.Combine(pathWeServer, "StandardFile/" + FDATEFILENAME),
                                 TargetFileName = name,
-                                TargetFilePath = Directory.GetCurrentDirectory() + $@"\wwwroot\DownAssignDocument\StandardFile\{FDATEFILENAME}",
+                                TargetFilePath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DownAssignDocument", "StandardFile", FDATEFILENAME),
                                 ServerIP = FS_ADRESSCONFIG
                             };
 
@@ -357,7 +357,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         // Test files follow the same cache-then-download pattern as standard
                         // files, under the TestFile folder instead.
-                        string path = Directory.GetCurrentDirectory() + $@"\wwwroot\DownAssignDocument\TestFile\{FDATEFILENAME}\" + name;
+                        string path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DownAssignDocument", "TestFile", FDATEFILENAME, name);
 
                         var fileUrl = GetCompleteUrl() + $"/src/DownAssignDocument/TestFile/{FDATEFILENAME}/{name}";
 
@@ -376,7 +376,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 SourceFileName = name,
                                 SourceFilePath = System.IO.Path.Combine(pathWeServer, "TestFile/" + FDATEFILENAME),
                                 TargetFileName = name,
-                                TargetFilePath = Directory.GetCurrentDirectory() + $@"\wwwroot\DownAssignDocument\TestFile\{FDATEFILENAME}",
+                                TargetFilePath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DownAssignDocument", "TestFile", FDATEFILENAME),
                                 ServerIP = FS_ADRESSCONFIG
                             };
 
@@ -1042,7 +1042,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     }
 
                     scriptItem1 +=
-                        ") VALUES (\r\n                                        '{0}',\r\n                                        '{1}',\r\n                                        '{2}',\r\n                                        '{3}',\r\n                                        1,\r\n                                        {4},\r\n                                        {5},\r\n                                        '{6}',\r\n                                        '{7}',\r\n                                        '{8}',\r\n                                        '{9}',\r\n                                        '{10}',\r\n                                        '{11}',\r\n                                        '{12}',\r\n                                        '{13}',\r\n                                        {14},\r\n                                        '{15}',\r\n                                        '{16}',\r\n                                        '{17}',\r\n                                        GETDATE(),\r\n                                        '{18}'";
+                        ") VALUES (\r\n                                        '{0}',\r\n                                        '{1}',\r\n                                        '{2}',\r\n                                        '{3}',\r\n                                        1,\r\n                                        '{4}',\r\n                                        {5},\r\n                                        '{6}',\r\n                                        '{7}',\r\n                                        '{8}',\r\n                                        '{9}',\r\n                                        '{10}',\r\n                                        '{11}',\r\n                                        '{12}',\r\n                                        '{13}',\r\n                                        {14},\r\n                                        '{15}',\r\n                                        '{16}',\r\n                                        '{17}',\r\n                                        GETDATE(),\r\n                                        '{18}'";
                     string convinScript1 = string.Format(scriptItem1,
                         /*UID*/ Guid.NewGuid().ToString(),
                         /*FENTRYID*/ detNo1,
@@ -1177,7 +1177,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     }
 
                     scriptItem2 +=
-                        ") VALUES (\r\n                                        '{0}',\r\n                                        '{1}',\r\n                                        '{2}',\r\n                                        '{3}',\r\n                                        2,\r\n                                        {4},\r\n                                        {5},\r\n                                        '{6}',\r\n                                        '{7}',\r\n                                        '{8}',\r\n                                        '{9}',\r\n                                        '{10}',\r\n                                        '{11}',\r\n                                        '{12}',\r\n                                        '{13}',\r\n                                        {14},\r\n                                        '{15}',\r\n                                        '{16}',\r\n                                        '{17}',\r\n                                        GETDATE(),\r\n                                        '{18}'";
+                        ") VALUES (\r\n                                        '{0}',\r\n                                        '{1}',\r\n                                        '{2}',\r\n                                        '{3}',\r\n                                        2,\r\n                                        '{4}',\r\n                                        {5},\r\n                                        '{6}',\r\n                                        '{7}',\r\n                                        '{8}',\r\n                                        '{9}',\r\n                                        '{10}',\r\n                                        '{11}',\r\n                                        '{12}',\r\n                                        '{13}',\r\n                                        {14},\r\n                                        '{15}',\r\n                                        '{16}',\r\n                                        '{17}',\r\n                                        GETDATE(),\r\n                                        '{18}'";
                     string convinScript2 = string.Format(scriptItem2,
                         /*UID*/ Guid.NewGuid().ToString(),
                         /*FENTRYID*/ detNo2,
@@ -1699,7 +1699,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     await file.CopyToAsync(stream);
                 }
 
-                string serverDirectory = Directory.GetCurrentDirectory() + $@"\{uploadPath}\" + newFileName;
+                string serverDirectory = Path.Combine(Directory.GetCurrentDirectory(), uploadPath, newFileName);
 
                 string pathWeServer = string.Empty;
 
@@ -1718,7 +1718,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var upLoadFile = new FileUpDownInfo()
                     {
                         SourceFileName = newFileName,
-                        SourceFilePath = Directory.GetCurrentDirectory() + $"\\{uploadPath}",
+                        SourceFilePath = Path.Combine(Directory.GetCurrentDirectory(), uploadPath),
                         TargetFileName = newFileName,
                         TargetFilePath = Path.Combine(pathWeServer, uploadPath),
                         ServerIP = FS_ADRESSCONFIG

@@ -99,12 +99,5 @@ namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.IPadReport.IServices
         /// <param name="paramaters"></param>
         /// <returns></returns>
         Task<ProductionAct> ProcessReportServices(JObject paramaters);
-
-        /// <summary>
-        /// 批量开工
-        /// </summary>
-        /// <param name="paramaters"></param>
-        /// <returns></returns>
-        Task<string> BatchProcessStart(JObject paramaters);
     }
 }

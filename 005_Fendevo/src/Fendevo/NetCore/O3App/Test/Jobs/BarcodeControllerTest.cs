@@ -1,0 +1,55 @@
+using System.Linq;
+using Xunit;
+
+namespace Fendevo.NetCore.O3App.Test.Jobs
+{
+    public class BarcodeControllerTest
+    {
+        [Fact]
+        public void A_split_moves_the_split_quantity_to_a_new_barcode_of_the_same_origin()
+        {
+            var p = J13Rows.Prefix("Barcode");
+            J13Rows.Barcode(p, p + "B", 10);
+            TestDb.Run("INSERT INTO SYS_BARCODEENTRY (FCLASSTYPEID,FENTRYID,FTYPE,FVALUE,ISSERIAL,FLENGHT) SELECT 'STK_BARCODESPLIT',1,'4','',0,6 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM SYS_BARCODEENTRY WHERE FCLASSTYPEID='STK_BARCODESPLIT')");
+            var client = ProgramHost.Client(p);
+            var answer = Jobs9Http.Post(client, "Barcode/SplitBarcode", new { Barcode = p + "B", RemainQty = 7, SplitInfo = new object[] { new { Barcode = p + "B", Qty = 10 }, new { Barcode = "", Qty = 3 } } });
+            var newBarcode = (string)answer["data"].Single();
+            Assert.Equal((7m, 3m), (J13Rows.Qty(p + "B"), J13Rows.Qty(newBarcode)));
+            Assert.Equal(p + "B", (string)TestDb.Run("SELECT FOBARCODE FROM T_BD_BARCODERS WHERE FBARCODE=@p0", newBarcode).Rows[0][0]);
+            Assert.Contains("不等于条码数量", (string)Jobs9Http.Post(client, "Barcode/SplitBarcode", new { Barcode = p + "B", RemainQty = 7, SplitInfo = new object[] { new { Barcode = p + "B", Qty = 7 }, new { Barcode = "", Qty = 3 } } })["message"]);
+        }
+
+        [Fact]
+        public void Barcodes_are_boxed_and_unboxed_and_merged()
+        {
+            var p = J13Rows.Prefix("Barcode");
+            J13Rows.Barcode(p, p + "B1", 4);
+            J13Rows.Barcode(p, p + "B2", 6);
+            var client = ProgramHost.Client(p);
+            Jobs9Http.Post(client, "Barcode/InBox", new { BoxCode = p + "X", IsMix = false, BoxCodeType = 1, InBoxInfo = new[] { new { Barcode = p + "B1", Qty = 4, BaseQty = 4 }, new { Barcode = p + "B2", Qty = 6, BaseQty = 6 } } });
+            Assert.Equal(10m, J13Rows.Qty(p + "X"));
+            Assert.Contains(p + "B2", (string)TestDb.Run("SELECT FBOXINFO FROM T_BD_BARCODERS4 WHERE FBARCODE=@p0", p + "X").Rows[0][0]);
+            Assert.Contains("已装箱", (string)Jobs9Http.Post(client, "Barcode/InBox", new { BoxCode = p + "Y", InBoxInfo = new[] { new { Barcode = p + "B1", Qty = 4, BaseQty = 4 } } })["message"]);
+            Assert.Contains("不能合并", (string)Jobs9Http.Post(client, "Barcode/MergeBarcode", new { MergeInfo = new[] { new { Barcode = p + "B1", Qty = 10, BaseQty = 10 }, new { Barcode = p + "B2", Qty = 0, BaseQty = 0 } } })["message"]);
+
+            Jobs9Http.Post(client, "Barcode/OutBox", new { BoxCode = p + "X", OrgId = p, OutBoxInfo = new object[0] });
+            Assert.Equal(0, TestDb.Run("SELECT FBARCODE FROM T_BD_BARCODERS WHERE FBARCODE=@p0 OR (FBARCODE IN (@p1,@p2) AND FINBOX=1)", p + "X", p + "B1", p + "B2").Rows.Count);
+
+            Assert.Equal(p + "B1", (string)Jobs9Http.Post(client, "Barcode/MergeBarcode", new { MergeInfo = new[] { new { Barcode = p + "B1", Qty = 10, BaseQty = 10 }, new { Barcode = p + "B2", Qty = 0, BaseQty = 0 } } })["data"]);
+            Assert.Equal((10m, true), (J13Rows.Qty(p + "B1"), System.Convert.ToBoolean(TestDb.Run("SELECT FDELETED FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "B2").Rows[0][0])));
+        }
+
+        [Fact]
+        public void A_lookup_checks_the_stock_state_for_the_bill_direction()
+        {
+            var p = J13Rows.Prefix("Barcode");
+            J13Rows.Barcode(p, p + "B", 5);
+            var client = ProgramHost.Client(p);
+            Assert.Equal(p + "M", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p)["data"]["fmaterialid"]);
+            Assert.Contains("已在库", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=1&orgId=" + p)["message"]);
+            Assert.Contains("不存在", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p + "X")["message"]);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
+            Assert.Contains("已禁用", (string)Jobs9Http.Get(client, "Barcode/GetStockTakingBarcodeInfo?barcode=" + p + "B&orgId=" + p)["message"]);
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Fendevo.NetCore.O3App.Test.Jobs
+{
+    public class PickInventoryControllerTest
+    {
+        /// <summary>Pick task p+T (number p+TN) for 3 of material p+M in stock row p+I, picked by the user's keeper when given.</summary>
+        private static string Task(string p, int status, string picker)
+        {
+            J13Rows.Operators(p);
+            J13Rows.Barcode(p, p + "B", 3);
+            TestDb.Run("INSERT INTO T_STK_PICKTAST (FINTERID,FBILLNO,FBILLTYPE,FTASKSTATUS,FPICKER,FPICKAMOUNT,FISPOINTON,FCOMPANYID) VALUES (@p0,@p1,0,@p2,@p3,3,0,@p4)", p + "T", p + "TN", status, picker, p);
+            TestDb.Run("INSERT INTO T_STK_PICKTASTENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,3,@p3,3)", p + "T", p + "TE", p + "M", p + "U");
+            TestDb.Run("INSERT INTO T_STK_PICKTASTENTRY1 (FINTERID,FENTRYID,FDETAILID,FBODYID,FMATERIALID,FQTY,FUNITID,FBASEUNITQTY,FBASEUNITID,FSTOCKID) VALUES (@p0,1,@p1,@p2,@p3,3,@p4,3,@p4,@p5)", p + "T", p + "I", p + "TE", p + "M", p + "U", p + "S");
+            return p;
+        }
+
+        [Fact]
+        public void Scanning_the_whole_stock_row_ends_the_task_and_the_barcode_cannot_be_picked_twice()
+        {
+            var p = Task(J13Rows.Prefix("PickInventory"), 1, null);
+            TestDb.Run("UPDATE T_STK_PICKTAST SET FPICKER=@p0 WHERE FINTERID=@p1", p + "WHY", p + "T");
+            var client = ProgramHost.Client(p);
+            Assert.Equal(p + "TN", (string)Jobs9Http.Get(client, "PickInventory/GetPickTaskList?companyId=" + p + "&type=0")["data"].Single()["taskhead"]["fbillno"]);
+            Assert.Contains("大于总数量", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 4 })["message"]);
+            Assert.Equal("扫码成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
+            Assert.Equal(2, Convert.ToInt32(TestDb.Run("SELECT FTASKSTATUS FROM T_STK_PICKTAST WHERE FINTERID=@p0", p + "T").Rows[0][0]));
+            Assert.Equal(3m, (decimal)Jobs9Http.Get(client, "PickInventory/PickTaskGetInventoryInfo?taskSubRowDetailId=" + p + "TE")["data"].Single()["fpickedqty"]);
+            Assert.Contains("已被拣", (string)Jobs9Http.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + p + "B")["message"]);
+        }
+
+        [Fact]
+        public void Only_a_new_task_is_taken_and_it_goes_to_the_users_keeper()
+        {
+            var p = Task(J13Rows.Prefix("PickInventory"), 0, null);
+            var client = ProgramHost.Client(p);
+            Assert.Equal("认领拣货任务成功！", (string)Jobs9Http.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["data"]);
+            var row = TestDb.Run("SELECT FTASKSTATUS,FPICKER FROM T_STK_PICKTAST WHERE FINTERID=@p0", p + "T").Rows[0];
+            Assert.Equal((6, p + "WHY"), (Convert.ToInt32(row[0]), (string)row[1]));
+            Assert.Contains("已下发", (string)Jobs9Http.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["message"]);
+        }
+
+        [Fact]
+        public void A_removed_pick_row_is_kept_apart_and_the_rows_after_it_move_up()
+        {
+            var p = J13Rows.Prefix("PickInventory");
+            for (var i = 1; i <= 3; i++)
+            {
+                TestDb.Run("INSERT INTO T_STK_PICKINVENTORYENTRY (FINTERID,FENTRYID,FDETAILID,FBARCODE,FSRCENTRYID,FSRCDETAILID,FISSCANNED,FDELETED,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3,1,'SRC',0,0,@p4)", p + "P", i, p + "PE" + i, p + "B" + i, p);
+            }
+            var client = ProgramHost.Client(p);
+            Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = false, InterId = p + "P", Barcode = p + "B3" });
+            Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" });
+            var rows = TestDb.Run("SELECT FBARCODE,FENTRYID,FISSCANNED FROM T_STK_PICKINVENTORYENTRY WHERE FINTERID=@p0 ORDER BY FENTRYID", p + "P").Rows.Cast<System.Data.DataRow>();
+            Assert.Equal(new[] { (p + "B2", 1, false), (p + "B3", 2, true) }, rows.Select(r => ((string)r[0], Convert.ToInt32(r[1]), Convert.ToBoolean(r[2]))));
+            Assert.Equal(p + "B1", (string)TestDb.Run("SELECT FBARCODE FROM T_STK_PICKINVENTORYENTRY1 WHERE FINTERID=@p0", p + "P").Rows[0][0]);
+            Assert.Contains("未找到当前拣货信息", (string)Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" })["message"]);
+        }
+    }
+}

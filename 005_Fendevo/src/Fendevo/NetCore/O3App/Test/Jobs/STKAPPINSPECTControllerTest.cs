@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Fendevo.NetCore.O3App.Test.Jobs
+{
+    public class STKAPPINSPECTControllerTest
+    {
+        [Fact]
+        public void An_uploaded_test_file_goes_to_the_file_server_and_is_numbered_per_order()
+        {
+            var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            TestDb.User(p);
+            Jobs9Http.Parameter("SYS_DEPARAMETERS", "FileServerUrl", Jobs9Http.FileServerUrl);
+            var client = ProgramHost.Client(p);
+            for (var i = 0; i < 2; i++)
+            {
+                var form = new MultipartFormDataContent { { new StringContent(p), "FINTERID" }, { new ByteArrayContent(new byte[] { 1, 2, 3 }), "file", "report.txt" } };
+                Assert.Equal("上传成功", (string)JObject.Parse(client.PostAsync("STKAPPINSPECT/UploadTestFile", form).Result.Content.ReadAsStringAsync().Result)["data"]);
+            }
+            var rows = TestDb.Run("SELECT FENTRYID,FNAME,FFILENAME,FDATEFILENAME FROM T_BD_QM_CL_FILE WHERE FINTERID=@p0 ORDER BY FENTRYID", p);
+            Assert.Equal(new[] { 1, 2 }, rows.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["FENTRYID"])));
+            Assert.Equal("report.txt", rows.Rows[0]["FNAME"]);
+            var stored = Path.Combine("/tmp/apserver-files/TestFile", (string)rows.Rows[0]["FDATEFILENAME"], (string)rows.Rows[0]["FFILENAME"]);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(stored));
+            var empty = new MultipartFormDataContent { { new StringContent(p), "FINTERID" } };
+            Assert.Contains("上传文件为空", client.PostAsync("STKAPPINSPECT/UploadTestFile", empty).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A_test_value_is_judged_against_the_standard()
+        {
+            var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            TestDb.User(p);
+            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FMATERIALID) VALUES (@p0,@p1)", p, p + "M");
+            var client = ProgramHost.Client(p);
+            Func<string, string, bool> judge = (std, value) => (bool)Jobs9Http.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=" + Uri.EscapeDataString(std) + "&TestValue=" + value + "&FUNITID=U&FTOOLUNITID=U&FINTERID=" + p)["data"];
+            Assert.Equal(new[] { true, false, true, false }, new[] { judge("[10~20]", "15"), judge("[10~20]", "25"), judge(">=5", "5"), judge("<5", "5") });
+            Assert.Contains("检验标准单位为空", (string)Jobs9Http.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=1&TestValue=1&FINTERID=" + p)["message"]);
+        }
+
+        [Fact]
+        public void Full_inspection_samples_the_whole_lot_and_lookups_filter_by_their_keys()
+        {
+            var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            TestDb.User(p);
+            TestDb.Run("INSERT INTO T_BD_CHECKTOOL (FINTERID,FNUMBER,FNAME,FGROUPID) VALUES (@p0,@p0,'caliper',@p1),(@p2,@p2,'gauge','other')", p + "T", p, p + "U");
+            var client = ProgramHost.Client(p);
+            Assert.Equal(50m, (decimal)Jobs9Http.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=50&FQCLEV=9&FAQL=1.0")["data"]["fsampleqty"]);
+            Assert.Contains("送检数量为0", (string)Jobs9Http.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=0&FQCLEV=9&FAQL=1.0")["message"]);
+            Assert.Equal(p + "T", (string)Jobs9Http.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + p)["data"].Single()["fnumber"]);
+            Assert.Equal(16, Jobs9Http.Get(client, "STKAPPINSPECT/GetAQL?fType=7")["data"].Count());
+        }
+
+        /// <summary>QC order p+Q (number p+QN, type 2 from an out-stock apply) for 20 of material p+M lot L1 in organisation p.</summary>
+        private static string Order()
+        {
+            var p = J13Rows.Prefix("STKAPPINSPECT");
+            J13Rows.Operators(p);
+            J13Rows.Barcode(p, p + "B", 5);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FLOT='L1' WHERE FBARCODE=@p0", p + "B");
+            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FMATERIALID,FLOT,FMQTY,FLAUTYPE,FSRCFORMID,FCOMPANYID,FSTATUS,FQCSTATE,FQCRESULT,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p1,@p2,'L1',20,'2','STK_OutStockApply',@p3,0,'1','1','','',NOW())", p + "Q", p + "QN", p + "M", p);
+            return p;
+        }
+
+        [Fact]
+        public void A_scanned_barcode_must_belong_to_the_orders_material_and_lot()
+        {
+            var p = Order();
+            var client = ProgramHost.Client(p);
+            Assert.True((bool)Jobs9Http.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p)["data"]);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FLOT='L2' WHERE FBARCODE=@p0", p + "B");
+            Assert.Contains("物料与检验物料不匹配", (string)Jobs9Http.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p)["message"]);
+            Assert.Contains("不存在", (string)Jobs9Http.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p + "X")["message"]);
+        }
+
+        [Fact]
+        public void Saved_test_values_are_judged_and_the_order_goes_to_the_inspector_listing_it()
+        {
+            var p = Order();
+            var client = ProgramHost.Client(p);
+            Assert.Equal(p + "QN", (string)Jobs9Http.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["data"].Single()["fbillno"]);
+            var item = new { FDETAILID = "", FQCITEMID = p + "I", FQCMETHOD = "2", FQCSTD = "[10~20]", FAC = 0, FRE = 1, FSAMPLEQTY = 2, FQCCOUNT = 1, FQCLEV = "9", FAQL = "1.0", FUNITID = "", FTOOLUNITID = "", FTOOLID = "", FGROUPID = "", FSTDATA = "", FQCRESULT = "1", FNOTE = "",
+                testValue = new[] { new { FBARCODE = p + "B", FQCVALUE = "15", FQCRESULT = "1" }, new { FBARCODE = p + "B", FQCVALUE = "25", FQCRESULT = "1" } } };
+            Assert.Equal("暂存成功", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item } })["data"]);
+            var order = TestDb.Run("SELECT FSYSQCRESULT,FINSPECTID,FDEPTID,FSTATUS FROM T_BD_QM_CL WHERE FINTERID=@p0", p + "Q").Rows[0];
+            Assert.Equal(("3", p + "ZJY", p + "D", 10), ((string)order[0], (string)order[1], (string)order[2], Convert.ToInt32(order[3])));
+            Assert.Equal(new[] { "15", "25" }, TestDb.Run("SELECT FQCVALUE FROM T_BD_QM_CL_ITEM_ITEMS WHERE FINTERID=@p0 ORDER BY FQCSEQ", p + "Q").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
+            Assert.Contains("项目明细为空", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new object[0] })["message"]);
+        }
+
+        [Fact]
+        public void A_user_without_an_employee_cannot_list_orders()
+        {
+            var p = J13Rows.Prefix("STKAPPINSPECT");
+            Assert.Contains("未绑定职员信息", (string)Jobs9Http.Get(ProgramHost.Client(p), "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["message"]);
+        }
+    }
+}
