@@ -97,7 +97,7 @@ namespace Fendevo.NetCore.O3App.WebApi
                 }
                 Userlogin.Add("FROLETYPE", FROLETYPE);
 
-                context.Database.SqlNonQueryAsync(strSql, parameter);
+                context.Database.SqlNonQueryAsync(strSql, parameter).Wait();
 
                 return Userlogin;
             }

@@ -185,8 +185,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                         ("@rid", production.FReportID), ("@mould", mould.FID));
                 }
             }
-            // 模具状态定义：20:在库使用 (下模) 其余为上模使用中
-            await MouldHandleRepository.UpdateMouldStatus(context, isUp ? "10" : "20", mouldData);
+            // 上模检查 (CheckMouldInFlowCard) 只放行状态 1/3 的模具：上模记为 2 (使用中)，下模回到 1
+            await MouldHandleRepository.UpdateMouldStatus(context, isUp ? "2" : "1", mouldData);
         }
 
         public async Task ProcessInputMaterialRepository(Dictionary<string, object> receiveData, JObject paramaters, ProductionAct production)
@@ -402,7 +402,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             await Exec(context, "UPDATE T_SFC_REPORTENTRY8 SET FEDTIME=@now, FTOTALSEC=DATEDIFF(SECOND,FSDTIME,@now) WHERE FINTERID=@rid AND FEDTIME IS NULL",
                 ("@now", now), ("@rid", production.FReportID));
             await Exec(context, "UPDATE T_SFC_REPORTENTRY4 SET FDOWNTIME=@now WHERE FINTERID=@rid AND FDOWNTIME IS NULL", ("@now", now), ("@rid", production.FReportID));
-            await MouldHandleRepository.UpdateMouldStatusByReport(context, "20", production.FReportID);
+            await MouldHandleRepository.UpdateMouldStatusByReport(context, "1", production.FReportID);
             await Exec(context, "UPDATE T_SFC_REPORT SET FTYPEID=9, FRUNTYPE=9, FENDTIME=@now WHERE FINTERID=@rid", ("@now", now), ("@rid", production.FReportID));
             decimal finished = context.Database.SqlQueryString("SELECT ISNULL(FTOTALFINISHQTY,0) FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID=@fcd",
                 P(context, "@fcd", production.FFlowCardDetailID)).ToDecimal();
