@@ -111,8 +111,14 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
         /// </summary>
         private async Task StartReport(APPServerContext context, ProductionAct production, string barType, string barCode, decimal reportQty, string flowcardDetailID)
         {
-            DataTable flow = context.Database.SqlQuery(@"SELECT T1.FINTERID,T1.FDETAILID,T1.FPROCESSID,T1.FCODE,T2.FMOID,T2.FMODETAILID
+            DataTable flow = context.Database.SqlQuery(@"SELECT T1.FINTERID,T1.FDETAILID,T1.FPROCESSID,T1.FCODE,T2.FMOID,T2.FMODETAILID,T2.FBILLNO,T2.FBATCHNO,T2.FPRODUCTID,T2.FUNITID,
+                    T3.FBILLNO AS FMOBILLNO,T4.FNUMBER AS FPROCESSNO,T4.FNAME AS FPROCESSNAME,T5.FNUMBER AS FPRODUCTNO,T5.FNAME AS FPRODUCTNAME,
+                    ISNULL(T1.FAUXQTY,0) AS FAUXQTY,ISNULL(T1.FTOTALFINISHQTY,0) AS FTOTALFINISHQTY,ISNULL(T1.FQUAQTY,0) AS FQUAQTY,ISNULL(T1.FISHEADQC,0) AS FISHEADQC,
+                    ISNULL(T1.FISFEED,0) AS FISFEED,ISNULL(T1.FISUPPERMOLD,0) AS FISUPPERMOLD,ISNULL(T1.FINSPECTIONCYCLE,0) AS FINSPECTIONCYCLE,
+                    ISNULL(T1.FREPORTMODE,0) AS FREPORTMODE,ISNULL(T1.FSNMODE,0) AS FSNMODE
                     FROM T_SFC_FLOWCARDENTRY T1 LEFT JOIN T_SFC_FLOWCARD T2 ON T2.FINTERID=T1.FINTERID
+                    LEFT JOIN T_PRD_MO T3 ON T3.FINTERID=T2.FMOID LEFT JOIN T_SFC_PROCESS T4 ON T4.FINTERID=T1.FPROCESSID
+                    LEFT JOIN T_BD_MATERIAL T5 ON T5.FINTERID=T2.FPRODUCTID
                     WHERE (@detail<>'' AND T1.FDETAILID=@detail) OR (@detail='' AND T1.FCODE=@code)",
                 P(context, "@detail", flowcardDetailID ?? ""), P(context, "@code", barCode));
             if (flow.Rows.Count == 0)
@@ -123,18 +129,19 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             DateTime now = DateTime.Now;
             string reportID = Guid.NewGuid().ToString();
             string billNo = "RP" + now.ToString("yyyyMMddHHmmssfff");
+            // reportQty is the start quantity (开工数量) that the report checks hold the report entries against.
             await Exec(context, @"INSERT INTO T_SFC_REPORT(FINTERID,FBILLNO,FDATE,FRESOURCESID,FWORKCENTERID,FTEAMID,FSHIFTID,FTYPEID,FRUNTYPE,FWORKTYPE,
-                                     FFLOWCARDID,FFLOWCARDDETAILID,FPROCESSID,FCODE,C_YMD,C_USER)
-                                  VALUES(@id,@no,@now,@res,@wc,@team,@shift,1,1,3,@fc,@fcd,@proc,@code,@now,@user)",
+                                     FFLOWCARDID,FFLOWCARDDETAILID,FPROCESSID,FCODE,FSTARTQTY,C_YMD,C_USER)
+                                  VALUES(@id,@no,@now,@res,@wc,@team,@shift,1,1,3,@fc,@fcd,@proc,@code,@qty,@now,@user)",
                 ("@id", reportID), ("@no", billNo), ("@now", now), ("@res", production.ResourcesID), ("@wc", production.WorkCenterID),
                 ("@team", production.TeamID), ("@shift", production.ShiftID), ("@fc", row["FINTERID"].ToStringEx()), ("@fcd", row["FDETAILID"].ToStringEx()),
-                ("@proc", row["FPROCESSID"].ToStringEx()), ("@code", row["FCODE"].ToStringEx()), ("@user", LoginInfo.UserID));
+                ("@proc", row["FPROCESSID"].ToStringEx()), ("@code", row["FCODE"].ToStringEx()), ("@qty", reportQty), ("@user", LoginInfo.UserID));
             await Exec(context, "UPDATE T_SFC_FLOWCARDENTRY SET FPROCESSSTATUS=1, FACTUALSTARTDATE=ISNULL(FACTUALSTARTDATE,@now) WHERE FDETAILID=@fcd",
                 ("@now", now), ("@fcd", row["FDETAILID"].ToStringEx()));
             await SetState(context, production, new Dictionary<string, object>
             {
                 { "FMOID", row["FMOID"].ToStringEx() }, { "FFLOWCARDID", row["FINTERID"].ToStringEx() }, { "FFLOWCARDDETAILID", row["FDETAILID"].ToStringEx() },
-                { "FPROCESSID", row["FPROCESSID"].ToStringEx() }, { "FSTATUSTIME", now.ToString("yyyy-MM-dd HH:mm:ss") }, { "FREPORTQTY", reportQty },
+                { "FPROCESSID", row["FPROCESSID"].ToStringEx() }, { "FSTATUSTIME", now.ToString("yyyy-MM-dd HH:mm:ss") }, { "FREPORTQTY", 0 },
                 { "FREPORTID", reportID }, { "FREPORTDETAILID", production.FReportDetailID }, { "FREPORTSTARTTIME", now.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "FINPUTBARTYPE", barType }, { "FINPUTBARCODE", barCode }, { "FTEAMID", production.TeamID }, { "FSHIFTID", production.ShiftID }
             });
@@ -148,7 +155,28 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             production.FCode = row["FCODE"].ToStringEx();
             production.FMOID = row["FMOID"].ToStringEx();
             production.FMODETAILID = row["FMODETAILID"].ToStringEx();
-            production.FReportedQty = reportQty;
+            production.FReportedQty = 0;
+            // The step's own settings, as ReportInfoLoadRepository.GetReportDataFromDB reads them for a started resource.
+            production.FFlowCardNO = row["FBILLNO"].ToStringEx();
+            production.FBatchNO = row["FBATCHNO"].ToStringEx();
+            production.FMONO = row["FMOBILLNO"].ToStringEx();
+            production.FProcessNO = row["FPROCESSNO"].ToStringEx();
+            production.FProcessName = row["FPROCESSNAME"].ToStringEx();
+            production.ProductID = row["FPRODUCTID"].ToStringEx();
+            production.ProductNO = row["FPRODUCTNO"].ToStringEx();
+            production.ProductName = row["FPRODUCTNAME"].ToStringEx();
+            production.ProductUnitID = row["FUNITID"].ToStringEx();
+            production.FPlanQty = row["FAUXQTY"].ToDecimal();
+            production.FTotalFinishQty = row["FTOTALFINISHQTY"].ToDecimal();
+            production.FQuaQty = row["FQUAQTY"].ToDecimal();
+            production.FLastQty = production.FPlanQty - production.FTotalFinishQty;
+            production.FIsHeadQC = row["FISHEADQC"].ToBoolean();
+            production.FIsFeed = row["FISFEED"].ToBoolean();
+            production.FIsUpperMold = row["FISUPPERMOLD"].ToBoolean();
+            production.FIsMouldAll = !production.FIsUpperMold;
+            production.FInspectionCycle = row["FINSPECTIONCYCLE"].ToDecimal();
+            production.FReportMode = row["FREPORTMODE"].ToInt();
+            production.FSnMode = row["FSNMODE"].ToInt();
             production.WorkState = 1;
             production.RunType = 1;
             production.WorkBeginTime = now;
@@ -189,25 +217,19 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             await MouldHandleRepository.UpdateMouldStatus(context, isUp ? "2" : "1", mouldData);
         }
 
+        /// <summary>
+        /// 投料：写入工序投料表 T_SFC_REPORTENTRY3 (GetMaterialInventory / CheckMaterialAndReduceAsync 读取并扣减)
+        /// </summary>
         public async Task ProcessInputMaterialRepository(Dictionary<string, object> receiveData, JObject paramaters, ProductionAct production)
         {
             using APPServerContext context = NewContext();
-            List<ReportEntry6> entries = new List<ReportEntry6>
-            {
-                new ReportEntry6
-                {
-                    FINTERID = production.FReportID, FBODYID = production.FReportDetailID, FDETAILID = Guid.NewGuid().ToString(), FENTRYID = 1,
-                    FWORKCENTERID = production.WorkCenterID, FRESOURCESID = production.ResourcesID, FFLOWCARDID = production.FFlowCardID,
-                    FFLOWCARDDETAILID = production.FFlowCardDetailID, FPROCESSID = production.FProcessID, FCODE = production.FCode,
-                    FEMPID = LoginInfo.PAID, FTYPE = receiveData.ContainsKey("FTYPE") ? receiveData["FTYPE"].ToStringEx() : "1", FSEQ = 1,
-                    FQTY = receiveData.ContainsKey("FQTY") ? receiveData["FQTY"].ToDecimal() : 0, FOPTIME = DateTime.Now,
-                    FMATERIALID = receiveData.ContainsKey("FMATERIALID") ? receiveData["FMATERIALID"].ToStringEx() : "",
-                    FBATCHNO = receiveData.ContainsKey("FBATCHNO") ? receiveData["FBATCHNO"].ToStringEx() : "",
-                    FUNITID = receiveData.ContainsKey("FUNITID") ? receiveData["FUNITID"].ToStringEx() : "",
-                    FMBARCODE = paramaters["barCode"].ToStringEx(), FSNBARCODE = "", C_YMD = DateTime.Now, C_USER = LoginInfo.UserID
-                }
-            };
-            await context.Database.SqlNonQueryAsync(ProcessHandleRepository.ReportEntry6(entries));
+            decimal qty = paramaters["fQty"].ToDecimal();
+            await Exec(context, @"INSERT INTO T_SFC_REPORTENTRY3(UID,FINTERID,FDETAILID,FCODE,FMATERIALID,FAUXPROPID,FBATCHNO,FMBARCODE,FSEQ,FQTY,FOUTQTY,FMARGINQTY,C_YMD,C_USER)
+                                  VALUES(@uid,@rid,@did,@code,@mat,@aux,@lot,@bar,@seq,@qty,0,@qty,GETDATE(),@user)",
+                ("@uid", Guid.NewGuid().ToString()), ("@rid", production.FReportID), ("@did", production.FReportDetailID), ("@code", production.FCode),
+                ("@mat", receiveData["FMATERIALID"].ToStringEx()), ("@aux", receiveData["FAUXPROPID"].ToStringEx()), ("@lot", paramaters["fBatchNO"].ToStringEx()),
+                ("@bar", paramaters["barCode"].ToStringEx()), ("@seq", receiveData["FSEQ"].ToInt()), ("@qty", qty), ("@user", LoginInfo.UserID));
+            production.FIsFeeded = true;
         }
 
         public async Task ProcessWarningCallRepository(Basic callData, ProductionAct production)
@@ -218,7 +240,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 ("@uid", Guid.NewGuid().ToString()), ("@id", Guid.NewGuid().ToString()), ("@res", production.ResourcesID), ("@prod", production.ProductID),
                 ("@fcd", production.FFlowCardDetailID), ("@proc", production.FProcessID), ("@rid", production.FReportID), ("@event", callData.FID),
                 ("@caller", LoginInfo.UserID), ("@user", LoginInfo.UserID));
-            string status = ProcessHandleRepository.GetDataStatusByWarning(callData.FNO);
+            // QueryALLResource (basicType 14) returns the event's warning type number in FPHONEID.
+            string status = ProcessHandleRepository.GetDataStatusByWarning(callData.FPHONEID);
             if (!status.IsNullOrEmpty())
             {
                 await Exec(context, "UPDATE T_SFC_RESOURCEWORKSTATE SET FPREDATASTATUS=FDATASTATUS, FDATASTATUS=@status WHERE FINTERID=@res",
@@ -377,11 +400,9 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
         {
             ReportClass reportClass = paramaters["submitData"].ToObject<ReportClass>();
             await MouldHandleRepository.UpdateMouldByReport(context, reportClass, production.FReportID, production.FCode);
-            if (production.FIsFeed)
-            {
-                await MaterialHandleRepository.CheckMaterialAndReduceAsync(context, production, reportClass.FPassQty, reportClass.FBadQty,
-                    reportReturn["reportDetailID"].ToStringEx(), production.FInputBarCode);
-            }
+            // The material helper itself decides whether the step consumes fed material.
+            await MaterialHandleRepository.CheckMaterialAndReduceAsync(context, production, reportClass.FPassQty, reportClass.FBadQty,
+                reportReturn["reportDetailID"].ToStringEx(), production.FInputBarCode);
             await SetState(context, production, new Dictionary<string, object> { { "FREPORTQTY", production.FReportedQty + reportClass.FPassQty + reportClass.FBadQty } });
             production.FReportedQty += reportClass.FPassQty + reportClass.FBadQty;
             production.FTotalFinishQty += reportClass.FPassQty + reportClass.FBadQty;

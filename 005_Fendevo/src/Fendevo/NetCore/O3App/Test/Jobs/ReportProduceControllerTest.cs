@@ -1,0 +1,107 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Fendevo.NetCore.O3App.Test.Jobs
+{
+    public class ReportProduceControllerTest
+    {
+        private const string User = "RPCCTL_USER";
+
+        private static JObject Post(string path, string json)
+        {
+            var answer = ProgramHost.Client(User).PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+            return JObject.Parse(answer.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>
+        /// A resource (and its idle work state) on a work centre, an employee in a team, a shift, and a flow card of
+        /// one step (code key-10, 100 planned) whose reporting resource is the given one.
+        /// </summary>
+        private static void Shop(string key, string stepResource)
+        {
+            TestDb.User(User);
+            TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID=@p0", key + "R");
+            TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,FISREPAIR,FSTANDPRO) VALUES (@p0,@p0,'press',40,0,0,10)", key + "R");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID=@p0", key + "R");
+            TestDb.Run("INSERT INTO T_SFC_RESOURCEWORKSTATE (FINTERID,FSTATUSTIME,FREPORTQTY) VALUES (@p0,NOW(),0)", key + "R");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID=@p0", key + "R");
+            TestDb.Run("DELETE FROM T_HR_EMPINFO WHERE FINTERID=@p0", key + "E");
+            TestDb.Run("INSERT INTO T_HR_EMPINFO (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES (@p0,@p0,'worker',40,0,NOW())", key + "E");
+            TestDb.Run("DELETE FROM T_PRD_SHIFTGROUP WHERE FINTERID=@p0", key + "T");
+            TestDb.Run("INSERT INTO T_PRD_SHIFTGROUP (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES (@p0,@p0,'team',40,0,NOW())", key + "T");
+            TestDb.Run("DELETE FROM T_ENG_SHIFTSLICE WHERE FINTERID=@p0", key + "S");
+            TestDb.Run("INSERT INTO T_ENG_SHIFTSLICE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES (@p0,@p0,'day',40,0,NOW())", key + "S");
+            TestDb.Run("DELETE FROM T_SFC_FLOWCARD WHERE FINTERID=@p0", key + "FC");
+            TestDb.Run("INSERT INTO T_SFC_FLOWCARD (FINTERID,FBILLNO,FMOID,FMODETAILID,FMOBILLNO,FAUXQTY,FSTATUS,FFLOWCLOSE) VALUES (@p0,@p0,@p1,@p2,@p1,100,40,0)", key + "FC", key + "MO", key + "MOD");
+            TestDb.Run("DELETE FROM T_PRD_MOENTRY WHERE FDETAILID=@p0", key + "MOD");
+            TestDb.Run("INSERT INTO T_PRD_MOENTRY (FINTERID,FDETAILID,FENTRYID,FQTY,FBSTATUS) VALUES (@p0,@p1,1,100,4)", key + "MO", key + "MOD");
+            TestDb.Run("DELETE FROM T_SFC_FLOWCARDENTRY WHERE FINTERID=@p0", key + "FC");
+            TestDb.Run("INSERT INTO T_SFC_FLOWCARDENTRY (FINTERID,FDETAILID,FENTRYID,FPROCESSSEQ,FCODE,FAUXQTY,FTOTALFINISHQTY,FQUAQTY,FPROCESSSTATUS,FCLOSED,FHANGUP,FSTARTMODE,FREPORTMODE,FISREPORT,FISCONTROLPLANQTY)"
+                       + " VALUES (@p0,@p1,1,'10',@p2,100,0,0,0,0,0,1,1,1,0)", key + "FC", key + "FCD", key + "-10");
+            TestDb.Run("DELETE FROM T_SFC_FLOWCARDENTRY3 WHERE FBODYID=@p0", key + "FCD");
+            TestDb.Run("INSERT INTO T_SFC_FLOWCARDENTRY3 (FBODYID,FTYPEID,FWORKRESOURCEID) VALUES (@p0,2,@p1)", key + "FCD", stepResource);
+            ProgramHost.Client(User).GetStringAsync("ReportInfoLoad/ReLoadReportSystemParam").Wait();
+        }
+
+        private static string Resource(string key)
+        {
+            return "\"phoneID\":\"" + key + "PHONE\",\"resource\":\"" + key + "R\",\"team\":\"" + key + "T\",\"shift\":\"" + key + "S\"";
+        }
+
+        [Fact]
+        public void SubmitEmployee_signs_an_employee_on_once()
+        {
+            Shop("RPCCTL_A", "RPCCTL_AR");
+            var body = "{" + Resource("RPCCTL_A") + ",\"basicType\":1,\"data\":[\"RPCCTL_AE\"]}";
+
+            var first = Post("ReportProduce/SubmitEmployee", body);
+            Assert.True((bool)first["success"], (string)first["message"]);
+            Assert.Equal("RPCCTL_AE", (string)first["data"]["empDutys"][0]["fEmpNumber"]);
+            Assert.Equal("RPCCTL_AT", (string)first["data"]["teamNO"]);
+            Assert.Equal(1, TestDb.Run("SELECT 1 FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID='RPCCTL_AR' AND FEMPID='RPCCTL_AE' AND FTEAMID='RPCCTL_AT'").Rows.Count);
+
+            var again = Post("ReportProduce/SubmitEmployee", body);
+            Assert.False((bool)again["success"]);
+            Assert.Equal("职员信息【worker】已上岗", (string)again["message"]);
+        }
+
+        [Fact]
+        public void A_step_is_started_reported_and_closed_on_its_resource()
+        {
+            Shop("RPCCTL_B", "RPCCTL_BR");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_B") + ",\"basicType\":1,\"data\":[\"RPCCTL_BE\"]}");
+
+            var started = Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_B") + ",\"barType\":1,\"barCode\":\"RPCCTL_B-10\"}");
+            Assert.True((bool)started["success"], (string)started["message"]);
+            var reportId = (string)started["data"]["fReportID"];
+            Assert.Equal(reportId, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_BR'").Rows[0][0].ToString());
+            Assert.Equal(100m, Convert.ToDecimal(TestDb.Run("SELECT FSTARTQTY FROM T_SFC_REPORT WHERE FINTERID=@p0", reportId).Rows[0][0]));
+
+            var reported = Post("ReportProduce/ProcessReport", "{" + Resource("RPCCTL_B") + ",\"isClose\":0,\"basicType\":1,\"submitData\":{\"FReportID\":\"" + reportId
+                                + "\",\"FPassQty\":8,\"FBadQty\":2},\"data\":[{\"FID\":\"RPCCTL_BAD\",\"FQty\":2}]}");
+            Assert.True((bool)reported["success"], (string)reported["message"]);
+            Assert.Equal(10m, Convert.ToDecimal(TestDb.Run("SELECT FTOTALFINISHQTY FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID='RPCCTL_BFCD'").Rows[0][0]));
+            Assert.Equal(2m, Convert.ToDecimal(TestDb.Run("SELECT SUM(FBADQTY) FROM T_SFC_REPORTENTRY5 WHERE FINTERID=@p0 AND FBADREASONSID='RPCCTL_BAD'", reportId).Rows[0][0]));
+
+            var closed = Post("ReportProduce/ProcessAllCancel", "{" + Resource("RPCCTL_B") + ",\"reportID\":\"" + reportId + "\",\"fCode\":\"RPCCTL_B-10\"}");
+            Assert.True((bool)closed["success"], (string)closed["message"]);
+            Assert.Equal(DBNull.Value, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_BR'").Rows[0][0]);
+            Assert.Equal("9", TestDb.Run("SELECT FTYPEID FROM T_SFC_REPORT WHERE FINTERID=@p0", reportId).Rows[0][0].ToString());
+        }
+
+        [Fact]
+        public void A_step_starts_only_on_its_reporting_resource()
+        {
+            Shop("RPCCTL_C", "RPCCTL_CR2");
+            TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID='RPCCTL_CR2'");
+            TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,FISREPAIR) VALUES ('RPCCTL_CR2','RPCCTL_CR2','other press',40,0,0)");
+            var answer = Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_C") + ",\"barType\":1,\"barCode\":\"RPCCTL_C-10\"}");
+            Assert.False((bool)answer["success"]);
+            Assert.Equal("资源【RPCCTL_CR】：工序流转卡设置的汇报资源与当前资源不匹配！", (string)answer["message"]);
+            Assert.Equal(DBNull.Value, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_CR'").Rows[0][0]);
+        }
+    }
+}
