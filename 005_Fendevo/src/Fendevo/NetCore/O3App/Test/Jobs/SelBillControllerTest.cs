@@ -13,6 +13,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             WmsRows.Barcode(p, 1, 5);
             TestDb.Run("INSERT INTO T_BD_STOCKSTATUS (UID,FINTERID,FNUMBER,FNAME,FTYPE) VALUES (@p0,@p0,@p0,'J12 status',@p1)", p + "ST", p + "TYPE");
             TestDb.Run("UPDATE T_BD_STOCK SET FSTOCKSTATUSTYPE=@p1 WHERE FINTERID=@p0", p + "S1", p + "TYPE");
+            TestDb.Run("INSERT INTO T_BD_STOCKSTATUS (UID,FINTERID,FNUMBER,FNAME,FTYPE,FAVAILABLE) SELECT @p0,@p0,@p0,'available','KCZTLX01_SYS',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BD_STOCKSTATUS WHERE FNUMBER=@p0)", "KCZT01_SYS");
 
             var flows = WmsRows.Get(p, "SelBill/QuerySelBill?orgID=" + p + "&fNO=PRD_PICKMTRL")["data"];
             Assert.Contains(flows, f => (string)f["finterid"] == "J12FLOWPRD_PICKMTRL" && (string)f["fselbillentry"].Single()["fdestid"] == "J12BTPRD_PICKMTRL");
