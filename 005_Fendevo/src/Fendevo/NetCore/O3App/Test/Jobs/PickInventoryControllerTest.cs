@@ -58,5 +58,22 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(p + "B1", (string)TestDb.Run("SELECT FBARCODE FROM T_STK_PICKINVENTORYENTRY1 WHERE FINTERID=@p0", p + "P").Rows[0][0]);
             Assert.Contains("未找到当前拣货信息", (string)Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" })["message"]);
         }
+
+        [Fact]
+        public void The_detail_fills_the_delivery_line_with_barcodes_in_stock_order_and_splits_the_last()
+        {
+            var p = J13Rows.Prefix("PickInventory");
+            J13Rows.Barcode(p, p + "B1", 3);
+            J13Rows.Barcode(p, p + "B2", 3);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKID=@p0 WHERE FBARCODE=@p1", p + "S2", p + "B2");
+            TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICE (FINTERID,FBILLNO,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p1,40,0,@p2)", p + "DN", p + "DNN", p);
+            TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICEENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,5,@p3,5)", p + "DN", p + "DE", p + "M", p + "U");
+            var client = ProgramHost.Client(p);
+            var data = Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "DNN", OrgId = p })["data"];
+            Assert.Equal(new[] { (p + "B1", 3m, false, 0m), (p + "B2", 2m, true, 1m) }, data["frozenbarcodelist"].Select(r => ((string)r["barcode"], (decimal)r["needqty"], (bool)r["isneedsplit"], (decimal)r["remainqty"])));
+            var rows = TestDb.Run("SELECT FBARCODE FROM T_STK_PICKINVENTORYENTRY WHERE FINTERID=@p0 AND FSRCDETAILID=@p1 ORDER BY FENTRYID", (string)data["interid"], p + "DE").Rows.Cast<System.Data.DataRow>();
+            Assert.Equal(new[] { p + "B1", p + "B2" }, rows.Select(r => (string)r[0]));
+            Assert.Contains("未查询到源单信息", (string)Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "X", OrgId = p })["message"]);
+        }
     }
 }

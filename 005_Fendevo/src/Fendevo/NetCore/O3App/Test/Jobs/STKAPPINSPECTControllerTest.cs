@@ -98,5 +98,23 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = J13Rows.Prefix("STKAPPINSPECT");
             Assert.Contains("未绑定职员信息", (string)Jobs9Http.Get(ProgramHost.Client(p), "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["message"]);
         }
+
+        [Fact]
+        public void A_submitted_inspection_writes_its_entry_and_qc_order_and_sets_the_barcode_to_inspection()
+        {
+            var p = J13Rows.Prefix("STKAPPINSPECT");
+            J13Rows.Barcode(p, p + "B", 5);
+            TestDb.Run("INSERT INTO T_STK_INVENTORY (FINTERID,FCOMPANYID,FSTOCKORGID,FMATERIALID,FSTOCKID,FSTOCKSTATUSID,FBASEUNITID,FQTY,FBASEUNITQTY,FKEEPERTYPEID,FKEEPERID,FOWNERTYPEID,FOWNERID) VALUES (@p0,@p1,@p1,@p2,@p3,'KCZT01_SYS',@p4,10,10,'ORG_Organizations',@p1,'ORG_Organizations',@p1)", p + "INV", p, p + "M", p + "S", p + "U");
+            var client = ProgramHost.Client(p);
+            Func<decimal, JToken> submit = qty => Jobs9Http.Post(client, "STKAPPINSPECT/SubmitSTKAPPInspect", new { OrgId = p, DepId = p + "D", Reason = 1, BarcodeList = new[] { new {
+                FBARCODE = p + "B", FID = p + "M", FMATERIALID = p + "M", FITEMNAME = "J13 material", FSTOCKID = p + "S", FUNITID = p + "U", FBASEUNITID = p + "U", FQTY = qty, FBASEQTY = qty,
+                FSTOCKSTATUSID = "KCZT01_SYS", FKEEPERTYPEID = "ORG_Organizations", FKEEPERID = p, FOWNERTYPEID = "ORG_Organizations", FOWNERID = p } } });
+            Assert.Contains("库存量不足", (string)submit(12)["message"]);
+            Assert.True((bool)submit(5)["success"]);
+            var entry = TestDb.Run("SELECT E.FQTY,E.FSTOCKID,H.FSTATUS FROM T_QM_STKAPPINSPECT H JOIN T_QM_STKAPPINSPECTENTRY E ON E.FINTERID=H.FINTERID WHERE H.FCOMPANYID=@p0", p).Rows.Cast<System.Data.DataRow>().Single();
+            Assert.Equal((5m, p + "S", 40), (Convert.ToDecimal(entry[0]), (string)entry[1], Convert.ToInt32(entry[2])));
+            Assert.Equal((5m, "3"), TestDb.Run("SELECT FMQTY,FLAUTYPE FROM T_BD_QM_CL WHERE FCOMPANYID=@p0", p).Rows.Cast<System.Data.DataRow>().Select(r => (Convert.ToDecimal(r[0]), Convert.ToString(r[1]))).Single());
+            Assert.Equal("KCZT03_SYS", (string)TestDb.Run("SELECT FSTOCKSTATUSID FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "B").Rows[0][0]);
+        }
     }
 }
