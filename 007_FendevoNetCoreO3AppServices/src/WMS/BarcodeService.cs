@@ -22,11 +22,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     public class BarcodeService : ServiceBase<BaseEntity, IBarcodeRepository>, IBarcodeService
     {
         private readonly IBarcodeRepository _barcodeRepository;
+        private readonly ISTKStockSchemeService _stockSchemeService;
 
-        public BarcodeService(IBarcodeRepository repository) : base(repository)
+        public BarcodeService(IBarcodeRepository repository, ISTKStockSchemeService stockSchemeService) : base(repository)
         {
             Init(repository);
             _barcodeRepository = repository;
+            _stockSchemeService = stockSchemeService;
         }
 
         #region 条码查询
@@ -323,14 +325,107 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         #endregion
 
         #region 条码导入
-        public Task<RetMessage> ImportBarCode(ImportBarcodeDto inputDto)
+        /// <summary>
+        /// 可导入条码的源单（打印来源 FKID 1=采购订单 2=生产订单 3=委外订单）：表头、分录、条码源单表及其源单字段
+        /// </summary>
+        private static readonly Dictionary<string, string[]> ImportSources = new Dictionary<string, string[]>
         {
-            throw new O3AppException("条码导入未提供", 501);
+            ["PUR_PURCHASEORDER"] = new[] { "1", "T_PUR_POORDER", "T_PUR_POORDERENTRY", "T_BD_BARCODERS1", "FPOID", "FPOBILLNO", "FPOENTREYID", "FPODETAILID" },
+            ["PRD_MO"] = new[] { "2", "T_PRD_MO", "T_PRD_MOENTRY", "T_BD_BARCODERS2", "FMOID", "FMOBILLNO", "FMOENTRYID", "FMODETAILID" },
+            ["SUB_SUBREQORDER"] = new[] { "3", "T_SUB_REQORDER", "T_SUB_REQORDERENTRY", "T_BD_BARCODERS3", "FREQID", "FREQBILLNO", "FREQENTRYID", "FREQDETAILID" },
+        };
+
+        /// <summary>
+        /// 按 TranType 源单的分录（FBILLNO、FENTRYID）新建条码（初始、未入库）并记其源单；FNO 为导入文件的行号。
+        /// </summary>
+        public async Task<RetMessage> ImportBarCode(ImportBarcodeDto inputDto)
+        {
+            var result = NewResult();
+            if (inputDto.InBoxInfo == null || inputDto.InBoxInfo.Count == 0 || !ImportSources.TryGetValue(inputDto.TranType ?? "", out var src))
+            {
+                result.Message = $"单据类型[{inputDto.TranType}]不支持条码导入或导入条码为空！";
+                return result;
+            }
+            await using var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
+            var rows = new List<(ImportBarcode item, System.Data.DataRow entry)>();
+            foreach (var item in inputDto.InBoxInfo)
+            {
+                var message = item.Barcode.IsNullOrEmpty() || item.Qty <= 0 ? "条码不能为空且数量必须大于0"
+                    : inputDto.InBoxInfo.Count(o => o.Barcode == item.Barcode) > 1 ? $"条码[{item.Barcode}]重复"
+                    : (await _barcodeRepository.GetBarcodeCheckInfoAsync(item.Barcode)).Count > 0 ? $"条码[{item.Barcode}]已存在" : "";
+                var entry = context.Database.SqlQuery($@"SELECT T1.FINTERID, T2.FDETAILID, T2.FMATERIALID, T2.FLOT, T2.FAUXPROPID, T2.FUNITID, T2.FBASEUNITID
+                                                        FROM {src[1]} T1 JOIN {src[2]} T2 ON T2.FINTERID = T1.FINTERID WHERE T1.FBILLNO = @P0 AND T2.FENTRYID = @P1",
+                    context.CreateParameter("@P0", item.FBILLNO ?? ""), context.CreateParameter("@P1", item.FENTRYID));
+                if (message == "" && entry.Rows.Count == 0)
+                    message = $"单据[{item.FBILLNO}]分录[{item.FENTRYID}]不存在";
+                if (message != "")
+                {
+                    result.Message = $"第{item.FNO}行：{message}！";
+                    return result;
+                }
+                rows.Add((item, entry.Rows[0]));
+            }
+
+            await context.Database.BeginTransactionAsync();
+            foreach (var (item, entry) in rows)
+            {
+                var id = Guid.NewGuid().ToString();
+                var info = new BarcodeCheckInfo { FMATERIALID = entry["FMATERIALID"].ToStringEx(), FUNITID = entry["FUNITID"].ToStringEx(), FBASEUNITID = entry["FBASEUNITID"].ToStringEx() };
+                var values = new object[] { id, item.Barcode, info.FMATERIALID, entry["FLOT"].ToStringEx(), entry["FAUXPROPID"].ToStringEx(), info.FUNITID, item.Qty,
+                    info.FBASEUNITID, await BaseQty(info, item.Qty), src[0], inputDto.orgid ?? "", LoginInfo.UserID };
+                await context.Database.SqlNonQueryAsync(@"INSERT INTO T_BD_BARCODERS (FINTERID, FBARCODE, FMATERIALID, FLOT, FAUXPROPID, FUNITID, FQTY, FBASEUNITID, FBASEQTY, FKID,
+                                                              FCOMPANYID, C_USER, FKEEPERID, FOWNERID, FKEEPERTYPEID, FOWNERTYPEID, FBARCODESTATUS, FSTOCKSTATUS, FISBOX, FISMIX, FINBOX, FDELETED, C_YMD)
+                                                          VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9, @P10, @P11, @P10, @P10, 'ORG_Organizations', 'ORG_Organizations', 1, 0, 0, 0, 0, 0, GETDATE())",
+                    values.Select((v, i) => (object)context.CreateParameter("@P" + i, v)).ToArray());
+                await context.Database.SqlNonQueryAsync($"INSERT INTO {src[3]} (UID, FINTERID, FBARCODE, {src[4]}, {src[5]}, {src[6]}, {src[7]}) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6)",
+                    context.CreateParameter("@P0", Guid.NewGuid().ToString()), context.CreateParameter("@P1", id), context.CreateParameter("@P2", item.Barcode),
+                    context.CreateParameter("@P3", entry["FINTERID"].ToStringEx()), context.CreateParameter("@P4", item.FBILLNO), context.CreateParameter("@P5", item.FENTRYID),
+                    context.CreateParameter("@P6", entry["FDETAILID"].ToStringEx()));
+            }
+            await context.Database.CommitTransactionAsync();
+
+            result.Status = 1;
+            result.Message = "条码导入成功！";
+            result.Data.Add("data", rows.Select(o => o.item.Barcode).ToList());
+            return result;
         }
 
-        public Task<RetMessage> ImportStockTakingBarCode(ImportBarcodeDto inputDto)
+        /// <summary>
+        /// 按盘点方案（FBILLNO）分组交盘点提交：条码现有数量为账面数 FQTY，导入数量为盘点数 FADJUSTQTY，仓库仓位取条码所在；FNO 为导入文件的行号。
+        /// </summary>
+        public async Task<RetMessage> ImportStockTakingBarCode(ImportBarcodeDto inputDto)
         {
-            throw new O3AppException("盘点调整条码导入未提供", 501);
+            var result = NewResult();
+            var bills = new List<Barcode_Inv>();
+            foreach (var item in inputDto.InBoxInfo ?? new List<ImportBarcode>())
+            {
+                var check = await Check(item.Barcode, inputDto.orgid, true);
+                var message = item.FBILLNO.IsNullOrEmpty() ? "盘点方案编号不能为空！" : check.message;
+                if (message != "")
+                {
+                    result.Message = $"第{item.FNO}行：{message}";
+                    return result;
+                }
+                var msg = await GetBarCodeMsg(item.Barcode, inputDto.orgid);
+                var bill = bills.FirstOrDefault(o => o.sourceBillNO == item.FBILLNO);
+                if (bill == null)
+                    bills.Add(bill = new Barcode_Inv { sourceBillNO = item.FBILLNO, orgid = inputDto.orgid, submitData = new List<Dictionary<string, object>>() });
+                bill.submitData.Add(new Dictionary<string, object>
+                {
+                    ["FBARCODE"] = item.Barcode, ["FQTY"] = check.info.FQTY, ["FADJUSTQTY"] = item.Qty, ["FSCSTOCKID"] = msg.FSTOCKID, ["FSCSTOCKPLACEID"] = msg.FSTOCKLOCID
+                });
+            }
+            if (bills.Count == 0)
+            {
+                result.Message = "导入条码不能为空！";
+                return result;
+            }
+            var messages = new List<string>();
+            foreach (var bill in bills)
+                messages.Add(await _stockSchemeService.SubmitBill(bill));
+            result.Status = 1;
+            result.Data.Add("data", messages);
+            return result;
         }
         #endregion
 
