@@ -13,11 +13,13 @@ RELAY="$ROOT/stubs/tsqlrelay/relay.py"
 RELAY_PID=/run/tsqlrelay.pid
 SOCKET=/run/mysqld/mysqld.sock
 # SQL Server-like behaviour: table names match in any case (dbo.T_X = t_x), literals where
-# backslash is a plain character, no strict-mode errors where SQL Server converts ('' -> 0).
+# backslash is a plain character, no strict-mode errors where SQL Server converts ('' -> 0),
+# and SQL Server's default isolation, READ COMMITTED.
 SQL_MODE=NO_BACKSLASH_ESCAPES,NO_ENGINE_SUBSTITUTION
+ISOLATION=READ-COMMITTED
 ARGS=(--user=mysql --bind-address=127.0.0.1 --port=3306 --socket="$SOCKET"
       --lower-case-table-names=1 --character-set-server=utf8mb4
-      --collation-server=utf8mb4_general_ci --sql-mode="$SQL_MODE")
+      --collation-server=utf8mb4_general_ci --sql-mode="$SQL_MODE" --transaction-isolation="$ISOLATION")
 
 answers() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 installed() { dpkg -l mariadb-server mariadb-client 2>/dev/null | grep -c '^ii' | grep -qx 2; }
@@ -36,8 +38,8 @@ if ! installed; then
 fi
 
 # 2. Server: keep one that answers with these settings, else (re)start it.
-state="$(sql -N -e 'SELECT @@lower_case_table_names, @@sql_mode, @@port' 2>/dev/null || true)"
-if [ "$state" != "$(printf '1\t%s\t3306' "$SQL_MODE")" ]; then
+state="$(sql -N -e 'SELECT @@lower_case_table_names, @@sql_mode, @@port, @@tx_isolation' 2>/dev/null || true)"
+if [ "$state" != "$(printf '1\t%s\t3306\t%s' "$SQL_MODE" "$ISOLATION")" ]; then
     if mariadb-admin --protocol=socket --socket="$SOCKET" -uroot ping >/dev/null 2>&1; then
         mariadb-admin --protocol=socket --socket="$SOCKET" -uroot shutdown
         for _ in $(seq 1 60); do answers 3306 || break; sleep 0.5; done
