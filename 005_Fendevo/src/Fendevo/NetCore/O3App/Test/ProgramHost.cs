@@ -9,6 +9,10 @@ using System.Threading;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 
+// One test class at a time: the database stand-in's tables carry no keys, so bills submitted
+// side by side lock each other's scanned rows and MariaDB answers a deadlock.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Fendevo.NetCore.O3App.Test
 {
     /// <summary>
