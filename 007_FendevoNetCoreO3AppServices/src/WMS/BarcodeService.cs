@@ -74,9 +74,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = NewResult();
             await using var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
-            var table = context.Database.SqlQuery(@"SELECT T1.FINTERID, T1.FBILLNO, T1.FDATE, T1.FCOMPANYID, T1.FWORKSHOPID, T1.FMATERIALID,
-                                                           T2.FNUMBER AS FMATERIALNUMBER, T2.FNAME AS FMATERIALNAME, T2.FSPECIFICATION
-                                                    FROM T_PRD_MO T1 LEFT JOIN T_BD_MATERIAL T2 ON T2.FINTERID = T1.FMATERIALID
+            var table = context.Database.SqlQuery(@"SELECT T1.FINTERID, T1.FBILLNO, T1.FDATE, T1.FCOMPANYID, T2.FENTRYID, T2.FWORKSHOPID, T2.FMATERIALID,
+                                                           T3.FNUMBER AS FMATERIALNUMBER, T3.FNAME AS FMATERIALNAME, T3.FSPECIFICATION
+                                                    FROM T_PRD_MO T1 LEFT JOIN T_PRD_MOENTRY T2 ON T2.FINTERID = T1.FINTERID LEFT JOIN T_BD_MATERIAL T3 ON T3.FINTERID = T2.FMATERIALID
                                                     WHERE T1.FBILLNO = @P0 AND T1.FDELETED = 0", context.CreateParameter("@P0", barcode ?? ""));
             if (table.Rows.Count == 0)
             {

@@ -83,5 +83,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 (string)TestDb.Run("SELECT FSTOCKID FROM T_STK_STOCKSCHEMEENTRY3 WHERE FINTERID=@p0", p + "PD").Rows[0][0]));
             Assert.Equal("第2行：条码[" + p + "X]不存在！", (string)Jobs9Http.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "X"))["message"]);
         }
+
+        [Fact]
+        public void A_work_order_is_read_with_the_material_of_its_entry()
+        {
+            var p = J13Rows.Prefix("Barcode");
+            J13Rows.Barcode(p, p + "B", 5);
+            TestDb.Run("INSERT INTO T_PRD_MO (FINTERID,FBILLNO,FDELETED) VALUES (@p0,@p0,0)", p + "MO");
+            TestDb.Run("INSERT INTO T_PRD_MOENTRY (FINTERID,FENTRYID,FMATERIALID) VALUES (@p0,1,@p1)", p + "MO", p + "M");
+            var client = ProgramHost.Client(p);
+            Assert.Equal(p + "M", (string)Jobs9Http.Get(client, "Barcode/GetMESWorkOrderInfo?barcode=" + p + "MO")["data"].Single()["fmaterialid"]);
+            Assert.Contains("不存在", (string)Jobs9Http.Get(client, "Barcode/GetMESWorkOrderInfo?barcode=" + p + "NO")["message"]);
+        }
     }
 }
