@@ -1,7 +1,7 @@
 // Stands in for ODK.WPF.Helper.TypeExtend of the maker's ODK library (not served here): the
 // conversion helpers that 007 calls. ToInt, ToInt64 and Left are called as TypeExtend.X(...), so
-// they are plain static methods and add no extension that could clash with the project's own.
-using System;
+// they are plain static methods and add no extension that could clash with the project's own;
+// each hands on to the project's Fendevo.Data.TypeExtend.
 
 namespace ODK.WPF.Helper
 {
@@ -10,36 +10,24 @@ namespace ODK.WPF.Helper
         /// <summary>The first length characters of value.</summary>
         public static string Left(string value, int length)
         {
-            if (value == null)
-                return null;
-            return value.Length <= length ? value : value.Substring(0, length);
+            return value == null ? null : Fendevo.Data.TypeExtend.Left(value, length);
         }
 
         public static string ToStringEx(this int value)
         {
-            return value.ToString();
+            return Fendevo.Data.TypeExtend.ToStringEx(value);
         }
 
         /// <summary>value as int; null, DBNull or text that is no number gives 0.</summary>
         public static int ToInt(object value)
         {
-            if (value == null || value == DBNull.Value)
-                return 0;
-            int result;
-            if (value is IConvertible && !(value is string))
-                return Convert.ToInt32(value);
-            return int.TryParse(value.ToString(), out result) ? result : 0;
+            return Fendevo.Data.TypeExtend.ToInt(value);
         }
 
         /// <summary>value as long; null, DBNull or text that is no number gives 0.</summary>
         public static long ToInt64(object value)
         {
-            if (value == null || value == DBNull.Value)
-                return 0;
-            long result;
-            if (value is IConvertible && !(value is string))
-                return Convert.ToInt64(value);
-            return long.TryParse(value.ToString(), out result) ? result : 0;
+            return Fendevo.Data.TypeExtend.ToInt64(value);
         }
     }
 }
