@@ -327,7 +327,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             LEFT JOIN T_BD_FLEXSITEMDETAILV T03 on T01.FAUXPROPID = T03.FINTERID
                             {sqlWhere} AND T01.FSTATUS<>40
                             ) AS S
-                            WHERE S.RowNumber BETWEEN ({SData.PageNumber}-1)*({SData.BarNumber}+1) AND ({SData.PageNumber}*{SData.BarNumber})
+                            WHERE S.RowNumber BETWEEN ({SData.PageNumber}-1)*{SData.BarNumber}+1 AND ({SData.PageNumber}*{SData.BarNumber})
                             ORDER BY RowNumber
                             ";
                     var data = context.Database.SqlQuery(sql);
@@ -604,8 +604,6 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 }
                 List<Dictionary<string, object>> repair = SData.repair;
                 int FQCRESULT = 0;
-                int FSAMPLEQTY = 1;
-                int FQCCOUNT = 0;
                 string finterID = SData.FINTERID;
                 string FQCSEQ = "";
                 decimal mqty = TypeExtend.ToDecimal(context.Database.SqlQuery("SELECT FMQTY FROM T_BD_QM_CL WHERE FINTERID='" + finterID + "'").Rows[0]["FMQTY"]);
@@ -728,6 +726,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     {
                         await context.Database.SqlNonQueryAsync("DELETE FROM T_BD_QM_CL_ITEM_ITEMS WHERE FBODYID='" + TypeExtend.ToStringEx(repair[i]["FDETAILID"]) + "'");
                         var fentryID = 1;
+                        int FSAMPLEQTY = 1;
+                        int FQCCOUNT = 0;
                         var fbarcodeEntryid = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT MAX(FENTRYID) FROM T_BD_QM_CL_BARCODE WHERE FINTERID='{finterID}'"));
                         for (int j = 0; j < testValue.Count; j++)
                         {

@@ -53,7 +53,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         public async Task<List<GetBDInformation>> GetBDInformation(GetBDInformationParameter SData)
         {
             // Only the type is required. The repository interprets it.
-            if (SData.fType.ToString() == "")
+            if (SData.fType.IsNullOrEmpty())
             {
                 throw new O3AppException("基本资料类型为空", 400);
             }
@@ -69,7 +69,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         public async Task<object> GetAQL(getAQL SData)
         {
             // Only the level type is required before the repository lookup.
-            if (SData.fType.ToString() == "")
+            if (SData.fType.IsNullOrEmpty())
             {
                 throw new O3AppException("检验水平类型为空", 400);
             }
@@ -214,11 +214,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             // Only presence is checked here. The repository compares the value and converts
             // between the standard's unit and the tool's unit.
-            if (SData.FQCSTD.ToString() == "")
+            if (SData.FQCSTD.IsNullOrEmpty())
             {
                 throw new O3AppException("检验标准为空", 400);
             }
-            if (SData.TestValue.ToString() == "")
+            if (SData.TestValue.IsNullOrEmpty())
             {
                 throw new O3AppException("测试值为空", 400);
             }
@@ -230,7 +230,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 throw new O3AppException("检验仪器单位为空", 400);
             }
-            if (SData.FINTERID.ToString() == "")
+            if (SData.FINTERID.IsNullOrEmpty())
             {
                 throw new O3AppException("检验单内码为空", 400);
             }
@@ -247,15 +247,15 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             // Only presence of type and paging values is checked here. Their ranges are left to
             // the repository.
-            if (SData.fType.ToString() == "")
+            if (SData.fType.IsNullOrEmpty())
             {
                 throw new O3AppException("检验单类型为空", 400);
             }
-            if (SData.PageNumber.ToString() == "")
+            if (SData.PageNumber.IsNullOrEmpty())
             {
                 throw new O3AppException("页码信息为空", 400);
             }
-            if (SData.BarNumber.ToString() == "")
+            if (SData.BarNumber.IsNullOrEmpty())
             {
                 throw new O3AppException("每页显示数量为空", 400);
             }
@@ -272,7 +272,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             using (APPServerContext context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
-                if (SData.finterID.ToString() == "")
+                if (SData.finterID.IsNullOrEmpty())
                 {
                     throw new O3AppException("检验单内码为空", 400);
                 }

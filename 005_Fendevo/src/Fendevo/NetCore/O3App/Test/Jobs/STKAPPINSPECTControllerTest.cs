@@ -43,6 +43,15 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void An_empty_field_is_refused_by_name()
+        {
+            var client = ProgramHost.Client(J13Rows.Prefix("STKAPPINSPECT"));
+            foreach (var (query, message) in new[] { ("GetBDInformation?fType=", "基本资料类型为空"), ("GetAQL?fType=", "检验水平类型为空"), ("ValueIsQualified?FQCSTD=1&TestValue=&FUNITID=U&FTOOLUNITID=U&FINTERID=X", "测试值为空"),
+                ("InStockInspectionList?fType=2&PageNumber=&BarNumber=10", "页码信息为空"), ("InspectionItems?finterID=", "检验单内码为空") })
+                Assert.Contains(message, (string)Jobs9Http.Get(client, "STKAPPINSPECT/" + query)["message"]);
+        }
+
+        [Fact]
         public void Full_inspection_samples_the_whole_lot_and_lookups_filter_by_their_keys()
         {
             var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -81,14 +90,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Saved_test_values_are_judged_and_the_order_goes_to_the_inspector_listing_it()
         {
             var p = Order();
+            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p0,'2',@p1,0,'','',NOW()-INTERVAL 1 DAY),(@p2,@p2,'2',@p1,0,'','',NOW()-INTERVAL 2 DAY)", p + "Q2", p, p + "Q3");
             var client = ProgramHost.Client(p);
-            Assert.Equal(p + "QN", (string)Jobs9Http.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["data"].Single()["fbillno"]);
+            Func<int, string> page = n => (string)Jobs9Http.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=" + n + "&BarNumber=1")["data"].Single()["fbillno"];
+            Assert.Equal(new[] { p + "QN", p + "Q3" }, new[] { page(1), page(3) });
             var item = new { FDETAILID = "", FQCITEMID = p + "I", FQCMETHOD = "2", FQCSTD = "[10~20]", FAC = 0, FRE = 1, FSAMPLEQTY = 2, FQCCOUNT = 1, FQCLEV = "9", FAQL = "1.0", FUNITID = "", FTOOLUNITID = "", FTOOLID = "", FGROUPID = "", FSTDATA = "", FQCRESULT = "1", FNOTE = "",
                 testValue = new[] { new { FBARCODE = p + "B", FQCVALUE = "15", FQCRESULT = "1" }, new { FBARCODE = p + "B", FQCVALUE = "25", FQCRESULT = "1" } } };
-            Assert.Equal("暂存成功", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item } })["data"]);
+            Assert.Equal("暂存成功", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item, item } })["data"]);
             var order = TestDb.Run("SELECT FSYSQCRESULT,FINSPECTID,FDEPTID,FSTATUS FROM T_BD_QM_CL WHERE FINTERID=@p0", p + "Q").Rows[0];
             Assert.Equal(("3", p + "ZJY", p + "D", 10), ((string)order[0], (string)order[1], (string)order[2], Convert.ToInt32(order[3])));
-            Assert.Equal(new[] { "15", "25" }, TestDb.Run("SELECT FQCVALUE FROM T_BD_QM_CL_ITEM_ITEMS WHERE FINTERID=@p0 ORDER BY FQCSEQ", p + "Q").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
+            Assert.Equal(new[] { "1-1 15", "2-1 25", "1-1 15", "2-1 25" }, TestDb.Run("SELECT CONCAT(FQCSEQ,' ',FQCVALUE) FROM T_BD_QM_CL_ITEM_ITEMS WHERE FINTERID=@p0 ORDER BY FBODYID,FENTRYID", p + "Q").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
             Assert.Contains("项目明细为空", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new object[0] })["message"]);
         }
 
