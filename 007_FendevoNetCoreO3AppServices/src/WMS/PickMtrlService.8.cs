@@ -820,6 +820,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                                 exeSqlStrList.Add(sqlStr);
                             }
+                            entry.Value.ForEach(o =>
+                            {
+                                if (!updateBarcodeList.ContainsKey(o.FBARCODE))
+                                    updateBarcodeList.Add(o.FBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = o.FISBOX == 1, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                                if (o.FISBOX == 1 && !updateBarcodeList.ContainsKey(o.FBOXBARCODE))
+                                    updateBarcodeList.Add(o.FBOXBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = true, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                            });
 
                             #region 源单分录数量修改
                             //所有相同FSRCFORMID的单据才要进行修改

@@ -324,7 +324,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 {
                                     bar.FPARENTID = head.Key;
                                     bar.FENTRYID = entryID.ToString();
-                                    entryID = entryID + 1;
+                                    AddPickMtrlEntrySql(bar, head, ref entryID, exeSqlStrList);
                                 });
                         }
 
@@ -391,6 +391,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         exeSqlStrList.Add(sqlStr);
                     }
                     //更新关联条码
+                    allBarcodeRelationList.Where(o => !updateBarcodeList.ContainsKey(o.FBARCODE)).ForEach(o => updateBarcodeList.Add(o.FBARCODE, new TBarStatus
+                    {
+                        FSTOCKID = o.FSTOCKID,
+                        FSTOCKLOCID = o.FSTOCKLOCID,
+                        FISBOX = o.FISBOX == 1,
+                        FSTOCKSTATUSID = o.FSTOCKSTATUSID
+                    }));
                     if (splitSqlList.Count > 0)
                     {
                         exeSqlStrList.AddRange(splitSqlList);

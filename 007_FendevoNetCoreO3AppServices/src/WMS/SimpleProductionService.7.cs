@@ -733,6 +733,10 @@ VALUES(
                             tmp.Value.ForEach(o =>
                             {
                                 o.FENTRYID = (entryID++).ToString();
+                                if (!updateBarcodeList.ContainsKey(o.FBARCODE))
+                                    updateBarcodeList.Add(o.FBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = o.FISBOX == 1, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                                if (o.FISBOX == 1 && !updateBarcodeList.ContainsKey(o.FBOXBARCODE))
+                                    updateBarcodeList.Add(o.FBOXBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = true, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
                             });
                         }
 

@@ -13,12 +13,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             WmsRows.Barcode(p, 1, 5);
 
             Assert.Contains("生产领料成功", (string)WmsRows.Post(p, "PickMtrl/PickMtrlSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["data"]);
-            Assert.Equal(0m, WmsRows.Stock(p, "S1"));
+            Assert.Equal((0m, 2), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
             Assert.Equal(1, TestDb.Run("SELECT * FROM T_PRD_PICKMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows.Count);
 
-            TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKSTATUS=2 WHERE FBARCODE=@p0", p + "B");
             Assert.Contains("生产退料成功", (string)WmsRows.Post(p, "PickMtrl/ReturnMtrlSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["data"]);
-            Assert.Equal(5m, WmsRows.Stock(p, "S1"));
+            Assert.Equal((5m, 1), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
+            Assert.Equal(1, TestDb.Run("SELECT * FROM T_PRD_RETURNMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows.Count);
         }
 
         [Fact]
@@ -31,7 +31,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
 
             Assert.Contains("尚未生产领料出库", (string)WmsRows.Post(p, "PickMtrl/ReturnMtrlSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["message"]);
             Assert.Contains("生产补料成功", (string)WmsRows.Post(p, "PickMtrl/FeedMtrlSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["data"]);
-            Assert.Equal(0m, WmsRows.Stock(p, "S1"));
+            Assert.Equal((0m, 2), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
+            Assert.Equal(1, TestDb.Run("SELECT * FROM T_PRD_FEEDMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows.Count);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace Fendevo.NetCore.O3App.Test.Jobs
@@ -28,11 +29,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
 
             var pick = WmsRows.Post(p, "SimpleProduction/SimplePickMtrl", WmsRows.Request(p, WmsRows.Scan(p)));
             Assert.Contains("简单生产领料成功", (string)pick["data"]["data"]);
-            Assert.Equal(0m, WmsRows.Stock(p, "S1"));
+            Assert.Equal((0m, 2), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
+            var entry = TestDb.Run("SELECT E.FENTRYID, E.FSTOCKID, E.FACTUALQTY FROM T_SP_PICKMTRLENTRY E JOIN T_SP_PICKMTRL H ON H.FINTERID=E.FINTERID WHERE E.FMATERIALID=@p0", p + "M");
+            Assert.Equal((1, 1, p + "S1", 5m), (entry.Rows.Count, Convert.ToInt32(entry.Rows[0][0]), (string)entry.Rows[0][1], Convert.ToDecimal(entry.Rows[0][2])));
 
-            TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKSTATUS=2 WHERE FBARCODE=@p0", p + "B");
             Assert.Contains("简单生产退料成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleReturnMtrl", WmsRows.Request(p, WmsRows.Scan(p)))["data"]);
-            Assert.Equal(5m, WmsRows.Stock(p, "S1"));
+            Assert.Equal((5m, 1), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
         }
 
         [Fact]
