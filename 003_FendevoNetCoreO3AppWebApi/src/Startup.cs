@@ -1,7 +1,9 @@
+using System.IO;
 using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
@@ -58,6 +60,8 @@ namespace Fendevo.NetCore.O3App.WebApi
         {
             app.UseMiddleware<CustomResponseHeaderMiddleware>();
             app.UseTraceId();
+            // The file jobs copy files into wwwroot of the current directory and answer <host>/src/<path>.
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot")).FullName), RequestPath = "/src" });
             app.UseRouting();
             app.UseCors("any");
             app.UseAuthentication();

@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var files = Jobs9Http.Post(ProgramHost.Client(User), "ESOP/GetAnnounceAndFile", new { FMode = 2, FSTATIONID = "J9ESSTA" })["data"]["files"];
             Assert.Equal(new[] { "J9ESF1" }, files.Select(f => (string)f["fnumber"]));
             Assert.EndsWith("/src/" + name, (string)files[0]["fippath"]);
-            Assert.Equal("work instruction", System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "wwwroot", name)));
+            Assert.Equal("work instruction", ProgramHost.Client().GetStringAsync((string)files[0]["fippath"]).Result);
         }
     }
 }
