@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
 
             if (paramaters.ContainsKey("dateTime"))
             {
-                dateTime = paramaters["dateTime"].ToString();
+                dateTime = paramaters["dateTime"];
 
                 if (!CheckDateTime.IsDate(dateTime))
                 {
@@ -120,7 +120,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("传参信息错误，未定义", 400);
             }
 
-            if (string.IsNullOrEmpty(paramaters["stockNumber"].ToString()))
+            if (string.IsNullOrEmpty(paramaters["stockNumber"]))
             {
                 throw new O3AppException("传参信息错误，仓库代码信息为空", 600);
             }

@@ -101,6 +101,38 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void Empty_date_and_stock_number_are_refused()
+        {
+            var client = ProgramHost.Client(User);
+            Assert.Equal(600, (int)Jobs9Http.Get(client, "SysConfigData/PersonDiary?dateTime=")["statuscode"]);
+            Assert.Equal(600, (int)Jobs9Http.Get(client, "SysConfigData/SearchStock?stockNumber=&orgid=J9SCORG")["statuscode"]);
+        }
+
+        [Fact]
+        public void Suppliers_customers_bad_reasons_and_suspend_reasons_are_listed()
+        {
+            TestDb.Run("DELETE FROM T_BD_SUPPLIER WHERE FINTERID='J9SCSUP'");
+            TestDb.Run("INSERT INTO T_BD_SUPPLIER (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED) VALUES ('J9SCSUP','J9SCSUP1','supplier',40,0)");
+            TestDb.Run("DELETE FROM T_BD_CUSTOMER WHERE FINTERID='J9SCCUS'");
+            TestDb.Run("INSERT INTO T_BD_CUSTOMER (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED) VALUES ('J9SCCUS','J9SCCUS1','customer',40,0)");
+            TestDb.Run("DELETE FROM T_SFC_PROCESS WHERE FINTERID='J9SCPRC'");
+            TestDb.Run("INSERT INTO T_SFC_PROCESS (FINTERID,FNUMBER,FSTATUS,FDELETED) VALUES ('J9SCPRC','J9SCPRC1',40,0)");
+            TestDb.Run("DELETE FROM T_SFC_PROCESSENTRY WHERE FINTERID='J9SCPRC'");
+            TestDb.Run("INSERT INTO T_SFC_PROCESSENTRY (FINTERID,FBADREASONID) VALUES ('J9SCPRC','J9SCBAD')");
+            TestDb.Run("DELETE FROM T_QM_BADREASONS WHERE FINTERID='J9SCBAD'");
+            TestDb.Run("INSERT INTO T_QM_BADREASONS (FINTERID,FNUMBER,FNAME) VALUES ('J9SCBAD','J9SCBAD1','scratch')");
+            TestDb.Run("DELETE FROM T_SFC_SUSPENDREASONS WHERE FINTERID LIKE 'J9SC%'");
+            TestDb.Run("INSERT INTO T_SFC_SUSPENDREASONS (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED) VALUES ('J9SCSUS','J9SCSUS1','pause',40,0)");
+            var client = ProgramHost.Client(User);
+            string[] Ids(int type, string no) => Jobs9Http.Get(client, "SysConfigData/QueryResource?basicType=" + type + "&basicNO=" + no)["data"].Select(d => (string)d["fid"] + "=" + (string)d["fno"]).ToArray();
+
+            Assert.Contains("J9SCSUP=J9SCSUP1", Ids(2, ""));
+            Assert.Contains("J9SCCUS=J9SCCUS1", Ids(3, ""));
+            Assert.Equal(new[] { "J9SCBAD=J9SCBAD1" }, Ids(11, "J9SCPRC"));
+            Assert.Equal(new[] { "J9SCSUS=J9SCSUS1" }, Ids(13, "J9SCSUS"));
+        }
+
+        [Fact]
         public void Resources_and_printers_are_filtered_by_type_organisation_and_program()
         {
             TestDb.Run("DELETE FROM T_BD_DEPARTMENT WHERE FINTERID LIKE 'J9SC%'");
