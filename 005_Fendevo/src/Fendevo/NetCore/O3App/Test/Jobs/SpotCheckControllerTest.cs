@@ -43,7 +43,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var items = new[]
             {
                 new { FInterID = "J10SC1", FDetailID = "J10SC1A", FTestResult = "1", FTestValue = 5, FPicture = "", FNote = "", FIsStopMachine = false, FEquipID = "J10SCEQ", FPartID = "J10SCPART" },
-                new { FInterID = "J10SC1", FDetailID = "J10SC1B", FTestResult = "2", FTestValue = 80, FPicture = "", FNote = "loud", FIsStopMachine = true, FEquipID = "J10SCEQ", FPartID = "J10SCPART" }
+                new { FInterID = "J10SC1", FDetailID = "J10SC1B", FTestResult = "2", FTestValue = 80, FPicture = "", FNote = "loud", FIsStopMachine = true, FEquipID = "J10SCEQ", FPartID = "J10SCPART" },
+                new { FInterID = "J10SC1", FDetailID = "J10SC1C", FTestResult = "2", FTestValue = 90, FPicture = "", FNote = "hot", FIsStopMachine = true, FEquipID = "J10SCEQ", FPartID = "J10SCPART" }
             };
             var answer = Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "J10SC noise", SData = items })["data"];
             var repairId = (string)answer["frepairid"];
@@ -51,7 +52,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal((string)answer["fbillno"], order[0]);
             Assert.Equal("J10SCEQ", order[1]);
             Assert.Equal("1", order[3].ToString());
-            Assert.Single(TestDb.Run("SELECT * FROM T_ENG_EPMTWOMANAGEENTRY1 WHERE FINTERID=@p0", repairId).Rows);
+            var lines = TestDb.Run("SELECT FDETAILID FROM T_ENG_EPMTWOMANAGEENTRY1 WHERE FINTERID=@p0 ORDER BY FENTRYID", repairId).Rows;
+            Assert.Equal(2, lines.Count);
+            // reporting the first of the two lines leaves the order in progress
+            Jobs9Http.Parameter("SYS_PARAMETERS", "IsAutoCheck", "N");
+            var report = new { basicType = "1", repair = new[] { new { FInterID = repairId, FDetailID = (string)lines[0][0], FOrderStatus = "2", IsNew = false, FMachinePartID = "", FImage = "", FRequirements = "", FNote = "" } }, spareParts = new object[0], empData = new object[0] };
+            Assert.Equal("提交成功", (string)Jobs9Http.Post(client, "RepairOreder/MaintenanceReport", report)["data"]);
+            Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FORDERSTATUS FROM T_ENG_EPMTWOMANAGE WHERE FINTERID=@p0", repairId).Rows[0][0]));
             var task = TestDb.Run("SELECT FFTYPE,FREPAIRID FROM T_ENG_SPOTCHECKTASK WHERE FINTERID='J10SC1'").Rows[0];
             Assert.Equal(2, Convert.ToInt32(task[0]));
             Assert.Equal(repairId, task[1]);
