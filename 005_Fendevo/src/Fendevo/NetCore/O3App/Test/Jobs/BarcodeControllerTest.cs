@@ -45,7 +45,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = J13Rows.Prefix("Barcode");
             J13Rows.Barcode(p, p + "B", 5);
             var client = ProgramHost.Client(p);
-            Assert.Equal(p + "M", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p)["data"]["fmaterialid"]);
+            var data = Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p)["data"];
+            Assert.Equal((p + "M", p + "M", "J13 material"), ((string)data["fmaterialid"], (string)data["fitemnumber"], (string)data["fitemname"]));
             Assert.Contains("已在库", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=1&orgId=" + p)["message"]);
             Assert.Contains("不存在", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p + "X")["message"]);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
