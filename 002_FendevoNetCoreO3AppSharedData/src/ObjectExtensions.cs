@@ -9,11 +9,12 @@ namespace Fendevo.NetCore.O3App.Shared
     public static class ObjectExtensions
     {
         /// <summary>
-        /// 为 null、DBNull 或空串
+        /// 为 null、DBNull、空串或值类型的默认值（如 FirstOrDefault 未找到的 KeyValuePair）
         /// </summary>
         public static bool IsNullOrEmpty(this object value)
         {
-            return value == null || value is DBNull || (value is string text && text.Length == 0);
+            return value == null || value is DBNull || (value is string text && text.Length == 0)
+                || (value.GetType().IsValueType && value.Equals(Activator.CreateInstance(value.GetType())));
         }
 
         /// <summary>

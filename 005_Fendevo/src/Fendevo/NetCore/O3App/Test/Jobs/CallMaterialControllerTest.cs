@@ -30,6 +30,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Contains("已被扫描发料", (string)Jobs9Http.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = new[] { line } } })["message"]);
             var tooMuch = new { CallBillDetailId = p + "CD", CallBillEntrySeq = 1, Barcodes = new[] { new { FBARCODE = p + "B9", FMATERIALID = p + "M", FQTY = 8, FBASEQTY = 8 } } };
             Assert.Contains("发料超额", (string)Jobs9Http.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = new[] { tooMuch } } })["message"]);
+
+            // With a second line issued before, the submission that completes the last open line marks the bill issued.
+            TestDb.Run("INSERT INTO T_PRD_CALLENTRY (FINTERID,FDETAILID,FENTRYID,FMATERIALID,FQTY,FBASEUNITQTY,FHANGQTY,FHANGBASEQTY,FPICKEDQTY,FPICKEDBASEQTY) VALUES (@p0,@p1,2,@p2,2,2,0,0,2,2)", p + "C", p + "CD2", p + "M");
+            J13Rows.Barcode(p, p + "B2", 7);
+            var rest = new { CallBillDetailId = p + "CD", CallBillEntrySeq = 1, Barcodes = new[] { new { FBARCODE = p + "B2", FMATERIALID = p + "M", FQTY = 7, FBASEQTY = 7 } } };
+            Jobs9Http.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = new[] { rest } } });
+            Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FISISSUE FROM T_PRD_CALL WHERE FINTERID=@p0", p + "C").Rows[0][0]));
         }
 
         [Fact]
