@@ -326,13 +326,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
         #region 条码导入
         /// <summary>
-        /// 可导入条码的源单（打印来源 FKID 1=采购订单 2=生产订单 3=委外订单）：表头、分录、条码源单表及其源单字段
+        /// 可导入条码的源单（打印来源 FKID 1=采购订单 2=生产订单 3=委外订单）：表头、分录、条码源单表及其源单字段，源单供应商及其条码源单字段
         /// </summary>
         private static readonly Dictionary<string, string[]> ImportSources = new Dictionary<string, string[]>
         {
-            ["PUR_PURCHASEORDER"] = new[] { "1", "T_PUR_POORDER", "T_PUR_POORDERENTRY", "T_BD_BARCODERS1", "FPOID", "FPOBILLNO", "FPOENTREYID", "FPODETAILID" },
-            ["PRD_MO"] = new[] { "2", "T_PRD_MO", "T_PRD_MOENTRY", "T_BD_BARCODERS2", "FMOID", "FMOBILLNO", "FMOENTRYID", "FMODETAILID" },
-            ["SUB_SUBREQORDER"] = new[] { "3", "T_SUB_REQORDER", "T_SUB_REQORDERENTRY", "T_BD_BARCODERS3", "FREQID", "FREQBILLNO", "FREQENTRYID", "FREQDETAILID" },
+            ["PUR_PURCHASEORDER"] = new[] { "1", "T_PUR_POORDER", "T_PUR_POORDERENTRY", "T_BD_BARCODERS1", "FPOID", "FPOBILLNO", "FPOENTREYID", "FPODETAILID", "T1.FSUPPLYID", ", FSUPPLIERID" },
+            ["PRD_MO"] = new[] { "2", "T_PRD_MO", "T_PRD_MOENTRY", "T_BD_BARCODERS2", "FMOID", "FMOBILLNO", "FMOENTRYID", "FMODETAILID", "''", "" },
+            ["SUB_SUBREQORDER"] = new[] { "3", "T_SUB_REQORDER", "T_SUB_REQORDERENTRY", "T_BD_BARCODERS3", "FREQID", "FREQBILLNO", "FREQENTRYID", "FREQDETAILID", "''", "" },
         };
 
         /// <summary>
@@ -353,8 +353,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var message = item.Barcode.IsNullOrEmpty() || item.Qty <= 0 ? "条码不能为空且数量必须大于0"
                     : inputDto.InBoxInfo.Count(o => o.Barcode == item.Barcode) > 1 ? $"条码[{item.Barcode}]重复"
                     : (await _barcodeRepository.GetBarcodeCheckInfoAsync(item.Barcode)).Count > 0 ? $"条码[{item.Barcode}]已存在" : "";
-                var entry = context.Database.SqlQuery($@"SELECT T1.FINTERID, T2.FDETAILID, T2.FMATERIALID, T2.FLOT, T2.FAUXPROPID, T2.FUNITID, T2.FBASEUNITID
-                                                        FROM {src[1]} T1 JOIN {src[2]} T2 ON T2.FINTERID = T1.FINTERID WHERE T1.FBILLNO = @P0 AND T2.FENTRYID = @P1",
+                var entry = context.Database.SqlQuery($@"SELECT T1.FINTERID, T2.FDETAILID, T2.FMATERIALID, T2.FLOT, T2.FAUXPROPID, T2.FUNITID, T2.FBASEUNITID, T3.FBARTYPE, {src[8]} AS FSUPPLYID
+                                                        FROM {src[1]} T1 JOIN {src[2]} T2 ON T2.FINTERID = T1.FINTERID LEFT JOIN T_BD_MATERIAL T3 ON T3.FINTERID = T2.FMATERIALID WHERE T1.FBILLNO = @P0 AND T2.FENTRYID = @P1",
                     context.CreateParameter("@P0", item.FBILLNO ?? ""), context.CreateParameter("@P1", item.FENTRYID));
                 if (message == "" && entry.Rows.Count == 0)
                     message = $"单据[{item.FBILLNO}]分录[{item.FENTRYID}]不存在";
@@ -372,15 +372,15 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var id = Guid.NewGuid().ToString();
                 var info = new BarcodeCheckInfo { FMATERIALID = entry["FMATERIALID"].ToStringEx(), FUNITID = entry["FUNITID"].ToStringEx(), FBASEUNITID = entry["FBASEUNITID"].ToStringEx() };
                 var values = new object[] { id, item.Barcode, info.FMATERIALID, entry["FLOT"].ToStringEx(), entry["FAUXPROPID"].ToStringEx(), info.FUNITID, item.Qty,
-                    info.FBASEUNITID, await BaseQty(info, item.Qty), src[0], inputDto.orgid ?? "", LoginInfo.UserID };
+                    info.FBASEUNITID, await BaseQty(info, item.Qty), src[0], inputDto.orgid ?? "", LoginInfo.UserID, entry["FBARTYPE"].ToInt() };
                 await context.Database.SqlNonQueryAsync(@"INSERT INTO T_BD_BARCODERS (FINTERID, FBARCODE, FMATERIALID, FLOT, FAUXPROPID, FUNITID, FQTY, FBASEUNITID, FBASEQTY, FKID,
-                                                              FCOMPANYID, C_USER, FKEEPERID, FOWNERID, FKEEPERTYPEID, FOWNERTYPEID, FBARCODESTATUS, FSTOCKSTATUS, FISBOX, FISMIX, FINBOX, FDELETED, C_YMD)
-                                                          VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9, @P10, @P11, @P10, @P10, 'ORG_Organizations', 'ORG_Organizations', 1, 0, 0, 0, 0, 0, GETDATE())",
+                                                              FCOMPANYID, C_USER, FKEEPERID, FOWNERID, FKEEPERTYPEID, FOWNERTYPEID, FBARCODESTATUS, FSTOCKSTATUS, FISBOX, FISMIX, FINBOX, FDELETED, C_YMD, FBARTYPE)
+                                                          VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9, @P10, @P11, @P10, @P10, 'ORG_Organizations', 'ORG_Organizations', 1, 0, 0, 0, 0, 0, GETDATE(), @P12)",
                     values.Select((v, i) => (object)context.CreateParameter("@P" + i, v)).ToArray());
-                await context.Database.SqlNonQueryAsync($"INSERT INTO {src[3]} (UID, FINTERID, FBARCODE, {src[4]}, {src[5]}, {src[6]}, {src[7]}) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6)",
+                await context.Database.SqlNonQueryAsync($"INSERT INTO {src[3]} (UID, FINTERID, FBARCODE, {src[4]}, {src[5]}, {src[6]}, {src[7]}{src[9]}) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6{(src[9] == "" ? "" : ", @P7")})",
                     context.CreateParameter("@P0", Guid.NewGuid().ToString()), context.CreateParameter("@P1", id), context.CreateParameter("@P2", item.Barcode),
                     context.CreateParameter("@P3", entry["FINTERID"].ToStringEx()), context.CreateParameter("@P4", item.FBILLNO), context.CreateParameter("@P5", item.FENTRYID),
-                    context.CreateParameter("@P6", entry["FDETAILID"].ToStringEx()));
+                    context.CreateParameter("@P6", entry["FDETAILID"].ToStringEx()), context.CreateParameter("@P7", entry["FSUPPLYID"].ToStringEx()));
             }
             await context.Database.CommitTransactionAsync();
 
@@ -397,10 +397,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = NewResult();
             var bills = new List<Barcode_Inv>();
+            await using var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             foreach (var item in inputDto.InBoxInfo ?? new List<ImportBarcode>())
             {
                 var check = await Check(item.Barcode, inputDto.orgid, true);
                 var message = item.FBILLNO.IsNullOrEmpty() ? "盘点方案编号不能为空！" : check.message;
+                if (message == "" && context.Database.SqlQuery("SELECT COUNT(*) FROM T_STK_STOCKSCHEME WHERE FBILLNO=@P0 AND ISNULL(FSTATUS,0) NOT IN (20,40)", context.CreateParameter("@P0", item.FBILLNO)).Rows[0][0].ToInt() > 0)
+                    message = $"盘点失败，当前盘点方案【{item.FBILLNO}】未提交!!";
                 if (message != "")
                 {
                     result.Message = $"第{item.FNO}行：{message}";

@@ -58,26 +58,30 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = J13Rows.Prefix("Barcode");
             J13Rows.Barcode(p, p + "B", 5);
-            TestDb.Run("INSERT INTO T_PUR_POORDER (FINTERID,FBILLNO) VALUES (@p0,@p0)", p + "PO");
+            TestDb.Run("UPDATE T_BD_MATERIAL SET FBARTYPE=2 WHERE FINTERID=@p0", p + "M");
+            TestDb.Run("INSERT INTO T_PUR_POORDER (FINTERID,FBILLNO,FSUPPLYID) VALUES (@p0,@p0,@p1)", p + "PO", p + "SUP");
             TestDb.Run("INSERT INTO T_PUR_POORDERENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FLOT,FUNITID,FBASEUNITID) VALUES (@p0,1,@p1,@p2,'L1',@p3,@p3)", p + "PO", p + "POD", p + "M", p + "U");
             var client = ProgramHost.Client(p);
             object Import(int entry, string barcode) => new { TranType = "PUR_PURCHASEORDER", orgid = p, InBoxInfo = new[] { new { FBILLNO = p + "PO", FENTRYID = entry, Barcode = barcode, FNO = "3", Qty = 20 } } };
             Assert.Equal(p + "N", (string)Jobs9Http.Post(client, "Barcode/ImportBarCode", Import(1, p + "N"))["data"].Single());
-            Assert.Equal((20m, p + "M", "1"), (J13Rows.Qty(p + "N"), (string)TestDb.Run("SELECT FMATERIALID FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "N").Rows[0][0],
-                (string)TestDb.Run("SELECT FKID FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "N").Rows[0][0]));
-            Assert.Equal(p + "POD", (string)TestDb.Run("SELECT FPODETAILID FROM T_BD_BARCODERS1 WHERE FBARCODE=@p0", p + "N").Rows[0][0]);
+            var barcode = TestDb.Run("SELECT FMATERIALID,FKID,FBARTYPE FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "N").Rows[0];
+            Assert.Equal((20m, p + "M", "1", 2), (J13Rows.Qty(p + "N"), (string)barcode[0], (string)barcode[1], System.Convert.ToInt32(barcode[2])));
+            var source = TestDb.Run("SELECT FPODETAILID,FSUPPLIERID FROM T_BD_BARCODERS1 WHERE FBARCODE=@p0", p + "N").Rows[0];
+            Assert.Equal((p + "POD", p + "SUP"), ((string)source[0], (string)source[1]));
             Assert.Equal("第3行：单据[" + p + "PO]分录[2]不存在！", (string)Jobs9Http.Post(client, "Barcode/ImportBarCode", Import(2, p + "N2"))["message"]);
             Assert.Contains("已存在", (string)Jobs9Http.Post(client, "Barcode/ImportBarCode", Import(1, p + "B"))["message"]);
         }
 
         [Fact]
-        public void A_stock_taking_import_counts_the_barcodes_in_their_scheme()
+        public void A_stock_taking_import_counts_the_barcodes_in_their_scheme_once_it_is_submitted()
         {
             var p = J13Rows.Prefix("Barcode");
             J13Rows.Barcode(p, p + "B", 5);
-            TestDb.Run("INSERT INTO T_STK_STOCKSCHEME (FINTERID,FBILLNO,FSTATUS,FALLOWADDMATERIAL) VALUES (@p0,@p0,20,1)", p + "PD");
+            TestDb.Run("INSERT INTO T_STK_STOCKSCHEME (FINTERID,FBILLNO,FSTATUS,FALLOWADDMATERIAL) VALUES (@p0,@p0,10,1)", p + "PD");
             var client = ProgramHost.Client(p);
             object Import(string barcode) => new { orgid = p, InBoxInfo = new[] { new { FBILLNO = p + "PD", Barcode = barcode, FNO = "2", Qty = 4 } } };
+            Assert.Equal("第2行：盘点失败，当前盘点方案【" + p + "PD】未提交!!", (string)Jobs9Http.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "B"))["message"]);
+            TestDb.Run("UPDATE T_STK_STOCKSCHEME SET FSTATUS=20 WHERE FINTERID=@p0", p + "PD");
             Assert.Equal("盘点成功", (string)Jobs9Http.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "B"))["data"].Single());
             Assert.Equal((5m, 4m, p + "S"), ((decimal)TestDb.Run("SELECT FQTY FROM T_STK_STOCKSCHEMEENTRY3 WHERE FINTERID=@p0", p + "PD").Rows[0][0],
                 (decimal)TestDb.Run("SELECT FADJUSTQTY FROM T_STK_STOCKSCHEMEENTRY3 WHERE FINTERID=@p0", p + "PD").Rows[0][0],
