@@ -154,7 +154,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     if (SData.basicType.ToInt() == -1)
                     {
                         var count = context.Database.SqlQuery($"SELECT SUM(FCOUNT) FROM T_ENG_SPAREINVENTORY WHERE FINTERID='{EscapeSql(sub.Key)}'");
-                        if (count.ToDecimal() < sub.Value.ToDecimal())
+                        if (count.Rows[0][0].ToDecimal() < -sub.Value.ToDecimal())
                         {
                             throw new O3AppException("备件领用失败，备件库存数量不足");
                         }

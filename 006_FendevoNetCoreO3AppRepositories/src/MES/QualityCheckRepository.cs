@@ -676,10 +676,7 @@ namespace Fendevo.NetCore.O3App.Repositories.MES
 
 					string FID = TypeExtend.ToStringEx(Guid.NewGuid());
 
-					// A new scrapped barcode's quantity comes from the flow card line and head,
-					// not from the scrapped line's FQTY: FAUXQTY 250 over FHEADQTY 100 gives 2.5,
-					// rounded up to 3. A zero head quantity throws DivideByZeroException.
-					decimal fqty = Math.Ceiling(TypeExtend.ToDecimal(flowcardEntryRow["FAUXQTY"]) / TypeExtend.ToDecimal(flowcardEntryRow["FHEADQTY"]));
+					decimal fqty = Math.Ceiling(bill.DESTROYBARCODES[i].FQTY / TypeExtend.ToDecimal(flowcardEntryRow["FUNITCONVERT"]));
 
 					DataRow barcodes = T_BD_BARCODERS.NewRow();
 					T_BD_BARCODERS.Rows.Add(barcodes);

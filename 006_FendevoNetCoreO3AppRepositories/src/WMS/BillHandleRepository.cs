@@ -1008,9 +1008,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                     (o.Key.FMATERIALID == TypeExtend.ToStringEx(item["FMATERIALID"])
                                                     && o.Key.FAUXPROPID == TypeExtend.ToStringEx(item["FAUXPROPID"])
                                                     && o.Key.FLOT == TypeExtend.ToStringEx(item["FLOT"])
-                                                    && FISKFPERIOD)
-                                                    ? o.Key.FKFDATE.ToDateTime() == TypeExtend.ToDateTime(item["FKFDATE"])
-                                                    : (o.Sum(a => a.FQTY) == TypeExtend.ToDecimal(item["FQTY"])
+                                                    && (!FISKFPERIOD
+                                                    || o.Key.FKFDATE.ToDateTime() == TypeExtend.ToDateTime(item["FKFDATE"])))
+                                                    && (o.Sum(a => a.FQTY) == TypeExtend.ToDecimal(item["FQTY"])
                                                     && o.Sum(a => a.FBASEQTY) == TypeExtend.ToDecimal(item["FBASEUNITQTY"])
                                                     && o.Key.FUNITID == TypeExtend.ToStringEx(item["FUNITID"])
                                                     && o.Key.FBASEUNITID == TypeExtend.ToStringEx(item["FBASEUNITID"]))
@@ -1080,7 +1080,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     else if (TypeExtend.ToInt(dtBillMaterial.Rows[0]["FSTATUS"]) == 0)
                     {
                         #region 更新源单表身状态
-                        for (var i = 0; i > dtBillMaterial.Rows.Count; i++)
+                        for (var i = 0; i < dtBillMaterial.Rows.Count; i++)
                         {
                             DataRow dt = dtBillMaterial.Rows[i];
                             if (TypeExtend.ToStringEx(dt["FSRCFORMID"]) != "null" && !string.IsNullOrEmpty(TypeExtend.ToStringEx(dt["FSRCFORMID"])))

@@ -1315,6 +1315,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                          , T1.FISBOX
                          , T1.FISMIX
                          , T1.FINBOX
+                         , T1.FDELETED
                          , T1.FMATERIALID                --物料内码
                          , T2.FNUMBER AS FMATERIALNUMBER --物料代码
                          , T2.FNAME AS FMATERIALNAME     --物料名称

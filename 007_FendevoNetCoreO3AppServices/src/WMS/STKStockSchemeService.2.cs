@@ -47,9 +47,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// <returns></returns>
         public async Task<QuerySourceInvPrgReturnDto> QuerySourceInvPrg(STKStockScheme SData)
         {
-            // Only an empty string is rejected here. A null scheme code is passed on to the
-            // repository.
-            if (SData.sourceBillNO == "")
+            if (SData.sourceBillNO.IsNullOrEmpty())
             {
                 throw new O3AppException("传参信息错误，盘点方案编码为空", 400);
             }
@@ -62,8 +60,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// <returns></returns>
         public async Task<string> SubmitBill(Barcode_Inv SData)
         {
-            // Submitting rejects both a null and an empty scheme code, which is stricter than the
-            // range query above.
+            // Submitting rejects both a null and an empty scheme code.
             if (SData.sourceBillNO == null || SData.sourceBillNO.ToString() == "")
             {
                 throw new O3AppException("传参信息错误,盘点方案编号未定义!!", 400);

@@ -5,15 +5,15 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
 {
     public class BillHandleControllerTest
     {
-        /// <summary>A miscellaneous receipt p+MIS (template rows for its tables) waiting for its barcodes to be checked.</summary>
-        private static string Bill(string p)
+        /// <summary>A miscellaneous receipt p+MIS (or another STK_ bill), its line from source line p+SRC of the given type (template rows for its tables), waiting for its barcodes to be checked.</summary>
+        private static string Bill(string p, string form = "MISCELLANEOUS", string src = "")
         {
-            TestDb.Run("DELETE FROM SYS_BILLTEMPLATE WHERE UPPER(FNUMBER)='STK_MISCELLANEOUS'");
-            TestDb.Run("INSERT INTO SYS_BILLTEMPLATE (FINTERID,FNUMBER,FNAME) VALUES (@p0,'STK_MISCELLANEOUS','其他入库单')", p + "T");
+            TestDb.Run("DELETE FROM SYS_BILLTEMPLATE WHERE UPPER(FNUMBER)=@p0", "STK_" + form);
+            TestDb.Run("INSERT INTO SYS_BILLTEMPLATE (FINTERID,FNUMBER,FNAME) VALUES (@p0,@p1,'其他入库单')", p + "T", "STK_" + form);
             TestDb.Run("INSERT INTO SYS_BILLTEMPLATEENTRY (FINTERID,FSTYPE,FNAME,FTABLEID) VALUES (@p0,'3','表头',@p1),(@p0,'4','条码底阶',@p2)", p + "T", p + "T1", p + "T2");
-            TestDb.Run("INSERT INTO SYS_TABLEDESCRIPTION (FINTERID,FNUMBER,FNAME) VALUES (@p0,'T_STK_MISCELLANEOUS','其他入库单'),(@p1,'T_STK_MISCELLANEOUSENTRY1','其他入库条码')", p + "T1", p + "T2");
-            TestDb.Run("INSERT INTO T_STK_MISCELLANEOUS (UID,FINTERID,FBILLNO,FSTATUS,FTYPEID,FDELETED,FCOMPANYID,FSRCFORMID) VALUES (@p0,@p0,@p0,0,1,0,@p1,'')", p + "MIS", p);
-            TestDb.Run("INSERT INTO T_STK_MISCELLANEOUSENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FQTY,FBASEUNITQTY,FUNITID,FSTOCKID,FSTOCKLOCID,FLOT,FAUXPROPID,FKEEPERTYPEID,FKEEPERID,FOWNERTYPEID,FOWNERID,FSTOCKSTATUSID) VALUES (@p0,@p0,1,@p0,@p1,5,5,@p2,@p3,'','','','ORG_Organizations',@p4,'ORG_Organizations',@p4,'KCZT01_SYS')", p + "MIS", p + "M", p + "U", p + "S1", p);
+            TestDb.Run("INSERT INTO SYS_TABLEDESCRIPTION (FINTERID,FNUMBER,FNAME) VALUES (@p0,@p2,'其他入库单'),(@p1,@p3,'其他入库条码')", p + "T1", p + "T2", "T_STK_" + form, "T_STK_" + form + "ENTRY1");
+            TestDb.Run("INSERT INTO T_STK_" + form + " (UID,FINTERID,FBILLNO,FSTATUS,FTYPEID,FDELETED,FCOMPANYID,FSRCFORMID) VALUES (@p0,@p0,@p0,0,1,0,@p1,'')", p + "MIS", p);
+            TestDb.Run("INSERT INTO T_STK_" + form + "ENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FQTY,FBASEUNITQTY,FUNITID,FSTOCKID,FSTOCKLOCID,FLOT,FAUXPROPID,FKEEPERTYPEID,FKEEPERID,FOWNERTYPEID,FOWNERID,FSTOCKSTATUSID,FSRCFORMID,FSRCDETAILID) VALUES (@p0,@p0,1,@p0,@p1,5,5,@p2,@p3,'','','','ORG_Organizations',@p4,'ORG_Organizations',@p4,'KCZT01_SYS',@p5,@p6)", p + "MIS", p + "M", p + "U", p + "S1", p, src, p + "SRC");
             return p + "MIS";
         }
 
@@ -36,7 +36,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void A_check_whose_barcodes_do_not_add_up_to_the_bill_and_an_unknown_bill_are_refused()
+        public void A_check_whose_barcodes_do_not_add_up_to_the_bill_or_are_of_another_material_and_an_unknown_bill_are_refused()
         {
             var p = WmsRows.Prefix("BillHandle");
             WmsRows.Flow(p, "STK_MISCELLANEOUS");
@@ -44,8 +44,25 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var billNo = Bill(p);
             var answer = WmsRows.Post(p, "BillHandle/CheckSubmit", new { orgID = p, tranType = "STK_MISCELLANEOUS", fbillNo = billNo, barcodeList = new[] { WmsRows.Scan(p, qty: 3) } });
             Assert.Contains("不相符", (string)answer["message"]);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FQTY=5,FBASEQTY=5 WHERE FBARCODE=@p0", p + "B");
+            var other = WmsRows.Scan(p);
+            other["FMATERIALID"] = p + "X";
+            Assert.Contains("不相符", (string)WmsRows.Post(p, "BillHandle/CheckSubmit", new { orgID = p, tranType = "STK_MISCELLANEOUS", fbillNo = billNo, barcodeList = new[] { other } })["message"]);
             Assert.Equal(0, WmsRows.State(p));
             Assert.Contains("未查到单据编号", (string)WmsRows.Post(p, "BillHandle/QueryBillInfo", new { tranType = "STK_MISCELLANEOUS", billNO = p + "NONE", orgID = p })["message"]);
+        }
+
+        [Fact]
+        public void A_checked_delivery_adds_its_quantity_to_its_source_line()
+        {
+            var p = WmsRows.Prefix("BillHandle");
+            WmsRows.Flow(p, "STK_MISDELIVERY");
+            WmsRows.Barcode(p, 1, 5);
+            var billNo = Bill(p, "MISDELIVERY", "STK_MISDELIVERY");
+            TestDb.Run("INSERT INTO T_STK_MISDELIVERYENTRY (UID,FINTERID,FDETAILID,FJOINQTY,FBASEJOINQTY) VALUES (@p0,@p0,@p0,1,1)", p + "SRC");
+            Assert.Contains("复核成功", (string)WmsRows.Post(p, "BillHandle/CheckSubmit", new { orgID = p, tranType = "STK_MISDELIVERY", fbillNo = billNo, barcodeList = new[] { WmsRows.Scan(p) } })["data"]);
+            var src = TestDb.Run("SELECT FJOINQTY,FBASEJOINQTY FROM T_STK_MISDELIVERYENTRY WHERE FDETAILID=@p0", p + "SRC").Rows[0];
+            Assert.Equal((6m, 6m), (System.Convert.ToDecimal(src[0]), System.Convert.ToDecimal(src[1])));
         }
     }
 }

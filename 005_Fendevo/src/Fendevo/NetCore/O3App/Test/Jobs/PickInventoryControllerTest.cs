@@ -24,6 +24,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("UPDATE T_STK_PICKTAST SET FPICKER=@p0 WHERE FINTERID=@p1", p + "WHY", p + "T");
             var client = ProgramHost.Client(p);
             Assert.Equal(p + "TN", (string)Jobs9Http.Get(client, "PickInventory/GetPickTaskList?companyId=" + p + "&type=0")["data"].Single()["taskhead"]["fbillno"]);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
+            Assert.Contains("已禁用", (string)Jobs9Http.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + p + "B")["message"]);
+            Assert.Contains("已禁用", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3 })["message"]);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=0 WHERE FBARCODE=@p0", p + "B");
             Assert.Contains("大于总数量", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 4 })["message"]);
             Assert.Equal("扫码成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
             Assert.Equal(2, Convert.ToInt32(TestDb.Run("SELECT FTASKSTATUS FROM T_STK_PICKTAST WHERE FINTERID=@p0", p + "T").Rows[0][0]));

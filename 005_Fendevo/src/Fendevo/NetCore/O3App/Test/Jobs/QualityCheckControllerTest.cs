@@ -22,9 +22,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_SFC_QUALITY_ENTRY_ENTRY (FINTERID,FDETAILID,FBODYID,FENTRYID,FQCRESULT) VALUES ('J10QC1','J10QC1EE','J10QC1E',1,'1')");
             Jobs9Http.Parameter("SYS_PARAMETERS", "PatrolInsDelay", "4");
             TestDb.Run("DELETE FROM T_SFC_FLOWCARD WHERE FINTERID='J10QCFC'");
-            TestDb.Run("INSERT INTO T_SFC_FLOWCARD (FINTERID,FBILLNO,FCOMPANYID) VALUES ('J10QCFC','J10QC-FC','J10QCORG')");
+            TestDb.Run("INSERT INTO T_SFC_FLOWCARD (FINTERID,FBILLNO,FCOMPANYID,FUNITID,FMODETAILID) VALUES ('J10QCFC','J10QC-FC','J10QCORG','J10QCU','J10QCMOE')");
+            TestDb.Run("DELETE FROM T_PRD_MOENTRY WHERE FDETAILID='J10QCMOE'");
+            TestDb.Run("INSERT INTO T_PRD_MOENTRY (FDETAILID,FBASEUNITID) VALUES ('J10QCMOE','J10QCU')");
             TestDb.Run("DELETE FROM T_SFC_FLOWCARDENTRY WHERE FINTERID='J10QCFC'");
-            TestDb.Run("INSERT INTO T_SFC_FLOWCARDENTRY (FINTERID,FDETAILID,FMOBILLNO,FPRODUCTID) VALUES ('J10QCFC','J10QCFCE','J10QC-MO','J10QCMAT')");
+            TestDb.Run("INSERT INTO T_SFC_FLOWCARDENTRY (FINTERID,FDETAILID,FMOBILLNO,FPRODUCTID,FUNITCONVERT) VALUES ('J10QCFC','J10QCFCE','J10QC-MO','J10QCMAT','1')");
             TestDb.Run("DELETE FROM T_SFC_BARCODESN WHERE FSNCODE='J10QCSN'");
             TestDb.Run("INSERT INTO T_SFC_BARCODESN (FSNCODE,FQUALITYSTATUS) VALUES ('J10QCSN',0)");
             TestDb.Run("DELETE FROM T_SFC_BARCODEWIP WHERE FFLOWCARDID='J10QCFC'");
@@ -55,7 +57,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             {
                 FINTERID = "J10QC1", FBILLNO = "J10QC-1", FSRCDETAILID = "J10QCFCE", FMQTY = 10, FGOODQTY = 7, FLAUTYPE = "3", FSTATUS = 20, FCOMPANYID = "J10QCORG",
                 ENTRYS = new[] { new { FINTERID = "J10QC1", FDETAILID = "J10QC1E", FENTRYID = 1, FQCVALUE = "3.2", ENTRYANDENTRYS = new[] { new { FENTRYID = 1, FQCVALUE = "3.2", FQCRESULT = "2" } } } },
-                BADBARCODES = new[] { new { FINTERID = "J10QC1", FENTRYID = 1, FBARCODE = "J10QCSN", FQTY = 2 }, new { FINTERID = "J10QC1", FENTRYID = 2, FBARCODE = "", FQTY = 1 } }
+                BADBARCODES = new[] { new { FINTERID = "J10QC1", FENTRYID = 1, FBARCODE = "J10QCSN", FQTY = 2 }, new { FINTERID = "J10QC1", FENTRYID = 2, FBARCODE = "", FQTY = 1 } },
+                DESTROYBARCODES = new[] { new { FINTERID = "J10QC1", FENTRYID = 1, FBARCODE = "", FQTY = 2 } }
             };
             Assert.True((bool)Jobs9Http.Post(client, "QualityCheck/SaveQualityBill", save)["data"]);
             Assert.Equal(7m, Convert.ToDecimal(TestDb.Run("SELECT FGOODQTY FROM T_SFC_QUALITY WHERE FINTERID='J10QC1'").Rows[0][0]));
@@ -66,9 +69,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(new object[] { "3", 40, User }, new object[] { head[0], Convert.ToInt32(head[1]), head[2] });
             Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FQUALITYSTATUS FROM T_SFC_BARCODESN WHERE FSNCODE='J10QCSN'").Rows[0][0]));
             // the bad line without a barcode gets a new work-in-process barcode, written back to the line
-            var wip = TestDb.Run("SELECT FWIPCODE,FQTY,FMOBILLNO FROM T_SFC_BARCODEWIP WHERE FFLOWCARDID='J10QCFC'").Rows.Cast<System.Data.DataRow>().Single();
+            var wip = TestDb.Run("SELECT FWIPCODE,FQTY,FMOBILLNO FROM T_SFC_BARCODEWIP WHERE FFLOWCARDID='J10QCFC' AND FQUALITYSTATUS='1'").Rows.Cast<System.Data.DataRow>().Single();
             Assert.Equal("J10QC-MO", wip[2]);
             Assert.Equal(1, TestDb.Run("SELECT * FROM T_SFC_QUALITY_BADNESS WHERE FINTERID='J10QC1' AND FBARCODE=@p0", wip[0]).Rows.Count);
+            // the scrapped line without a barcode gets a stock barcode of its own quantity
+            Assert.Equal(2m, Convert.ToDecimal(TestDb.Run("SELECT B.FQTY FROM T_BD_BARCODERS B JOIN T_SFC_BARCODEWIP W ON W.FWIPCODE=B.FBARCODE WHERE W.FFLOWCARDID='J10QCFC' AND W.FWIPSTATUS=4").Rows.Cast<System.Data.DataRow>().Single()[0]));
         }
 
         [Fact]

@@ -41,6 +41,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             WmsRows.Barcode(p, 1, 5);
             Scheme(p, 0);
             Assert.Contains("未提交", (string)WmsRows.Get(p, "STKStockScheme/QuerySourceInvPrg?sourceBillNO=" + p + "PD&orgID=" + p)["message"]);
+            Assert.Equal(400, (int)WmsRows.Get(p, "STKStockScheme/QuerySourceInvPrg?sourceBillNO=&orgID=" + p)["statuscode"]);
             Assert.Equal(400, (int)WmsRows.Post(p, "STKStockScheme/SubmitBill", new { sourceBillNO = p + "PD", orgid = p })["statuscode"]);
         }
     }
