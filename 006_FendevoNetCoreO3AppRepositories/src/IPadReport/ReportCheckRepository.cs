@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 {
                     // An empty FCOMPUTERID marks the resource as free. Writing this phone's ID
                     // makes later calls from other phones fall into the branch below.
-                    var qrut = xAPServer.Database.SqlNonQueryAsync("UPDATE T_ENG_RESOURCE SET FCOMPUTERID='" + EscapeSqlText(phoneID) + "' WHERE FINTERID='" + EscapeSqlText(dr["FINTERID"].ToStringEx()) + "'");
+                    var qrut = xAPServer.Database.SqlNonQueryAsync("UPDATE T_ENG_RESOURCE SET FCOMPUTERID='" + EscapeSqlText(phoneID) + "' WHERE FINTERID='" + EscapeSqlText(dr["FINTERID"].ToStringEx()) + "'").Result;
 
 
                 }

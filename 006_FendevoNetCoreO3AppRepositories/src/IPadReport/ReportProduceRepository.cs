@@ -22,7 +22,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
     /// ReportInfoLoadRepository.GetReportDataFromDB reads (resource work state, staff, equipment,
     /// report, pause entries, moulds, andon calls) in step with each tablet action.
     /// Report FTYPEID/FRUNTYPE: 1/1 started, 1/2 changeover, 2/3 machine set-up, 3/4 producing
-    /// (as the first inspection sets it), FRUNTYPE 5 paused.
+    /// (as the first inspection sets it), FRUNTYPE 5 paused. The resource's FDATASTATUS is B (running, which
+    /// DeleteResources keeps) from the start until the report ends, then G (idle) again.
     /// </summary>
     [MapTo(typeof(IReportProduceRepository), ServiceLifetime.Transient)]
     public class ReportProduceRepository : RepositoryBase<BaseEntity>, IReportProduceRepository
@@ -143,7 +144,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 { "FMOID", row["FMOID"].ToStringEx() }, { "FFLOWCARDID", row["FINTERID"].ToStringEx() }, { "FFLOWCARDDETAILID", row["FDETAILID"].ToStringEx() },
                 { "FPROCESSID", row["FPROCESSID"].ToStringEx() }, { "FSTATUSTIME", now.ToString("yyyy-MM-dd HH:mm:ss") }, { "FREPORTQTY", 0 },
                 { "FREPORTID", reportID }, { "FREPORTDETAILID", production.FReportDetailID }, { "FREPORTSTARTTIME", now.ToString("yyyy-MM-dd HH:mm:ss") },
-                { "FINPUTBARTYPE", barType }, { "FINPUTBARCODE", barCode }, { "FTEAMID", production.TeamID }, { "FSHIFTID", production.ShiftID }
+                { "FINPUTBARTYPE", barType }, { "FINPUTBARCODE", barCode }, { "FTEAMID", production.TeamID }, { "FSHIFTID", production.ShiftID },
+                { "FDATASTATUS", "B" }
             });
             await Exec(context, "UPDATE T_SFC_RESOURCEWORKSTATE SET FCODE=@code WHERE FINTERID=@res", ("@code", row["FCODE"].ToStringEx()), ("@res", production.ResourcesID));
 
@@ -179,6 +181,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             production.FSnMode = row["FSNMODE"].ToInt();
             production.WorkState = 1;
             production.RunType = 1;
+            production.FDataStatus = "B";
             production.WorkBeginTime = now;
             production.FThisStartTime = now;
         }
@@ -323,10 +326,12 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 
         public async Task CreateFirstInspectionBillRepository(APPServerContext context, DataTable dtInspection, ProductionAct production, ReportClass reportClass)
         {
-            await Exec(context, @"INSERT INTO T_SFC_FIRSTINPECTION(UID,FINTERID,FDATE,FREPORTID,FFLOWCARDID,FFLOWCARDBILLNO,FFLOWCARDDETAILID,FPROCESSID,FCODE,FMATERIALID,
-                                      FINSPECTSOLUTIONID,FQTY,FSTATUS,C_YMD,C_USER)
-                                  VALUES(@uid,@id,GETDATE(),@rid,@fc,@fcno,@fcd,@proc,@code,@mat,@sol,@qty,0,GETDATE(),@user)",
-                ("@uid", Guid.NewGuid().ToString()), ("@id", Guid.NewGuid().ToString()), ("@rid", production.FReportID), ("@fc", production.FFlowCardID),
+            // Numbered and typed (FWORKTYPE 3) as SaveProcessInspection does its bills; the lists join the scheme on FTESTWAYID.
+            string billNo = CreateBilllNO(context, new { FDate = DateTime.Now }.JsonSerialize(), "SFC_FirstInpection", "T_SFC_FirstInpection", "FBILLNO", "", "");
+            await Exec(context, @"INSERT INTO T_SFC_FIRSTINPECTION(UID,FINTERID,FBILLNO,FWORKTYPE,FDATE,FREPORTID,FFLOWCARDID,FFLOWCARDBILLNO,FFLOWCARDDETAILID,FPROCESSID,FCODE,FMATERIALID,
+                                      FTESTWAYID,FQTY,FSTATUS,C_YMD,C_USER)
+                                  VALUES(@uid,@id,@no,3,GETDATE(),@rid,@fc,@fcno,@fcd,@proc,@code,@mat,@sol,@qty,0,GETDATE(),@user)",
+                ("@uid", Guid.NewGuid().ToString()), ("@id", Guid.NewGuid().ToString()), ("@no", billNo), ("@rid", production.FReportID), ("@fc", production.FFlowCardID),
                 ("@fcno", production.FFlowCardNO), ("@fcd", production.FFlowCardDetailID), ("@proc", production.FProcessID), ("@code", production.FCode),
                 ("@mat", production.ProductID), ("@sol", dtInspection.Columns.Contains("FINTERID") && dtInspection.Rows.Count > 0 ? dtInspection.Rows[0]["FINTERID"].ToStringEx() : ""),
                 ("@qty", reportClass.FPassQty + reportClass.FBadQty), ("@user", LoginInfo.UserID));
@@ -436,7 +441,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 });
             }
             await Exec(context, @"UPDATE T_SFC_RESOURCEWORKSTATE SET FREPORTID=NULL, FREPORTDETAILID=NULL, FMOID=NULL, FFLOWCARDID=NULL, FFLOWCARDDETAILID=NULL,
-                                     FPROCESSID=NULL, FCODE=NULL, FINPUTBARTYPE=NULL, FINPUTBARCODE=NULL, FREPORTQTY=0, FSTATUSTIME=@now WHERE FINTERID=@res",
+                                     FPROCESSID=NULL, FCODE=NULL, FINPUTBARTYPE=NULL, FINPUTBARCODE=NULL, FREPORTQTY=0, FDATASTATUS='G', FSTATUSTIME=@now WHERE FINTERID=@res",
                 ("@now", now), ("@res", production.ResourcesID));
             return true;
         }

@@ -17,7 +17,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         /// <summary>
-        /// A resource (and its idle work state) on a work centre, an employee in a team, a shift, and a flow card of
+        /// A resource (and its idle work state, held by the phone as SubmitResouces leaves it), an employee in a team (roster), a shift, and a flow card of
         /// one step (code key-10, 100 planned) whose reporting resource is the given one.
         /// </summary>
         private static void Shop(string key, string stepResource)
@@ -26,12 +26,14 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID=@p0", key + "R");
             TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,FISREPAIR,FSTANDPRO) VALUES (@p0,@p0,'press',40,0,0,10)", key + "R");
             TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID=@p0", key + "R");
-            TestDb.Run("INSERT INTO T_SFC_RESOURCEWORKSTATE (FINTERID,FSTATUSTIME,FREPORTQTY) VALUES (@p0,NOW(),0)", key + "R");
+            TestDb.Run("INSERT INTO T_SFC_RESOURCEWORKSTATE (FINTERID,FSTATUSTIME,FREPORTQTY,FCOMPUTERID) VALUES (@p0,NOW(),0,@p1)", key + "R", key + "PHONE");
             TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID=@p0", key + "R");
             TestDb.Run("DELETE FROM T_HR_EMPINFO WHERE FINTERID=@p0", key + "E");
             TestDb.Run("INSERT INTO T_HR_EMPINFO (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES (@p0,@p0,'worker',40,0,NOW())", key + "E");
             TestDb.Run("DELETE FROM T_PRD_SHIFTGROUP WHERE FINTERID=@p0", key + "T");
             TestDb.Run("INSERT INTO T_PRD_SHIFTGROUP (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES (@p0,@p0,'team',40,0,NOW())", key + "T");
+            TestDb.Run("DELETE FROM T_PRD_SHIFTGROUPENTRY WHERE FINTERID=@p0", key + "T");
+            TestDb.Run("INSERT INTO T_PRD_SHIFTGROUPENTRY (FINTERID,FEMPID) VALUES (@p0,@p1)", key + "T", key + "E");
             TestDb.Run("DELETE FROM T_ENG_SHIFTSLICE WHERE FINTERID=@p0", key + "S");
             TestDb.Run("INSERT INTO T_ENG_SHIFTSLICE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES (@p0,@p0,'day',40,0,NOW())", key + "S");
             TestDb.Run("DELETE FROM T_SFC_FLOWCARD WHERE FINTERID=@p0", key + "FC");
@@ -52,15 +54,21 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void SubmitEmployee_signs_an_employee_on_once()
+        public void SubmitEmployee_signs_an_employee_on_once_in_the_team_and_shift_of_the_roster()
         {
             Shop("RPCCTL_A", "RPCCTL_AR");
-            var body = "{" + Resource("RPCCTL_A") + ",\"basicType\":1,\"data\":[\"RPCCTL_AE\"]}";
+            TestDb.Run("UPDATE T_ENG_SHIFTSLICE SET FBEGTIME='00:00:00', FENDTIME='23:59:59' WHERE FINTERID='RPCCTL_AS'");
+            var body = "{\"phoneID\":\"RPCCTL_APHONE\",\"resource\":\"RPCCTL_AR\",\"basicType\":1,\"data\":[\"RPCCTL_AE\"]}";
 
+            // The first action on a free resource claims it for the phone at once.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             var first = Post("ReportProduce/SubmitEmployee", body);
+            Assert.True(watch.Elapsed.TotalSeconds < 10, watch.Elapsed.ToString());
             Assert.True((bool)first["success"], (string)first["message"]);
+            Assert.Equal("RPCCTL_APHONE", TestDb.Run("SELECT FCOMPUTERID FROM T_ENG_RESOURCE WHERE FINTERID='RPCCTL_AR'").Rows[0][0].ToString());
             Assert.Equal("RPCCTL_AE", (string)first["data"]["empDutys"][0]["fEmpNumber"]);
             Assert.Equal("RPCCTL_AT", (string)first["data"]["teamNO"]);
+            Assert.Equal("RPCCTL_AS", (string)first["data"]["shiftNO"]);
             Assert.Equal(1, TestDb.Run("SELECT 1 FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID='RPCCTL_AR' AND FEMPID='RPCCTL_AE' AND FTEAMID='RPCCTL_AT'").Rows.Count);
 
             var again = Post("ReportProduce/SubmitEmployee", body);
@@ -79,6 +87,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var reportId = (string)started["data"]["fReportID"];
             Assert.Equal(reportId, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_BR'").Rows[0][0].ToString());
             Assert.Equal(100m, Convert.ToDecimal(TestDb.Run("SELECT FSTARTQTY FROM T_SFC_REPORT WHERE FINTERID=@p0", reportId).Rows[0][0]));
+            // A running resource is not released: its number comes back as still reporting and its state stays.
+            var kept = Post("ReportInfoLoad/DeleteResources", "{\"phoneID\":\"RPCCTL_BPHONE\",\"data\":[\"RPCCTL_BR\"]}");
+            Assert.Equal("RPCCTL_BR", (string)kept["data"][0]);
+            Assert.Equal(reportId, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_BR'").Rows[0][0].ToString());
 
             var reported = Post("ReportProduce/ProcessReport", "{" + Resource("RPCCTL_B") + ",\"isClose\":0,\"basicType\":1,\"submitData\":{\"FReportID\":\"" + reportId
                                 + "\",\"FPassQty\":8,\"FBadQty\":2},\"data\":[{\"FID\":\"RPCCTL_BAD\",\"FQty\":2}]}");
@@ -90,6 +102,28 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.True((bool)closed["success"], (string)closed["message"]);
             Assert.Equal(DBNull.Value, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_BR'").Rows[0][0]);
             Assert.Equal("9", TestDb.Run("SELECT FTYPEID FROM T_SFC_REPORT WHERE FINTERID=@p0", reportId).Rows[0][0].ToString());
+            Assert.Equal("G", TestDb.Run("SELECT FDATASTATUS FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_BR'").Rows[0][0].ToString());
+        }
+
+        [Fact]
+        public void A_set_up_raises_a_first_inspection_that_the_inspection_list_shows()
+        {
+            Shop("RPCCTL_D", "RPCCTL_DR");
+            TestDb.Run("UPDATE T_SFC_FLOWCARDENTRY SET FISHEADQC=1, FHEADQCSCHEMEID='RPCCTL_DSOL' WHERE FDETAILID='RPCCTL_DFCD'");
+            TestDb.Run("DELETE FROM T_QM_INSPECTSOLUTION WHERE FINTERID='RPCCTL_DSOL'");
+            TestDb.Run("INSERT INTO T_QM_INSPECTSOLUTION (FINTERID) VALUES ('RPCCTL_DSOL')");
+            TestDb.Run("DELETE FROM T_QM_INSPECTSOLUTIONENTRY WHERE FINTERID='RPCCTL_DSOL'");
+            TestDb.Run("INSERT INTO T_QM_INSPECTSOLUTIONENTRY (FINTERID,FENTRYID,FINSPECTITEMID,FVALUE) VALUES ('RPCCTL_DSOL',1,'RPCCTL_DITEM',5)");
+            TestDb.Run("DELETE FROM T_SFC_FIRSTINPECTION WHERE FCODE='RPCCTL_D-10'");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_D") + ",\"basicType\":1,\"data\":[\"RPCCTL_DE\"]}");
+            Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_D") + ",\"barType\":1,\"barCode\":\"RPCCTL_D-10\"}");
+
+            var setUp = Post("ReportProduce/ProcessChangeState", "{" + Resource("RPCCTL_D") + ",\"basicType\":2}");
+            Assert.True((bool)setUp["success"], (string)setUp["message"]);
+            var list = JObject.Parse(ProgramHost.Client(User).GetStringAsync("Inspection/GetFirstInspections?Resource=%5B%22RPCCTL_DR%22%5D&Page=1&Size=10&Status=0").Result);
+            Assert.Equal(1, (int)list["data"]["count"]);
+            Assert.Equal(5m, (decimal)list["data"]["body"][0]["testWayData"][0]["targetValue"]);
+            Assert.NotEqual("", TestDb.Run("SELECT FBILLNO FROM T_SFC_FIRSTINPECTION WHERE FCODE='RPCCTL_D-10'").Rows[0][0].ToString());
         }
 
         [Fact]
