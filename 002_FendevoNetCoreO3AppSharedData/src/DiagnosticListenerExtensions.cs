@@ -255,7 +255,8 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         Provider = dbProvider,
-                        Command = tCDbCommand
+                        Command = tCDbCommand,
+                        Timestamp = Stopwatch.GetTimestamp()
                     });
 
                 return operationId;
