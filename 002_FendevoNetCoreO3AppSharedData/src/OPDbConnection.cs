@@ -23,7 +23,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// </summary>
         private readonly bool checkWhere;
 
-        public override string ConnectionString { get; set; }
+        public override string ConnectionString { get => innerConnection.ConnectionString; set => innerConnection.ConnectionString = value; }
         public override string Database => innerConnection.Database;
         public override string DataSource => innerConnection.DataSource;
         public override string ServerVersion => innerConnection.ServerVersion;
@@ -195,7 +195,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
             {
                 if (innerConnection.State == ConnectionState.Open)
                 {
-                    throw new OverflowException("垃圾回收时检测到数据库连接有泄漏，请及时关闭数据库连接或使用using语法" + Environment.NewLine + HidePassword(ConnectionString));
+                    Trace.TraceError("垃圾回收时检测到数据库连接有泄漏，请及时关闭数据库连接或使用using语法" + Environment.NewLine + HidePassword(ConnectionString));
                 }
             }
             innerConnection.StateChange -= OnStateChange;
