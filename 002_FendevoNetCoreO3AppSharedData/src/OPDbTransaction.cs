@@ -18,7 +18,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         private readonly DbTransaction innerTransaction;
 
         /// <summary>
-        /// Read from the inner transaction on each access, including for every event.
+        /// Read from the inner transaction on each access.
         /// </summary>
         public override IsolationLevel IsolationLevel => innerTransaction.IsolationLevel;
 
@@ -43,38 +43,40 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         {
             // On failure CommitTransactionError is written before AfterCommitTransaction, and both
             // share this id.
-            var operationId = innerConnection.Listener.BeforeCommitTransaction(innerConnection.Provider, IsolationLevel, innerConnection);
+            var isolationLevel = IsolationLevel;
+            var operationId = innerConnection.Listener.BeforeCommitTransaction(innerConnection.Provider, isolationLevel, innerConnection);
             try
             {
                 innerTransaction.Commit();
             }
             catch (Exception ex)
             {
-                innerConnection.Listener.CommitTransactionError(innerConnection.Provider, operationId, IsolationLevel, innerConnection, ex);
+                innerConnection.Listener.CommitTransactionError(innerConnection.Provider, operationId, isolationLevel, innerConnection, ex);
                 throw;
             }
             finally
             {
-                innerConnection.Listener.AfterCommitTransaction(innerConnection.Provider, operationId, IsolationLevel, innerConnection);
+                innerConnection.Listener.AfterCommitTransaction(innerConnection.Provider, operationId, isolationLevel, innerConnection);
             }
         }
 
         public override void Rollback()
         {
             // Same ordering as commit: Before, then Error if rollback throws, then After.
-            var operationId = innerConnection.Listener.BeforeRollbackTransaction(innerConnection.Provider, IsolationLevel, innerConnection);
+            var isolationLevel = IsolationLevel;
+            var operationId = innerConnection.Listener.BeforeRollbackTransaction(innerConnection.Provider, isolationLevel, innerConnection);
             try
             {
                 innerTransaction.Rollback();
             }
             catch (Exception ex)
             {
-                innerConnection.Listener.RollbackTransactionError(innerConnection.Provider, operationId, IsolationLevel, innerConnection, ex);
+                innerConnection.Listener.RollbackTransactionError(innerConnection.Provider, operationId, isolationLevel, innerConnection, ex);
                 throw;
             }
             finally
             {
-                innerConnection.Listener.AfterRollbackTransaction(innerConnection.Provider, operationId, IsolationLevel, innerConnection);
+                innerConnection.Listener.AfterRollbackTransaction(innerConnection.Provider, operationId, isolationLevel, innerConnection);
             }
         }
 
