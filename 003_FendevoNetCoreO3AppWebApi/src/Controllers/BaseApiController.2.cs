@@ -28,6 +28,8 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
         private LoginRequest _loginInfo = null;
 
+        private static readonly object _billNoLock = typeof(sysListCodeNO);
+
         public BaseApiController(IMapper mapper, ILogger<TController> logger)
         {
             Mapper = mapper ?? throw new ArgumentNullException(nameof(mapper));
@@ -227,6 +229,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                 DataTable dt = null;
                 dt = _ctx.Database.SqlQuery(" select * from SYS_LISTCODEENTRY where FCLASSTYPEID =" + _ctx.GetDBParName("@PA1") + " order by FENTRYID ", new object[] { _ctx.CreateParameter("@PA1", wPrgKey) });
+                System.Threading.Monitor.Enter(_billNoLock);
                 bool NewFlg = true;
                 DateTime TestDate = DateTime.Now;
                 int SeqValue = 0;
@@ -619,10 +622,13 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                 }
 
                 _ctx.SaveChanges();
+                System.Threading.Monitor.Exit(_billNoLock);
                 return wSQL;
             }
             catch (Exception ex)
             {
+                if (System.Threading.Monitor.IsEntered(_billNoLock))
+                    System.Threading.Monitor.Exit(_billNoLock);
                 throw ex;
                
             }
