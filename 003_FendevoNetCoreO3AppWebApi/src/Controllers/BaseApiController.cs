@@ -269,7 +269,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             using APPServerContext p = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {
-                Newtonsoft.Json.Linq.JObject joJSON = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(strJSON);
+                Newtonsoft.Json.Linq.JObject joJSON = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(strJSON ?? "") ?? new Newtonsoft.Json.Linq.JObject();
 
                 string FBillCode = "";
 
