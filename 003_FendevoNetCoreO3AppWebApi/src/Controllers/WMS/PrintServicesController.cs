@@ -26,7 +26,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             try
             {
-                using (APPServerContext dbContext = new APPServerContext(data.DBAias, data.UserID))
+                using (APPServerContext dbContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
                 {
 
                     string sql = @" SELECT
@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             try
             {
-                using (APPServerContext dbContext = new APPServerContext(data.DBAias, data.UserID))
+                using (APPServerContext dbContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
                 {
 
                     string sql = @"  select  T01.*,
