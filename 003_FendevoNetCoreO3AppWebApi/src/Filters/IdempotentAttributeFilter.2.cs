@@ -54,14 +54,14 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
             if (_doCheck == true && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData cacheData))
             {
                 var result = (context.Result) as JsonResult;
-                var __result = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject(result.Value));
+                var __result = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject(result?.Value));
                 if (cacheData.ProcessStatus == 2)//处理完移除
                 {
                     _memoryCache.Remove(_idempotentKey);//删除标识
                 }
                 else if (cacheData.ProcessStatus == 1)//处理失败才移除
                 {
-                    if (__result.StatusCode != 200)
+                    if (__result != null && __result.StatusCode != 200)
                     {
                         _memoryCache.Remove(_idempotentKey);//删除标识
                     }
@@ -78,8 +78,8 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
             if (_doCheck == true && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData cacheData))
             {
                 var result = (context.Result) as JsonResult;
-                var _result = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject(result.Value));
-                if (cacheData.ProcessStatus == 1)//处理中才处理
+                var _result = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject(result?.Value));
+                if (_result != null && cacheData.ProcessStatus == 1)//处理中才处理
                 {
                     if (_result.StatusCode == 200)//完成处理缓存
                     {
@@ -221,8 +221,8 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                                 Message = "已月结，当前单据提交失败！",
                                 Data = "已月结，当前单据提交失败！"
                             });
+                            return;
                         }
-                        return;
                     }
                 }
                 if (context.HttpContext.Request.Headers.TryGetValue(IdempotentIpKeyHeaderName, out StringValues idempotentIP) && context.HttpContext.Request.Headers.TryGetValue(IdempotentIdKeyHeaderName, out StringValues idempotentId))
