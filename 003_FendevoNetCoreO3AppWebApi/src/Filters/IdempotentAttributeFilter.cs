@@ -51,7 +51,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
             }
             if(_doCheck && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData idempotentData))
             {
-                var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult).Value));
+                var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
                 if (idempotentData.ProcessStatus == (int)ProcessStatusState.SUCCESS)
                 {
                     //如果处理成功，则把该幂等值删除
@@ -74,7 +74,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
         {
             if (_doCheck && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData idempotentData))
             {
-                var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult).Value));
+                var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
                 if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode == 200)
                 {
                     idempotentData.ProcessStatus = (int)ProcessStatusState.SUCCESS;
@@ -242,8 +242,8 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                             Message = "已月结，当前单据提交失败！",
                             Data = "已月结，当前单据提交失败！"
                         });
+                        return;
                     }
-                    return;
                 }
             }
             if (context.HttpContext.Request.Headers.TryGetValue(IdempotentIpKeyHeaderName, out StringValues headerIp1) &&
