@@ -87,6 +87,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Assets
                 {
                     throw new Domain.O3AppException("该资产盘点方案不存在!!");
                 }
+                context.Database.BeginTransaction();
                 switch (SData.basicType.ToStringEx())
                 {
                     case "1":
@@ -120,6 +121,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Assets
                     default:
                         break;
                 }
+                context.Database.CommitTransaction();
                 return await Task.Run(() => reData);
             }
         }
