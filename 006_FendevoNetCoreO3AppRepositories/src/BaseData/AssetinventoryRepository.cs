@@ -31,7 +31,7 @@ namespace Fendevo.NetCore.O3App.Repositories.BaseData
             var getData = JsonOperator.JsonDeserialize<dynamic>(data.ToString());
             using var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
 
-            var sql = string.Format(@"
+            var sql = string.Format(@"SELECT FBILLNO, FNAME, FDATE, FNOTE, FSTATUS, FCHECKDATE FROM (
                               SELECT     
 							  FBILLNO,
                               FNAME,
@@ -39,8 +39,9 @@ namespace Fendevo.NetCore.O3App.Repositories.BaseData
 							  FNOTE,
 							  FSTATUS,
 							  FCHECKDATE
-                              FROM T_IAS_ASSETSINVENTORY  
-                              WHERE FNAME BETWEEN ({1}-1)*({2}+1) AND  {1}*{2} 
+                              , ROW_NUMBER() OVER (ORDER BY FNAME DESC) AS FROWNUM
+                              FROM T_IAS_ASSETSINVENTORY) T
+                              WHERE FROWNUM BETWEEN ({1}-1)*{2}+1 AND {1}*{2}
                               ORDER BY FNAME DESC ", LoginInfo.UserID, TypeExtend.ToInt((object)getData.pageNum), TypeExtend.ToInt((object)getData.pageCount));
             var retData = await context.Database.SqlQueryAsync<IAS_ASSETSINVENTORY>(sql);
             return retData;
