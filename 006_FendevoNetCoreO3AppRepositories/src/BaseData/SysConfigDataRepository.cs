@@ -118,7 +118,7 @@ namespace Fendevo.NetCore.O3App.Repositories.BaseData
                     StockFlex(dsFLEX, dtFlexValues, dtIndex + 1, FLEXVALUENUMBER + row["FNUMBER"].ToStringEx()+ fLexChar,fLexChar);
                 }
             }
-            else
+            else if (dsFLEX.Tables.Count > dtIndex)
             {
                 foreach (DataRow row in dsFLEX.Tables[dtIndex].Rows)
                 {
