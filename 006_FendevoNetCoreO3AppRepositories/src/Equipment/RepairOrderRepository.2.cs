@@ -125,7 +125,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                 }
                 if (!string.IsNullOrEmpty(getData.fName.ToString()))
                 {
-                    SQL += string.Format(" AND S.FNAME LIKE'%{0}%'", EscapeSqlLiteral(getData.fName));
+                    string nameColumn = getData.basicType.ToString() == "3" ? "S.FPARTNAME" : "S.FNAME";
+                    SQL += string.Format(" AND {0} LIKE'%{1}%'", nameColumn, EscapeSqlLiteral(getData.fName));
                 }
                 var departments = await context.Database.SqlQueryAsync<GetEquipmentBasic>(SQL);
                 return departments;
