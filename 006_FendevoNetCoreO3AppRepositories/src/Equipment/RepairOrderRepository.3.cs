@@ -42,6 +42,9 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                         case "2":
                             whereSQL = " (T1.FORDERSTATUS=2 OR T1.FORDERSTATUS=3)";
                             break;
+                        default:
+                            whereSQL = " 1=1";
+                            break;
                     }
                     // A PAType "1" user sees unassigned orders plus those whose repair person's
                     // employee number equals PAID. Every other user sees only unassigned orders.
