@@ -96,12 +96,12 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                             )S
                             WHERE S.RowNumber BETWEEN ({1}-1)*{2}+1 AND ({3}*{4})";
 
-                string sql = string.Format(sqlView, sqlWhere, ((object)getData.pageIndex).ToInt(), ((object)getData.pageSize).ToInt(), ((object)getData.pageIndex).ToInt(), ((object)getData.pageSize).ToInt());
                 var orgid = getData.orgId;
                 if (!string.IsNullOrEmpty(orgid))
                 {
-                    sql += string.Format(" AND FCOMPANYID='{0}'", EscapeSql((object)orgid));
+                    sqlWhere += string.Format(" AND T01.FCOMPANYID='{0}'", EscapeSql((object)orgid));
                 }
+                string sql = string.Format(sqlView, sqlWhere, ((object)getData.pageIndex).ToInt(), ((object)getData.pageSize).ToInt(), ((object)getData.pageIndex).ToInt(), ((object)getData.pageSize).ToInt());
                 IList<GETSPOTCHECK> departments = await context.Database.SqlQueryAsync<GETSPOTCHECK>(sql);
                 return departments.ToList();
 
@@ -242,6 +242,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     foreach (var item in head)
                     {
                         FInterID = System.Guid.NewGuid().ToString();
+                        isStopMachine = 0;
                         FBillNO = CreateBilllNO(context, JsonOperator.JsonSerialize(new { clr = DateTime.Now }), "ENG_EPMTWOMANAGE", "T_ENG_EPMTWOMANAGE", "FBILLNO", "", "");
                         SQL = @"INSERT INTO T_ENG_EPMTWOMANAGE
                                                (FINTERID,FBILLNO,FNAME,FORDERSTATUS,FORDERTYPE,FORDERFROM,
@@ -257,9 +258,9 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                               VALUES('{0}','{1}',{2},'{3}',0,'{4}')", FInterID, FDETAILID, entryID, EscapeSql(item2["FPartID"]), FDETAILID);
                             exeList.AppendLine(strEntry);
                             entryID++;
-                            if (item2["FIsStopMachine"] is bool stopMachine)
+                            if (item2["FIsStopMachine"] is bool stopMachine ? stopMachine : item2["FIsStopMachine"].ToInt() != 0)
                             {
-                                isStopMachine = stopMachine ? 1 : 0;
+                                isStopMachine = 1;
                             }
                             string SQL1 = string.Format("UPDATE T_ENG_EPMTWOMANAGE SET FISSTOPMACHINE={0} WHERE FINTERID='{1}'", isStopMachine, FInterID);
                             exeList.AppendLine(SQL1);
