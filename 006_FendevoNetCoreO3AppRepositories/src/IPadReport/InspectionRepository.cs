@@ -1063,12 +1063,13 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 var sqlSearch = string.Format(@"SELECT TOP {0} X.*,(SELECT COUNT(1) FROM T_SFC_PROCESSINPECTION T1 LEFT JOIN
                (
                    SELECT DISTINCT
+                          FINTERID,
                           FRESOURCESID,
                           FCODE
                    FROM T_SFC_REPORT
                    WHERE ISNULL(FCODE, '') <> ''
                ) A
-                   ON A.FCODE = T1.FCODE
+                   ON A.FCODE = T1.FCODE AND T1.FREPORTID=A.FINTERID
                LEFT JOIN T_ENG_RESOURCE T5
                    ON T5.FINTERID = A.FRESOURCESID WHERE FWORKTYPE = 2 {1}) AS TOTALCOUNT FROM
                                 (
@@ -1692,14 +1693,16 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                             }
                         }
                     }
+                    decimal prevUnAcceptQty = 0;
                     if (SData.FInterID.ToStringEx() != "")
                     {
+                        prevUnAcceptQty = context.Database.SqlQueryString(@"SELECT FUNACCEPTQTY FROM T_SFC_PROCESSINPECTION WHERE FINTERID='" + FInterID + "'").ToDecimal();
                         // Status 0 keeps the inspection open while no result is given; any result
                         // sets status 40.
                         int FStatus = string.IsNullOrEmpty(SData.FTestResult.ToStringEx()) ? 0 : 40;
-                        // FTESTRESULT is stored as '1' when the client sends "0" and as '2'
-                        // otherwise. The list queries map '1' and '2' back to the client's '0' and
-                        // '1'.
+                        // FTESTRESULT is stored as '1' when the client sends "0", as '2' for any
+                        // other result, and empty when no result is given. The list queries map '1'
+                        // and '2' back to the client's '0' and '1'.
                         mySql = string.Format(@" UPDATE T_SFC_PROCESSINPECTION 
                                    SET FTESTTYPE={0},FCOUNT={1}
                                        ,FQTY={2},FACCEPTQTY={3}
@@ -1707,7 +1710,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                                        ,FUNITID='{6}', FSTATUS={7}
                                        ,FCHECKERID='{8}', FCHECKDATE=GETDATE() 
                                    WHERE FINTERID='{9}' ",
-                            SData.FTestType.ToInt(), SData.FCount.ToDecimal(), SData.FQty.ToDecimal(), SData.FAcceptQty.ToDecimal(), SData.FUnAcceptQty.ToDecimal(), SData.FTestResult == "0" ? "1" : "2", SqlEscape(SData.FUnitID.ToStringEx()), FStatus, LoginInfo.UserID, FInterID);
+                            SData.FTestType.ToInt(), SData.FCount.ToDecimal(), SData.FQty.ToDecimal(), SData.FAcceptQty.ToDecimal(), SData.FUnAcceptQty.ToDecimal(), string.IsNullOrEmpty(SData.FTestResult.ToStringEx()) ? "" : (SData.FTestResult == "0" ? "1" : "2"), SqlEscape(SData.FUnitID.ToStringEx()), FStatus, LoginInfo.UserID, FInterID);
                         // Zero rows updated means the given FInterID does not exist, and the save
                         // rolls back.
                         if (await context.Database.SqlNonQueryAsync(mySql) < 1)
@@ -1742,7 +1745,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                                 ,{17},'{18}','{19}','{20}','{21}','{22}','{23}')",
                             FInterID, fBillNO, 2, DateTime.Now, SqlEscape(SData.FTestWayID.ToStringEx()), SqlEscape(SData.FMaterialID.ToStringEx()),
                             SqlEscape(SData.FProcessID.ToStringEx()), SqlEscape(SData.FFlowCardID.ToStringEx()), SqlEscape(SData.FFlowCardDetailID.ToStringEx()),
-                            SqlEscape(fCode), SqlEscape(SData.FUnitID.ToStringEx()), SData.FTestType.ToInt(), SData.FQty.ToDecimal(), SData.FCount.ToDecimal(), SData.FAcceptQty.ToDecimal(), SData.FUnAcceptQty.ToDecimal(), SData.FTestResult == "0" ? "1" : "2", fStatus, LoginInfo.UserID.ToStringEx(), DateTime.Now,
+                            SqlEscape(fCode), SqlEscape(SData.FUnitID.ToStringEx()), SData.FTestType.ToInt(), SData.FQty.ToDecimal(), SData.FCount.ToDecimal(), SData.FAcceptQty.ToDecimal(), SData.FUnAcceptQty.ToDecimal(), string.IsNullOrEmpty(SData.FTestResult.ToStringEx()) ? "" : (SData.FTestResult == "0" ? "1" : "2"), fStatus, LoginInfo.UserID.ToStringEx(), DateTime.Now,
                             Guid.NewGuid().ToStringEx(), LoginInfo.UserID.ToStringEx(), DateTime.Now, SqlEscape(SData.FReportId.ToStringEx()));
                         // The insert must add exactly one header row, or everything rolls back.
                         if (await context.Database.SqlNonQueryAsync(mySql) < 1)
@@ -1934,13 +1937,14 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 
                     #region 更新流转卡
                     DataTable flowCardEntry = context.Database.SqlQuery(@"SELECT FQUAQTY FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID='" + SqlEscape(SData.FFlowCardDetailID.ToStringEx()) + "'");
-                    // The flow-card entry's FQUAQTY is reduced by the unaccepted quantity and must
-                    // not go below zero. For example, 50 - 3 leaves 47, while 2 - 3 throws and
-                    // rolls back the whole save, header and entries included. Rows[0] throws when
-                    // FFlowCardDetailID matches no entry, which also ends in a rollback.
-                    if (flowCardEntry.Rows[0]["FQUAQTY"].ToDecimal() - SData.FUnAcceptQty.ToDecimal() >= 0)
+                    // The flow-card entry's FQUAQTY is reduced by the change in the unaccepted
+                    // quantity since the last save and must not go below zero. For example,
+                    // 50 - 3 leaves 47, while 2 - 3 throws and rolls back the whole save, header
+                    // and entries included. Rows[0] throws when FFlowCardDetailID matches no
+                    // entry, which also ends in a rollback.
+                    if (flowCardEntry.Rows[0]["FQUAQTY"].ToDecimal() - (SData.FUnAcceptQty.ToDecimal() - prevUnAcceptQty) >= 0)
                     {
-                        var updateFlowCardEntry = string.Format(@"UPDATE T_SFC_FLOWCARDENTRY SET FQUAQTY=FQUAQTY-{0} WHERE FDETAILID='{1}'", SData.FUnAcceptQty.ToDecimal(), SqlEscape(SData.FFlowCardDetailID.ToStringEx()));
+                        var updateFlowCardEntry = string.Format(@"UPDATE T_SFC_FLOWCARDENTRY SET FQUAQTY=FQUAQTY-({0}) WHERE FDETAILID='{1}'", SData.FUnAcceptQty.ToDecimal() - prevUnAcceptQty, SqlEscape(SData.FFlowCardDetailID.ToStringEx()));
                         if (await context.Database.SqlNonQueryAsync(updateFlowCardEntry) < 1)
                         {
                             throw new O3AppException("更新工序流转卡出错!!");
