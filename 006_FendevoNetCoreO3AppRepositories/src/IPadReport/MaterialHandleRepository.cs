@@ -310,11 +310,12 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             int RE6EntryID = 1;
             // Issued rows for materials that are not standard parts of this step's BOM are charged
             // here. Each one that still has stock gets the full reported quantity, not quantity ×
-            // usage. Rows whose material is in the standard-part BOM are skipped and handled by
-            // the loop below.
+            // usage. Rows whose material is in the standard-part BOM, or is registered as a
+            // substitute, are skipped and handled by the loop below.
             foreach (DataRow item in dtReportTB.Rows)
             {
                 if (dtPPBom.Select(string.Format("FMATERIALID='{0}'", item["FMATERIALID"])).Count() > 0
+                    || dtPPBomReplace.Select(string.Format("FMATERIALID='{0}'", item["FMATERIALID"])).Count() > 0
                     || item["FQTY"].ToDecimal() <= 0)
                 {
                     continue;
@@ -480,12 +481,11 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                         foreach (DataRow itemReplace in replaceDrs)
                         {
                             listDr = dtReportTB.Select("FMATERIALID='" + itemReplace["FMATERIALID"].ToStringEx() + "'");
-                            // Substitutes are tried in the order returned. If a substitute with no
-                            // issued rows is reached before the demand is covered, the report is
-                            // rejected, even when a later substitute was issued.
+                            // Substitutes are tried in the order returned. A substitute with no
+                            // issued rows is skipped and the next one is tried.
                             if (listDr.Length == 0)
                             {
-                                throw new O3AppException(string.Format("物料[{0}]可用发料数量 < 汇报总的需求量，请重新发料", itemBom["FMATERIALNUMBER"].ToStringEx()), 500);
+                                continue;
                             }
                             // From here the remaining output units are converted at the
                             // substitute's own usage rate. For example, 4 units still uncovered at
