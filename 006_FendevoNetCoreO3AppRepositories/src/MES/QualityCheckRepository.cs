@@ -498,7 +498,7 @@ namespace Fendevo.NetCore.O3App.Repositories.MES
 				sqlBuilder.Append(this.InsertSQL(templateSet.Tables[2], "T_SFC_QUALITY_BADNESS", "T_SFC_QUALITY_BADNESS", bill.BADBARCODES.Cast<BaseQuality>().ToList(), context, paramers));
 				sqlBuilder.Append(this.InsertSQL(templateSet.Tables[3], "T_SFC_QUALITY_DESTROY", "T_SFC_QUALITY_DESTROY", bill.DESTROYBARCODES.Cast<BaseQuality>().ToList(), context, paramers));
 				// The parameter prefix differs from the table name for the same reason:
-				// @T_SFC_QUALITY_ENTRY2 plus 00 would equal @T_SFC_QUALITY_ENTRY plus row 20,
+				// @T_SFC_QUALITY_ENTRY2 plus 0_0 would equal @T_SFC_QUALITY_ENTRY plus row 20,
 				// column 0.
 				sqlBuilder.Append(this.InsertSQL(templateSet.Tables[4], "T_SFC_QUALITY_ENTRY2", "T_SFC_QUALITY_INSFILES", bill.INSFILES.Cast<BaseQuality>().ToList(), context, paramers));
 
@@ -507,7 +507,7 @@ namespace Fendevo.NetCore.O3App.Repositories.MES
 					// Each entry's sub-rows get their own INSERT, and their row index restarts at
 					// 0, so the entry index goes into the prefix to keep parameter names unique
 					// across entries.
-					sqlBuilder.Append(this.InsertSQL(templateSet.Tables[5], "T_SFC_QUALITY_ENTRY_ENTRY", $@"T_SFC_QUALITY_ENTRY_ENTRY{i}", bill.ENTRYS[i].ENTRYANDENTRYS.Cast<BaseQuality>().ToList(), context, paramers));
+					sqlBuilder.Append(this.InsertSQL(templateSet.Tables[5], "T_SFC_QUALITY_ENTRY_ENTRY", $@"T_SFC_QUALITY_ENTRY_ENTRY{i}_", bill.ENTRYS[i].ENTRYANDENTRYS.Cast<BaseQuality>().ToList(), context, paramers));
 				}
 				if (!StringExtensions.IsNullOrEmpty(TypeExtend.ToStringEx(sqlBuilder)))
 				{
@@ -780,7 +780,7 @@ namespace Fendevo.NetCore.O3App.Repositories.MES
 			sqlBuilder.Append(this.InsertSQL(T_SFC_BARCODEWIP, "T_SFC_BARCODEWIP", "T_SFC_BARCODEWIP", context, parameters));
 			sqlBuilder.Append(this.InsertSQL(T_BD_BARCODERS, "T_BD_BARCODERS", "T_BD_BARCODERS", context, parameters));
 			// T_BD_BARCODERS2 rows get the prefix T_BD_BARCODERSENTRY because T_BD_BARCODERS2 plus
-			// row 0, column 0 gives @T_BD_BARCODERS200, the same name as T_BD_BARCODERS row 20,
+			// row 0, column 0 gives @T_BD_BARCODERS20_0, the same name as T_BD_BARCODERS row 20,
 			// column 0. Each prefix in one batch must stay distinct this way.
 			sqlBuilder.Append(this.InsertSQL(T_BD_BARCODERS2, "T_BD_BARCODERS2", "T_BD_BARCODERSENTRY", context, parameters));
 			if (!StringExtensions.IsNullOrEmpty(TypeExtend.ToStringEx(sqlBuilder)))
@@ -848,7 +848,7 @@ namespace Fendevo.NetCore.O3App.Repositories.MES
 					{
 						if (qualities[i].IsProperty(table.Columns[j].ColumnName))
 						{
-							string parameter = context.GetDBParName($@"@{prePara}{i}{j}");
+							string parameter = context.GetDBParName($@"@{prePara}{i}_{j}");
 
 							paramers.Add(context.CreateParameter(parameter, qualities[i].GetValue(table.Columns[j].ColumnName) == null ? DBNull.Value : qualities[i].GetValue(table.Columns[j].ColumnName)));
 
@@ -890,7 +890,7 @@ namespace Fendevo.NetCore.O3App.Repositories.MES
 					List<string> values = new List<string>();
 					for (int j = 0; j < dataTable.Columns.Count; j++)
 					{
-						string parameter = context.GetDBParName($@"@{prePara}{i}{j}");
+						string parameter = context.GetDBParName($@"@{prePara}{i}_{j}");
 
 						paramers.Add(context.CreateParameter(parameter, dataTable.Rows[i][dataTable.Columns[j].ColumnName]));
 
