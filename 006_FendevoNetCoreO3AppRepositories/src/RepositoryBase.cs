@@ -468,7 +468,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                 DateTime wDate1 = wDate;
                                 try
                                 {
-                                    if (!Convert.IsDBNull(jsonObject[mFJsonKey]))
+                                    if (jsonObject[mFJsonKey] != null && !Convert.IsDBNull(jsonObject[mFJsonKey]))
                                     {
                                         wDate1 = Convert.ToDateTime(jsonObject[mFJsonKey]);
                                     }
@@ -646,7 +646,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                     DateTime wDate1 = wDate;
                                     try
                                     {
-                                        if (!Convert.IsDBNull(jsonObject[mFJsonKey]))
+                                        if (jsonObject[mFJsonKey] != null && !Convert.IsDBNull(jsonObject[mFJsonKey]))
                                         {
                                             wDate1 = Convert.ToDateTime(jsonObject[mFJsonKey]);
                                         }
@@ -907,7 +907,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                 DateTime wDate1 = wDate;
                                 try
                                 {
-                                    if (!Convert.IsDBNull(jsonObject[mFJsonKey]))
+                                    if (jsonObject[mFJsonKey] != null && !Convert.IsDBNull(jsonObject[mFJsonKey]))
                                     {
                                         wDate1 = Convert.ToDateTime(jsonObject[mFJsonKey]);
                                     }
@@ -1085,7 +1085,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                     DateTime wDate1 = wDate;
                                     try
                                     {
-                                        if (!Convert.IsDBNull(jsonObject[mFJsonKey]))
+                                        if (jsonObject[mFJsonKey] != null && !Convert.IsDBNull(jsonObject[mFJsonKey]))
                                         {
                                             wDate1 = Convert.ToDateTime(jsonObject[mFJsonKey]);
                                         }
@@ -1345,7 +1345,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                 DateTime wDate1 = wDate;
                                 try
                                 {
-                                    if (!Convert.IsDBNull(jsonObject[mFJsonKey]))
+                                    if (jsonObject[mFJsonKey] != null && !Convert.IsDBNull(jsonObject[mFJsonKey]))
                                     {
                                         wDate1 = Convert.ToDateTime(jsonObject[mFJsonKey]);
                                     }
@@ -1525,7 +1525,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                                     DateTime wDate1 = wDate;
                                     try
                                     {
-                                        if (!Convert.IsDBNull(jsonObject[mFJsonKey]))
+                                        if (jsonObject[mFJsonKey] != null && !Convert.IsDBNull(jsonObject[mFJsonKey]))
                                         {
                                             wDate1 = Convert.ToDateTime(jsonObject[mFJsonKey]);
                                         }
@@ -1743,19 +1743,25 @@ namespace Fendevo.NetCore.O3App.Repositories
                 if (i == 0)
                 {
                     if (aryType[i].ToUpperEx() == "C" || aryType[i].ToUpperEx() == "D")
-                        mSQL = " " + aryColumn[i] + mFColumnCmp + "'" + aryValues[i] + "' ";
+                        mSQL = " " + aryColumn[i] + mFColumnCmp + "'" + aryValues[i].Replace("'", "''") + "' ";
                     else
-                        mSQL = " " + aryColumn[i] + mFColumnCmp + aryValues[i] + " ";
+                        mSQL = " " + aryColumn[i] + mFColumnCmp + ToSqlNumber(aryValues[i]) + " ";
                 }
                 else
                 {
                     if (aryType[i].ToUpperEx() == "C" || aryType[i].ToUpperEx() == "D")
-                        mSQL = mSQL + " and " + aryColumn[i] + mFColumnCmp + "'" + aryValues[i] + "' ";
+                        mSQL = mSQL + " and " + aryColumn[i] + mFColumnCmp + "'" + aryValues[i].Replace("'", "''") + "' ";
                     else
-                        mSQL = mSQL + " and " + aryColumn[i] + mFColumnCmp + aryValues[i] + " ";
+                        mSQL = mSQL + " and " + aryColumn[i] + mFColumnCmp + ToSqlNumber(aryValues[i]) + " ";
                 }
             }
             return mSQL;
+        }
+
+        private static string ToSqlNumber(string value)
+        {
+            if (decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _)) return value;
+            return "'" + value.Replace("'", "''") + "'";
         }
 
 
