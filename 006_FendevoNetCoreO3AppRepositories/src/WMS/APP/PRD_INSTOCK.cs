@@ -401,8 +401,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
                                         WHERE FSRCDETAILID = S.FDETAILID
                                     ),0
                                 )) AS FRELATIONQTY,             --已退数量  
-                                CONVERT(FLOAT,S.FSTOCKINSELQTY) AS FBASEREMINANQTY, --可退数量（基本单位）
-                                CONVERT(FLOAT,S.FBASESTOCKINSELQTY) AS FREMINANQTY, --可退数量
+                                CONVERT(FLOAT,S.FBASESTOCKINSELQTY) AS FBASEREMINANQTY, --可退数量（基本单位）
+                                CONVERT(FLOAT,S.FSTOCKINSELQTY) AS FREMINANQTY, --可退数量
                                 S.FLOT,--批号
                                 S.FAUXPROPID, --辅助属性
                                 S7.FNAME as FAUXPROPNAME,
