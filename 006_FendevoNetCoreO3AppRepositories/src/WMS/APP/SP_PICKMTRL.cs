@@ -223,7 +223,6 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
                                 S5.FSPECIFICATION
                                 FROM T_SP_PICKMTRL S 
                                 LEFT JOIN T_SP_PICKMTRLENTRY S2 ON S2.FINTERID=S.FINTERID
-                                LEFT JOIN T_BD_BOM S3 ON S3.FMATERIALID=S2.FPRODUCTID
                                 LEFT JOIN T_BD_MATERIAL S5 ON S5.FINTERID=S2.FMATERIALID
                                 WHERE S.FSTATUS=40 AND S.FDELETED = 0 AND ISNULL(S5.FINTERID,'')<>''" + whereFilter + @"
                         ";
