@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
                                 CONVERT(FLOAT,S.FQTY) AS FAUXQTY,  --数量
                                 CONVERT(FLOAT,S.FINSTOCKQTY) AS FINSTOCKQTY,  -- 累计入库数量
                                 CONVERT(FLOAT,S.FQTY-S.FINSTOCKQTY + S.FMRBQTY) AS FREMINANQTY, --剩余数量
-                                CONVERT(FLOAT,S.FBASEUNITQTY-S.FRECEIVEBASEQTY + S.FMRBBASEQTY) AS FBASEREMINANQTY, --剩余基本单位数量
+                                CONVERT(FLOAT,S.FBASEUNITQTY-S.FINSTOCKBASEQTY + S.FMRBBASEQTY) AS FBASEREMINANQTY, --剩余基本单位数量
                                 S.FLOT,--批号
                                 S.FAUXPROPID, --辅助属性
                                 S7.FNAME as FAUXPROPNAME,
@@ -407,7 +407,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
                                 CONVERT(FLOAT,CASE WHEN S.FCHECKINCOMING=0 THEN S.FACTRECEIVEQTY ELSE S.FACTRECEIVEQTY-S.FGODQTY END) AS FAUXQTY,--申请退料数量
                                 CONVERT(FLOAT,S.FRETURNQTY) AS FRELATIONQTY,  -- 累计退料数量
                                 CONVERT(FLOAT,CASE WHEN S.FCHECKINCOMING=0 THEN S.FACTRECEIVEQTY-S.FINSTOCKQTY-S.FRETURNQTY ELSE S.FACTRECEIVEQTY-S.FGODQTY-S.FRETURNQTY END) AS FREMINANQTY,--剩余数量
-                                CONVERT(FLOAT,CASE WHEN S.FCHECKINCOMING=0 THEN S.FBASEUNITQTY-S.FINSTOCKBASEQTY-S.FRETURNQTY-S.FRETURNBASEQTY ELSE S.FBASEUNITQTY-S.FGODBASEQTY-S.FRETURNBASEQTY END) AS FBASEREMINANQTY,--剩余基本单位数量
+                                CONVERT(FLOAT,CASE WHEN S.FCHECKINCOMING=0 THEN S.FBASEUNITQTY-S.FINSTOCKBASEQTY-S.FRETURNBASEQTY ELSE S.FBASEUNITQTY-S.FGODBASEQTY-S.FRETURNBASEQTY END) AS FBASEREMINANQTY,--剩余基本单位数量
                                 S.FLOT,--批号
                                 S.FAUXPROPID, --辅助属性
                                 S7.FNAME as FAUXPROPNAME,
