@@ -159,8 +159,22 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
                              , T07.FNAME AS FDEPTNAME                                --部门名称
                              , T01.FCOMPANYID                                        --组织内码
                              , CONVERT(FLOAT,T04.FMUSTQTY) AS FAUXQTY                               --总数量
-                             , CONVERT(FLOAT,T04.FPICKEDQTY) AS FREMINANQTY                         --可退数量
-                             , CONVERT(FLOAT,T04.FBASEPICKEDQTY) AS FBASEREMINANQTY                 --可退数量
+                             , CONVERT(FLOAT,T04.FPICKEDQTY - ISNULL((
+                                          SELECT
+                                          SUM(FACTUALQTY)
+                                          FROM dbo.T_SUB_RETURNMTRLENTRY
+                                          WHERE FSRCBILLNO = T01.FBILLNO AND FMATERIALID=T04.FMATERIALID
+                                      )
+                                    , 0
+                                     )) AS FREMINANQTY                         --可退数量
+                             , CONVERT(FLOAT,T04.FBASEPICKEDQTY - ISNULL((
+                                          SELECT
+                                          SUM(FBASEUNITQTY)
+                                          FROM dbo.T_SUB_RETURNMTRLENTRY
+                                          WHERE FSRCBILLNO = T01.FBILLNO AND FMATERIALID=T04.FMATERIALID
+                                      )
+                                    , 0
+                                     )) AS FBASEREMINANQTY                 --可退数量
                              , CONVERT(FLOAT,ISNULL((
                                           SELECT
                                           SUM(FACTUALQTY)
