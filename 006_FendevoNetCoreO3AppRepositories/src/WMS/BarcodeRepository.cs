@@ -223,7 +223,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             }
             catch (Exception ex)
             {
-                throw new O3AppException(ex.StackTrace, ex);
+                throw new O3AppException(ex.Message, ex);
             }
         }
 
@@ -262,7 +262,6 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             {
                 await dbContext.Database.BeginTransactionAsync().ConfigureAwait(false);
                 var rows = await dbContext.Database.SqlNonQueryAsync(sql);
-                await dbContext.Database.CommitTransactionAsync().ConfigureAwait(false);
                 if (rows == 0)
                 {
                     throw new Exception("更新被拆分条码数量失败，条码已不存在！");
@@ -274,6 +273,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 else
                 {
                     result = 1;
+                    await dbContext.Database.CommitTransactionAsync().ConfigureAwait(false);
                 }
             }
             catch (Exception e)
