@@ -268,7 +268,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         foreach (IGrouping<(string FMATERIALID, string FITEMNUMBER, string FLOT, string FAUXPROPID, string FKFDATE), TargetGroup> bill in myBillGroups)
                         {
                             List<SOURCEBILLINFO> hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
-                            List<BarCodeMsg<BD_BARCODERS2>> barList = myInBillList.Where(o => (o.FSRCFORMID.Equals(sub.Key.FSRCFORMID)) && (o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO)) && (o.FMATERIALID.Equals(bill.Key.FMATERIALID))).ToList().OrderBy(o => o.FSRCENTRYID).ToList().CreateDeepCopy();
+                            List<BarCodeMsg<BD_BARCODERS2>> barList = myInBillList.Where(o => (o.FSRCFORMID.Equals(sub.Key.FSRCFORMID)) && (o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO)) && (o.FID == sub.Key.FID) && (o.FMATERIALID.Equals(bill.Key.FMATERIALID))).ToList().OrderBy(o => o.FSRCENTRYID).ToList().CreateDeepCopy();
                             
                             if (selBill.FISCHECKLOT)
                             {
