@@ -263,7 +263,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             //源单
                             List<SOURCEBILLINFO> hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
                             //中间表辅助属性和扫描的辅助属性
-                            List<BarCodeMsg<BD_BARCODERS2>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            List<BarCodeMsg<BD_BARCODERS2>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FID == sub.Key.FID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
                             if (selBill.FISCHECKLOT)
                             {
                                 hisList = hisList.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
@@ -310,7 +310,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                                 {
                                     decimal remainQty = hisList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY) { continue; }
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1)) { continue; }
                                     else if (remainQty >= tempQty)
                                     {
                                         hisList[i].FBASEREMINANQTY = remainQty - tempQty;
@@ -600,11 +600,11 @@ VALUES(
                                         exeSqlList.Add($"UPDATE T_PRD_PPBOMENTRY SET FCONSUMEDQTY = FCONSUMEDQTY - (({pickQty}/ FDENOMINATOR)*FNUMERATOR),FCONSUMEDBASEUNITQTY = FCONSUMEDBASEUNITQTY - (({pickBaseQty}/ FDENOMINATOR)*FNUMERATOR) WHERE FINTERID = '{QuoteSqlText(fppBomId)}';");
                                         break;
                                     case "PRD_MORPT":
-                                        exeSqlList.Add($"UPDATE T_PRD_MORPTENTRY SET FSTOCKINSELQTY=FSTOCKINSELQTY-{pickQty},FBASESTOCKINSELQTY=FBASESTOCKINSELQTY-{pickBaseQty} WHERE FDETAILID='{QuoteSqlText(srcItem.Key.FMODETAILID)}';");
+                                        exeSqlList.Add($"UPDATE T_PRD_MORPTENTRY SET FSTOCKINSELQTY=FSTOCKINSELQTY-{pickQty},FBASESTOCKINSELQTY=FBASESTOCKINSELQTY-{pickBaseQty} WHERE FDETAILID='{QuoteSqlText(srcItem.Key.FSRCDETAILID)}';");
                                         exeSqlList.Add($"UPDATE T_PRD_PPBOMENTRY SET FCONSUMEDQTY = FCONSUMEDQTY - (({pickQty}/ FDENOMINATOR)*FNUMERATOR),FCONSUMEDBASEUNITQTY = FCONSUMEDBASEUNITQTY - (({pickBaseQty}/ FDENOMINATOR)*FNUMERATOR) WHERE FINTERID = '{QuoteSqlText(fppBomId)}';");
                                         break;
                                     case "SFC_OPTRPT":
-                                        exeSqlList.Add($"UPDATE T_SFC_OPTRPTENTRY SET FSTOCKINQUAAUXQTY=FSTOCKINQUAAUXQTY-{pickQty},FBASESTOCKINQUAQTY=FBASESTOCKINQUAQTY-{pickBaseQty} WHERE FDETAILID='{QuoteSqlText(srcItem.Key.FMODETAILID)}';");
+                                        exeSqlList.Add($"UPDATE T_SFC_OPTRPTENTRY SET FSTOCKINQUAAUXQTY=FSTOCKINQUAAUXQTY-{pickQty},FBASESTOCKINQUAQTY=FBASESTOCKINQUAQTY-{pickBaseQty} WHERE FDETAILID='{QuoteSqlText(srcItem.Key.FSRCDETAILID)}';");
                                         exeSqlList.Add($"UPDATE T_PRD_PPBOMENTRY SET FCONSUMEDQTY = FCONSUMEDQTY - (({pickQty}/ FDENOMINATOR)*FNUMERATOR),FCONSUMEDBASEUNITQTY = FCONSUMEDBASEUNITQTY - (({pickBaseQty}/ FDENOMINATOR)*FNUMERATOR) WHERE FINTERID = '{QuoteSqlText(fppBomId)}';");
                                         break;
                                     default:
