@@ -60,7 +60,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FSTOCKSTATUSID = o.FSTOCKSTATUSID;
                                 });
                             }
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null)
+                            {
+                                barcodeEntry2.AddRange(o.FBOXINFO);
+                            }
                         }
                         else
                         {
@@ -415,7 +418,7 @@ VALUES(
                         if (result == null || !result.ExecuteResult)
                         {
                             jsonRet.Status = 1;
-                            jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】其他入库成功,同步ERP失败：" + result.Message);
+                            jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】其他入库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
