@@ -209,7 +209,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         });
 
                         var notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FDEPTID == sub.Key.FDEPTID && o.FCUSTID == sub.Key.FCUSTID && o.FID == sub.Key.FID).ToList());
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace() && o.FDEPTID == sub.Key.FDEPTID && o.FCUSTID == sub.Key.FCUSTID && o.FID == sub.Key.FID).ToList());
                         // 清空源单信息
                         notSourceEntry2.ForEach(o =>
                         {
@@ -363,6 +363,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             //找出入库条码单中与按源单物料相同且批次相同的，以和源单进行检查
                             var barList = myInBillList
                                 .Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO)
+                                    && o.FID == sub.Key.FID && o.FDEPTID == sub.Key.FDEPTID && o.FCUSTID == sub.Key.FCUSTID
                                     && o.FITEMNUMBER.Equals(bill.Key.FITEMNUMBER, StringComparison.OrdinalIgnoreCase)).ToList().CreateDeepCopy();
                             if (selBill.FISCHECKLOT)
                             {
