@@ -123,7 +123,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                 .GroupBy(o => new { o.FSRCFORMID, o.FSRCBILLNO, o.FCUSTID }).ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message)) { return jsonRet; }
 
@@ -143,8 +143,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             FISNOWSYNERP = selBill.FCHECKERPSTOCK
                         });
                         List<BarCodeMsg<BD_BARCODERS5>> notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS5>>();
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID &&
-                                                                          o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO &&
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx() &&
+                                                                          o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx() &&
                                                                           o.FCUSTID == sub.Key.FCUSTID).ToList());
                         notSourceEntry2.ForEach(o =>
                         {
