@@ -118,7 +118,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     var notSoureGroups = request.barcodeList.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(o => new { o.FSRCFORMID, o.FSRCBILLNO, o.FCUSTID }).ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message)) { return jsonRet; }
                         //头
@@ -139,7 +139,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         //节点
                         List<BarCodeMsg<BD_BARCODERS5>> notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS5>>();
                         //遍历条码数据
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO && o.FCUSTID == sub.Key.FCUSTID).ToList());
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx() && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx() && o.FCUSTID == sub.Key.FCUSTID).ToList());
                         notSourceEntry2.ForEach(o =>
                         {
                             o.FSRCFORMID = string.Empty;
@@ -266,7 +266,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         foreach (var bill in myBillGroups)
                         {
                             var srcBillList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
-                            var inputMtrlList = myInBillList.Where(o => o.FSRCFORMID.Equals(haveSourceGroup.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(haveSourceGroup.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            var inputMtrlList = myInBillList.Where(o => o.FSRCFORMID.Equals(haveSourceGroup.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(haveSourceGroup.Key.FSRCBILLNO) && o.FID == haveSourceGroup.Key.FID && o.FCUSTID == haveSourceGroup.Key.FCUSTID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
                             if (selBill.FISCHECKLOT)
                             {
                                 srcBillList = srcBillList.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
@@ -724,7 +724,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         if (result == null || !result.ExecuteResult)
                         {
                             jsonRet.Status = 1;
-                            jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】受托加工材料出库成功,同步ERP失败：" + result.Message);
+                            jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】受托加工材料出库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
