@@ -129,7 +129,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                             .ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        BOS_SELBILL selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        BOS_SELBILL selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         string errorMsg = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(errorMsg))
                         {
@@ -153,8 +153,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                         List<BarCodeMsg<BD_BARCODERS1>> notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS1>>();
 
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID
-                                                                          && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx()
+                                                                          && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx()
                                                                           && o.FSUPPLYID == sub.Key.FSUPPLYID
                                                                           && o.FID == sub.Key.FID).ToList());
                         notSourceEntry2.ForEach(o =>
@@ -348,7 +348,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                                 {
                                     decimal remainQty = hisList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -819,7 +819,7 @@ VALUES(
                         #region 插入单据头
                         string searchSql = string.Empty;
                         // 取供应商、采购组相关的数据
-                        switch (sub.Value.FSRCFORMID.ToUpper())
+                        switch (sub.Value.FSRCFORMID.ToStringEx().ToUpper())
                         {
                             case "PUR_PURCHASEORDER":
                                 searchSql = @"SELECT  FCOMPANYID as FDEMANDORGID,  '' AS FRECEIVEDEPTID, '' AS FRECEIVERID,FPURCHASEDEPTID AS FPURDEPTID, FPURCHASERID FROM T_PUR_POORDER
