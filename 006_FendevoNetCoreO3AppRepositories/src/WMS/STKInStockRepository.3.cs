@@ -132,7 +132,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                         // A non-empty string is the rejection message for this transaction type
                         // and stock status.
-                        string errorMsg = CheckBill.CheckBarCodeStatus(request.TranType, selectDr["FSTOCKSTATUS"].ToInt(), sub.FBARCODE, sub.FSRCFORMID);
+                        string errorMsg = CheckBill.CheckBarCodeStatus(request.TranType, selectDr["FSTOCKSTATUS"].ToInt(), sub.FBARCODE, sub.FSRCFORMID.ToStringEx());
                         if (!string.IsNullOrEmpty(errorMsg))
                         {
                             jsonRet.Message = errorMsg;
@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 //虚拟的外购退料出入库流程单
                 foreach (var sub in notSoureGroups)
                 {
-                    var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                    var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                     //获取单据类型
                     jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                     if (!string.IsNullOrEmpty(jsonRet.Message))
@@ -172,7 +172,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FISSYNTOERP = selBill.FCANSYNERP,
                         FISNOWSYNERP = selBill.FCHECKERPSTOCK
                     });
-                    var notSourceEntry2 = barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO && o.FID == sub.Key.FID).ToList();
+                    var notSourceEntry2 = barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx() && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx() && o.FID == sub.Key.FID).ToList();
                     // With the links blanked, these lines are skipped by the source quantity
                     // updates, which ignore empty FSRCFORMID.
                     notSourceEntry2.ForEach(o =>
@@ -436,6 +436,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             // rather than a shared one.
                                             BarCodeMsg<BD_BARCODERS1> tNewItem = myItem.CreateDeepCopy<BarCodeMsg<BD_BARCODERS1>>();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
                                             //写入关联信息
                                             tNewItem.FSRCID = hisList[i].FSRCID;
@@ -490,6 +491,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS1> tNewItem = myItem.CreateDeepCopy<BarCodeMsg<BD_BARCODERS1>>();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
                                                 //写入关联信息
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
@@ -540,6 +542,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS1> tNewItem = myItem.CreateDeepCopy<BarCodeMsg<BD_BARCODERS1>>();
                                                 tNewItem.FBASEQTY = remainQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, remainQty, 6);
                                                 //写入关联信息
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
@@ -1072,7 +1075,7 @@ VALUES(
                     if (result == null || !result.ExecuteResult)
                     {
                         jsonRet.Status = 1;  //成功返回值,前台判断是否停留
-                        ((Dictionary<string, object>)jsonRet.Data).Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】外购退料成功,同步ERP失败：" + result.Message);
+                        ((Dictionary<string, object>)jsonRet.Data).Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】外购退料成功,同步ERP失败：" + result?.Message);
                         return jsonRet;
                     }
                 }
