@@ -391,7 +391,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     FAUXPROPID = selectDr2["FAUXPROPID"].ToString(),
                                     FBASEQTY = selectDr2["FBASEQTY"].ToDecimal(),
                                     FBASEUNITID = selectDr2["FBASEUNITID"].ToString(),
-                                    FADJUSTQTY= submitData[i]["FADJUSTQTY"].ToDecimal()
+                                    FADJUSTQTY= selectDr2 == dtCusor2.Rows[0] ? submitData[i]["FADJUSTQTY"].ToDecimal() : 0m
                                 });
                             }
                         }
