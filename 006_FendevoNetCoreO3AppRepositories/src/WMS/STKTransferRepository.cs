@@ -355,6 +355,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         {
                             var hisList = hisSourceBill.Where(o => o.FMATERIALID.ToStringEx().Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
                             var barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) &&
+                                                                  o.FID.ToStringEx() == sub.Key.FID.ToStringEx() &&
                                                                   o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) &&
                                                                   o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList();
                             #region
@@ -411,7 +412,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                                 {
                                     var remainQty = hisList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -569,6 +570,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                    {
                                                        o.FINMATERIALID = temp.Rows[0]["FINTERID"].ToStringEx();
                                                    });
+                                dicEntry2.Values.SelectMany(v => v).Where(o => o.FITEMNUMBER == material.Key.FITEMNUMBER && o.FMATERIALID == material.Key.FMATERIALID)
+                                         .ForEach(o => { o.FINMATERIALID = temp.Rows[0]["FINTERID"].ToStringEx(); });
                             }
                             else
                             {
@@ -646,7 +649,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FKFPERIOD = o.Key.FKFPERIOD,
                         FLOT = o.Key.FLOT,
                         FAUXPROPID = o.Key.FAUXPROPID,
-                        FBASEQTY = o.Sum(p => p.FBASEQTY)
+                        FBASEQTY = o.Sum(p => p.FBASEQTY),
+                        FSECUNITQTY = o.Sum(p => p.FSECUNITQTY)
                     }).ToList();
                     foreach (var sub in outventoryBill)
                     {
@@ -669,7 +673,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         inventoryValue.BaseUnitID = sub.FBASEUNITID;
                         inventoryValue.SecUnitID = sub.FSECUNITID;
                         inventoryValue.BaseQty -= sub.FBASEQTY;
-                        inventoryValue.SecUnitQty -= sub.FSECUNITQTY;
+                        inventoryValue.SecUnitQty = sub.FSECUNITQTY;
 
                         STKInventoryControl inventoryControl = new STKInventoryControl();
                         inventoryControl.ControlStockQty = true;
@@ -732,7 +736,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FKFPERIOD = o.Key.FKFPERIOD,
                         FLOT = o.Key.FLOT,
                         FAUXPROPID = o.Key.FAUXPROPID,
-                        FBASEQTY = o.Sum(p => p.FBASEQTY)
+                        FBASEQTY = o.Sum(p => p.FBASEQTY),
+                        FSECUNITQTY = o.Sum(p => p.FSECUNITQTY)
                     }).ToList();
                     foreach (var sub in inventoryBill)
                     {
