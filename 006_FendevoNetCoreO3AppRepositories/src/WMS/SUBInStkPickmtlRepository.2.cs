@@ -156,7 +156,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         });
 
                         List<BarCodeMsg<BD_BARCODERS2>> notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO && o.FID == sub.Key.FID).ToList());
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx() && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx() && o.FID == sub.Key.FID).ToList());
                         notSourceEntry2.ForEach(o =>
                         {
                             o.FSRCFORMID = string.Empty;
@@ -300,8 +300,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             var hisList = hisSourceBill.Where(o =>
                               o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
 
-                            var barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID)
-                              && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            var barList = myInBillList.Where(o => o.FSRCFORMID == sub.Key.FSRCFORMID && o.FID == sub.Key.FID
+                              && o.FSRCBILLNO == sub.Key.FSRCBILLNO && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
                             if (selBill.FISCHECKLOT)//检查批次
                             {
                                 hisList = hisList.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
@@ -573,7 +573,9 @@ VALUES(
 ";
                                 exeSqlList.Add(strSQL);
 
-                                dicvalue.Value.Where(o => o.FID == data.Key.FID && o.FMATERIALID == data.Key.FMATERIALID && o.FUNITID == data.Key.FUNITID && o.FBASEUNITID == data.Key.FBASEUNITID && o.FLOT == data.Key.FLOT && o.FAUXPROPID == data.Key.FAUXPROPID && o.FKFDATE == data.Key.FKFDATE && o.FUSEFULDATE == data.Key.FUSEFULDATE && o.FSTOCKSTATUSID == data.Key.FSTOCKSTATUSID && o.FSTOCKID == data.Key.FSTOCKID && o.FSTOCKLOCID == data.Key.FSTOCKLOCID && o.FSRCDETAILID == data.Key.FSRCDETAILID).ForEach(o =>
+                                dicvalue.Value.Where(o => o.FID == data.Key.FID && o.FMATERIALID == data.Key.FMATERIALID && o.FUNITID == data.Key.FUNITID && o.FBASEUNITID == data.Key.FBASEUNITID && o.FLOT == data.Key.FLOT && o.FAUXPROPID == data.Key.FAUXPROPID && o.FKFDATE == data.Key.FKFDATE && o.FUSEFULDATE == data.Key.FUSEFULDATE && o.FSTOCKSTATUSID == data.Key.FSTOCKSTATUSID && o.FSTOCKID == data.Key.FSTOCKID && o.FSTOCKLOCID == data.Key.FSTOCKLOCID && o.FSRCDETAILID == data.Key.FSRCDETAILID
+                                    && o.FKEEPERTYPEID == data.Key.FKEEPERTYPEID && o.FKEEPERID == data.Key.FKEEPERID && o.FOWNERTYPEID == data.Key.FOWNERTYPEID && o.FOWNERID == data.Key.FOWNERID && o.FSECUNITID == data.Key.FSECUNITID
+                                    && o.FSRCFORMID == data.Key.FSRCFORMID && o.FSRCID == data.Key.FSRCID && o.FSRCBILLNO == data.Key.FSRCBILLNO && o.FSRCENTRYID == data.Key.FSRCENTRYID).ForEach(o =>
                                 {
                                     o.FBODYID = materialDetailId;
                                 });
