@@ -328,6 +328,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             #region ***按批号********
                             var barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) &&
                                                      o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) &&
+                                                     o.FSUPPLYID == sub.Key.FSUPPLYID &&
+                                                     sub.Any(s => s.FBARCODE == o.FBARCODE) &&
                                                      o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
 
                             if (selBill.FISCHECKLOT)
