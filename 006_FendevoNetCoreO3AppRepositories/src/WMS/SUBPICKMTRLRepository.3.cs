@@ -169,8 +169,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             FISNOWSYNERP = selBill.FCHECKERPSTOCK
                         });
                         var notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID &&
-                            o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO &&
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx() &&
+                            o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx() &&
                             o.FID == sub.Key.FID).ToList());
                         //非委外只带基本信息，不带上源单信息
                         notSourceEntry2.ForEach(o =>
@@ -220,6 +220,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             FSECUNITQTY = o.FSECUNITQTY,
                             FSRCFORMID = o.FSRCFORMID,
                             FSRCBILLNO = o.FSRCBILLNO,
+                            FSRCENTRYID = o.FSRCENTRYID,
                             FSRCINFO = o.FSRCINFO,
                             FKEEPERID = o.FKEEPERID,
                             FKEEPERTYPEID = o.FKEEPERTYPEID,
@@ -311,7 +312,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         {
                             //先获取源单物料信息
                             var hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
-                            var barList = myInBillList.Where(o => o.FSRCFORMID.Equals(haveSourceGroup.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(haveSourceGroup.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            var barList = myInBillList.Where(o => o.FSRCFORMID.Equals(haveSourceGroup.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(haveSourceGroup.Key.FSRCBILLNO) && o.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && o.FID == haveSourceGroup.Key.FID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
                             if (selBill.FISCHECKLOT)
                             {
                                 //根据批号过滤出源单中批次相同的进行
@@ -700,7 +701,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 // Stamp the barcode lines with this entry row's FDETAILID. The
                                 // ENTRY1 inserts further down read it as FBODYID, so this loop
                                 // must run before them.
-                                dicvalue.Value.Where(o => o.FID == data.Key.FID &&
+                                dicvalue.Value.Where(o => data.Contains(o) && o.FID == data.Key.FID &&
                                     o.FMATERIALID == data.Key.FMATERIALID &&
                                     o.FUNITID == data.Key.FUNITID &&
                                     o.FBASEUNITID == data.Key.FBASEUNITID &&
