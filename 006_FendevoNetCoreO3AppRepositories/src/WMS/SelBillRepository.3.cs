@@ -945,24 +945,24 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FMATERIALID = selectDr2["FMATERIALID"].ToString(),
                         FITEMNUMBER = selectDr2["FITEMNUMBER"].ToString(),
                         FITEMNAME = selectDr2["FITEMNAME"].ToString(),
-                        FSPECIFICATION = myTable.Rows[0]["FSPECIFICATION"].ToString(),
+                        FSPECIFICATION = selectDr2["FSPECIFICATION"].ToString(),
                         FLOT = selectDr2["FLOT"].ToString(),
                         FAUXPROPID = selectDr2["FAUXPROPID"].ToString(),
                         FAUXPROPNAME = selectDr2["FAUXPROPNAME"].ToString(),
                         FKFPERIOD = selectDr2["FKFPERIOD"].ToInt(),
                         FKFDATE = selectDr2["FKFDATE"].ToDateTime().ToStringEx("YMD"),
-                        FUSEFULDATE = selectDr2["FUSEFULDATE"].ToDateTime().ToStringEx("YMD"),
+                        FUSEFULDATE = selectDr2["FISKFPERIOD"].ToBoolean() ? usefulDate.ToStringEx("YMD") : selectDr2["FUSEFULDATE"].ToDateTime().ToStringEx("YMD"),
                         FQTY = selectDr2["FQTY"].ToDecimal(),
                         FUNITNAME = selectDr2["FUNITNAME"].ToString(),
                         FUNITID = selectDr2["FUNITID"].ToString(),
                         FBASEQTY = selectDr2["FBASEQTY"].ToDecimal(),
                         FBASEUNITID = selectDr2["FBASEUNITID"].ToString(),
-                        FBASEUNITNUMBER = myTable.Rows[0]["FBASEUNITNUMBER"].ToString(),
-                        FBASEUNITNAME = myTable.Rows[0]["FBASEUNITNAME"].ToString(),
+                        FBASEUNITNUMBER = selectDr2["FBASEUNITNUMBER"].ToString(),
+                        FBASEUNITNAME = selectDr2["FBASEUNITNAME"].ToString(),
                         FSTOCKID = selectDr2["FSTOCKID"].ToString(),
                         FSTOCKLOCID = selectDr2["FSTOCKLOCID"].ToString(),
 
-                        FISSECUNIT = myTable.Rows[0]["FISSECUNIT"].ToBoolean(),
+                        FISSECUNIT = selectDr2["FISSECUNIT"].ToBoolean(),
                         FSECUNITID = selectDr2["FSECUNITID"].ToString(),
                         FSECUNITQTY = selectDr2["FSECUNITQTY"].ToDecimal(),
 
@@ -972,11 +972,11 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FKEEPERID = selectDr2["FKEEPERID"].ToString(),
 
                         FBOMID = selectDr2["FBOMID"].ToString(),
-                        FENBOMID = myTable.Rows[0]["FENBOMID"].ToBoolean(),
+                        FENBOMID = selectDr2["FENBOMID"].ToBoolean(),
                         FMODELNO = selectDr2["FMODELNO"].ToString(),
 
-                        FSTOCKSTATUSID = (codeStockStatus == 1 || barcodeType == 3) ? myTable.Rows[0]["FSTOCKSTATUSID"].ToString() : "",
-                        FSTOCKSTATUSNAME = (codeStockStatus == 1 || barcodeType == 3) ? myTable.Rows[0]["FSTOCKSTATUSNAME"].ToString() : "",
+                        FSTOCKSTATUSID = (codeStockStatus == 1 || barcodeType == 3) ? selectDr2["FSTOCKSTATUSID"].ToString() : "",
+                        FSTOCKSTATUSNAME = (codeStockStatus == 1 || barcodeType == 3) ? selectDr2["FSTOCKSTATUSNAME"].ToString() : "",
                     });
                 }
 
@@ -1006,7 +1006,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             {
                                 case "1":
                                     {
-                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS1 WHERE FBARCODE='" + SqlEscape(barcode) + "'");
+                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS1 WHERE FBARCODE='" + SqlEscape(item.FNO) + "'");
                                         if (sourceDT != null && sourceDT.Rows.Count > 0)
                                         {
                                             if (sourceTranType.ToUpper() == "PUR_RECEIVEBILL")
@@ -1045,7 +1045,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 case "2":
                                 case "A":
                                     {
-                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS2 WHERE FBARCODE='" + SqlEscape(barcode) + "'");
+                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS2 WHERE FBARCODE='" + SqlEscape(item.FNO) + "'");
                                         if (sourceDT != null && sourceDT.Rows.Count > 0)
                                         {
                                             switch (sourceTranType.ToUpper())
@@ -1124,7 +1124,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     break;
                                 case "3":
                                     {
-                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS3 WHERE FBARCODE='" + SqlEscape(barcode) + "'");
+                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS3 WHERE FBARCODE='" + SqlEscape(item.FNO) + "'");
                                         if (sourceDT != null && sourceDT.Rows.Count > 0)
                                         {
                                             //开放源单库存,委外订退料申请,委外订料申请,销售退货单
@@ -1146,7 +1146,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     break;
                                 case "6"://委外订单发料通知单
                                     {
-                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS5 WHERE FBARCODE='" + SqlEscape(barcode) + "'");
+                                        DataTable sourceDT = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS5 WHERE FBARCODE='" + SqlEscape(item.FNO) + "'");
                                         if (sourceDT != null && sourceDT.Rows.Count > 0)
                                         {
                                             sourceSec = sourceDT.Rows[0]["FOEMRECEIVEENTRYID"].ToInt();
@@ -1195,6 +1195,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     {
                         foreach (var item in query)
                         {
+                            srcInfo = null;
                             switch (item.FCType)
                             {
                                 case "1":
@@ -1215,7 +1216,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             }
                             barCodeInfo.FBOXINFO.ForEach(a =>
                             {
-                                a.FSRCFORMID = srcInfo.GetType().Name;
+                                if (a.FBARCODE.Equals(item.FNO) && srcInfo != null)
+                                {
+                                    a.FSRCFORMID = srcInfo.GetType().Name;
+                                }
                             });
                         }
                         //开放源单
@@ -1454,7 +1458,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     if (selBill.FISCHECKKFDATE)
                     {
                         var tempList = sourceList.Where(o => (o.FSRCBILLNO.ToStringEx().Equals(barCodeInfo.FSRCBILLNO) || o.FMOBILLNO.ToStringEx().Equals(barCodeInfo.FSRCBILLNO))
-                            && (o.FITEMNUMBER.ToStringEx().Equals(barCodeInfo.FITEMNUMBER, StringComparison.OrdinalIgnoreCase) && o.FKFPERIOD > 0)).ToList();
+                            && (o.FITEMNUMBER.ToStringEx().Equals(barCodeInfo.FITEMNUMBER, StringComparison.OrdinalIgnoreCase) && o.FKFPERIOD > 0)
+                            && (CheckDateTime.CompareTime(o.FKFDATE, barCodeInfo.FKFDATE) == 0)).ToList();
                         if (tempList == null || tempList.Count <= 0)
                         {
                             jsonRet.Message = $"条码对应的物料【" + barCodeInfo.FITEMNUMBER + "】,在源单【" + barCodeInfo.FSRCBILLNO + "】中保质日期不匹配！";
