@@ -28,6 +28,12 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
     public class SysConfigDataService : ServiceBase<BaseEntity, ISysConfigDataRepository>, ISysConfigDataService
     {
         private IMemoryCache _cache;
+        private static readonly HashSet<string> BlockedUploadExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "asp", "aspx", "ashx", "asmx", "asax", "ascx", "axd", "cshtml", "vbhtml", "config", "cer", "cdx",
+            "htm", "html", "shtml", "shtm", "stm", "xhtml", "xht", "svg", "svgz", "xml", "xsl", "xslt",
+            "js", "mjs", "vbs", "php", "phtml", "jsp", "jspx", "cgi", "pl", "py", "exe", "dll", "bat", "cmd", "ps1", "sh", "hta", "swf"
+        };
         public SysConfigDataService(ISysConfigDataRepository repository, IMemoryCache memoryCache) : base(repository)
         {
             this.Init(repository);
@@ -250,7 +256,11 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 {
                     Directory.CreateDirectory(dirPath);
                 }
-                string fileExt = Path.GetExtension(file.FileName).Trim('.');
+                string fileExt = Path.GetExtension(file.FileName).Trim().Trim('.');
+                if (!fileExt.All(char.IsLetterOrDigit) || BlockedUploadExts.Contains(fileExt))
+                {
+                    throw new O3AppException("上传文件类型不允许!!", 400);
+                }
 
                 string newFileName = Guid.NewGuid().ToString().Replace("-", "") + "." + fileExt;
                 string filePath = Path.Combine(dirPath, newFileName);
