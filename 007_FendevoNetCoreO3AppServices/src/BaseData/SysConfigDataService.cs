@@ -272,6 +272,14 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 }
                 
                 string extensionName = Path.GetExtension(file.FileName).Trim('.');
+                string extensionLower = extensionName.ToLowerInvariant();
+                if (!extensionLower.All(char.IsLetterOrDigit) || new[] {
+                    "asp", "aspx", "ashx", "asmx", "asa", "asax", "ascx", "axd", "cshtml", "vbhtml", "cer", "cdx", "config", "svc", "soap", "rem",
+                    "htm", "html", "shtml", "shtm", "stm", "xhtml", "xht", "svg", "svgz", "xml", "xsl", "xslt", "js", "mjs", "hta", "mht", "mhtml", "swf",
+                    "php", "php3", "php4", "php5", "phtml", "jsp", "jspx", "cgi", "pl", "py", "sh", "bat", "cmd", "exe", "dll", "ps1", "vbs" }.Contains(extensionLower))
+                {
+                    throw new O3AppException("不支持的文件类型!!", 400);
+                }
                 string newFileName = Guid.NewGuid().ToString().Replace("-", "") + "."  + extensionName;
                 
                 string path = Path.Combine(uploadPathTemp, newFileName);
