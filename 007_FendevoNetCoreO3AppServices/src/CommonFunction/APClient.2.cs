@@ -88,6 +88,10 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
 
         protected virtual string GetURL(string WebServiceURL)
         {
+            if (string.IsNullOrEmpty(WebServiceURL))
+            {
+                WebServiceURL = APServerURL + "AP/APService.asmx";
+            }
             Uri uri = new Uri(WebServiceURL);
             if (IsRunTime)
             {
