@@ -16,7 +16,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
 
         public APClient()
         {
-            Url = GetURL(Url);
+            Url = GetURL(APServerURL + "ODKV60/AP/APService.asmx");
             var binding = new BasicHttpBinding();
             // The 20,000,000-byte limits leave room for a 512,000-byte chunk, which grows to about
             // 682,667 bytes once base64-encoded in the message.
@@ -45,6 +45,9 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                     url = TypeExtend.Left(URL, URL.Length - 1);
                 else
                     url = URL;
+
+                if (url.IndexOf("://") < 0)
+                    url = "http://" + url;
 
                 // An empty APPath falls back to "ODKV60" as the path segment.
                 if (string.IsNullOrEmpty(ODK.WPF.Helper.ODKContext.APPath))
