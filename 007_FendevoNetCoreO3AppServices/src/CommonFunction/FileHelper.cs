@@ -168,7 +168,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
 
                         while (!blnStop)
                         {
-                            var leng = (int)(stm.Length - stm.Position);
+                            long leng = stm.Length - stm.Position;
 
                             // More than 512,000 bytes left sends a full chunk with IsLast false;
                             // otherwise the rest is sent as the last chunk. 1,200,000 bytes go as
@@ -203,7 +203,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                                 var fileContent = new byte[leng];
                                 upFileInfo.IsFirst = isFirst;
                                 upFileInfo.IsLast = true;
-                                stm.Read(fileContent, 0, leng);
+                                stm.Read(fileContent, 0, (int)leng);
                                 upFileInfo.FileContent = fileContent;
                                 upFileInfo.Offset = stm.Position;
 
