@@ -69,6 +69,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     throw new O3AppException("【职员列表】信息为空", 400);
                 }
             }
+            employeeList ??= new List<string>();
             string teamNO = string.Empty;
             string shiftNO = string.Empty;
             // Team and shift are optional. When empty, the values already on each report are left
@@ -272,8 +273,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     }
                     break;
                 case 2:
-                    reportMsg.EmpDutys = null;
-                    reportMsg.EmpReports = null;
+                    reportMsg.EmpDutys.Clear();
+                    reportMsg.EmpReports.Clear();
                     break;
             }
         }
