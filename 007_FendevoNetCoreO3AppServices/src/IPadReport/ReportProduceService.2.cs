@@ -60,7 +60,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 throw new O3AppException("【资源】信息为空", 400);
             }
 
-            List<string> employeeList = JsonOperator.JsonDeserialize<List<string>>(paramaters["data"].ToStringEx());
+            List<string> employeeList = JsonOperator.JsonDeserialize<List<string>>(paramaters["data"].ToStringEx()) ?? new List<string>();
             // The employee list is required only when going on duty (basicType 1).
             if (basicType == 1)
             {
@@ -175,7 +175,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         throw new O3AppException("职员信息【" + empNO + "】未找到", 404);
                     }
 
-                    emplistData.Add(lNewData[0]);
+                    emplistData.Add(lNewData.First(o => o.FNO.Equals(empNO)));
                 }
                 else
                 {
@@ -373,8 +373,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 case 2:
                     // Going off duty clears both lists for the resource entirely, not just the
                     // employees in this batch.
-                    reportMsg.EmpDutys = null;
-                    reportMsg.EmpReports = null;
+                    reportMsg.EmpDutys.Clear();
+                    reportMsg.EmpReports.Clear();
 
                     break;
             }
