@@ -156,7 +156,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 //更新缓存
                 if (basicType == 1)
-                    reportMsg.EquipmentBinds = equipmentData;
+                    reportMsg.EquipmentBinds.AddRange(equipmentData);
                 else if (basicType == 2)
                     reportMsg.EquipmentBinds.RemoveAll(o => equipmentList.Exists(q => q == o.FNO));
 
