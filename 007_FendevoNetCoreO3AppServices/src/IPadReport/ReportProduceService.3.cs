@@ -106,7 +106,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                             throw (new O3AppException("设备信息【" + equipNO + "】未找到", 404));
                         }
 
-                        equipmentData.Add(tempData[0]);
+                        equipmentData.Add(tempData.First(o => o.FNO.Equals(equipNO)));
                     }
                     else equipmentData.Add(listData.First(o => o.FNO.Equals(equipNO)));
                 }
@@ -178,7 +178,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 switch (basicType)
                 {
                     case 1:
-                        reportMsg.EquipmentBinds = equipmentData;
+                        reportMsg.EquipmentBinds.AddRange(equipmentData);
                         break;
                     case 2:
                         // Unbinding matches by FNO against the raw request numbers. Any other
