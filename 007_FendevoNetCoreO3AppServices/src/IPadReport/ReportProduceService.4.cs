@@ -143,7 +143,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         {
                             throw new O3AppException("模具信息【" + mouldNO + "】未找到", 404);
                         }
-                        mouldData.Add(tempD[0]);
+                        mouldData.Add(tempD.First((o) => { return o.FNO.Equals(mouldNO); }));
                     }
                     else
                     {
