@@ -400,8 +400,13 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                             {
                                 throw new O3AppException("当前资源汇报信息未找到，请重新加载", 404);
                             }
-                            // After a close, the reloaded row becomes the return value instead of
-                            // the in-memory one.
+                            // After a close, the reloaded row replaces the in-memory one in the
+                            // cached report data and becomes the return value.
+                            int cachedIndex = reportData.AllReport.FindIndex(o => o.ResourcesID.Equals(resourceID));
+                            if (cachedIndex >= 0)
+                            {
+                                reportData.AllReport[cachedIndex] = reportListTempp[0];
+                            }
                             reportMsg = reportListTempp[0];
                         }
                     }
