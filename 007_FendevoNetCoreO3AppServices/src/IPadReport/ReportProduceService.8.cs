@@ -328,6 +328,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 								throw new O3AppException("当前资源汇报信息未找到，请重新加载", 404);
 							}
 							reportMsg = nowData2[0];
+							reportData.AllReport.RemoveAll((ProductionAct o) => o.ResourcesID.Equals(resourceID));
+							reportData.AllReport.Add(reportMsg);
 						}
 					}
 					catch (System.Exception ex)
