@@ -567,6 +567,10 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     , TypeExtend.ToStringEx(paramaters["phoneID"]), null);
                 throw ex;
             }
+            finally
+            {
+                context?.Dispose();
+            }
             // Returned whether or not every item started; failed codes appear only in the report
             // log.
             return "批量开工完毕，未开工的条码，请查看报工记录，重新进行开工";
