@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
@@ -40,6 +41,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             //3、循环开工信息
             using APPServerContext entity = new APPServerContext(this.LoginInfo.DBAias, this.LoginInfo.UserID);
             string flag = "批次开工成功";
+            List<Action> _undo = new List<Action>();
 
             // Every barcode is validated before anything is written. The first failure throws out
             // of the method, so a batch with one bad item saves nothing.
@@ -133,6 +135,9 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         this._iReportCheck.CanResourceUse(2, _flowDetailID, _resourceID, processStart.resource);
                     }
                     //(4)赋值
+                    // A failed batch puts the cached act back as it was, also what the save wrote on it.
+                    ProductionAct _act = _productionAct; string _prev = JsonConvert.SerializeObject(_act);
+                    _undo.Insert(0, () => JsonConvert.PopulateObject(_prev, _act, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }));
                     _productionAct.ReportStartTimeLength = 0;
 
                     // These assignments change the object held in rData.AllReport, and that object
@@ -161,6 +166,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     // The error message is logged for this barcode, then the exception is rethrown
                     // so the batch stops before the transaction begins.
                     await ((Domain.UnitOfWork.IPadReport.IRepositories.IReportProduceRepository)this.repository).ProcessLogRepository(_productionAct, $"批量开工：条码{processStart.barCode}开工校验", ex.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
+                    foreach (Action _u in _undo) _u();
                     throw ex;
                 }
             }
@@ -204,6 +210,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             catch (Exception ex)
             {
                 // This also catches failures in BeginTransaction and CommitTransaction themselves.
+                foreach (Action _u in _undo) _u();
                 if (entity.Database.CurrentTransaction != null)
                 {
                     entity.Database.RollbackTransaction();
