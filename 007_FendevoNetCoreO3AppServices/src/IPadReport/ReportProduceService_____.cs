@@ -162,6 +162,11 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                             throw new O3AppException($"当前资源【{processStart.resource}】汇报信息未找到，请重新加载", 404);
                         }
 
+                        if (processStartList.TakeWhile(p => p != processStart).Any(p => resourceID.Equals(p.resourceId)))
+                        {
+                            throw new O3AppException($"资源【{processStart.resource}】在本批次中重复", 400);
+                        }
+
                         // An empty reportID skips the comparison. Otherwise it must match the
                         // cached report row for this resource.
                         if (!reportID.IsNullOrEmpty() && !reportID.Equals(errProcess.FReportID))
