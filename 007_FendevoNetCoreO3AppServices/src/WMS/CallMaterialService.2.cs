@@ -214,9 +214,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 callBillInfo.Entries = callBillEntryInfos;
                 var scannedBarcodeTable = this._callMaterialRepository.SqlQuery("SELECT FBARCODE,FBOXBARCODE FROM T_PRD_CALLENTRY1 WHERE FINTERID='" + EscapeSql(callBill.CallBillId) + "'").AsEnumerable().ToList();
                 Dictionary<string, bool> record = new Dictionary<string, bool>();
+                List<string> records = new List<string>();
                 foreach (var callBillEntry in callBill.Entries)
                 {
-                    List<string> records = new List<string>();
                     var entryInfo = callBillEntryInfos.FirstOrDefault(o => o.FDETAILID == callBillEntry.CallBillDetailId);
                     if (entryInfo == null)
                     {
@@ -843,10 +843,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         }
                     }
 
-                    if (await _callMaterialRepository.ExecuteTransactionAsync(records) <= 0)
-                    {
-                        throw new O3AppException("事务执行成功但是没有行被影响！");
-                    }
                     //当前的单据体生成条码并更新挤压数量
                     //挤压数量必须更新！获取需要统计的数量
 
@@ -856,8 +852,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 ,FPICKEDQTY=FPICKEDQTY+{2}
                                 ,FPICKEDBASEQTY=FPICKEDBASEQTY+{3}
                              WHERE FDETAILID='{4}'", currentQty, currentBaseQty, currentQty, currentBaseQty, EscapeSql(callBillEntry.CallBillDetailId));
-                    await _callMaterialRepository.ExecuteSqlAsync(sql);
+                    records.Add(sql);
 
+                }
+                if (records.Count > 0 && await _callMaterialRepository.ExecuteTransactionAsync(records) <= 0)
+                {
+                    throw new O3AppException("事务执行成功但是没有行被影响！");
                 }
                 sql = "SELECT * FROM T_PRD_CALLENTRY WHERE FINTERID='" + EscapeSql(callBill.CallBillId) + "'";
                 List<CallMaterialBillEntryInfo> allBillEntry = _callMaterialRepository.SqlQuery<CallMaterialBillEntryInfo>(sql);
