@@ -286,6 +286,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // This is a snapshot of codes already recorded for the whole bill. It is taken
                 // once, before any insert made by this submission.
                 var scannedBarcodeTable = _callMaterialRepository.SqlQuery($"SELECT FBARCODE,FBOXBARCODE FROM T_PRD_CALLENTRY1 WHERE FINTERID='{EscapeSql(callBill.CallBillId)}'").AsEnumerable().ToList();
+                // Codes taken by this submission so far, across all entries of the bill.
+                var submittedBarcodes = new HashSet<string>();
 
                  
 
@@ -364,7 +366,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         //验证条码或箱码是否被扫描过
                         if (scannedBarcodeTable.Any(o =>
                             o["FBARCODE"].ToStringEx() == barcode.FBARCODE ||
-                            o["FBOXBARCODE"].ToStringEx() == barcode.FBARCODE))
+                            o["FBOXBARCODE"].ToStringEx() == barcode.FBARCODE) || !submittedBarcodes.Add(barcode.FBARCODE))
                         {
                             // Returning here leaves the entries of this bill that were processed
                             // before it already committed.
@@ -968,6 +970,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 // receives them under FBOXINFO and not as separate top-level
                                 // barcodes.
                                 barCodeMsg.FBOXINFO.Add(subBarCodeMsg);
+                                submittedBarcodes.Add(subBarcode.FBARCODE);
 
                             }
 
