@@ -274,12 +274,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 //今日数据
                 DateTime dt1 = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime();
                 DateTime dt2 = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime();
-                InfoSqlStr = $@"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
+                InfoSqlStr = $@"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSqlValue(id)}') AND FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
                 DataTable infoTable2 = await _barcodeRepository.GetDataTale(InfoSqlStr);
                 //昨日数据
                 dt1 = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime();
                 dt2 = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime();
-                InfoSqlStr = $@"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
+                InfoSqlStr = $@"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSqlValue(id)}') AND FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
                 DataTable infoTable3 = await _barcodeRepository.GetDataTale(InfoSqlStr);
                 //阈值设置信息
 
