@@ -230,6 +230,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 foreach (DataRow row in pickedBarcodeDataTable.AsEnumerable())
                                 {
                                     PickInventoryBarcodeInfo info = allBarcodeInfoList.Find(o => o.FBARCODE == row["FBARCODE"].ToStringEx());
+                                    if (info == null)
+                                    {
+                                        continue;
+                                    }
                                     //是否需要拆分
                                     bool isNeedSplit = false;
                                     decimal needQty;
@@ -485,7 +489,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     StockName = barcodeInfo.FSTOCKNAME,
                                     StockLocName = barcodeInfo.FSTOCKLOCNAME,
                                     SourceEntryId = billInfo["FSRCENTRYID"].ToInt(),
-                                    SourceDetailId = billInfo["FSRCENTRYID"].ToStringEx()
+                                    SourceDetailId = billInfo["FSRCDETAILID"].ToStringEx()
                                 };
                                 pickInventoryResult.ScannedBarcodeList.Add(resultBarcodeInfo);
                             }
@@ -705,7 +709,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 barcodeInfoList = barcodeInfoList.FindAll(o => !scannedBarcodeList.Contains(o.FBARCODE));
                 string sql = $"SELECT FBARCODE FROM T_STK_PICKINVENTORYENTRY";
                 DataTable dt = _pickInventoryRepository.SqlQuery(sql);
-                List<string> barcodeList = dt.AsEnumerable().Select(o => "'" + o["FBARCODE"].ToStringEx() + "'").Distinct().ToList();
+                List<string> barcodeList = dt.AsEnumerable().Select(o => o["FBARCODE"].ToStringEx()).Distinct().ToList();
                 barcodeInfoList = barcodeInfoList.FindAll(o => !barcodeList.Contains(o.FBARCODE));
                 PickInventoryGroup group = new PickInventoryGroup
                 {
@@ -1395,6 +1399,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                          , T1.FISBOX
                          , T1.FISMIX
                          , T1.FINBOX
+                         , T1.FDELETED
                          , T1.FMATERIALID                --物料内码
                          , T2.FNUMBER AS FMATERIALNUMBER --物料代码
                          , T2.FNAME AS FMATERIALNAME     --物料名称
