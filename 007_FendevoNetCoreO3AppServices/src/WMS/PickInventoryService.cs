@@ -41,7 +41,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             string sourceFormId = para.SourceFormId;
             string sourceBillNo = para.SourceBillNo;
-            string orgId = para.OrgId;
+            string orgId = SqlLiteral(para.OrgId);
             bool isNewInventoryBill = false;
 
             RetMessage result = new RetMessage()
@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     return result;
                 }
 
-                string pickInventorySelect = "SELECT * FROM T_STK_PICKINVENTORY WHERE FSRCFORMID='" + sourceFormId + "' AND FSRCBILLNO='" + sourceBillNo + "'";
+                string pickInventorySelect = "SELECT * FROM T_STK_PICKINVENTORY WHERE FSRCFORMID='" + SqlLiteral(sourceFormId) + "' AND FSRCBILLNO='" + SqlLiteral(sourceBillNo) + "'";
                 DataTable pickInventoryTable = _pickInventoryRepository.SqlQuery(pickInventorySelect);
 
                 if (pickInventoryTable.Rows.Count == 0)
@@ -156,7 +156,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                T2.*
                                FROM dbo.T_SAL_DELIVERYNOTICE T1
                                LEFT JOIN dbo.T_SAL_DELIVERYNOTICEENTRY T2 ON T2.FINTERID=T1.FINTERID
-                               WHERE T1.FBILLNO='" + sourceBillNo + "' AND T1.FSTATUS=40 AND T1.FDELETED=0";
+                               WHERE T1.FBILLNO='" + SqlLiteral(sourceBillNo) + "' AND T1.FSTATUS=40 AND T1.FDELETED=0";
                     sourceBillInfoTable = _pickInventoryRepository.SqlQuery(sourceSelectStr);
 
                     appInspectSelectStr = @"SELECT
@@ -165,7 +165,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                LEFT JOIN dbo.T_QM_STKAPPINSPECTENTRY1 T2
                                    ON T2.FINTERID = T1.FINTERID
                                WHERE T1.FSRCFORMID = 'SAL_DeliveryNotice'
-                                     AND T1.FSRCBILLNO = '" + sourceBillNo + "'";
+                                     AND T1.FSRCBILLNO = '" + SqlLiteral(sourceBillNo) + "'";
                     appInspectTable = _pickInventoryRepository.SqlQuery(appInspectSelectStr);
                 }
                 else
@@ -331,9 +331,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                            )
                            VALUES
                            (
-                               '{sourceFormId}'                 -- FSRCFORMID - varchar(50)
+                               '{SqlLiteral(sourceFormId)}'                 -- FSRCFORMID - varchar(50)
                              , '{sourceId}'                     -- FSRCID - varchar(50)
-                             , '{sourceBillNo}'                 -- FSRCBILLNO - varchar(50)
+                             , '{SqlLiteral(sourceBillNo)}'                 -- FSRCBILLNO - varchar(50)
                              , '{billInterId}'                  -- FINTERID - varchar(50)
                              , '{billNo}'                       -- FBILLNO - varchar(50)
                              , GETDATE()                    
@@ -488,7 +488,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 List<string> sqlList = new List<string>();
                 if (para.IsRemove)
                 {
-                    sqlStr = "SELECT * FROM dbo.T_STK_PICKINVENTORYENTRY WHERE FINTERID='" + para.InterId + "' AND FBARCODE='" + para.Barcode + "'";
+                    sqlStr = "SELECT * FROM dbo.T_STK_PICKINVENTORYENTRY WHERE FINTERID='" + SqlLiteral(para.InterId) + "' AND FBARCODE='" + SqlLiteral(para.Barcode) + "'";
                     DataTable dt = _pickInventoryRepository.SqlQuery(sqlStr);
                     if (dt.Rows.Count == 0)
                     {
@@ -500,14 +500,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     int id = info["FENTRYID"].ToInt();
 
                     sqlStr = $@"DELETE FROM dbo.T_STK_PICKINVENTORYENTRY
-                             WHERE FENTRYID = {id} AND FINTERID='{para.InterId}'";
+                             WHERE FENTRYID = {id} AND FINTERID='{SqlLiteral(para.InterId)}'";
                     sqlList.Add(sqlStr);
                     sqlStr = $@"UPDATE dbo.T_STK_PICKINVENTORYENTRY
                          SET FENTRYID = FENTRYID - 1
-                         WHERE FENTRYID > {id} AND FINTERID='{para.InterId}'";
+                         WHERE FENTRYID > {id} AND FINTERID='{SqlLiteral(para.InterId)}'";
                     sqlList.Add(sqlStr);
                     //插入1层分录
-                    int scanEntryId = _pickInventoryRepository.SqlQuery("SELECT ISNULL(MAX(FENTRYID),0) FROM T_STK_PICKINVENTORYENTRY1 WHERE FINTERID='" + para.InterId + "'").Rows[0][0].ToInt() + 1;
+                    int scanEntryId = _pickInventoryRepository.SqlQuery("SELECT ISNULL(MAX(FENTRYID),0) FROM T_STK_PICKINVENTORYENTRY1 WHERE FINTERID='" + SqlLiteral(para.InterId) + "'").Rows[0][0].ToInt() + 1;
                     sqlList.Add($@"INSERT INTO dbo.T_STK_PICKINVENTORYENTRY1
                                (
                                    FBARCODE
@@ -522,9 +522,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                )
                                VALUES
                                (
-                                   '{para.Barcode}'                 
+                                   '{SqlLiteral(para.Barcode)}'                 
                                  , {info["FSRCENTRYID"].ToInt()}                                     
-                                 , '{para.InterId}'                 
+                                 , '{SqlLiteral(para.InterId)}'                 
                                  , {scanEntryId}                     
                                  , '{Guid.NewGuid().ToStringEx()}' 
                                  , 0                               
@@ -542,7 +542,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 sqlStr = @"UPDATE dbo.T_STK_PICKINVENTORYENTRY
                              SET FISSCANNED = 1
-                             WHERE FBARCODE = '" + para.Barcode + "' AND FINTERID='" + para.InterId + "'";
+                             WHERE FBARCODE = '" + SqlLiteral(para.Barcode) + "' AND FINTERID='" + SqlLiteral(para.InterId) + "'";
                 sqlList.Add(sqlStr);
                 await _pickInventoryRepository.ExecuteSqlAsync(sqlList);
 
@@ -686,7 +686,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                        * 
                        FROM dbo.T_STK_PICKTAST 
                        WHERE (FTASKSTATUS=1 OR FTASKSTATUS=6)
-                         AND FCOMPANYID='{companyId}'
+                         AND FCOMPANYID='{SqlLiteral(companyId)}'
                          AND FBILLTYPE={type}
                          AND FPICKER='{(LoginInfo.OperatorIdDic.ContainsKey("WHY") ? LoginInfo.OperatorIdDic["WHY"] : "")}'";
                 //初步获取拣货头信息
@@ -806,8 +806,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 string strSql = $@"SELECT 
                        * 
                        FROM dbo.T_STK_PICKTAST 
-                       WHERE FCOMPANYID='{companyId}'
-                         AND FBILLNO='{taskBillNo}'";
+                       WHERE FCOMPANYID='{SqlLiteral(companyId)}'
+                         AND FBILLNO='{SqlLiteral(taskBillNo)}'";
                 DataTable dt = _pickInventoryRepository.SqlQuery(strSql);
                 if (dt == null || dt.Rows.Count == 0)
                 {
@@ -855,7 +855,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 string updateStr = $@"UPDATE dbo.T_STK_PICKTAST
                            SET FPICKER='{userId}',FTASKSTATUS=6,FSTARTTIME='{DateTime.Now}'
-                           WHERE FBILLNO='{taskBillNo}'";
+                           WHERE FBILLNO='{SqlLiteral(taskBillNo)}'";
                 await _pickInventoryRepository.ExecuteSqlAsync(updateStr);
 
                 result.Status = 1;
@@ -890,8 +890,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 string strSql = $@"SELECT 
                        * 
                        FROM dbo.T_BD_CONTAINER 
-                       WHERE FNUMBER='{containerNo}'
-                         AND FCOMPANYID='{companyId}'";
+                       WHERE FNUMBER='{SqlLiteral(containerNo)}'
+                         AND FCOMPANYID='{SqlLiteral(companyId)}'";
                 var list = await _pickInventoryRepository.SqlQueryAsync<PickTaskContainer>(strSql);
                 if (list == null || list.Count == 0)
                 {
@@ -1000,7 +1000,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                ON T1.FAUXPROPID = T9.FINTERID
                            LEFT JOIN dbo.T_BD_STOCKSTATUS T10
                                ON T1.FSTOCKSTATUSID = T10.FNUMBER
-                           WHERE T1.FBODYID='{taskSubRowDetailId}'
+                           WHERE T1.FBODYID='{SqlLiteral(taskSubRowDetailId)}'
                        ) A";
                 var list = await _pickInventoryRepository.SqlQueryAsync<PickTaskInventoryInfo>(strSql);
                 if (list == null || list.Count == 0)
@@ -1086,7 +1086,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 //需要注意 界面会根据“库存行”或“库存行+容器”进行混拣纬度的配置 当前在数据表中会进入两个表 一个是混拣的 一个是不混拣的
-                var currentInventoryRowInfo = _pickInventoryRepository.SqlQuery("SELECT * FROM T_STK_PICKTASTENTRY1 WHERE FDETAILID='" + para.InventoryRowDetailId + "'");
+                var currentInventoryRowInfo = _pickInventoryRepository.SqlQuery("SELECT * FROM T_STK_PICKTASTENTRY1 WHERE FDETAILID='" + SqlLiteral(para.InventoryRowDetailId) + "'");
                 if (currentInventoryRowInfo.Rows.Count == 0)
                 {
                     result.Status = 0;
@@ -1169,7 +1169,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                        VALUES
                        (
                            '{barcodeInfo.FAUXPROPID}'                          -- FAUXPROPID - varchar(50)
-                         , '{barcodeInfo.FBARCODE}'                            -- FBARCODE - varchar(50)
+                         , '{SqlLiteral(barcodeInfo.FBARCODE)}'                            -- FBARCODE - varchar(50)
                          , '{barcodeInfo.FLOT}'                                -- FLOT - varchar(50)
                          , '{barcodeInfo.FMATERIALID}'                         -- FMATERIALID - varchar(50)
                          ,  {para.Qty}                                         -- FQTY - decimal(24, 6)
@@ -1189,12 +1189,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                          , '{barcodeInfo.FSTOCKSTATUSID}'                      -- FSTOCKSTATUSID - varchar(50)
                          , '{currentInventoryRowInfo.Rows[0]["FINTERID"].ToStringEx()}'        -- FINTERID - varchar(50)
                          ,  {entryId}                                          -- FENTRYID - int
-                         , '{para.InventoryRowDetailId}'                       -- FBODYID - varchar(50)
+                         , '{SqlLiteral(para.InventoryRowDetailId)}'                       -- FBODYID - varchar(50)
                          , '{Guid.NewGuid().ToStringEx()}'                     -- FDETAILID - varchar(50)
                          ,  GETDATE()                                          -- C_YMD - datetime
                          , '{LoginInfo.UserID}'                                -- C_USER - varchar(20)
                          , '{Guid.NewGuid()}'                                  -- UID - varchar(50)
-                         , '{para.ContainerId}'                                       -- FCONTAINERID - varchar(50)
+                         , '{SqlLiteral(para.ContainerId)}'                                       -- FCONTAINERID - varchar(50)
                          ";
                 if (CheckDateTime.IsDate(barcodeInfo.FKFDATE.ToStringEx()))
                 {
@@ -1250,10 +1250,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             };
             try
             {
-                object taskId = para.TaskId;
-                object taskDetailId = para.TaskDetailId;
+                object taskId = SqlLiteral(para.TaskId);
+                object taskDetailId = SqlLiteral(para.TaskDetailId);
                 object oOSQty = para.OOSQty;
-                object reason = para.Reason;
+                object reason = SqlLiteral(para.Reason);
                 object newBillInterId = Guid.NewGuid().ToStringEx();
                 string newBillNo = await _pickInventoryRepository.CreateBillNo("");
 
@@ -1282,7 +1282,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                          , '{newBillInterId}'                      -- FINTERID - varchar(50)
                          , '{newBillNo}'  -- FBILLNO - varchar(50)
                          , 40                                                   -- FSTATUS - int
-                         , '{para.CompanyId}'                                   -- FCOMPANYID - varchar(50)
+                         , '{SqlLiteral(para.CompanyId)}'                                   -- FCOMPANYID - varchar(50)
                          , GETDATE()                                            -- C_YMD - datetime
                          , '{LoginInfo.UserID}'                                 -- C_USER - varchar(20)
                          , '{Guid.NewGuid().ToStringEx()}'                      -- UID - varchar(50)
@@ -1364,9 +1364,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                            ON T1.FAUXPROPID = T9.FINTERID
                        LEFT JOIN dbo.T_BD_STOCKSTATUS T10
                            ON T1.FSTOCKSTATUSID = T10.FNUMBER
-                       WHERE T1.FBARCODE='{barcode}'
-                         AND T1.FCOMPANYID='{companyId}'";
+                       WHERE T1.FBARCODE='{SqlLiteral(barcode)}'
+                         AND T1.FCOMPANYID='{SqlLiteral(companyId)}'";
             return await _pickInventoryRepository.SqlQueryAsync<PickTaskBarcodeInfo>(strSql);
+        }
+
+        private static string SqlLiteral(object value)
+        {
+            return Convert.ToString(value).Replace("'", "''");
         }
 
         private string JudgeBarcode(List<PickTaskBarcodeInfo> barcodeInfos)
