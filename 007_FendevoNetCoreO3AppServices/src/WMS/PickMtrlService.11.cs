@@ -48,7 +48,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// <returns></returns>
         public async Task<RetMessage> PickMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
-            var curInv = request.BarCodeMsgs.Where(b => b.FSRCFORMID.IsNullOrWhiteSpace()).Select(b => new
+            var curInv = request.BarCodeMsgs.Where(b => !b.FSRCFORMID.IsNullOrWhiteSpace()).Select(b => new
             {
                 FSRCFORMID = b.FSRCFORMID,
                 FSRCBILLNO = b.FSRCBILLNO,
@@ -89,12 +89,15 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var SRCresult = BarGroup.FirstOrDefault(x => x.FPICKSRCSTOCKBILLTYPE == curInv.FSRCFORMID
                 && x.FPICKSRCSTOCKBILLNO == curInv.FSRCBILLNO && x.FDEPTID == curInv.FDEPTID);
 
-                var ZCresult = await _pickMtrlRepository.PickMtrlSubmitZC(curInv.FSRCFORMID, curInv.FSRCBILLNO, SRCresult.FPICKDEPTID);
-                var ZCret = ZCresult.MapTo<List<BD_BARCODERS2_EDIT>>();
-                // ZC rows are appended to the selected rows. Union drops duplicates by the
-                // record's equality, which is reference equality unless BD_BARCODERS2_EDIT
-                // overrides it.
-                ret = ret.Union(ZCret).ToList();
+                if (SRCresult != null)
+                {
+                    var ZCresult = await _pickMtrlRepository.PickMtrlSubmitZC(curInv.FSRCFORMID, curInv.FSRCBILLNO, SRCresult.FPICKDEPTID);
+                    var ZCret = ZCresult.MapTo<List<BD_BARCODERS2_EDIT>>();
+                    // ZC rows are appended to the selected rows. Union drops duplicates by the
+                    // record's equality, which is reference equality unless BD_BARCODERS2_EDIT
+                    // overrides it.
+                    ret = ret.Union(ZCret).ToList();
+                }
             }
 
             // A null or empty result gives code -1 and the request's own message, with no data.
@@ -148,10 +151,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var SRCresult = BarGroup.FirstOrDefault(x => x.FPICKSRCSTOCKBILLTYPE == curInv.FSRCFORMID
                 && x.FPICKSRCSTOCKBILLNO == curInv.FSRCBILLNO && x.FDEPTID == curInv.FDEPTID);
 
-                // Only this request passes isSubmit: false. Picking and returning use the default.
-                var ZCresult = await _pickMtrlRepository.PickMtrlSubmitZC(curInv.FSRCFORMID, curInv.FSRCBILLNO, SRCresult.FPICKDEPTID, isSubmit: false);
-                var ZCret = ZCresult.MapTo<List<BD_BARCODERS2_EDIT>>();
-                ret = ret.Union(ZCret).ToList();
+                if (SRCresult != null)
+                {
+                    // Only this request passes isSubmit: false. Picking and returning use the default.
+                    var ZCresult = await _pickMtrlRepository.PickMtrlSubmitZC(curInv.FSRCFORMID, curInv.FSRCBILLNO, SRCresult.FPICKDEPTID, isSubmit: false);
+                    var ZCret = ZCresult.MapTo<List<BD_BARCODERS2_EDIT>>();
+                    ret = ret.Union(ZCret).ToList();
+                }
             }
 
             if ((ret?.Any() ?? false))
@@ -203,9 +209,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var SRCresult = BarGroup.FirstOrDefault(x => x.FPICKSRCSTOCKBILLTYPE == curInv.FSRCFORMID
                 && x.FPICKSRCSTOCKBILLNO == curInv.FSRCBILLNO && x.FDEPTID == curInv.FDEPTID);
 
-                var ZCresult = await _pickMtrlRepository.PickMtrlSubmitZC(curInv.FSRCFORMID, curInv.FSRCBILLNO, SRCresult.FPICKDEPTID);
-                var ZCret = ZCresult.MapTo<List<BD_BARCODERS2_EDIT>>();
-                ret = ret.Union(ZCret).ToList();
+                if (SRCresult != null)
+                {
+                    var ZCresult = await _pickMtrlRepository.PickMtrlSubmitZC(curInv.FSRCFORMID, curInv.FSRCBILLNO, SRCresult.FPICKDEPTID);
+                    var ZCret = ZCresult.MapTo<List<BD_BARCODERS2_EDIT>>();
+                    ret = ret.Union(ZCret).ToList();
+                }
             }
 
             if ((ret?.Any() ?? false))
