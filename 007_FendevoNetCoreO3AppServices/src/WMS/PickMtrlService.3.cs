@@ -160,7 +160,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         // With no such row, this entry group leaves sum unchanged.
                         using (var command = CreateCommand(dbTran, "SELECT F_PKJE FROM T_WHS_BARCODERS2 WHERE FMATERIALID=@FMATERIALID AND FSRCFORMID=@FSRCFORMID AND FSRCBILLNO=@FSRCBILLNO AND FSRCENTRYID=@FSRCENTRYID AND FDEPTID=@FDEPTID AND F_PKJE IS NOT NULL LIMIT 1", new Dictionary<string, object>
                         {
-                            { "@FMATERIALID", haveSourceGroup.Key.FID },
+                            { "@FMATERIALID", entryGroup.Key.FMATERIALID },
                             { "@FSRCFORMID", haveSourceGroup.Key.FSRCFORMID },
                             { "@FSRCBILLNO", haveSourceGroup.Key.FSRCBILLNO },
                             { "@FSRCENTRYID", haveSourceGroup.Key.FSRCENTRYID },
@@ -235,7 +235,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         // Divisor is the first matched source row's FASSISTTOTALQTY, or 1 when
                         // nothing matches. Example: FQTY 12 and FASSISTTOTALQTY 4 add 3 boxes.
                         var sum = sourceData != null && sourceData.Length > 0 ? sourceData[0]["FASSISTTOTALQTY"].ToDecimal() : 1;
-                        boxCount += noSourceDatas.Where(b => b.FSRCFORMID == noSourceGroup.Key.FSRCFORMID && b.FSRCBILLNO == noSourceGroup.Key.FSRCBILLNO && b.FID == noSourceGroup.Key.FID).Sum(a => a.FQTY / sum).ToDecimal();
+                        boxCount += entryGroup.Sum(a => a.FQTY / sum).ToDecimal();
                     }
                 }
                 #endregion
@@ -284,7 +284,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // non-empty error message is returned before any barcode is updated.
                 string error = (this.Repository as IPickMtrlRepository).SynchronToList(billType, barcodeList, createorId, dbTran, delErrorBill);
                 if (!string.IsNullOrEmpty(error))
+                {
+                    dbTran.Rollback();
                     return error;
+                }
 
                 #region 更新条码状态
                 exeSqlStrList.Clear();
