@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             sourceBillInfo.FAUXPROPID = entryGroup.Key.FAUXPROPID;
                             sourceBillInfo.FKFDATE = entryGroup.Key.FKFDATE;
 
-                            var entryGroup2 = haveSourceList.FindAll(e => e.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && e.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && e.FITEMNUMBER.Equals(entryGroup.Key.FITEMNUMBER, StringComparison.OrdinalIgnoreCase)
+                            var entryGroup2 = haveSourceBills.FindAll(e => e.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && e.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && e.FITEMNUMBER.Equals(entryGroup.Key.FITEMNUMBER, StringComparison.OrdinalIgnoreCase)
                                  && e.FLOT == entryGroup.Key.FLOT && e.FAUXPROPID == entryGroup.Key.FAUXPROPID && e.FKFDATE == entryGroup.Key.FKFDATE);
                             if (entryGroup2.Count != 0)
                             {
@@ -229,49 +229,49 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 '{29}','{30}','{31}',{32},'{33}','{34}','{35}','{36}',
                                 '{37}','{38}','{39}','{40}'",
                             Guid.NewGuid().ToStringEx(), // UID
-                            v.FBODYID,
+                            EscapeSql(v.FBODYID),
                             head.Key, // 头菜单PID
                             entryID2++, // 明细行号
                             Guid.NewGuid().ToStringEx(),
                             2, // 单据类型
-                            v.FSRCFORMID, // 来源单据FORMID
-                            v.FSRCID, // 来源单据ID
-                            v.FSRCBILLNO, // 来源单据
+                            EscapeSql(v.FSRCFORMID), // 来源单据FORMID
+                            EscapeSql(v.FSRCID), // 来源单据ID
+                            EscapeSql(v.FSRCBILLNO), // 来源单据
                             v.FSRCENTRYID,
-                            v.FSRCDETAILID, // 来源单据明细ID
-                            v.FSRCINFO.FMOID, // 生产订单ID
-                            v.FSRCINFO.FMOBILLNO, // 生产单号(生产订单号)
+                            EscapeSql(v.FSRCDETAILID), // 来源单据明细ID
+                            EscapeSql(v.FSRCINFO.FMOID), // 生产订单ID
+                            EscapeSql(v.FSRCINFO.FMOBILLNO), // 生产单号(生产订单号)
                             v.FSRCINFO.FMOENTRYID, // 生产订单行号
-                            v.FSRCINFO.FMODETAILID, // 生产订单行物料ID
-                            v.FSRCINFO.FPPBOMID, // 生产用料表ID
-                            v.FSRCINFO.FPPBOMBILLNO, // 生产用料单号(投料单)
+                            EscapeSql(v.FSRCINFO.FMODETAILID), // 生产订单行物料ID
+                            EscapeSql(v.FSRCINFO.FPPBOMID), // 生产用料表ID
+                            EscapeSql(v.FSRCINFO.FPPBOMBILLNO), // 生产用料单号(投料单)
                             v.FSRCINFO.FPPBOMENTRYID, // 生产用料表行号
-                            v.FSRCINFO.FPPBOMDETAILID, // 生产用料表行物料ID
-                            v.FMATERIALID, // 物料ID
-                            v.FLOT, // 批号
-                            v.FAUXPROPID, // 辅助属性ID
-                            v.FSTOCKID, // 仓库ID
-                            v.FSTOCKLOCID, // 仓位ID
-                            v.FUNITID, // 单位ID
-                            v.FBASEUNITID, // 辅单位ID
+                            EscapeSql(v.FSRCINFO.FPPBOMDETAILID), // 生产用料表行物料ID
+                            EscapeSql(v.FMATERIALID), // 物料ID
+                            EscapeSql(v.FLOT), // 批号
+                            EscapeSql(v.FAUXPROPID), // 辅助属性ID
+                            EscapeSql(v.FSTOCKID), // 仓库ID
+                            EscapeSql(v.FSTOCKLOCID), // 仓位ID
+                            EscapeSql(v.FUNITID), // 单位ID
+                            EscapeSql(v.FBASEUNITID), // 辅单位ID
                             v.FQTY, // 数量
                             v.FBASEQTY, // 辅单位数量
                             v.FISBOX, // 是否整箱
-                            v.FBARCODE, // 面/辅单位条码
-                            v.FSUPPLYID, // 供应商ID
-                            v.FSECUNITID, // 第二单位ID
+                            EscapeSql(v.FBARCODE), // 面/辅单位条码
+                            EscapeSql(v.FSUPPLYID), // 供应商ID
+                            EscapeSql(v.FSECUNITID), // 第二单位ID
                             v.FSECUNITQTY, // 第二单位数量
-                            v.FKEEPERID, // 实物管理人ID
-                            v.FKEEPERTYPEID, // 实物管理人类型ID
-                            v.FOWNERID, // 货主ID
-                            v.FOWNERTYPEID, // 货主类型ID
-                            v.FBARTYPE, // 条码状态
-                            v.FBOXBARCODE,
-                            v.FBOMID,
-                            v.FSTOCKSTATUSID); // 库存状态
+                            EscapeSql(v.FKEEPERID), // 实物管理人ID
+                            EscapeSql(v.FKEEPERTYPEID), // 实物管理人类型ID
+                            EscapeSql(v.FOWNERID), // 货主ID
+                            EscapeSql(v.FOWNERTYPEID), // 货主类型ID
+                            EscapeSql(v.FBARTYPE), // 条码状态
+                            EscapeSql(v.FBOXBARCODE),
+                            EscapeSql(v.FBOMID),
+                            EscapeSql(v.FSTOCKSTATUSID)); // 库存状态
                         if (CheckDateTime.IsDate(v.FKFDATE.ToStringEx()))
                         {
-                            sqlStr += ",'" + v.FKFDATE + "','" + v.FUSEFULDATE + "'";
+                            sqlStr += ",'" + EscapeSql(v.FKFDATE) + "','" + EscapeSql(v.FUSEFULDATE) + "'";
                         }
                         sqlStr += ")";
                         exeSqlStrList.Add(sqlStr);
@@ -353,6 +353,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             return ret;
         }
 
+
+        private static string EscapeSql(object value)
+        {
+            return Convert.ToString(value).Replace("'", "''");
+        }
 
         /// <summary>
         /// 获取选单字段填写
