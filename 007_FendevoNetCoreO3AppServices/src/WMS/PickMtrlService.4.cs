@@ -72,6 +72,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             {
                                 var keydata = detail.FirstOrDefault(w => w.Key == key).Value;
                                 keydata.FQTY += o.FBASEQTY;
+                                group[key].Add(o);
 
                             }
                         }
@@ -110,8 +111,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     AND FPPBOMDETAILID = '{7}'
                                     AND FSTOCKSTATUSID = '{8}' 
                                     AND FENTRYID = {9} 
-                                    AND FTOID = '{10}' ", ToSqlValue(heads.FirstOrDefault().Key), ToSqlValue(o.Value[0].FID), ToSqlValue(o.Value[0].FMATERIALID), materialDetailId,
-                                                ToSqlValue(o.Value[0].FSTOCKID), ToSqlValue(o.Value[0].FSTOCKLOCID), (o.Value[0].FISBOX == 1 ? true : false), ToSqlValue(o.Value[0].FPPBOMDETAILID), ToSqlValue(o.Value[0].FSTOCKSTATUSID), i, ToSqlValue(o.Value[0].FID)));
+                                    AND FTOID = '{10}' ", ToSqlValue(o.Value[0].FID), ToSqlValue(o.Value[0].FID), ToSqlValue(o.Value[0].FMATERIALID), materialDetailId,
+                                                ToSqlValue(o.Value[0].FSTOCKID), ToSqlValue(o.Value[0].FSTOCKLOCID), (o.Value[0].FISBOX == 1 ? 1 : 0), ToSqlValue(o.Value[0].FPPBOMDETAILID), ToSqlValue(o.Value[0].FSTOCKSTATUSID), i, ToSqlValue(o.Value[0].FID)));
                 i++;
 
             }
