@@ -28,6 +28,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     [MapTo(typeof(IPickMtrlService), ServiceLifetime.Transient)]
     public partial class PickMtrlService : ServiceBase<BaseEntity, IPickMtrlRepository>, IPickMtrlService
     {
+        private static string SqlText(object value)
+        {
+            return Convert.ToString(value).Replace("'", "''");
+        }
+
         #region 生产领料扫描条码写卡
         public override async Task<DataResult> SaveAsync(List<Repositories.WMS.SaveData<BarCodeMsg<BD_BARCODERS2>>> entity)
         {
@@ -204,18 +209,18 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                    '{39}'";
 
 
-                        sqlStr = string.Format(sqlStr, Guid.NewGuid().ToStringEx(), v.FBODYID, head.Key, entryID2++, Guid.NewGuid().ToStringEx(),
-                                                2, v.FSRCFORMID, v.FSRCID, v.FSRCBILLNO, v.FSRCENTRYID,
-                                                v.FSRCDETAILID, v.FSRCINFO.FMOID, v.FSRCINFO.FMOBILLNO, v.FSRCINFO.FMOENTRYID, v.FSRCINFO.FMODETAILID,
-                                                v.FSRCINFO.FPPBOMID, v.FSRCINFO.FPPBOMBILLNO, v.FSRCINFO.FPPBOMENTRYID, v.FSRCINFO.FPPBOMDETAILID, v.FMATERIALID,
-                                                v.FLOT, v.FAUXPROPID, v.FSTOCKID, v.FSTOCKLOCID, v.FUNITID,
-                                                v.FBASEUNITID, v.FQTY, v.FBASEQTY, v.FISBOX, v.FBARCODE,
-                                                v.FSUPPLYID, v.FSECUNITID, v.FSECUNITQTY, v.FKEEPERID, v.FKEEPERTYPEID,
-                                                v.FOWNERID, v.FOWNERTYPEID, v.FBARTYPE, v.FBOXBARCODE, v.FSTOCKSTATUSID);
+                        sqlStr = string.Format(sqlStr, Guid.NewGuid().ToStringEx(), SqlText(v.FBODYID), SqlText(head.Key), entryID2++, Guid.NewGuid().ToStringEx(),
+                                                2, SqlText(v.FSRCFORMID), SqlText(v.FSRCID), SqlText(v.FSRCBILLNO), v.FSRCENTRYID,
+                                                SqlText(v.FSRCDETAILID), SqlText(v.FSRCINFO.FMOID), SqlText(v.FSRCINFO.FMOBILLNO), v.FSRCINFO.FMOENTRYID, SqlText(v.FSRCINFO.FMODETAILID),
+                                                SqlText(v.FSRCINFO.FPPBOMID), SqlText(v.FSRCINFO.FPPBOMBILLNO), v.FSRCINFO.FPPBOMENTRYID, SqlText(v.FSRCINFO.FPPBOMDETAILID), SqlText(v.FMATERIALID),
+                                                SqlText(v.FLOT), SqlText(v.FAUXPROPID), SqlText(v.FSTOCKID), SqlText(v.FSTOCKLOCID), SqlText(v.FUNITID),
+                                                SqlText(v.FBASEUNITID), v.FQTY, v.FBASEQTY, v.FISBOX, SqlText(v.FBARCODE),
+                                                SqlText(v.FSUPPLYID), SqlText(v.FSECUNITID), v.FSECUNITQTY, SqlText(v.FKEEPERID), SqlText(v.FKEEPERTYPEID),
+                                                SqlText(v.FOWNERID), SqlText(v.FOWNERTYPEID), SqlText(v.FBARTYPE), SqlText(v.FBOXBARCODE), SqlText(v.FSTOCKSTATUSID));
 
                         if (CheckDateTime.IsDate(v.FKFDATE.ToStringEx()))
                         {
-                            sqlStr += ",'" + v.FKFDATE + "','" + v.FUSEFULDATE + "'";
+                            sqlStr += ",'" + SqlText(v.FKFDATE) + "','" + SqlText(v.FUSEFULDATE) + "'";
                         }
 
                         sqlStr += ")";
@@ -265,7 +270,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 //更新条码状态
                 exeSqlStrList.AddRange(BaseRepository[WMSConst.WMS_DB].GetTBarStatusSql(updateBarcodeList));
 
-                using (var tran = new TransactionScope())
+                using (var tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                 {
                     NewResult oLogEvents = new NewResult();
 
@@ -455,18 +460,18 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                    '{38}',
                                    '{39}'";
 
-                        sqlStr = string.Format(sqlStr, Guid.NewGuid().ToStringEx(), v.FBODYID, head.Key, entryId++, Guid.NewGuid().ToStringEx(),
-                                                2, v.FSRCFORMID, v.FSRCID, v.FSRCBILLNO, v.FSRCENTRYID,
-                                                v.FSRCDETAILID, v.FSRCINFO.FMOID, v.FSRCINFO.FMOBILLNO, v.FSRCINFO.FMOENTRYID, v.FSRCINFO.FMODETAILID,
-                                                v.FSRCINFO.FPPBOMID, v.FSRCINFO.FPPBOMBILLNO, v.FSRCINFO.FPPBOMENTRYID, v.FSRCINFO.FPPBOMDETAILID, v.FMATERIALID,
-                                                v.FLOT, v.FAUXPROPID, v.FSTOCKID, v.FSTOCKLOCID, v.FUNITID,
-                                                v.FBASEUNITID, v.FQTY, v.FBASEQTY, v.FISBOX, v.FBARCODE,
-                                                v.FSUPPLYID, v.FSECUNITID, v.FSECUNITQTY, v.FKEEPERID, v.FKEEPERTYPEID,
-                                                v.FOWNERID, v.FOWNERTYPEID, v.FBARTYPE, v.FBOXBARCODE, v.FSTOCKSTATUSID);
+                        sqlStr = string.Format(sqlStr, Guid.NewGuid().ToStringEx(), SqlText(v.FBODYID), SqlText(head.Key), entryId++, Guid.NewGuid().ToStringEx(),
+                                                2, SqlText(v.FSRCFORMID), SqlText(v.FSRCID), SqlText(v.FSRCBILLNO), v.FSRCENTRYID,
+                                                SqlText(v.FSRCDETAILID), SqlText(v.FSRCINFO.FMOID), SqlText(v.FSRCINFO.FMOBILLNO), v.FSRCINFO.FMOENTRYID, SqlText(v.FSRCINFO.FMODETAILID),
+                                                SqlText(v.FSRCINFO.FPPBOMID), SqlText(v.FSRCINFO.FPPBOMBILLNO), v.FSRCINFO.FPPBOMENTRYID, SqlText(v.FSRCINFO.FPPBOMDETAILID), SqlText(v.FMATERIALID),
+                                                SqlText(v.FLOT), SqlText(v.FAUXPROPID), SqlText(v.FSTOCKID), SqlText(v.FSTOCKLOCID), SqlText(v.FUNITID),
+                                                SqlText(v.FBASEUNITID), v.FQTY, v.FBASEQTY, v.FISBOX, SqlText(v.FBARCODE),
+                                                SqlText(v.FSUPPLYID), SqlText(v.FSECUNITID), v.FSECUNITQTY, SqlText(v.FKEEPERID), SqlText(v.FKEEPERTYPEID),
+                                                SqlText(v.FOWNERID), SqlText(v.FOWNERTYPEID), SqlText(v.FBARTYPE), SqlText(v.FBOXBARCODE), SqlText(v.FSTOCKSTATUSID));
 
                         if (CheckDateTime.IsDate(v.FKFDATE.ToStringEx()))
                         {
-                            sqlStr += ",'" + v.FKFDATE + "','" + v.FUSEFULDATE + "'";
+                            sqlStr += ",'" + SqlText(v.FKFDATE) + "','" + SqlText(v.FUSEFULDATE) + "'";
                         }
 
                         sqlStr += ")";
@@ -515,7 +520,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 //更新条码状态
                 exeSqlStrList.AddRange(BaseRepository[WMSConst.WMS_DB].GetTBarStatusSql(updateBarcodeList));
 
-                using (var tran = new TransactionScope())
+                using (var tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                 {
                     NewResult oLogEvents = new NewResult();
 
@@ -748,18 +753,18 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                    '{39}'";
 
 
-                        sqlStr = string.Format(sqlStr, Guid.NewGuid().ToStringEx(), v.FBODYID, head.Key, entryID2++, Guid.NewGuid().ToStringEx(),
-                                                2, v.FSRCFORMID, v.FSRCID, v.FSRCBILLNO, v.FSRCENTRYID,
-                                                v.FSRCDETAILID, v.FSRCINFO.FMOID, v.FSRCINFO.FMOBILLNO, v.FSRCINFO.FMOENTRYID, v.FSRCINFO.FMODETAILID,
-                                                v.FSRCINFO.FPPBOMID, v.FSRCINFO.FPPBOMBILLNO, v.FSRCINFO.FPPBOMENTRYID, v.FSRCINFO.FPPBOMDETAILID, v.FMATERIALID,
-                                                v.FLOT, v.FAUXPROPID, v.FSTOCKID, v.FSTOCKLOCID, v.FUNITID,
-                                                v.FBASEUNITID, v.FQTY, v.FBASEQTY, v.FISBOX, v.FBARCODE,
-                                                v.FSUPPLYID, v.FSECUNITID, v.FSECUNITQTY, v.FKEEPERID, v.FKEEPERTYPEID,
-                                                v.FOWNERID, v.FOWNERTYPEID, v.FBARTYPE, v.FBOXBARCODE, v.FSTOCKSTATUSID);
+                        sqlStr = string.Format(sqlStr, Guid.NewGuid().ToStringEx(), SqlText(v.FBODYID), SqlText(head.Key), entryID2++, Guid.NewGuid().ToStringEx(),
+                                                2, SqlText(v.FSRCFORMID), SqlText(v.FSRCID), SqlText(v.FSRCBILLNO), v.FSRCENTRYID,
+                                                SqlText(v.FSRCDETAILID), SqlText(v.FSRCINFO.FMOID), SqlText(v.FSRCINFO.FMOBILLNO), v.FSRCINFO.FMOENTRYID, SqlText(v.FSRCINFO.FMODETAILID),
+                                                SqlText(v.FSRCINFO.FPPBOMID), SqlText(v.FSRCINFO.FPPBOMBILLNO), v.FSRCINFO.FPPBOMENTRYID, SqlText(v.FSRCINFO.FPPBOMDETAILID), SqlText(v.FMATERIALID),
+                                                SqlText(v.FLOT), SqlText(v.FAUXPROPID), SqlText(v.FSTOCKID), SqlText(v.FSTOCKLOCID), SqlText(v.FUNITID),
+                                                SqlText(v.FBASEUNITID), v.FQTY, v.FBASEQTY, v.FISBOX, SqlText(v.FBARCODE),
+                                                SqlText(v.FSUPPLYID), SqlText(v.FSECUNITID), v.FSECUNITQTY, SqlText(v.FKEEPERID), SqlText(v.FKEEPERTYPEID),
+                                                SqlText(v.FOWNERID), SqlText(v.FOWNERTYPEID), SqlText(v.FBARTYPE), SqlText(v.FBOXBARCODE), SqlText(v.FSTOCKSTATUSID));
 
                         if (CheckDateTime.IsDate(v.FKFDATE.ToStringEx()))
                         {
-                            sqlStr += ",'" + v.FKFDATE + "','" + v.FUSEFULDATE + "'";
+                            sqlStr += ",'" + SqlText(v.FKFDATE) + "','" + SqlText(v.FUSEFULDATE) + "'";
                         }
 
                         sqlStr += ")";
@@ -809,7 +814,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 //更新条码状态
                 exeSqlStrList.AddRange(BaseRepository[WMSConst.WMS_DB].GetTBarStatusSql(updateBarcodeList));
 
-                using (var tran = new TransactionScope())
+                using (var tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                 {
                     NewResult oLogEvents = new NewResult();
 
