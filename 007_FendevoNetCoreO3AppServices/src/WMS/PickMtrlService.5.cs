@@ -223,6 +223,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                             FSRCFORMID = o.FSRCFORMID,
                             FSRCBILLNO = o.FSRCBILLNO,
+                            FSRCENTRYID = o.FSRCENTRYID,
+                            FDEPTID = o.FDEPTID,
                             FSRCINFO = o.FSRCINFO,
                             FKEEPERID = o.FKEEPERID,
                             FKEEPERTYPEID = o.FKEEPERTYPEID,
@@ -347,6 +349,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             List<SOURCEBILLINFO> sourceList = boms.Where(s => s.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID).OrderBy(s => s.FSRCENTRYID).ToList();
                             List<BarCodeMsg<BD_BARCODERS2>> barlist = Fendevo.NetCore.O3App.Shared.ObjectExtensions.CreateDeepCopy(updbar.Where(u => u.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
                             && u.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO
+                            && u.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && u.FDEPTID == haveSourceGroup.Key.FDEPTID
                             && u.FMATERIALID == entryGroup.Key.FMATERIALID).ToList());
                             if (isHvaeLot)
                             {
@@ -737,6 +740,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             int fMaxEntryID = 0;
                             int replacegroup = 0;
                             string lastppbomId = string.Empty;
+                            string FPPBOMDETAILID = string.Empty;
                             foreach (var data in mater4)
                             {
                                 string materialDetailId = Guid.NewGuid().ToString();
@@ -746,15 +750,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 var FSECUNITQTY = data.Sum(o => o.FSECUNITQTY);
 
 
-                                string FPPBOMDETAILID = string.Empty;
                                 if (data.Key.FPPBOMDETAILID.IsNullOrEmpty() && data.Key.FPPBOMENTRYID.ToInt() <= 0)
                                 {
                                     //新增工单BOM
                                     if (lastppbomId != data.Key.FPPBOMID)
                                     {
                                         lastppbomId = data.Key.FPPBOMID;
-                                        fMaxEntryID = appdbContext.Database.SqlQueryString($"SELECT MAX(FENTRYID) AS FENTRYID\r\n                                                                            FROM T_PRD_PPBOMENTRY \r\n                                                                            WHERE FINTERID='{data.Key.FPPBOMID}'").ToInt();
-                                        replacegroup = appdbContext.Database.SqlQueryString($"SELECT MAX(FREPLACEGROUP) AS FREPLACEGROUP\r\n                                                                            FROM T_PRD_PPBOMENTRY \r\n                                                                            WHERE FINTERID='{data.Key.FPPBOMID}'").ToInt();
+                                        fMaxEntryID = appdbContext.Database.SqlQueryString($"SELECT MAX(FENTRYID) AS FENTRYID\r\n                                                                            FROM T_PRD_PPBOMENTRY \r\n                                                                            WHERE FINTERID='{EscapeSqlText(data.Key.FPPBOMID)}'").ToInt();
+                                        replacegroup = appdbContext.Database.SqlQueryString($"SELECT MAX(FREPLACEGROUP) AS FREPLACEGROUP\r\n                                                                            FROM T_PRD_PPBOMENTRY \r\n                                                                            WHERE FINTERID='{EscapeSqlText(data.Key.FPPBOMID)}'").ToInt();
                                         FPPBOMDETAILID = Guid.NewGuid().ToStringEx();
                                         string sqlStr1 = $@"INSERT INTO T_PRD_PPBOMENTRY
                                             (
@@ -788,19 +791,19 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                             VALUES
                                             (
                                             '{Guid.NewGuid().ToStringEx()}',
-                                            '{data.Key.FPPBOMID}',
+                                            '{EscapeSqlText(data.Key.FPPBOMID)}',
                                             '{FPPBOMDETAILID}',
                                             {replacegroup += 1},
                                             {fMaxEntryID += 1},
-                                            '{data.Key.FMATERIALID}',
+                                            '{EscapeSqlText(data.Key.FMATERIALID)}',
                                             1,
-                                            '{data.Key.FBASEUNITID}',
+                                            '{EscapeSqlText(data.Key.FBASEUNITID)}',
                                             0,
-                                            '{data.Key.FUNITID}',
+                                            '{EscapeSqlText(data.Key.FUNITID)}',
                                             100,
-                                            '{data.Key.FSTOCKID}',
-                                            '{data.Key.FSTOCKLOCID}',
-                                            '{data.Key.FSTOCKSTATUSID}',
+                                            '{EscapeSqlText(data.Key.FSTOCKID)}',
+                                            '{EscapeSqlText(data.Key.FSTOCKLOCID)}',
+                                            '{EscapeSqlText(data.Key.FSTOCKSTATUSID)}',
                                             0,
                                             1,
                                             '0',
@@ -810,8 +813,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                             0,
                                             0,
                                             '{DateTime.Now}',
-                                            '{data.Key.FAUXPROPID}',
-                                            '{data.Key.FLOT}',
+                                            '{EscapeSqlText(data.Key.FAUXPROPID)}',
+                                            '{EscapeSqlText(data.Key.FLOT)}',
                                             1
                                             )
                                             ";
@@ -830,7 +833,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 }
                                 else
                                 {
-                                    if (appdbContext.Database.SqlQueryString($"SELECT FISNEWADD FROM T_PRD_PPBOMENTRY WHERE FDETAILID='{data.Key.FPPBOMDETAILID}'").ToBoolean())
+                                    if (appdbContext.Database.SqlQueryString($"SELECT FISNEWADD FROM T_PRD_PPBOMENTRY WHERE FDETAILID='{EscapeSqlText(data.Key.FPPBOMDETAILID)}'").ToBoolean())
                                     {
                                         iIsNewAdd = 1;
                                     }
@@ -886,7 +889,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                        '{33}',
                                        '{34}',
                                        '{35}',
-                                       '{36}'",
+                                       '{36}'", EscapeSqlArgs(
                                     Guid.NewGuid().ToStringEx(),
                                     head.Key,
                                     entryID++,
@@ -924,11 +927,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     data.Key.FOWNERID,
                                     data.Key.FOWNERTYPEID,
                                     data.Key.FSTOCKSTATUSID
-                                    );
+                                    ));
 
                                 if (CheckDateTime.IsDate(TypeExtend.ToStringEx(data.Key.FKFDATE)))
                                 {
-                                    sqlStr = sqlStr + ",'" + data.Key.FKFDATE + "','" + data.Key.FUSEFULDATE + "'";
+                                    sqlStr = sqlStr + ",'" + EscapeSqlText(data.Key.FKFDATE) + "','" + EscapeSqlText(data.Key.FUSEFULDATE) + "'";
                                 }
 
 
@@ -1087,7 +1090,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (jsonresult == null || !jsonresult.ExecuteResult)
                         {
                             retMsg.Status = RetStatus.Success;
-                            ((Dictionary<string, object>)retMsg.Data).Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + jsonresult.Message);
+                            ((Dictionary<string, object>)retMsg.Data).Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + jsonresult?.Message);
                             ret = retMsg;
                             return ret;
                         }
@@ -1105,6 +1108,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
 
             return ret;
+        }
+
+        private static string EscapeSqlText(object value)
+        {
+            return Convert.ToString(value).Replace("'", "''");
         }
     }
 }
