@@ -222,6 +222,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     FSECUNITQTY = o.FSECUNITQTY,//保存位置
                     FSRCFORMID = o.FSRCFORMID,//insert
                     FSRCBILLNO = o.FSRCBILLNO,
+                    FSRCENTRYID = o.FSRCENTRYID,
                     FSRCINFO = o.FSRCINFO,
                     FKEEPERID = o.FKEEPERID,//保存位置
                     FKEEPERTYPEID = o.FKEEPERTYPEID,//保存位置
@@ -292,7 +293,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var FISWHOLEOUT = selBill.FISWHOLEOUT;//是否整单出库
 
                     //根据可用属性看是否需要匹配物料+批次+库存状态+保质期
-                    var entryGroupList = haveOutFormId.Where(o => o.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && o.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && o.FDEPTID == haveSourceGroup.Key.FDEPTID)
+                    var entryGroupList = haveOutFormId.Where(o => o.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && o.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && o.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && o.FDEPTID == haveSourceGroup.Key.FDEPTID)
                         .GroupBy(b => new { b.FMATERIALID, b.FITEMNUMBER, b.FLOT, b.FAUXPROPID, b.FKFDATE }).ToList();
 
                     var targetGroups = new List<TargetGroup>();
@@ -338,6 +339,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         var newBarcodeMsg = groupData.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
                             && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO
+                            && b.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID
                             && b.FDEPTID == haveSourceGroup.Key.FDEPTID
                             && b.FITEMNUMBER == entryGroup.Key.FITEMNUMBER
                             && b.FBASEQTY > 0
@@ -935,7 +937,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 //判断是否需要实时写入到erp
                 var needNowSyn = new List<string>();
-                saveHeads.Where(o => o.Value.FISSYNTOERP == true).ForEach(o => needNowSyn.Add(o.Key));
+                saveHeads.Where(o => o.Value.FISSYNTOERP == true && Convert.ToBoolean(o.Value.FISNOWSYNERP)).ForEach(o => needNowSyn.Add(o.Key));
 
                 //编辑主表
                 if (await _pickMtrlRepository.ExecuteTransactionAsync(exeSqlStrList) == 0)
