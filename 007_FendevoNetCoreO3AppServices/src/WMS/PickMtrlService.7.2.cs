@@ -180,7 +180,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             FCOMPANYID = request.orgID
                         });
                         var noSourceBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        noSourceBarcodeList.AddRange(boxByBarcodeList.Where(b => b.FID == noSourceGroup.Key.FID).ToList());
+                        noSourceBarcodeList.AddRange(noSourceGroup.ToList());
                         //清空来源信息
                         noSourceBarcodeList.ForEach(o =>
                         {
@@ -778,6 +778,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             var fMaxEntryID = 0;
                             var fmaxReplaceGroup = 0;
                             var lastREPPBOMID = string.Empty;
+                            var ppbomDetailId = string.Empty;
                             foreach (var data in dataGroup)
                             {
                                 //分录明细ID
@@ -788,7 +789,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 var FBASEQTY = data.Sum(o => o.FBASEQTY);
                                 //汇总辅助数量
                                 var FSECUNITQTY = data.Sum(o => o.FSECUNITQTY);
-                                var ppbomDetailId = string.Empty;
                                 //如果用料清单分录ID为空且分录行号为空且与上一个用料清单不同则新增用料清单分录
                                 if (data.Key.FPPBOMDETAILID.ToStringEx().IsNullOrEmpty() && data.Key.FPPBOMENTRYID.ToInt() <= 0 && lastREPPBOMID != data.Key.FPPBOMID)
                                 {
