@@ -230,6 +230,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     FSECUNITQTY = o.FSECUNITQTY,
                     FSRCFORMID = o.FSRCFORMID,
                     FSRCBILLNO = o.FSRCBILLNO,
+                    FSRCENTRYID = o.FSRCENTRYID,
                     FSRCINFO = o.FSRCINFO,
                     FKEEPERID = o.FKEEPERID,
                     FKEEPERTYPEID = o.FKEEPERTYPEID,
@@ -716,41 +717,41 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                      head.Key,
                                      entryId++,
                                      materialDetailId,
-                                     data.Key.FSRCFORMID,
-                                     data.Key.FSRCID,
-                                     data.Key.FSRCBILLNO,
+                                     EscapeSqlText(data.Key.FSRCFORMID),
+                                     EscapeSqlText(data.Key.FSRCID),
+                                     EscapeSqlText(data.Key.FSRCBILLNO),
                                      data.Key.FSRCENTRYID,
-                                     data.Key.FSRCDETAILID,
-                                     data.Key.FMOID,
-                                     data.Key.FMOBILLNO,
+                                     EscapeSqlText(data.Key.FSRCDETAILID),
+                                     EscapeSqlText(data.Key.FMOID),
+                                     EscapeSqlText(data.Key.FMOBILLNO),
                                      data.Key.FMOENTRYID,
-                                     data.Key.FMODETAILID,
-                                     data.Key.FPPBOMID,
-                                     data.Key.FPPBOMBILLNO,
+                                     EscapeSqlText(data.Key.FMODETAILID),
+                                     EscapeSqlText(data.Key.FPPBOMID),
+                                     EscapeSqlText(data.Key.FPPBOMBILLNO),
                                      data.Key.FPPBOMENTRYID,
-                                     data.Key.FPPBOMDETAILID,
-                                     data.Key.FMATERIALID,
-                                     data.Key.FLOT,
-                                     data.Key.FAUXPROPID,
-                                     data.Key.FID,//车间
-                                     data.Key.FSTOCKID,
-                                     data.Key.FSTOCKLOCID,
-                                     data.Key.FUNITID,
-                                     data.Key.FBASEUNITID,
+                                     EscapeSqlText(data.Key.FPPBOMDETAILID),
+                                     EscapeSqlText(data.Key.FMATERIALID),
+                                     EscapeSqlText(data.Key.FLOT),
+                                     EscapeSqlText(data.Key.FAUXPROPID),
+                                     EscapeSqlText(data.Key.FID),//车间
+                                     EscapeSqlText(data.Key.FSTOCKID),
+                                     EscapeSqlText(data.Key.FSTOCKLOCID),
+                                     EscapeSqlText(data.Key.FUNITID),
+                                     EscapeSqlText(data.Key.FBASEUNITID),
                                      FQTY,
                                      FBASEQTY,
-                                     data.Key.FSUPPLYID,
-                                     data.Key.FSECUNITID,
+                                     EscapeSqlText(data.Key.FSUPPLYID),
+                                     EscapeSqlText(data.Key.FSECUNITID),
                                      FSECUNITQTY,
-                                     data.Key.FKEEPERID,
-                                     data.Key.FKEEPERTYPEID,
-                                     data.Key.FOWNERID,
-                                     data.Key.FOWNERTYPEID,
-                                     data.Key.FSTOCKSTATUSID
+                                     EscapeSqlText(data.Key.FKEEPERID),
+                                     EscapeSqlText(data.Key.FKEEPERTYPEID),
+                                     EscapeSqlText(data.Key.FOWNERID),
+                                     EscapeSqlText(data.Key.FOWNERTYPEID),
+                                     EscapeSqlText(data.Key.FSTOCKSTATUSID)
                                  ));
                             if (CheckDateTime.IsDate(data.Key.FKFDATE.ToStringEx()))
                             {
-                                sqlStr = string.Concat(sqlStr, ",'", data.Key.FKFDATE, "','", data.Key.FUSEFULDATE, "'");
+                                sqlStr = string.Concat(sqlStr, ",'", EscapeSqlText(data.Key.FKFDATE), "','", EscapeSqlText(data.Key.FUSEFULDATE), "'");
                             }
                             sqlStr += ")";
 
@@ -952,5 +953,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
 
         }
+
     }
 }
