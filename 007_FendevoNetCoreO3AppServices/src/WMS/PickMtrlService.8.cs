@@ -371,7 +371,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             // Allocation rewrites quantities and source fields on these barcode
                             // objects. m keeps the first slice, and each further slice is a new
                             // object made from m.
-                            List<BarCodeMsg<BD_BARCODERS2>> groupMKUBarcodeList = inventoryBarcodeList.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && b.FDEPTID == haveSourceGroup.Key.FDEPTID && b.FITEMNUMBER == g1.Key.FITEMNUMBER).ToList().CreateDeepCopy();
+                            List<BarCodeMsg<BD_BARCODERS2>> groupMKUBarcodeList = inventoryBarcodeList.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && b.FDEPTID == haveSourceGroup.Key.FDEPTID && b.FITEMNUMBER == g1.Key.FITEMNUMBER && haveSourceGroup.Any(g => g.FBARCODE == b.FBARCODE)).ToList().CreateDeepCopy();
 
                             // With a check on, the source lines must carry the same attribute
                             // value, or the group is rejected. The codes are narrowed to that
@@ -966,15 +966,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     return ret;
                 }
             }
-        }
-
-        /// <summary>
-        /// Doubles single quotes for use inside a quoted SQL literal, so ab'c becomes ab''c. A null
-        /// value gives null, which concatenates as an empty string.
-        /// </summary>
-        private static string EscapeSqlText(object value)
-        {
-            return value?.ToString()?.Replace("'", "''");
         }
 
         /// <summary>
