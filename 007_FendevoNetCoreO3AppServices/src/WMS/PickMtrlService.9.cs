@@ -357,7 +357,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         var BycopyBars = barCodedNoSource.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
                                                                     && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO
                                                                     && b.FID == haveSourceGroup.Key.FID
-                                                                    && b.FMATERIALID == entryGroup.Key.FMATERIALID)
+                                                                    && b.FMATERIALID == entryGroup.Key.FMATERIALID
+                                                                    && haveSourceGroup.Any(h => h.FBARCODE == b.FBARCODE))
                             .ToList().CreateDeepCopy();
 
                         if (FISCHECKLOT)
@@ -634,6 +635,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 foreach (var head in headDict)
                 {
                     var barCodeGroup = entryDict.First(o => o.Key == head.Key);
+                    var barEntryIds = new Dictionary<BarCodeMsg<BD_BARCODERS2>, int>();
 
                     if (barCodeGroup.Value != null)
                     {
@@ -679,6 +681,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             var factBaseQty = material.Sum(o => o.FBASEQTY);
                             var factSecQty = material.Sum(o => o.FSECUNITQTY);
                             var materialDetailId = Guid.NewGuid().ToString();
+                            foreach (var bar in material)
+                            {
+                                barEntryIds[bar] = entryId;
+                            }
                             sqlStr = @"INSERT INTO T_PRD_RETURNMTRLENTRY
                                    (
                                        UID,
@@ -932,7 +938,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     ,0
                                     )",
                                     head.Key,
-                                    entryId,
+                                    barEntryIds[codeAdd],
                                     EscapeSql(codeAdd.FBARCODE),
                                     EscapeSql(codeAdd.FLOT),
                                     EscapeSql(codeAdd.FAUXPROPID),
