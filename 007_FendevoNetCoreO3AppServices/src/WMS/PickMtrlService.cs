@@ -79,9 +79,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 foreach (var item in headers)
                 {
                     var retMsg = await _pickMtrlRepository.CreateCmkPickMtrlByClean(item.Value, request.UserId, request.UserCode, request.SlnId, Utils.CmkBillKindEnum.拣料单);
-                    // A header that fails to build is skipped without any error being reported.
-                    // The remaining headers are still written and committed.
-                    if (!retMsg.Success) continue;
+                    // A header that fails to build rolls back the whole call and its error is
+                    // returned.
+                    if (!retMsg.Success) { await db.RoolbackTransAsync(); return retMsg; }
 
                     err = retMsg.Data;
 
@@ -104,8 +104,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     // inserted.
                     var se = db.Update(err.SETCLOSE());
                 }
-                // The call reports success even when some headers were skipped at the continue
-                // above.
+                // The call reports success only when every header was written above.
                 await db.CommitTransAsync();
                 resp.Success = true;
                 return resp;
@@ -174,7 +173,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 foreach (var item in headers)
                 {
                     var retMsg = await _pickMtrlRepository.CreateCmkPickMtrlByClean(item.Value, request.UserId, request.UserCode, request.SlnId, Utils.CmkBillKindEnum.上料单);
-                    if (!retMsg.Success) continue;
+                    if (!retMsg.Success) { await db.RoolbackTransAsync(); return retMsg; }
 
                     err = retMsg.Data;
 
@@ -258,7 +257,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 foreach (var item in headers)
                 {
                     var retMsg = await _pickMtrlRepository.CreateCmkReturnMtrlByClean(item.Value, request.UserId, request.UserCode, request.SlnId, Utils.CmkBillKindEnum.退料单);
-                    if (!retMsg.Success) continue;
+                    if (!retMsg.Success) { await db.RoolbackTransAsync(); return retMsg; }
 
                     err = retMsg.Data;
 
