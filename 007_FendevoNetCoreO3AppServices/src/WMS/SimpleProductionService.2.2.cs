@@ -47,6 +47,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             public BarCodeMsg<BD_BARCODERS2> barMsgOne { get; set; }
         }
 
+        private static string SqlText(object value)
+        {
+            return (value?.ToString() ?? string.Empty).Replace("'", "''");
+        }
+
         /// <summary>
         /// 单据表体2更新-【原材料】
         /// </summary>
@@ -80,7 +85,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var msg = new BarCodeMsg<BD_BARCODERS2>();
                     if (!(sub.Value.FSTOCKTYPID == "1" || sub.Value.FSTOCKTYPID == "2"))
                     {
-                        var queryText = $"WHERE FKEEPERTYPEID = '{body2.FKEEPERTYPEID}' AND FKEEPERID = '{body2.FKEEPERID}' AND FOWNERTYPEID = '{body2.FOWNERTYPEID}' AND FOWNERID  = '{body2.FOWNERID}' AND FID = '{body2.FID}' AND FDEPTID = '{body2.FDEPTID}' AND FMATERIALID = '{body2.FMATERIALID}' AND FUNITID = '{body2.FUNITID}' AND FBASEUNITID = '{body2.FBASEUNITID}' AND FLOT = '{body2.FLOT}' AND FAUXPROPID = '{body2.FAUXPROPID}' AND ISNULL(FKFDATE,'')='{body2.FKFDATE}' AND ISNULL(FUSEFULDATE,'')='{body2.FUSEFULDATE}' and FSTOCKSTATUSID = '{body2.FSTOCKSTATUSID}' AND FSTOCKID = '{body2.FSTOCKID}' AND FSTOCKLOCID = '{body2.FSTOCKLOCID}'";
+                        var queryText = $"WHERE FKEEPERTYPEID = '{SqlText(body2.FKEEPERTYPEID)}' AND FKEEPERID = '{SqlText(body2.FKEEPERID)}' AND FOWNERTYPEID = '{SqlText(body2.FOWNERTYPEID)}' AND FOWNERID  = '{SqlText(body2.FOWNERID)}' AND FID = '{SqlText(body2.FID)}' AND FDEPTID = '{SqlText(body2.FDEPTID)}' AND FMATERIALID = '{SqlText(body2.FMATERIALID)}' AND FUNITID = '{SqlText(body2.FUNITID)}' AND FBASEUNITID = '{SqlText(body2.FBASEUNITID)}' AND FLOT = '{SqlText(body2.FLOT)}' AND FAUXPROPID = '{SqlText(body2.FAUXPROPID)}' AND ISNULL(FKFDATE,'')='{SqlText(body2.FKFDATE)}' AND ISNULL(FUSEFULDATE,'')='{SqlText(body2.FUSEFULDATE)}' and FSTOCKSTATUSID = '{SqlText(body2.FSTOCKSTATUSID)}' AND FSTOCKID = '{SqlText(body2.FSTOCKID)}' AND FSTOCKLOCID = '{SqlText(body2.FSTOCKLOCID)}'";
 
                         msg = MsgBarcode(queryText, 0);
                         if (msg == null)
@@ -88,6 +93,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             throw new Exception(string.Format("物料:[{0}]库存不足!", body2.FMATERIALID));
                         }
                     }
+                    if (dicEntry2.ContainsKey(body2.FMATERIALID))
+                        dicEntry2[body2.FMATERIALID].Add(msg);
+                    else
                     dicEntry2.Add(body2.FMATERIALID,
                         new List<BarCodeMsg<BD_BARCODERS2>>() { msg }
                     );
