@@ -78,10 +78,17 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         Msg = tmp.Key.BillNoFlow + "未找到匹配单据;";
                     }
                 }
-                // This replaces the message object, so the outcome below starts from
+                // This replaces the message object; an earlier match failure is carried over onto
                 // SynWmsTeramask's result. The Msg text from the matching loop is kept because it
                 // is a separate string.
+                bool matchSucceed = message.Succeed;
+                var matchCode = message.Code;
                 message = await this.Repository.SynWmsTeramask(request.BillIdentity, request.IsSell);
+                if (!matchSucceed)
+                {
+                    message.Succeed = false;
+                    message.Code = matchCode;
+                }
                 foreach (var item in billHead)
                 {
                     Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model.ToERPResult result = await Repositories.UnitOfWork.WMS.Repositories.SimpleProductionRepository.BACK_ERP_SAVE(item.Value.orderNo, request.BillIdentity, dbContext,request.DeviceInfo);
@@ -105,11 +112,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             itemBarcode.SelMsg = new List<string>() ;
                         }
                         itemBarcode.SelMsg.AddRange(item.Value.SelMsgs);
-                        // After any head fails to post, message.Succeed stays false, so barcodes
-                        // of all later heads are not saved.
-                        if (message.Succeed)
+                        // Barcodes are saved only for a head whose post succeeded.
+                        if (result.Succeed)
                         {
-                            string v2 = Repositories.UnitOfWork.WMS.Repositories.SimpleProductionRepository.SaveInvSaveByBarcode(itemBarcode.FBarcode, DateTime.Now, request.APPTYPE, result.WFCHECKRESULT, result.WFMESSAGE, result.realNumber, itemBarcode.Number, item.Key, itemBarcode.AttData.FSNID, item.Value.fbillId.ToString(), itemBarcode.BillId, outbarcodes, itemBarcode.IsCheck, itemBarcode.BarcodeId, itemBarcode.BillInstance, itemBarcode.FCUSTID, submittime.ToString("yyyy-MM-dd HH:mm:ss"), dbContext, itemBarcode);
+                            string v2 = Repositories.UnitOfWork.WMS.Repositories.SimpleProductionRepository.SaveInvSaveByBarcode(itemBarcode.FBarcode, DateTime.Now, request.APPTYPE, result.WFCHECKRESULT, result.WFMESSAGE, result.realNumber, itemBarcode.Number, item.Key, itemBarcode.AttData.FSNID, item.Value.fbillId.ToString(), itemBarcode.BillId, groups2[item.Value.fbillId.ToString()], itemBarcode.IsCheck, itemBarcode.BarcodeId, itemBarcode.BillInstance, itemBarcode.FCUSTID, submittime.ToString("yyyy-MM-dd HH:mm:ss"), dbContext, itemBarcode);
                         }
                     }
                     // The success text is appended once per head. With two heads posted, it
@@ -126,6 +132,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // inserts and the alert update.
                 for (int i = 0; i < headrows.Count; i++)
                 {
+                    if (headrows[i].Result?.Succeed != true)
+                    {
+                        continue;
+                    }
                     int rownumber = 0;
                     // Complete is reached only if every insert and alert update for this head ran
                     // without throwing.
@@ -149,6 +159,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 if (headrows[i].fbillId == itemBarcode.BillId)
                                 {
                                     Repositories.UnitOfWork.WMS.Repositories.SimpleProductionRepository.clsUploadToERPInto(headrows[i].orderNo, itemBarcode.BillId, itemBarcode.FCUSTID, itemBarcode.FBarcode.Trim(), "", "", "", operatetype, itemBarcode.AppType, headrows[i].submitCode, headrows[i].submitCode + itemBarcode.FBarcode, "", tuple, itemBarcode.SOURCE_BOS, itemBarcode.AttData.FSNID, dbContext, "", out bool succeed, out string Message);
+                                    if (!succeed)
+                                    {
+                                        Msg += Message;
+                                        message.Succeed = false;
+                                        continue;
+                                    }
                                     rownumber++;
                                     IParameter parameter = new BD_BARCODERS_OUT()
                                     {
@@ -156,7 +172,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                         FOPUSER = headrows[i].submitCode,
                                         FSHIFTTIME = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                                         FOPDATE = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                                        FDEPT = outbarcodes[0].FDEPT,
+                                        FDEPT = item.Value[0].FDEPT,
                                         FSXH = "",
                                     };
                                     ExecutedatasetBase executedataset = new ExecutedatasetBase()
