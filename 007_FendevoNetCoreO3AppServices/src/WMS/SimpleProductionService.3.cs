@@ -151,7 +151,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 {
                     entity = await dbconn.Queryable<CheckBill>().FirstAsync(it => it.FBILLNO == head.Value.FBILLNO);
 
-                    if (entity == null && !string.IsNullOrWhiteSpace(head.Value.FBILLNO))
+                    if (entity != null && !string.IsNullOrWhiteSpace(head.Value.FBILLNO))
                     {
                         dbconn.RollbackTransaction();
                         excuteResult.Message = string.Format("{0}\r\n", "线程资源冲突，单号重复,请重启程序后重新扫描!");
@@ -177,7 +177,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var entry8 = entry3.Where(d => !entry11.Select(s => s.FBILLNO).Contains(d.FBILLNO)).Where(t => t.FQTY > 0).ToList();
                     var entry8ids = entry8.Select(s => s.FID).ToList();
                     //清除领料不匹配的备料明细
-                    var delRet = await dbconn.Deleteable<CheckBillEntry>().Where(it => entry8ids.Contains(it.FBILLNO)).ExecuteCommandAsync();
+                    var delRet = await dbconn.Deleteable<CheckBillEntry>().Where(it => entry8ids.Contains(it.FID)).ExecuteCommandAsync();
                     entry3List.AddRange(entry8);
                     #endregion
 
@@ -209,6 +209,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     }
                     else
                     {
+                        dbconn.RollbackTransaction();
                         excuteResult.Message = string.Format("{0}\r\n", "请去金蝶维护生产任务的BOM!");
                         excuteResult.Code = (int)Fendevo.NetCore.O3App.Shared.ErrorCode.W20008;
                         excuteResult.Result = StatusString.SF;
@@ -293,7 +294,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     ,'{5}'
                                     ,'{6}'
                                     ,'{7}'
-                                    ,{8}
+                                    ,'{8}'
                                     ,{9}
                                     ,'{10}'
                                     ,'{11}'
@@ -582,6 +583,7 @@ VALUES(
                                     materialOld = materialOlderResult.FirstOrDefault();
                                 else
                                 {
+                                    dbconn.RollbackTransaction();
                                     excuteResult.Message = string.Format("{0}\r\n", "请维护物料编码信息!");
                                     excuteResult.Code = (int)Fendevo.NetCore.O3App.Shared.ErrorCode.W20008;
                                     excuteResult.Result = StatusString.SF;
@@ -591,15 +593,15 @@ VALUES(
 
                                 try
                                 {
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSTOCKID) ? " and FSTOCKID=" + ("'" + btx.FSTOCKID + "'") : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSTOCKLOCID) ? " and FSTOCKLOCID=" + ("'" + btx.FSTOCKLOCID + "'") : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FLOT) ? " and FLOT=" + ("'" + btx.FLOT + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSTOCKID) ? " and FSTOCKID=" + ("'" + btx.FSTOCKID.Replace("'", "''") + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSTOCKLOCID) ? " and FSTOCKLOCID=" + ("'" + btx.FSTOCKLOCID.Replace("'", "''") + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FLOT) ? " and FLOT=" + ("'" + btx.FLOT.Replace("'", "''") + "'") : "");
                                     where = where + (string.IsNullOrWhiteSpace(btx.FLOT) ? " and FLOT is null" : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSUPPLYID) ? " and FSUPPLYID=" + ("'" + btx.FSUPPLYID + "'") : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FCUSTID) ? " and FCUSTID=" + ("'" + btx.FCUSTID + "'") : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FDEPTID) ? " and FDEPTID=" + ("'" + btx.FDEPTID + "'") : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FMATERIALID) ? " and FNUMBER=" + ("'" + btx.FMATERIALID + "'") : "");
-                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSTOCKSTATUSID) ? " and FSTOCKSTATUSNUMBER=" + ("'" + btx.FSTOCKSTATUSID + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSUPPLYID) ? " and FSUPPLYID=" + ("'" + btx.FSUPPLYID.Replace("'", "''") + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FCUSTID) ? " and FCUSTID=" + ("'" + btx.FCUSTID.Replace("'", "''") + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FDEPTID) ? " and FDEPTID=" + ("'" + btx.FDEPTID.Replace("'", "''") + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FMATERIALID) ? " and FNUMBER=" + ("'" + btx.FMATERIALID.Replace("'", "''") + "'") : "");
+                                    where = where + (!string.IsNullOrWhiteSpace(btx.FSTOCKSTATUSID) ? " and FSTOCKSTATUSNUMBER=" + ("'" + btx.FSTOCKSTATUSID.Replace("'", "''") + "'") : "");
                                     soureDatas = await ODK.BLL.FBase.BillExtend.BillExtendHandle.GetSReportViewReportData(ApiSharedHelper.GetAcctID(ApiSharedHelper.currentOrgID), where, useOrgId);
                                     soureDatas.ForEach(ss =>
                                     {
@@ -659,7 +661,7 @@ VALUES(
                                     ,'{16}'
                                     ,'{17}'
                                     ,{18}
-                                    ,{19}
+                                    ,'{19}'
                                     ,'{20}'
                                     ,{21}
                                     ,'{22}'
@@ -813,7 +815,7 @@ VALUES(
                             }
                             else
                             {
-                                var tb = ta.TakeWhile(it => it.FID == btx.FBARCODE).Any() ? ta.FindIndex(it => it.FID == btx.FBARCODE) + 1 : starto_sub;
+                                var tb = ta.Any(it => it.FID == btx.FBARCODE) ? ta.FindIndex(it => it.FID == btx.FBARCODE) + 1 : starto_sub;
 
                                 starto_sub = tb;
                                 strSQL = strSQL + Environment.NewLine + string.Format(@"UPDATE T_SP_RETURNMTRLENTRY1 SET FBOXSEQ={0}
@@ -903,10 +905,10 @@ VALUES(
             string headId = bizPar.ids;
             string entryId = null;
 
-            if (bizPar.wherestr.Contains("1=1"))
+            if (bizPar.wherestr != null && bizPar.wherestr.Contains("1=1"))
             {
                 var tableNoEntry = new BaseModel();
-                var tableWithEntry = new BaseModel();
+                BaseModel tableWithEntry = null;
 
                 tableNoEntry = await curentDb.Queryable<Fendevo.NetCore.O3App.Repositories.WMS.CheckBill>()
                        .Where(it => bizPar.ids.Contains(it.FID))
