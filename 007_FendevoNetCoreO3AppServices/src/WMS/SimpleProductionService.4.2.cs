@@ -264,7 +264,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     _FENTRY.FBARCODE = o.FBARCODE;
                                     _FENTRY.FNOTE = "";
 
-                                    strSQL += $@"INSERT INTO T_SP_INSTOCK_ENTRY(
+                                    strSQL = $@"INSERT INTO T_SP_INSTOCK_ENTRY(
          UID
         ,FENTRYID
         ,FINTERID
@@ -369,7 +369,7 @@ VALUES(
                                     _FENTRY2.FISSYNTOERP = -1;
                                     _FENTRY2.C_YMD = DateTime.Now;
 
-                                    strSQL += $@"INSERT INTO [T_SP_INSTOCK_ENTRY2](
+                                    strSQL = $@"INSERT INTO [T_SP_INSTOCK_ENTRY2](
          UID
         ,FENTRYID
         ,FINTERID
