@@ -68,5 +68,25 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal("盘点编号已重复！", (string)Jobs9Http.Post(client, "SparePart/SparePartInventory", body)["message"]);
             Assert.Equal("录入信息为空", (string)Jobs9Http.Post(client, "SparePart/SparePartInventory", new { data = body.data, SData = new object[0] })["message"]);
         }
+
+        [Fact]
+        public void A_numbering_date_segment_whose_field_the_bill_lacks_takes_today()
+        {
+            TestDb.Run("DELETE FROM SYS_LISTCODEENTRY WHERE FCLASSTYPEID='ENG_EqSparePartsCollection'");
+            TestDb.Run("DELETE FROM T_ENG_EQSPAREPARTSSTORAGE WHERE FNUMBER='J10SP-NO'");
+            // rule: bill date (FDATE, which the spare part job does not send) as yyyyMMdd, then a 4-digit serial
+            TestDb.Run("INSERT INTO SYS_LISTCODEENTRY (FCLASSTYPEID,FENTRYID,FTYPE,FIELDID,FVALUE,ISSERIAL,ISMEMBER,FLENGHT,FORMATSTRING,FCHAR,FCHARALIGNMENT,FCODECONTRAST) VALUES ('ENG_EqSparePartsCollection',1,'3','FDATE','',1,1,8,'yyyyMMdd','','',''),('ENG_EqSparePartsCollection',2,'4','','',0,1,4,'','','','')");
+            try
+            {
+                var body = new { basicType = "1", data = new { FAddStorageTypeID = "T1", FSupplyID = "", FEquipmentID = "J10SPEQ", FNumber = "J10SP-NO" }, SData = new[] { new { FSparePartID = "J10SP1", FAddStoragePrice = 1.0, FAmount = 1, FNote = "" } } };
+                Assert.True((bool)Jobs9Http.Post(ProgramHost.Client(User), "SparePart/SparePartStorage", body)["success"]);
+                var no = (string)TestDb.Run("SELECT FSYSTEMNO FROM T_ENG_EQSPAREPARTSSTORAGE WHERE FNUMBER='J10SP-NO'").Rows[0][0];
+                Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd"), no);
+            }
+            finally
+            {
+                TestDb.Run("DELETE FROM SYS_LISTCODEENTRY WHERE FCLASSTYPEID='ENG_EqSparePartsCollection'");
+            }
+        }
     }
 }
