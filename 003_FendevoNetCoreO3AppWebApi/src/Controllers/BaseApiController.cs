@@ -422,7 +422,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         DateTime wrq = NowDate;
                                         try
                                         {
-                                            if (!System.Convert.IsDBNull(joJSON[FIELDID]))
+                                            if (joJSON[FIELDID] != null && !System.Convert.IsDBNull(joJSON[FIELDID]))
                                             {
                                                 wrq = System.Convert.ToDateTime(joJSON[FIELDID]);
                                             }
@@ -621,7 +621,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             DateTime wrq = NowDate;
                                             try
                                             {
-                                                if (!System.Convert.IsDBNull(joJSON[FIELDID]))
+                                                if (joJSON[FIELDID] != null && !System.Convert.IsDBNull(joJSON[FIELDID]))
                                                 {
                                                     wrq = System.Convert.ToDateTime(joJSON[FIELDID]);
                                                 }
@@ -924,7 +924,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         DateTime wrq = NowDate;
                                         try
                                         {
-                                            if (!System.Convert.IsDBNull(joJSON[FIELDID]))
+                                            if (joJSON[FIELDID] != null && !System.Convert.IsDBNull(joJSON[FIELDID]))
                                             {
                                                 wrq = System.Convert.ToDateTime(joJSON[FIELDID]);
                                             }
@@ -1124,7 +1124,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             DateTime wrq = NowDate;
                                             try
                                             {
-                                                if (!System.Convert.IsDBNull(joJSON[FIELDID]))
+                                                if (joJSON[FIELDID] != null && !System.Convert.IsDBNull(joJSON[FIELDID]))
                                                 {
                                                     wrq = System.Convert.ToDateTime(joJSON[FIELDID]);
                                                 }
@@ -1441,7 +1441,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         DateTime wrq = NowDate;
                                         try
                                         {
-                                            if (!System.Convert.IsDBNull(joJSON[FIELDID]))
+                                            if (joJSON[FIELDID] != null && !System.Convert.IsDBNull(joJSON[FIELDID]))
                                             {
                                                 wrq = System.Convert.ToDateTime(joJSON[FIELDID]);
                                             }
@@ -1640,7 +1640,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             DateTime wrq = NowDate;
                                             try
                                             {
-                                                if (!System.Convert.IsDBNull(joJSON[FIELDID]))
+                                                if (joJSON[FIELDID] != null && !System.Convert.IsDBNull(joJSON[FIELDID]))
                                                 {
                                                     wrq = System.Convert.ToDateTime(joJSON[FIELDID]);
                                                 }
