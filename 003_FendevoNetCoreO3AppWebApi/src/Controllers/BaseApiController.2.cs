@@ -342,7 +342,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                     var fValue = TestDate;
                                     try
                                     {
-                                        if (!Convert.IsDBNull(mParms[wFieldID]))
+                                        if (mParms[wFieldID] != null && !Convert.IsDBNull(mParms[wFieldID]))
                                             fValue = Convert.ToDateTime(mParms[wFieldID]);
                                     }
                                     catch (Exception ex)
@@ -510,7 +510,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         var fValue = TestDate;
                                         try
                                         {
-                                            if (!Convert.IsDBNull(mParms[wFieldID]))
+                                            if (mParms[wFieldID] != null && !Convert.IsDBNull(mParms[wFieldID]))
                                                 fValue = Convert.ToDateTime(mParms[wFieldID]);
                                         }
                                         catch (Exception ex)
@@ -763,7 +763,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                     var fValue = TestDate;
                                     try
                                     {
-                                        if (!Convert.IsDBNull(mParms[wFieldID]))
+                                        if (mParms[wFieldID] != null && !Convert.IsDBNull(mParms[wFieldID]))
                                             fValue = Convert.ToDateTime(mParms[wFieldID]);
                                     }
                                     catch (Exception ex)
@@ -930,7 +930,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         var fValue = TestDate;
                                         try
                                         {
-                                            if (!Convert.IsDBNull(mParms[wFieldID]))
+                                            if (mParms[wFieldID] != null && !Convert.IsDBNull(mParms[wFieldID]))
                                                 fValue = Convert.ToDateTime(mParms[wFieldID]);
                                         }
                                         catch (Exception ex)
@@ -1178,7 +1178,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                     var fValue = TestDate;
                                     try
                                     {
-                                        if (!Convert.IsDBNull(mParms[wFieldID]))
+                                        if (mParms[wFieldID] != null && !Convert.IsDBNull(mParms[wFieldID]))
                                             fValue = Convert.ToDateTime(mParms[wFieldID]);
                                     }
                                     catch (Exception ex)
@@ -1345,7 +1345,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         var fValue = TestDate;
                                         try
                                         {
-                                            if (!Convert.IsDBNull(mParms[wFieldID]))
+                                            if (mParms[wFieldID] != null && !Convert.IsDBNull(mParms[wFieldID]))
                                                 fValue = Convert.ToDateTime(mParms[wFieldID]);
                                         }
                                         catch (Exception ex)
