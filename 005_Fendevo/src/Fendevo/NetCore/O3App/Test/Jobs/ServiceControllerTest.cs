@@ -119,5 +119,22 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(102, (int)Jobs9Http.Post(second, "Service/IdempotentTest", null)["statuscode"]);
             Assert.True((bool)running.Result["success"]);
         }
+
+        [Fact]
+        public void A_favorite_number_date_segment_whose_field_the_row_lacks_takes_today()
+        {
+            TestDb.Run("DELETE FROM SYS_LISTCODEENTRY WHERE FCLASSTYPEID='WESYSA05'");
+            // rule: date (FDATE, which the favorite row does not carry) as yyyyMMdd, then a 4-digit serial
+            TestDb.Run("INSERT INTO SYS_LISTCODEENTRY (FCLASSTYPEID,FENTRYID,FTYPE,FIELDID,FVALUE,ISSERIAL,ISMEMBER,FLENGHT,FORMATSTRING,FCHAR,FCHARALIGNMENT,FCODECONTRAST) VALUES ('WESYSA05',1,'3','FDATE','',1,1,8,'yyyyMMdd','','',''),('WESYSA05',2,'4','','',0,1,4,'','','','')");
+            try
+            {
+                Assert.Equal(0, (int)Jobs9Http.Post(ProgramHost.Client(User), "Service/SetFavorites", "J9SVCP1")["errcode"]);
+                Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd"), (string)TestDb.Run("SELECT FBILLNO FROM SYS_PRGWORKBENCH WHERE USER_ID=@p0", User).Rows[0][0]);
+            }
+            finally
+            {
+                TestDb.Run("DELETE FROM SYS_LISTCODEENTRY WHERE FCLASSTYPEID='WESYSA05'");
+            }
+        }
     }
 }
