@@ -28,6 +28,9 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
         private LoginRequest _loginInfo;
 
+        // one lock for every controller type: the number is read and saved under it
+        private static readonly object _billNoLock = typeof(sysListCodeNO);
+
         protected ILogger Logger { get; }
 
         /// <summary>
@@ -267,6 +270,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
         protected string CreateBilllNO(string strJSON, string wPrgKey, string TableName, string FBillNOField, string KeyList, string ValueList)
         {
             using APPServerContext p = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
+            System.Threading.Monitor.Enter(_billNoLock);
             try
             {
                 Newtonsoft.Json.Linq.JObject joJSON = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(strJSON ?? "") ?? new Newtonsoft.Json.Linq.JObject();
@@ -750,6 +754,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(_billNoLock);
             }
         }
         /// <summary>
