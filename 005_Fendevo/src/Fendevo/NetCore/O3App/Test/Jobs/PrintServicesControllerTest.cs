@@ -45,5 +45,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var answer = Jobs9Http.Post(ProgramHost.Client(p), "PrintServices/GetPrintBarcodeInfo", new { DBAias = "ERP", UserID = p, FBarcode = new[] { p + "B" } });
             Assert.Equal((0, p + "M"), ((int)answer["errcode"], (string)answer["data"].Single()["fmanumber"]));
         }
+
+        [Fact]
+        public void The_barcode_print_data_is_read_from_the_logged_in_account()
+        {
+            var p = Rows();
+            var answer = Jobs9Http.Post(ProgramHost.Client(p), "PrintServices/GetPrintBarcodeInfo", new { FBarcode = new[] { p + "B" } });
+            Assert.Equal((0, p + "M"), ((int)answer["errcode"], (string)answer["data"].Single()["fmanumber"]));
+        }
     }
 }
