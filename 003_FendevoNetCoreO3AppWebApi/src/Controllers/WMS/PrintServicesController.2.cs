@@ -32,7 +32,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             try
             {
-                using (var _context = new APPServerContext(data.DBAias, data.UserID))
+                using (var _context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
                 {
                     string strSql = @" SELECT
                                         t2.FNUMBER as FPRGKEY,
@@ -65,7 +65,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             try
             {
-                using (var _context = new APPServerContext(data.DBAias, data.UserID))
+                using (var _context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
                 {
                     string strSql = @"  select  T01.*,
                                      T03.FNUMBER as FMANUMBER , T03.FNAME as FMANAME , T03.FSPECIFICATION as FSPECIFICATION , T03.FPICTURE as FPICTURE , T03.FDESCEN as FDESCEN ,
