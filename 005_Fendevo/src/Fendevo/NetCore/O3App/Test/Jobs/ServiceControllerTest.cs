@@ -136,5 +136,32 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 TestDb.Run("DELETE FROM SYS_LISTCODEENTRY WHERE FCLASSTYPEID='WESYSA05'");
             }
         }
+
+        [Fact]
+        public void Idempotent_test_refuses_a_second_call_from_the_same_device_in_an_open_month_of_the_closed_year()
+        {
+            // the books are closed up to May 1990; the bills are dated August 1990
+            TestDb.Run("DELETE FROM T_GL_CLOSEACCOUNT WHERE FYEAR=1990");
+            TestDb.Run("INSERT INTO T_GL_CLOSEACCOUNT (FYEAR,FPERIOD) VALUES (1990,5)");
+            try
+            {
+                var first = ProgramHost.Client(User);
+                var second = ProgramHost.Client(User);
+                foreach (var c in new[] { first, second })
+                {
+                    c.DefaultRequestHeaders.Add("IdempotencyKey_IP", "10.9.0.2");
+                    c.DefaultRequestHeaders.Add("IdempotencyKey_ID", Guid.NewGuid().ToString());
+                }
+                var bill = new { FDate = "1990/08/01" };
+                var running = Task.Run(() => Jobs9Http.Post(first, "Service/IdempotentTest", bill));
+                Task.Delay(1500).Wait();
+                Assert.Equal(102, (int)Jobs9Http.Post(second, "Service/IdempotentTest", bill)["statuscode"]);
+                Assert.True((bool)running.Result["success"]);
+            }
+            finally
+            {
+                TestDb.Run("DELETE FROM T_GL_CLOSEACCOUNT WHERE FYEAR=1990");
+            }
+        }
     }
 }
