@@ -61,5 +61,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.False((bool)refused["success"]);
             Assert.Equal(0, TestDb.Run("SELECT * FROM T_IAS_ASSETSINVENTORYENTRY3 WHERE FINTERID='J9ASINV1'").Rows.Count);
         }
+
+        [Fact]
+        public void A_save_that_fails_on_a_row_leaves_the_count_as_it_was()
+        {
+            var client = ProgramHost.Client(User);
+            TestDb.Run("INSERT INTO T_IAS_ASSETSINVENTORYENTRY3 (FINTERID,FDETAILID,FASSETID,FQTY) VALUES ('J9ASINV1','kept','J9ASA1',3)");
+            var rows = new object[] { new { FASSETID = "J9ASA1", FNUM = 5, FNOTE = "" }, new { FNUM = 6 } };
+            Assert.False((bool)Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 1, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1", SData = rows })["success"]);
+            Assert.False((bool)Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 2, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1", SData = rows })["success"]);
+            Assert.Equal("kept", TestDb.Run("SELECT FDETAILID FROM T_IAS_ASSETSINVENTORYENTRY3 WHERE FINTERID='J9ASINV1'").Rows.Cast<System.Data.DataRow>().Single()[0]);
+            Assert.Equal(0, TestDb.Run("SELECT * FROM T_IAS_ASSETSINVENTORYENTRY2 WHERE FINTERID='J9ASINV1'").Rows.Count);
+        }
     }
 }

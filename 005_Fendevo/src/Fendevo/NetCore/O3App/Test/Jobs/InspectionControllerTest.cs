@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -81,6 +82,44 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             // The report of a passed first inspection goes on to production.
             var report = TestDb.Run("SELECT FTYPEID,FRUNTYPE FROM T_SFC_REPORT WHERE FINTERID='INSCTL_SRPT'").Rows[0];
             Assert.Equal("3/4", report["FTYPEID"] + "/" + report["FRUNTYPE"]);
+        }
+
+        /// <summary>Two resources whose reports share one code, and an open process inspection (FWORKTYPE 2) on the second report, its flow-card entry holding 10 accepted.</summary>
+        private static void ProcessInspection(string key)
+        {
+            TestDb.User(User);
+            TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID IN (@p0,@p1)", key + "R1", key + "R2");
+            TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,FISREPAIR) VALUES (@p0,@p0,'press',40,0,0),(@p1,@p1,'press',40,0,0)", key + "R1", key + "R2");
+            TestDb.Run("DELETE FROM T_SFC_REPORT WHERE FINTERID IN (@p0,@p1)", key + "RPT1", key + "RPT2");
+            TestDb.Run("INSERT INTO T_SFC_REPORT (FINTERID,FBILLNO,FRESOURCESID,FCODE,FWORKTYPE) VALUES (@p0,@p0,@p1,@p4,2),(@p2,@p2,@p3,@p4,2)", key + "RPT1", key + "R1", key + "RPT2", key + "R2", key + "-10");
+            TestDb.Run("DELETE FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID=@p0", key + "FCD");
+            TestDb.Run("INSERT INTO T_SFC_FLOWCARDENTRY (FINTERID,FDETAILID,FCODE,FQUAQTY) VALUES (@p0,@p1,@p2,10)", key + "FC", key + "FCD", key + "-10");
+            TestDb.Run("DELETE FROM T_SFC_PROCESSINPECTION WHERE FINTERID=@p0", key + "PI");
+            TestDb.Run("INSERT INTO T_SFC_PROCESSINPECTION (FINTERID,FBILLNO,FDATE,FREPORTID,FCODE,FFLOWCARDDETAILID,FWORKTYPE,FSTATUS,FUNACCEPTQTY,C_YMD) VALUES (@p0,@p0,NOW(),@p1,@p2,@p3,2,0,0,NOW())",
+                key + "PI", key + "RPT2", key + "-10", key + "FCD");
+        }
+
+        [Fact]
+        public void GetProcessInspections_counts_each_inspection_once_when_reports_share_its_code()
+        {
+            ProcessInspection("INSCTL_P");
+            var answer = Get("Inspection/GetProcessInspections?Resource=%5B%22INSCTL_PR1%22,%22INSCTL_PR2%22%5D&Page=1&Size=10&Status=0");
+            Assert.Equal("INSCTL_PPI", (string)answer["data"]["body"].Single()["fInterID"]);
+            Assert.Equal(1, (int)answer["data"]["count"]);
+        }
+
+        [Fact]
+        public void SaveProcessInspection_takes_the_unaccepted_quantity_off_the_flow_card_once()
+        {
+            ProcessInspection("INSCTL_Q");
+            var body = "{\"FInterID\":\"INSCTL_QPI\",\"FCode\":\"INSCTL_Q-10\",\"FFlowCardDetailID\":\"INSCTL_QFCD\",\"FTestType\":1,\"FQty\":5,\"FCount\":5,\"FAcceptQty\":3,\"FUnAcceptQty\":2,"
+                       + "\"FTestResult\":\"1\",\"testItemData\":[],\"badReasonsData\":[]}";
+            for (var i = 0; i < 2; i++)
+            {
+                var saved = Post("Inspection/SaveProcessInspection", body);
+                Assert.True((bool)saved["success"], (string)saved["message"]);
+            }
+            Assert.Equal(8m, System.Convert.ToDecimal(TestDb.Run("SELECT FQUAQTY FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID='INSCTL_QFCD'").Rows[0][0]));
         }
 
         [Fact]

@@ -87,5 +87,22 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal("grind", (string)Assert.Single(one["table"])["fname"]);
             Assert.Equal("开窗参数不存在", (string)Jobs9Http.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FNONE", filterValue = "" })["message"]);
         }
+
+        [Fact]
+        public void A_bill_of_twelve_items_with_twelve_readings_each_is_saved_whole()
+        {
+            var client = ProgramHost.Client(User);
+            var entries = Enumerable.Range(1, 12).Select(e => new
+            {
+                FINTERID = "J10QC1", FDETAILID = "J10QC1E" + e, FENTRYID = e, FQCMETHOD = "m" + e,
+                ENTRYANDENTRYS = Enumerable.Range(1, 12).Select(r => new { FENTRYID = r, FQCVALUE = e + "." + r }).ToArray()
+            }).ToArray();
+            var save = new { FINTERID = "J10QC1", FBILLNO = "J10QC-1", FMQTY = 10, FLAUTYPE = "3", FSTATUS = 20, FCOMPANYID = "J10QCORG", ENTRYS = entries };
+            var saved = Jobs9Http.Post(client, "QualityCheck/SaveQualityBill", save);
+            Assert.True((bool)saved["success"], (string)saved["message"]);
+            Assert.Equal("J10QC1E12", TestDb.Run("SELECT FDETAILID FROM T_SFC_QUALITY_ENTRY WHERE FINTERID='J10QC1' AND FQCMETHOD='m12'").Rows[0][0]);
+            Assert.Equal("J10QC1E2", TestDb.Run("SELECT FBODYID FROM T_SFC_QUALITY_ENTRY_ENTRY WHERE FINTERID='J10QC1' AND FQCVALUE='2.12'").Rows[0][0]);
+            Assert.Equal(144, Convert.ToInt32(TestDb.Run("SELECT COUNT(DISTINCT FQCVALUE) FROM T_SFC_QUALITY_ENTRY_ENTRY WHERE FINTERID='J10QC1'").Rows[0][0]));
+        }
     }
 }

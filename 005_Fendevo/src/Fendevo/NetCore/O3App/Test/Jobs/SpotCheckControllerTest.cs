@@ -69,5 +69,18 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FFTYPE FROM T_ENG_SPOTCHECKTASK WHERE FINTERID='J10SC1'").Rows[0][0]));
             Assert.Equal("传参信息错误，未定义", (string)Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = false, SData = items })["message"]);
         }
+
+        [Fact]
+        public void A_stop_flag_sent_as_a_number_on_any_item_stops_the_machine()
+        {
+            var client = ProgramHost.Client(User);
+            var items = new[]
+            {
+                new { FInterID = "J10SC1", FDetailID = "J10SC1A", FTestResult = "2", FTestValue = 80, FPicture = "", FNote = "loud", FIsStopMachine = 1, FEquipID = "J10SCEQ", FPartID = "J10SCPART" },
+                new { FInterID = "J10SC1", FDetailID = "J10SC1B", FTestResult = "2", FTestValue = 90, FPicture = "", FNote = "hot", FIsStopMachine = 0, FEquipID = "J10SCEQ", FPartID = "J10SCPART" }
+            };
+            var answer = Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "J10SC stop", SData = items })["data"];
+            Assert.Equal("1", TestDb.Run("SELECT FISSTOPMACHINE FROM T_ENG_EPMTWOMANAGE WHERE FINTERID=@p0", (string)answer["frepairid"]).Rows[0][0].ToString());
+        }
     }
 }

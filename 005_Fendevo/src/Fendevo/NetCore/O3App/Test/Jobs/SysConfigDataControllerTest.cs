@@ -155,5 +155,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal("J9SCB1", Ids("SysConfigData/QueryBluetooth?PrgKey=J9SC_PRG&OrgID=J9SCORG"));
             Assert.Equal("单据信息传参错误!!", (string)Jobs9Http.Get(client, "SysConfigData/QueryBluetooth?OrgID=J9SCORG")["message"]);
         }
+
+        [Fact]
+        public void A_located_stock_without_flex_items_has_no_places()
+        {
+            TestDb.Run("DELETE FROM T_BD_STOCK WHERE FINTERID='J9SCS3'");
+            TestDb.Run("INSERT INTO T_BD_STOCK (FINTERID,FNUMBER,FNAME,FISOPENLOCATION,FCOMPANYID) VALUES ('J9SCS3','J9SCSTK3','new',1,'J9SCORG')");
+            TestDb.Run("DELETE FROM T_BD_STOCKFLEXITEM WHERE FINTERID='J9SCS3'");
+            var places = Jobs9Http.Get(ProgramHost.Client(User), "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK3&orgid=J9SCORG");
+            Assert.True((bool)places["success"], (string)places["message"]);
+            Assert.Empty(places["data"]);
+        }
     }
 }
