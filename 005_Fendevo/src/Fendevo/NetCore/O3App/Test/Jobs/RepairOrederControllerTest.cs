@@ -92,5 +92,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal("删除成功", (string)Jobs9Http.Post(client, "RepairOreder/DelOrderService", new { basicType = "2", fID = id })["data"]);
             Assert.Empty(TestDb.Run("SELECT * FROM T_ENG_WORKORDERMANAGE WHERE FINTERID=@p0", id).Rows);
         }
+
+        [Fact]
+        public void Spare_parts_are_found_by_name_and_orders_of_every_status_are_listed()
+        {
+            TestDb.Run("DELETE FROM T_ENG_EQUIPMENTENTRY3 WHERE FINTERID='J10ROEQ'");
+            TestDb.Run("INSERT INTO T_ENG_EQUIPMENTENTRY3 (FINTERID,FDETAILID,FPARTNO,FPARTNAME,UID) VALUES ('J10ROEQ','J10ROP1','J10RO-P1','bearing','u1'),('J10ROEQ','J10ROP2','J10RO-P2','seal','u2')");
+            var client = ProgramHost.Client(User);
+            var parts = Jobs9Http.Get(client, "RepairOreder/GetEquipmentBasicData?basicType=3&fNO=J10ROEQ&fName=bear")["data"];
+            Assert.Equal("J10RO-P1", (string)Assert.Single(parts)["fno"]);
+            var all = Jobs9Http.Get(client, "RepairOreder/RepairOrder?PageNumber=1&BarNumber=20&basicType=1&fNO=J10RO-EQ&statusType=0")["data"];
+            Assert.Equal(new[] { "J10RO-B1", "J10RO-B2", "J10RO-B3" }, all.Select(o => (string)o["fbillno"]));
+        }
     }
 }
