@@ -137,5 +137,30 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal("资源【RPCCTL_CR】：工序流转卡设置的汇报资源与当前资源不匹配！", (string)answer["message"]);
             Assert.Equal(DBNull.Value, TestDb.Run("SELECT FREPORTID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RPCCTL_CR'").Rows[0][0]);
         }
+
+        [Fact]
+        public void A_report_consumes_the_issued_one_of_two_substitutes_once()
+        {
+            Shop("RPCCTL_M", "RPCCTL_MR");
+            TestDb.Run("DELETE FROM T_SFC_PROCESS WHERE FINTERID='RPCCTL_MP'");
+            TestDb.Run("INSERT INTO T_SFC_PROCESS (FINTERID,FNUMBER,FNAME) VALUES ('RPCCTL_MP','RPCCTL_MP','press')");
+            TestDb.Run("UPDATE T_SFC_FLOWCARDENTRY SET FPROCESSID='RPCCTL_MP' WHERE FDETAILID='RPCCTL_MFCD'");
+            TestDb.Run("DELETE FROM T_BD_MATERIAL WHERE FINTERID LIKE 'RPCCTL_MM%'");
+            TestDb.Run("INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME) VALUES ('RPCCTL_MM1','RPCCTL_MM1','part'),('RPCCTL_MM2','RPCCTL_MM2','other part'),('RPCCTL_MM3','RPCCTL_MM3','third part')");
+            // one part for the step, with the other two as its substitutes: only the last one is issued
+            TestDb.Run("DELETE FROM T_PRD_PPBOM WHERE FINTERID='RPCCTL_MBOM'");
+            TestDb.Run("INSERT INTO T_PRD_PPBOM (FINTERID,FMOENTRYID) VALUES ('RPCCTL_MBOM',0)");
+            TestDb.Run("DELETE FROM T_PRD_PPBOMENTRY WHERE FINTERID='RPCCTL_MBOM'");
+            TestDb.Run(@"INSERT INTO T_PRD_PPBOMENTRY (FINTERID,FMATERIALID,FMATERIALTYPE,FOPERID,FREPLACEGROUP,FNUMERATOR,FDENOMINATOR) VALUES
+                ('RPCCTL_MBOM','RPCCTL_MM1','1','RPCCTL_MP','G',1,1),('RPCCTL_MBOM','RPCCTL_MM2','3','RPCCTL_MP','G',1,1),('RPCCTL_MBOM','RPCCTL_MM3','3','RPCCTL_MP','G',1,1)");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_M") + ",\"basicType\":1,\"data\":[\"RPCCTL_ME\"]}");
+            var reportId = (string)Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_M") + ",\"barType\":1,\"barCode\":\"RPCCTL_M-10\"}")["data"]["fReportID"];
+            TestDb.Run("INSERT INTO T_SFC_REPORTENTRY3 (FINTERID,FDETAILID,FCODE,FMATERIALID,FQTY,FOUTQTY,FMARGINQTY,UID,C_YMD) VALUES (@p0,'RPCCTL_MI3','RPCCTL_M-10','RPCCTL_MM3',50,0,50,'RPCCTL_MI3',NOW())", reportId);
+
+            var reported = Post("ReportProduce/ProcessReport", "{" + Resource("RPCCTL_M") + ",\"isClose\":0,\"basicType\":1,\"submitData\":{\"FReportID\":\"" + reportId
+                                + "\",\"FPassQty\":10,\"FBadQty\":0},\"data\":[]}");
+            Assert.True((bool)reported["success"], (string)reported["message"]);
+            Assert.Equal(10m, Convert.ToDecimal(TestDb.Run("SELECT FOUTQTY FROM T_SFC_REPORTENTRY3 WHERE UID='RPCCTL_MI3'").Rows[0][0]));
+        }
     }
 }
