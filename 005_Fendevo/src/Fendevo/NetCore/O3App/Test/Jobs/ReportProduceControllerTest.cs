@@ -155,6 +155,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 ('RPCCTL_MBOM','RPCCTL_MM1','1','RPCCTL_MP','G',1,1),('RPCCTL_MBOM','RPCCTL_MM2','3','RPCCTL_MP','G',1,1),('RPCCTL_MBOM','RPCCTL_MM3','3','RPCCTL_MP','G',1,1)");
             Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_M") + ",\"basicType\":1,\"data\":[\"RPCCTL_ME\"]}");
             var reportId = (string)Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_M") + ",\"barType\":1,\"barCode\":\"RPCCTL_M-10\"}")["data"]["fReportID"];
+            TestDb.Run("DELETE FROM T_SFC_REPORTENTRY3 WHERE UID='RPCCTL_MI3'");
             TestDb.Run("INSERT INTO T_SFC_REPORTENTRY3 (FINTERID,FDETAILID,FCODE,FMATERIALID,FQTY,FOUTQTY,FMARGINQTY,UID,C_YMD) VALUES (@p0,'RPCCTL_MI3','RPCCTL_M-10','RPCCTL_MM3',50,0,50,'RPCCTL_MI3',NOW())", reportId);
 
             var reported = Post("ReportProduce/ProcessReport", "{" + Resource("RPCCTL_M") + ",\"isClose\":0,\"basicType\":1,\"submitData\":{\"FReportID\":\"" + reportId
