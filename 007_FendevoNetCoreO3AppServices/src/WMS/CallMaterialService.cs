@@ -297,13 +297,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // appears twice in one submission and both occurrences match.
                 Dictionary<string,bool> record=new Dictionary<string,bool>();
 
+                // The statements of every entry of this bill, committed in one transaction after
+                // all entries pass their checks, so a refused entry leaves the bill unwritten.
+                List<string> records = new List<string>(); 
+
                 foreach (var callBillEntry in callBill.Entries)
                 {
-                    // These are the insert statements for this entry only. Each entry is committed
-                    // in its own transaction, so entries and bills processed before a later
-                    // failure stay written.
-                    List<string> records = new List<string>(); 
-
                     var entryInfo = callBillEntryInfos.FirstOrDefault(o => o.FDETAILID == callBillEntry.CallBillDetailId);
 
                     if (entryInfo == null)
@@ -368,8 +367,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             o["FBARCODE"].ToStringEx() == barcode.FBARCODE ||
                             o["FBOXBARCODE"].ToStringEx() == barcode.FBARCODE) || !submittedBarcodes.Add(barcode.FBARCODE))
                         {
-                            // Returning here leaves the entries of this bill that were processed
-                            // before it already committed.
                             result.Message = "条码[" + barcode.FBARCODE + "]已被扫描发料，请重新提交！";
                             return result;
                         }
@@ -980,16 +977,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
 
 
-                    //执行叫料
-                    if (await _callMaterialRepository.ExecuteTransactionAsync(records) <= 0)
-                    {
-                        // A transaction result of zero or less is thrown as an exception instead
-                        // of being returned as a message. Entries and bills committed before this
-                        // point remain.
-                        throw new O3AppException("事务执行成功但是没有行被影响！");
-                    }
-
-
                     //更新叫料单子表数据
 
                     sql = $@"UPDATE T_PRD_CALLENTRY 
@@ -999,12 +986,20 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 ,FPICKEDBASEQTY=FPICKEDBASEQTY+{currentBaseQty}
                              WHERE FDETAILID='{EscapeSql(callBillEntry.CallBillDetailId)}'";
 
-                    // This update runs after the barcode transaction, separately from it, using
+                    // This update goes in the bill's transaction with the barcode rows, using
                     // the quantities summed from the client. Example: with 100 hanging and 20
                     // picked, issuing 30 leaves 70 hanging and 50 picked.
-                    await _callMaterialRepository.ExecuteSqlAsync(sql);
+                    records.Add(sql);
 
 
+                }
+
+                //执行叫料
+                if (records.Count > 0 && await _callMaterialRepository.ExecuteTransactionAsync(records) <= 0)
+                {
+                    // A transaction result of zero or less is thrown as an exception instead
+                    // of being returned as a message. Bills committed before this point remain.
+                    throw new O3AppException("事务执行成功但是没有行被影响！");
                 }
 
                 //判断是否需要更新表头发料完成
