@@ -40,6 +40,23 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void A_submission_with_a_refused_line_or_a_repeated_barcode_writes_nothing()
+        {
+            var p = Bills();
+            TestDb.Run("INSERT INTO T_PRD_CALLENTRY (FINTERID,FDETAILID,FENTRYID,FMATERIALID,FQTY,FBASEUNITQTY,FHANGQTY,FHANGBASEQTY,FPICKEDQTY,FPICKEDBASEQTY) VALUES (@p0,@p1,2,@p2,2,2,2,2,0,0)", p + "C", p + "CD2", p + "M");
+            J13Rows.Barcode(p, p + "B", 3);
+            J13Rows.Barcode(p, p + "B2", 5);
+            var client = ProgramHost.Client(p);
+            object Line(string detail, int seq, string barcode, int qty) => new { CallBillDetailId = p + detail, CallBillEntrySeq = seq, Barcodes = new[] { new { FBARCODE = p + barcode, FMATERIALID = p + "M", FQTY = qty, FBASEQTY = qty } } };
+            string Submit(params object[] lines) => (string)Jobs9Http.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = lines } })["message"];
+
+            Assert.Contains("发料超额", Submit(Line("CD", 1, "B", 3), Line("CD2", 2, "B2", 5)));
+            Assert.Contains("已被扫描发料", Submit(Line("CD", 1, "B", 3), Line("CD2", 2, "B", 1)));
+            Assert.Equal(0, TestDb.Run("SELECT * FROM T_PRD_CALLENTRY1 WHERE FINTERID=@p0", p + "C").Rows.Count);
+            Assert.Equal(10m, Convert.ToDecimal(TestDb.Run("SELECT FHANGBASEQTY FROM T_PRD_CALLENTRY WHERE FDETAILID=@p0", p + "CD").Rows[0][0]));
+        }
+
+        [Fact]
         public void A_bill_is_sent_by_the_users_carrier_and_delivered_only_once_closed()
         {
             var p = Bills();
