@@ -215,6 +215,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var scannedBarcodeTable = this._callMaterialRepository.SqlQuery("SELECT FBARCODE,FBOXBARCODE FROM T_PRD_CALLENTRY1 WHERE FINTERID='" + EscapeSql(callBill.CallBillId) + "'").AsEnumerable().ToList();
                 Dictionary<string, bool> record = new Dictionary<string, bool>();
                 List<string> records = new List<string>();
+                HashSet<string> submittedBarcodes = new HashSet<string>();
                 foreach (var callBillEntry in callBill.Entries)
                 {
                     var entryInfo = callBillEntryInfos.FirstOrDefault(o => o.FDETAILID == callBillEntry.CallBillDetailId);
@@ -252,7 +253,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     }
                     foreach (var barcode in callBillEntry.Barcodes)
                     {
-                        if (scannedBarcodeTable.Any(o => o["FBARCODE"].ToStringEx() == barcode.FBARCODE || o["FBOXBARCODE"].ToStringEx() == barcode.FBARCODE))
+                        if (scannedBarcodeTable.Any(o => o["FBARCODE"].ToStringEx() == barcode.FBARCODE || o["FBOXBARCODE"].ToStringEx() == barcode.FBARCODE) || !submittedBarcodes.Add(barcode.FBARCODE))
                         {
                             result.Message = "条码[" + barcode.FBARCODE + "]已被扫描发料，请重新提交！";
                             return result;
@@ -836,6 +837,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 detailBarCodeMsg.FKEEPERTYPEID = info.FKEEPERTYPEID;
                                 detailBarCodeMsg.FKEEPERID = info.FKEEPERID;
                                 barCodeMsg.FBOXINFO.Add(detailBarCodeMsg);
+                                submittedBarcodes.Add(detailBarCodeMsg.FBARCODE);
 
                             }
                             request.barcodeList.Add(barCodeMsg);
