@@ -291,14 +291,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 DateTime maxTime = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 // BETWEEN is inclusive at both ends, so the window covers midnight through
                 // 23:59:59 of the current local day.
-                strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
+                strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSql(id)}') AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
                 var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
 
                 // Same window shifted back one calendar day with AddDays(-1). On the first of a
                 // month this lands on the last day of the previous month.
                 minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
                 maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
-                strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
+                strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSql(id)}') AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
                 var infoTable3 = await _barcodeRepository.GetDataTale(strSql);
 
                 strSql = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
