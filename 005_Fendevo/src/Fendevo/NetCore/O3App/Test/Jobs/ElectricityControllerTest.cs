@@ -54,6 +54,18 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void The_gas_overview_lists_only_the_points_of_the_requested_model()
+        {
+            TestDb.Run("DELETE FROM T_EC_GASOVERVIEWDATALIST WHERE FPOINTNBR IN ('P1','J10ECOTHER')");
+            TestDb.Run("INSERT INTO T_EC_GASOVERVIEW (FFACTORYMODELID,FREALF) VALUES ('J10EC',1)");
+            TestDb.Run("INSERT INTO T_EC_GASOVERVIEWDATALIST (FPOINTNBR,FSHOWTIME,FNUM) VALUES ('P1',@p0,1),('J10ECOTHER',@p0,9),('P1',@p1,2),('J10ECOTHER',@p1,8)",
+                DateTime.Today.AddHours(1), DateTime.Today.AddDays(-1).AddHours(1));
+            var gas = Jobs9Http.Get(ProgramHost.Client(User), "Electricity/getGasOverView?id=J10EC")["data"];
+            Assert.Equal(1m, decimal.Parse((string)Assert.Single(gas["todaydatalist"])["fnum"]));
+            Assert.Equal(2m, decimal.Parse((string)Assert.Single(gas["yesterdaydatalist"])["fnum"]));
+        }
+
+        [Fact]
         public void An_overview_without_its_rows_fails_and_empty_lists_answer_empty()
         {
             var client = ProgramHost.Client(User);
