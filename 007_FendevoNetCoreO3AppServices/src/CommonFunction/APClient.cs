@@ -35,7 +35,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
 
             if (string.IsNullOrEmpty(URL))
             {
-                url = GetURL(Url);
+                url = GetURL(APServerURL + "ODKV60/AP/APService.asmx");
             }
             else
             {
