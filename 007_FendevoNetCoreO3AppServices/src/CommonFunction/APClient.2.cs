@@ -65,6 +65,10 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                 {
                     finalURL = URL;
                 }
+                if (finalURL.IndexOf("://") < 0)
+                {
+                    finalURL = "http://" + finalURL;
+                }
                 // An empty APPath falls back to the ODKV60 folder. Otherwise APPath is inserted,
                 // for example "X" gives ".../X/AP/APService.asmx".
                 if (string.IsNullOrEmpty(ODKContext.APPath))
