@@ -172,7 +172,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                         // Remaining bytes decide the chunk. More than 512,000 sends a full chunk
                         // with IsLast false; otherwise the rest goes with IsLast true and the loop
                         // ends. A 1,200,000-byte file goes as 512,000, 512,000 and 176,000 bytes.
-                        int TmpLeft = (int)(fs.Length - fs.Position);
+                        Int64 TmpLeft = fs.Length - fs.Position;
                         if (TmpLeft > dowlSize)
                         {
                             Byte[] b = new Byte[dowlSize];
@@ -203,7 +203,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                             Byte[] b = new Byte[TmpLeft];
                             upFileInfo.IsFirst = isFirst;
                             upFileInfo.IsLast = true;
-                            fs.Read(b, 0, TmpLeft);
+                            fs.Read(b, 0, (int)TmpLeft);
                             upFileInfo.FileContent = b;
                             upFileInfo.Offset = fs.Position;
                             String fileInfo = client.Service.UploadFileByte(PublicFunction.SerializeObject(upFileInfo));
