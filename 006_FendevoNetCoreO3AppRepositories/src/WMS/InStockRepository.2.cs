@@ -123,7 +123,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     List<IGrouping<(string FSRCFORMID, string FSRCBILLNO, string FDEPTID), BarCodeMsg<BD_BARCODERS2>>> notSoureGroups = request.barcodeList.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(o => (o.FSRCFORMID, o.FSRCBILLNO, o.FDEPTID)).ToList();
                     foreach (IGrouping<(string FSRCFORMID, string FSRCBILLNO, string FDEPTID), BarCodeMsg<BD_BARCODERS2>> sub in notSoureGroups)
                     {
-                        BOS_SELBILL selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        BOS_SELBILL selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message)) return jsonRet;
                         string newID = Guid.NewGuid().ToString();
