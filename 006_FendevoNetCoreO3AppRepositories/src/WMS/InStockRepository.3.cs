@@ -120,7 +120,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     var notSoureGroups = request.barcodeList.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(o => new { o.FSRCFORMID, o.FSRCBILLNO, o.FID }).ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeId);
                         if (!string.IsNullOrEmpty(jsonRet.Message))
                         {
