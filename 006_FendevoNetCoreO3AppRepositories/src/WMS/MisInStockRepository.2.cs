@@ -170,7 +170,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     }).ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         if (billTypeID.IsNullOrEmpty())
                         {
                             jsonRet.Message = GetBillType(string.Empty, string.Empty, selBillList, out billTypeID);
