@@ -119,7 +119,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 jsonRet.Message = string.Format("条码【{0}】不符规则，原因:已入箱!", sub.FBARCODE);
                                 return jsonRet;
                             }
-                            var errorMsg = CheckBill.CheckBarCodeStatus(request.TranType, selectDr["FSTOCKSTATUS"].ToInt(), sub.FBARCODE, sub.FSRCFORMID);
+                            var errorMsg = CheckBill.CheckBarCodeStatus(request.TranType, selectDr["FSTOCKSTATUS"].ToInt(), sub.FBARCODE, sub.FSRCFORMID.ToStringEx());
                             if (!string.IsNullOrEmpty(errorMsg))
                             {
                                 jsonRet.Message = errorMsg;
@@ -183,7 +183,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     var notSoureGroups = request.barcodeList.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(o => new { o.FID, o.FDEPTID, o.FCUSTID, o.FSRCFORMID }).ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
 
                         // 类型不传
                         if (billTypeID.IsNullOrEmpty())
