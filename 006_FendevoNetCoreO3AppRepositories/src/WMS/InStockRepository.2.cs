@@ -55,7 +55,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FSTOCKSTATUSID = o.FSTOCKSTATUSID;
                                 });
                             }
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                         }
                         else
                         {
@@ -320,7 +320,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (int i = 0; i < filterList.Count && tempQty > 0; i++)
                                 {
                                     decimal remainQty = filterList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < filterList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -348,6 +348,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS2> tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
                                                 tNewItem.FSRCID = filterList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = filterList[i].FSRCENTRYID;
@@ -386,6 +387,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                 {
                                                     BarCodeMsg<BD_BARCODERS2> tNewItem = myItem.CreateDeepCopy();
                                                     tNewItem.FBASEQTY = tempQty;
+                                                    tNewItem.FSECUNITQTY = 0;
                                                     tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID,tempQty, 6);
                                                     tNewItem.FSRCID = filterList[i].FSRCID;
                                                     tNewItem.FSRCID = filterList[i].FSRCID;
@@ -423,6 +425,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                 {
                                                     BarCodeMsg<BD_BARCODERS2> tNewItem = myItem.CreateDeepCopy();
                                                     tNewItem.FBASEQTY = remainQty;
+                                                    tNewItem.FSECUNITQTY = 0;
                                                     tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, remainQty, 6);
                                                     tNewItem.FSRCID = filterList[i].FSRCID;
                                                     tNewItem.FSRCID = filterList[i].FSRCID;
