@@ -55,7 +55,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FSTOCKLOCID = o.FSTOCKLOCID;
                                 });
                             }
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                         }
                         else
                         {
@@ -332,6 +332,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                         {
                                             BarCodeMsg<BD_BARCODERS2> tNewItem = myItem.CreateDeepCopy();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty);
                                             tNewItem.FSRCID = hisList[i].FSRCID;
                                             tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
@@ -368,6 +369,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS2> tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
@@ -403,6 +405,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS2> tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = remainQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, remainQty);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
