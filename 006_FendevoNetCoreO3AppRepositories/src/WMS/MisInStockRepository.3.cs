@@ -64,7 +64,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             }
 
                             // 箱码
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                         }
                         else
                         {
@@ -427,8 +427,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (var i = 0; i < hisList.Count && tempQty > decimal.Zero; i++)
                                 {
                                     var remainQty = hisList[i].FBASEREMINANQTY;
-                                    //差额为0的直接不允许出现，出现则直接退出不往下处理,如果是可以超量出库的，则可以出现
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    //差额为0的直接不允许出现，出现则直接退出不往下处理,如果是可以超量出库的，则只在最后一行出现
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -452,6 +452,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             //这里要区分第一次是条码记录
                                             var tNewItem = myItem.CreateDeepCopy();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty);
                                             // 增加单据块
                                             tNewItem.FSRCID = hisList[i].FSRCID;
@@ -487,6 +488,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 var tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty);
                                                 // 增加单据块
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
@@ -517,6 +519,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 var tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = remainQty - 0;  //剩余数量
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, (remainQty - 0));
                                                 // 增加单据块
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
