@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FSTOCKSTATUSID = o.FSTOCKSTATUSID;
                                 });
                             }
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                         }
                         else
                         {
@@ -282,7 +282,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             List<SOURCEBILLINFO> srcBillList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
 
                             List<BarCodeMsg<BD_BARCODERS5>> inputMtrlList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID)
-                                                                            && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO)
+                                                                            && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FCUSTID == sub.Key.FCUSTID
                                                                             && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy<List<BarCodeMsg<BD_BARCODERS5>>>();
 
                             if (selBill.FISCHECKLOT)
@@ -351,7 +351,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
 
                                     decimal remainQty = srcBillList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < srcBillList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -381,6 +381,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                         {
                                             var tNewItem = item.CreateDeepCopy<BarCodeMsg<BD_BARCODERS5>>();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, item.FMATERIALID, item.FBASEUNITID, item.FUNITID, tempQty, 6);
                                             tNewItem.FSRCID = srcBillList[i].FSRCID;
                                             tNewItem.FSRCENTRYID = srcBillList[i].FSRCENTRYID;
@@ -422,6 +423,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 var tNewItem = item.CreateDeepCopy<BarCodeMsg<BD_BARCODERS5>>();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, item.FMATERIALID, item.FBASEUNITID, item.FUNITID, tempQty, 6);
                                                 tNewItem.FSRCID = srcBillList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = srcBillList[i].FSRCENTRYID;
@@ -460,6 +462,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 var tNewItem = item.CreateDeepCopy<BarCodeMsg<BD_BARCODERS5>>();
                                                 tNewItem.FBASEQTY = remainQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, item.FMATERIALID, item.FBASEUNITID, item.FUNITID, remainQty, 6);
                                                 tNewItem.FSRCID = srcBillList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = srcBillList[i].FSRCENTRYID;
