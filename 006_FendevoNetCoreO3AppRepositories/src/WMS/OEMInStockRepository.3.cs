@@ -53,7 +53,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 x.FSTOCKLOCID = o.FSTOCKLOCID;
                             });
                         }
-                        barcodeEntry2.AddRange(o.FBOXINFO);
+                        if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                     }
                     else
                     {
@@ -317,7 +317,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 {
                                     //检查此行是否可以分配
                                     var remainQty = srcBillList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < srcBillList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -346,6 +346,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             //克隆 
                                             var tNewItem = inputMtrl.CreateDeepCopy();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, inputMtrl.FMATERIALID, inputMtrl.FBASEUNITID, inputMtrl.FUNITID, tempQty, 6);
                                             tNewItem.FSRCID = srcBillList[i].FSRCID;//源单ID
                                             tNewItem.FSRCENTRYID = srcBillList[i].FSRCENTRYID;//源单行号
@@ -387,6 +388,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                 //克隆 
                                                 var tNewItem = inputMtrl.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, inputMtrl.FMATERIALID, inputMtrl.FBASEUNITID, inputMtrl.FUNITID, tempQty, 6);
                                                 tNewItem.FSRCID = srcBillList[i].FSRCID;//源单ID
                                                 tNewItem.FSRCENTRYID = srcBillList[i].FSRCENTRYID;//源单行号
@@ -426,6 +428,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                 //克隆 
                                                 var tNewItem = inputMtrl.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = remainQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, inputMtrl.FMATERIALID, inputMtrl.FBASEUNITID, inputMtrl.FUNITID, remainQty, 6);
                                                 tNewItem.FSRCID = srcBillList[i].FSRCID;//源单ID
                                                 tNewItem.FSRCENTRYID = srcBillList[i].FSRCENTRYID;//源单行号
