@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FSTOCKSTATUSID = o.FSTOCKSTATUSID;
                                 });
                             }
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                         }
                         else
                         {
@@ -288,7 +288,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         {
                             List<SOURCEBILLINFO> hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
                             List<BarCodeMsg<BD_BARCODERS1>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID)
-                                                                                              && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO)
+                                                                                              && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FID == sub.Key.FID && o.FSUPPLYID == sub.Key.FSUPPLYID
                                                                                               && o.FMATERIALID.Equals(bill.Key.FMATERIALID))
                                                                                               .ToList().CreateDeepCopy();
                             #region 管控批次、辅助属性、保质、数量汇总
@@ -382,6 +382,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                         {
                                             BarCodeMsg<BD_BARCODERS1> tNewItem = myItem.CreateDeepCopy();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty);
                                             tNewItem.FSRCID = hisList[i].FSRCID;
                                             tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
@@ -435,6 +436,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS1> tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
@@ -485,6 +487,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 BarCodeMsg<BD_BARCODERS1> tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = remainQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, remainQty);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
