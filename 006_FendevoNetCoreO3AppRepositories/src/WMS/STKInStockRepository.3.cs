@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 x.FSTOCKLOCID = o.FSTOCKLOCID;
                             });
                         }
-                        barcodeEntry2.AddRange(o.FBOXINFO);
+                        if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                     }
                     else
                     {
@@ -333,7 +333,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         // stock deduction) untouched. Only form, bill number and material are
                         // filtered at this point; each checked dimension narrows the list further
                         // below.
-                        List<BarCodeMsg<BD_BARCODERS1>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy<List<BarCodeMsg<BD_BARCODERS1>>>();
+                        List<BarCodeMsg<BD_BARCODERS1>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FID == sub.Key.FID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy<List<BarCodeMsg<BD_BARCODERS1>>>();
                         //检查是否存在对应的批号
                         if (selBill.FISCHECKLOT)
                         {
@@ -390,9 +390,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                             {
                                 decimal remainQty = hisList[i].FBASEREMINANQTY;
-                                // When quantity is controlled, exhausted rows are skipped. When it
-                                // is not, they still take part, so the overflow can land on them.
-                                if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                // Exhausted rows are skipped; when quantity is not controlled, the
+                                // last row still takes the overflow.
+                                if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                 {
                                     continue;
                                 }
