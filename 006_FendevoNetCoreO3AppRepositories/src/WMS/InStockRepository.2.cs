@@ -841,7 +841,7 @@ VALUES(
                         if (result == null || !result.ExecuteResult)
                         {
                             jsonRet.Status = 1;
-                            jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】生产入库成功,同步ERP失败：" + result.Message);
+                            jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】生产入库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
