@@ -37,5 +37,28 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(3m, WmsRows.Stock(p, "S1"));
             Assert.Equal("提交信息为空", (string)WmsRows.Post(p, "InStock/InStockSubmit", WmsRows.Request(p))["message"]);
         }
+
+        [Fact]
+        public void A_return_against_a_production_report_takes_it_off_the_report_line_that_still_holds_it()
+        {
+            var p = WmsRows.Prefix("InStock");
+            WmsRows.Flow(p, "PRD_ReStock");
+            WmsRows.Barcode(p, 1, 5);
+            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID,FISCONTROLQTY) SELECT @p0,@p0,'PRD_ReStock',@p0,'PRD_MORPT','PRD_ReStock',40,1,0,0,1,1,'',0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWMORPTRESTOCK");
+            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTPRD_MORPT','J12BTPRD_RESTOCK',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWMORPTRESTOCK");
+            TestDb.Run("INSERT INTO T_PRD_MORPT (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,'J12BTPRD_MORPT',@p1,'2031-03-01',0,40)", p + "R", p);
+            // The first report line has nothing left stocked in; the second holds the 5 to return.
+            TestDb.Run("INSERT INTO T_PRD_MORPTENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FMOENTRYID,FMOID,FFINISHQTY,FBASEFINISHQTY,FSTOCKINSELQTY,FBASESTOCKINSELQTY,FWORKSHOPID,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,7,@p5,5,5,0,0,'','',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,7,@p5,5,5,5,5,'','','')", p + "E1", p + "E2", p + "R", p + "M", p + "U", p + "MO");
+            TestDb.Run("INSERT INTO T_PRD_MOENTRY (FINTERID,FDETAILID,FBSTATUS) VALUES (@p0,'7','4')", p + "MO");
+            var scan = WmsRows.Scan(p);
+            scan["FSRCFORMID"] = "PRD_MORPT";
+            scan["FSRCBILLNO"] = p + "R";
+
+            var answer = WmsRows.Post(p, "InStock/RetStockSubmit", WmsRows.Request(p, scan));
+            Assert.Contains("生产退库成功", (string)answer["data"]);
+            var lines = TestDb.Run("SELECT E.FSRCDETAILID,E.FREALQTY FROM T_PRD_RESTOCKENTRY E JOIN T_PRD_RESTOCK H ON H.FINTERID=E.FINTERID WHERE H.FCOMPANYID=@p0", p);
+            Assert.Equal((1, p + "E2", 5m), (lines.Rows.Count, (string)lines.Rows[0][0], System.Convert.ToDecimal(lines.Rows[0][1])));
+            Assert.Equal(0m, System.Convert.ToDecimal(TestDb.Run("SELECT FSTOCKINSELQTY FROM T_PRD_MORPTENTRY WHERE FDETAILID=@p0", p + "E2").Rows[0][0]));
+        }
     }
 }

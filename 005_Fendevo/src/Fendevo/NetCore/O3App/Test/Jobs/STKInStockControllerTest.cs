@@ -27,5 +27,23 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
             Assert.Contains("已禁用", (string)WmsRows.Post(p, "STKInStock/STKInStockSubmit", WmsRows.Request(p, WmsRows.Scan(p)))["message"]);
         }
+
+        [Fact]
+        public void Barcodes_sent_with_a_null_source_form_are_received_and_returned_with_their_lines()
+        {
+            var p = WmsRows.Prefix("STKInStock");
+            WmsRows.Flow(p, "STK_INSTOCK");
+            WmsRows.Flow(p, "PUR_MRB");
+            WmsRows.Barcode(p, 0, 0);
+            var scan = WmsRows.Scan(p);
+            scan["FSRCFORMID"] = null;
+            scan["FSRCBILLNO"] = null;
+
+            Assert.Contains("外购入库成功", (string)WmsRows.Post(p, "STKInStock/STKInStockSubmit", WmsRows.Request(p, scan))["data"]);
+            Assert.Equal(1, TestDb.Run("SELECT * FROM T_STK_INSTOCKENTRY E JOIN T_STK_INSTOCK H ON H.FINTERID=E.FINTERID WHERE H.FCOMPANYID=@p0", p).Rows.Count);
+            Assert.Contains("外购退料成功", (string)WmsRows.Post(p, "STKInStock/PURRetStockSubmit", WmsRows.Request(p, scan))["data"]);
+            Assert.Equal(1, TestDb.Run("SELECT * FROM T_PUR_MRBENTRY E JOIN T_PUR_MRB H ON H.FINTERID=E.FINTERID WHERE H.FCOMPANYID=@p0", p).Rows.Count);
+            Assert.Equal((0m, 0), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
+        }
     }
 }
