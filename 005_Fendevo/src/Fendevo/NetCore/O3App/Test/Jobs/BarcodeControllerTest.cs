@@ -20,6 +20,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void Unboxing_a_box_without_its_bottom_level_detail_asks_for_a_rescan()
+        {
+            var p = J13Rows.Prefix("Barcode");
+            J13Rows.Barcode(p, p + "X", 5);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FISBOX=1,FBARTYPE=3 WHERE FBARCODE=@p0", p + "X");
+            var answer = Jobs9Http.Post(ProgramHost.Client(p), "Barcode/OutBox", new { BoxCode = p + "X", OrgId = p, OutBoxInfo = new object[0] });
+            Assert.Equal("箱码底阶明细未找到，请重新扫描！", (string)answer["message"]);
+        }
+
+        [Fact]
         public void Barcodes_are_boxed_and_unboxed_and_merged()
         {
             var p = J13Rows.Prefix("Barcode");
