@@ -48,8 +48,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTPRD_MORPT','J12BTPRD_RESTOCK',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWMORPTRESTOCK");
             TestDb.Run("INSERT INTO T_PRD_MORPT (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,'J12BTPRD_MORPT',@p1,'2031-03-01',0,40)", p + "R", p);
             // The first report line has nothing left stocked in; the second holds the 5 to return.
-            TestDb.Run("INSERT INTO T_PRD_MORPTENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FMOENTRYID,FMOID,FFINISHQTY,FBASEFINISHQTY,FSTOCKINSELQTY,FBASESTOCKINSELQTY,FWORKSHOPID,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,7,@p5,5,5,0,0,'','',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,7,@p5,5,5,5,5,'','','')", p + "E1", p + "E2", p + "R", p + "M", p + "U", p + "MO");
-            TestDb.Run("INSERT INTO T_PRD_MOENTRY (FINTERID,FDETAILID,FBSTATUS) VALUES (@p0,'7','4')", p + "MO");
+            var moEntry = new System.Random().Next(1000000, int.MaxValue);
+            TestDb.Run("INSERT INTO T_PRD_MORPTENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FMOENTRYID,FMOID,FFINISHQTY,FBASEFINISHQTY,FSTOCKINSELQTY,FBASESTOCKINSELQTY,FWORKSHOPID,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,@p6,@p5,5,5,0,0,'','',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,@p6,@p5,5,5,5,5,'','','')", p + "E1", p + "E2", p + "R", p + "M", p + "U", p + "MO", moEntry);
+            TestDb.Run("INSERT INTO T_PRD_MOENTRY (FINTERID,FDETAILID,FBSTATUS) VALUES (@p0,@p1,'4')", p + "MO", moEntry.ToString());
             var scan = WmsRows.Scan(p);
             scan["FSRCFORMID"] = "PRD_MORPT";
             scan["FSRCBILLNO"] = p + "R";

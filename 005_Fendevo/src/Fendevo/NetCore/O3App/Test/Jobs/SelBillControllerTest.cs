@@ -42,5 +42,32 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             WmsRows.Flow(p, "PRD_PICKMTRL");
             Assert.False((bool)WmsRows.Post(p, "SelBill/QueryBarCode", unknown)["success"]);
         }
+
+        [Fact]
+        public void Source_lines_offer_what_is_left_after_earlier_stock_ins_and_returns_in_both_units()
+        {
+            var p = WmsRows.Prefix("SelBill");
+            System.Func<string, string, (decimal, decimal)> left = (tranType, sourceTranType) =>
+            {
+                var line = WmsRows.Post(p, "SelBill/QuerySourceBillInfo", new { tranType, sourceTranType, sourceBillNO = p + "R", orgID = p })["data"][0].Single();
+                return ((decimal)line["freminanqty"], (decimal)line["fbasereminanqty"]);
+            };
+
+            TestDb.Run("INSERT INTO T_SUB_REQORDER (FINTERID,FBILLNO,FCOMPANYID,FSTATUS,FDELETED) VALUES (@p0,@p0,@p1,40,0)", p + "R", p);
+            var reqEntry = new System.Random().Next(1000000, int.MaxValue);
+            TestDb.Run("INSERT INTO T_SUB_REQORDERENTRY (FINTERID,FENTRYID,FDETAILID) VALUES (@p0,1,@p1)", p + "R", reqEntry.ToString());
+            TestDb.Run("INSERT INTO T_SUB_PPBOM (FINTERID,FBILLNO,FSUBREQENTRYID) VALUES (@p0,@p0,@p1)", p + "P", reqEntry);
+            TestDb.Run("INSERT INTO T_SUB_PPBOMENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FMUSTQTY,FPICKEDQTY,FBASEPICKEDQTY) VALUES (@p0,1,@p1,@p2,10,10,20)", p + "P", p + "PE", p + "M");
+            TestDb.Run("INSERT INTO T_SUB_RETURNMTRLENTRY (FINTERID,FSRCBILLNO,FMATERIALID,FACTUALQTY,FBASEUNITQTY) VALUES (@p0,@p1,@p2,4,8)", p + "X", p + "R", p + "M");
+            Assert.Equal((6m, 12m), left("SUB_RETURNMTRL", "SUB_SUBREQORDER"));
+
+            TestDb.Run("INSERT INTO T_PRD_MORPT (UID,FINTERID,FBILLNO,FCOMPANYID,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,@p1,0,40)", p + "R", p);
+            TestDb.Run("INSERT INTO T_PRD_MORPTENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FFINISHQTY,FBASEFINISHQTY,FSTOCKINSELQTY,FBASESTOCKINSELQTY,FMOENTRYID) VALUES (@p0,@p1,1,@p0,@p2,5,10,5,10,@p3)", p + "E", p + "R", p + "M", new System.Random().Next(1000000, int.MaxValue));
+            Assert.Equal((5m, 10m), left("PRD_RESTOCK", "PRD_MORPT"));
+
+            TestDb.Run("INSERT INTO T_PUR_POORDER (FINTERID,FBILLNO,FCOMPANYID,FSTATUS,FDELETED) VALUES (@p0,@p0,@p1,40,0)", p + "R", p);
+            TestDb.Run("INSERT INTO T_PUR_POORDERENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FQTY,FBASEUNITQTY,FINSTOCKQTY,FINSTOCKBASEQTY,FRECEIVEBASEQTY,FMRBQTY,FMRBBASEQTY) VALUES (@p0,1,@p1,@p2,10,20,4,8,14,0,0)", p + "R", p + "E", p + "M");
+            Assert.Equal((6m, 12m), left("STK_INSTOCK", "PUR_PURCHASEORDER"));
+        }
     }
 }
