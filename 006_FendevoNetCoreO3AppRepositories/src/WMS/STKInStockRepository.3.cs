@@ -330,7 +330,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         List<SOURCEBILLINFO> hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
 
                         // Deep copy, so splitting and relinking here leave myInBillList (used for
-                        // stock deduction) untouched. Only form, bill number and material are
+                        // stock deduction) untouched. Only form, bill number, FID and material are
                         // filtered at this point; each checked dimension narrows the list further
                         // below.
                         List<BarCodeMsg<BD_BARCODERS1>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FID == sub.Key.FID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy<List<BarCodeMsg<BD_BARCODERS1>>>();
