@@ -965,7 +965,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                        );
 ";
                                 exeSqlList.Add(strSQL);
-                                dicvalue.Value.Where(o => o.FKEEPERTYPEID == data.Key.FKEEPERTYPEID && o.FKEEPERID == data.Key.FKEEPERID &&
+                                dicvalue.Value.Where(o => data.Contains(o) && o.FKEEPERTYPEID == data.Key.FKEEPERTYPEID && o.FKEEPERID == data.Key.FKEEPERID &&
                                                     o.FOWNERTYPEID == data.Key.FOWNERTYPEID && o.FOWNERID == data.Key.FOWNERID &&
                                                     o.InOwnerID == data.Key.InOwnerID && o.OutOwnerID == data.Key.OutOwnerID &&
                                                     o.FID == data.Key.FID && o.FMATERIALID == data.Key.FMATERIALID &&
