@@ -354,7 +354,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                                 {
                                     decimal remainQty = hisList[i].FBASEREMINANQTY;
-                                    if (remainQty <= decimal.Zero && selBill.FISCONTROLQTY)
+                                    if (remainQty <= decimal.Zero && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                     {
                                     }
                                     else
