@@ -133,7 +133,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     });
                     var notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS2>>();
                     notSourceEntry2.AddRange(barcodeEntry2.Where(o =>
-                        TypeExtend.ToStringEx(o.FSRCFORMID) == sub.Key.FSRCFORMID && TypeExtend.ToStringEx(o.FSRCBILLNO) == sub.Key.FSRCBILLNO && o.FID == sub.Key.FID).ToList());
+                        TypeExtend.ToStringEx(o.FSRCFORMID) == TypeExtend.ToStringEx(sub.Key.FSRCFORMID) && TypeExtend.ToStringEx(o.FSRCBILLNO) == TypeExtend.ToStringEx(sub.Key.FSRCBILLNO) && o.FID == sub.Key.FID).ToList());
                     notSourceEntry2.ForEach(o =>
                     {
                         o.FSRCFORMID = string.Empty;
@@ -273,7 +273,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     foreach (var bill in myBillGroups)
                     {
                         List<SOURCEBILLINFO> hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
-                        var barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                        var barList = myInBillList.Where(o => o.FSRCFORMID == sub.Key.FSRCFORMID && o.FSRCBILLNO == sub.Key.FSRCBILLNO && o.FID == sub.Key.FID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
                         if (selBill.FISCHECKLOT)
                         {
                             hisList = hisList.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
@@ -320,8 +320,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                             {
                                 decimal remainQty = hisList[i].FBASEREMINANQTY;
-                                #region 剩余可退货数量小于等于零，并且启用源单控制
-                                if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                #region 剩余可退货数量小于等于零，启用源单控制或不是最后一行时跳过
+                                if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                 {
                                     continue;
                                 }
@@ -544,7 +544,7 @@ VALUES(
                             #endregion
 
                             #region 更新条码明细
-                            var myBarList = dicvalue.Value.Where(o => o.FID == data.Key.FID
+                            var myBarList = dicvalue.Value.Where(o => data.Contains(o) && o.FID == data.Key.FID
                                                               && o.FMATERIALID == data.Key.FMATERIALID
                                                               && o.FUNITID == data.Key.FUNITID
                                                               && o.FBASEUNITID == data.Key.FBASEUNITID
