@@ -157,8 +157,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                         //无源单条码清空源单数量
                         var notSourceEntry2 = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID 
-                                                                        && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO
+                        notSourceEntry2.AddRange(barcodeEntry2.Where(o => o.FSRCFORMID.ToStringEx() == sub.Key.FSRCFORMID.ToStringEx() 
+                                                                        && o.FSRCBILLNO.ToStringEx() == sub.Key.FSRCBILLNO.ToStringEx()
                                                                         && o.FSUPPLYID == sub.Key.FSUPPLYID).ToList());
 
                         notSourceEntry2.ForEach(o =>
@@ -382,7 +382,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (var i = 0; i < hisList.Count && tempQty > 0; i++)
                                 {
                                     var remainQty = hisList[i].FBASEREMINANQTY;
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                     {
                                         continue;
                                     }
@@ -745,6 +745,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
 
                             dicvalue.Value.Where(o =>  //同单
+                              data.Contains(o) &&
                               o.FSUPPLYID == data.Key.FSUPPLYID &&
                               o.FMATERIALID == data.Key.FMATERIALID &&
                               o.FUNITID == data.Key.FUNITID &&
