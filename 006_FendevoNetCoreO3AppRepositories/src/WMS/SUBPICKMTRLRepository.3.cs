@@ -371,10 +371,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 while (i < hisList.Count && tempQty > 0)
                                 {
                                     var remainQty = hisList[i].FBASEREMINANQTY;
-                                    // Rows with nothing left are skipped only under quantity
-                                    // control. Without it they still go through the branches
-                                    // below.
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)
+                                    // Rows with nothing left are skipped; without quantity
+                                    // control the last row still takes what is left over.
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))
                                     {
                                         i++;
                                         continue;
