@@ -44,5 +44,18 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(400, (int)WmsRows.Get(p, "STKStockScheme/QuerySourceInvPrg?sourceBillNO=&orgID=" + p)["statuscode"]);
             Assert.Equal(400, (int)WmsRows.Post(p, "STKStockScheme/SubmitBill", new { sourceBillNO = p + "PD", orgid = p })["statuscode"]);
         }
+
+        [Fact]
+        public void The_adjustment_of_a_box_is_counted_once_for_all_its_barcodes()
+        {
+            var p = WmsRows.Prefix("STKStockScheme");
+            WmsRows.Barcode(p, 1, 5);
+            Scheme(p, 20);
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FQTY,FBASEQTY,FSTOCKSTATUS,FUNITID,FBASEUNITID,FCOMPANYID,FSTOCKID) VALUES (@p0,@p1,0,2,1,0,5,5,1,@p2,@p2,@p3,@p4),(@p5,@p1,0,3,0,1,10,10,1,@p2,@p2,@p3,@p4)", p + "B2", p + "M", p + "U", p, p + "S1", p + "BOX");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS4 (UID,FBARCODE,FBOXINFO) VALUES (@p0,@p0,@p1)", p + "BOX", "<BARCODE><DATA FBARCODE=\"" + p + "B\" FQTY=\"5\"/><DATA FBARCODE=\"" + p + "B2\" FQTY=\"5\"/></BARCODE>");
+            var box = new { sourceBillNO = p + "PD", orgid = p, submitData = new[] { new { FBARCODE = p + "BOX", FQTY = 10, FADJUSTQTY = 3, FSCSTOCKID = p + "S1", FSCSTOCKPLACEID = "" } } };
+            Assert.Equal("盘点成功", (string)WmsRows.Post(p, "STKStockScheme/SubmitBill", box)["data"]);
+            Assert.Equal(3m, (decimal)TestDb.Run("SELECT SUM(FADJUSTQTY) FROM T_STK_STOCKSCHEMEENTRY1 WHERE FINTERID=@p0", p + "PD").Rows[0][0]);
+        }
     }
 }

@@ -37,5 +37,21 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             WmsRows.Barcode(p, 0, 0);
             Assert.Contains("未处于入库状态", (string)WmsRows.Post(p, "STKTransfer/STKTransferSubmit", Transfer(p))["message"]);
         }
+
+        [Fact]
+        public void The_secondary_quantity_leaves_the_one_stock_and_enters_the_other()
+        {
+            var p = WmsRows.Prefix("STKTransfer");
+            WmsRows.Flow(p, "STK_TransferManage");
+            WmsRows.Barcode(p, 1, 5);
+            TestDb.Run("UPDATE T_BD_MATERIAL SET FISSECUNIT=1 WHERE FINTERID=@p0", p + "M");
+            TestDb.Run("UPDATE T_STK_INVENTORY SET FSECUNITQTY=2 WHERE FINTERID=@p0", p + "I");
+            dynamic request = Transfer(p);
+            request.barcodeList[0]["FSECUNITQTY"] = 2m;
+
+            Assert.Contains("调拨成功", (string)WmsRows.Post(p, "STKTransfer/STKTransferSubmit", (object)request)["data"]);
+            var sec = TestDb.Run("SELECT SUM(CASE WHEN FSTOCKID=@p1 THEN FSECUNITQTY ELSE 0 END), SUM(CASE WHEN FSTOCKID=@p2 THEN FSECUNITQTY ELSE 0 END) FROM T_STK_INVENTORY WHERE FMATERIALID=@p0", p + "M", p + "S1", p + "S2").Rows[0];
+            Assert.Equal((0m, 2m), (System.Convert.ToDecimal(sec[0]), System.Convert.ToDecimal(sec[1])));
+        }
     }
 }
