@@ -86,5 +86,22 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var inner = WmsRows.Post(p, "SelBill/QueryBarCode", scan)["data"]["fboxinfo"].Single();
             Assert.Equal(("KCZT01_SYS", "2031-01-11"), ((string)inner["fstockstatusid"], (string)inner["fusefuldate"]));
         }
+
+        [Fact]
+        public void A_box_scanned_against_a_work_order_gives_each_barcode_in_it_its_own_work_order()
+        {
+            var p = WmsRows.Prefix("SelBill");
+            WmsRows.Barcode(p, 1, 5);
+            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FISOPENSOURCE,FCOMPANYID) SELECT @p0,@p0,'J12 feed',@p0,'PRD_MO','PRD_FEEDMTRL',40,1,0,0,0,'' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWPRD_FEEDMTRLMO");
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FINBOX=1, FKID='2' WHERE FBARCODE=@p0", p + "B");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS2 (UID,FBARCODE,FMOID,FMOBILLNO,FMOENTRYID) VALUES (@p0,@p1,@p2,@p2,1),(@p3,@p4,@p5,@p5,1)", p + "Y", p + "BOX", p + "MO", p + "Y2", p + "B", p + "MO2");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FQTY,FBASEQTY,FSTOCKSTATUS,FUNITID,FBASEUNITID,FCOMPANYID,FSTOCKID,FKID,FOWNERTYPEID,FOWNERID,FKEEPERTYPEID,FKEEPERID) VALUES (@p0,@p1,0,3,0,1,5,5,1,@p2,@p2,@p3,@p4,'2','ORG_Organizations',@p3,'ORG_Organizations',@p3)", p + "BOX", p + "M", p + "U", p, p + "S1");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS4 (UID,FBARCODE,FBOXINFO) VALUES (@p0,@p0,@p1)", p + "BOX", "<BARCODE><DATA FBARCODE=\"" + p + "B\" FQTY=\"5\"/></BARCODE>");
+
+            var scan = new { barCodeNum = p + "BOX", isExit = false, isHaveSource = true, sourceTranType = "PRD_MO", sourceEntryID = 0, sourceBillNO = p + "MO", tranType = "PRD_FEEDMTRL", orgID = p };
+            var answer = WmsRows.Post(p, "SelBill/QueryBarCode", scan);
+            TestDb.Run("DELETE FROM T_BOS_SELBILL WHERE FINTERID=@p0", "J12FLOWPRD_FEEDMTRLMO");
+            Assert.Equal(p + "MO2", (string)answer["data"]["fboxinfo"].Single()["fsrcbillno"]);
+        }
     }
 }
