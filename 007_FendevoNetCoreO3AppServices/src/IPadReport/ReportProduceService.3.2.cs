@@ -96,7 +96,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         if (listDataTemp.Count <= 0 || !listDataTemp.Exists(o => o.FNO.Equals(equipNO)))
                             throw new O3AppException($"设备信息【{equipNO}】未找到", 404);
 
-                        equipmentData.Add(listDataTemp[0]);
+                        equipmentData.Add(listDataTemp.First(o => o.FNO.Equals(equipNO)));
                     }
                     else
                     {
