@@ -146,7 +146,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         var listDataTemp = await this._iSysConfigData.QueryALLResource(new Dictionary<string, string> { { "basicType", ((int)ReportCodes.BasicTableName.表_模具信息).ToString() }, { "basicNO", mouldNO } });
                         if (listDataTemp.Count > 0 && listDataTemp.Exists(o => o.FNO.Equals(mouldNO)))
                         {
-                            mouldData.Add(listDataTemp[0]);
+                            mouldData.Add(listDataTemp.First(o => o.FNO.Equals(mouldNO)));
                         }
                         else
                         {
