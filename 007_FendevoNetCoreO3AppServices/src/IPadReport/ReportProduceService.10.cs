@@ -170,7 +170,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         {
                             throw new O3AppException("职员信息【" + empNO + "】未找到", 404);
                         }
-                        emplistData.Add(listDataTemp[0]);
+                        emplistData.Add(listDataTemp.First(o => o.FNO.Equals(empNO)));
                     }
                     else
                     {
