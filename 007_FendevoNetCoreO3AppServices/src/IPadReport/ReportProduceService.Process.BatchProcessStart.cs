@@ -113,6 +113,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                             if (!_reportID.Equals(_productionAct.FReportID)) throw new O3AppException($"资源【{processStart.resource}】中汇报ID和缓存中汇报ID不同", 400);
                         }
                     }
+                    if (barCodeInfos.TakeWhile(p => p != processStart).Any(p => _resourceID.Equals(p.resourceId))) throw new O3AppException($"资源【{processStart.resource}】在本批次中重复", 400);
                     //(2)根据条码类型判断条码信息
                     switch (Convert.ToInt32(processStart.barType))
                     {
