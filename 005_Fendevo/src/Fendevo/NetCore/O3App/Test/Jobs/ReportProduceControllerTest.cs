@@ -163,5 +163,47 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.True((bool)reported["success"], (string)reported["message"]);
             Assert.Equal(10m, Convert.ToDecimal(TestDb.Run("SELECT FOUTQTY FROM T_SFC_REPORTENTRY3 WHERE UID='RPCCTL_MI3'").Rows[0][0]));
         }
+
+        [Fact]
+        public void SubmitEmployeeWeb_signs_the_named_employee_on_and_the_resource_off_without_a_list()
+        {
+            Shop("RPCCTL_F", "RPCCTL_FR");
+            // The number lookup also finds this employee, whose number holds the requested one and sorts first.
+            TestDb.Run("DELETE FROM T_HR_EMPINFO WHERE FINTERID='ARPCCTL_FE'");
+            TestDb.Run("INSERT INTO T_HR_EMPINFO (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES ('ARPCCTL_FE','ARPCCTL_FE','other',40,0,NOW())");
+            var on = "{\"phoneID\":\"RPCCTL_FPHONE\",\"resource\":[\"RPCCTL_FR\"],\"basicType\":1,\"data\":[\"RPCCTL_FE\"]}";
+
+            var first = Post("ReportProduce/SubmitEmployeeWeb", on);
+            Assert.True((bool)first["success"], (string)first["message"]);
+            Assert.Equal("RPCCTL_FE", TestDb.Run("SELECT FEMPID FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID='RPCCTL_FR'").Rows[0][0].ToString());
+
+            var off = Post("ReportProduce/SubmitEmployeeWeb", "{\"phoneID\":\"RPCCTL_FPHONE\",\"resource\":[\"RPCCTL_FR\"],\"basicType\":2}");
+            Assert.True((bool)off["success"], (string)off["message"]);
+            Assert.Equal(0, TestDb.Run("SELECT 1 FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID='RPCCTL_FR'").Rows.Count);
+
+            var again = Post("ReportProduce/SubmitEmployeeWeb", on);
+            Assert.True((bool)again["success"], (string)again["message"]);
+            Assert.Equal(1, TestDb.Run("SELECT 1 FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID='RPCCTL_FR'").Rows.Count);
+        }
+
+        [Fact]
+        public void A_batch_start_naming_a_resource_twice_starts_nothing_and_leaves_the_phone_s_report_as_it_was()
+        {
+            Shop("RPCCTL_G", "RPCCTL_GR");
+            Shop("RPCCTL_H", "RPCCTL_GR");
+            TestDb.Run("DELETE FROM T_SFC_REPORT WHERE FRESOURCESID='RPCCTL_GR'");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_G") + ",\"basicType\":1,\"data\":[\"RPCCTL_GE\"]}");
+            const string cached = "ReportInfoLoad/ReloadHisReport?basicType=2&phoneID=RPCCTL_GPHONE&data=%5B%22RPCCTL_GR%22%5D";
+            var before = JObject.Parse(ProgramHost.Client(User).GetStringAsync(cached).Result)["data"][0];
+
+            var batch = Post("ReportProduce/ProcessStartWeb", "{\"phoneID\":\"RPCCTL_GPHONE\",\"barCodeInfo\":["
+                             + "{\"resource\":\"RPCCTL_GR\",\"barType\":\"1\",\"barCode\":\"RPCCTL_G-10\",\"team\":\"RPCCTL_HT\"},"
+                             + "{\"resource\":\"RPCCTL_GR\",\"barType\":\"1\",\"barCode\":\"RPCCTL_H-10\",\"team\":\"RPCCTL_HT\"}]}");
+            Assert.False((bool)batch["success"]);
+            Assert.Equal("资源【RPCCTL_GR】在本批次中重复", (string)batch["message"]);
+            Assert.Equal(0, TestDb.Run("SELECT 1 FROM T_SFC_REPORT WHERE FRESOURCESID='RPCCTL_GR'").Rows.Count);
+            var after = JObject.Parse(ProgramHost.Client(User).GetStringAsync(cached).Result)["data"][0];
+            Assert.Equal(before.ToString(), after.ToString());
+        }
     }
 }
