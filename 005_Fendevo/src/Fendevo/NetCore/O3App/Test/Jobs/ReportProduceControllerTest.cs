@@ -205,5 +205,25 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var after = JObject.Parse(ProgramHost.Client(User).GetStringAsync(cached).Result)["data"][0];
             Assert.Equal(before.ToString(), after.ToString());
         }
+    
+
+        [Fact]
+        public void SubmitEmquipment_keeps_the_bound_equipment_when_more_is_bound()
+        {
+            Shop("RPCCTL_K", "RPCCTL_KR");
+            TestDb.Run("DELETE FROM T_ENG_EQUIPMENT WHERE FINTERID IN ('RPCCTL_KQ1','RPCCTL_KQ2')");
+            TestDb.Run("INSERT INTO T_ENG_EQUIPMENT (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES ('RPCCTL_KQ1','RPCCTL_KQ1','drill',40,0,NOW()),('RPCCTL_KQ2','RPCCTL_KQ2','saw',40,0,NOW())");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKEQUIP WHERE FRESOURCEID='RPCCTL_KR'");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_K") + ",\"basicType\":1,\"data\":[\"RPCCTL_KE\"]}");
+
+            Post("ReportProduce/SubmitEmquipment", "{" + Resource("RPCCTL_K") + ",\"basicType\":1,\"data\":[\"RPCCTL_KQ1\"]}");
+            var second = Post("ReportProduce/SubmitEmquipment", "{" + Resource("RPCCTL_K") + ",\"basicType\":1,\"data\":[\"RPCCTL_KQ2\"]}");
+            Assert.True((bool)second["success"], (string)second["message"]);
+            Assert.Equal(2, ((JArray)second["data"]["equipmentBinds"]).Count);
+
+            var again = Post("ReportProduce/SubmitEmquipment", "{" + Resource("RPCCTL_K") + ",\"basicType\":1,\"data\":[\"RPCCTL_KQ1\"]}");
+            Assert.Equal("设备信息【drill】已绑定", (string)again["message"]);
+            Assert.Equal(1, TestDb.Run("SELECT 1 FROM T_SFC_RESOURCEWORKEQUIP WHERE FRESOURCEID='RPCCTL_KR' AND FEQUIPID='RPCCTL_KQ1'").Rows.Count);
+        }
     }
 }
