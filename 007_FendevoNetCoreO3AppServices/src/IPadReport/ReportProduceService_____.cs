@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
@@ -62,6 +63,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             }
 
             using var dbcontext = new APPServerContext(this.LoginInfo.DBAias, this.LoginInfo.UserID);
+            List<Action> undo = new List<Action>();
             try
             {
                 foreach (BatchProcessStart processStart in processStartList)
@@ -214,6 +216,9 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                             _iReportCheck.CanResourceUse(2, flowcardDetailID, resourceID, processStart.resource);
                         }
 
+                        // A failed batch puts the cached row back as it was, also what the save wrote on it.
+                        ProductionAct act = errProcess; string prev = JsonConvert.SerializeObject(act);
+                        undo.Insert(0, () => JsonConvert.PopulateObject(prev, act, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }));
                         errProcess.ReportStartTimeLength = 0;
                         //外层检查需要填写
                         errProcess.FInputBarType = processStart.barType.ToInt();
@@ -275,6 +280,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 // An inner catch may already have rolled back, and that clears CurrentTransaction,
                 // so the check avoids a second rollback.
+                foreach (Action u in undo) u();
                 if (dbcontext.Database.CurrentTransaction != null)
                 {
                     dbcontext.Database.RollbackTransaction();
