@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain.Enums;
@@ -375,6 +376,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     // Any failure for one item is logged and the loop moves on, so one bad code
                     // does not stop the rest of the batch; the caller sees only the fixed message
                     // returned at the end.
+                    Action undo = null;
                     try
                     {
                         if (item.resource.IsNullOrEmpty())
@@ -431,7 +433,9 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
 
                         //修改报告ID为本批次相关条码
-
+                        // A failed item puts the cached row back as it was, also what the save wrote on it.
+                        string prev = JsonConvert.SerializeObject(data);
+                        undo = () => JsonConvert.PopulateObject(prev, data, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                         data.FReportID = FReportID;
 
                         //开工相关内容
@@ -518,6 +522,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                                 await (repository as IReportProduceRepository).ProcessStartRepository(context, paramaters, data);
                             //提交事务
                             context.Database.CommitTransaction();
+                            undo = null;
                         }
                         catch (Exception ex)
                         {
@@ -547,6 +552,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     {
                         // data is not passed here because the failure may have happened before it
                         // was found.
+                        undo?.Invoke();
                         if ((repository as IReportProduceRepository) != null)
                             await (repository as IReportProduceRepository).ProcessLogRepository(null, "条码" + item.barCode
                             + "开工"
