@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
@@ -23,6 +24,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             // Created up front so the logging in the outer catch always has an object, even when
             // validation fails before the cached entry is found.
             ProductionAct productionAct = new ProductionAct();
+            string before = null;
 
             try
             {
@@ -226,6 +228,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 #endregion
 
                 #region 构建更新的参数；
+                // A failed save puts the cached report back as it was.
+                before = JsonConvert.SerializeObject(productionAct);
                 // Each start resets the accumulated start duration to zero.
                 productionAct.ReportStartTimeLength = 0;
                 productionAct.FInputBarType = paramaters["barType"].ToInt();
@@ -255,6 +259,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         dbContext.Database.BeginTransaction();
                         await (repository as IReportProduceRepository).ProcessStartRepository(dbContext, paramaters, productionAct);
                         dbContext.Database.CommitTransaction();
+                        before = null;
                     }
                     catch (Exception e)
                     {
@@ -281,6 +286,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             catch (Exception e)
             {
                 await (repository as IReportProduceRepository).ProcessLogRepository(productionAct, $"条码{productionAct.FInputBarCode}开工", e.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
+                if (before != null) JsonConvert.PopulateObject(before, productionAct, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                 throw e;
             }
 
