@@ -34,5 +34,23 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal((0m, 2), (WmsRows.Stock(p, "S1"), WmsRows.State(p)));
             Assert.Equal(1, TestDb.Run("SELECT * FROM T_PRD_FEEDMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows.Count);
         }
+
+        [Fact]
+        public void A_lot_with_a_quote_is_issued_returned_and_fed_as_typed()
+        {
+            var p = WmsRows.Prefix("PickMtrl");
+            WmsRows.Flow(p, "PRD_PICKMTRL");
+            WmsRows.Flow(p, "PRD_RETURNMTRL");
+            WmsRows.Flow(p, "PRD_FEEDMTRL");
+            WmsRows.Barcode(p, 1, 5);
+            var scan = WmsRows.Scan(p);
+            scan["FLOT"] = "L'1";
+
+            Assert.Contains("生产领料成功", (string)WmsRows.Post(p, "PickMtrl/PickMtrlSubmit", WmsRows.Request(p, scan))["data"]);
+            Assert.Contains("生产退料成功", (string)WmsRows.Post(p, "PickMtrl/ReturnMtrlSubmit", WmsRows.Request(p, scan))["data"]);
+            Assert.Contains("生产补料成功", (string)WmsRows.Post(p, "PickMtrl/FeedMtrlSubmit", WmsRows.Request(p, scan))["data"]);
+            Assert.Equal("L'1", TestDb.Run("SELECT FLOT FROM T_PRD_RETURNMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows[0][0]);
+            Assert.Equal("L'1", TestDb.Run("SELECT FLOT FROM T_PRD_FEEDMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows[0][0]);
+        }
     }
 }
