@@ -203,6 +203,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         foreach (DataRow row in frozenPickInventoryEntryTable.AsEnumerable())
                         {
                             PickInventoryBarcodeInfo newBarcodeInfo = allBarcodeInfoList.Find(o => o.FBARCODE == row["FBARCODE"].ToStringEx());
+                            if (newBarcodeInfo == null)
+                            {
+                                continue;
+                            }
                             decimal barcodeNeedQty = 0;
                             bool isNeedSplit = false;
                             //如果需要分割
