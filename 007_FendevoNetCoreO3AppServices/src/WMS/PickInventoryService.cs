@@ -367,7 +367,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                )
                                VALUES
                                (
-                                   '{info.Barcode}'                 -- FBARCODE - varchar(50)
+                                   '{SqlLiteral(info.Barcode)}'                 -- FBARCODE - varchar(50)
                                  , {info.SourceEntryId}             -- FSRCENTRYID - int
                                  , 0                                -- FISSCANNED - bit
                                  , '{billInterId}'                  -- FINTERID - varchar(50)
@@ -405,7 +405,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                )
                                VALUES
                                (
-                                   '{info.Barcode}'                 -- FBARCODE - varchar(50)
+                                   '{SqlLiteral(info.Barcode)}'                 -- FBARCODE - varchar(50)
                                  , {info.SourceEntryId}             -- FSRCENTRYID - int
                                  , 0                                -- FISSCANNED - bit
                                  , '{billInterId}'                  -- FINTERID - varchar(50)
