@@ -79,5 +79,38 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(new[] { p + "B1", p + "B2" }, rows.Select(r => (string)r[0]));
             Assert.Contains("未查询到源单信息", (string)Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "X", OrgId = p })["message"]);
         }
+
+        [Fact]
+        public void A_barcode_and_a_reason_with_an_apostrophe_are_picked_and_reported()
+        {
+            var p = Task(J13Rows.Prefix("PickInventory"), 1, null);
+            var barcode = p + "O'B";
+            J13Rows.Barcode(p, barcode, 3);
+            var client = ProgramHost.Client(p);
+            Assert.Equal(barcode, (string)Jobs9Http.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + Uri.EscapeDataString(barcode))["data"]["fbarcode"]);
+            Assert.Equal("扫码成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = barcode, InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
+            Assert.Equal(p + "I", (string)TestDb.Run("SELECT FBODYID FROM T_STK_PICKTASTENTRY2 WHERE FBARCODE=@p0", barcode).Rows[0][0]);
+            Assert.Equal("异常上报成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskErrorReport", new { CompanyId = p, TaskId = p + "T", TaskDetailId = p + "TE", OOSQty = 1.5m, Reason = "box can't be found" })["data"]);
+            var row = TestDb.Run("SELECT FREASON,FOOSQTY FROM T_STK_PICKERROR WHERE FTASKID=@p0", p + "T").Rows[0];
+            Assert.Equal(("box can't be found", 1.5m), ((string)row[0], Convert.ToDecimal(row[1])));
+        }
+
+        [Fact]
+        public void The_detail_of_a_bill_number_with_an_apostrophe_passes_over_a_reserved_barcode_that_left_stock()
+        {
+            var p = J13Rows.Prefix("PickInventory");
+            J13Rows.Barcode(p, p + "B1", 3);
+            J13Rows.Barcode(p, p + "B2", 3);
+            TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICE (FINTERID,FBILLNO,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p1,40,0,@p2)", p + "DN", p + "D'N", p);
+            TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICEENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,5,@p3,5)", p + "DN", p + "DE", p + "M", p + "U");
+            var client = ProgramHost.Client(p);
+            var body = new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "D'N", OrgId = p };
+            Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", body);
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKSTATUS=2 WHERE FBARCODE=@p0", p + "B1");
+            J13Rows.Barcode(p, p + "B3", 3);
+            var data = Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", body)["data"];
+            Assert.Equal(new[] { (p + "B2", 3m), (p + "B3", 2m) }, data["frozenbarcodelist"].Select(r => ((string)r["barcode"], (decimal)r["needqty"])));
+            Assert.Equal(p + "D'N", (string)TestDb.Run("SELECT FSRCBILLNO FROM T_STK_PICKINVENTORY WHERE FINTERID=@p0", (string)data["interid"]).Rows[0][0]);
+        }
     }
 }
