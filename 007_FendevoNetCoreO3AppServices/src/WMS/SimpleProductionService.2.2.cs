@@ -210,6 +210,9 @@ VALUES(
                     var brm = new BarCodeMsg<BD_BARCODERS2>();
 
                     brm = new BarCodeMsg<BD_BARCODERS2>() { FSTOCKID = body2.FSTOCKID, FSTOCKLOCID = body2.FSTOCKLOCID };
+                    if (dicEntry2.ContainsKey(body2.FMATERIALID))
+                        dicEntry2[body2.FMATERIALID].Add(brm);
+                    else
                     dicEntry2.Add(body2.FMATERIALID,
                         new List<BarCodeMsg<BD_BARCODERS2>>() { brm }
                     );
