@@ -436,11 +436,11 @@ VALUES(
                         , o.FKEEPERID
                         , o.FOWNERTYPEID
                         , o.FOWNERID
-                        , o.FMATERIALID
-                        , o.FLOT
+                        , o.FMATERIALID?.Replace("'", "''")
+                        , o.FLOT?.Replace("'", "''")
                         , o.FAUXPROPID
-                        , o.FSTOCKID
-                        , o.FSTOCKLOCID
+                        , o.FSTOCKID?.Replace("'", "''")
+                        , o.FSTOCKLOCID?.Replace("'", "''")
                         , o.FUNITID
                         , o.FBASEUNITID
                         , o.FSECUNITID
