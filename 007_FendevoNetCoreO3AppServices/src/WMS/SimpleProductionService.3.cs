@@ -787,12 +787,12 @@ VALUES(
                             }).MergeTable().ToList();
 
 
-                        starto_sub = ta.TakeWhile(it => it.FID == y.FirstOrDefault().FBARCODE).Any() ? ta.FindIndex(it => it.FID == y.FirstOrDefault().FBARCODE) : endo_sub;
+                        starto_sub = ta.Any(it => it.FID == y.FirstOrDefault().FBARCODE) ? ta.FindIndex(it => it.FID == y.FirstOrDefault().FBARCODE) : endo_sub;
 
                         endo_sub = Convert.ToInt32(y.Where(t => t.FMATERIALID == z.FirstOrDefault().FMATERIALID).Sum(s => s.FQTY)) + starto_sub;
 
 
-                        starto_sub = ta.TakeWhile(it => it.FID == z.FirstOrDefault().FBARCODE).Any() ? ta.FindIndex(it => it.FID == z.FirstOrDefault().FBARCODE) : starto_sub;
+                        starto_sub = ta.Any(it => it.FID == z.FirstOrDefault().FBARCODE) ? ta.FindIndex(it => it.FID == z.FirstOrDefault().FBARCODE) : starto_sub;
                         foreach (var btx in z)
                         {
                             ta = dbconn.Queryable<Fendevo.NetCore.O3App.Repositories.WMS.BD_SERIALIZED_BARCODERS>()
