@@ -229,7 +229,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
             }
             catch (Exception ex)
             {
-                throw new O3AppException(ex.StackTrace, ex);
+                throw new O3AppException(ex.Message, ex);
             }
         }
 
@@ -253,7 +253,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
             }
             catch (Exception ex)
             {
-                throw new O3AppException(ex.StackTrace, ex);
+                throw new O3AppException(ex.Message, ex);
             }
         }
 
@@ -291,7 +291,6 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
             {
                 await dbContext.Database.BeginTransactionAsync().ConfigureAwait(false);
                 var result = await dbContext.Database.SqlNonQueryAsync(sql);
-                await dbContext.Database.CommitTransactionAsync().ConfigureAwait(false);
                 if (result == 0)
                 {
                     throw new Exception("更新被拆分条码数量失败，条码已不存在！");
@@ -300,6 +299,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
                 {
                     throw new Exception("更新被拆分条码数量失败，存在重复的条码！");
                 }
+                await dbContext.Database.CommitTransactionAsync().ConfigureAwait(false);
                 return result;
             }
             catch (Exception ex)
