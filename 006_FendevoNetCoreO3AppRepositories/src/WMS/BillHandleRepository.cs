@@ -681,13 +681,13 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             FMATERIALID = selectDr["FMATERIALID"].ToString(),//物料内码
                             FITEMNUMBER = selectDr["FITEMNUMBER"].ToString(),//物料代码
                             FITEMNAME = selectDr["FITEMNAME"].ToString(),//物料名称
-                            FSPECIFICATION = myTable.Rows[0]["FSPECIFICATION"].ToString(),//规格型号
+                            FSPECIFICATION = selectDr["FSPECIFICATION"].ToString(),//规格型号
                             FLOT = selectDr["FLOT"].ToString(),//批次
                             FAUXPROPID = selectDr["FAUXPROPID"].ToString(),//辅助属性
                             FAUXPROPNAME = selectDr["FAUXPROPNAME"].ToString(),//辅助属性名称
                             FKFPERIOD = selectDr["FKFPERIOD"].ToInt(),//保质期限
                             FKFDATE = TypeExtend.ToStringEx(TypeExtend.ToDateTime(selectDr["FKFDATE"]), "YMD"),//保质日期
-                            FUSEFULDATE = TypeExtend.ToStringEx(TypeExtend.ToDateTime(selectDr["FUSEFULDATE"]), "YMD"),//保质期至
+                            FUSEFULDATE = selectDr["FISKFPERIOD"].ToBoolean() ? TypeExtend.ToStringEx(usefulDate, "YMD") : TypeExtend.ToStringEx(TypeExtend.ToDateTime(selectDr["FUSEFULDATE"]), "YMD"),//保质期至
                             FQTY = selectDr["FQTY"].ToDecimal(),//数量
                             FUNITNAME = selectDr["FUNITNAME"].ToString(),//单位名称
                             FUNITID = selectDr["FUNITID"].ToString(),//单位ID
@@ -695,15 +695,15 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             FBASEUNITID = selectDr["FBASEUNITID"].ToString(),//基本单位ID
                             FSTOCKID = selectDr["FSTOCKID"].ToString(),//仓库
                             FSTOCKLOCID = selectDr["FSTOCKLOCID"].ToString(),//仓位
-                            FISSECUNIT = myTable.Rows[0]["FISSECUNIT"].ToBoolean(),//启用辅助单位
+                            FISSECUNIT = selectDr["FISSECUNIT"].ToBoolean(),//启用辅助单位
                             FSECUNITID = selectDr["FSECUNITID"].ToString(),//辅助单位ID
                             FSECUNITQTY = selectDr["FSECUNITQTY"].ToDecimal(),//辅助单位数量
                             FOWNERTYPEID = selectDr["FOWNERTYPEID"].ToString(),//货主类型
                             FOWNERID = selectDr["FOWNERID"].ToString(),//货主
                             FKEEPERTYPEID = selectDr["FKEEPERTYPEID"].ToString(),//保管者类型
                             FKEEPERID = selectDr["FKEEPERID"].ToString(),//保管者
-                            FSTOCKSTATUSID = codeStockStatus == 1 ? myTable.Rows[0]["FSTOCKSTATUSID"].ToStringEx() : "",//库存状态
-                            FSTOCKSTATUSNAME = codeStockStatus == 1 ? myTable.Rows[0]["FSTOCKSTATUSNAME"].ToStringEx() : ""//库存状态
+                            FSTOCKSTATUSID = codeStockStatus == 1 ? selectDr["FSTOCKSTATUSID"].ToStringEx() : "",//库存状态
+                            FSTOCKSTATUSNAME = codeStockStatus == 1 ? selectDr["FSTOCKSTATUSNAME"].ToStringEx() : ""//库存状态
                         };
 
                         boxItems.Add(boxItem);
