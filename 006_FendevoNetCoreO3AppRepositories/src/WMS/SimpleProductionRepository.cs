@@ -145,7 +145,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FSRCBILLNO = o.FSRCBILLNO;
                                 });
                             }
-                            barcodeEntry2.AddRange(o.FBOXINFO);
+                            if (o.FBOXINFO != null) barcodeEntry2.AddRange(o.FBOXINFO);
                         }
                         else
                         {
@@ -217,7 +217,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>> dicEntry2 = new Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>>();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         // GetBillType returns error text, and any non-empty text ends the submit.
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message))
@@ -386,10 +386,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             // Source rows are matched on material first, and each enabled check
                             // below narrows both the source rows and the scanned barcodes.
                             List<SOURCEBILLINFO> hisList = hisSourceBill.Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();//按照来源单据顺序匹配
-                            // Barcodes are picked from myInBillList by source form, bill number
-                            // and material. They are narrowed by lot, attribute and expiry only
-                            // when that check is enabled.
-                            List<BarCodeMsg<BD_BARCODERS2>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            // Barcodes are picked from myInBillList by source form, bill number,
+                            // FID, workshop and material. They are narrowed by lot, attribute and
+                            // expiry only when that check is enabled.
+                            List<BarCodeMsg<BD_BARCODERS2>> barList = myInBillList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FID == sub.Key.FID && o.FDEPTID == sub.Key.FDEPTID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
                             if (selBill.FISCHECKLOT)
                             {
                                 hisList = hisList.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
@@ -451,11 +451,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 for (int i = 0; i < hisList.Count && tempQty > 0; i++)
                                 {
                                     var remainQty = hisList[i].FBASEREMINANQTY;
-                                    // With quantity control, rows with nothing left are skipped.
-                                    // Without it they fall through to the last branch, get set to
-                                    // zero, and the last matched row takes whatever quantity is
-                                    // still open, even beyond its remaining.
-                                    if (remainQty <= 0 && selBill.FISCONTROLQTY)//当是控制数量时，来源单据剩余数量小于等于0时，不扣减                            
+                                    // Rows with nothing left are skipped; without quantity
+                                    // control the last row still takes what is left over.
+                                    if (remainQty <= 0 && (selBill.FISCONTROLQTY || i < hisList.Count - 1))//当是控制数量时，来源单据剩余数量小于等于0时，不扣减                            
                                     {
                                         continue;
                                     }
@@ -485,6 +483,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                         {
                                             var tNewItem = myItem.CreateDeepCopy();
                                             tNewItem.FBASEQTY = tempQty;
+                                            tNewItem.FSECUNITQTY = 0;
                                             tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
                                             tNewItem.FSRCID = hisList[i].FSRCID;
                                             tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
@@ -517,6 +516,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 var tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
@@ -543,6 +543,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             {
                                                 var tNewItem = myItem.CreateDeepCopy();
                                                 tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FSECUNITQTY = 0;
                                                 tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
