@@ -76,11 +76,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = WmsRows.Prefix("SelBill");
             WmsRows.Flow(p, "PRD_PICKMTRL");
             WmsRows.Barcode(p, 1, 5);
-            TestDb.Run("INSERT INTO T_BD_STOCKSTATUS (UID,FINTERID,FNUMBER,FNAME,FTYPE,FAVAILABLE) SELECT @p0,@p0,@p0,'available','KCZTLX01_SYS',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BD_STOCKSTATUS WHERE FNUMBER=@p0)", "KCZT01_SYS");
-            TestDb.Run("INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME,FSTOREUNITID,FBASEUNITID,FISKFPERIOD,FKFPERIOD,FKFUNIT,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p0,'J12 dated',@p1,@p1,1,10,0,40,0,@p2)", p + "M2", p + "U", p);
-            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FQTY,FBASEQTY,FSTOCKSTATUS,FUNITID,FBASEUNITID,FCOMPANYID,FSTOCKID,FSTOCKSTATUSID,FKFDATE,FOWNERTYPEID,FOWNERID,FKEEPERTYPEID,FKEEPERID) VALUES (@p0,@p1,0,2,1,0,5,5,1,@p2,@p2,@p3,@p4,'KCZT01_SYS','2031-01-01','ORG_Organizations',@p3,'ORG_Organizations',@p3),(@p5,@p6,0,3,0,1,5,5,1,@p2,@p2,@p3,@p4,'','','ORG_Organizations',@p3,'ORG_Organizations',@p3)", p + "B2", p + "M2", p + "U", p, p + "S1", p + "BOX", p + "M");
-            TestDb.Run("UPDATE T_BD_BARCODERS SET FKFDATE=NULL WHERE FBARCODE=@p0", p + "BOX");
-            TestDb.Run("INSERT INTO T_BD_BARCODERS4 (UID,FBARCODE,FBOXINFO) VALUES (@p0,@p0,@p1)", p + "BOX", "<BARCODE><DATA FBARCODE=\"" + p + "B2\" FQTY=\"5\"/></BARCODE>");
+            WmsRows.DatedBox(p);
 
             var scan = new { barCodeNum = p + "BOX", isExit = false, isHaveSource = false, sourceTranType = "", sourceEntryID = 0, sourceBillNO = "", tranType = "PRD_PICKMTRL", orgID = p };
             var inner = WmsRows.Post(p, "SelBill/QueryBarCode", scan)["data"]["fboxinfo"].Single();

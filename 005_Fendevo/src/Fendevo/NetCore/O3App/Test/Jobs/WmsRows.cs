@@ -29,6 +29,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'',@p1,1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOW" + tranType.ToUpper(), "J12BT" + tranType.ToUpper());
         }
 
+        /// <summary>Box p+BOX (material p+M, no expiry date) holding barcode p+B2 of material p+M2 (spec SPEC2, 10-day shelf life, made 2031-01-01, in stock with status KCZT01_SYS).</summary>
+        public static void DatedBox(string p)
+        {
+            TestDb.Run("INSERT INTO T_BD_STOCKSTATUS (UID,FINTERID,FNUMBER,FNAME,FTYPE,FAVAILABLE) SELECT @p0,@p0,@p0,'available','KCZTLX01_SYS',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BD_STOCKSTATUS WHERE FNUMBER=@p0)", "KCZT01_SYS");
+            TestDb.Run("INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME,FSPECIFICATION,FSTOREUNITID,FBASEUNITID,FISKFPERIOD,FKFPERIOD,FKFUNIT,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p0,'J12 dated','SPEC2',@p1,@p1,1,10,0,40,0,@p2)", p + "M2", p + "U", p);
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FQTY,FBASEQTY,FSTOCKSTATUS,FUNITID,FBASEUNITID,FCOMPANYID,FSTOCKID,FSTOCKSTATUSID,FKFDATE,FOWNERTYPEID,FOWNERID,FKEEPERTYPEID,FKEEPERID) VALUES (@p0,@p1,0,2,1,0,5,5,1,@p2,@p2,@p3,@p4,'KCZT01_SYS','2031-01-01','ORG_Organizations',@p3,'ORG_Organizations',@p3),(@p5,@p6,0,3,0,1,5,5,1,@p2,@p2,@p3,@p4,'','','ORG_Organizations',@p3,'ORG_Organizations',@p3)", p + "B2", p + "M2", p + "U", p, p + "S1", p + "BOX", p + "M");
+            TestDb.Run("UPDATE T_BD_BARCODERS SET FKFDATE=NULL WHERE FBARCODE=@p0", p + "BOX");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS4 (UID,FBARCODE,FBOXINFO) VALUES (@p0,@p0,@p1)", p + "BOX", "<BARCODE><DATA FBARCODE=\"" + p + "B2\" FQTY=\"5\"/></BARCODE>");
+        }
+
         /// <summary>Material p+M (unit p+U, made in house), stocks p+S1 and p+S2, and barcode p+B with its stock state and the quantity in stock.</summary>
         public static void Barcode(string p, int stockStatus, decimal inStock, decimal qty = 5)
         {
