@@ -424,7 +424,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             if (wmsRet == null || wmsRet.ExecuteResult == false)
                             {
                                 res.Status = 1; //保存成功
-                                ((Dictionary<string, object>)res.Data).Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + wmsRet.Message);
+                                ((Dictionary<string, object>)res.Data).Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + wmsRet?.Message);
                                 retJson = res;
                                 return retJson;
                             }
