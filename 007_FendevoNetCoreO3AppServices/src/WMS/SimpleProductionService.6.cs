@@ -365,9 +365,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     // entryID restarts at 1 for each document, so entry numbering is per document.
                     entryID = 1;
                     //GET 绑定表
-                    if (dicNoSource.Any(k => k.Key == head.Key && k.Value.Any(g => g.FBINDTABLE.IsNotEmptyOrNull())))
+                    if (entry2Dictionary.Any(k => k.Key == head.Key && k.Value.Any(g => g.FBINDTABLE.IsNotEmptyOrNull())))
                     {
-                        var bindKvp = dicNoSource.First(k => k.Key == head.Key && k.Value.Any(g => g.FBINDTABLE.IsNotEmptyOrNull()));
+                        var bindKvp = entry2Dictionary.First(k => k.Key == head.Key && k.Value.Any(g => g.FBINDTABLE.IsNotEmptyOrNull()));
                         if (bindKvp.Value != null)
                         {
                             bindKvp.Value.ForEach(row =>
