@@ -149,7 +149,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 }).ToList();
                 foreach (var noSourceGroup in noSourceGroups)
                 {
-                    var _selBill = selBillList.FirstOrDefault(o => o.FBILLTYPEID == noSourceGroup.Key.FSRCFORMID);
+                    var _selBill = selBillList.FirstOrDefault(o => o.FBILLTYPEID.IsNullOrWhiteSpace());
+                    if (_selBill == null)
+                    {
+                        ret.Message = "简单生产退料：无源单出入库流程单据信息未找到!";
+                        return ret;
+                    }
                     ret.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, selBillList, ref billType);
                     if (!string.IsNullOrEmpty(ret.Message))
                     {
@@ -168,7 +173,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         FCOMPANYID = request.orgID
 
                     });
-                    bill_list.Add(tempBillId, noBoxList.Where(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID).ToList());
+                    bill_list.Add(tempBillId, noSourceGroup.ToList());
                 }
                 var noBoxCopyList = noBoxList.Select(o => new BarCodeMsg<BD_BARCODERS2>
                 {
@@ -301,9 +306,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     List<BarCodeMsg<BD_BARCODERS2>> listTemp = new List<BarCodeMsg<BD_BARCODERS2>>();
                     foreach (var bill in bills)
                     {
-                        List<SOURCEBILLINFO> sourceBillInfo = FSourceBillInfo.FindAll(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO)).OrderBy(o => o.FSRCENTRYID).ToList();
+                        List<SOURCEBILLINFO> sourceBillInfo = FSourceBillInfo.FindAll(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO) && StringExtensions.EqualsWithTrim(o.FMATERIALID.ToStringEx(), bill.Key.FMATERIALID.ToStringEx())).OrderBy(o => o.FSRCENTRYID).ToList();
 
-                        List<BarCodeMsg<BD_BARCODERS2>> temp = noBoxCopyList.Where(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO)).ToList().CreateDeepCopy();
+                        List<BarCodeMsg<BD_BARCODERS2>> temp = noBoxCopyList.Where(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO) && StringExtensions.EqualsWithTrim(o.FMATERIALID.ToStringEx(), bill.Key.FMATERIALID.ToStringEx())).ToList().CreateDeepCopy();
                         if (_selBill.FISCHECKLOT)
                         {
                             sourceBillInfo = sourceBillInfo.Where(o => StringExtensions.EqualsWithTrim(o.FLOT,bill.Key.FLOT)).ToList();
@@ -647,9 +652,9 @@ VALUES(
         '" + QuoteText(a.FUNITID) + @"',
         '" + QuoteText(a.FBASEUNITID) + @"',
         '" + QuoteText(a.FSECUNITID) + @"',
-        " + a.FBASEQTY + @",
-        " + a.FBASEQTY + @",
         " + a.FQTY + @",
+        " + a.FQTY + @",
+        " + a.FBASEQTY + @",
         " + a.FSECUNITQTY + @",
         '" + QuoteText(a.FSUPPLYID) + @"',
         '" + QuoteText(a.FDEPTID) + @"',
