@@ -149,6 +149,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage { Status = 0, Message = "提交信息仅可选单个货单、单个部门" };
             }
+            if (detailList.Count <= 0)
+            {
+                return new RetMessage { Status = 0, Message = "提交信息为空" };
+            }
             string formId = detailList[0].FORMID;
             // detailList holds one line per distinct combination of the grouping fields, with
             // FQTY, FBASEQTY and FSECUNITQTY summed. Cards whose FBARTYPE is not 2, or whose FQTY
