@@ -11,8 +11,8 @@ using System.Threading.Tasks;
 namespace Fendevo.NetCore.O3App.Infrastructure
 {
     /// <summary>
-    /// Wraps one connection and at most one active transaction. Every command passes the current
-    /// transaction, so after BeginTransaction all commands through this context join it.
+    /// Wraps one connection and at most one active transaction. Every command passes the open
+    /// transaction, so until Commit or Rollback all commands through this context join it.
     /// </summary>
     internal class DapperContext : IDapperContext, IDisposable
     {
@@ -80,42 +80,42 @@ namespace Fendevo.NetCore.O3App.Infrastructure
         }
 
         /// <summary>
-        /// When no transaction was ever started the transaction is null, and Dapper runs the
-        /// command outside one.
+        /// When no transaction is open, as after Commit or Rollback, Dapper runs the command
+        /// outside one.
         /// </summary>
         public async Task<int> ExecuteAsync(string sql, object? param = null, int? commandTimeout = default)
         {
-            return await Connection.ExecuteAsync(sql, param, transaction, commandTimeout, CommandType.Text);
+            return await Connection.ExecuteAsync(sql, param, IsTransactionStarted ? transaction : null, commandTimeout, CommandType.Text);
         }
 
         public async Task<IDataReader> ExecuteReaderAsync(string sql, object? param = null, int? commandTimeout = default)
         {
-            return await Connection.ExecuteReaderAsync(sql, param, transaction, commandTimeout, CommandType.Text);
+            return await Connection.ExecuteReaderAsync(sql, param, IsTransactionStarted ? transaction : null, commandTimeout, CommandType.Text);
         }
 
         public async Task<T> ExecuteScalarAsync<T>(string sql, object? param = null, int? commandTimeout = default)
         {
-            return await Connection.ExecuteScalarAsync<T>(sql, param, transaction, commandTimeout, CommandType.Text);
+            return await Connection.ExecuteScalarAsync<T>(sql, param, IsTransactionStarted ? transaction : null, commandTimeout, CommandType.Text);
         }
 
         public async Task<IEnumerable<T>> QueryAsync<T>(string sql, object? param = null, int? commandTimeout = default)
         {
-            return await Connection.QueryAsync<T>(sql, param, transaction, commandTimeout, CommandType.Text);
+            return await Connection.QueryAsync<T>(sql, param, IsTransactionStarted ? transaction : null, commandTimeout, CommandType.Text);
         }
 
         public async Task<long> AddAsync<T>(T entity, int? commandTimeout = default) where T : class
         {
-            return await Connection.InsertAsync(entity, transaction, commandTimeout);
+            return await Connection.InsertAsync(entity, IsTransactionStarted ? transaction : null, commandTimeout);
         }
 
         public async Task<bool> UpdateAsync<T>(T entity, int? commandTimeout = default) where T : class
         {
-            return await Connection.UpdateAsync(entity, transaction, commandTimeout);
+            return await Connection.UpdateAsync(entity, IsTransactionStarted ? transaction : null, commandTimeout);
         }
 
         public async Task<bool> DeleteAsync<T>(T entity, int? commandTimeout = default) where T : class
         {
-            return await Connection.DeleteAsync(entity, transaction, commandTimeout);
+            return await Connection.DeleteAsync(entity, IsTransactionStarted ? transaction : null, commandTimeout);
         }
 
         public void Dispose()
