@@ -279,6 +279,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage { Status = 0, Message = "提交信息仅可选单个货单、单个部门" };
             }
+            if (detailList.Count <= 0)
+            {
+                return new RetMessage { Status = 0, Message = "提交信息为空" };
+            }
             string formId = detailList[0].FORMID;
             // The lines are grouped and summed exactly as in picking, with the same filter on
             // FBARTYPE and on FQTY below FADJUSTQTY.
@@ -406,6 +410,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }).Count() > 1)
             {
                 return new RetMessage { Status = 0, Message = "提交信息仅可选单个货单、单个部门" };
+            }
+            if (detailList.Count <= 0)
+            {
+                return new RetMessage { Status = 0, Message = "提交信息为空" };
             }
             string formId = detailList[0].FORMID;
             // The lines are grouped and summed as in picking before the push-down.
