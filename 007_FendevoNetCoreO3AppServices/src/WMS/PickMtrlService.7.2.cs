@@ -977,7 +977,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (retMsg == null || retMsg.ExecuteResult == false)
                         {
                             result.Status = 1;
-                            ((Dictionary<string, object>)result.Data).Add("data", "WMS单号【" + string.Join(";", headList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + retMsg.Message);
+                            ((Dictionary<string, object>)result.Data).Add("data", "WMS单号【" + string.Join(";", headList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + retMsg?.Message);
                             return result;
                         }
                     }
