@@ -172,7 +172,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var noSourceGroup_items = items_itemList.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(b => new { b.FSRCFORMID, b.FDEPTID });
                     foreach (var noSourceGroup in noSourceGroup_items.ToList())
                     {
-                        var _billType = lstbillType.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
+                        var _billType = lstbillType.FirstOrDefault(o => o.FSRCFORMID.IsNullOrWhiteSpace());
 
                         message.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, lstbillType, out type);
 
@@ -194,7 +194,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             FCOMPANYID = request.orgID
                         });
 
-                        noSourceGroups_itemList.Add(tmp_guid, items_itemList.Where(g => g.FSRCFORMID.IsNullOrWhiteSpace() && g.FDEPTID == noSourceGroup.Key.FDEPTID).ToList());
+                        noSourceGroups_itemList.Add(tmp_guid, noSourceGroup.ToList());
                     }
 
                     #endregion
@@ -328,7 +328,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             var hasSoures = queryData
                                 .Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
 
-                            var tmpQty = itemList.Where(o => o.FSRCFORMID.Equals(sub.Key.FSRCFORMID) && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            var tmpQty = itemList.Where(o => o.FSRCFORMID == sub.Key.FSRCFORMID && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FDEPTID == sub.Key.FDEPTID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
 
                             if (_billType.FISCHECKLOT)
                             {
