@@ -308,7 +308,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         List<SOURCEBILLINFO> sourceBillInfo = FSourceBillInfo.FindAll(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO) && StringExtensions.EqualsWithTrim(o.FMATERIALID.ToStringEx(), bill.Key.FMATERIALID.ToStringEx())).OrderBy(o => o.FSRCENTRYID).ToList();
 
-                        List<BarCodeMsg<BD_BARCODERS2>> temp = noBoxCopyList.Where(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO) && StringExtensions.EqualsWithTrim(o.FMATERIALID.ToStringEx(), bill.Key.FMATERIALID.ToStringEx())).ToList().CreateDeepCopy();
+                        List<BarCodeMsg<BD_BARCODERS2>> temp = noBoxCopyList.Where(o => StringExtensions.EqualsWithTrim(o.FSRCFORMID, sub.Key.FSRCFORMID) && StringExtensions.EqualsWithTrim(o.FSRCBILLNO, sub.Key.FSRCBILLNO) && StringExtensions.EqualsWithTrim(o.FDEPTID, sub.Key.FDEPTID) && StringExtensions.EqualsWithTrim(o.FMATERIALID.ToStringEx(), bill.Key.FMATERIALID.ToStringEx())).ToList().CreateDeepCopy();
                         if (_selBill.FISCHECKLOT)
                         {
                             sourceBillInfo = sourceBillInfo.Where(o => StringExtensions.EqualsWithTrim(o.FLOT,bill.Key.FLOT)).ToList();
