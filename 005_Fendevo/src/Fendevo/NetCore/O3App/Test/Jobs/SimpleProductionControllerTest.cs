@@ -68,5 +68,42 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal((1, p + "E2", 5m), (lines.Rows.Count, (string)lines.Rows[0][0], Convert.ToDecimal(lines.Rows[0][1])));
             Assert.Equal(0m, WmsRows.Stock(p, "S1"));
         }
+
+        [Fact]
+        public void A_return_of_no_source_barcodes_with_a_null_or_empty_source_form_writes_each_once()
+        {
+            var p = WmsRows.Prefix("SimpleProduction");
+            WmsRows.Flow(p, "SP_RETURNMTRL");
+            WmsRows.Barcode(p, 2, 0);
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FSTOCKSTATUS,FCOMPANYID) VALUES (@p0,@p1,0,2,0,0,2,@p2)", p + "B3", p + "M", p);
+            var scan = WmsRows.Scan(p);
+            scan["FSRCFORMID"] = null;
+            var scan3 = WmsRows.Scan(p, null, 2);
+            scan3["FBARCODE"] = p + "B3";
+
+            Assert.Contains("简单生产退料成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleReturnMtrl", WmsRows.Request(p, scan, scan3))["data"]);
+            var lines = TestDb.Run("SELECT COUNT(*), SUM(FACTUALQTY) FROM T_SP_RETURNMTRLENTRY WHERE FMATERIALID=@p0", p + "M");
+            Assert.Equal((2, 7m), (Convert.ToInt32(lines.Rows[0][0]), Convert.ToDecimal(lines.Rows[0][1])));
+        }
+
+        [Fact]
+        public void A_return_on_a_pick_bill_gives_each_department_its_own_barcodes_beside_a_no_source_one()
+        {
+            var p = WmsRows.Prefix("SimpleProduction");
+            WmsRows.Flow(p, "SP_RETURNMTRL");
+            WmsRows.Barcode(p, 2, 0);
+            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID,FISCONTROLQTY) SELECT @p0,@p0,'SP_RETURNMTRL',@p0,'SP_PICKMTRL','SP_RETURNMTRL',40,1,0,0,1,1,'',0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWSPPICKMTRLRETURNMTRL");
+            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTSP_PICKMTRL','J12BTSP_RETURNMTRL',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWSPPICKMTRLRETURNMTRL");
+            TestDb.Run("INSERT INTO T_SP_PICKMTRL (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS,FWORKSHOPID) VALUES (@p0,@p0,@p0,'J12BTSP_PICKMTRL',@p1,'2031-03-01',0,40,@p2)", p + "K", p, p + "D");
+            TestDb.Run("INSERT INTO T_SP_PICKMTRLENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FACTUALQTY,FBASEUNITQTY,FLOT,FAUXPROPID) VALUES (@p0,@p1,1,@p0,@p2,@p3,@p3,5,5,'','')", p + "K1", p + "K", p + "M", p + "U");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FSTOCKSTATUS,FCOMPANYID) VALUES (@p0,@p2,0,2,0,0,2,@p3),(@p1,@p2,0,2,0,0,2,@p3)", p + "B2", p + "B3", p + "M", p);
+            var scans = new[] { WmsRows.Scan(p, null, 3), WmsRows.Scan(p, null, 2), WmsRows.Scan(p, null, 1) };
+            for (int i = 0; i < 2; i++) { scans[i]["FSRCFORMID"] = "SP_PICKMTRL"; scans[i]["FSRCBILLNO"] = p + "K"; }
+            (scans[1]["FBARCODE"], scans[1]["FDEPTID"], scans[2]["FBARCODE"], scans[2]["FSRCFORMID"]) = (p + "B3", p + "D2", p + "B2", null);
+
+            Assert.Contains("简单生产退料成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleReturnMtrl", WmsRows.Request(p, scans))["data"]);
+            var lines = TestDb.Run("SELECT GROUP_CONCAT(CONCAT(H.FWORKSHOPID,'/',E.FSRCDETAILID,'/',CAST(E.FACTUALQTY AS SIGNED)) ORDER BY E.FACTUALQTY) FROM T_SP_RETURNMTRLENTRY E JOIN T_SP_RETURNMTRL H ON H.FINTERID=E.FINTERID WHERE E.FMATERIALID=@p0", p + "M");
+            Assert.Equal(p + "D//1," + p + "D2/" + p + "K1/2," + p + "D/" + p + "K1/3", (string)lines.Rows[0][0]);
+        }
     }
 }
