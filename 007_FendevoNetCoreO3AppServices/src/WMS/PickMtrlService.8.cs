@@ -146,7 +146,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     // and each group becomes a bill of its own.
                     foreach (var noSourceGroup in (from t in expandBarcodeList where t.FSRCFORMID.IsNullOrWhiteSpace() group t by new { t.FSRCFORMID, t.FSRCBILLNO, t.FDEPTID } into g select g).ToList())
                     {
-                        var item = selBillList.FirstOrDefault(t => t.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
+                        var item = selBillList.FirstOrDefault(t => t.FSRCFORMID == noSourceGroup.Key.FSRCFORMID.ToStringEx());
                         //单据类型
                         ret.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(ret.Message))
