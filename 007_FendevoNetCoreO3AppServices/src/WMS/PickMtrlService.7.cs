@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 foreach (var noSourceGroup in groupBySource)
                 {
 
-                    var currSelBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
+                    var currSelBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID.ToStringEx());
 
                     ////根据源单据类型*当前单据类型匹配当前单据类型下的对应的值生成单号信息
                     msg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billType);
@@ -336,10 +336,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     foreach (var entryGroupByTarget in targetGroupQuery)
                     {
-                        List<SOURCEBILLINFO> srcQuery = sourceBillInfoList.Where(s => (s.FSRCENTRYID == barcodeGroup.Key.FSRCENTRYID)).OrderBy(s =>s.FSRCENTRYID).ToList();
+                        List<SOURCEBILLINFO> srcQuery = sourceBillInfoList.Where(s => (s.FSRCENTRYID == barcodeGroup.Key.FSRCENTRYID && s.FMATERIALID == entryGroupByTarget.Key.FMATERIALID)).OrderBy(s =>s.FSRCENTRYID).ToList();
                         List<BarCodeMsg<BD_BARCODERS2>> barCodeList = noSrcResult.Where(b => (b.FSRCFORMID == barcodeGroup.Key.FSRCFORMID 
                         && b.FSRCBILLNO == barcodeGroup.Key.FSRCBILLNO 
-                        && b.FSRCENTRYID == barcodeGroup.Key.FSRCENTRYID)).ToList().CreateDeepCopy();
+                        && b.FSRCENTRYID == barcodeGroup.Key.FSRCENTRYID
+                        && b.FMATERIALID == entryGroupByTarget.Key.FMATERIALID)).ToList().CreateDeepCopy();
 
 
                         if (isCheckLot)
