@@ -148,7 +148,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                      select new { Key = g.Key });
                     foreach (var noSourceGroup in groupList.ToList())
                     {
-                        var t = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
+                        var t = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID.ToStringEx());
                         retMsg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(retMsg.Message))
                         {
@@ -346,7 +346,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         foreach (var entryGroup in group)
                         {
-                            List<SOURCEBILLINFO> sourceList = boms.Where(s => s.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID).OrderBy(s => s.FSRCENTRYID).ToList();
+                            List<SOURCEBILLINFO> sourceList = boms.Where(s => s.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && s.FMATERIALID == entryGroup.Key.FMATERIALID).OrderBy(s => s.FSRCENTRYID).ToList();
                             List<BarCodeMsg<BD_BARCODERS2>> barlist = Fendevo.NetCore.O3App.Shared.ObjectExtensions.CreateDeepCopy(updbar.Where(u => u.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
                             && u.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO
                             && u.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && u.FDEPTID == haveSourceGroup.Key.FDEPTID
