@@ -129,7 +129,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 //行转列(子表源单为空)
                 foreach (var noSourceGroup in haveOutFormId.Where(b => string.IsNullOrWhiteSpace(b.FSRCFORMID)).GroupBy(b => new { b.FSRCFORMID, b.FSRCBILLNO, b.FDEPTID }).ToList())
                 {
-                    var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID);
+                    var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID.ToStringEx());
 
                     //bill_type
                     retmsg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, ref billTypeID);
