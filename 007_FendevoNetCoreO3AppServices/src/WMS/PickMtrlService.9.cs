@@ -171,7 +171,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 foreach (var sourceCodeGroup in barCodedHaveFrom)
                 {
-                    var noSourceFrom = selBillDatas.FirstOrDefault(s => s.FSRCFORMID == sourceCodeGroup.Key.FSRCFORMID);
+                    var noSourceFrom = selBillDatas.FirstOrDefault(s => s.FSRCFORMID == sourceCodeGroup.Key.FSRCFORMID.ToStringEx());
                     result.Message = _pickMtrlRepository.GetBillType(sourceCodeGroup.Key.FSRCFORMID, string.Empty, selBillDatas, ref lastBillTypeId);
                     if (!string.IsNullOrEmpty(result.Message))
                     {
