@@ -167,7 +167,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     foreach (var sub in notSoureGroups)
                     {
                         #region 先找入库流程单据信息
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message))
                         {
