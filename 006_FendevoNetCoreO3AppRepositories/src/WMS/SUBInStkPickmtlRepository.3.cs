@@ -114,7 +114,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     o => new { o.FSRCFORMID, o.FSRCBILLNO, o.FID }).ToList();
                 foreach (var sub in notSoureGroups)
                 {
-                    BOS_SELBILL selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                    BOS_SELBILL selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == TypeExtend.ToStringEx(sub.Key.FSRCFORMID));
                     jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                     if (!string.IsNullOrEmpty(jsonRet.Message))
                         return jsonRet;
