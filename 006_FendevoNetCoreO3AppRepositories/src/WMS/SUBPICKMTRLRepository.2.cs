@@ -133,7 +133,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
 
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, "", selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message))
