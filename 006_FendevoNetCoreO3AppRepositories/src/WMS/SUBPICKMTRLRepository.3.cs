@@ -150,7 +150,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         .ToList();
                     foreach (var sub in notSoureGroups)
                     {
-                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID.ToStringEx());
                         // billTypeID is overwritten through the out parameter for each slip.
                         jsonRet.Message = GetBillType(sub.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(jsonRet.Message))
