@@ -53,5 +53,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var sec = TestDb.Run("SELECT SUM(CASE WHEN FSTOCKID=@p1 THEN FSECUNITQTY ELSE 0 END), SUM(CASE WHEN FSTOCKID=@p2 THEN FSECUNITQTY ELSE 0 END) FROM T_STK_INVENTORY WHERE FMATERIALID=@p0", p + "M", p + "S1", p + "S2").Rows[0];
             Assert.Equal((0m, 2m), (System.Convert.ToDecimal(sec[0]), System.Convert.ToDecimal(sec[1])));
         }
+
+        [Fact]
+        public void A_barcode_sent_with_a_null_source_form_is_transferred()
+        {
+            var p = WmsRows.Prefix("STKTransfer");
+            WmsRows.Flow(p, "STK_TransferManage");
+            WmsRows.Barcode(p, 1, 5);
+            dynamic request = Transfer(p);
+            request.barcodeList[0]["FSRCFORMID"] = null;
+
+            Assert.Contains("调拨成功", (string)WmsRows.Post(p, "STKTransfer/STKTransferSubmit", (object)request)["data"]);
+        }
     }
 }

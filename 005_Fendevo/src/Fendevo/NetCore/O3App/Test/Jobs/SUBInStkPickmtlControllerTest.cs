@@ -43,5 +43,19 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Contains("委外退货成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBOutStkPickmtl", WmsRows.Request(p, scan))["data"]);
             Assert.Equal(7, WmsRows.State(p));
         }
+
+        [Fact]
+        public void A_barcode_sent_with_a_null_source_form_is_received_and_returned()
+        {
+            var p = WmsRows.Prefix("SUBInStkPickmtl");
+            WmsRows.Flow(p, "SUB_INSTKPICKMTL");
+            WmsRows.Flow(p, "SUB_OUTSTKPICKMTL");
+            WmsRows.Barcode(p, 0, 0);
+            var scan = WmsRows.Scan(p);
+            scan["FSRCFORMID"] = null;
+
+            Assert.Contains("委外入库成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBInStkPickmtl", WmsRows.Request(p, scan))["data"]);
+            Assert.Contains("委外退货成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBOutStkPickmtl", WmsRows.Request(p, scan))["data"]);
+        }
     }
 }

@@ -63,5 +63,19 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var lines = TestDb.Run("SELECT FPPBOMENTRYSEQ, FBASEUNITQTY FROM T_SUB_RETURNMTRLENTRY WHERE FMOBILLNO=@p0", p + "R").Rows;
             Assert.Equal((1, 2, 5m), (lines.Count, System.Convert.ToInt32(lines[0][0]), (decimal)lines[0][1]));
         }
+
+        [Fact]
+        public void A_barcode_sent_with_a_null_source_form_is_issued_and_returned()
+        {
+            var p = WmsRows.Prefix("SUBPICKMTRL");
+            WmsRows.Flow(p, "SUB_PICKMTRL");
+            WmsRows.Flow(p, "SUB_RETURNMTRL");
+            WmsRows.Barcode(p, 1, 5);
+            var scan = WmsRows.Scan(p);
+            scan["FSRCFORMID"] = null;
+
+            Assert.Contains("委外领料成功", (string)WmsRows.Post(p, "SUBPICKMTRL/SUBPICKMTRL", WmsRows.Request(p, scan))["data"]);
+            Assert.Contains("委外退料成功", (string)WmsRows.Post(p, "SUBPICKMTRL/SUBRETURNMTRL", WmsRows.Request(p, scan))["data"]);
+        }
     }
 }
