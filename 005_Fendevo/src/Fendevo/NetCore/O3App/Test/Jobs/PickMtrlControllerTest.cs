@@ -39,7 +39,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void A_lot_with_a_quote_is_issued_returned_and_fed_as_typed()
+        public void A_lot_with_a_quote_sent_without_a_source_form_is_issued_returned_and_fed_as_typed()
         {
             var p = WmsRows.Prefix("PickMtrl");
             WmsRows.Flow(p, "PRD_PICKMTRL");
@@ -48,28 +48,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             WmsRows.Barcode(p, 1, 5);
             var scan = WmsRows.Scan(p);
             scan["FLOT"] = "L'1";
+            scan["FSRCFORMID"] = null;
 
             Assert.Contains("生产领料成功", (string)WmsRows.Post(p, "PickMtrl/PickMtrlSubmit", WmsRows.Request(p, scan))["data"]);
             Assert.Contains("生产退料成功", (string)WmsRows.Post(p, "PickMtrl/ReturnMtrlSubmit", WmsRows.Request(p, scan))["data"]);
             Assert.Contains("生产补料成功", (string)WmsRows.Post(p, "PickMtrl/FeedMtrlSubmit", WmsRows.Request(p, scan))["data"]);
             Assert.Equal("L'1", TestDb.Run("SELECT FLOT FROM T_PRD_RETURNMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows[0][0]);
             Assert.Equal("L'1", TestDb.Run("SELECT FLOT FROM T_PRD_FEEDMTRLENTRY WHERE FMATERIALID=@p0", p + "M").Rows[0][0]);
-        }
-
-        [Fact]
-        public void A_barcode_sent_without_a_source_form_is_issued_returned_and_fed()
-        {
-            var p = WmsRows.Prefix("PickMtrl");
-            WmsRows.Flow(p, "PRD_PICKMTRL");
-            WmsRows.Flow(p, "PRD_RETURNMTRL");
-            WmsRows.Flow(p, "PRD_FEEDMTRL");
-            WmsRows.Barcode(p, 1, 5);
-            var scan = WmsRows.Scan(p);
-            scan["FSRCFORMID"] = null;
-
-            Assert.Contains("生产领料成功", (string)WmsRows.Post(p, "PickMtrl/PickMtrlSubmit", WmsRows.Request(p, scan))["data"]);
-            Assert.Contains("生产退料成功", (string)WmsRows.Post(p, "PickMtrl/ReturnMtrlSubmit", WmsRows.Request(p, scan))["data"]);
-            Assert.Contains("生产补料成功", (string)WmsRows.Post(p, "PickMtrl/FeedMtrlSubmit", WmsRows.Request(p, scan))["data"]);
         }
 
         [Fact]

@@ -29,33 +29,19 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void A_barcode_sent_without_a_source_bill_number_is_received_and_returned_on_the_bill()
+        public void A_barcode_sent_without_a_source_form_or_bill_number_is_received_and_returned_on_the_bill()
         {
             var p = WmsRows.Prefix("SUBInStkPickmtl");
             WmsRows.Flow(p, "SUB_INSTKPICKMTL");
             WmsRows.Flow(p, "SUB_OUTSTKPICKMTL");
             WmsRows.Barcode(p, 0, 0);
             var scan = WmsRows.Scan(p);
-            scan["FSRCBILLNO"] = null;
+            scan["FSRCFORMID"] = scan["FSRCBILLNO"] = null;
 
             Assert.Contains("委外入库成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBInStkPickmtl", WmsRows.Request(p, scan))["data"]);
             Assert.Equal((1, 1L), (WmsRows.State(p), (long)TestDb.Run("SELECT COUNT(*) FROM T_SUB_INSTKPICKMTLENTRY1 WHERE FBARCODE=@p0", p + "B").Rows[0][0]));
             Assert.Contains("委外退货成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBOutStkPickmtl", WmsRows.Request(p, scan))["data"]);
             Assert.Equal(7, WmsRows.State(p));
-        }
-
-        [Fact]
-        public void A_barcode_sent_with_a_null_source_form_is_received_and_returned()
-        {
-            var p = WmsRows.Prefix("SUBInStkPickmtl");
-            WmsRows.Flow(p, "SUB_INSTKPICKMTL");
-            WmsRows.Flow(p, "SUB_OUTSTKPICKMTL");
-            WmsRows.Barcode(p, 0, 0);
-            var scan = WmsRows.Scan(p);
-            scan["FSRCFORMID"] = null;
-
-            Assert.Contains("委外入库成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBInStkPickmtl", WmsRows.Request(p, scan))["data"]);
-            Assert.Contains("委外退货成功", (string)WmsRows.Post(p, "SUBInStkPickmtl/SUBOutStkPickmtl", WmsRows.Request(p, scan))["data"]);
         }
     }
 }

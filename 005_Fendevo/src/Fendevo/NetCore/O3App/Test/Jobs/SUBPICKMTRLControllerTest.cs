@@ -28,14 +28,14 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void A_barcode_sent_without_a_source_bill_number_is_issued_and_returned_on_the_slip()
+        public void A_barcode_sent_without_a_source_form_or_bill_number_is_issued_and_returned_on_the_slip()
         {
             var p = WmsRows.Prefix("SUBPICKMTRL");
             WmsRows.Flow(p, "SUB_PICKMTRL");
             WmsRows.Flow(p, "SUB_RETURNMTRL");
             WmsRows.Barcode(p, 1, 5);
             var scan = WmsRows.Scan(p);
-            scan["FSRCBILLNO"] = null;
+            scan["FSRCFORMID"] = scan["FSRCBILLNO"] = null;
 
             Assert.Contains("委外领料成功", (string)WmsRows.Post(p, "SUBPICKMTRL/SUBPICKMTRL", WmsRows.Request(p, scan))["data"]);
             Assert.Equal(6, WmsRows.State(p));
@@ -62,20 +62,6 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Contains("委外退料成功", (string)WmsRows.Post(p, "SUBPICKMTRL/SUBRETURNMTRL", WmsRows.Request(p, scan))["data"]);
             var lines = TestDb.Run("SELECT FPPBOMENTRYSEQ, FBASEUNITQTY FROM T_SUB_RETURNMTRLENTRY WHERE FMOBILLNO=@p0", p + "R").Rows;
             Assert.Equal((1, 2, 5m), (lines.Count, System.Convert.ToInt32(lines[0][0]), (decimal)lines[0][1]));
-        }
-
-        [Fact]
-        public void A_barcode_sent_with_a_null_source_form_is_issued_and_returned()
-        {
-            var p = WmsRows.Prefix("SUBPICKMTRL");
-            WmsRows.Flow(p, "SUB_PICKMTRL");
-            WmsRows.Flow(p, "SUB_RETURNMTRL");
-            WmsRows.Barcode(p, 1, 5);
-            var scan = WmsRows.Scan(p);
-            scan["FSRCFORMID"] = null;
-
-            Assert.Contains("委外领料成功", (string)WmsRows.Post(p, "SUBPICKMTRL/SUBPICKMTRL", WmsRows.Request(p, scan))["data"]);
-            Assert.Contains("委外退料成功", (string)WmsRows.Post(p, "SUBPICKMTRL/SUBRETURNMTRL", WmsRows.Request(p, scan))["data"]);
         }
     }
 }
