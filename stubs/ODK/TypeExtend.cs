@@ -1,5 +1,5 @@
 // Stands in for ODK.WPF.Helper.TypeExtend of the maker's ODK library (not served here): the
-// conversion helpers that 007 calls. ToInt, ToInt64 and Left are called as TypeExtend.X(...), so
+// conversion helpers that the services call. ToInt, ToInt64 and Left are called as TypeExtend.X(...), so
 // they are plain static methods and add no extension that could clash with the project's own;
 // each hands on to the project's Fendevo.Data.TypeExtend.
 

@@ -1,4 +1,4 @@
-# Stands in for the AP file server that APServiceSoapClient (007 APServerClient) calls over SOAP 1.1:
+# Stands in for the AP file server that APServiceSoapClient (the services' APServerClient) calls over SOAP 1.1:
 # the operations that CommonFunction/FileHelper calls (UploadFileByte, GetFileInfo, DownloadBtye).
 # It keeps the bytes it is sent in a folder (APSERVER_ROOT, default /tmp/apserver-files) and returns
 # them. Server paths such as "D:\Upload\EQPIC\x" are kept under that folder as Upload/EQPIC/x.

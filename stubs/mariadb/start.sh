@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the ERP database stand-in (no SQL Server runs here): MariaDB on 127.0.0.1:3306 with
-# database `erp` (user erp / password erp) loaded fresh from 001_FendevoData/db/schema.sql at
+# database `erp` (user erp / password erp) loaded fresh from Fendevo.Data/db/schema.sql at
 # each start, and the T-SQL relay (stubs/tsqlrelay/relay.py) on 127.0.0.1:3307 that the program's
 # DB alias points at. Runs as root, without systemd; installs Debian's mariadb-server and
 # mariadb-client when missing. Safe to run again: the server keeps running (it is restarted only
@@ -8,7 +8,7 @@
 # Stop with stubs/mariadb/stop.sh.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/../.." && pwd)"
-SCHEMA="$ROOT/001_FendevoData/db/schema.sql"
+SCHEMA="$ROOT/Fendevo.Data/db/schema.sql"
 RELAY="$ROOT/stubs/tsqlrelay/relay.py"
 RELAY_PID=/run/tsqlrelay.pid
 SOCKET=/run/mysqld/mysqld.sock
