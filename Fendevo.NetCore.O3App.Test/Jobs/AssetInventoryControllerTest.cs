@@ -26,17 +26,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void A_count_is_stored_then_submitted_and_read_back()
         {
             var client = ProgramHost.Client(User);
-            var stored = Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new
+            var stored = HostHttp.Post(client, "AssetInventory/TemporaryStorage", new
             {
                 basicType = 1, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1",
                 SData = new[] { new { FASSETID = "J9ASA1", FNUM = 3 }, new { FASSETID = "J9ASA2", FNUM = 4 } }
             });
             Assert.Equal("暂存成功!!", (string)stored["data"]);
-            var task = Jobs9Http.Get(client, "AssetInventory/GetAssetInventory?FBILLNO=J9ASB1")["data"][0];
+            var task = HostHttp.Get(client, "AssetInventory/GetAssetInventory?FBILLNO=J9ASB1")["data"][0];
             Assert.Equal("J9ASINV1", (string)task["finterid"]);
             Assert.Equal(new[] { 3m, 4m }, task["deposit"].Select(d => (decimal)d["fqty"]).OrderBy(q => q));
 
-            var submitted = Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new
+            var submitted = HostHttp.Post(client, "AssetInventory/TemporaryStorage", new
             {
                 basicType = 2, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1",
                 SData = new[] { new { FASSETID = "J9ASA1", FNUM = 3, FNOTE = "a" }, new { FASSETID = "J9ASA2", FNUM = 4, FNOTE = "b" } }
@@ -46,7 +46,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(new[] { 1, 2 }, entries.Rows.Cast<System.Data.DataRow>().Select(r => System.Convert.ToInt32(r[0])));
             Assert.Equal(0, TestDb.Run("SELECT * FROM T_IAS_ASSETSINVENTORYENTRY3 WHERE FINTERID='J9ASINV1'").Rows.Count);
 
-            var asset = Jobs9Http.Get(client, "AssetInventory/GetAssets?FBILLNO=J9ASN2")["data"][0];
+            var asset = HostHttp.Get(client, "AssetInventory/GetAssets?FBILLNO=J9ASN2")["data"][0];
             Assert.Equal("desk", (string)asset["fname"]);
         }
 
@@ -54,10 +54,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Unknown_or_already_compared_counts_are_refused()
         {
             var client = ProgramHost.Client(User);
-            Assert.Equal("该资产盘点方案不存在!!", (string)Jobs9Http.Get(client, "AssetInventory/GetAssetInventory?FBILLNO=J9ASNONE")["message"]);
-            Assert.Equal("该盘点方案已产生资产差异表!!", (string)Jobs9Http.Get(client, "AssetInventory/GetAssetInventory?FBILLNO=J9ASB2")["message"]);
-            Assert.Equal("该资产信息不存在!!", (string)Jobs9Http.Get(client, "AssetInventory/GetAssets?FBILLNO=J9ASNONE")["message"]);
-            var refused = Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 1, FINTERID = "J9ASINV1", FBILLNO = "J9ASNONE", SData = new[] { new { FASSETID = "J9ASA1", FNUM = 1 } } });
+            Assert.Equal("该资产盘点方案不存在!!", (string)HostHttp.Get(client, "AssetInventory/GetAssetInventory?FBILLNO=J9ASNONE")["message"]);
+            Assert.Equal("该盘点方案已产生资产差异表!!", (string)HostHttp.Get(client, "AssetInventory/GetAssetInventory?FBILLNO=J9ASB2")["message"]);
+            Assert.Equal("该资产信息不存在!!", (string)HostHttp.Get(client, "AssetInventory/GetAssets?FBILLNO=J9ASNONE")["message"]);
+            var refused = HostHttp.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 1, FINTERID = "J9ASINV1", FBILLNO = "J9ASNONE", SData = new[] { new { FASSETID = "J9ASA1", FNUM = 1 } } });
             Assert.False((bool)refused["success"]);
             Assert.Equal(0, TestDb.Run("SELECT * FROM T_IAS_ASSETSINVENTORYENTRY3 WHERE FINTERID='J9ASINV1'").Rows.Count);
         }
@@ -68,8 +68,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var client = ProgramHost.Client(User);
             TestDb.Run("INSERT INTO T_IAS_ASSETSINVENTORYENTRY3 (FINTERID,FDETAILID,FASSETID,FQTY) VALUES ('J9ASINV1','kept','J9ASA1',3)");
             var rows = new object[] { new { FASSETID = "J9ASA1", FNUM = 5, FNOTE = "" }, new { FNUM = 6 } };
-            Assert.False((bool)Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 1, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1", SData = rows })["success"]);
-            Assert.False((bool)Jobs9Http.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 2, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1", SData = rows })["success"]);
+            Assert.False((bool)HostHttp.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 1, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1", SData = rows })["success"]);
+            Assert.False((bool)HostHttp.Post(client, "AssetInventory/TemporaryStorage", new { basicType = 2, FINTERID = "J9ASINV1", FBILLNO = "J9ASB1", SData = rows })["success"]);
             Assert.Equal("kept", TestDb.Run("SELECT FDETAILID FROM T_IAS_ASSETSINVENTORYENTRY3 WHERE FINTERID='J9ASINV1'").Rows.Cast<System.Data.DataRow>().Single()[0]);
             Assert.Equal(0, TestDb.Run("SELECT * FROM T_IAS_ASSETSINVENTORYENTRY2 WHERE FINTERID='J9ASINV1'").Rows.Count);
         }

@@ -12,11 +12,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             J13Rows.Barcode(p, p + "B", 10);
             TestDb.Run("INSERT INTO SYS_BARCODEENTRY (FCLASSTYPEID,FENTRYID,FTYPE,FVALUE,ISSERIAL,FLENGHT) SELECT 'STK_BARCODESPLIT',1,'4','',0,6 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM SYS_BARCODEENTRY WHERE FCLASSTYPEID='STK_BARCODESPLIT')");
             var client = ProgramHost.Client(p);
-            var answer = Jobs9Http.Post(client, "Barcode/SplitBarcode", new { Barcode = p + "B", RemainQty = 7, SplitInfo = new object[] { new { Barcode = p + "B", Qty = 10 }, new { Barcode = "", Qty = 3 } } });
+            var answer = HostHttp.Post(client, "Barcode/SplitBarcode", new { Barcode = p + "B", RemainQty = 7, SplitInfo = new object[] { new { Barcode = p + "B", Qty = 10 }, new { Barcode = "", Qty = 3 } } });
             var newBarcode = (string)answer["data"].Single();
             Assert.Equal((7m, 3m), (J13Rows.Qty(p + "B"), J13Rows.Qty(newBarcode)));
             Assert.Equal(p + "B", (string)TestDb.Run("SELECT FOBARCODE FROM T_BD_BARCODERS WHERE FBARCODE=@p0", newBarcode).Rows[0][0]);
-            Assert.Contains("不等于条码数量", (string)Jobs9Http.Post(client, "Barcode/SplitBarcode", new { Barcode = p + "B", RemainQty = 7, SplitInfo = new object[] { new { Barcode = p + "B", Qty = 7 }, new { Barcode = "", Qty = 3 } } })["message"]);
+            Assert.Contains("不等于条码数量", (string)HostHttp.Post(client, "Barcode/SplitBarcode", new { Barcode = p + "B", RemainQty = 7, SplitInfo = new object[] { new { Barcode = p + "B", Qty = 7 }, new { Barcode = "", Qty = 3 } } })["message"]);
         }
 
         [Fact]
@@ -25,7 +25,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = J13Rows.Prefix("Barcode");
             J13Rows.Barcode(p, p + "X", 5);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FISBOX=1,FBARTYPE=3 WHERE FBARCODE=@p0", p + "X");
-            var answer = Jobs9Http.Post(ProgramHost.Client(p), "Barcode/OutBox", new { BoxCode = p + "X", OrgId = p, OutBoxInfo = new object[0] });
+            var answer = HostHttp.Post(ProgramHost.Client(p), "Barcode/OutBox", new { BoxCode = p + "X", OrgId = p, OutBoxInfo = new object[0] });
             Assert.Equal("箱码底阶明细未找到，请重新扫描！", (string)answer["message"]);
         }
 
@@ -36,16 +36,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             J13Rows.Barcode(p, p + "B1", 4);
             J13Rows.Barcode(p, p + "B2", 6);
             var client = ProgramHost.Client(p);
-            Jobs9Http.Post(client, "Barcode/InBox", new { BoxCode = p + "X", IsMix = false, BoxCodeType = 1, InBoxInfo = new[] { new { Barcode = p + "B1", Qty = 4, BaseQty = 4 }, new { Barcode = p + "B2", Qty = 6, BaseQty = 6 } } });
+            HostHttp.Post(client, "Barcode/InBox", new { BoxCode = p + "X", IsMix = false, BoxCodeType = 1, InBoxInfo = new[] { new { Barcode = p + "B1", Qty = 4, BaseQty = 4 }, new { Barcode = p + "B2", Qty = 6, BaseQty = 6 } } });
             Assert.Equal(10m, J13Rows.Qty(p + "X"));
             Assert.Contains(p + "B2", (string)TestDb.Run("SELECT FBOXINFO FROM T_BD_BARCODERS4 WHERE FBARCODE=@p0", p + "X").Rows[0][0]);
-            Assert.Contains("已装箱", (string)Jobs9Http.Post(client, "Barcode/InBox", new { BoxCode = p + "Y", InBoxInfo = new[] { new { Barcode = p + "B1", Qty = 4, BaseQty = 4 } } })["message"]);
-            Assert.Contains("不能合并", (string)Jobs9Http.Post(client, "Barcode/MergeBarcode", new { MergeInfo = new[] { new { Barcode = p + "B1", Qty = 10, BaseQty = 10 }, new { Barcode = p + "B2", Qty = 0, BaseQty = 0 } } })["message"]);
+            Assert.Contains("已装箱", (string)HostHttp.Post(client, "Barcode/InBox", new { BoxCode = p + "Y", InBoxInfo = new[] { new { Barcode = p + "B1", Qty = 4, BaseQty = 4 } } })["message"]);
+            Assert.Contains("不能合并", (string)HostHttp.Post(client, "Barcode/MergeBarcode", new { MergeInfo = new[] { new { Barcode = p + "B1", Qty = 10, BaseQty = 10 }, new { Barcode = p + "B2", Qty = 0, BaseQty = 0 } } })["message"]);
 
-            Jobs9Http.Post(client, "Barcode/OutBox", new { BoxCode = p + "X", OrgId = p, OutBoxInfo = new object[0] });
+            HostHttp.Post(client, "Barcode/OutBox", new { BoxCode = p + "X", OrgId = p, OutBoxInfo = new object[0] });
             Assert.Equal(0, TestDb.Run("SELECT FBARCODE FROM T_BD_BARCODERS WHERE FBARCODE=@p0 OR (FBARCODE IN (@p1,@p2) AND FINBOX=1)", p + "X", p + "B1", p + "B2").Rows.Count);
 
-            Assert.Equal(p + "B1", (string)Jobs9Http.Post(client, "Barcode/MergeBarcode", new { MergeInfo = new[] { new { Barcode = p + "B1", Qty = 10, BaseQty = 10 }, new { Barcode = p + "B2", Qty = 0, BaseQty = 0 } } })["data"]);
+            Assert.Equal(p + "B1", (string)HostHttp.Post(client, "Barcode/MergeBarcode", new { MergeInfo = new[] { new { Barcode = p + "B1", Qty = 10, BaseQty = 10 }, new { Barcode = p + "B2", Qty = 0, BaseQty = 0 } } })["data"]);
             Assert.Equal((10m, true), (J13Rows.Qty(p + "B1"), System.Convert.ToBoolean(TestDb.Run("SELECT FDELETED FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "B2").Rows[0][0])));
         }
 
@@ -55,12 +55,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = J13Rows.Prefix("Barcode");
             J13Rows.Barcode(p, p + "B", 5);
             var client = ProgramHost.Client(p);
-            var data = Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p)["data"];
+            var data = HostHttp.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p)["data"];
             Assert.Equal((p + "M", p + "M", "J13 material"), ((string)data["fmaterialid"], (string)data["fitemnumber"], (string)data["fitemname"]));
-            Assert.Contains("已在库", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=1&orgId=" + p)["message"]);
-            Assert.Contains("不存在", (string)Jobs9Http.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p + "X")["message"]);
+            Assert.Contains("已在库", (string)HostHttp.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=1&orgId=" + p)["message"]);
+            Assert.Contains("不存在", (string)HostHttp.Get(client, "Barcode/GetBarcodeInfo?barcode=" + p + "B&billType=0&orgId=" + p + "X")["message"]);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
-            Assert.Contains("已禁用", (string)Jobs9Http.Get(client, "Barcode/GetStockTakingBarcodeInfo?barcode=" + p + "B&orgId=" + p)["message"]);
+            Assert.Contains("已禁用", (string)HostHttp.Get(client, "Barcode/GetStockTakingBarcodeInfo?barcode=" + p + "B&orgId=" + p)["message"]);
         }
 
         [Fact]
@@ -73,13 +73,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_PUR_POORDERENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FLOT,FUNITID,FBASEUNITID) VALUES (@p0,1,@p1,@p2,'L1',@p3,@p3)", p + "PO", p + "POD", p + "M", p + "U");
             var client = ProgramHost.Client(p);
             object Import(int entry, string barcode) => new { TranType = "PUR_PURCHASEORDER", orgid = p, InBoxInfo = new[] { new { FBILLNO = p + "PO", FENTRYID = entry, Barcode = barcode, FNO = "3", Qty = 20 } } };
-            Assert.Equal(p + "N", (string)Jobs9Http.Post(client, "Barcode/ImportBarCode", Import(1, p + "N"))["data"].Single());
+            Assert.Equal(p + "N", (string)HostHttp.Post(client, "Barcode/ImportBarCode", Import(1, p + "N"))["data"].Single());
             var barcode = TestDb.Run("SELECT FMATERIALID,FKID,FBARTYPE FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "N").Rows[0];
             Assert.Equal((20m, p + "M", "1", 2), (J13Rows.Qty(p + "N"), (string)barcode[0], (string)barcode[1], System.Convert.ToInt32(barcode[2])));
             var source = TestDb.Run("SELECT FPODETAILID,FSUPPLIERID FROM T_BD_BARCODERS1 WHERE FBARCODE=@p0", p + "N").Rows[0];
             Assert.Equal((p + "POD", p + "SUP"), ((string)source[0], (string)source[1]));
-            Assert.Equal("第3行：单据[" + p + "PO]分录[2]不存在！", (string)Jobs9Http.Post(client, "Barcode/ImportBarCode", Import(2, p + "N2"))["message"]);
-            Assert.Contains("已存在", (string)Jobs9Http.Post(client, "Barcode/ImportBarCode", Import(1, p + "B"))["message"]);
+            Assert.Equal("第3行：单据[" + p + "PO]分录[2]不存在！", (string)HostHttp.Post(client, "Barcode/ImportBarCode", Import(2, p + "N2"))["message"]);
+            Assert.Contains("已存在", (string)HostHttp.Post(client, "Barcode/ImportBarCode", Import(1, p + "B"))["message"]);
         }
 
         [Fact]
@@ -90,13 +90,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_STK_STOCKSCHEME (FINTERID,FBILLNO,FSTATUS,FALLOWADDMATERIAL) VALUES (@p0,@p0,10,1)", p + "PD");
             var client = ProgramHost.Client(p);
             object Import(string barcode) => new { orgid = p, InBoxInfo = new[] { new { FBILLNO = p + "PD", Barcode = barcode, FNO = "2", Qty = 4 } } };
-            Assert.Equal("第2行：盘点失败，当前盘点方案【" + p + "PD】未提交!!", (string)Jobs9Http.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "B"))["message"]);
+            Assert.Equal("第2行：盘点失败，当前盘点方案【" + p + "PD】未提交!!", (string)HostHttp.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "B"))["message"]);
             TestDb.Run("UPDATE T_STK_STOCKSCHEME SET FSTATUS=20 WHERE FINTERID=@p0", p + "PD");
-            Assert.Equal("盘点成功", (string)Jobs9Http.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "B"))["data"].Single());
+            Assert.Equal("盘点成功", (string)HostHttp.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "B"))["data"].Single());
             Assert.Equal((5m, 4m, p + "S"), ((decimal)TestDb.Run("SELECT FQTY FROM T_STK_STOCKSCHEMEENTRY3 WHERE FINTERID=@p0", p + "PD").Rows[0][0],
                 (decimal)TestDb.Run("SELECT FADJUSTQTY FROM T_STK_STOCKSCHEMEENTRY3 WHERE FINTERID=@p0", p + "PD").Rows[0][0],
                 (string)TestDb.Run("SELECT FSTOCKID FROM T_STK_STOCKSCHEMEENTRY3 WHERE FINTERID=@p0", p + "PD").Rows[0][0]));
-            Assert.Equal("第2行：条码[" + p + "X]不存在！", (string)Jobs9Http.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "X"))["message"]);
+            Assert.Equal("第2行：条码[" + p + "X]不存在！", (string)HostHttp.Post(client, "Barcode/ImportStockTakingBarCode", Import(p + "X"))["message"]);
         }
 
         [Fact]
@@ -107,8 +107,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_PRD_MO (FINTERID,FBILLNO,FDELETED) VALUES (@p0,@p0,0)", p + "MO");
             TestDb.Run("INSERT INTO T_PRD_MOENTRY (FINTERID,FENTRYID,FMATERIALID) VALUES (@p0,1,@p1)", p + "MO", p + "M");
             var client = ProgramHost.Client(p);
-            Assert.Equal(p + "M", (string)Jobs9Http.Get(client, "Barcode/GetMESWorkOrderInfo?barcode=" + p + "MO")["data"].Single()["fmaterialid"]);
-            Assert.Contains("不存在", (string)Jobs9Http.Get(client, "Barcode/GetMESWorkOrderInfo?barcode=" + p + "NO")["message"]);
+            Assert.Equal(p + "M", (string)HostHttp.Get(client, "Barcode/GetMESWorkOrderInfo?barcode=" + p + "MO")["data"].Single()["fmaterialid"]);
+            Assert.Contains("不存在", (string)HostHttp.Get(client, "Barcode/GetMESWorkOrderInfo?barcode=" + p + "NO")["message"]);
         }
     }
 }

@@ -33,24 +33,24 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Electricity_overview_takes_the_named_points_and_lists_filter_by_date()
         {
             var client = ProgramHost.Client(User);
-            var tree = Jobs9Http.Get(client, "Electricity/getTreeList?eType=910")["data"];
+            var tree = HostHttp.Get(client, "Electricity/getTreeList?eType=910")["data"];
             Assert.Equal(12.5m, (decimal)Assert.Single(tree)["ftodaytotalmeasure"]);
 
-            var overview = Jobs9Http.Get(client, "Electricity/getElectricityOverView?id=J10EC")["data"];
+            var overview = HostHttp.Get(client, "Electricity/getElectricityOverView?id=J10EC")["data"];
             Assert.Equal(120m, decimal.Parse((string)overview["ftodaytotalbattery"]));
             Assert.Equal("J10ECR1", (string)overview["realtimepower"]["fid"]);
             Assert.Equal("J10ECR2", (string)overview["realtimecurrent"]["fid"]);
             Assert.Null(overview["realtimevoltage"]);
             Assert.Single(overview["pointconfiglist"]);
 
-            var list = Jobs9Http.Get(client, "Electricity/getElectList?id=J10EC&startdate=2026-03-01&enddate=2026-03-31")["data"];
+            var list = HostHttp.Get(client, "Electricity/getElectList?id=J10EC&startdate=2026-03-01&enddate=2026-03-31")["data"];
             Assert.Equal(new[] { 10m, 20m }, list.Select(r => decimal.Parse((string)r["fsum"])).OrderBy(v => v));
 
-            var history = Jobs9Http.Get(client, "Electricity/getHistoryData?boxNbr=J10ECBOX")["data"];
+            var history = HostHttp.Get(client, "Electricity/getHistoryData?boxNbr=J10ECBOX")["data"];
             Assert.Equal(1m, decimal.Parse((string)Assert.Single(history["todaydatalist"])["fnum"]));
             Assert.Equal(2m, decimal.Parse((string)Assert.Single(history["yesterdaydatalist"])["fnum"]));
 
-            Assert.Equal("kWh", (string)Jobs9Http.Get(client, "Electricity/getUnitByPointNbr?PointNbr=J10ECP")["data"]);
+            Assert.Equal("kWh", (string)HostHttp.Get(client, "Electricity/getUnitByPointNbr?PointNbr=J10ECP")["data"]);
         }
 
         [Fact]
@@ -60,7 +60,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_EC_GASOVERVIEW (FFACTORYMODELID,FREALF) VALUES ('J10EC',1)");
             TestDb.Run("INSERT INTO T_EC_GASOVERVIEWDATALIST (FPOINTNBR,FSHOWTIME,FNUM) VALUES ('P1',@p0,1),('J10ECOTHER',@p0,9),('P1',@p1,2),('J10ECOTHER',@p1,8)",
                 DateTime.Today.AddHours(1), DateTime.Today.AddDays(-1).AddHours(1));
-            var gas = Jobs9Http.Get(ProgramHost.Client(User), "Electricity/getGasOverView?id=J10EC")["data"];
+            var gas = HostHttp.Get(ProgramHost.Client(User), "Electricity/getGasOverView?id=J10EC")["data"];
             Assert.Equal(1m, decimal.Parse((string)Assert.Single(gas["todaydatalist"])["fnum"]));
             Assert.Equal(2m, decimal.Parse((string)Assert.Single(gas["yesterdaydatalist"])["fnum"]));
         }
@@ -69,12 +69,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void An_overview_without_its_rows_fails_and_empty_lists_answer_empty()
         {
             var client = ProgramHost.Client(User);
-            Assert.False((bool)Jobs9Http.Get(client, "Electricity/getElectricityOverView?id=J10ECNONE")["success"]);
-            Assert.False((bool)Jobs9Http.Get(client, "Electricity/getWaterOverView?id=J10ECNONE")["success"]);
-            Assert.False((bool)Jobs9Http.Get(client, "Electricity/getGasOverView?id=J10ECNONE")["success"]);
-            Assert.False((bool)Jobs9Http.Get(client, "Electricity/getUnitByPointNbr?PointNbr=J10ECNONE")["success"]);
-            Assert.Empty(Jobs9Http.Get(client, "Electricity/getWaterList?id=J10EC&startdate=2026-03-01&enddate=2026-03-31")["data"]);
-            Assert.Empty(Jobs9Http.Get(client, "Electricity/getGasList?id=J10EC&startdate=2026-03-01&enddate=2026-03-31")["data"]);
+            Assert.False((bool)HostHttp.Get(client, "Electricity/getElectricityOverView?id=J10ECNONE")["success"]);
+            Assert.False((bool)HostHttp.Get(client, "Electricity/getWaterOverView?id=J10ECNONE")["success"]);
+            Assert.False((bool)HostHttp.Get(client, "Electricity/getGasOverView?id=J10ECNONE")["success"]);
+            Assert.False((bool)HostHttp.Get(client, "Electricity/getUnitByPointNbr?PointNbr=J10ECNONE")["success"]);
+            Assert.Empty(HostHttp.Get(client, "Electricity/getWaterList?id=J10EC&startdate=2026-03-01&enddate=2026-03-31")["data"]);
+            Assert.Empty(HostHttp.Get(client, "Electricity/getGasList?id=J10EC&startdate=2026-03-01&enddate=2026-03-31")["data"]);
         }
     }
 }

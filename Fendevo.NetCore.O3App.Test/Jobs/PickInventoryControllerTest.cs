@@ -23,16 +23,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = Task(J13Rows.Prefix("PickInventory"), 1, null);
             TestDb.Run("UPDATE T_STK_PICKTAST SET FPICKER=@p0 WHERE FINTERID=@p1", p + "WHY", p + "T");
             var client = ProgramHost.Client(p);
-            Assert.Equal(p + "TN", (string)Jobs9Http.Get(client, "PickInventory/GetPickTaskList?companyId=" + p + "&type=0")["data"].Single()["taskhead"]["fbillno"]);
+            Assert.Equal(p + "TN", (string)HostHttp.Get(client, "PickInventory/GetPickTaskList?companyId=" + p + "&type=0")["data"].Single()["taskhead"]["fbillno"]);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=1 WHERE FBARCODE=@p0", p + "B");
-            Assert.Contains("已禁用", (string)Jobs9Http.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + p + "B")["message"]);
-            Assert.Contains("已禁用", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3 })["message"]);
+            Assert.Contains("已禁用", (string)HostHttp.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + p + "B")["message"]);
+            Assert.Contains("已禁用", (string)HostHttp.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3 })["message"]);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FDELETED=0 WHERE FBARCODE=@p0", p + "B");
-            Assert.Contains("大于总数量", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 4 })["message"]);
-            Assert.Equal("扫码成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
+            Assert.Contains("大于总数量", (string)HostHttp.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 4 })["message"]);
+            Assert.Equal("扫码成功！", (string)HostHttp.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = p + "B", InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
             Assert.Equal(2, Convert.ToInt32(TestDb.Run("SELECT FTASKSTATUS FROM T_STK_PICKTAST WHERE FINTERID=@p0", p + "T").Rows[0][0]));
-            Assert.Equal(3m, (decimal)Jobs9Http.Get(client, "PickInventory/PickTaskGetInventoryInfo?taskSubRowDetailId=" + p + "TE")["data"].Single()["fpickedqty"]);
-            Assert.Contains("已被拣", (string)Jobs9Http.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + p + "B")["message"]);
+            Assert.Equal(3m, (decimal)HostHttp.Get(client, "PickInventory/PickTaskGetInventoryInfo?taskSubRowDetailId=" + p + "TE")["data"].Single()["fpickedqty"]);
+            Assert.Contains("已被拣", (string)HostHttp.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + p + "B")["message"]);
         }
 
         [Fact]
@@ -40,10 +40,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = Task(J13Rows.Prefix("PickInventory"), 0, null);
             var client = ProgramHost.Client(p);
-            Assert.Equal("认领拣货任务成功！", (string)Jobs9Http.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["data"]);
+            Assert.Equal("认领拣货任务成功！", (string)HostHttp.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["data"]);
             var row = TestDb.Run("SELECT FTASKSTATUS,FPICKER FROM T_STK_PICKTAST WHERE FINTERID=@p0", p + "T").Rows[0];
             Assert.Equal((6, p + "WHY"), (Convert.ToInt32(row[0]), (string)row[1]));
-            Assert.Contains("已下发", (string)Jobs9Http.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["message"]);
+            Assert.Contains("已下发", (string)HostHttp.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["message"]);
         }
 
         [Fact]
@@ -55,12 +55,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 TestDb.Run("INSERT INTO T_STK_PICKINVENTORYENTRY (FINTERID,FENTRYID,FDETAILID,FBARCODE,FSRCENTRYID,FSRCDETAILID,FISSCANNED,FDELETED,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3,1,'SRC',0,0,@p4)", p + "P", i, p + "PE" + i, p + "B" + i, p);
             }
             var client = ProgramHost.Client(p);
-            Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = false, InterId = p + "P", Barcode = p + "B3" });
-            Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" });
+            HostHttp.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = false, InterId = p + "P", Barcode = p + "B3" });
+            HostHttp.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" });
             var rows = TestDb.Run("SELECT FBARCODE,FENTRYID,FISSCANNED FROM T_STK_PICKINVENTORYENTRY WHERE FINTERID=@p0 ORDER BY FENTRYID", p + "P").Rows.Cast<System.Data.DataRow>();
             Assert.Equal(new[] { (p + "B2", 1, false), (p + "B3", 2, true) }, rows.Select(r => ((string)r[0], Convert.ToInt32(r[1]), Convert.ToBoolean(r[2]))));
             Assert.Equal(p + "B1", (string)TestDb.Run("SELECT FBARCODE FROM T_STK_PICKINVENTORYENTRY1 WHERE FINTERID=@p0", p + "P").Rows[0][0]);
-            Assert.Contains("未找到当前拣货信息", (string)Jobs9Http.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" })["message"]);
+            Assert.Contains("未找到当前拣货信息", (string)HostHttp.Post(client, "PickInventory/BarcodeOperate", new { IsRemove = true, InterId = p + "P", Barcode = p + "B1" })["message"]);
         }
 
         [Fact]
@@ -73,11 +73,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICE (FINTERID,FBILLNO,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p1,40,0,@p2)", p + "DN", p + "DNN", p);
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICEENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,5,@p3,5)", p + "DN", p + "DE", p + "M", p + "U");
             var client = ProgramHost.Client(p);
-            var data = Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "DNN", OrgId = p })["data"];
+            var data = HostHttp.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "DNN", OrgId = p })["data"];
             Assert.Equal(new[] { (p + "B1", 3m, false, 0m), (p + "B2", 2m, true, 1m) }, data["frozenbarcodelist"].Select(r => ((string)r["barcode"], (decimal)r["needqty"], (bool)r["isneedsplit"], (decimal)r["remainqty"])));
             var rows = TestDb.Run("SELECT FBARCODE FROM T_STK_PICKINVENTORYENTRY WHERE FINTERID=@p0 AND FSRCDETAILID=@p1 ORDER BY FENTRYID", (string)data["interid"], p + "DE").Rows.Cast<System.Data.DataRow>();
             Assert.Equal(new[] { p + "B1", p + "B2" }, rows.Select(r => (string)r[0]));
-            Assert.Contains("未查询到源单信息", (string)Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "X", OrgId = p })["message"]);
+            Assert.Contains("未查询到源单信息", (string)HostHttp.Post(client, "PickInventory/GetPickInventoryDetail", new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "X", OrgId = p })["message"]);
         }
 
         [Fact]
@@ -87,10 +87,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var barcode = p + "O'B";
             J13Rows.Barcode(p, barcode, 3);
             var client = ProgramHost.Client(p);
-            Assert.Equal(barcode, (string)Jobs9Http.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + Uri.EscapeDataString(barcode))["data"]["fbarcode"]);
-            Assert.Equal("扫码成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = barcode, InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
+            Assert.Equal(barcode, (string)HostHttp.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + Uri.EscapeDataString(barcode))["data"]["fbarcode"]);
+            Assert.Equal("扫码成功！", (string)HostHttp.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = barcode, InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
             Assert.Equal(p + "I", (string)TestDb.Run("SELECT FBODYID FROM T_STK_PICKTASTENTRY2 WHERE FBARCODE=@p0", barcode).Rows[0][0]);
-            Assert.Equal("异常上报成功！", (string)Jobs9Http.Post(client, "PickInventory/PickTaskErrorReport", new { CompanyId = p, TaskId = p + "T", TaskDetailId = p + "TE", OOSQty = 1.5m, Reason = "box can't be found" })["data"]);
+            Assert.Equal("异常上报成功！", (string)HostHttp.Post(client, "PickInventory/PickTaskErrorReport", new { CompanyId = p, TaskId = p + "T", TaskDetailId = p + "TE", OOSQty = 1.5m, Reason = "box can't be found" })["data"]);
             var row = TestDb.Run("SELECT FREASON,FOOSQTY FROM T_STK_PICKERROR WHERE FTASKID=@p0", p + "T").Rows[0];
             Assert.Equal(("box can't be found", 1.5m), ((string)row[0], Convert.ToDecimal(row[1])));
         }
@@ -105,10 +105,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICEENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,5,@p3,5)", p + "DN", p + "DE", p + "M", p + "U");
             var client = ProgramHost.Client(p);
             var body = new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "D'N", OrgId = p };
-            Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", body);
+            HostHttp.Post(client, "PickInventory/GetPickInventoryDetail", body);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKSTATUS=2 WHERE FBARCODE=@p0", p + "B1");
             J13Rows.Barcode(p, p + "B3", 3);
-            var data = Jobs9Http.Post(client, "PickInventory/GetPickInventoryDetail", body)["data"];
+            var data = HostHttp.Post(client, "PickInventory/GetPickInventoryDetail", body)["data"];
             Assert.Equal(new[] { (p + "B2", 3m), (p + "B3", 2m) }, data["frozenbarcodelist"].Select(r => ((string)r["barcode"], (decimal)r["needqty"])));
             Assert.Equal(p + "D'N", (string)TestDb.Run("SELECT FSRCBILLNO FROM T_STK_PICKINVENTORY WHERE FINTERID=@p0", (string)data["interid"]).Rows[0][0]);
         }

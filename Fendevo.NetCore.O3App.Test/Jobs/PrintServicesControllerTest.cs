@@ -21,7 +21,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void A_DT_label_config_binds_each_text_to_the_barcode_row_or_its_fixed_value()
         {
             var p = Rows();
-            var answer = Jobs9Http.Post(ProgramHost.Client(p), "PrintServices/QueryBluetoothByBill", new { BarcodeList = new[] { p + "B" }, OrgId = p, PrinterBrand = "DT", ConfigNumber = p + "DT" });
+            var answer = HostHttp.Post(ProgramHost.Client(p), "PrintServices/QueryBluetoothByBill", new { BarcodeList = new[] { p + "B" }, OrgId = p, PrinterBrand = "DT", ConfigNumber = p + "DT" });
             var elements = answer["data"]["printconfig"]["configdetails"].Single()["elementconfigs"];
             Assert.Equal(new[] { "J13 label bolt", "fixed", null }, elements.Select(e => (string)e["fieldvalue"]));
             Assert.Equal(new[] { 3, 3, 6 }, elements.Select(e => (int)e["elementtype"]));
@@ -32,17 +32,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = Rows();
             var client = ProgramHost.Client(p);
-            Assert.Contains("与当前组织不同", (string)Jobs9Http.Post(client, "PrintServices/QueryBluetoothByBill", new { BarcodeList = new[] { p + "B" }, OrgId = p + "X", PrinterBrand = "DT", ConfigNumber = p + "DT" })["message"]);
-            Assert.Contains("未找到指定的蓝牙打印机配置", (string)Jobs9Http.Post(client, "PrintServices/QueryBluetoothByBill", new { BarcodeList = new[] { p + "B" }, OrgId = p, PrinterBrand = "DT", ConfigNumber = p + "NO" })["message"]);
-            Assert.Contains("未取得蓝牙打印机配置", (string)Jobs9Http.Get(client, "PrintServices/QueryBluetooth?orgId=" + p + "&printerBrand=TSC")["message"]);
-            Assert.Equal(p + "DT", (string)Jobs9Http.Get(client, "PrintServices/QueryBluetooth?orgId=" + p + "&printerBrand=DT")["data"].Single()["fnumber"]);
+            Assert.Contains("与当前组织不同", (string)HostHttp.Post(client, "PrintServices/QueryBluetoothByBill", new { BarcodeList = new[] { p + "B" }, OrgId = p + "X", PrinterBrand = "DT", ConfigNumber = p + "DT" })["message"]);
+            Assert.Contains("未找到指定的蓝牙打印机配置", (string)HostHttp.Post(client, "PrintServices/QueryBluetoothByBill", new { BarcodeList = new[] { p + "B" }, OrgId = p, PrinterBrand = "DT", ConfigNumber = p + "NO" })["message"]);
+            Assert.Contains("未取得蓝牙打印机配置", (string)HostHttp.Get(client, "PrintServices/QueryBluetooth?orgId=" + p + "&printerBrand=TSC")["message"]);
+            Assert.Equal(p + "DT", (string)HostHttp.Get(client, "PrintServices/QueryBluetooth?orgId=" + p + "&printerBrand=DT")["data"].Single()["fnumber"]);
         }
 
         [Fact]
         public void The_barcode_print_data_joins_the_material()
         {
             var p = Rows();
-            var answer = Jobs9Http.Post(ProgramHost.Client(p), "PrintServices/GetPrintBarcodeInfo", new { DBAias = "ERP", UserID = p, FBarcode = new[] { p + "B" } });
+            var answer = HostHttp.Post(ProgramHost.Client(p), "PrintServices/GetPrintBarcodeInfo", new { DBAias = "ERP", UserID = p, FBarcode = new[] { p + "B" } });
             Assert.Equal((0, p + "M"), ((int)answer["errcode"], (string)answer["data"].Single()["fmanumber"]));
         }
 
@@ -50,7 +50,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void The_barcode_print_data_is_read_from_the_logged_in_account()
         {
             var p = Rows();
-            var answer = Jobs9Http.Post(ProgramHost.Client(p), "PrintServices/GetPrintBarcodeInfo", new { FBarcode = new[] { p + "B" } });
+            var answer = HostHttp.Post(ProgramHost.Client(p), "PrintServices/GetPrintBarcodeInfo", new { FBarcode = new[] { p + "B" } });
             Assert.Equal((0, p + "M"), ((int)answer["errcode"], (string)answer["data"].Single()["fmanumber"]));
         }
     }

@@ -27,12 +27,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void A_lookup_field_opens_its_form_with_mappings_rows_and_the_values_to_set()
         {
             var client = ProgramHost.Client(User);
-            var all = Jobs9Http.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FSTATIONNUMBER", filterValue = "" })["data"];
+            var all = HostHttp.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FSTATIONNUMBER", filterValue = "" })["data"];
             Assert.Equal(new[] { "code", "name" }, all["mappingrelation"].Select(m => ((Newtonsoft.Json.Linq.JObject)m).Properties().Single().Name));
             Assert.Equal(new[] { "J9PU02", "J9PU01" }, all["table"].Select(r => (string)r["fnumber"]));
             Assert.Equal(new[] { "FSTATIONID=FINTERID", "FSTATIONNUMBER=FNUMBER" }, all["setvalue"].Select(s => (string)s["billobject"] + "=" + (string)s["tableobject"]));
 
-            var filtered = Jobs9Http.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FSTATIONNUMBER", filterValue = "J9PU01" })["data"];
+            var filtered = HostHttp.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FSTATIONNUMBER", filterValue = "J9PU01" })["data"];
             Assert.Equal(new[] { "J9PUS1" }, filtered["table"].Select(r => (string)r["finterid"]));
         }
 
@@ -40,8 +40,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void An_unknown_field_or_form_is_refused()
         {
             var client = ProgramHost.Client(User);
-            Assert.Equal("开窗参数不存在", (string)Jobs9Http.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FNONE" })["message"]);
-            Assert.Equal("表单J9PU_NOFORM不存在", (string)Jobs9Http.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FLOSTNUMBER" })["message"]);
+            Assert.Equal("开窗参数不存在", (string)HostHttp.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FNONE" })["message"]);
+            Assert.Equal("表单J9PU_NOFORM不存在", (string)HostHttp.Post(client, "Public/OpenWin", new { PrgKey = "J9PU_FORM", openWinNumber = "FLOSTNUMBER" })["message"]);
         }
     }
 }

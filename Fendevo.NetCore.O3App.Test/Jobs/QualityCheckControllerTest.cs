@@ -20,7 +20,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 ('J10QC1','J10QC-1','J10QCFCE',10,'3',20,'J10QCORG','2026-05-02'),('J10QC2','J10QC-2','J10QCFCE',5,'3',20,'J10QCORG','2026-04-01')");
             TestDb.Run("INSERT INTO T_SFC_QUALITY_ENTRY (FINTERID,FDETAILID,FENTRYID,FQCVALUE) VALUES ('J10QC1','J10QC1E',1,'')");
             TestDb.Run("INSERT INTO T_SFC_QUALITY_ENTRY_ENTRY (FINTERID,FDETAILID,FBODYID,FENTRYID,FQCRESULT) VALUES ('J10QC1','J10QC1EE','J10QC1E',1,'1')");
-            Jobs9Http.Parameter("SYS_PARAMETERS", "PatrolInsDelay", "4");
+            HostHttp.Parameter("SYS_PARAMETERS", "PatrolInsDelay", "4");
             TestDb.Run("DELETE FROM T_SFC_FLOWCARD WHERE FINTERID='J10QCFC'");
             TestDb.Run("INSERT INTO T_SFC_FLOWCARD (FINTERID,FBILLNO,FCOMPANYID,FUNITID,FMODETAILID) VALUES ('J10QCFC','J10QC-FC','J10QCORG','J10QCU','J10QCMOE')");
             TestDb.Run("DELETE FROM T_PRD_MOENTRY WHERE FDETAILID='J10QCMOE'");
@@ -46,11 +46,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Bills_are_searched_read_saved_and_completed()
         {
             var client = ProgramHost.Client(User);
-            var found = Jobs9Http.Post(client, "QualityCheck/SearchQualityBill", new { FCOMPANYID = "J10QCORG", FLAUTYPE = "3", FSTARTTIME = "2026-05-01" })["data"];
+            var found = HostHttp.Post(client, "QualityCheck/SearchQualityBill", new { FCOMPANYID = "J10QCORG", FLAUTYPE = "3", FSTARTTIME = "2026-05-01" })["data"];
             Assert.Equal("J10QC-1", (string)Assert.Single(found["qualitydata"])["fbillno"]);
             Assert.Equal(4m, (decimal)found["delayday"]);
 
-            var bill = Jobs9Http.Post(client, "QualityCheck/GetQualityBill", new { FINTERID = "J10QC1" })["data"][0];
+            var bill = HostHttp.Post(client, "QualityCheck/GetQualityBill", new { FINTERID = "J10QC1" })["data"][0];
             Assert.Equal("4", (string)Assert.Single(bill["entrys"])["entryandentrys"][0]["fcolor"]);
 
             var save = new
@@ -60,11 +60,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 BADBARCODES = new[] { new { FINTERID = "J10QC1", FENTRYID = 1, FBARCODE = "J10QCSN", FQTY = 2 }, new { FINTERID = "J10QC1", FENTRYID = 2, FBARCODE = "", FQTY = 1 } },
                 DESTROYBARCODES = new[] { new { FINTERID = "J10QC1", FENTRYID = 1, FBARCODE = "", FQTY = 2 } }
             };
-            Assert.True((bool)Jobs9Http.Post(client, "QualityCheck/SaveQualityBill", save)["data"]);
+            Assert.True((bool)HostHttp.Post(client, "QualityCheck/SaveQualityBill", save)["data"]);
             Assert.Equal(7m, Convert.ToDecimal(TestDb.Run("SELECT FGOODQTY FROM T_SFC_QUALITY WHERE FINTERID='J10QC1'").Rows[0][0]));
             Assert.Equal("J10QC1E", TestDb.Run("SELECT FBODYID FROM T_SFC_QUALITY_ENTRY_ENTRY WHERE FINTERID='J10QC1'").Rows[0][0]);
 
-            Assert.True((bool)Jobs9Http.Post(client, "QualityCheck/QualityBillInspectionCompleted", save)["data"]);
+            Assert.True((bool)HostHttp.Post(client, "QualityCheck/QualityBillInspectionCompleted", save)["data"]);
             var head = TestDb.Run("SELECT FQCSTATE,FSTATUS,FCHECKERID FROM T_SFC_QUALITY WHERE FINTERID='J10QC1'").Rows[0];
             Assert.Equal(new object[] { "3", 40, User }, new object[] { head[0], Convert.ToInt32(head[1]), head[2] });
             Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FQUALITYSTATUS FROM T_SFC_BARCODESN WHERE FSNCODE='J10QCSN'").Rows[0][0]));
@@ -80,12 +80,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Lookup_window_maps_and_filters_and_refuses_unknown_fields()
         {
             var client = ProgramHost.Client(User);
-            var all = Jobs9Http.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FPROCNO", filterValue = "" })["data"];
+            var all = HostHttp.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FPROCNO", filterValue = "" })["data"];
             Assert.Equal(new[] { "J10QC-OP10", "J10QC-OP20" }, all["table"].Select(r => (string)r["fnumber"]));
             Assert.Equal("FPROCNO", (string)all["setvalue"][1]["billobject"]);
-            var one = Jobs9Http.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FPROCNO", filterValue = "J10QC-OP20" })["data"];
+            var one = HostHttp.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FPROCNO", filterValue = "J10QC-OP20" })["data"];
             Assert.Equal("grind", (string)Assert.Single(one["table"])["fname"]);
-            Assert.Equal("开窗参数不存在", (string)Jobs9Http.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FNONE", filterValue = "" })["message"]);
+            Assert.Equal("开窗参数不存在", (string)HostHttp.Post(client, "QualityCheck/OpenWin", new { PrgKey = "J10QC", openWinNumber = "FNONE", filterValue = "" })["message"]);
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 ENTRYANDENTRYS = Enumerable.Range(1, 12).Select(r => new { FENTRYID = r, FQCVALUE = e + "." + r }).ToArray()
             }).ToArray();
             var save = new { FINTERID = "J10QC1", FBILLNO = "J10QC-1", FMQTY = 10, FLAUTYPE = "3", FSTATUS = 20, FCOMPANYID = "J10QCORG", ENTRYS = entries };
-            var saved = Jobs9Http.Post(client, "QualityCheck/SaveQualityBill", save);
+            var saved = HostHttp.Post(client, "QualityCheck/SaveQualityBill", save);
             Assert.True((bool)saved["success"], (string)saved["message"]);
             Assert.Equal("J10QC1E12", TestDb.Run("SELECT FDETAILID FROM T_SFC_QUALITY_ENTRY WHERE FINTERID='J10QC1' AND FQCMETHOD='m12'").Rows[0][0]);
             Assert.Equal("J10QC1E2", TestDb.Run("SELECT FBODYID FROM T_SFC_QUALITY_ENTRY_ENTRY WHERE FINTERID='J10QC1' AND FQCVALUE='2.12'").Rows[0][0]);

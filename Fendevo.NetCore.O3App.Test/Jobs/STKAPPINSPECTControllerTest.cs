@@ -14,7 +14,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
             TestDb.User(p);
-            Jobs9Http.Parameter("SYS_DEPARAMETERS", "FileServerUrl", Jobs9Http.FileServerUrl);
+            HostHttp.Parameter("SYS_DEPARAMETERS", "FileServerUrl", HostHttp.FileServerUrl);
             var client = ProgramHost.Client(p);
             for (var i = 0; i < 2; i++)
             {
@@ -37,9 +37,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.User(p);
             TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FMATERIALID) VALUES (@p0,@p1)", p, p + "M");
             var client = ProgramHost.Client(p);
-            Func<string, string, bool> judge = (std, value) => (bool)Jobs9Http.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=" + Uri.EscapeDataString(std) + "&TestValue=" + value + "&FUNITID=U&FTOOLUNITID=U&FINTERID=" + p)["data"];
+            Func<string, string, bool> judge = (std, value) => (bool)HostHttp.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=" + Uri.EscapeDataString(std) + "&TestValue=" + value + "&FUNITID=U&FTOOLUNITID=U&FINTERID=" + p)["data"];
             Assert.Equal(new[] { true, false, true, false }, new[] { judge("[10~20]", "15"), judge("[10~20]", "25"), judge(">=5", "5"), judge("<5", "5") });
-            Assert.Contains("检验标准单位为空", (string)Jobs9Http.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=1&TestValue=1&FINTERID=" + p)["message"]);
+            Assert.Contains("检验标准单位为空", (string)HostHttp.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=1&TestValue=1&FINTERID=" + p)["message"]);
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var client = ProgramHost.Client(J13Rows.Prefix("STKAPPINSPECT"));
             foreach (var (query, message) in new[] { ("GetBDInformation?fType=", "基本资料类型为空"), ("GetAQL?fType=", "检验水平类型为空"), ("ValueIsQualified?FQCSTD=1&TestValue=&FUNITID=U&FTOOLUNITID=U&FINTERID=X", "测试值为空"),
                 ("InStockInspectionList?fType=2&PageNumber=&BarNumber=10", "页码信息为空"), ("InspectionItems?finterID=", "检验单内码为空") })
-                Assert.Contains(message, (string)Jobs9Http.Get(client, "STKAPPINSPECT/" + query)["message"]);
+                Assert.Contains(message, (string)HostHttp.Get(client, "STKAPPINSPECT/" + query)["message"]);
         }
 
         [Fact]
@@ -58,10 +58,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.User(p);
             TestDb.Run("INSERT INTO T_BD_CHECKTOOL (FINTERID,FNUMBER,FNAME,FGROUPID) VALUES (@p0,@p0,'caliper',@p1),(@p2,@p2,'gauge','other')", p + "T", p, p + "U");
             var client = ProgramHost.Client(p);
-            Assert.Equal(50m, (decimal)Jobs9Http.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=50&FQCLEV=9&FAQL=1.0")["data"]["fsampleqty"]);
-            Assert.Contains("送检数量为0", (string)Jobs9Http.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=0&FQCLEV=9&FAQL=1.0")["message"]);
-            Assert.Equal(p + "T", (string)Jobs9Http.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + p)["data"].Single()["fnumber"]);
-            Assert.Equal(16, Jobs9Http.Get(client, "STKAPPINSPECT/GetAQL?fType=7")["data"].Count());
+            Assert.Equal(50m, (decimal)HostHttp.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=50&FQCLEV=9&FAQL=1.0")["data"]["fsampleqty"]);
+            Assert.Contains("送检数量为0", (string)HostHttp.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=0&FQCLEV=9&FAQL=1.0")["message"]);
+            Assert.Equal(p + "T", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + p)["data"].Single()["fnumber"]);
+            Assert.Equal(16, HostHttp.Get(client, "STKAPPINSPECT/GetAQL?fType=7")["data"].Count());
         }
 
         /// <summary>QC order p+Q (number p+QN, type 2 from an out-stock apply) for 20 of material p+M lot L1 in organisation p.</summary>
@@ -80,10 +80,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = Order();
             var client = ProgramHost.Client(p);
-            Assert.True((bool)Jobs9Http.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p)["data"]);
+            Assert.True((bool)HostHttp.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p)["data"]);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FLOT='L2' WHERE FBARCODE=@p0", p + "B");
-            Assert.Contains("物料与检验物料不匹配", (string)Jobs9Http.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p)["message"]);
-            Assert.Contains("不存在", (string)Jobs9Http.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p + "X")["message"]);
+            Assert.Contains("物料与检验物料不匹配", (string)HostHttp.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p)["message"]);
+            Assert.Contains("不存在", (string)HostHttp.Get(client, "STKAPPINSPECT/TestBarcode?FINTERID=" + p + "Q&FBARCODE=" + p + "B&orgID=" + p + "X")["message"]);
         }
 
         [Fact]
@@ -92,22 +92,22 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = Order();
             TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p0,'2',@p1,0,'','',NOW()-INTERVAL 1 DAY),(@p2,@p2,'2',@p1,0,'','',NOW()-INTERVAL 2 DAY)", p + "Q2", p, p + "Q3");
             var client = ProgramHost.Client(p);
-            Func<int, string> page = n => (string)Jobs9Http.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=" + n + "&BarNumber=1")["data"].Single()["fbillno"];
+            Func<int, string> page = n => (string)HostHttp.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=" + n + "&BarNumber=1")["data"].Single()["fbillno"];
             Assert.Equal(new[] { p + "QN", p + "Q3" }, new[] { page(1), page(3) });
             var item = new { FDETAILID = "", FQCITEMID = p + "I", FQCMETHOD = "2", FQCSTD = "[10~20]", FAC = 0, FRE = 1, FSAMPLEQTY = 2, FQCCOUNT = 1, FQCLEV = "9", FAQL = "1.0", FUNITID = "", FTOOLUNITID = "", FTOOLID = "", FGROUPID = "", FSTDATA = "", FQCRESULT = "1", FNOTE = "",
                 testValue = new[] { new { FBARCODE = p + "B", FQCVALUE = "15", FQCRESULT = "1" }, new { FBARCODE = p + "B", FQCVALUE = "25", FQCRESULT = "1" } } };
-            Assert.Equal("暂存成功", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item, item } })["data"]);
+            Assert.Equal("暂存成功", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item, item } })["data"]);
             var order = TestDb.Run("SELECT FSYSQCRESULT,FINSPECTID,FDEPTID,FSTATUS FROM T_BD_QM_CL WHERE FINTERID=@p0", p + "Q").Rows[0];
             Assert.Equal(("3", p + "ZJY", p + "D", 10), ((string)order[0], (string)order[1], (string)order[2], Convert.ToInt32(order[3])));
             Assert.Equal(new[] { "1-1 15", "2-1 25", "1-1 15", "2-1 25" }, TestDb.Run("SELECT CONCAT(FQCSEQ,' ',FQCVALUE) FROM T_BD_QM_CL_ITEM_ITEMS WHERE FINTERID=@p0 ORDER BY FBODYID,FENTRYID", p + "Q").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
-            Assert.Contains("项目明细为空", (string)Jobs9Http.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new object[0] })["message"]);
+            Assert.Contains("项目明细为空", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new object[0] })["message"]);
         }
 
         [Fact]
         public void A_user_without_an_employee_cannot_list_orders()
         {
             var p = J13Rows.Prefix("STKAPPINSPECT");
-            Assert.Contains("未绑定职员信息", (string)Jobs9Http.Get(ProgramHost.Client(p), "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["message"]);
+            Assert.Contains("未绑定职员信息", (string)HostHttp.Get(ProgramHost.Client(p), "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["message"]);
         }
 
         [Fact]
@@ -117,7 +117,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             J13Rows.Barcode(p, p + "B", 5);
             TestDb.Run("INSERT INTO T_STK_INVENTORY (FINTERID,FCOMPANYID,FSTOCKORGID,FMATERIALID,FSTOCKID,FSTOCKSTATUSID,FBASEUNITID,FQTY,FBASEUNITQTY,FKEEPERTYPEID,FKEEPERID,FOWNERTYPEID,FOWNERID) VALUES (@p0,@p1,@p1,@p2,@p3,'KCZT01_SYS',@p4,10,10,'ORG_Organizations',@p1,'ORG_Organizations',@p1)", p + "INV", p, p + "M", p + "S", p + "U");
             var client = ProgramHost.Client(p);
-            Func<decimal, JToken> submit = qty => Jobs9Http.Post(client, "STKAPPINSPECT/SubmitSTKAPPInspect", new { OrgId = p, DepId = p + "D", Reason = 1, BarcodeList = new[] { new {
+            Func<decimal, JToken> submit = qty => HostHttp.Post(client, "STKAPPINSPECT/SubmitSTKAPPInspect", new { OrgId = p, DepId = p + "D", Reason = 1, BarcodeList = new[] { new {
                 FBARCODE = p + "B", FID = p + "M", FMATERIALID = p + "M", FITEMNAME = "J13 material", FSTOCKID = p + "S", FUNITID = p + "U", FBASEUNITID = p + "U", FQTY = qty, FBASEQTY = qty,
                 FSTOCKSTATUSID = "KCZT01_SYS", FKEEPERTYPEID = "ORG_Organizations", FKEEPERID = p, FOWNERTYPEID = "ORG_Organizations", FOWNERID = p } } });
             Assert.Contains("库存量不足", (string)submit(12)["message"]);

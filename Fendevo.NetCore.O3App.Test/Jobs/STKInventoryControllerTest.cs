@@ -23,9 +23,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = Rows();
             var client = ProgramHost.Client(p);
-            var all = Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "2", count = 10, itemNumber = p + "M", itemName = "", stockData = "", lot = "" })["data"]["data"];
+            var all = HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "2", count = 10, itemNumber = p + "M", itemName = "", stockData = "", lot = "" })["data"]["data"];
             Assert.Equal(new[] { ("L1", 7.5m), ("L2", 1m) }, all.Select(r => ((string)r["flot"], (decimal)r["fqty"])).OrderBy(r => r.Item1));
-            var one = Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "0", count = 10, itemNumber = "", itemName = p + " bolt", stockData = p + "S", lot = "L2", orgid = "" })["data"]["data"];
+            var one = HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "0", count = 10, itemNumber = "", itemName = p + " bolt", stockData = p + "S", lot = "L2", orgid = "" })["data"]["data"];
             Assert.Equal(1m, (decimal)one.Single()["fqty"]);
         }
 
@@ -34,12 +34,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = Rows();
             var client = ProgramHost.Client(p);
-            var scan = Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "1", barCodeNum = p + "B" })["data"];
+            var scan = HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "1", barCodeNum = p + "B" })["data"];
             Assert.Equal((p + "M", "L1", p + "S"), ((string)scan["itemnumber"], (string)scan["flot"], (string)scan["flocation"]));
-            Assert.Contains("信息未找到", (string)Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "1", barCodeNum = p + "X" })["message"]);
-            Assert.Contains("值不能为空", (string)Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "1", barCodeNum = "" })["message"]);
-            Assert.Contains("值设定有误", (string)Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "x" })["message"]);
-            Assert.Contains("未定义的参数", (string)Jobs9Http.Post(client, "STKInventory/QueryInventory", new { scanType = "2", count = 1 })["message"]);
+            Assert.Contains("信息未找到", (string)HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "1", barCodeNum = p + "X" })["message"]);
+            Assert.Contains("值不能为空", (string)HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "1", barCodeNum = "" })["message"]);
+            Assert.Contains("值设定有误", (string)HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "x" })["message"]);
+            Assert.Contains("未定义的参数", (string)HostHttp.Post(client, "STKInventory/QueryInventory", new { scanType = "2", count = 1 })["message"]);
         }
     }
 }

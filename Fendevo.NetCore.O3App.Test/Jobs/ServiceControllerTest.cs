@@ -36,27 +36,27 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Main_menu_and_favorites_keep_the_granted_programs_only()
         {
             var client = ProgramHost.Client(User);
-            var menu = Jobs9Http.Post(client, "Service/GetMainMenu", null);
+            var menu = HostHttp.Post(client, "Service/GetMainMenu", null);
             Assert.Equal(0, (int)menu["errcode"]);
             var group = menu["data"].Single(g => (string)g["key"] == "J9SVCGROUP3");
             Assert.Equal(new[] { "J9SVC_PRG1" }, group["submenus"].Select(s => (string)s["key"]));
 
-            Assert.Equal(0, (int)Jobs9Http.Post(client, "Service/SetFavorites", "J9SVCP1")["errcode"]);
-            Jobs9Http.Post(client, "Service/SetFavorites", "J9SVCP2");
-            Jobs9Http.Post(client, "Service/SetFavorites", "J9SVCP1");
+            Assert.Equal(0, (int)HostHttp.Post(client, "Service/SetFavorites", "J9SVCP1")["errcode"]);
+            HostHttp.Post(client, "Service/SetFavorites", "J9SVCP2");
+            HostHttp.Post(client, "Service/SetFavorites", "J9SVCP1");
             Assert.Equal(2, TestDb.Run("SELECT FBILLNO FROM SYS_PRGWORKBENCH WHERE USER_ID=@p0", User).Rows.Count);
-            var favorites = Jobs9Http.Post(client, "Service/GetFavoritesMenu", null)["data"];
+            var favorites = HostHttp.Post(client, "Service/GetFavoritesMenu", null)["data"];
             Assert.Equal(new[] { "J9SVCP1" }, favorites.Select(f => (string)f["id"]));
 
-            Jobs9Http.Post(client, "Service/DelFavorites", "J9SVCP1");
-            Assert.Empty(Jobs9Http.Post(client, "Service/GetFavoritesMenu", null)["data"]);
+            HostHttp.Post(client, "Service/DelFavorites", "J9SVCP1");
+            Assert.Empty(HostHttp.Post(client, "Service/GetFavoritesMenu", null)["data"]);
         }
 
         [Fact]
         public void All_menu_takes_the_asked_program_types()
         {
             var client = ProgramHost.Client(User);
-            var data = Jobs9Http.Post(client, "Service/GetAllMenu", new { fPRTypes = new[] { "5" } })["data"];
+            var data = HostHttp.Post(client, "Service/GetAllMenu", new { fPRTypes = new[] { "5" } })["data"];
             Assert.Contains(data["mainmenu"], g => (string)g["key"] == "J9SVCGROUP5");
             Assert.DoesNotContain(data["mainmenu"], g => (string)g["key"] == "J9SVCGROUP3");
         }
@@ -70,12 +70,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO SYS_USERORG (USER_ID,FORGID) VALUES (@p0,'J9SVCORG2')", User);
             var client = ProgramHost.Client(User);
 
-            Assert.Contains(Jobs9Http.Post(client, "Service/GetDBInfo", null)["data"], d => (string)d["dbaias"] == "ERP");
-            Assert.Equal(User, (string)Jobs9Http.Get(client, "Service/GetUserInfo")["data"]["user_id"]);
-            Assert.Equal(new[] { "J9SVCORG2" }, Jobs9Http.Get(client, "Service/GetSysOrgForUser")["data"].Select(o => (string)o["finterid"]));
-            Assert.Contains(Jobs9Http.Post(client, "Service/GetSysOrg", null)["data"], o => (string)o["finterid"] == "J9SVCORG1");
-            Assert.Contains(Jobs9Http.Post(client, "Service/GetSysOrgForDB", "ERP")["data"], o => (string)o["finterid"] == "J9SVCORG1");
-            Assert.Equal(400, (int)Jobs9Http.Post(client, "Service/GetSysOrgForDB", "J9NOALIAS")["errcode"]);
+            Assert.Contains(HostHttp.Post(client, "Service/GetDBInfo", null)["data"], d => (string)d["dbaias"] == "ERP");
+            Assert.Equal(User, (string)HostHttp.Get(client, "Service/GetUserInfo")["data"]["user_id"]);
+            Assert.Equal(new[] { "J9SVCORG2" }, HostHttp.Get(client, "Service/GetSysOrgForUser")["data"].Select(o => (string)o["finterid"]));
+            Assert.Contains(HostHttp.Post(client, "Service/GetSysOrg", null)["data"], o => (string)o["finterid"] == "J9SVCORG1");
+            Assert.Contains(HostHttp.Post(client, "Service/GetSysOrgForDB", "ERP")["data"], o => (string)o["finterid"] == "J9SVCORG1");
+            Assert.Equal(400, (int)HostHttp.Post(client, "Service/GetSysOrgForDB", "J9NOALIAS")["errcode"]);
         }
 
         [Fact]
@@ -86,7 +86,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             {
                 TestDb.Run("INSERT INTO SYS_ENANNOU (FBILLNO,FNAME,FCHECKDATE,FSTATUS) VALUES (@p0,'n',@p1,@p2)", "J9SVCN" + i, DateTime.Now.AddYears(90).AddDays(i), i == 7 ? 10 : 40);
             }
-            var news = Jobs9Http.Post(ProgramHost.Client(User), "Service/GetNews", null)["data"];
+            var news = HostHttp.Post(ProgramHost.Client(User), "Service/GetNews", null)["data"];
             Assert.Equal(new[] { "J9SVCN6", "J9SVCN5", "J9SVCN4", "J9SVCN3", "J9SVCN2" }, news.Select(n => (string)n["fbillno"]));
         }
 
@@ -96,11 +96,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "LastAppVersionInfo.json"),
                 "{\"LastVersion\":{\"version\":\"1.2.0\",\"downloadIOSUrl\":\"ios-url\",\"downloadAndroidUrl\":\"apk-url\"}}");
             var client = ProgramHost.Client();
-            var older = Jobs9Http.Post(client, "Service/version_update", new { version = "1.1.9" });
+            var older = HostHttp.Post(client, "Service/version_update", new { version = "1.1.9" });
             Assert.True((bool)older["isupdate"]);
             Assert.Equal("apk-url", (string)older["downloadandroidurl"]);
-            Assert.False((bool)Jobs9Http.Post(client, "Service/version_update", new { version = "1.2.0" })["isupdate"]);
-            Assert.False((bool)Jobs9Http.Post(client, "Service/version_update", new { })["isupdate"]);
+            Assert.False((bool)HostHttp.Post(client, "Service/version_update", new { version = "1.2.0" })["isupdate"]);
+            Assert.False((bool)HostHttp.Post(client, "Service/version_update", new { })["isupdate"]);
             Assert.Contains("WebApi", client.GetStringAsync("Service/Index").Result);
         }
 
@@ -114,9 +114,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 c.DefaultRequestHeaders.Add("IdempotencyKey_IP", "10.9.0.1");
                 c.DefaultRequestHeaders.Add("IdempotencyKey_ID", Guid.NewGuid().ToString());
             }
-            var running = Task.Run(() => Jobs9Http.Post(first, "Service/IdempotentTest", null));
+            var running = Task.Run(() => HostHttp.Post(first, "Service/IdempotentTest", null));
             Task.Delay(1500).Wait();
-            Assert.Equal(102, (int)Jobs9Http.Post(second, "Service/IdempotentTest", null)["statuscode"]);
+            Assert.Equal(102, (int)HostHttp.Post(second, "Service/IdempotentTest", null)["statuscode"]);
             Assert.True((bool)running.Result["success"]);
         }
 
@@ -128,7 +128,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO SYS_LISTCODEENTRY (FCLASSTYPEID,FENTRYID,FTYPE,FIELDID,FVALUE,ISSERIAL,ISMEMBER,FLENGHT,FORMATSTRING,FCHAR,FCHARALIGNMENT,FCODECONTRAST) VALUES ('WESYSA05',1,'3','FDATE','',1,1,8,'yyyyMMdd','','',''),('WESYSA05',2,'4','','',0,1,4,'','','','')");
             try
             {
-                Assert.Equal(0, (int)Jobs9Http.Post(ProgramHost.Client(User), "Service/SetFavorites", "J9SVCP1")["errcode"]);
+                Assert.Equal(0, (int)HostHttp.Post(ProgramHost.Client(User), "Service/SetFavorites", "J9SVCP1")["errcode"]);
                 Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd"), (string)TestDb.Run("SELECT FBILLNO FROM SYS_PRGWORKBENCH WHERE USER_ID=@p0", User).Rows[0][0]);
             }
             finally
@@ -153,9 +153,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                     c.DefaultRequestHeaders.Add("IdempotencyKey_ID", Guid.NewGuid().ToString());
                 }
                 var bill = new { FDate = "1990/08/01" };
-                var running = Task.Run(() => Jobs9Http.Post(first, "Service/IdempotentTest", bill));
+                var running = Task.Run(() => HostHttp.Post(first, "Service/IdempotentTest", bill));
                 Task.Delay(1500).Wait();
-                Assert.Equal(102, (int)Jobs9Http.Post(second, "Service/IdempotentTest", bill)["statuscode"]);
+                Assert.Equal(102, (int)HostHttp.Post(second, "Service/IdempotentTest", bill)["statuscode"]);
                 Assert.True((bool)running.Result["success"]);
             }
             finally

@@ -33,19 +33,19 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 data = new { FAddStorageTypeID = "T1", FSupplyID = "", FEquipmentID = "J10SPEQ", FNumber = "J10SP-IN" },
                 SData = new[] { new { FSparePartID = "J10SP1", FAddStoragePrice = 2.5, FAmount = 4, FNote = "" }, new { FSparePartID = "J10SP1", FAddStoragePrice = 2.5, FAmount = 1, FNote = "" }, new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 3, FNote = "" } }
             };
-            Assert.True((bool)Jobs9Http.Post(client, "SparePart/SparePartStorage", body)["success"]);
-            var parts = Jobs9Http.Get(client, "SparePart/GetSparePart?basicType=&equipID=J10SPEQ&sparePartName=")["data"];
+            Assert.True((bool)HostHttp.Post(client, "SparePart/SparePartStorage", body)["success"]);
+            var parts = HostHttp.Get(client, "SparePart/GetSparePart?basicType=&equipID=J10SPEQ&sparePartName=")["data"];
             Assert.Equal(15m, (decimal)Assert.Single(parts)["fqty"]);
             // a part with no stock row gets one
             Assert.Equal(3m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP2'").Rows[0][0]));
             // a take-out beyond the stock is refused and leaves it; one of the whole stock empties it
             var take = new { basicType = "-1", data = body.data, SData = new[] { new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 4, FNote = "" } } };
-            Assert.Equal("备件领用失败，备件库存数量不足", (string)Jobs9Http.Post(client, "SparePart/SparePartStorage", take)["message"]);
+            Assert.Equal("备件领用失败，备件库存数量不足", (string)HostHttp.Post(client, "SparePart/SparePartStorage", take)["message"]);
             Assert.Equal(3m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP2'").Rows[0][0]));
             take.SData[0] = new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 3, FNote = "" };
-            Assert.True((bool)Jobs9Http.Post(client, "SparePart/SparePartStorage", take)["success"]);
+            Assert.True((bool)HostHttp.Post(client, "SparePart/SparePartStorage", take)["success"]);
             Assert.Equal(0m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP2'").Rows[0][0]));
-            Assert.Equal("领用类型必填!", (string)Jobs9Http.Post(client, "SparePart/SparePartStorage", new { basicType = "1", data = new { FAddStorageTypeID = "" }, SData = body.SData })["message"]);
+            Assert.Equal("领用类型必填!", (string)HostHttp.Post(client, "SparePart/SparePartStorage", new { basicType = "1", data = new { FAddStorageTypeID = "" }, SData = body.SData })["message"]);
         }
 
         [Fact]
@@ -58,15 +58,15 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 data = new { FNumber = "J10SP-C1", FName = "", FSTOCKPEOID = "" },
                 SData = new[] { new { FSparePartID = "J10SP1", FAmount = 12, FQty = 10 }, new { FSparePartID = "J10SP2", FAmount = 1, FQty = 3 } }
             };
-            Assert.True((bool)Jobs9Http.Post(client, "SparePart/SparePartInventory", body)["success"]);
+            Assert.True((bool)HostHttp.Post(client, "SparePart/SparePartInventory", body)["success"]);
             var head = TestDb.Run("SELECT FINTERID,FSTOCKNAME,FSTOCKPEOID FROM T_ENG_SPARESTOCK WHERE FBILLNO='J10SP-C1'").Rows[0];
             Assert.Equal("备件盘点", head[1]);
             Assert.Equal("J10SPEMPID", head[2]);
             var lines = TestDb.Run("SELECT FSBOM,FSURPLUS,FLOSE FROM T_ENG_SPARESTOCKENTRY WHERE FINTERID=@p0 ORDER BY FENTRYID", head[0]).Rows;
             Assert.Equal(new[] { 2m, 0m }, new[] { Convert.ToDecimal(lines[0][1]), Convert.ToDecimal(lines[0][2]) });
             Assert.Equal(new[] { 0m, 2m }, new[] { Convert.ToDecimal(lines[1][1]), Convert.ToDecimal(lines[1][2]) });
-            Assert.Equal("盘点编号已重复！", (string)Jobs9Http.Post(client, "SparePart/SparePartInventory", body)["message"]);
-            Assert.Equal("录入信息为空", (string)Jobs9Http.Post(client, "SparePart/SparePartInventory", new { data = body.data, SData = new object[0] })["message"]);
+            Assert.Equal("盘点编号已重复！", (string)HostHttp.Post(client, "SparePart/SparePartInventory", body)["message"]);
+            Assert.Equal("录入信息为空", (string)HostHttp.Post(client, "SparePart/SparePartInventory", new { data = body.data, SData = new object[0] })["message"]);
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             try
             {
                 var body = new { basicType = "1", data = new { FAddStorageTypeID = "T1", FSupplyID = "", FEquipmentID = "J10SPEQ", FNumber = "J10SP-NO" }, SData = new[] { new { FSparePartID = "J10SP1", FAddStoragePrice = 1.0, FAmount = 1, FNote = "" } } };
-                Assert.True((bool)Jobs9Http.Post(ProgramHost.Client(User), "SparePart/SparePartStorage", body)["success"]);
+                Assert.True((bool)HostHttp.Post(ProgramHost.Client(User), "SparePart/SparePartStorage", body)["success"]);
                 var no = (string)TestDb.Run("SELECT FSYSTEMNO FROM T_ENG_EQSPAREPARTSSTORAGE WHERE FNUMBER='J10SP-NO'").Rows[0][0];
                 Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd"), no);
             }

@@ -26,14 +26,14 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Due_tasks_of_the_users_department_are_listed_and_read_with_their_items()
         {
             var client = ProgramHost.Client(User);
-            var due = Jobs9Http.Get(client, "SpotCheck/SpotTaskSearch?pageIndex=1&pageSize=20&searchType=2&type=1&searchData=J10SC")["data"];
+            var due = HostHttp.Get(client, "SpotCheck/SpotTaskSearch?pageIndex=1&pageSize=20&searchType=2&type=1&searchData=J10SC")["data"];
             Assert.Equal("J10SC-1", (string)Assert.Single(due)["fbillno"]);
-            var overdue = Jobs9Http.Get(client, "SpotCheck/SpotTaskSearch?pageIndex=1&pageSize=20&searchType=2&type=3&searchData=J10SC")["data"];
+            var overdue = HostHttp.Get(client, "SpotCheck/SpotTaskSearch?pageIndex=1&pageSize=20&searchType=2&type=3&searchData=J10SC")["data"];
             Assert.Equal("J10SC-2", (string)Assert.Single(overdue)["fbillno"]);
-            var detail = Jobs9Http.Get(client, "SpotCheck/SpotTaskSearchDetail?finterid=J10SC1")["data"][0];
+            var detail = HostHttp.Get(client, "SpotCheck/SpotTaskSearchDetail?finterid=J10SC1")["data"][0];
             Assert.Equal(new[] { "oil", "noise" }, detail["subitem"].Select(i => (string)i["fcontent"]));
-            Assert.Equal("当前单据信息未找到", (string)Jobs9Http.Get(client, "SpotCheck/SpotTaskSearchDetail?finterid=J10SCNONE")["message"]);
-            Assert.Equal("查询参数错误，值设定有误", (string)Jobs9Http.Get(client, "SpotCheck/SpotTaskSearch?pageIndex=1&pageSize=20&searchType=&type=1&searchData=")["message"]);
+            Assert.Equal("当前单据信息未找到", (string)HostHttp.Get(client, "SpotCheck/SpotTaskSearchDetail?finterid=J10SCNONE")["message"]);
+            Assert.Equal("查询参数错误，值设定有误", (string)HostHttp.Get(client, "SpotCheck/SpotTaskSearch?pageIndex=1&pageSize=20&searchType=&type=1&searchData=")["message"]);
         }
 
         [Fact]
@@ -46,7 +46,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 new { FInterID = "J10SC1", FDetailID = "J10SC1B", FTestResult = "2", FTestValue = 80, FPicture = "", FNote = "loud", FIsStopMachine = true, FEquipID = "J10SCEQ", FPartID = "J10SCPART" },
                 new { FInterID = "J10SC1", FDetailID = "J10SC1C", FTestResult = "2", FTestValue = 90, FPicture = "", FNote = "hot", FIsStopMachine = true, FEquipID = "J10SCEQ", FPartID = "J10SCPART" }
             };
-            var answer = Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "J10SC noise", SData = items })["data"];
+            var answer = HostHttp.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "J10SC noise", SData = items })["data"];
             var repairId = (string)answer["frepairid"];
             var order = TestDb.Run("SELECT FBILLNO,FMACHINEID,FCASESKETCH,FISSTOPMACHINE FROM T_ENG_EPMTWOMANAGE WHERE FINTERID=@p0", repairId).Rows[0];
             Assert.Equal((string)answer["fbillno"], order[0]);
@@ -55,9 +55,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var lines = TestDb.Run("SELECT FDETAILID FROM T_ENG_EPMTWOMANAGEENTRY1 WHERE FINTERID=@p0 ORDER BY FENTRYID", repairId).Rows;
             Assert.Equal(2, lines.Count);
             // reporting the first of the two lines leaves the order in progress
-            Jobs9Http.Parameter("SYS_PARAMETERS", "IsAutoCheck", "N");
+            HostHttp.Parameter("SYS_PARAMETERS", "IsAutoCheck", "N");
             var report = new { basicType = "1", repair = new[] { new { FInterID = repairId, FDetailID = (string)lines[0][0], FOrderStatus = "2", IsNew = false, FMachinePartID = "", FImage = "", FRequirements = "", FNote = "" } }, spareParts = new object[0], empData = new object[0] };
-            Assert.Equal("提交成功", (string)Jobs9Http.Post(client, "RepairOreder/MaintenanceReport", report)["data"]);
+            Assert.Equal("提交成功", (string)HostHttp.Post(client, "RepairOreder/MaintenanceReport", report)["data"]);
             Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FORDERSTATUS FROM T_ENG_EPMTWOMANAGE WHERE FINTERID=@p0", repairId).Rows[0][0]));
             var task = TestDb.Run("SELECT FFTYPE,FREPAIRID FROM T_ENG_SPOTCHECKTASK WHERE FINTERID='J10SC1'").Rows[0];
             Assert.Equal(2, Convert.ToInt32(task[0]));
@@ -65,9 +65,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
 
             // an item with no result marks the task abnormal and creates no order
             items[1] = new { FInterID = "J10SC1", FDetailID = "J10SC1B", FTestResult = "", FTestValue = 0, FPicture = "", FNote = "", FIsStopMachine = false, FEquipID = "J10SCEQ", FPartID = "J10SCPART" };
-            Assert.Empty(Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "", SData = items })["data"]);
+            Assert.Empty(HostHttp.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "", SData = items })["data"]);
             Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FFTYPE FROM T_ENG_SPOTCHECKTASK WHERE FINTERID='J10SC1'").Rows[0][0]));
-            Assert.Equal("传参信息错误，未定义", (string)Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = false, SData = items })["message"]);
+            Assert.Equal("传参信息错误，未定义", (string)HostHttp.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = false, SData = items })["message"]);
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 new { FInterID = "J10SC1", FDetailID = "J10SC1A", FTestResult = "2", FTestValue = 80, FPicture = "", FNote = "loud", FIsStopMachine = 1, FEquipID = "J10SCEQ", FPartID = "J10SCPART" },
                 new { FInterID = "J10SC1", FDetailID = "J10SC1B", FTestResult = "2", FTestValue = 90, FPicture = "", FNote = "hot", FIsStopMachine = 0, FEquipID = "J10SCEQ", FPartID = "J10SCPART" }
             };
-            var answer = Jobs9Http.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "J10SC stop", SData = items })["data"];
+            var answer = HostHttp.Post(client, "SpotCheck/SpotTaskSubmit", new { IsCreateRepair = true, RepairNote = "J10SC stop", SData = items })["data"];
             Assert.Equal("1", TestDb.Run("SELECT FISSTOPMACHINE FROM T_ENG_EPMTWOMANAGE WHERE FINTERID=@p0", (string)answer["frepairid"]).Rows[0][0].ToString());
         }
     }

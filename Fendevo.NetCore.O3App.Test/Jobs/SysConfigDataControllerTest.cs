@@ -18,17 +18,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             TestDb.Run("DELETE FROM T_BD_PERSONDIARY WHERE C_USER=@p0", User);
             var client = ProgramHost.Client(User);
-            Jobs9Http.Post(client, "SysConfigData/EditPersonDiary", new { FDATE = "2031-05-06", FNAME = "day", FCONTENT = "first", FSTARTTIME = "09:00", FENDTIME = "10:00" });
-            var entry = Jobs9Http.Get(client, "SysConfigData/PersonDiary?dateTime=2031-05-06")["data"].Single();
+            HostHttp.Post(client, "SysConfigData/EditPersonDiary", new { FDATE = "2031-05-06", FNAME = "day", FCONTENT = "first", FSTARTTIME = "09:00", FENDTIME = "10:00" });
+            var entry = HostHttp.Get(client, "SysConfigData/PersonDiary?dateTime=2031-05-06")["data"].Single();
             Assert.Equal("first", (string)entry["fcontent"]);
 
-            Jobs9Http.Post(client, "SysConfigData/EditPersonDiary", new { FINTERID = (string)entry["finterid"], FDATE = "2031-05-06", FNAME = "day", FCONTENT = "edited", FSTARTTIME = "09:30", FENDTIME = "11:00" });
-            var edited = Jobs9Http.Get(client, "SysConfigData/PersonDiary")["data"].Single();
+            HostHttp.Post(client, "SysConfigData/EditPersonDiary", new { FINTERID = (string)entry["finterid"], FDATE = "2031-05-06", FNAME = "day", FCONTENT = "edited", FSTARTTIME = "09:30", FENDTIME = "11:00" });
+            var edited = HostHttp.Get(client, "SysConfigData/PersonDiary")["data"].Single();
             Assert.Equal(("edited", "09:30"), ((string)edited["fcontent"], (string)edited["fstarttime"]));
-            Assert.Equal(700, (int)Jobs9Http.Get(client, "SysConfigData/PersonDiary?dateTime=2031-05-07")["statuscode"]);
-            Assert.Equal(600, (int)Jobs9Http.Get(client, "SysConfigData/PersonDiary?dateTime=someday")["statuscode"]);
+            Assert.Equal(700, (int)HostHttp.Get(client, "SysConfigData/PersonDiary?dateTime=2031-05-07")["statuscode"]);
+            Assert.Equal(600, (int)HostHttp.Get(client, "SysConfigData/PersonDiary?dateTime=someday")["statuscode"]);
 
-            Assert.Equal("删除成功！", (string)Jobs9Http.Get(client, "SysConfigData/DelPersonDiary?interId=" + (string)entry["finterid"])["data"]);
+            Assert.Equal("删除成功！", (string)HostHttp.Get(client, "SysConfigData/DelPersonDiary?interId=" + (string)entry["finterid"])["data"]);
             Assert.Equal(0, TestDb.Run("SELECT * FROM T_BD_PERSONDIARY WHERE C_USER=@p0", User).Rows.Count);
         }
 
@@ -38,17 +38,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("DELETE FROM T_BD_APPVERSION WHERE FINTERID LIKE 'J9SC%'");
             TestDb.Run("INSERT INTO T_BD_APPVERSION (FAPPTYPE,FVERSIONCODE,FVERSIONDOWNLOADURL,FINTERID,UID) VALUES (71,'1.0.1','old','J9SCV1','u1'),(71,'1.0.3','new','J9SCV2','u2'),(72,'9.9.9','ios','J9SCV3','u3')");
             var client = ProgramHost.Client(User);
-            var latest = Jobs9Http.Get(client, "SysConfigData/GetLatestAppInfo?appType=71")["data"];
+            var latest = HostHttp.Get(client, "SysConfigData/GetLatestAppInfo?appType=71")["data"];
             Assert.Equal(("1.0.3", "new", "u2"), ((string)latest["fversioncode"], (string)latest["fversiondownloadurl"], (string)latest["uid"]));
 
             TestDb.Run("DELETE FROM T_BD_PERSONALMATTERS WHERE C_USER=@p0", User);
             var matter = "J9SC matter " + Guid.NewGuid();
-            Jobs9Http.Post(client, "SysConfigData/PersonalMatter", new { FINFO = matter, FPERSONALDATE = "2031-01-01" });
-            Assert.Contains(Jobs9Http.Get(client, "SysConfigData/PersonalMatters")["data"], m => (string)m["finfo"] == matter);
-            Assert.Equal(400, (int)Jobs9Http.Post(client, "SysConfigData/PersonalMatter", new { FINFO = "no date" })["statuscode"]);
+            HostHttp.Post(client, "SysConfigData/PersonalMatter", new { FINFO = matter, FPERSONALDATE = "2031-01-01" });
+            Assert.Contains(HostHttp.Get(client, "SysConfigData/PersonalMatters")["data"], m => (string)m["finfo"] == matter);
+            Assert.Equal(400, (int)HostHttp.Post(client, "SysConfigData/PersonalMatter", new { FINFO = "no date" })["statuscode"]);
 
-            Assert.Equal("J9SCEMP", (string)Jobs9Http.Get(client, "SysConfigData/QueryLoginUserInfo?useNO=" + User)["data"]["paid"]);
-            Assert.Null((string)Jobs9Http.Get(client, "SysConfigData/QueryLoginUserInfo?useNO=J9NOUSER")["data"]["userid"]);
+            Assert.Equal("J9SCEMP", (string)HostHttp.Get(client, "SysConfigData/QueryLoginUserInfo?useNO=" + User)["data"]["paid"]);
+            Assert.Null((string)HostHttp.Get(client, "SysConfigData/QueryLoginUserInfo?useNO=J9NOUSER")["data"]["userid"]);
         }
 
         [Fact]
@@ -64,35 +64,35 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_BAS_FLEXVALUESENTRY (FINTERID,FDETAILID,FNUMBER) VALUES ('J9SCF1','J9SCE1','A'),('J9SCF1','J9SCE2','B'),('J9SCF2','J9SCE3','01')");
             var client = ProgramHost.Client(User);
 
-            Assert.Equal("J9SCS1", (string)Jobs9Http.Get(client, "SysConfigData/SearchStock?stockNumber=J9SCSTK1&orgid=J9SCORG")["data"].Single()["finterid"]);
-            Assert.Equal(700, (int)Jobs9Http.Get(client, "SysConfigData/SearchStock?stockNumber=J9SCSTK1&orgid=J9SCOTHER")["statuscode"]);
-            Assert.Equal(400, (int)Jobs9Http.Get(client, "SysConfigData/SearchStock?stockNumber=J9SCSTK1")["statuscode"]);
+            Assert.Equal("J9SCS1", (string)HostHttp.Get(client, "SysConfigData/SearchStock?stockNumber=J9SCSTK1&orgid=J9SCORG")["data"].Single()["finterid"]);
+            Assert.Equal(700, (int)HostHttp.Get(client, "SysConfigData/SearchStock?stockNumber=J9SCSTK1&orgid=J9SCOTHER")["statuscode"]);
+            Assert.Equal(400, (int)HostHttp.Get(client, "SysConfigData/SearchStock?stockNumber=J9SCSTK1")["statuscode"]);
 
-            var places = Jobs9Http.Get(client, "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK1&orgid=J9SCORG")["data"].Select(p => (string)p["fnumber"]);
+            var places = HostHttp.Get(client, "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK1&orgid=J9SCORG")["data"].Select(p => (string)p["fnumber"]);
             var flexChar = TestDb.Run("SELECT FVALUE FROM SYS_PARAMETERS WHERE FNUMBER='FLEXCHAR'").Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).FirstOrDefault() ?? "";
             Assert.Equal(new[] { "A" + flexChar + "01", "B" + flexChar + "01" }, places);
-            Assert.Equal(700, (int)Jobs9Http.Get(client, "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK2&orgid=")["statuscode"]);
+            Assert.Equal(700, (int)HostHttp.Get(client, "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK2&orgid=")["statuscode"]);
         }
 
         [Fact]
         public void An_uploaded_picture_is_kept_on_the_file_server_under_the_configured_folder()
         {
-            Jobs9Http.Parameter("SYS_DEPARAMETERS", "FileServerUrl", Jobs9Http.FileServerUrl);
-            Jobs9Http.Parameter("SYS_PARAMETERS", "EQPICUpload", @"D:\Upload\EQPIC\");
+            HostHttp.Parameter("SYS_DEPARAMETERS", "FileServerUrl", HostHttp.FileServerUrl);
+            HostHttp.Parameter("SYS_PARAMETERS", "EQPICUpload", @"D:\Upload\EQPIC\");
             var client = ProgramHost.Client(User);
             var form = new System.Net.Http.MultipartFormDataContent();
             form.Add(new System.Net.Http.ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("j9 picture")), "file", "face.png");
             var answer = Newtonsoft.Json.Linq.JObject.Parse(client.PostAsync("SysConfigData/Upload", form).Result.Content.ReadAsStringAsync().Result);
             var url = (string)answer.GetValue("data", StringComparison.OrdinalIgnoreCase);
             var day = DateTime.Now.ToString("yyyyMMdd");
-            Assert.StartsWith(Jobs9Http.FileServerUrl + "/Upload\\EQPIC/FendevoTemp/" + day + "/", url);
+            Assert.StartsWith(HostHttp.FileServerUrl + "/Upload\\EQPIC/FendevoTemp/" + day + "/", url);
             Assert.EndsWith(".png", url);
 
             var name = url.Substring(url.LastIndexOf('/') + 1);
             var back = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "j9back-" + name);
             Services.CommonFunction.FileHelper.WebDownLoadFile(new Services.CommonFunction.FileUpDownInfo
             {
-                SourceFilePath = @"D:\Upload\EQPIC\FendevoTemp\" + day, SourceFileName = name, TargetFilePath = System.IO.Path.GetTempPath(), TargetFileName = "j9back-" + name, ServerIP = Jobs9Http.FileServerUrl
+                SourceFilePath = @"D:\Upload\EQPIC\FendevoTemp\" + day, SourceFileName = name, TargetFilePath = System.IO.Path.GetTempPath(), TargetFileName = "j9back-" + name, ServerIP = HostHttp.FileServerUrl
             });
             Assert.Equal("j9 picture", System.IO.File.ReadAllText(back));
 
@@ -104,8 +104,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Empty_date_and_stock_number_are_refused()
         {
             var client = ProgramHost.Client(User);
-            Assert.Equal(600, (int)Jobs9Http.Get(client, "SysConfigData/PersonDiary?dateTime=")["statuscode"]);
-            Assert.Equal(600, (int)Jobs9Http.Get(client, "SysConfigData/SearchStock?stockNumber=&orgid=J9SCORG")["statuscode"]);
+            Assert.Equal(600, (int)HostHttp.Get(client, "SysConfigData/PersonDiary?dateTime=")["statuscode"]);
+            Assert.Equal(600, (int)HostHttp.Get(client, "SysConfigData/SearchStock?stockNumber=&orgid=J9SCORG")["statuscode"]);
         }
 
         [Fact]
@@ -124,7 +124,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("DELETE FROM T_SFC_SUSPENDREASONS WHERE FINTERID LIKE 'J9SC%'");
             TestDb.Run("INSERT INTO T_SFC_SUSPENDREASONS (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED) VALUES ('J9SCSUS','J9SCSUS1','pause',40,0)");
             var client = ProgramHost.Client(User);
-            string[] Ids(int type, string no) => Jobs9Http.Get(client, "SysConfigData/QueryResource?basicType=" + type + "&basicNO=" + no)["data"].Select(d => (string)d["fid"] + "=" + (string)d["fno"]).ToArray();
+            string[] Ids(int type, string no) => HostHttp.Get(client, "SysConfigData/QueryResource?basicType=" + type + "&basicNO=" + no)["data"].Select(d => (string)d["fid"] + "=" + (string)d["fno"]).ToArray();
 
             Assert.Contains("J9SCSUP=J9SCSUP1", Ids(2, ""));
             Assert.Contains("J9SCCUS=J9SCCUS1", Ids(3, ""));
@@ -144,16 +144,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("DELETE FROM T_BAS_BTPRINTER WHERE FINTERID LIKE 'J9SC%'");
             TestDb.Run("INSERT INTO T_BAS_BTPRINTER (FINTERID,FNUMBER,FNAME,FCOMPANYID,FDELETED) VALUES ('J9SCB1','J9SCBT1','bt','J9SCORG',0),('J9SCB2','J9SCBT2','bt gone','J9SCORG',1)");
             var client = ProgramHost.Client(User);
-            string Ids(string url) => string.Join(",", Jobs9Http.Get(client, url)["data"].Select(d => (string)d["fid"] ?? (string)d["fipif"]));
+            string Ids(string url) => string.Join(",", HostHttp.Get(client, url)["data"].Select(d => (string)d["fid"] ?? (string)d["fipif"]));
 
             Assert.Equal("J9SCD1", Ids("SysConfigData/QueryResource?basicType=1&basicNO=J9SCDEP&orgId=J9SCORG&currentTranTypeq=prd_pickmtrl"));
             Assert.Equal("J9SCD1,J9SCD2", Ids("SysConfigData/QueryResource?basicType=1&basicNO=J9SCDEP&currentTranTypeq=OTHER"));
-            Assert.Equal(400, (int)Jobs9Http.Get(client, "SysConfigData/QueryResource?basicType=99&basicNO=x")["statuscode"]);
+            Assert.Equal(400, (int)HostHttp.Get(client, "SysConfigData/QueryResource?basicType=99&basicNO=x")["statuscode"]);
 
             Assert.Equal("10.1.1.2", Ids("SysConfigData/SysPrintIteam?PrgKey=J9SC_PRG&IsUsedMac=true&PhoneMAC=MAC2&OrgID=J9SCORG"));
             Assert.Equal("10.1.1.1,10.1.1.2", Ids("SysConfigData/SysPrintIteam?PrgKey=J9SC_PRG&IsUsedMac=false"));
             Assert.Equal("J9SCB1", Ids("SysConfigData/QueryBluetooth?PrgKey=J9SC_PRG&OrgID=J9SCORG"));
-            Assert.Equal("单据信息传参错误!!", (string)Jobs9Http.Get(client, "SysConfigData/QueryBluetooth?OrgID=J9SCORG")["message"]);
+            Assert.Equal("单据信息传参错误!!", (string)HostHttp.Get(client, "SysConfigData/QueryBluetooth?OrgID=J9SCORG")["message"]);
         }
 
         [Fact]
@@ -162,7 +162,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("DELETE FROM T_BD_STOCK WHERE FINTERID='J9SCS3'");
             TestDb.Run("INSERT INTO T_BD_STOCK (FINTERID,FNUMBER,FNAME,FISOPENLOCATION,FCOMPANYID) VALUES ('J9SCS3','J9SCSTK3','new',1,'J9SCORG')");
             TestDb.Run("DELETE FROM T_BD_STOCKFLEXITEM WHERE FINTERID='J9SCS3'");
-            var places = Jobs9Http.Get(ProgramHost.Client(User), "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK3&orgid=J9SCORG");
+            var places = HostHttp.Get(ProgramHost.Client(User), "SysConfigData/SearchStockPlace?stockNumber=J9SCSTK3&orgid=J9SCORG");
             Assert.True((bool)places["success"], (string)places["message"]);
             Assert.Empty(places["data"]);
         }

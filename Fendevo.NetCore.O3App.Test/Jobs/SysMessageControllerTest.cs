@@ -26,20 +26,20 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Reading_a_message_moves_it_from_unread_to_read()
         {
             var client = ProgramHost.Client(User);
-            Assert.Equal(2, (int)Jobs9Http.Get(client, "SysMessage/GetAllUserMessageUnReadCount")["data"][0]["num"]);
-            Assert.Empty(Jobs9Http.Get(client, "SysMessage/GetAllUserMessage?pageNum=1&pageCount=10")["data"]);
+            Assert.Equal(2, (int)HostHttp.Get(client, "SysMessage/GetAllUserMessageUnReadCount")["data"][0]["num"]);
+            Assert.Empty(HostHttp.Get(client, "SysMessage/GetAllUserMessage?pageNum=1&pageCount=10")["data"]);
 
-            var status = Jobs9Http.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SM2")["data"];
+            var status = HostHttp.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SM2")["data"];
             Assert.Equal(User, (string)status[0]["freaduser"]);
-            Jobs9Http.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SM2");
-            Jobs9Http.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SM1");
+            HostHttp.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SM2");
+            HostHttp.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SM1");
             Assert.Equal(2, TestDb.Run("SELECT * FROM SYS_USERMESSAGEREAD WHERE FREADUSER=@p0", User).Rows.Count);
 
-            Assert.Equal(0, (int)Jobs9Http.Get(client, "SysMessage/GetAllUserMessageUnReadCount")["data"][0]["num"]);
-            var read = Jobs9Http.Get(client, "SysMessage/GetAllUserMessage?pageNum=1&pageCount=10")["data"];
+            Assert.Equal(0, (int)HostHttp.Get(client, "SysMessage/GetAllUserMessageUnReadCount")["data"][0]["num"]);
+            var read = HostHttp.Get(client, "SysMessage/GetAllUserMessage?pageNum=1&pageCount=10")["data"];
             Assert.Equal(new[] { "J9SM1", "J9SM2" }, read.Select(m => (string)m["finterid"]));
             Assert.True((bool)read[0]["fisread"]);
-            var page2 = Jobs9Http.Get(client, "SysMessage/GetAllUserMessage?pageNum=2&pageCount=1")["data"];
+            var page2 = HostHttp.Get(client, "SysMessage/GetAllUserMessage?pageNum=2&pageCount=1")["data"];
             Assert.Equal(new[] { "J9SM2" }, page2.Select(m => (string)m["finterid"]));
         }
 
@@ -54,17 +54,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 new byte[] { 1, 2 }, DateTime.Now.AddYears(60), DateTime.Now.AddYears(59));
             var client = ProgramHost.Client(User);
 
-            var news = Jobs9Http.Get(client, "SysMessage/GetAllNewsBulletinUnRead?pageNum=1&pageCount=1")["data"];
+            var news = HostHttp.Get(client, "SysMessage/GetAllNewsBulletinUnRead?pageNum=1&pageCount=1")["data"];
             Assert.Equal(new[] { "J9SMN1" }, news.Select(n => (string)n["fbillno"]));
-            Jobs9Http.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SMN1");
-            Assert.DoesNotContain(Jobs9Http.Get(client, "SysMessage/GetAllNewsBulletinUnRead?pageNum=1&pageCount=100")["data"], n => (string)n["fbillno"] == "J9SMN1");
+            HostHttp.Get(client, "SysMessage/UpdateMessageStatus?fInterid=J9SMN1");
+            Assert.DoesNotContain(HostHttp.Get(client, "SysMessage/GetAllNewsBulletinUnRead?pageNum=1&pageCount=100")["data"], n => (string)n["fbillno"] == "J9SMN1");
 
-            var one = Jobs9Http.Get(client, "SysMessage/Notice?basicType=3&UID=J9SMU1")["data"].Single();
+            var one = HostHttp.Get(client, "SysMessage/Notice?basicType=3&UID=J9SMU1")["data"].Single();
             Assert.Equal("AQI=", (string)one["fimagebase64"]);
-            var all = Jobs9Http.Get(client, "SysMessage/Notice?basicType=1")["data"].Select(n => (string)n["uid"]).ToList();
+            var all = HostHttp.Get(client, "SysMessage/Notice?basicType=1")["data"].Select(n => (string)n["uid"]).ToList();
             Assert.DoesNotContain("J9SMU3", all);
             Assert.Equal(all.IndexOf("J9SMU1") + 1, all.IndexOf("J9SMU2"));
-            var page = Jobs9Http.Get(client, "SysMessage/Notice?basicType=2&pageSize=1&pageIndex=" + (all.IndexOf("J9SMU2") + 1))["data"].Single();
+            var page = HostHttp.Get(client, "SysMessage/Notice?basicType=2&pageSize=1&pageIndex=" + (all.IndexOf("J9SMU2") + 1))["data"].Single();
             Assert.Equal("J9SMU2", (string)page["uid"]);
         }
 
@@ -72,9 +72,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Notice_checks_its_category_and_paging()
         {
             var client = ProgramHost.Client(User);
-            Assert.Equal("类别信息错误，值设定有误", (string)Jobs9Http.Get(client, "SysMessage/Notice?basicType=x")["message"]);
-            Assert.Equal("页码信息错误，未定义", (string)Jobs9Http.Get(client, "SysMessage/Notice?basicType=2&pageSize=5")["message"]);
-            Assert.Equal("UID信息错误，未定义", (string)Jobs9Http.Get(client, "SysMessage/Notice?basicType=3")["message"]);
+            Assert.Equal("类别信息错误，值设定有误", (string)HostHttp.Get(client, "SysMessage/Notice?basicType=x")["message"]);
+            Assert.Equal("页码信息错误，未定义", (string)HostHttp.Get(client, "SysMessage/Notice?basicType=2&pageSize=5")["message"]);
+            Assert.Equal("UID信息错误，未定义", (string)HostHttp.Get(client, "SysMessage/Notice?basicType=3")["message"]);
         }
     }
 }

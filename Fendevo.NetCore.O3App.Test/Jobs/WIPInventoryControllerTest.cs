@@ -26,19 +26,19 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Barcode_is_read_against_the_scheme_and_moved_by_the_transfer()
         {
             var client = ProgramHost.Client(User);
-            var scheme = Jobs9Http.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-1&orgID=J10WIORG")["data"];
+            var scheme = HostHttp.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-1&orgID=J10WIORG")["data"];
             Assert.Equal("wip store", (string)scheme["fstockname"]);
             Assert.Equal("J10WIB1", (string)Assert.Single(scheme["wipinventoryentry"])["fbarcode"]);
 
-            var code = Jobs9Http.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WIB1", orgID = "J10WIORG" })["data"];
+            var code = HostHttp.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WIB1", orgID = "J10WIORG" })["data"];
             Assert.Equal(new[] { 6m, 5m }, new[] { (decimal)code["fqty"], (decimal)code["fadjustqty"] });
             // a barcode not yet in the scheme has no book quantity
-            Assert.Equal(0m, (decimal)Jobs9Http.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WIB2", orgID = "J10WIORG" })["data"]["fadjustqty"]);
+            Assert.Equal(0m, (decimal)HostHttp.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WIB2", orgID = "J10WIORG" })["data"]["fadjustqty"]);
 
-            var moved = Jobs9Http.Post(client, "WIPInventory/UpdateWIPBarcode", new { sourceBillNO = "J10WI-1", orgID = "J10WIORG", barcodeList = new[] { new { FBARCODE = "J10WIB2", FQTY = 3, FSTOCKID = "J10WISTK2", FSTOCKLOCID = "" } } });
+            var moved = HostHttp.Post(client, "WIPInventory/UpdateWIPBarcode", new { sourceBillNO = "J10WI-1", orgID = "J10WIORG", barcodeList = new[] { new { FBARCODE = "J10WIB2", FQTY = 3, FSTOCKID = "J10WISTK2", FSTOCKLOCID = "" } } });
             Assert.Equal("提交成功", (string)moved["data"]);
             Assert.Equal("J10WISTK2", TestDb.Run("SELECT FSTOCKID FROM T_SFC_BARCODEWIP WHERE FWIPCODE='J10WIB2'").Rows[0][0]);
-            var entries = Jobs9Http.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-1&orgID=J10WIORG")["data"]["wipinventoryentry"];
+            var entries = HostHttp.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-1&orgID=J10WIORG")["data"]["wipinventoryentry"];
             Assert.Equal(new[] { "J10WIB1", "J10WIB2" }, entries.Select(e => (string)e["fbarcode"]));
             Assert.Equal("line side", (string)entries[1]["fstockname"]);
         }
@@ -47,11 +47,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Audited_or_unknown_schemes_and_barcodes_are_refused()
         {
             var client = ProgramHost.Client(User);
-            Assert.Equal("盘点方案【J10WI-2】已审核", (string)Jobs9Http.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-2&orgID=J10WIORG")["message"]);
-            Assert.Equal("盘点方案【J10WI-1】信息未找到", (string)Jobs9Http.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-1&orgID=J10WIOTHER")["message"]);
-            Assert.Equal("条码【J10WINONE】信息未找到", (string)Jobs9Http.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WINONE", orgID = "J10WIORG" })["message"]);
-            Assert.Equal("传参信息错误，组织为空", (string)Jobs9Http.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WIB1" })["message"]);
-            var refused = Jobs9Http.Post(client, "WIPInventory/UpdateWIPBarcode", new { sourceBillNO = "J10WI-1", orgID = "J10WIORG", barcodeList = new[] { new { FBARCODE = "J10WIB2", FQTY = 3, FSTOCKID = "J10WISTK2" }, new { FBARCODE = "J10WINONE", FQTY = 1, FSTOCKID = "J10WISTK2" } } });
+            Assert.Equal("盘点方案【J10WI-2】已审核", (string)HostHttp.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-2&orgID=J10WIORG")["message"]);
+            Assert.Equal("盘点方案【J10WI-1】信息未找到", (string)HostHttp.Get(client, "WIPInventory/GetWIPScheme?sourceBillNO=J10WI-1&orgID=J10WIOTHER")["message"]);
+            Assert.Equal("条码【J10WINONE】信息未找到", (string)HostHttp.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WINONE", orgID = "J10WIORG" })["message"]);
+            Assert.Equal("传参信息错误，组织为空", (string)HostHttp.Post(client, "WIPInventory/GetWIPBarcode", new { sourceBillNO = "J10WI-1", barCodeNum = "J10WIB1" })["message"]);
+            var refused = HostHttp.Post(client, "WIPInventory/UpdateWIPBarcode", new { sourceBillNO = "J10WI-1", orgID = "J10WIORG", barcodeList = new[] { new { FBARCODE = "J10WIB2", FQTY = 3, FSTOCKID = "J10WISTK2" }, new { FBARCODE = "J10WINONE", FQTY = 1, FSTOCKID = "J10WISTK2" } } });
             Assert.Equal("条码【J10WINONE】信息未找到", (string)refused["message"]);
             // the transfer is one transaction: the first barcode is not moved either
             Assert.Equal("J10WISTK", TestDb.Run("SELECT FSTOCKID FROM T_SFC_BARCODEWIP WHERE FWIPCODE='J10WIB2'").Rows[0][0]);

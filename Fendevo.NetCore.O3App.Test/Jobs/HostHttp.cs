@@ -10,7 +10,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
     /// Calls a route and reads its JSON answer with every property name in lower case, whatever
     /// casing the program's serializer settings give.
     /// </summary>
-    internal static class Jobs9Http
+    internal static class HostHttp
     {
         public static JToken Get(HttpClient client, string url)
         {
