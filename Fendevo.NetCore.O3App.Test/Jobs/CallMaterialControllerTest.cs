@@ -9,8 +9,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         /// <summary>Call bill p+C (number p+CN) in response state 2 with one line of 10 hanging, and a second bill p+K closed (state 5).</summary>
         private static string Bills()
         {
-            var p = J13Rows.Prefix("CallMaterial");
-            J13Rows.Operators(p);
+            var p = BarcodeRows.Prefix("CallMaterial");
+            BarcodeRows.Operators(p);
             TestDb.Run("INSERT INTO T_PRD_CALL (FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FRESPONSE,FISISSUE) VALUES (@p0,@p1,'2',@p2,2,0),(@p3,@p4,'2',@p2,5,1)", p + "C", p + "CN", p, p + "K", p + "KN");
             TestDb.Run("INSERT INTO T_PRD_CALLENTRY (FINTERID,FDETAILID,FENTRYID,FMATERIALID,FQTY,FBASEUNITQTY,FHANGQTY,FHANGBASEQTY,FPICKEDQTY,FPICKEDBASEQTY) VALUES (@p0,@p1,1,@p2,10,10,10,10,0,0)", p + "C", p + "CD", p + "M");
             return p;
@@ -20,7 +20,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Issued_barcodes_are_recorded_against_the_line_and_lower_its_hanging_quantity()
         {
             var p = Bills();
-            J13Rows.Barcode(p, p + "B", 3);
+            BarcodeRows.Barcode(p, p + "B", 3);
             var client = ProgramHost.Client(p);
             var line = new { CallBillDetailId = p + "CD", CallBillEntrySeq = 1, Barcodes = new[] { new { FBARCODE = p + "B", FMATERIALID = p + "M", FQTY = 3, FBASEQTY = 3 } } };
             Assert.Contains("发料单号" + p + "CN", (string)HostHttp.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = new[] { line } } })["data"]);
@@ -33,7 +33,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
 
             // With a second line issued before, the submission that completes the last open line marks the bill issued.
             TestDb.Run("INSERT INTO T_PRD_CALLENTRY (FINTERID,FDETAILID,FENTRYID,FMATERIALID,FQTY,FBASEUNITQTY,FHANGQTY,FHANGBASEQTY,FPICKEDQTY,FPICKEDBASEQTY) VALUES (@p0,@p1,2,@p2,2,2,0,0,2,2)", p + "C", p + "CD2", p + "M");
-            J13Rows.Barcode(p, p + "B2", 7);
+            BarcodeRows.Barcode(p, p + "B2", 7);
             var rest = new { CallBillDetailId = p + "CD", CallBillEntrySeq = 1, Barcodes = new[] { new { FBARCODE = p + "B2", FMATERIALID = p + "M", FQTY = 7, FBASEQTY = 7 } } };
             HostHttp.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = new[] { rest } } });
             Assert.Equal(1, Convert.ToInt32(TestDb.Run("SELECT FISISSUE FROM T_PRD_CALL WHERE FINTERID=@p0", p + "C").Rows[0][0]));
@@ -44,8 +44,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = Bills();
             TestDb.Run("INSERT INTO T_PRD_CALLENTRY (FINTERID,FDETAILID,FENTRYID,FMATERIALID,FQTY,FBASEUNITQTY,FHANGQTY,FHANGBASEQTY,FPICKEDQTY,FPICKEDBASEQTY) VALUES (@p0,@p1,2,@p2,2,2,2,2,0,0)", p + "C", p + "CD2", p + "M");
-            J13Rows.Barcode(p, p + "B", 3);
-            J13Rows.Barcode(p, p + "B2", 5);
+            BarcodeRows.Barcode(p, p + "B", 3);
+            BarcodeRows.Barcode(p, p + "B2", 5);
             var client = ProgramHost.Client(p);
             object Line(string detail, int seq, string barcode, int qty) => new { CallBillDetailId = p + detail, CallBillEntrySeq = seq, Barcodes = new[] { new { FBARCODE = p + barcode, FMATERIALID = p + "M", FQTY = qty, FBASEQTY = qty } } };
             string Submit(params object[] lines) => (string)HostHttp.Post(client, "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = lines } })["message"];
@@ -74,7 +74,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void Only_a_loose_in_stock_barcode_can_be_called()
         {
             var p = Bills();
-            J13Rows.Barcode(p, p + "B", 3);
+            BarcodeRows.Barcode(p, p + "B", 3);
             var client = ProgramHost.Client(p);
             Assert.Equal(p + "M", (string)HostHttp.Get(client, "CallMaterial/CallMaterialQueryBarcode?barcode=" + p + "B")["data"]["fmaterialid"]);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FINBOX=1 WHERE FBARCODE=@p0", p + "B");
@@ -86,8 +86,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void A_called_box_records_each_child_from_its_box_detail_under_the_box_code()
         {
             var p = Bills();
-            J13Rows.Barcode(p, p + "B1", 1);
-            J13Rows.Barcode(p, p + "B2", 2);
+            BarcodeRows.Barcode(p, p + "B1", 1);
+            BarcodeRows.Barcode(p, p + "B2", 2);
             TestDb.Run("INSERT INTO T_BD_BARCODERS4 (FBARCODE,FBOXINFO) VALUES (@p0,@p1)", p + "X", "<BARCODE><DATA FBARCODE=\"" + p + "B1\" FQTY=\"1\" /><DATA FBARCODE=\"" + p + "B2\" FQTY=\"2\" /></BARCODE>");
             var line = new { CallBillDetailId = p + "CD", CallBillEntrySeq = 1, Barcodes = new[] { new { FBARCODE = p + "X", FMATERIALID = p + "M", FQTY = 3, FBASEQTY = 3, FISBOX = true } } };
             HostHttp.Post(ProgramHost.Client(p), "CallMaterial/CallMaterialSubmit", new[] { new { CallBillId = p + "C", CallBillNo = p + "CN", Entries = new[] { line } } });

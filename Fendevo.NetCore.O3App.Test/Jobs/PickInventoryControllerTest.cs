@@ -9,8 +9,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         /// <summary>Pick task p+T (number p+TN) for 3 of material p+M in stock row p+I, picked by the user's keeper when given.</summary>
         private static string Task(string p, int status, string picker)
         {
-            J13Rows.Operators(p);
-            J13Rows.Barcode(p, p + "B", 3);
+            BarcodeRows.Operators(p);
+            BarcodeRows.Barcode(p, p + "B", 3);
             TestDb.Run("INSERT INTO T_STK_PICKTAST (FINTERID,FBILLNO,FBILLTYPE,FTASKSTATUS,FPICKER,FPICKAMOUNT,FISPOINTON,FCOMPANYID) VALUES (@p0,@p1,0,@p2,@p3,3,0,@p4)", p + "T", p + "TN", status, picker, p);
             TestDb.Run("INSERT INTO T_STK_PICKTASTENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,3,@p3,3)", p + "T", p + "TE", p + "M", p + "U");
             TestDb.Run("INSERT INTO T_STK_PICKTASTENTRY1 (FINTERID,FENTRYID,FDETAILID,FBODYID,FMATERIALID,FQTY,FUNITID,FBASEUNITQTY,FBASEUNITID,FSTOCKID) VALUES (@p0,1,@p1,@p2,@p3,3,@p4,3,@p4,@p5)", p + "T", p + "I", p + "TE", p + "M", p + "U", p + "S");
@@ -20,7 +20,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void Scanning_the_whole_stock_row_ends_the_task_and_the_barcode_cannot_be_picked_twice()
         {
-            var p = Task(J13Rows.Prefix("PickInventory"), 1, null);
+            var p = Task(BarcodeRows.Prefix("PickInventory"), 1, null);
             TestDb.Run("UPDATE T_STK_PICKTAST SET FPICKER=@p0 WHERE FINTERID=@p1", p + "WHY", p + "T");
             var client = ProgramHost.Client(p);
             Assert.Equal(p + "TN", (string)HostHttp.Get(client, "PickInventory/GetPickTaskList?companyId=" + p + "&type=0")["data"].Single()["taskhead"]["fbillno"]);
@@ -38,7 +38,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void Only_a_new_task_is_taken_and_it_goes_to_the_users_keeper()
         {
-            var p = Task(J13Rows.Prefix("PickInventory"), 0, null);
+            var p = Task(BarcodeRows.Prefix("PickInventory"), 0, null);
             var client = ProgramHost.Client(p);
             Assert.Equal("认领拣货任务成功！", (string)HostHttp.Get(client, "PickInventory/TakePickTask?companyId=" + p + "&billNo=" + p + "TN")["data"]);
             var row = TestDb.Run("SELECT FTASKSTATUS,FPICKER FROM T_STK_PICKTAST WHERE FINTERID=@p0", p + "T").Rows[0];
@@ -49,7 +49,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void A_removed_pick_row_is_kept_apart_and_the_rows_after_it_move_up()
         {
-            var p = J13Rows.Prefix("PickInventory");
+            var p = BarcodeRows.Prefix("PickInventory");
             for (var i = 1; i <= 3; i++)
             {
                 TestDb.Run("INSERT INTO T_STK_PICKINVENTORYENTRY (FINTERID,FENTRYID,FDETAILID,FBARCODE,FSRCENTRYID,FSRCDETAILID,FISSCANNED,FDELETED,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3,1,'SRC',0,0,@p4)", p + "P", i, p + "PE" + i, p + "B" + i, p);
@@ -66,9 +66,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void The_detail_fills_the_delivery_line_with_barcodes_in_stock_order_and_splits_the_last()
         {
-            var p = J13Rows.Prefix("PickInventory");
-            J13Rows.Barcode(p, p + "B1", 3);
-            J13Rows.Barcode(p, p + "B2", 3);
+            var p = BarcodeRows.Prefix("PickInventory");
+            BarcodeRows.Barcode(p, p + "B1", 3);
+            BarcodeRows.Barcode(p, p + "B2", 3);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKID=@p0 WHERE FBARCODE=@p1", p + "S2", p + "B2");
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICE (FINTERID,FBILLNO,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p1,40,0,@p2)", p + "DN", p + "DNN", p);
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICEENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,5,@p3,5)", p + "DN", p + "DE", p + "M", p + "U");
@@ -83,9 +83,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void A_barcode_and_a_reason_with_an_apostrophe_are_picked_and_reported()
         {
-            var p = Task(J13Rows.Prefix("PickInventory"), 1, null);
+            var p = Task(BarcodeRows.Prefix("PickInventory"), 1, null);
             var barcode = p + "O'B";
-            J13Rows.Barcode(p, barcode, 3);
+            BarcodeRows.Barcode(p, barcode, 3);
             var client = ProgramHost.Client(p);
             Assert.Equal(barcode, (string)HostHttp.Get(client, "PickInventory/PickTaskQueryBarcode?companyId=" + p + "&barcode=" + Uri.EscapeDataString(barcode))["data"]["fbarcode"]);
             Assert.Equal("扫码成功！", (string)HostHttp.Post(client, "PickInventory/PickTaskScanBarcode", new { CompanyId = p, Barcode = barcode, InventoryRowDetailId = p + "I", Qty = 3, ContainerId = "" })["data"]);
@@ -98,16 +98,16 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void The_detail_of_a_bill_number_with_an_apostrophe_passes_over_a_reserved_barcode_that_left_stock()
         {
-            var p = J13Rows.Prefix("PickInventory");
-            J13Rows.Barcode(p, p + "B1", 3);
-            J13Rows.Barcode(p, p + "B2", 3);
+            var p = BarcodeRows.Prefix("PickInventory");
+            BarcodeRows.Barcode(p, p + "B1", 3);
+            BarcodeRows.Barcode(p, p + "B2", 3);
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICE (FINTERID,FBILLNO,FSTATUS,FDELETED,FCOMPANYID) VALUES (@p0,@p1,40,0,@p2)", p + "DN", p + "D'N", p);
             TestDb.Run("INSERT INTO T_SAL_DELIVERYNOTICEENTRY (FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FQTY,FBASEUNITID,FBASEUNITQTY) VALUES (@p0,1,@p1,@p2,@p3,5,@p3,5)", p + "DN", p + "DE", p + "M", p + "U");
             var client = ProgramHost.Client(p);
             var body = new { SourceFormId = "SAL_DeliveryNotice", SourceBillNo = p + "D'N", OrgId = p };
             HostHttp.Post(client, "PickInventory/GetPickInventoryDetail", body);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FSTOCKSTATUS=2 WHERE FBARCODE=@p0", p + "B1");
-            J13Rows.Barcode(p, p + "B3", 3);
+            BarcodeRows.Barcode(p, p + "B3", 3);
             var data = HostHttp.Post(client, "PickInventory/GetPickInventoryDetail", body)["data"];
             Assert.Equal(new[] { (p + "B2", 3m), (p + "B3", 2m) }, data["frozenbarcodelist"].Select(r => ((string)r["barcode"], (decimal)r["needqty"])));
             Assert.Equal(p + "D'N", (string)TestDb.Run("SELECT FSRCBILLNO FROM T_STK_PICKINVENTORY WHERE FINTERID=@p0", (string)data["interid"]).Rows[0][0]);

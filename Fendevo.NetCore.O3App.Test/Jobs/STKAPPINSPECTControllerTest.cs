@@ -45,7 +45,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void An_empty_field_is_refused_by_name()
         {
-            var client = ProgramHost.Client(J13Rows.Prefix("STKAPPINSPECT"));
+            var client = ProgramHost.Client(BarcodeRows.Prefix("STKAPPINSPECT"));
             foreach (var (query, message) in new[] { ("GetBDInformation?fType=", "基本资料类型为空"), ("GetAQL?fType=", "检验水平类型为空"), ("ValueIsQualified?FQCSTD=1&TestValue=&FUNITID=U&FTOOLUNITID=U&FINTERID=X", "测试值为空"),
                 ("InStockInspectionList?fType=2&PageNumber=&BarNumber=10", "页码信息为空"), ("InspectionItems?finterID=", "检验单内码为空") })
                 Assert.Contains(message, (string)HostHttp.Get(client, "STKAPPINSPECT/" + query)["message"]);
@@ -67,9 +67,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         /// <summary>QC order p+Q (number p+QN, type 2 from an out-stock apply) for 20 of material p+M lot L1 in organisation p.</summary>
         private static string Order()
         {
-            var p = J13Rows.Prefix("STKAPPINSPECT");
-            J13Rows.Operators(p);
-            J13Rows.Barcode(p, p + "B", 5);
+            var p = BarcodeRows.Prefix("STKAPPINSPECT");
+            BarcodeRows.Operators(p);
+            BarcodeRows.Barcode(p, p + "B", 5);
             TestDb.Run("UPDATE T_BD_BARCODERS SET FLOT='L1' WHERE FBARCODE=@p0", p + "B");
             TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FMATERIALID,FLOT,FMQTY,FLAUTYPE,FSRCFORMID,FCOMPANYID,FSTATUS,FQCSTATE,FQCRESULT,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p1,@p2,'L1',20,'2','STK_OutStockApply',@p3,0,'1','1','','',NOW())", p + "Q", p + "QN", p + "M", p);
             return p;
@@ -106,15 +106,15 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         [Fact]
         public void A_user_without_an_employee_cannot_list_orders()
         {
-            var p = J13Rows.Prefix("STKAPPINSPECT");
+            var p = BarcodeRows.Prefix("STKAPPINSPECT");
             Assert.Contains("未绑定职员信息", (string)HostHttp.Get(ProgramHost.Client(p), "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=1&BarNumber=10")["message"]);
         }
 
         [Fact]
         public void A_submitted_inspection_writes_its_entry_and_qc_order_and_sets_the_barcode_to_inspection()
         {
-            var p = J13Rows.Prefix("STKAPPINSPECT");
-            J13Rows.Barcode(p, p + "B", 5);
+            var p = BarcodeRows.Prefix("STKAPPINSPECT");
+            BarcodeRows.Barcode(p, p + "B", 5);
             TestDb.Run("INSERT INTO T_STK_INVENTORY (FINTERID,FCOMPANYID,FSTOCKORGID,FMATERIALID,FSTOCKID,FSTOCKSTATUSID,FBASEUNITID,FQTY,FBASEUNITQTY,FKEEPERTYPEID,FKEEPERID,FOWNERTYPEID,FOWNERID) VALUES (@p0,@p1,@p1,@p2,@p3,'KCZT01_SYS',@p4,10,10,'ORG_Organizations',@p1,'ORG_Organizations',@p1)", p + "INV", p, p + "M", p + "S", p + "U");
             var client = ProgramHost.Client(p);
             Func<decimal, JToken> submit = qty => HostHttp.Post(client, "STKAPPINSPECT/SubmitSTKAPPInspect", new { OrgId = p, DepId = p + "D", Reason = 1, BarcodeList = new[] { new {

@@ -6,7 +6,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
     /// Rows for the Barcode, PickInventory, CallMaterial and STKAPPINSPECT tests, under one prefix per
     /// test: the prefix is the login user, its organisation and the start of every key.
     /// </summary>
-    internal static class J13Rows
+    internal static class BarcodeRows
     {
         public static string Prefix(string controller)
         {
