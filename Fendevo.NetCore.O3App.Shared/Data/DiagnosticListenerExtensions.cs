@@ -16,12 +16,12 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// </summary>
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static Guid BeforeOpenConnection(
             this DiagnosticSource listener,
             string dbProvider,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Event names are the provider prefix plus the method name. "System.Data.SqlClient"
@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -61,13 +61,13 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void AfterOpenConnection(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Takes the id returned by BeforeOpenConnection. The connection writes this from a
@@ -80,7 +80,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -93,14 +93,14 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="ex"></param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void OpenConnectionError(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             Exception ex,
             [CallerMemberName] string operation = "")
         {
@@ -114,7 +114,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Exception = ex,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
@@ -127,12 +127,12 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// </summary>
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static Guid BeforeCloseConnection(
             this DiagnosticSource listener,
             string dbProvider,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Same pattern as opening: the id is Guid.Empty unless this exact event name is
@@ -149,7 +149,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -166,13 +166,13 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void AfterCloseConnection(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Also written when the connection is disposed. In that case Operation holds "Dispose"
@@ -185,7 +185,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -198,14 +198,14 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="ex"></param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void CloseConnectionError(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             Exception ex,
             [CallerMemberName] string operation = "")
         {
@@ -219,7 +219,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Exception = ex,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
@@ -232,12 +232,12 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// </summary>
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
-        /// <param name="tCDbCommand">DbCommand实例</param>
+        /// <param name="command">DbCommand实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static Guid BeforeExecuteDbCommand(
             this DiagnosticSource listener,
             string dbProvider,
-            DbCommand tCDbCommand,
+            DbCommand command,
             [CallerMemberName] string operation = "")
         {
             // Command events carry the DbCommand itself, so a subscriber can read its CommandText
@@ -255,7 +255,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         Provider = dbProvider,
-                        Command = tCDbCommand,
+                        Command = command,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
 
@@ -273,13 +273,13 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
-        /// <param name="tCDbCommand">DbCommand实例</param>
+        /// <param name="command">DbCommand实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void AfterExecuteDbCommand(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
-            DbCommand tCDbCommand,
+            DbCommand command,
             [CallerMemberName] string operation = "")
         {
             // For readers this fires as soon as the reader is returned, before any row is read, so
@@ -292,7 +292,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        Command = tCDbCommand,
+                        Command = command,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -305,14 +305,14 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
-        /// <param name="tCDbCommand">DbCommand实例</param>
+        /// <param name="command">DbCommand实例</param>
         /// <param name="ex"></param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void ExecuteDbCommandError(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
-            DbCommand tCDbCommand,
+            DbCommand command,
             Exception ex,
             [CallerMemberName] string operation = "")
         {
@@ -326,7 +326,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                     {
                         OperationId = operationId,
                         Operation = operation,
-                        Command = tCDbCommand,
+                        Command = command,
                         Exception = ex,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
@@ -340,13 +340,13 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="isolationLevel"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static Guid BeforeCommitTransaction(
             this DiagnosticSource listener,
             string dbProvider,
             IsolationLevel isolationLevel,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Transaction events carry the wrapping connection and the isolation level read from
@@ -364,7 +364,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         IsolationLevel = isolationLevel,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -382,14 +382,14 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
         /// <param name="isolationLevel"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void AfterCommitTransaction(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
             IsolationLevel isolationLevel,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Written from a finally block, so it also follows a failed commit, after
@@ -403,7 +403,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         IsolationLevel = isolationLevel,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -417,7 +417,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
         /// <param name="isolationLevel"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="ex"></param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void CommitTransactionError(
@@ -425,7 +425,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
             string dbProvider,
             Guid operationId,
             IsolationLevel isolationLevel,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             Exception ex,
             [CallerMemberName] string operation = "")
         {
@@ -440,7 +440,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         IsolationLevel = isolationLevel,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Exception = ex,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
@@ -454,13 +454,13 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="listener"></param>
         /// <param name="dbProvider"></param>
         /// <param name="isolationLevel"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static Guid BeforeRollbackTransaction(
             this DiagnosticSource listener,
             string dbProvider,
             IsolationLevel isolationLevel,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Same rule as commit: the id is Guid.Empty when no subscriber enabled this exact
@@ -476,7 +476,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         IsolationLevel = isolationLevel,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -494,14 +494,14 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
         /// <param name="isolationLevel"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void AfterRollbackTransaction(
             this DiagnosticSource listener,
             string dbProvider,
             Guid operationId,
             IsolationLevel isolationLevel,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             [CallerMemberName] string operation = "")
         {
             // Also written after a failed rollback, following RollbackTransactionError.
@@ -514,7 +514,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         IsolationLevel = isolationLevel,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
                     });
@@ -528,7 +528,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
         /// <param name="dbProvider"></param>
         /// <param name="operationId"></param>
         /// <param name="isolationLevel"></param>
-        /// <param name="tCDbConnection">DbConnection实例</param>
+        /// <param name="connection">DbConnection实例</param>
         /// <param name="ex"></param>
         /// <param name="operation">.Net方法名称 或 Command.CommandText内容</param>
         public static void RollbackTransactionError(
@@ -536,7 +536,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
             string dbProvider,
             Guid operationId,
             IsolationLevel isolationLevel,
-            DbConnection tCDbConnection,
+            DbConnection connection,
             Exception ex,
             [CallerMemberName] string operation = "")
         {
@@ -550,7 +550,7 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                         OperationId = operationId,
                         Operation = operation,
                         IsolationLevel = isolationLevel,
-                        ConnectionObject = tCDbConnection,
+                        ConnectionObject = connection,
                         Exception = ex,
                         Provider = dbProvider,
                         Timestamp = Stopwatch.GetTimestamp()
