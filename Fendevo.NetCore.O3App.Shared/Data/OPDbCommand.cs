@@ -178,8 +178,8 @@ namespace Fendevo.NetCore.O3App.Shared.Data
             {
                 // The interceptor instance is shared by every command, because the loader caches
                 // it per assembly and type.
-                var loadCommand = ExtensionLoader.Instance.GetService<IDbCommandInterceptor>("Fendevo.Data.Audit");
-                ExecutingEventList.Add(loadCommand.Executing);
+                var interceptor = ExtensionLoader.Instance.GetService<IDbCommandInterceptor>("Fendevo.Data.Audit");
+                ExecutingEventList.Add(interceptor.Executing);
             }
 
             // Handlers are kept in the lists so that Dispose removes exactly the ones added here.
@@ -188,9 +188,9 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                 Executing += executing;
             }
 
-            foreach (var executeds in ExecutedEventList)
+            foreach (var executed in ExecutedEventList)
             {
-                Executed += executeds;
+                Executed += executed;
             }
         }
 
@@ -347,9 +347,9 @@ namespace Fendevo.NetCore.O3App.Shared.Data
                 Executing -= executing;
             }
 
-            foreach (var executeds in ExecutedEventList)
+            foreach (var executed in ExecutedEventList)
             {
-                Executed -= executeds;
+                Executed -= executed;
             }
 
             innerDbCommand.Dispose();
