@@ -80,7 +80,7 @@ namespace Fendevo.NetCore.O3App.Infrastructure.Repositories
                 {
                     foreach (var item in contexts)
                     {
-                        ((IDisposable)item.Value).Dispose();
+                        item.Value.Dispose();
                     }
 
                     contexts.Clear();
