@@ -103,21 +103,21 @@ namespace Fendevo.Data
             List<TagParas> oRstPars = new List<TagParas>();
             // A trailing ';' yields an empty entry whose name is empty and whose type stays
             // String.
-            string[] spits = KeyList.Split(';');
+            string[] entries = KeyList.Split(';');
             int i;
-            for (i = 0; i < spits.GetLength(0); i++)
+            for (i = 0; i < entries.GetLength(0); i++)
             {
-                TagParas par = new TagParas(spits[i]);
+                TagParas par = new TagParas(entries[i]);
                 oRstPars.Add(par);
             }
             // Oracle binds by ":" names, so placeholder text and parameter names both go through
             // the provider mapping; e.g. three keys give "@P0,@P1,@P2" or ":P0,:P1,:P2".
-            List<string> LT = oRstPars.Select((o, k) => GetDBParName("@P" + k)).ToList();
+            List<string> placeholders = oRstPars.Select((o, k) => GetDBParName("@P" + k)).ToList();
             // A null key name is bound as an empty string so the IN list keeps one parameter per
             // placeholder.
             object[] sqlPars = oRstPars.Select((o, k) => (object)CreateParameter("@P" + k, o.Name ?? "")).ToArray();
-            string Value = String.Join(",", LT);
-            string sql = " select * from SYS_PARAMETERS where FNUMBER in (" + Value + ") ";
+            string placeholderList = String.Join(",", placeholders);
+            string sql = " select * from SYS_PARAMETERS where FNUMBER in (" + placeholderList + ") ";
             var dt = Database.SqlQuery(sql, sqlPars);
             for (int j = 0; j < dt.Rows.Count; j++)
             {
