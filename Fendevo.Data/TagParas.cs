@@ -18,19 +18,19 @@ namespace Fendevo.Data
 		public TagParas(string KeyList)
 		{
 			_ParDefaultValue = null;
-			string[] spits = KeyList.Split(',');
+			string[] parts = KeyList.Split(',');
 
-			for (int i = 0; i <= spits.GetLength(0) - 1; i++)
+			for (int i = 0; i <= parts.GetLength(0) - 1; i++)
 			{
 				switch (i)
 				{
 					case 0:
-						_ParName = spits[i].ToString();
+						_ParName = parts[i].ToString();
 						break;
 					case 1:
 						// Type letters C, N and L in any case map to String, Number and Logic;
 						// anything else is String.
-						switch (spits[i].ToUpperEx())
+						switch (parts[i].ToUpperEx())
 						{
 							case "C":
 								_ParType = TagParType.String;
@@ -69,12 +69,12 @@ namespace Fendevo.Data
 						{
 							case TagParType.Logic:
 								// Logic accepts Y/TRUE or N/FALSE; any other text keeps false.
-								if (spits[i].ToUpperEx() == "Y" || spits[i].ToUpperEx() == "TRUE")
+								if (parts[i].ToUpperEx() == "Y" || parts[i].ToUpperEx() == "TRUE")
 								{
 									_ParDefaultValue = true;
 									_ParValue = true;
 								}
-								else if (spits[i].ToUpperEx() == "N" || spits[i].ToUpperEx() == "FALSE")
+								else if (parts[i].ToUpperEx() == "N" || parts[i].ToUpperEx() == "FALSE")
 								{
 									_ParDefaultValue = false;
 									_ParValue = false;
@@ -82,14 +82,14 @@ namespace Fendevo.Data
 
 								break;
 							case TagParType.String:
-								_ParDefaultValue = spits[i];
-								_ParValue = spits[i];
+								_ParDefaultValue = parts[i];
+								_ParValue = parts[i];
 								break;
 							case TagParType.Number:
 								// A numeric default is stored as decimal, while an absent one
 								// stays the int 0.
-								_ParDefaultValue = spits[i].ToDecimal();
-								_ParValue = spits[i].ToDecimal();
+								_ParDefaultValue = parts[i].ToDecimal();
+								_ParValue = parts[i].ToDecimal();
 								break;
 						}
 
