@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Fendevo.NetCore.O3App.Shared.Utils;
 
 
 namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model
@@ -270,7 +271,7 @@ namespace Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model
         /// Starts at 2 unless assigned. BarcodeCheckInfo has an int property of the same name, so
         /// the value copies across directly.
         /// </summary>
-        public int FBARTYPE = 2;
+        public int FBARTYPE = (int)BarcodeType.Material;
 
         /// <summary>
         /// 盘点差异量（基本单位）
