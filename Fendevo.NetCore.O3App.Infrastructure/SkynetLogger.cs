@@ -165,19 +165,19 @@ namespace Fendevo.NetCore.O3App.Infrastructure
 				this.logger = Guard.ArgumentNotNull(logger, nameof(logger));
 			}
 
-			internal void Debug(string v) => logger.LogDebug(v);
+			internal void Debug(string message) => logger.LogDebug(message);
 
-			internal void Error(string v) => logger.LogError(v);
+			internal void Error(string message) => logger.LogError(message);
 
-			internal void Error(Exception ex, string v) => logger.LogError(ex, v);
+			internal void Error(Exception ex, string message) => logger.LogError(ex, message);
 
-			internal void Fatal(string v) => logger.LogCritical(v);
-			internal void Fatal(Exception ex, string v) => logger.LogCritical(ex, v);
+			internal void Fatal(string message) => logger.LogCritical(message);
+			internal void Fatal(Exception ex, string message) => logger.LogCritical(ex, message);
 
-			internal void Info(string v) => logger.LogInformation(v);
+			internal void Info(string message) => logger.LogInformation(message);
 
-			internal void Warn(string v) => logger.LogWarning(v);
-			internal void Warn(Exception ex, string v) => logger.LogWarning(ex, v);
+			internal void Warn(string message) => logger.LogWarning(message);
+			internal void Warn(Exception ex, string message) => logger.LogWarning(ex, message);
 		}
 	}
 }
