@@ -28,7 +28,7 @@ namespace Fendevo.NetCore.O3App.Services.Assets
 		public async Task<List<GetAssetInventory>> GetAssetInventory(Inventory SData)
 		{
 			if (SData.FBILLNO == null) { throw new O3AppException("资产盘点方案条码信息错误,未定义!!", 400); }
-			return await (repository as IAssetInventoryRepository).GetAssetInventory(SData);
+			return await repository.GetAssetInventory(SData);
 		}
 		/// <summary>
 		/// Lists the assets covered by a plan. It uses the same null FBILLNO check with a different
@@ -37,7 +37,7 @@ namespace Fendevo.NetCore.O3App.Services.Assets
 		public async Task<List<GetAssets>> GetAssets(Inventory SData)
 		{
 			if (SData.FBILLNO == null) { throw new O3AppException("资产条码信息错误,未定义!!", 400); }
-			return await (repository as IAssetInventoryRepository).GetAssets(SData);
+			return await repository.GetAssets(SData);
 		}
 		/// <summary>
 		/// Saves counted assets for later. It checks the operation type, then FINTERID and FBILLNO,
@@ -48,7 +48,7 @@ namespace Fendevo.NetCore.O3App.Services.Assets
 			if(SData.basicType.ToString()== ""){ throw new O3AppException("资产盘点操作类型信息错误,未定义!!", 400); }
 			if(SData.FINTERID ==null || SData.FBILLNO ==null){ throw new O3AppException("资产盘点信息错误,未定义!!", 400); }
 			if(SData.SData.Count ==0) { throw new O3AppException("暂存资产信息错误,未定义!!", 400); }
-			return await (repository as IAssetInventoryRepository).TemporaryStorage(SData);
+			return await repository.TemporaryStorage(SData);
 		}
 	}
 }

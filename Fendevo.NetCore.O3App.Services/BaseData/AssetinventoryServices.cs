@@ -32,7 +32,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
 
         public async Task<List<IAS_ASSETSINVENTORY>> GetAllAssetinventoryUnRead(object data)
         {
-            return await ((IAssetinventoryRepository)this.repository).GetAllAssetinventoryUnRead(data);
+            return await this.repository.GetAllAssetinventoryUnRead(data);
         }
     }
 }

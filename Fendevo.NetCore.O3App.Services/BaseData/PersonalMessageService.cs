@@ -46,7 +46,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new Exception("登录人不能为空!");
             }
 
-            return await ((IPersonalMessageRepository)this.repository).GetAllPersonalMessage(data);
+            return await this.repository.GetAllPersonalMessage(data);
         }
 
 
@@ -68,7 +68,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new Exception("操作类型必须是3 ,或者4");
             }
 
-            return await ((IPersonalMessageRepository)this.repository).UpdatePersonalMessage(data);
+            return await this.repository.UpdatePersonalMessage(data);
         }
 
 
@@ -86,7 +86,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new Exception("登录人不能为空!");
             }
 
-            return await ((IPersonalMessageRepository)this.repository).GetCountUnReadPersonalMessage(data);
+            return await this.repository.GetCountUnReadPersonalMessage(data);
         }
 
         

@@ -47,7 +47,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<TBdAppversion> GetLatestAppInfo(int apkTypeD)
         {
-            return await ((ISysConfigDataRepository)this.repository).GetLatestAppInfo(apkTypeD);
+            return await this.repository.GetLatestAppInfo(apkTypeD);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
 
             string stockId = stockList[0].FINTERID;
 
-            return await ((ISysConfigDataRepository)this.repository).GetAllFlexValues(stockId);
+            return await this.repository.GetAllFlexValues(stockId);
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<T_BAS_IMAGEPAGEVIEW>> GetAllImagePageView()
         {
-            return await ((ISysConfigDataRepository)this.repository).GetAllImagePageView();
+            return await this.repository.GetAllImagePageView();
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 }
             }
 
-            List<T_BD_PERSONDIARY> diaryList = await ((ISysConfigDataRepository)this.repository).GetAllPersonDiary(dateTime, dateEndTime);
+            List<T_BD_PERSONDIARY> diaryList = await this.repository.GetAllPersonDiary(dateTime, dateEndTime);
 
             if (diaryList.Count <= 0)
             {
@@ -125,7 +125,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("传参信息错误，仓库代码信息为空", 600);
             }
 
-            List<T_BD_STOCK> stockList = await ((ISysConfigDataRepository)this.repository).GetAllStock(paramaters);
+            List<T_BD_STOCK> stockList = await this.repository.GetAllStock(paramaters);
 
             if (stockList.Count <= 0)
             {
@@ -142,7 +142,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<T_BD_PERSONDIARY>> UpdatePersonDiary(T_BD_PERSONDIARY diary)
         {
-            return await ((ISysConfigDataRepository)this.repository).UpDatePersonDiary(diary);
+            return await this.repository.UpDatePersonDiary(diary);
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<string> DeletePersonDiary(string interId)
         {
-            return await ((ISysConfigDataRepository)this.repository).DeletePersonDiary(interId);
+            return await this.repository.DeletePersonDiary(interId);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<T_BD_PERSONALMATTERS>> GetAllPersonalMatters()
         {
-            List<T_BD_PERSONALMATTERS> mattersList = await ((ISysConfigDataRepository)this.repository).GetAllPersonalMatters();
+            List<T_BD_PERSONALMATTERS> mattersList = await this.repository.GetAllPersonalMatters();
 
             if (mattersList.Count <= 0)
             {
@@ -183,7 +183,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("传参信息错误", 400);
             }
 
-            return await ((ISysConfigDataRepository)this.repository).UpdatePersonalMatters(data);
+            return await this.repository.UpdatePersonalMatters(data);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("【数据类型】传参类型错误，值设定有误", 400);
             }
 
-            return await ((ISysConfigDataRepository)this.repository).QueryALLResource(paramaters);
+            return await this.repository.QueryALLResource(paramaters);
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("用户信息传参错误!!");
             }
 
-            return await ((ISysConfigDataRepository)this.repository).QueryLoginUserInfo(useNO);
+            return await this.repository.QueryLoginUserInfo(useNO);
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("单据信息传参错误!!");
             }
 
-            return await ((ISysConfigDataRepository)this.repository).SysPrintIteam(data);
+            return await this.repository.SysPrintIteam(data);
         }
         /// <summary>
         /// 根据单据查询出对应的打印数据
@@ -245,7 +245,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                 throw new O3AppException("单据信息传参错误!!");
             }
 
-            return await ((ISysConfigDataRepository)this.repository).SysPrintBluetooth(data);
+            return await this.repository.SysPrintBluetooth(data);
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
 
             // The shown check only rejects an empty basicType. Any further use of the payload
             // happens in the repository.
-            return await (repository as IRepairOrderRepository).GetEquipmentBasicData(data);
+            return await repository.GetEquipmentBasicData(data);
         }
 
 
@@ -80,7 +80,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             if ((JsonData as dynamic).BarNumber.ToString() == "")
             { throw new O3AppException("查询显示数量错误，值设定有误", 400); }
 
-            return await (repository as IRepairOrderRepository).RepairOrder(data);
+            return await repository.RepairOrder(data);
         }
 
 
@@ -109,7 +109,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             if ((JsonData as dynamic).billNO.ToString() == "")
             { throw new O3AppException("单据编号信息为空", 400); }
 
-            return await (repository as IRepairOrderRepository).MaintenanceOrder(data);
+            return await repository.MaintenanceOrder(data);
         }
 
 
@@ -128,7 +128,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             { throw new O3AppException("工单内码信息为空", 400); }
 
 
-            return await (repository as IRepairOrderRepository).MaintenanceOrderEntry(data);
+            return await repository.MaintenanceOrderEntry(data);
         }
 
 
@@ -155,7 +155,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             // report is written without lines.
             if (SData.repair.Count() == 0)
             { throw new O3AppException("汇报信息为空", 400); }
-            return await (repository as IRepairOrderRepository).MaintenanceReport(SData);
+            return await repository.MaintenanceReport(SData);
         }
 
         #endregion
@@ -179,7 +179,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             // least one entry.
             if (SData.SData.Count() == 0)
             { throw new O3AppException("汇报信息为空", 400); }
-            return await (repository as IRepairOrderRepository).PartReportAcceptance(SData);
+            return await repository.PartReportAcceptance(SData);
         }
 
         #endregion
@@ -200,7 +200,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             { throw new O3AppException("类别信息错误，值设定有误", 400); }
             if (SData.SData.Count() == 0)
             { throw new O3AppException("汇报信息为空", 400); }
-            return await (repository as IRepairOrderRepository).OrderReportAcceptance(SData);
+            return await repository.OrderReportAcceptance(SData);
         }
 
         #endregion
@@ -224,7 +224,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             { throw new O3AppException("类别信息错误，值设定有误", 400); }
             if (SData.fID.ToString() == "")
             { throw new O3AppException("表体内码信息为空", 400); }
-            return await (repository as IRepairOrderRepository).DelBodyAndSparePart(SData);
+            return await repository.DelBodyAndSparePart(SData);
         }
         #endregion
 
@@ -244,7 +244,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             { throw new O3AppException("类别信息错误，值设定有误", 400); }
             if (SData.fID.ToString() == "")
             { throw new O3AppException("单据内码信息为空", 400); }
-            return await (repository as IRepairOrderRepository).DelOrderService(SData);
+            return await repository.DelOrderService(SData);
         }
         #endregion
 
@@ -262,7 +262,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             // A requisition needs at least one line in repair, or the call is rejected with 400.
             if (SData.repair.Count() == 0)
             { throw new O3AppException("工单信息为空", 400); }
-            return await (repository as IRepairOrderRepository).CreateOrder(SData);
+            return await repository.CreateOrder(SData);
         }
         #endregion
 

@@ -29,7 +29,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
         /// </summary>
         public async Task<List<GetSparePart>> GetSparePart(dynamic? data)
         {
-            return await (repository as ISpareParRepository).GetSparePart(data);
+            return await repository.GetSparePart(data);
         }
 
         public async Task<string> SparePartStorage(SparePartStorage SData)
@@ -48,12 +48,11 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             {
                 throw new O3AppException("类别信息错误，值设定有误", 400);
             }
-            return await (repository as ISpareParRepository).SparePartStorage(SData);
+            return await repository.SparePartStorage(SData);
         }
 
         public async Task<string> SparePartInventory(SparePartStorage SData)
         {
-            IRepository<BaseEntity> repository = this.repository;
             var UserInfo = await _sysConfigDataRepository.QueryLoginUserInfo(LoginInfo.UserID);
             // The logged-in user's details are attached before any input check, so the lookup runs
             // even for requests that are then rejected.
@@ -69,7 +68,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             {
                 throw new O3AppException("录入信息为空", 400);
             }
-            return await (repository as ISpareParRepository).SparePartInventory(SData);
+            return await repository.SparePartInventory(SData);
         }
     }
 }

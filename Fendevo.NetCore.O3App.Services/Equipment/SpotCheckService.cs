@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
 
             // The original request object is passed on, not the parsed copy; the checks above only
             // guard it.
-            List<GETSPOTCHECK> spotcheckLsit = await (repository as IDspotcheckRepository).SpotTaskSearch(data);
+            List<GETSPOTCHECK> spotcheckLsit = await repository.SpotTaskSearch(data);
 
             return spotcheckLsit;
 
@@ -72,7 +72,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             // Only an empty value is rejected here.
             if (_data.finterid.ToString() == "") throw new O3AppException("内码参数信息为空", 400);
 
-            var spotcheckList = await (repository as IDspotcheckRepository).SpotTaskSearchDetail(data);
+            var spotcheckList = await repository.SpotTaskSearchDetail(data);
 
             return spotcheckList;
         }
@@ -104,7 +104,7 @@ namespace Fendevo.NetCore.O3App.Services.Equipment
             }
 
 
-            return await (repository as IDspotcheckRepository).SpotTaskSubmit(SData);
+            return await repository.SpotTaskSubmit(SData);
         }
 
 

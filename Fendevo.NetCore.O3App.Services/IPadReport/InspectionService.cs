@@ -50,7 +50,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("传参信息错误，状态未定义", 400);
             }
-            var returnData = await (repository as IInspectionRepository).GetFirstInspection(SData);
+            var returnData = await repository.GetFirstInspection(SData);
             return returnData;
         }
 
@@ -72,7 +72,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("传参信息错误，状态未定义", 400);
             }
-            var returnData = await (repository as IInspectionRepository).GetFirstInspections(SData);
+            var returnData = await repository.GetFirstInspections(SData);
             return returnData;
         }
         public async Task<string> SaveFirstInspection(SaveFirstInspection SData)
@@ -108,7 +108,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 throw new O3AppException("传参信息错误，检验结果未定义", 400);
             }
 
-            var returnData = await (repository as IInspectionRepository).SaveFirstInspection(SData);
+            var returnData = await repository.SaveFirstInspection(SData);
             return returnData;
         }
 
@@ -130,7 +130,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("传参信息错误，状态未定义", 400);
             }
-            var returnData = await (repository as IInspectionRepository).GetProcessInspection(SData);
+            var returnData = await repository.GetProcessInspection(SData);
             return returnData;
         }
 
@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("传参信息错误，状态未定义", 400);
             }
-            var returnData = await (repository as IInspectionRepository).GetProcessInspections(SData);
+            var returnData = await repository.GetProcessInspections(SData);
             return returnData;
         }
 
@@ -168,7 +168,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("扫入条码不能为空!!", 400);
             }
-            var returnData = await (repository as IInspectionRepository).ScanProcessCode(SData);
+            var returnData = await repository.ScanProcessCode(SData);
             return returnData;
         }
         public async Task<dynamic> SaveProcessInspection(SaveProcessInspection SData)
@@ -250,13 +250,13 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     throw new O3AppException("合格数量为空", 400);
                 }
             }
-            var returnData = await (repository as IInspectionRepository).SaveProcessInspection(SData);
+            var returnData = await repository.SaveProcessInspection(SData);
             return returnData;
         }
 
         public async Task<dynamic> GetAssignDocument(GetAssignDocument SData)
         {
-            var returnData = await (repository as IInspectionRepository).GetAssignDocument(SData);
+            var returnData = await repository.GetAssignDocument(SData);
             return returnData;
         }
 
@@ -360,7 +360,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("传参信息错误，页显示数量未定义", 400);
             }
-            var returnData = await (repository as IInspectionRepository).GetAbnormalCall(SData);
+            var returnData = await repository.GetAbnormalCall(SData);
             return returnData;
         }
 
@@ -380,7 +380,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("传参信息错误，页显示数量未定义", 400);
             }
-            var returnData = await (repository as IInspectionRepository).GetAbnormalCalls(SData);
+            var returnData = await repository.GetAbnormalCalls(SData);
             return returnData;
         }
         public async Task<string> DoAbnormalCall(DoAbnormalCall SData)
@@ -434,7 +434,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 }
 
             }
-            var returnData = await (repository as IInspectionRepository).DoAbnormalCall(SData);
+            var returnData = await repository.DoAbnormalCall(SData);
             return returnData;
         }
 

@@ -45,7 +45,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 throw new O3AppException("【工作中心】传参信息错误，未定义", 400);
             }
             //6.	通过传入参数"工作中心编码"查询该工作中心下所有资源信息(FSTOCKPLACEID,FPLACEID)
-            return await (repository as IReportInfoLoadRepository).QueryResourceByWorkCenter(paramaters);
+            return await repository.QueryResourceByWorkCenter(paramaters);
         }
         /// <summary>
         ///  选择组织或班组（人员）
@@ -70,7 +70,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("【代码】信息为空", 400);
             }
-            return await (repository as IReportInfoLoadRepository).GetTeamEmpTwo(paramaters);
+            return await repository.GetTeamEmpTwo(paramaters);
         }
         /// <summary>
         /// 刷新汇报界面
@@ -111,7 +111,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     try
                     {
                         //销毁缓存从新刷新
-                        List<ProductionAct> dbList = await (repository as IReportInfoLoadRepository).GetReportDataFromDB(paramaters["phoneID"], string.Empty);
+                        List<ProductionAct> dbList = await repository.GetReportDataFromDB(paramaters["phoneID"], string.Empty);
                         if (dbList.Count > 0)
                         {
                             if (_cache.TryGetValue(cacheName, out reportData))
@@ -195,7 +195,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     try
                     {
                         //销毁缓存从新刷新
-                        List<ProductionAct> dbList = await (repository as IReportInfoLoadRepository).GetReportDataFromDB(paramaters["phoneID"], string.Empty);
+                        List<ProductionAct> dbList = await repository.GetReportDataFromDB(paramaters["phoneID"], string.Empty);
                         if (dbList.Count > 0)
                         {
                             if (_cache.TryGetValue(cacheName, out reportData))
@@ -274,7 +274,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             if (!_cache.TryGetValue(cacheName, out reportData))
             {
                 reportData = new ReportData(paramaters["phoneID"], LoginInfo.UserID, DateTime.Now);
-                List<ProductionAct> production = await (repository as IReportInfoLoadRepository).GetReportDataFromDB(paramaters["phoneID"], paramaters["resourceID"]);
+                List<ProductionAct> production = await repository.GetReportDataFromDB(paramaters["phoneID"], paramaters["resourceID"]);
                 if (production.Count == 0)
                 {
                     throw new O3AppException("当前资源汇报信息未找到，请重新加载", 2);
@@ -314,7 +314,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             }
             string cacheName = LoginInfo.DBAias + paramaters["phoneID"];
             ReportData reportData = null;
-            List<ProductionAct> production = await (repository as IReportInfoLoadRepository).GetReportDataFromDB(paramaters["phoneID"], paramaters["resourceID"]);
+            List<ProductionAct> production = await repository.GetReportDataFromDB(paramaters["phoneID"], paramaters["resourceID"]);
             if (production.Count == 0)
             {
                 throw new O3AppException("当前资源汇报信息未找到，请重新加载", 2);
@@ -383,7 +383,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             if (idList.Count > 0)
             {
                 //缓存中不存时根据传入资源列表从后台数据库获取缓存对象集
-                reportList.AddRange(await (repository as IReportInfoLoadRepository).SubmitResouces(paramaters["phoneID"].ToStringEx(), idList));
+                reportList.AddRange(await repository.SubmitResouces(paramaters["phoneID"].ToStringEx(), idList));
             }
             // 操作210108 工序资源对应表中的绑定人记录
             if (idList.Count > 0)
@@ -452,7 +452,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("【资源】信息为空", 400);
             }
-            Dictionary<string, List<string>> returnData = await (repository as IReportInfoLoadRepository).DeleteResources(paramaters["phoneID"].ToStringEx(), resourceList);
+            Dictionary<string, List<string>> returnData = await repository.DeleteResources(paramaters["phoneID"].ToStringEx(), resourceList);
             // 操作210108 工序资源对应表中的绑定人记录
             // 获取对应的工序信息数据集
             string cacheNameProcess = LoginInfo.DBAias + BasicTableName.T_ENG_RESOURCE;
@@ -509,15 +509,15 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             switch (dateTypeValue)
             {
                 case 1:
-                    reDic = await (repository as IReportInfoLoadRepository).GetBarcodeType(paramaters["barCode"]);
+                    reDic = await repository.GetBarcodeType(paramaters["barCode"]);
                     break;
                 case 2:
                     // 工单物料相关获取
-                    reDic = await (repository as IReportInfoLoadRepository).GetMaterialInfoByBarcode(false, paramaters["barCode"]);
+                    reDic = await repository.GetMaterialInfoByBarcode(false, paramaters["barCode"]);
                     break;
                 case 3:
                     // 传入条码为配送单条码
-                    reDic = await (repository as IReportInfoLoadRepository).GetMaterialInfoByBarcode(true, paramaters["barCode"]);
+                    reDic = await repository.GetMaterialInfoByBarcode(true, paramaters["barCode"]);
                     break;
                 default:
                     break;
@@ -551,7 +551,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("【扫描条码】信息为空", 400);
             }
-            return await (repository as IReportInfoLoadRepository).CheckSNReportBarcodeInfo(paramaters["flowCardId"], paramaters["barCode"]);
+            return await repository.CheckSNReportBarcodeInfo(paramaters["flowCardId"], paramaters["barCode"]);
         }
         /// <summary>
         /// 根据条码获取数量
@@ -576,7 +576,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("【扫描条码】信息为空", 400);
             }
-            return await (repository as IReportInfoLoadRepository).GetConutByTCCode(paramaters["flowCardId"], paramaters["tcBarCode"]);
+            return await repository.GetConutByTCCode(paramaters["flowCardId"], paramaters["tcBarCode"]);
         }
         /// <summary>
         /// 获取系统参数
@@ -584,7 +584,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
         /// <returns></returns>
         public async Task<Dictionary<string, object>> ReLoadReportSystemParam()
         {
-            Hashtable systemParam = await (repository as IReportInfoLoadRepository).InitSystemParam();
+            Hashtable systemParam = await repository.InitSystemParam();
             string strTemp = systemParam["CJ-CJ_REPORTTYPE"].ToString();
             for (int i = 0; i < strTemp.Length; i++)
             {
@@ -747,7 +747,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 throw new O3AppException("【页显示数量】信息为空", 400);
             }
-            return await (repository as IReportInfoLoadRepository).GetReportMessage(paramaters["loginId"], paramaters["page"].ToInt(), paramaters["size"].ToInt());
+            return await repository.GetReportMessage(paramaters["loginId"], paramaters["page"].ToInt(), paramaters["size"].ToInt());
         }
     }
 

@@ -209,7 +209,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     // Null when the resource never got into the report list. It is logged as is.
                     var model = reportData.AllReport.FirstOrDefault(o => o.ResourcesNO.Equals(resource));
 
-                    await ((IReportProduceRepository)this.repository).ProcessLogRepository(model, String.Join(",", emplistData.Select(s => s.FNAME).ToList()) + (basicType == 1 ? "员工批量上岗" : "员工批量下岗"), "", paramaters["phoneID"].ToStringEx());
+                    await this.repository.ProcessLogRepository(model, String.Join(",", emplistData.Select(s => s.FNAME).ToList()) + (basicType == 1 ? "员工批量上岗" : "员工批量下岗"), "", paramaters["phoneID"].ToStringEx());
                     #endregion
                 }
                 catch (Exception e)
@@ -217,7 +217,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     #region 异常记录日志
                     var model = reportData.AllReport.FirstOrDefault(o => o.ResourcesNO.Equals(resource));
 
-                    await ((IReportProduceRepository)this.repository).ProcessLogRepository(model, String.Join(",", emplistData.Select(s => s.FNAME).ToList()) + (basicType == 1 ? "员工批量上岗" : "员工批量下岗"), e.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
+                    await this.repository.ProcessLogRepository(model, String.Join(",", emplistData.Select(s => s.FNAME).ToList()) + (basicType == 1 ? "员工批量上岗" : "员工批量下岗"), e.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
 
                     throw e;
                     #endregion
@@ -335,7 +335,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
             // Persist first, then mirror only the employees the repository returns. A throw here
             // leaves the in-memory lists unchanged.
-            List<Basic> dataEmp = await ((IReportProduceRepository)this.repository).EmpUpDownWorkWeb(
+            List<Basic> dataEmp = await this.repository.EmpUpDownWorkWeb(
                 basicType, emplistData, reportMsg, dateTime);
 
             // A basicType other than 1 or 2 still reaches the repository but changes nothing in

@@ -184,7 +184,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 #region  保存上下模信息并处理临时信息
                 // The save runs before any in-memory change. If it throws, the cached report keeps
                 // its previous mould state and the catch block logs the failure.
-                await (repository as IReportProduceRepository).ProcessInputMouldRepository(isUp, mouldData, reportMsg);
+                await repository.ProcessInputMouldRepository(isUp, mouldData, reportMsg);
                 if (isUp)
                 {
                     foreach (var mould in mouldData)
@@ -234,7 +234,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 }
                 // On success the log gets an empty error text. The catch block writes the same
                 // action text together with the exception message.
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, ("模具" + string.Join(",", mouldData.Select(s => s.FNAME).ToList())) + (isUp ? "工序上模" : "工序下模"), "", paramaters["phoneID"].ToStringEx());
+                await repository.ProcessLogRepository(reportMsg, ("模具" + string.Join(",", mouldData.Select(s => s.FNAME).ToList())) + (isUp ? "工序上模" : "工序下模"), "", paramaters["phoneID"].ToStringEx());
                 // The entry is stored again for 60 minutes from now, so each successful action
                 // restarts the expiry. It also keeps a report that was just loaded from the
                 // database.
@@ -246,7 +246,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             {
                 // The log is written and the exception is rethrown, so the caller still sees the
                 // failure.
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, ("模具" + string.Join(",", mouldData.Select(s => s.FNAME).ToList())) + (isUp ? "工序上模" : "工序下模"), ex.Message.ToStringEx(),paramaters["phoneID"].ToStringEx());
+                await repository.ProcessLogRepository(reportMsg, ("模具" + string.Join(",", mouldData.Select(s => s.FNAME).ToList())) + (isUp ? "工序上模" : "工序下模"), ex.Message.ToStringEx(),paramaters["phoneID"].ToStringEx());
                 throw ex;
             }
             return reportMsg;
@@ -360,17 +360,17 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 Dictionary<string, object> dataDic = _iReportCheck.CheckUseMaterialInfo(paramaters, reportMsg);
                 #endregion
                 #region  保存投料信息并处理临时信息
-                await (repository as IReportProduceRepository).ProcessInputMaterialRepository(dataDic, paramaters, reportMsg);
+                await repository.ProcessInputMaterialRepository(dataDic, paramaters, reportMsg);
                 #endregion 
                 // The log is written only after the feed has been saved. A failure in the save
                 // goes to the catch block instead.
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, ("物料条码" + paramaters["barCode"].ToStringEx()) + "工序投料", "", paramaters["phoneID"].ToStringEx());
+                await repository.ProcessLogRepository(reportMsg, ("物料条码" + paramaters["barCode"].ToStringEx()) + "工序投料", "", paramaters["phoneID"].ToStringEx());
                 _cache.Remove(cacheName);
                 _cache.Set<ReportData>(cacheName, reportData, TimeSpan.FromMinutes(60.0));
             }
             catch (Exception ex)
             {
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, ("物料条码" + paramaters["barCode"].ToStringEx()) + "工序投料", ex.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
+                await repository.ProcessLogRepository(reportMsg, ("物料条码" + paramaters["barCode"].ToStringEx()) + "工序投料", ex.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
                 throw ex;
             }
             return reportMsg;

@@ -257,7 +257,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                         // The start is written inside one transaction, so a failure in the
                         // repository leaves nothing half-written.
                         dbContext.Database.BeginTransaction();
-                        await (repository as IReportProduceRepository).ProcessStartRepository(dbContext, paramaters, productionAct);
+                        await repository.ProcessStartRepository(dbContext, paramaters, productionAct);
                         dbContext.Database.CommitTransaction();
                         before = null;
                     }
@@ -273,7 +273,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                     // The log and cache refresh run after the commit. If either throws, the outer
                     // catch reports an error even though the start is already stored.
-                    await (repository as IReportProduceRepository).ProcessLogRepository(productionAct, $"条码{productionAct.FInputBarCode}开工", "", paramaters["phoneID"].ToStringEx());
+                    await repository.ProcessLogRepository(productionAct, $"条码{productionAct.FInputBarCode}开工", "", paramaters["phoneID"].ToStringEx());
                     //更新汇报单：刷新缓存；
                     _cache.Remove(ReportKey);
                     // Remove then Set replaces the entry with a fresh 60-minute expiry measured
@@ -285,7 +285,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
             }
             catch (Exception e)
             {
-                await (repository as IReportProduceRepository).ProcessLogRepository(productionAct, $"条码{productionAct.FInputBarCode}开工", e.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
+                await repository.ProcessLogRepository(productionAct, $"条码{productionAct.FInputBarCode}开工", e.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
                 if (before != null) JsonConvert.PopulateObject(before, productionAct, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                 throw e;
             }

@@ -222,7 +222,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 						{
 							if (dtFlowCard.Rows[0]["FISHEADQC"].ToBoolean())
 							{
-								await ((IReportProduceRepository)repository).CreateFirstInspectionBillRepository(context, dtFlowCard, reportMsg, reportClass);
+								await repository.CreateFirstInspectionBillRepository(context, dtFlowCard, reportMsg, reportClass);
 							}
 						}
 						else
@@ -247,7 +247,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 							{
 								snQtyInfo = _iReportCheck.DoCheckWipBeforeReport(reportMsg, reportClass, paramaters["basicType"].ToInt());
 							}
-							outParam = await ((IReportProduceRepository)repository).ProcessBatchReportRepository(context, paramaters, dtFlowCard, reportMsg, snQtyInfo, paramaters["basicType"].ToInt());
+							outParam = await repository.ProcessBatchReportRepository(context, paramaters, dtFlowCard, reportMsg, snQtyInfo, paramaters["basicType"].ToInt());
 							break;
 						case 3:
 						{
@@ -266,15 +266,15 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 							{
 								_iReportCheck.CheckSnReport(reportMsg, reportClass, dtFlowCard, item2.FSNCode, paramaters["basicType"].ToInt());
 							}
-							outParam = await ((IReportProduceRepository)repository).ProcessSNReportRepository(context, paramaters, dtFlowCard, reportMsg, snQtyInfo, paramaters["basicType"].ToInt());
+							outParam = await repository.ProcessSNReportRepository(context, paramaters, dtFlowCard, reportMsg, snQtyInfo, paramaters["basicType"].ToInt());
 							break;
 						}
 						case 4:
 							snQtyInfo = _iReportCheck.DoCheckTCBeforeReport(reportMsg, reportClass, paramaters["basicType"].ToInt());
-							outParam = await ((IReportProduceRepository)repository).ProcessTCReportRepository(context, paramaters, dtFlowCard, reportMsg, snQtyInfo, paramaters["basicType"].ToInt());
+							outParam = await repository.ProcessTCReportRepository(context, paramaters, dtFlowCard, reportMsg, snQtyInfo, paramaters["basicType"].ToInt());
 							break;
 						}
-						await ((IReportProduceRepository)repository).CommonAfterReportRepository(context, paramaters, dtFlowCard, reportMsg, outParam);
+						await repository.CommonAfterReportRepository(context, paramaters, dtFlowCard, reportMsg, outParam);
 						switch (reportMsg.FReportMode)
 						{
 						case 1:
@@ -285,14 +285,14 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 							// AutoProcessAllCancel runs.
 							if ((dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 3 && snQtyInfo.Rows[0]["FTOTQUAQTY"].ToDecimal() + reportClass.FPassQty + reportClass.FBadQty == snQtyInfo.Rows[0]["FQTY"].ToDecimal()) || (dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 4 && snQtyInfo.Rows[0]["FTOTQTY"].ToDecimal() + reportClass.FPassQty + reportClass.FBadQty == snQtyInfo.Rows[0]["FQTY"].ToDecimal()))
 							{
-								isNeedRollback = await ((IReportProduceRepository)repository).AutoProcessAllCancel(context, dtFlowCard, reportMsg);
+								isNeedRollback = await repository.AutoProcessAllCancel(context, dtFlowCard, reportMsg);
 							}
 							// Start mode 1 has no quantity table. Closing here depends on the
 							// repository's isComplete flag and on FIsCloseAfterReport being
 							// switched on.
 							if (dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 1 && outParam["isComplete"].ToBoolean() && ReportParams.FIsCloseAfterReport)
 							{
-								isNeedRollback = await ((IReportProduceRepository)repository).AutoProcessAllCancel(context, dtFlowCard, reportMsg);
+								isNeedRollback = await repository.AutoProcessAllCancel(context, dtFlowCard, reportMsg);
 							}
 							break;
 						case 3:
@@ -301,17 +301,17 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 							// batch reports.
 							if ((dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 2 && reportClass.FPassQty + reportClass.FBadQty == 1m) || (dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 3 && snQtyInfo.Rows[0]["FTOTQUAQTY"].ToDecimal() + reportClass.FPassQty + reportClass.FBadQty == snQtyInfo.Rows[0]["FQTY"].ToDecimal()) || (dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 4 && snQtyInfo.Rows[0]["FTOTQTY"].ToDecimal() + reportClass.FPassQty + reportClass.FBadQty == snQtyInfo.Rows[0]["FQTY"].ToDecimal()))
 							{
-								isNeedRollback = await ((IReportProduceRepository)repository).AutoProcessAllCancel(context, dtFlowCard, reportMsg);
+								isNeedRollback = await repository.AutoProcessAllCancel(context, dtFlowCard, reportMsg);
 							}
 							if (dtFlowCard.Rows[0]["FSTARTMODE"].ToInt() == 1 && outParam["isComplete"].ToBoolean() && ReportParams.FIsCloseAfterReport)
 							{
-								isNeedRollback = await ((IReportProduceRepository)repository).AutoProcessAllCancel(context, dtFlowCard, reportMsg);
+								isNeedRollback = await repository.AutoProcessAllCancel(context, dtFlowCard, reportMsg);
 							}
 							break;
 						case 4:
 							if (snQtyInfo.Rows[0]["FTOTQUAQTY"].ToDecimal() + reportClass.FPassQty + reportClass.FBadQty == snQtyInfo.Rows[0]["FQTY"].ToDecimal())
 							{
-								isNeedRollback = await ((IReportProduceRepository)repository).AutoProcessAllCancel(context, dtFlowCard, reportMsg);
+								isNeedRollback = await repository.AutoProcessAllCancel(context, dtFlowCard, reportMsg);
 							}
 							break;
 						}
@@ -343,7 +343,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 						throw ex;
 					}
 					// A successful report is logged with empty error text.
-					await ((IReportProduceRepository)repository).ProcessLogRepository(reportMsg, "汇报（合格数：" + reportClass.FPassQty + "不良数：" + reportClass.FBadQty + "）", "", paramaters["phoneID"].ToStringEx());
+					await repository.ProcessLogRepository(reportMsg, "汇报（合格数：" + reportClass.FPassQty + "不良数：" + reportClass.FBadQty + "）", "", paramaters["phoneID"].ToStringEx());
 					// Remove before Set restarts the 60-minute expiry. The entry is written only
 					// after a committed report, so a failed attempt leaves the earlier cache entry
 					// untouched.
@@ -356,7 +356,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 				// Every failed attempt is logged with its error message before rethrowing. If
 				// validation fails early, reportMsg is still the empty object created at the
 				// start.
-				await ((IReportProduceRepository)repository).ProcessLogRepository(reportMsg, "汇报（合格数：" + reportClass.FPassQty + "不良数：" + reportClass.FBadQty + "）", ex3.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
+				await repository.ProcessLogRepository(reportMsg, "汇报（合格数：" + reportClass.FPassQty + "不良数：" + reportClass.FBadQty + "）", ex3.Message.ToStringEx(), paramaters["phoneID"].ToStringEx());
 				throw;
 			}
 			return reportMsg;

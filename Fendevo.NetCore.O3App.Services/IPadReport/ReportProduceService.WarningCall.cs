@@ -190,7 +190,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 // The call is raised before the andon list is read, so the returned report
                 // includes the new call.
-                await (repository as IReportProduceRepository).ProcessWarningCallRepository(callData, reportMsg);
+                await repository.ProcessWarningCallRepository(callData, reportMsg);
 
                 //读取安灯异常信息
                 reportMsg.AndonCallInfos = await (_iInspection.GetAbnormalCallResource(resourceID));
@@ -198,7 +198,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 #region 新增成功记录并退出
 
                 //保存安灯操作日志
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg,
+                await repository.ProcessLogRepository(reportMsg,
                    "安灯呼叫：" + callData.FNAME,
                    "", TypeExtend.ToStringEx(paramaters["phoneID"]));
 
@@ -219,7 +219,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // entry.
                 if (!TypeExtend.IsNullOrEmpty(callData.ToStringEx()))
                 {
-                    await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, "安灯呼叫：" + callData.FNAME,
+                    await repository.ProcessLogRepository(reportMsg, "安灯呼叫：" + callData.FNAME,
                                            TypeExtend.ToStringEx(ex.Message), TypeExtend.ToStringEx(paramaters["phoneID"]));
                 }
                 // Rethrown after logging, so the caller still receives the original exception.
@@ -378,7 +378,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 //保存安灯操作日志
 
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, "安灯呼叫" + (TypeExtend.ToStringEx(SData.DoType) == "1" ? "响应" : "关闭"),
+                await repository.ProcessLogRepository(reportMsg, "安灯呼叫" + (TypeExtend.ToStringEx(SData.DoType) == "1" ? "响应" : "关闭"),
                        "", SData.phoneID);
 
                 _cache.Remove(cacheName);
@@ -394,7 +394,7 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 // Every failure is logged here, including parameter errors. In that case reportMsg
                 // is still the empty object made at the start. The label is "响应" only for DoType
                 // "1"; any other type is logged as "关闭".
-                await (repository as IReportProduceRepository).ProcessLogRepository(reportMsg, "安灯呼叫" + (TypeExtend.ToStringEx(SData.DoType) == "1" ? "响应" : "关闭"),
+                await repository.ProcessLogRepository(reportMsg, "安灯呼叫" + (TypeExtend.ToStringEx(SData.DoType) == "1" ? "响应" : "关闭"),
                                                         TypeExtend.ToStringEx(ex.Message), SData.phoneID);
 
                 throw ex;

@@ -25,8 +25,6 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
         private ISysConfigDataRepository _iSysConfigData;
         private IReportInfoLoadRepository _iReportInfoLoad;
         private IInspectionRepository _iInspection;
-        // The base keeps the repository as IRepository<BaseEntity>; the production calls need its own interface.
-        private new IReportProduceRepository repository => (IReportProduceRepository)base.repository;
 
         public ReportProduceService(IReportProduceRepository repository, IMemoryCache memoryCache
             , IReportCheckRepository iReportCheckRepository

@@ -69,7 +69,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // TranType is set only after both checks pass, so a refused request leaves it
             // unchanged.
             request.TranType = tranType;
-            return await (repository as ISTKInStockRepository).STKInStockSubmit(request, selBillList);
+            return await repository.STKInStockSubmit(request, selBillList);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
 
             request.TranType = tranType;
-            return await (repository as ISTKInStockRepository).PURRetStockSubmit(request, selBillList);
+            return await repository.PURRetStockSubmit(request, selBillList);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             #endregion
             
-            return await (repository as ISTKInventoryRepository).QueryInventory(paramaters);
+            return await repository.QueryInventory(paramaters);
         }
     }
 }

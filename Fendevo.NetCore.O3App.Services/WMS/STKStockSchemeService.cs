@@ -51,7 +51,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 throw new O3AppException("传参信息错误，盘点方案编码为空", 400);
             }
-            return await (repository as ISTKStockSchemeRepository).QuerySourceInvPrg(SData);
+            return await repository.QuerySourceInvPrg(SData);
         }
         /// <summary>
         /// 提交盘点单
@@ -70,7 +70,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 throw new O3AppException("提交信息为空!!", 400);
             }
-            return await (repository as ISTKStockSchemeRepository).SubmitBill(SData);
+            return await repository.SubmitBill(SData);
         }
     }
 }

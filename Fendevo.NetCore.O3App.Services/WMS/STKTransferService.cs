@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
             // Set only on the success path, so early returns leave the request untouched.
             request.TranType = tranType;
-            return await (repository as ISTKTransferRepository).STKTransferSubmit(request, selBillList);
+            return await repository.STKTransferSubmit(request, selBillList);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
 
             request.TranType = tranType;
-            return await (repository as ISUBInStkPickmtlRepository).SUBInStkPickmtl(request, selBillList);
+            return await repository.SUBInStkPickmtl(request, selBillList);
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // Stamped only after validation, so the repository always gets the type that was
             // checked.
             request.TranType = tranType;
-            return await (repository as ISUBInStkPickmtlRepository).SUBOutStkPickmtl(request, selBillList);
+            return await repository.SUBOutStkPickmtl(request, selBillList);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
 
             request.TranType = tranType;
-            return await (repository as ISUBPICKMTRLRepository).SUBPICKMTRL(request, selBillList);
+            return await repository.SUBPICKMTRL(request, selBillList);
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
             // Set after both checks, so a refused request keeps its original TranType.
             request.TranType = tranType;
-            return await (repository as ISUBPICKMTRLRepository).SUBRETURNMTRL(request, selBillList);
+            return await repository.SUBRETURNMTRL(request, selBillList);
         }
     }
 }

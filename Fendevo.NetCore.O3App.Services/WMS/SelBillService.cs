@@ -24,7 +24,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
         public async Task<List<BOS_SELBILL>> QuerySelBill(string orgID, string data)
         {
-            var result = await(repository as ISelBillRepository).QuerySelBill(orgID, data);
+            var result = await repository.QuerySelBill(orgID, data);
 
             return result;
         }
@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 throw new O3AppException("传参信息错误，未定义", 400);
             }
 
-            var result = await (repository as ISelBillRepository).QuerySourceBillInfo(data);
+            var result = await repository.QuerySourceBillInfo(data);
 
             return result;
         }
@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 return new RetMessage { Status = 0, Message = "传参信息错误，存在未定义的参数" };
             }
 
-            var result = await (repository as ISelBillRepository).QueryBarCode(data);
+            var result = await repository.QueryBarCode(data);
 
             return result;
         }
@@ -93,7 +93,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 }
             }
 
-            var result = await (repository as ISelBillRepository).QueryStockData(data);
+            var result = await repository.QueryStockData(data);
 
             return result;
         }
@@ -103,7 +103,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         public async Task<RetMessage> QueryStockStatus(JObject data)
         {
-            var result = await (repository as ISelBillRepository).QueryStockStatus(data);
+            var result = await repository.QueryStockStatus(data);
 
             return result;
         }
