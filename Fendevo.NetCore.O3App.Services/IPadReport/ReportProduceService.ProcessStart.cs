@@ -192,11 +192,10 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                 #region 检查条码是否存在，数量是否满足；
 
-                object objt = paramaters["barType"];
                 // Modes 1 and 2 set the quantity here: 1 takes it from CheckFcode and 2 fixes it
                 // at 1. Modes 3 and 4 set it through the ref argument. Any other value is
                 // rejected.
-                switch (Convert.ToInt32(objt))
+                switch (Convert.ToInt32(paramaters["barType"]))
                 {
                     case 1:
                         reportQty = _iReportCheck.CheckFcode(paramaters["barCode"].ToStringEx(), paramaters["resource"].ToStringEx());
