@@ -72,16 +72,16 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
         /// </summary>
         protected virtual string GetURL(string WebServiceURL)
         {
-            var urri = new Uri(WebServiceURL);
+            var serviceUri = new Uri(WebServiceURL);
 
             if (IsRunTime)
             {
                 string url;
 
                 if (string.IsNullOrEmpty(ODK.WPF.Helper.ODKContext.APPath))
-                    url = APServerURL + "/ODKV60/AP/" + urri.Segments[urri.Segments.GetLength(0) - 1];
+                    url = APServerURL + "/ODKV60/AP/" + serviceUri.Segments[serviceUri.Segments.GetLength(0) - 1];
                 else
-                    url = APServerURL + ODK.WPF.Helper.ODKContext.APPath + "/AP/" + urri.Segments[urri.Segments.GetLength(0) - 1];
+                    url = APServerURL + ODK.WPF.Helper.ODKContext.APPath + "/AP/" + serviceUri.Segments[serviceUri.Segments.GetLength(0) - 1];
 
                 return url;
             }

@@ -38,12 +38,12 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
 
                 // The reply is "key=value;" text. A reply containing "失败:" or "Error:" skips the
                 // download without writing a file or throwing.
-                string sDubugInfo = webSvcClient.Service.GetFileInfo(serverfilepath, serverfilename);
+                string fileInfoReply = webSvcClient.Service.GetFileInfo(serverfilepath, serverfilename);
 
-                if (!sDubugInfo.Contains("失败:") && !sDubugInfo.Contains("Error:"))
+                if (!fileInfoReply.Contains("失败:") && !fileInfoReply.Contains("Error:"))
                 {
                     long iFileLength = 0;
-                    var infos = sDubugInfo.Split(';');
+                    var infos = fileInfoReply.Split(';');
 
                     // Only "filelength" is read, matched case-insensitively. If it is missing, the
                     // length stays 0 and a single chunk is requested.

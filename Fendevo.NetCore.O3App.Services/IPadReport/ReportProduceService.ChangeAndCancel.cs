@@ -106,10 +106,10 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     }
                     if (compList.Count <= 0 || !compList.Exists(o => o.FNO.Equals(teamNO)))
                     {
-                        Dictionary<string, string> htIn9 = new Dictionary<string, string>();
-                        htIn9.Add("basicType", "8");
-                        htIn9.Add("basicNO", teamNO);
-                        compList = await _iSysConfigData.QueryALLResource(htIn9);
+                        Dictionary<string, string> teamQuery = new Dictionary<string, string>();
+                        teamQuery.Add("basicType", "8");
+                        teamQuery.Add("basicNO", teamNO);
+                        compList = await _iSysConfigData.QueryALLResource(teamQuery);
                     }
                     // The code is still absent after the database lookup, so it does not exist.
                     if (compList.Count <= 0 || !compList.Exists(o => o.FNO.Equals(teamNO)))
@@ -130,10 +130,10 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                     }
                     if (compList.Count <= 0 || !compList.Exists(o => o.FNO.Equals(shiftNO)))
                     {
-                        Dictionary<string, string> htIn9 = new Dictionary<string, string>();
-                        htIn9.Add("basicType", "9");
-                        htIn9.Add("basicNO", shiftNO);
-                        compList = await _iSysConfigData.QueryALLResource(htIn9);
+                        Dictionary<string, string> shiftQuery = new Dictionary<string, string>();
+                        shiftQuery.Add("basicType", "9");
+                        shiftQuery.Add("basicNO", shiftNO);
+                        compList = await _iSysConfigData.QueryALLResource(shiftQuery);
                     }
                     if (compList.Count <= 0 || !compList.Exists(o => o.FNO.Equals(shiftNO)))
                     {
