@@ -24,12 +24,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     public class ElectricityService : ServiceBase<BaseEntity,
         IElectricityRepository>, IElectricityService
     {
-        private readonly IElectricityRepository _barcodeRepository;
+        private readonly IElectricityRepository _electricityRepository;
 
-        public ElectricityService(IElectricityRepository barcodeRepository)
+        public ElectricityService(IElectricityRepository electricityRepository)
         {
-            this.Init(barcodeRepository);
-            this._barcodeRepository = barcodeRepository;
+            this.Init(electricityRepository);
+            this._electricityRepository = electricityRepository;
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 #region  获取信息
                 string boxedBarcodeInfoSqlStr = string.Format($@"SELECT FID,FMODELNBR,FMODELNAME,FMODELTYPE,FFULLPATH,FFULLNAME,FTODAYTOTALMEASURE,FYESTERDATTOTALMEASURE,FPOINTVALUEP,FPOINTNBRP,FPOINTNAMEP,FUNITP,FPOINTVALUEU,FPOINTNBRU,FPOINTNAMEU,FUNITU,FPOINTVALUEI,FPOINTNBRI,FPOINTNAMEI,FUNITI,FREALMEASURE FROM T_EC_TREELIST WHERE FETYPE='{eType}'"
                 );
-                string infoStr = await _barcodeRepository.GetInfoAsync(boxedBarcodeInfoSqlStr, 1);
+                string infoStr = await _electricityRepository.GetInfoAsync(boxedBarcodeInfoSqlStr, 1);
                 #endregion
                 result.Status = ReturnStatus.SUCCESS;
                 result.Data.Add("data", JsonOperator.JsonDeserialize<List<EnergyInfoDto>>(infoStr));
@@ -77,17 +77,17 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 //楼栋实时电量
                 string InfoSqlStr = "select * from T_EC_VALUE WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable3 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable3 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //实时功率
                 InfoSqlStr = "select * from T_EC_RELTIME WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable4 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable4 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //近24用电量
                 InfoSqlStr = "select * from T_EC_USEELECTRICITY WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable5 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable5 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //阈值设置信息
 
                 InfoSqlStr = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable6 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable6 = await _electricityRepository.GetDataTale(InfoSqlStr);
 
                 JObject info = new JObject();
                 info.Add("FREALBATTERY", infoTable3.Rows[0]["FREALBATTERY"].ToString());
@@ -187,7 +187,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 string boxedBarcodeInfoSqlStr = "SELECT FNAME FROM T_EC_DEVICEPDA where FDEVICE='" + EscapeSqlValue(PointNbr) + "'";
-                string infoStr = await _barcodeRepository.GetUnit(boxedBarcodeInfoSqlStr);
+                string infoStr = await _electricityRepository.GetUnit(boxedBarcodeInfoSqlStr);
                 result.Status = ReturnStatus.SUCCESS;
                 result.Data.Add("data", infoStr);
                 return result;
@@ -213,10 +213,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 string boxedBarcodeInfoSqlStr = "SELECT * FROM T_EC_WATEROVERVIEW WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable = await _barcodeRepository.GetDataTale(boxedBarcodeInfoSqlStr);
+                DataTable infoTable = await _electricityRepository.GetDataTale(boxedBarcodeInfoSqlStr);
 
                 boxedBarcodeInfoSqlStr = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable6 = await _barcodeRepository.GetDataTale(boxedBarcodeInfoSqlStr);
+                DataTable infoTable6 = await _electricityRepository.GetDataTale(boxedBarcodeInfoSqlStr);
                 JObject info = new JObject();
                 info.Add("FTODAYTOTALVOLUME", infoTable.Rows[0]["FTODAYTOTALVOLUME"].ToString());
                 info.Add("FYESTERDATTOTALVOLUME", infoTable.Rows[0]["FYESTERDATTOTALVOLUME"].ToString());
@@ -270,21 +270,21 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 string InfoSqlStr = "SELECT * FROM T_EC_GASOVERVIEW where FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //今日数据
                 DateTime dt1 = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime();
                 DateTime dt2 = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime();
                 InfoSqlStr = $@"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSqlValue(id)}') AND FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
-                DataTable infoTable2 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable2 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //昨日数据
                 dt1 = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime();
                 dt2 = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime();
                 InfoSqlStr = $@"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSqlValue(id)}') AND FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
-                DataTable infoTable3 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable3 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //阈值设置信息
 
                 InfoSqlStr = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSqlValue(id) + "'";
-                DataTable infoTable6 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable6 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 JObject info = new JObject();
                 info.Add("FREALF", infoTable.Rows[0]["FREALF"].ToString());
                 info.Add("FREALTEMP", infoTable.Rows[0]["FREALTEMP"].ToString());
@@ -375,7 +375,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 string InfoSqlStr = "select * from T_EC_ELECTLIST where FFACTORYMODELID='" + EscapeSqlValue(id) + "' AND FSHOWTIME between '" + EscapeSqlValue(startdate) + "' and '" + EscapeSqlValue(enddate) + "'";
-                DataTable infoTable = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable = await _electricityRepository.GetDataTale(InfoSqlStr);
 
                 JArray info1 = new JArray();
                 for (int i = 0; i < infoTable.Rows.Count; i++)
@@ -419,7 +419,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 string InfoSqlStr = "select * from T_EC_WATERLIST where FFACTORYMODELID='" + EscapeSqlValue(id) + "' AND FSHOWTIME between '" + EscapeSqlValue(startdate) + "' and '" + EscapeSqlValue(enddate) + "'";
-                DataTable infoTable = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable = await _electricityRepository.GetDataTale(InfoSqlStr);
 
                 JArray info1 = new JArray();
                 for (int i = 0; i < infoTable.Rows.Count; i++)
@@ -458,7 +458,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 string InfoSqlStr = "select * from T_EC_GASLIST where FFACTORYMODELID='" + EscapeSqlValue(id) + "' AND FSHOWTIME between '" + EscapeSqlValue(startdate) + "' and '" + EscapeSqlValue(enddate) + "'";
-                DataTable infoTable = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable = await _electricityRepository.GetDataTale(InfoSqlStr);
 
                 JArray info1 = new JArray();
                 for (int i = 0; i < infoTable.Rows.Count; i++)
@@ -498,12 +498,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 DateTime dt1 = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime();
                 DateTime dt2 = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime();
                 string InfoSqlStr = $@"SELECT * FROM T_EC_HISTORYDATA where FBOXNBR='{EscapeSqlValue(boxNbr)}' AND FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
-                DataTable infoTable2 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable2 = await _electricityRepository.GetDataTale(InfoSqlStr);
                 //昨日数据
                 dt1 = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime();
                 dt2 = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime();
                 InfoSqlStr = $@"SELECT * FROM T_EC_HISTORYDATA where FBOXNBR='{EscapeSqlValue(boxNbr)}' AND FSHOWTIME BETWEEN '{dt1}' AND '{dt2}'";
-                DataTable infoTable3 = await _barcodeRepository.GetDataTale(InfoSqlStr);
+                DataTable infoTable3 = await _electricityRepository.GetDataTale(InfoSqlStr);
 
                 JObject info = new JObject();
                 JArray todayDataList = new JArray();

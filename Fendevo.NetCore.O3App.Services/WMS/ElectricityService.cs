@@ -24,16 +24,16 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     [MapTo(typeof(IElectricityService), ServiceLifetime.Transient)]
     public class ElectricityService : ServiceBase<BaseEntity, IElectricityRepository>, IElectricityService
     {
-        private readonly IElectricityRepository _barcodeRepository;
+        private readonly IElectricityRepository _electricityRepository;
 
         /// <summary>
         /// Init hands the repository to the base class. The field keeps the same reference so the
         /// methods below can call repository members directly.
         /// </summary>
-        public ElectricityService(IElectricityRepository barcodeRepository)
+        public ElectricityService(IElectricityRepository electricityRepository)
         {
-            Init(barcodeRepository);
-            _barcodeRepository = barcodeRepository;
+            Init(electricityRepository);
+            _electricityRepository = electricityRepository;
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 // The result is parsed as JSON text below, so whatever GetInfoAsync returns must
                 // deserialize into a list of EnergyInfoDto.
-                var cmd = await _barcodeRepository.GetInfoAsync(strSql,1);
+                var cmd = await _electricityRepository.GetInfoAsync(strSql,1);
 
                 result.Status = 1;
                 result.Data.Add("data", JsonOperator.JsonDeserialize<List<EnergyInfoDto>>(cmd));
@@ -83,16 +83,16 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // All four filter on the same escaped id.
                 var strSql = "select * from T_EC_VALUE WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
 
-                var infoTable = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable = await _electricityRepository.GetDataTale(strSql);
                 strSql = "select * from T_EC_RELTIME WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
 
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
                 strSql = "select * from T_EC_USEELECTRICITY WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
 
-                var infoTable3 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable3 = await _electricityRepository.GetDataTale(strSql);
                 strSql = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
 
-                var infoTable4 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable4 = await _electricityRepository.GetDataTale(strSql);
                 JObject returnObj = new JObject();
 
                 // Rows[0] requires at least one T_EC_VALUE row for the id. With none, the indexer
@@ -212,7 +212,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 var strSql = "SELECT FNAME FROM T_EC_DEVICEPDA where FDEVICE='" + EscapeSql(PointNbr) + "'";
 
-                var cmd = await _barcodeRepository.GetUnit(strSql);
+                var cmd = await _electricityRepository.GetUnit(strSql);
 
                 result.Status = 1;
                 result.Data.Add("data", cmd);
@@ -232,10 +232,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // As in the electricity overview, the first T_EC_WATEROVERVIEW row is required. An
                 // id without one ends in an O3AppException, and extra rows are ignored.
                 var strSql = "SELECT * FROM T_EC_WATEROVERVIEW WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
-                var infoTable = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable = await _electricityRepository.GetDataTale(strSql);
                 strSql = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
 
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
                 JObject returnObj = new JObject();
 
                 // These three values come from the first row only and are emitted as strings.
@@ -282,7 +282,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             try
             {
                 var strSql = "SELECT * FROM T_EC_GASOVERVIEW where FFACTORYMODELID='" + EscapeSql(id) + "'";
-                var infoTable = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable = await _electricityRepository.GetDataTale(strSql);
                 // Each bound is built from a formatted string and then converted back to DateTime.
                 // When it is interpolated into the SQL, DateTime.ToString() uses the process
                 // culture's general pattern, not yyyy-MM-dd HH:mm:ss. The literal MySQL receives
@@ -292,18 +292,18 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // BETWEEN is inclusive at both ends, so the window covers midnight through
                 // 23:59:59 of the current local day.
                 strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSql(id)}') AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
 
                 // Same window shifted back one calendar day with AddDays(-1). On the first of a
                 // month this lands on the last day of the previous month.
                 minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
                 maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 strSql = $"SELECT * FROM T_EC_GASOVERVIEWDATALIST where FPOINTNBR IN (SELECT FPOINTNBR FROM T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='{EscapeSql(id)}') AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
-                var infoTable3 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable3 = await _electricityRepository.GetDataTale(strSql);
 
                 strSql = "select * from T_EC_POINTCONFIGLIST WHERE FFACTORYMODELID='" + EscapeSql(id) + "'";
 
-                var infoTable4 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable4 = await _electricityRepository.GetDataTale(strSql);
 
                 JObject returnObj = new JObject();
 
@@ -403,7 +403,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // accepts for comparison with FSHOWTIME works.
                 var strSql = "select * from T_EC_ELECTLIST where FFACTORYMODELID='" + EscapeSql(id) + "' AND FSHOWTIME between '" + EscapeSql(startdate) + "' and '" + EscapeSql(enddate) + "'";
 
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
                 // Always added under data, so no matching rows gives Status 1 with an empty array
                 // rather than an error.
                 JArray Objarry = new JArray();
@@ -445,7 +445,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 var strSql = "select * from T_EC_WATERLIST where FFACTORYMODELID='" + EscapeSql(id) + "' AND FSHOWTIME between '" + EscapeSql(startdate) + "' and '" + EscapeSql(enddate) + "'";
 
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
                 JArray Objarry = new JArray();
                 if (infoTable2.Rows.Count > 0)
                 {
@@ -480,7 +480,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 var strSql = "select * from T_EC_GASLIST where FFACTORYMODELID='" + EscapeSql(id) + "' AND FSHOWTIME between '" + EscapeSql(startdate) + "' and '" + EscapeSql(enddate) + "'";
 
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
                 JArray Objarry = new JArray();
                 if (infoTable2.Rows.Count > 0)
                 {
@@ -519,13 +519,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 DateTime minTime = DateTime.Now.ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
                 DateTime maxTime = DateTime.Now.ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 var strSql = $"SELECT * FROM T_EC_HISTORYDATA where FBOXNBR='{EscapeSql(boxNbr)}' AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
-                var infoTable2 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable2 = await _electricityRepository.GetDataTale(strSql);
 
                 minTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 00:00:00").ToDateTime().Value;
                 maxTime = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd 23:59:59").ToDateTime().Value;
                 strSql = $"SELECT * FROM T_EC_HISTORYDATA where FBOXNBR='{EscapeSql(boxNbr)}' AND FSHOWTIME BETWEEN '{minTime}' AND '{maxTime}'";
 
-                var infoTable3 = await _barcodeRepository.GetDataTale(strSql);
+                var infoTable3 = await _electricityRepository.GetDataTale(strSql);
 
                 JObject returnObj = new JObject();
 
