@@ -113,7 +113,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     List<string> scripts = new List<string>();
                     //检验水平是一般水平或特殊水平的情况,需要查询GB2828配置表
-                    if (lvl.ToInt() >= 0 && lvl.ToInt() <= 7)
+                    if (lvl.ToInt() >= 0 && lvl.ToInt() <= LvlC0)
                     {
                         //先获取所有信息，后面循环用
                         scripts.Add(@"SELECT * FROM T_BD_GB2828SAMPLESIZECODE ORDER BY FRANGESTART;");
@@ -175,7 +175,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 List<string> scripts = new List<string>();
                 //检验水平是一般水平或特殊水平的情况,需要查询GB2828配置表
-                if (lvl.ToInt() >= 0 && lvl.ToInt() <= 7)
+                if (lvl.ToInt() >= 0 && lvl.ToInt() <= LvlC0)
                 {
                     //先获取所有信息，后面循环用
                     scripts.Add(@"SELECT * FROM T_BD_GB2828SAMPLESIZECODE ORDER BY FRANGESTART;");
@@ -1410,7 +1410,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         List<string> scripts = new List<string>();
                         //检验水平是一般水平或特殊水平的情况,需要查询GB2828配置表
-                        if (FQCLEV.ToInt() >= 0 && FQCLEV.ToInt() <= 7)
+                        if (FQCLEV.ToInt() >= 0 && FQCLEV.ToInt() <= LvlC0)
                         {
                             //先获取所有信息，后面循环用
                             scripts.Add(@"SELECT * FROM T_BD_GB2828SAMPLESIZECODE ORDER BY FRANGESTART;");
