@@ -128,8 +128,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     string nameColumn = getData.basicType.ToString() == "3" ? "S.FPARTNAME" : "S.FNAME";
                     SQL += string.Format(" AND {0} LIKE'%{1}%'", nameColumn, EscapeSqlLiteral(getData.fName));
                 }
-                var departments = await context.Database.SqlQueryAsync<GetEquipmentBasic>(SQL);
-                return departments;
+                var equipmentBasics = await context.Database.SqlQueryAsync<GetEquipmentBasic>(SQL);
+                return equipmentBasics;
             }
             finally
             {

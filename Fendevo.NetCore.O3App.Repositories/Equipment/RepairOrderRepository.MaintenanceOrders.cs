@@ -23,8 +23,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
             try
             {
                 string SQL = string.Empty;
-                List<GetMaintenanceOrder> MaintenanceOrder = new();
-                List<GetMaintenanceOrder> departments = new();
+                List<GetMaintenanceOrder> maintenanceOrders = new();
+                List<GetMaintenanceOrder> orderHeads = new();
                 string basicType = getData.basicType.ToString();//单据编号：0=默认或空，1=保养申请单；2=维修工单
                 string billNO = Convert.ToString((object)getData.billNO).Replace("'", "''");
 
@@ -61,12 +61,12 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                             WHERE S.FBILLNO='{0}'";
                         #endregion
                         SQL = string.Format(SQL, billNO);
-                        departments = await context.Database.SqlQueryAsync<GetMaintenanceOrder>(SQL);
-                        if (departments.Count == 0)
+                        orderHeads = await context.Database.SqlQueryAsync<GetMaintenanceOrder>(SQL);
+                        if (orderHeads.Count == 0)
                         {
                             throw new O3AppException("当前单据信息未找到", 400);
                         }
-                        MaintenanceOrder.Add(departments[0]);
+                        maintenanceOrders.Add(orderHeads[0]);
 
                         #region 维修工单分录1
                         SQL = @" SELECT
@@ -85,7 +85,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 LEFT JOIN T_HR_EMPINFO S4 ON S3.FMAINTMANID=S4.FINTERID
                                 WHERE S.FBILLNO='{0}' ORDER BY S1.FENTRYID;";
                         SQL = string.Format(SQL, billNO);
-                        MaintenanceOrder[0].Body1 = context.Database.SqlQuery(SQL);
+                        maintenanceOrders[0].Body1 = context.Database.SqlQuery(SQL);
                         #endregion
                         #region 备件消耗分录2
                         SQL = @"SELECT 
@@ -103,7 +103,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 LEFT JOIN T_ENG_EQUIPMENTENTRY3 S3 on S3.FDETAILID=S1.FMACHINEPARTID
                                 WHERE S.FBILLNO='{0}' ORDER BY S1.FENTRYID";
                         SQL = string.Format(SQL, billNO);
-                        MaintenanceOrder[0].Body2 = context.Database.SqlQuery(SQL);
+                        maintenanceOrders[0].Body2 = context.Database.SqlQuery(SQL);
                         #endregion
                         #region 工种明细分录3
                         SQL = @"SELECT 
@@ -120,7 +120,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 LEFT JOIN T_HR_EMPINFO S3 on S3.FINTERID=S1.FMAINTMANID
                                 WHERE S.FBILLNO='{0}' ORDER BY S1.FENTRYID";
                         SQL = string.Format(SQL, billNO);
-                        MaintenanceOrder[0].Body3 = context.Database.SqlQuery(SQL);
+                        maintenanceOrders[0].Body3 = context.Database.SqlQuery(SQL);
                         #endregion
 
                         break;
@@ -153,12 +153,12 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 WHERE S.FBILLNO='{0}'";
                         #endregion
                         SQL = string.Format(SQL, billNO);
-                        departments = await context.Database.SqlQueryAsync<GetMaintenanceOrder>(SQL);
-                        if (departments.Count == 0)
+                        orderHeads = await context.Database.SqlQueryAsync<GetMaintenanceOrder>(SQL);
+                        if (orderHeads.Count == 0)
                         {
                             throw new O3AppException("当前单据信息未找到", 400);
                         }
-                        MaintenanceOrder.Add(departments[0]);
+                        maintenanceOrders.Add(orderHeads[0]);
 
                         #region 维修工单分录1
                         SQL = @"SELECT
@@ -177,7 +177,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 LEFT JOIN T_HR_EMPINFO S3 ON S3.FINTERID=S4.FMAINTMANID
                                 WHERE S.FBILLNO='{0}'";
                         SQL = string.Format(SQL, billNO);
-                        MaintenanceOrder[0].Body1 = context.Database.SqlQuery(SQL);
+                        maintenanceOrders[0].Body1 = context.Database.SqlQuery(SQL);
                         #endregion
                         #region 备件消耗分录2
                         SQL = @"SELECT 
@@ -195,7 +195,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 LEFT JOIN T_ENG_EQUIPMENTENTRY3 S3 on S3.FDETAILID=S1.FMACHINEPARTID
                                 WHERE S.FBILLNO='{0}' ORDER BY S1.FENTRYID";
                         SQL = string.Format(SQL, billNO);
-                        MaintenanceOrder[0].Body2 = context.Database.SqlQuery(SQL);
+                        maintenanceOrders[0].Body2 = context.Database.SqlQuery(SQL);
                         #endregion
                         #region 工种明细分录3: 此处设定分录5以和保养申请单相同字段为body3
                         SQL = @"SELECT 
@@ -212,7 +212,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 LEFT JOIN T_HR_EMPINFO S3 on S3.FINTERID=S1.FMAINTMANID
                                 WHERE S.FBILLNO='{0}' ORDER BY S1.FENTRYID";
                         SQL = string.Format(SQL, billNO);
-                        MaintenanceOrder[0].Body3 = context.Database.SqlQuery(SQL);
+                        maintenanceOrders[0].Body3 = context.Database.SqlQuery(SQL);
                         #endregion
                         #endregion
                         break;
@@ -221,7 +221,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                 }
                 #endregion
 
-                return MaintenanceOrder;
+                return maintenanceOrders;
             }
             finally
             {

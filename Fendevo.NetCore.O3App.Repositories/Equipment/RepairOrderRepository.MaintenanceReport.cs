@@ -79,8 +79,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                                 // finished. The current line is excluded because its own status is
                                 // written further down. For a new line its row does not exist yet,
                                 // and FDetailID still holds the client value here.
-                                DataTable ojb = context.Database.SqlQuery($"SELECT FDETAILID FROM T_ENG_EPMTWOMANAGEENTRY1 WHERE FORDERSTATUS<>2 AND FINTERID='{SqlText(repair[0]["FInterID"])}' AND FDETAILID<>'{SqlText(repair[0]["FDetailID"])}'");
-                                if (ojb.Rows.Count < 1)
+                                DataTable openLines = context.Database.SqlQuery($"SELECT FDETAILID FROM T_ENG_EPMTWOMANAGEENTRY1 WHERE FORDERSTATUS<>2 AND FINTERID='{SqlText(repair[0]["FInterID"])}' AND FDETAILID<>'{SqlText(repair[0]["FDetailID"])}'");
+                                if (openLines.Rows.Count < 1)
                                 {
                                     // The manual cost is in minutes from the recorded start to
                                     // now. A start 90 minutes ago gives 90. If the order had no

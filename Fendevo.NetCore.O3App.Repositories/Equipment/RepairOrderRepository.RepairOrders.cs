@@ -148,8 +148,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     break;
             }
             // The context is disposed when the method returns, after this query has run.
-            var departments = await context.Database.SqlQueryAsync<GetRpairOrder>(SQL);
-            return departments;
+            var repairOrders = await context.Database.SqlQueryAsync<GetRpairOrder>(SQL);
+            return repairOrders;
         }
 
         private static string EscapeSqlValue(object value)

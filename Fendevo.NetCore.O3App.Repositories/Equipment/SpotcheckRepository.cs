@@ -102,8 +102,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                     sqlWhere += string.Format(" AND T01.FCOMPANYID='{0}'", EscapeSql((object)orgid));
                 }
                 string sql = string.Format(sqlView, sqlWhere, ((object)getData.pageIndex).ToInt(), ((object)getData.pageSize).ToInt(), ((object)getData.pageIndex).ToInt(), ((object)getData.pageSize).ToInt());
-                IList<GETSPOTCHECK> departments = await context.Database.SqlQueryAsync<GETSPOTCHECK>(sql);
-                return departments.ToList();
+                IList<GETSPOTCHECK> spotTasks = await context.Database.SqlQueryAsync<GETSPOTCHECK>(sql);
+                return spotTasks.ToList();
 
             }
             finally
@@ -134,8 +134,8 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                             LEFT JOIN T_BD_DEPARTMENT T03 ON T01.FDEPTID = T03.FINTERID
                             WHERE T01.FINTERID='{0}'";
                 string sql = string.Format(sqlHead, EscapeSql((object)getData.finterid));
-                IList<GETSPOTCHECK> departments = await context.Database.SqlQueryAsync<GETSPOTCHECK>(sql);
-                if (departments.Count == 0)
+                IList<GETSPOTCHECK> taskHeads = await context.Database.SqlQueryAsync<GETSPOTCHECK>(sql);
+                if (taskHeads.Count == 0)
                 {
                     throw new O3AppException("当前单据信息未找到", 400);
                 }
@@ -176,7 +176,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                 DataTable dtBody = context.Database.SqlQuery(sql);
                 List<GETSPOTCHECK> spotCheck = new List<GETSPOTCHECK>
                 {
-                    departments[0]
+                    taskHeads[0]
                 };
                 spotCheck[0].SubItem = dtBody;
                 return spotCheck;

@@ -30,7 +30,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
         /// </summary>
         public enum CONTROLPLANQTY
         {
-            QUYHGO = 1,
+            QUALIFIED = 1,
             TOTAL = 2
         }
     }

@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 {
                     // An empty FCOMPUTERID marks the resource as free. Writing this phone's ID
                     // makes later calls from other phones fall into the branch below.
-                    var qrut = xAPServer.Database.SqlNonQueryAsync("UPDATE T_ENG_RESOURCE SET FCOMPUTERID='" + EscapeSqlText(phoneID) + "' WHERE FINTERID='" + EscapeSqlText(dr["FINTERID"].ToStringEx()) + "'").Result;
+                    _ = xAPServer.Database.SqlNonQueryAsync("UPDATE T_ENG_RESOURCE SET FCOMPUTERID='" + EscapeSqlText(phoneID) + "' WHERE FINTERID='" + EscapeSqlText(dr["FINTERID"].ToStringEx()) + "'").Result;
 
 
                 }
@@ -772,11 +772,11 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                     #region 
                     // Only the two listed modes limit quantity; any other FISCONTROLPLANQTY value
                     // lets the report through. With plan 1050, 800 passed and 50 bad already
-                    // reported: QUYHGO allows at most 250 more passed, whatever the bad count.
+                    // reported: QUALIFIED allows at most 250 more passed, whatever the bad count.
                     // TOTAL allows at most 1050 − 800 − 50 = 200 passed plus bad.
                     switch (iPCP)
                     {
-                        case (int)GlobalCommonData.CONTROLPLANQTY.QUYHGO://合格品            
+                        case (int)GlobalCommonData.CONTROLPLANQTY.QUALIFIED://合格品            
                             if (reportClass.FPassQty > decPlanQty - decReportQty)
                             {
                                 throw new O3AppException($"资源【{resourceNo}】：本次合格数量 > 计划数量 + 最大可超产数量 - 累计已汇报合格数量!", 500);

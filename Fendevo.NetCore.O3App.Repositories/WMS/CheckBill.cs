@@ -819,14 +819,14 @@ WHERE FCOMPANYID = '" + EscapeSql(stkInventoryValue.orgID) + "' " + strWhere;
 							// An unknown status number has no Rows[0], so this throws instead of
 							// returning the message.
 							var dtStockStatus = context.Database.SqlQuery("SELECT * FROM T_BD_STOCKSTATUS WHERE FNUMBER='" + EscapeSql(stkInventoryValue.StockStatusID) + "'");
-							string emssage = "物料[" + mMetarialName + "]库存状态[" + TypeExtend.ToStringEx(dtStockStatus.Rows[0]["FNAME"]) + "]批号[" + stkInventoryValue.Lot + "]"
+							string message = "物料[" + mMetarialName + "]库存状态[" + TypeExtend.ToStringEx(dtStockStatus.Rows[0]["FNAME"]) + "]批号[" + stkInventoryValue.Lot + "]"
 								+ (mIsKFPeriod ?
 								"保质期["
 								+ TypeExtend.ToStringEx(TypeExtend.ToDateTime(stkInventoryValue.KFDate), "yyyy-MM-dd") + "]有效期至["
 								+ TypeExtend.ToStringEx(TypeExtend.ToDateTime(stkInventoryValue.UsefulDate), "yyyy-MM-dd")
 								+ "]" : "")
 								+ "对应的库存信息不存在";
-							return emssage;
+							return message;
 						}
 					}
 				}

@@ -351,8 +351,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             {
                 var sql = string.Empty;
                 var sqlWhere = string.Empty;
-                var MaintenanceOrder = new List<InspectionItemsDetails>();
-                var departments = new List<InspectionItemsDetails>();
+                var inspections = new List<InspectionItemsDetails>();
+                var inspectionHeads = new List<InspectionItemsDetails>();
                 sql = $@"       SELECT 
                             T01.FINTERID,--检验单内码
                             T01.FQCSTATE,--检验状态(1=待检;2=检验中;3=检验完成)
@@ -386,24 +386,24 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 							LEFT JOIN T_BAS_ASSISTANTDATAENTRY T04 on T01.FFILEAUXPROPID = T04.FINTERID
 							LEFT JOIN T_BAS_ASSISTANTDATAENTRY T05 on T01.FDRAWAUXPROPID = T05.FINTERID
                             WHERE T01.FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'";
-                departments = await context.Database.SqlQueryAsync<InspectionItemsDetails>(sql);
-                if (departments.Count > 0)
+                inspectionHeads = await context.Database.SqlQueryAsync<InspectionItemsDetails>(sql);
+                if (inspectionHeads.Count > 0)
                 {
-                    MaintenanceOrder.Add(departments[0]);
+                    inspections.Add(inspectionHeads[0]);
                 }
                 else
                 {
                     throw new O3AppException("当前单据信息未找到", 400);
                 }
 
-                MaintenanceOrder[0].FISMODIFY = true;
+                inspections[0].FISMODIFY = true;
                 string fstatus = context.Database.SqlQueryString($@"SELECT FSTATUS FROM T_BD_QM_CL WHERE FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'");
                 if (TypeExtend.ToInt(fstatus) < 20)
                 {
-                    string FINSPECTID = context.Database.SqlQueryString($@"SELECT FINSPECTID FROM T_BD_QM_CL WHERE FINTERID='{TypeExtend.ToStringEx(MaintenanceOrder[0].FINTERID)}'");
+                    string FINSPECTID = context.Database.SqlQueryString($@"SELECT FINSPECTID FROM T_BD_QM_CL WHERE FINTERID='{TypeExtend.ToStringEx(inspections[0].FINTERID)}'");
                     if (TypeExtend.ToStringEx(FINSPECTID) == "")
                     {
-                        MaintenanceOrder[0].FISMODIFY = true;
+                        inspections[0].FISMODIFY = true;
                     }
                     else
                     {
@@ -443,24 +443,24 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         }
                         if (TypeExtend.ToStringEx(FINSPECTID) == TypeExtend.ToStringEx(T_BD_OPERATORENTRY.Rows[0]["FDETAILID"]))
                         {
-                            MaintenanceOrder[0].FISMODIFY = true;
+                            inspections[0].FISMODIFY = true;
                         }
                         else
                         {
-                            MaintenanceOrder[0].FISMODIFY = false;
+                            inspections[0].FISMODIFY = false;
                         }
                     }
                 }
                 else
                 {
-                    MaintenanceOrder[0].FISMODIFY = false;
+                    inspections[0].FISMODIFY = false;
                 }
                 //版本列表
                 DataTable editionList = context.Database.SqlQuery($@"select  T01.FINTERID,T01.FDATAVALUE AS FNAME
                                                                  from T_BAS_ASSISTANTDATAENTRY T01
                                                                  LEFT JOIN T_BAS_ASSISTANTDATA T02 on T01.FID = T02.FINTERID 
                                                                  WHERE T02.FNUMBER='BBH'");
-                MaintenanceOrder[0].EDITIONLIST = editionList;
+                inspections[0].EDITIONLIST = editionList;
 
                 sql = $@"   SELECT
                         T01.FINTERID,--检验单内码
@@ -554,7 +554,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     T_BD_QM_CL_ITEM.Rows[i]["ToolList"] = ToolList;
 
                 }
-                MaintenanceOrder[0].Body1 = T_BD_QM_CL_ITEM;
+                inspections[0].Body1 = T_BD_QM_CL_ITEM;
                 sql = $@"   SELECT
                         T02.FBARCODE,--ID
                         T02.FLOT,--LOT
@@ -580,9 +580,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         LEFT JOIN T_BD_SUPPLIER T04 ON T01.FSUPPLIERID=T04.FINTERID
                         LEFT JOIN T_BD_CUSTOMER T05 ON T01.FCUSTOMERID=T05.FINTERID
                         WHERE T01.FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'";
-                MaintenanceOrder[0].Body3 = context.Database.SqlQuery(sql);
+                inspections[0].Body3 = context.Database.SqlQuery(sql);
 
-                return MaintenanceOrder;
+                return inspections;
             }
         }
 
@@ -598,9 +598,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 var sql = string.Empty;
                 var deletedItem = new List<string>();
 
-                for (int i = 0; i < ((List<Dictionary<string, object>>)SData.deletedItem).Count; i++)
+                for (int i = 0; i < SData.deletedItem.Count; i++)
                 {
-                    deletedItem.Add(TypeExtend.ToStringEx(((List<Dictionary<string, object>>)SData.deletedItem)[i]["FDETAILID"]));
+                    deletedItem.Add(TypeExtend.ToStringEx(SData.deletedItem[i]["FDETAILID"]));
                 }
                 List<Dictionary<string, object>> repair = SData.repair;
                 int FQCRESULT = 0;
@@ -610,7 +610,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 decimal storedBarcodeQty = TypeExtend.ToDecimal(context.Database.SqlQuery("SELECT SUM(FQTY) AS FQTY FROM T_BD_QM_CL_BARCODE WHERE FINTERID='" + finterID + "'").Rows[0]["FQTY"]);
                 List<string> storedBarcodes = context.Database.SqlQuery("SELECT FBARCODE FROM T_BD_QM_CL_BARCODE WHERE FINTERID='" + finterID + "'").AsEnumerable().Select(o => TypeExtend.ToStringEx(o["FBARCODE"])).ToList();
                 var submitBarcodes = new List<string>();
-                submitBarcodes.AddRange(((List<Dictionary<string, object>>)SData.scarpNum).Where(w => !TypeExtend.ToStringEx(w["FBARCODE"]).IsNullOrEmpty()).Select(o => TypeExtend.ToStringEx(o["FBARCODE"])).ToList());
+                submitBarcodes.AddRange(SData.scarpNum.Where(w => !TypeExtend.ToStringEx(w["FBARCODE"]).IsNullOrEmpty()).Select(o => TypeExtend.ToStringEx(o["FBARCODE"])).ToList());
                 submitBarcodes = submitBarcodes.Where(o => !o.IsNullOrWhiteSpace()).Distinct().ToList();
                 var newBarcodes = submitBarcodes.Where(o => !storedBarcodes.Contains(o)).ToList();
                 if (newBarcodes.Count > 0 && newBarcodes != null)
