@@ -248,8 +248,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Energy
                 {
                     throw new O3AppException("无单位数据。"); ;
                 }
-                var result = rootInfo;
-                return result;
+                return rootInfo;
             }
             catch (Exception ex)
             {
