@@ -248,7 +248,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     jsonRet.Message = string.Format("条码【{0}】对应的产品类型为套件", barcode);
                     return jsonRet;
                 }
-                if (myTable.Rows[0]["FITEMSTATUS"].ToInt() != 40)
+                if (myTable.Rows[0]["FITEMSTATUS"].ToInt() != (int)ItemStatus.Ok)
                 {
                     jsonRet.Message = string.Format("条码【{0}】对应的产品未审核", barcode);
                     return jsonRet;
@@ -285,7 +285,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 }
                 if (tranType.Equals("SP_INSTOCK"))
                 {
-                    if (myTable.Rows[0]["FERPCLSID"].ToInt() != 2)
+                    if (myTable.Rows[0]["FERPCLSID"].ToInt() != (int)ERPCLS.SelfCreated)
                     {
                         jsonRet.Message = string.Format("条码【{0}】对应的产品类型非自制", barcode);
                         return jsonRet;
@@ -337,7 +337,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 {
                     if (barcodeType != (int)BarcodeType.SerialNO && barcodeType != (int)BarcodeType.Material && barcodeType != (int)BarcodeType.Box)
                     {
-                        barcodeType = 2;
+                        barcodeType = (int)BarcodeType.Material;
                     }
                     switch (barcodeType)
                     {
@@ -632,7 +632,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         }
                         if (tranType.Equals("SP_INSTOCK"))
                         {
-                            if (selectDr["FERPCLSID"].ToInt() != 2)
+                            if (selectDr["FERPCLSID"].ToInt() != (int)ERPCLS.SelfCreated)
                             {
                                 jsonRet.Message = string.Format(strMess + "条码【{0}】对应的产品类型非自制", codeNO);
                                 return jsonRet;
@@ -645,12 +645,12 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 && barcodeType != (int)BarcodeType.Material
                                 && barcodeType != (int)BarcodeType.Box)
                             {
-                                barcodeType = 2;
+                                barcodeType = (int)BarcodeType.Material;
                             }
                         }
                         else
                         {
-                            barcodeType = 2;
+                            barcodeType = (int)BarcodeType.Material;
                         }
 
                         if (barcodeType == (int)BarcodeType.SerialNO || barcodeType == (int)BarcodeType.Material)//只有物料条码和序列号条码才验证条码在箱子中特殊规则

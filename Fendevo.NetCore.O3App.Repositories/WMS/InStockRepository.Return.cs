@@ -94,7 +94,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             return jsonRet;
                         }
                         //条码，基本数量	条码未入箱		条码已入库，待入库锁定
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (selectDr["FBASEQTY"].ToDecimal() != sub.FBASEQTY)
                             {

@@ -258,7 +258,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 throw new O3AppException(string.Format("条码对应物料【{0}】已禁用!", selectDr["FITEMNUMBER"]));
                             }
                         }
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (selectDr["FINBOX"].ToBoolean())
                             {

@@ -301,15 +301,15 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             if (int.TryParse(myTable.Rows[0]["FBARTYPE"].ToString(), out barcodeType))
             {
                 //未知类别按普通条码处理
-                if (barcodeType != 1 && barcodeType != 2 && barcodeType != 3)
+                if (barcodeType != (int)BarcodeType.SerialNO && barcodeType != (int)BarcodeType.Material && barcodeType != (int)BarcodeType.Box)
                 {
-                    barcodeType = 2;
+                    barcodeType = (int)BarcodeType.Material;
                 }
                 //检查条码
                 switch (barcodeType)
                 {
-                    case 1:
-                    case 2:
+                    case (int)BarcodeType.SerialNO:
+                    case (int)BarcodeType.Material:
                         {
                             if (isExit)
                             {
@@ -342,7 +342,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             }
                         }
                         break;
-                    case 3:
+                    case (int)BarcodeType.Box:
                         {
                             if (isExit && barcodeIsBox)
                             {
@@ -717,8 +717,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 FBOMID = myTable.Rows[0]["FBOMID"].ToString(),
                 FMODELNO = myTable.Rows[0]["FMODELNO"].ToString(),
 
-                FSTOCKSTATUSID = (barcodeStatus == 1 || barcodeType == 3) ? myTable.Rows[0]["FSTOCKSTATUSID"].ToString() : "",
-                FSTOCKSTATUSNAME = (barcodeStatus == 1 || barcodeType == 3) ? myTable.Rows[0]["FSTOCKSTATUSNAME"].ToString() : "",
+                FSTOCKSTATUSID = (barcodeStatus == (int)StockStatus.IN || barcodeType == (int)BarcodeType.Box) ? myTable.Rows[0]["FSTOCKSTATUSID"].ToString() : "",
+                FSTOCKSTATUSNAME = (barcodeStatus == (int)StockStatus.IN || barcodeType == (int)BarcodeType.Box) ? myTable.Rows[0]["FSTOCKSTATUSNAME"].ToString() : "",
             };
 
             string strMess = "";
@@ -893,19 +893,19 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     //未知类别按普通条码处理
                     if (int.TryParse(selectDr2["FBARTYPE"].ToString(), out barcodeType))
                     {
-                        if (barcodeType != 1 && barcodeType != 2 && barcodeType != 3)
+                        if (barcodeType != (int)BarcodeType.SerialNO && barcodeType != (int)BarcodeType.Material && barcodeType != (int)BarcodeType.Box)
                         {
-                            barcodeType = 2;
+                            barcodeType = (int)BarcodeType.Material;
                         }
                     }
                     else
                     {
-                        barcodeType = 2;
+                        barcodeType = (int)BarcodeType.Material;
                     }
                     switch (barcodeType)
                     {
-                        case 1:
-                        case 2:
+                        case (int)BarcodeType.SerialNO:
+                        case (int)BarcodeType.Material:
                             {
                                 string retMsg = CheckBill.CheckBarCodeStatus(tranType, codeStockStatus, codeNO, sourceTranType);
                                 if (!string.IsNullOrEmpty(retMsg))
@@ -975,8 +975,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FENBOMID = selectDr2["FENBOMID"].ToBoolean(),
                         FMODELNO = selectDr2["FMODELNO"].ToString(),
 
-                        FSTOCKSTATUSID = (codeStockStatus == 1 || barcodeType == 3) ? selectDr2["FSTOCKSTATUSID"].ToString() : "",
-                        FSTOCKSTATUSNAME = (codeStockStatus == 1 || barcodeType == 3) ? selectDr2["FSTOCKSTATUSNAME"].ToString() : "",
+                        FSTOCKSTATUSID = (codeStockStatus == (int)StockStatus.IN || barcodeType == (int)BarcodeType.Box) ? selectDr2["FSTOCKSTATUSID"].ToString() : "",
+                        FSTOCKSTATUSNAME = (codeStockStatus == (int)StockStatus.IN || barcodeType == (int)BarcodeType.Box) ? selectDr2["FSTOCKSTATUSNAME"].ToString() : "",
                     });
                 }
 
@@ -1600,7 +1600,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             #endregion
 
             #region 箱码时取汇总数量
-            if (barCodeInfo.FBARTYPE == 3)
+            if (barCodeInfo.FBARTYPE == (int)BarcodeType.Box)
             {
                 Hashtable PBCursor = context.PBValue("FUSEINVENTORYQTY,L,;"); //检查库存与去箱内条码数量取大选项
                 if (PBCursor["FUSEINVENTORYQTY"].ToBoolean())
