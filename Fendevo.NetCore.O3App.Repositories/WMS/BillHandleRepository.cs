@@ -360,7 +360,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 throw new O3AppException(retMsg);
                             }
                             //只有已入库的条码才有库存状态ID
-                            if (barcodeStatus == 1 && myTable.Rows[0]["FSTOCKSTATUSID"].ToString().IsNullOrWhiteSpace())
+                            if (barcodeStatus == (int)StockStatus.IN && myTable.Rows[0]["FSTOCKSTATUSID"].ToString().IsNullOrWhiteSpace())
                             {
                                 jsonRet.Message = string.Format("条码【{0}】仓库库存状态未定义", barcode);
                                 return jsonRet;
@@ -480,8 +480,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     FOWNERID = myTable.Rows[0]["FOWNERID"].ToString(),
                     FKEEPERTYPEID = myTable.Rows[0]["FKEEPERTYPEID"].ToString(),
                     FKEEPERID = myTable.Rows[0]["FKEEPERID"].ToString(),
-                    FSTOCKSTATUSID = barcodeStatus == 1 ? myTable.Rows[0]["FSTOCKSTATUSID"].ToString() : "",
-                    FSTOCKSTATUSNAME = barcodeStatus == 1 ? myTable.Rows[0]["FSTOCKSTATUSNAME"].ToString() : ""
+                    FSTOCKSTATUSID = barcodeStatus == (int)StockStatus.IN ? myTable.Rows[0]["FSTOCKSTATUSID"].ToString() : "",
+                    FSTOCKSTATUSNAME = barcodeStatus == (int)StockStatus.IN ? myTable.Rows[0]["FSTOCKSTATUSNAME"].ToString() : ""
                 };
                 string strMess = string.Empty;
                 List<string> billNOList = new List<string>();
@@ -664,7 +664,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             }
 
                             //只有已入库的条码才有库存状态ID
-                            if (codeStockStatus == 1 && selectDr["FSTOCKSTATUSID"].ToString().IsNullOrWhiteSpace())
+                            if (codeStockStatus == (int)StockStatus.IN && selectDr["FSTOCKSTATUSID"].ToString().IsNullOrWhiteSpace())
                             {
                                 jsonRet.Message = string.Format(strMess + "条码【{0}】仓库库存状态未定义", codeNO);
                                 return jsonRet;
@@ -702,8 +702,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             FOWNERID = selectDr["FOWNERID"].ToString(),//货主
                             FKEEPERTYPEID = selectDr["FKEEPERTYPEID"].ToString(),//保管者类型
                             FKEEPERID = selectDr["FKEEPERID"].ToString(),//保管者
-                            FSTOCKSTATUSID = codeStockStatus == 1 ? selectDr["FSTOCKSTATUSID"].ToStringEx() : "",//库存状态
-                            FSTOCKSTATUSNAME = codeStockStatus == 1 ? selectDr["FSTOCKSTATUSNAME"].ToStringEx() : ""//库存状态
+                            FSTOCKSTATUSID = codeStockStatus == (int)StockStatus.IN ? selectDr["FSTOCKSTATUSID"].ToStringEx() : "",//库存状态
+                            FSTOCKSTATUSNAME = codeStockStatus == (int)StockStatus.IN ? selectDr["FSTOCKSTATUSNAME"].ToStringEx() : ""//库存状态
                         };
 
                         boxItems.Add(boxItem);

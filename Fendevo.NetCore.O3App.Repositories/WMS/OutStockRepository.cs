@@ -313,7 +313,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     ret.Message = $"条码【{barcode}】不符规则，原因:已入箱!";
                     return ret;
                 }
-                if (row["FSTOCKSTATUS"].ToInt() != 1)
+                if (row["FSTOCKSTATUS"].ToInt() != (int)StockStatus.IN)
                 {
                     ret.Message = $"条码【{barcode}】不符规则，原因:未处于入库状态!";
                     return ret;
