@@ -18,7 +18,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 {
     /// <summary>
     /// 汇报--生产汇报数据持久化
-    /// Written from the calls of ReportProduceService: it keeps the tables that
+    /// Serves ReportProduceService: it keeps the tables that
     /// ReportInfoLoadRepository.GetReportDataFromDB reads (resource work state, staff, equipment,
     /// report, pause entries, moulds, andon calls) in step with each tablet action.
     /// Report FTYPEID/FRUNTYPE: 1/1 started, 1/2 changeover, 2/3 machine set-up, 3/4 producing
@@ -30,7 +30,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
     {
         private APPServerContext NewContext() => new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
 
-        private static DbParameter P(APPServerContext context, string name, object value)
+        private static DbParameter NewParameter(APPServerContext context, string name, object value)
         {
             DbParameter parameter = context.Database.GetDbConnection().CreateCommand().CreateParameter();
             parameter.ParameterName = name;
@@ -40,7 +40,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 
         private static Task<int> Exec(APPServerContext context, string sql, params (string, object)[] values)
         {
-            return context.Database.SqlNonQueryAsync(sql, values.Select(v => (object)P(context, v.Item1, v.Item2)).ToArray());
+            return context.Database.SqlNonQueryAsync(sql, values.Select(v => (object)NewParameter(context, v.Item1, v.Item2)).ToArray());
         }
 
         private Task<int> SetState(APPServerContext context, ProductionAct production, Dictionary<string, object> state)
@@ -121,7 +121,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                     LEFT JOIN T_PRD_MO T3 ON T3.FINTERID=T2.FMOID LEFT JOIN T_SFC_PROCESS T4 ON T4.FINTERID=T1.FPROCESSID
                     LEFT JOIN T_BD_MATERIAL T5 ON T5.FINTERID=T2.FPRODUCTID
                     WHERE (@detail<>'' AND T1.FDETAILID=@detail) OR (@detail='' AND T1.FCODE=@code)",
-                P(context, "@detail", flowcardDetailID ?? ""), P(context, "@code", barCode));
+                NewParameter(context, "@detail", flowcardDetailID ?? ""), NewParameter(context, "@code", barCode));
             if (flow.Rows.Count == 0)
             {
                 throw new O3AppException("条码【" + barCode + "】对应的工序流转卡未找到", 404);
@@ -306,7 +306,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             using APPServerContext context = NewContext();
             // The run type before the pause is the latest closed entry that is no pause.
             string before = context.Database.SqlQueryString(@"SELECT TOP 1 FTYPE FROM T_SFC_REPORTENTRY8 WHERE FINTERID=@rid AND FTYPE<>5 ORDER BY FSDTIME DESC",
-                P(context, "@rid", production.FReportID));
+                NewParameter(context, "@rid", production.FReportID));
             await ChangeRunType(context, production, production.WorkState, before.IsNullOrEmpty() ? 1 : before.ToInt(), "");
         }
 
@@ -345,7 +345,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             ReportClass reportClass = paramaters["submitData"].ToObject<ReportClass>();
             DateTime now = DateTime.Now;
             string detailID = Guid.NewGuid().ToString();
-            int entryID = context.Database.SqlQueryString("SELECT COUNT(1) FROM T_SFC_REPORTENTRY WHERE FINTERID=@rid", P(context, "@rid", production.FReportID)).ToInt() + 1;
+            int entryID = context.Database.SqlQueryString("SELECT COUNT(1) FROM T_SFC_REPORTENTRY WHERE FINTERID=@rid", NewParameter(context, "@rid", production.FReportID)).ToInt() + 1;
             DateTime start = production.WorkBeginTime ?? now;
             await context.Database.SqlNonQueryAsync(ProcessHandleRepository.ReportEntry(new ReportEntry
             {
@@ -372,7 +372,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             await Exec(context, @"UPDATE T_SFC_FLOWCARDENTRY SET FTOTALFINISHQTY=ISNULL(FTOTALFINISHQTY,0)+@qty, FQUAQTY=ISNULL(FQUAQTY,0)+@pass WHERE FDETAILID=@fcd",
                 ("@qty", reportClass.FPassQty + reportClass.FBadQty), ("@pass", reportClass.FPassQty), ("@fcd", production.FFlowCardDetailID));
             decimal finished = context.Database.SqlQueryString("SELECT ISNULL(FTOTALFINISHQTY,0) FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID=@fcd",
-                P(context, "@fcd", production.FFlowCardDetailID)).ToDecimal();
+                NewParameter(context, "@fcd", production.FFlowCardDetailID)).ToDecimal();
             decimal plan = dtFlowCard != null && dtFlowCard.Rows.Count > 0 && dtFlowCard.Columns.Contains("FAUXQTY") ? dtFlowCard.Rows[0]["FAUXQTY"].ToDecimal() : production.FPlanQty;
             return new Dictionary<string, object>
             {
@@ -431,7 +431,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             await MouldHandleRepository.UpdateMouldStatusByReport(context, "1", production.FReportID);
             await Exec(context, "UPDATE T_SFC_REPORT SET FTYPEID=9, FRUNTYPE=9, FENDTIME=@now WHERE FINTERID=@rid", ("@now", now), ("@rid", production.FReportID));
             decimal finished = context.Database.SqlQueryString("SELECT ISNULL(FTOTALFINISHQTY,0) FROM T_SFC_FLOWCARDENTRY WHERE FDETAILID=@fcd",
-                P(context, "@fcd", production.FFlowCardDetailID)).ToDecimal();
+                NewParameter(context, "@fcd", production.FFlowCardDetailID)).ToDecimal();
             if (finished >= production.FPlanQty && production.FPlanQty > 0)
             {
                 await ProcessHandleRepository.OverAndCloseOpearte(context, new Dictionary<string, object>
