@@ -28,7 +28,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<UserMessages>> GetAllUserMessage(dynamic data)
         {
-            return await (repository as IUserMessageRepository).GetAllUserMessage(data);
+            return await repository.GetAllUserMessage(data);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<GetAllUserMessageUnReadCountDto>> GetAllUserMessageUnReadCount()
         {
-            return await (repository as IUserMessageRepository).GetAllUserMessageUnReadCount();
+            return await repository.GetAllUserMessageUnReadCount();
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<UserMessages>> GetAllUserMessageRead(dynamic data)
         {
-            return await (repository as IUserMessageRepository).GetAllUserMessageRead(data);
+            return await repository.GetAllUserMessageRead(data);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<UpdateMessageStatus>> UpdateMessageStatus(dynamic data)
         {
-            return await (repository as IUserMessageRepository).UpdateMessageStatus(data);
+            return await repository.UpdateMessageStatus(data);
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
         /// <returns></returns>
         public async Task<List<SYS_NEWS>> GetAllNewsBulletinUnRead(object data)
         {
-            return await (repository as IUserMessageRepository).GetAllNewsBulletinUnRead(data);
+            return await repository.GetAllNewsBulletinUnRead(data);
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                     }
                     break;
             }
-            return await (repository as IUserMessageRepository).Notice(SData);
+            return await repository.Notice(SData);
         }
                
     }

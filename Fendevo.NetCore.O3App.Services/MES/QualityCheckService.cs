@@ -39,7 +39,7 @@ namespace Fendevo.NetCore.O3App.Services.MES
                 throw new O3AppException("查询质检单参数不可为空", 400);
             }
 
-            return await (repository as IQualityCheckRepository).SearchQualityBill(request);
+            return await repository.SearchQualityBill(request);
         }
 
 
@@ -53,7 +53,7 @@ namespace Fendevo.NetCore.O3App.Services.MES
                 throw new O3AppException("获取质检单参数不可为空", 400);
             }
 
-            return await (repository as IQualityCheckRepository).GetQualityBill(request);
+            return await repository.GetQualityBill(request);
         }
 
 
@@ -66,7 +66,7 @@ namespace Fendevo.NetCore.O3App.Services.MES
             {
                 throw new O3AppException("保存质检单参数不可为空", 400);
             }
-            return await (repository as IQualityCheckRepository).SaveQualityBill(bill);
+            return await repository.SaveQualityBill(bill);
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace Fendevo.NetCore.O3App.Services.MES
             {
                 throw new O3AppException("保存质检单参数不可为空", 400);
             }
-            return await (repository as IQualityCheckRepository).QualityBillInspectionCompleted(bill);
+            return await repository.QualityBillInspectionCompleted(bill);
         }
 
         public Task<object> OpenWin(JObject request)
@@ -87,7 +87,7 @@ namespace Fendevo.NetCore.O3App.Services.MES
             {
                 throw new O3AppException("保存质检单参数不可为空", 400);
             }
-            return (repository as IQualityCheckRepository).OpenWin(request);
+            return repository.OpenWin(request);
         }
     }
 }

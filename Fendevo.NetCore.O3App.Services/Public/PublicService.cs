@@ -32,7 +32,7 @@ namespace Fendevo.NetCore.O3App.Services.Public
             {
                 throw new O3AppException("保存质检单参数不可为空", 400);
             }
-            return (repository as IPublicRepository).OpenWin(request);
+            return repository.OpenWin(request);
         }
 
     }

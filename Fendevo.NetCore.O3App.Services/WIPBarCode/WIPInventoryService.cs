@@ -34,7 +34,7 @@ namespace Fendevo.NetCore.O3App.Services.WIPBarCode
             if (SData.sourceBillNO.IsNullOrEmpty())
                 throw new O3AppException("传参信息错误，盘点方案编码为空", 400);
 
-            return await (repository as IWIPInventoryRepository).GetWIPScheme(SData);
+            return await repository.GetWIPScheme(SData);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Fendevo.NetCore.O3App.Services.WIPBarCode
             {
                 throw new O3AppException("传参信息错误，组织为空", 400);
             }
-            return await (repository as IWIPInventoryRepository).GetWIPBarcode(data);
+            return await repository.GetWIPBarcode(data);
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace Fendevo.NetCore.O3App.Services.WIPBarCode
             else if (SData.barcodeList.IsNullOrEmpty())
                 throw new O3AppException("传参信息错误，条码为空", 400);
             else
-                return await (repository as IWIPInventoryRepository).UpdateWIPBarcode(SData);
+                return await repository.UpdateWIPBarcode(SData);
         }
 
     }

@@ -23,22 +23,22 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
         public async Task<List<TRAN_INFO>> QuerySelBill()
         {
-            return await (repository as IBillHandleRepository).QuerySelBill();
+            return await repository.QuerySelBill();
         }
 
         public async Task<RetMessage> QueryBillInfo(JObject data)
         {
-            return await (repository as IBillHandleRepository).QueryBillInfo(data);
+            return await repository.QueryBillInfo(data);
         }
 
         public async Task<RetMessage> QueryBarCode(JObject data)
         {
-            return await (repository as IBillHandleRepository).QueryBarCode(data);
+            return await repository.QueryBarCode(data);
         }
 
         public async Task<RetMessage> CheckSubmit(string orgID, string TranType, string fbillNo, List<BarCodeMsg<BD_BARCODERS2>> barcodeList)
         {
-            return await (repository as IBillHandleRepository).CheckSubmit(orgID, TranType, fbillNo, barcodeList);
+            return await repository.CheckSubmit(orgID, TranType, fbillNo, barcodeList);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // Set only after the setup is found, replacing any caller value, so the data layer
             // gets the type its setup list belongs to.
             request.TranType = TranType;
-            return await (repository as IInStockRepository).InStockSubmit(request, selBillList);
+            return await repository.InStockSubmit(request, selBillList);
 
         }
 
@@ -95,7 +95,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 };
             }
             request.TranType = TranType;
-            return await (repository as IInStockRepository).RetStockSubmit(request, selBillList);
+            return await repository.RetStockSubmit(request, selBillList);
 
         }
 

@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // Written only after the setup is found, overwriting the caller's value, so the type
             // matches selBillList.
             request.TranType = TranType;
-            return await (repository as IMisInStockRepository).MisInStockSubmit(request, selBillList);
+            return await repository.MisInStockSubmit(request, selBillList);
 
         }
 
@@ -95,7 +95,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 };
             }
             request.TranType = TranType;
-            return await (repository as IMisInStockRepository).MisRetStockSubmit(request, selBillList);
+            return await repository.MisRetStockSubmit(request, selBillList);
 
         }
     }

@@ -60,7 +60,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // Assigned after the setup check, replacing any incoming value, so the data layer gets
             // the type that matches selBillList.
             request.TranType = TranType;
-            return await (repository as IOEMInStockRepository).InStockSubmit(request, selBillList);
+            return await repository.InStockSubmit(request, selBillList);
 
         }
 
@@ -94,7 +94,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 };
             }
             request.TranType = TranType;
-            return await (repository as IOEMInStockRepository).RetStockSubmit(request, selBillList);
+            return await repository.RetStockSubmit(request, selBillList);
 
         }
     }

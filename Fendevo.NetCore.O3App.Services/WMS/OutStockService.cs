@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // Set after the setup check and overwriting the caller's value, so the data layer gets
             // the type matching selBillList.
             request.TranType = TranType;
-            return await (repository as IOutStockRepository).SaleOutStockSubmit(request, selBillList);
+            return await repository.SaleOutStockSubmit(request, selBillList);
 
         }
 
@@ -95,7 +95,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 };
             }
             request.TranType = TranType;
-            return await (repository as IOutStockRepository).SaleInStockSubmit(request, selBillList);
+            return await repository.SaleInStockSubmit(request, selBillList);
 
         }
 
@@ -129,7 +129,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 };
             }
             request.TranType = TranType;
-            return await (repository as IOutStockRepository).SaleOutStockSuitSubmit(request, selBillList);
+            return await repository.SaleOutStockSuitSubmit(request, selBillList);
 
         }
 
@@ -162,7 +162,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 };
             }
             request.TranType = TranType;
-            return await (repository as IOutStockRepository).SaleInStockSuitSubmit(request, selBillList);
+            return await repository.SaleInStockSuitSubmit(request, selBillList);
 
         }
 
@@ -185,7 +185,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     Message = "提交信息为空"
                 };
             }
-            return await (repository as IOutStockRepository).SaleCheckScanSourceBill(request);
+            return await repository.SaleCheckScanSourceBill(request);
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     Message = "提交信息为空"
                 };
             }
-            return await (repository as IOutStockRepository).SaleCheckScanCode(request);
+            return await repository.SaleCheckScanCode(request);
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     Message = "提交信息为空"
                 };
             }
-            return await (repository as IOutStockRepository).SaleCheckTemporaryStorage( FBILLNO,  orgID,  barcodeList);
+            return await repository.SaleCheckTemporaryStorage( FBILLNO,  orgID,  barcodeList);
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     Message = "提交信息为空"
                 };
             }
-            return await (repository as IOutStockRepository).SaleCheckSubmit(FBILLNO, orgID, barcodeList);
+            return await repository.SaleCheckSubmit(FBILLNO, orgID, barcodeList);
         }
     }
 }
