@@ -44,9 +44,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = NewResult();
             var check = await Check(barcode, orgId, isMix);
-            if (check.message == "" && billType == 0 && check.info.FSTOCKSTATUS != 1)
+            if (check.message == "" && billType == 0 && check.info.FSTOCKSTATUS != (int)StockStatus.IN)
                 check.message = $"条码[{barcode}]非在库状态！";
-            if (check.message == "" && billType == 1 && check.info.FSTOCKSTATUS == 1)
+            if (check.message == "" && billType == 1 && check.info.FSTOCKSTATUS == (int)StockStatus.IN)
                 check.message = $"条码[{barcode}]已在库！";
             return await Answer(result, check.message, barcode, orgId);
         }
