@@ -212,7 +212,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var values = new object[] { item.FSTOCKID, item.FSTOCKLOCID, item.FCOMPANYID, item.FKEEPERTYPEID, item.FKEEPERID, item.FOWNERTYPEID, item.FOWNERID, item.FSTOCKSTATUSID, item.FSTOCKSTATUS, item.FBARCODE };
                 await context.Database.SqlNonQueryAsync(@"UPDATE T_BD_BARCODERS SET FSTOCKID=@P0, FSTOCKLOCID=@P1, FCOMPANYID=@P2, FKEEPERTYPEID=@P3, FKEEPERID=@P4,
                                                               FOWNERTYPEID=@P5, FOWNERID=@P6, FSTOCKSTATUSID=@P7, FSTOCKSTATUS=@P8 WHERE FBARCODE=@P9",
-                    values.Select((v, i) => (object)context.CreateParameter("@P" + i, v ?? "")).ToArray());
+                    values.Select((v, i) => context.CreateParameter("@P" + i, v ?? "")).ToArray());
             }
             await context.Database.CommitTransactionAsync();
 
@@ -376,7 +376,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 await context.Database.SqlNonQueryAsync(@"INSERT INTO T_BD_BARCODERS (FINTERID, FBARCODE, FMATERIALID, FLOT, FAUXPROPID, FUNITID, FQTY, FBASEUNITID, FBASEQTY, FKID,
                                                               FCOMPANYID, C_USER, FKEEPERID, FOWNERID, FKEEPERTYPEID, FOWNERTYPEID, FBARCODESTATUS, FSTOCKSTATUS, FISBOX, FISMIX, FINBOX, FDELETED, C_YMD, FBARTYPE)
                                                           VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9, @P10, @P11, @P10, @P10, 'ORG_Organizations', 'ORG_Organizations', 1, 0, 0, 0, 0, 0, GETDATE(), @P12)",
-                    values.Select((v, i) => (object)context.CreateParameter("@P" + i, v)).ToArray());
+                    values.Select((v, i) => context.CreateParameter("@P" + i, v)).ToArray());
                 await context.Database.SqlNonQueryAsync($"INSERT INTO {src[3]} (UID, FINTERID, FBARCODE, {src[4]}, {src[5]}, {src[6]}, {src[7]}{src[9]}) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6{(src[9] == "" ? "" : ", @P7")})",
                     context.CreateParameter("@P0", Guid.NewGuid().ToString()), context.CreateParameter("@P1", id), context.CreateParameter("@P2", item.Barcode),
                     context.CreateParameter("@P3", entry["FINTERID"].ToStringEx()), context.CreateParameter("@P4", item.FBILLNO), context.CreateParameter("@P5", item.FENTRYID),
