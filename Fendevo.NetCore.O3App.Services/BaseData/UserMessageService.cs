@@ -86,8 +86,7 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
             int basicType;
             // The parsed number is only a format check; the repository still receives the original
             // SData.
-            bool basicTypeB = int.TryParse(SData.basicType.ToString(), out basicType);
-            if (!basicTypeB)
+            if (!int.TryParse(SData.basicType.ToString(), out basicType))
             {
                 throw new O3AppException("类别信息错误，值设定有误", 400);
             }
@@ -105,14 +104,12 @@ namespace Fendevo.NetCore.O3App.Services.BaseData
                     // Page values are only checked to be integers, so zero or negative numbers
                     // pass through unchanged.
                     int pageSize;
-                    bool pageSizeB = int.TryParse(SData.pageSize.ToString(), out pageSize);
-                    if (!pageSizeB)
+                    if (!int.TryParse(SData.pageSize.ToString(), out pageSize))
                     {
                         throw new O3AppException("页码信息错误，值设定有误", 400);
                     }
                     int pageIndex;
-                    bool pageIndexB = int.TryParse(SData.pageIndex.ToString(), out pageIndex);
-                    if (!pageIndexB)
+                    if (!int.TryParse(SData.pageIndex.ToString(), out pageIndex))
                     {
                         throw new O3AppException("页码信息错误，值设定有误", 400);
                     }
