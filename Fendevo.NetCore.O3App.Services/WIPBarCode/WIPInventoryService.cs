@@ -17,12 +17,9 @@ namespace Fendevo.NetCore.O3App.Services.WIPBarCode
     [MapTo(typeof(IWIPInventoryService), ServiceLifetime.Transient)]
     public class WIPInventoryService : ServiceBase<BaseEntity, IWIPInventoryRepository>, IWIPInventoryService
     {
-        private readonly IWIPInventoryRepository _WIPInventoryRepository;
-
         public WIPInventoryService(IWIPInventoryRepository WIPInventoryRepository) : base(WIPInventoryRepository)
         {
             Init(WIPInventoryRepository);
-            _WIPInventoryRepository = WIPInventoryRepository;
         }
 
         /// <summary>
