@@ -83,7 +83,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 result.Message = $"工单[{barcode}]不存在！";
                 return result;
             }
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Data.Add("data", table);
             return result;
         }
@@ -131,7 +131,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                FROM T_BD_BARCODERS WHERE FBARCODE='{SqlText(info.FBARCODE)}'");
             }
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             if (inputDto.IsAutoSplit)
             {
                 result.Data.Add("sql", sqlList);
@@ -184,7 +184,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             await context.Database.CommitTransactionAsync();
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "条码合并成功！";
             result.Data.Add("data", infos[0].FBARCODE);
             return result;
@@ -216,7 +216,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             await context.Database.CommitTransactionAsync();
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "条码信息修改成功！";
             result.Data.Add("data", inputDto.barcodeList.Select(o => o.FBARCODE).ToList());
             return result;
@@ -297,7 +297,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 context.CreateParameter("@P0", inputDto.BoxCode), context.CreateParameter("@P1", xml.ToString()));
             await context.Database.CommitTransactionAsync();
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "装箱成功！";
             result.Data.Add("data", inputDto.BoxCode);
             return result;
@@ -317,7 +317,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             inputDto.OutBoxInfo ??= new List<OutBoxInputBarcodeInfo>();
             await _barcodeRepository.SplitBox(inputDto);
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "卸箱成功！";
             result.Data.Add("data", inputDto.BoxCode);
             return result;
@@ -384,7 +384,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             await context.Database.CommitTransactionAsync();
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "条码导入成功！";
             result.Data.Add("data", rows.Select(o => o.item.Barcode).ToList());
             return result;
@@ -426,7 +426,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             var messages = new List<string>();
             foreach (var bill in bills)
                 messages.Add(await _stockSchemeService.SubmitBill(bill));
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Data.Add("data", messages);
             return result;
         }
@@ -435,7 +435,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         #region 私有方法
         private static RetMessage NewResult()
         {
-            return new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            return new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 result.Message = message;
                 return result;
             }
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Data.Add("data", await GetBarCodeMsg(barcode, orgId));
             return result;
         }

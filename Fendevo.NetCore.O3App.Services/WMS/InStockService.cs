@@ -41,7 +41,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "生产入库对应的出入库流程信息未找到"
                 };
             }
@@ -79,7 +79,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "生产退库对应的出入库流程信息未找到"
                 };
             }

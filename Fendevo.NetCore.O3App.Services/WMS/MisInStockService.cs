@@ -40,7 +40,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "其他入库对应的出入库流程信息未找到"
                 };
             }
@@ -78,7 +78,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "其他出库对应的出入库流程信息未找到"
                 };
             }

@@ -40,7 +40,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -53,7 +53,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "受托入库对应的出入库流程信息未找到"
                 };
             }
@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -89,7 +89,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "受托加工材料出库对应的出入库流程信息未找到"
                 };
             }

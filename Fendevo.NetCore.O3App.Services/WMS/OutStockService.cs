@@ -41,7 +41,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "销售出库对应的出入库流程信息未找到"
                 };
             }
@@ -78,7 +78,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "销售退货对应的出入库流程信息未找到"
                 };
             }
@@ -112,7 +112,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -124,7 +124,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "销售出库对应的出入库流程信息未找到"
                 };
             }
@@ -146,7 +146,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -157,7 +157,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "销售退库对应的出入库流程信息未找到"
                 };
             }
@@ -181,7 +181,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -202,7 +202,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -224,7 +224,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
@@ -246,7 +246,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 return new RetMessage
                 {
-                    Status = 0,
+                    Status = RetStatus.Failure,
                     Message = "提交信息为空"
                 };
             }
