@@ -44,10 +44,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         return new RetMessage() { Status = 0, Message = "提交信息为空" };
                     }
 
-                    var _billType = "PRD_PICKMTRL";
+                    var billType = "PRD_PICKMTRL";
                     List<BarCodeMsg<BD_BARCODERS2>> expandBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();//箱码展开后的全部条码
                     //获取出入库流程信息
-                    var selBillList = await _selBillRepository.QuerySelBill(request.orgID, _billType);
+                    var selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
                     if (selBillList == null || (selBillList?.Count ?? 0) == 0)
                     {
                         return new RetMessage() { Status = 0, Message = "生产领料对应的出入库流程信息未找到" };
@@ -92,10 +92,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 return ret;
                             }
 
-                            string message3 = CheckBill.CheckBarCodeStatus(_billType, barcodeCheckInfo.FSTOCKSTATUS.ToInt(), barCodeMsg.FBARCODE, "");
-                            if (!string.IsNullOrEmpty(message3))
+                            string statusMessage = CheckBill.CheckBarCodeStatus(billType, barcodeCheckInfo.FSTOCKSTATUS.ToInt(), barCodeMsg.FBARCODE, "");
+                            if (!string.IsNullOrEmpty(statusMessage))
                             {
-                                ret.Message = message3;
+                                ret.Message = statusMessage;
                                 return ret;
                             }
                         }
@@ -162,7 +162,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             FINTERID = headInterID,
                             FTYPEID = 2,
                             FDEPTID = noSourceGroup.Key.FDEPTID,
-                            FTRANTYPE = _billType,
+                            FTRANTYPE = billType,
                             FSRCFORMID = noSourceGroup.Key.FSRCFORMID,
                             FSRCBILLNO = noSourceGroup.Key.FSRCBILLNO,
                             FISSYNTOERP = item.FCANSYNERP,
@@ -175,11 +175,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         headList.Add(headInterID, noSourceHead);
 
 
-                        List<BarCodeMsg<BD_BARCODERS2>> groupMKUBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        groupMKUBarcodeList.AddRange(expandBarcodeList.Where(t => t.FSRCFORMID == noSourceGroup.Key.FSRCFORMID && t.FSRCBILLNO == noSourceGroup.Key.FSRCBILLNO && t.FDEPTID == noSourceGroup.Key.FDEPTID).ToList());
+                        List<BarCodeMsg<BD_BARCODERS2>> groupBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
+                        groupBarcodeList.AddRange(expandBarcodeList.Where(t => t.FSRCFORMID == noSourceGroup.Key.FSRCFORMID && t.FSRCBILLNO == noSourceGroup.Key.FSRCBILLNO && t.FDEPTID == noSourceGroup.Key.FDEPTID).ToList());
 
                         //添加分录
-                        groupMKUBarcodeList.ForEach(barCode =>
+                        groupBarcodeList.ForEach(barCode =>
                         {
                             barCode.FSRCFORMID = string.Empty;
                             barCode.FSRCID = string.Empty;
@@ -198,7 +198,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             barCode.FSRCINFO.FPPBOMDETAILID = string.Empty;
                         });
 
-                        entryList.Add(headInterID, groupMKUBarcodeList);
+                        entryList.Add(headInterID, groupBarcodeList);
                     }
 
                     //获取条码BOM版本
@@ -264,15 +264,15 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         }
 
                         //获取较验需要信息
-                        string strHADDEDMaterial = CheckBill.GetSoureBillData(request.orgID, _billType, item.FSRCFORMID, haveSourceGroup.Key.FSRCBILLNO, haveSourceGroup.Key.FSRCENTRYID);
-                        if (strHADDEDMaterial.IsNullOrWhiteSpace())
+                        string sourceSql = CheckBill.GetSoureBillData(request.orgID, billType, item.FSRCFORMID, haveSourceGroup.Key.FSRCBILLNO, haveSourceGroup.Key.FSRCENTRYID);
+                        if (sourceSql.IsNullOrWhiteSpace())
                         {
                             ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO }】查询信息未设置!";
                             return ret;
                         }
                         string orgID = string.Empty;
 
-                        var sourceInfoList = await _pickMtrlRepository.GetSourceBillDataAsync(strHADDEDMaterial);
+                        var sourceInfoList = await _pickMtrlRepository.GetSourceBillDataAsync(sourceSql);
                         if (sourceInfoList == null || (sourceInfoList?.Count ?? 0) == 0)
                         {
                             ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】信息未找到!";
@@ -333,10 +333,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         var targetGroupQuery = from g in expandBarcodeList
                                                where g.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && g.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && g.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && g.FDEPTID == haveSourceGroup.Key.FDEPTID
                                                group g by new { g.FMATERIALID, g.FITEMNUMBER, g.FLOT, g.FAUXPROPID, g.FKFDATE };
-                        var 分流模型差异项42 = new List<TargetGroup>();
+                        var targetGroups = new List<TargetGroup>();
                         foreach (var f in targetGroupQuery)
                         {
-                            分流模型差异项42.Add(new TargetGroup
+                            targetGroups.Add(new TargetGroup
                             {
                                 FMATERIALID = f.Key.FMATERIALID,
                                 FITEMNUMBER = f.Key.FITEMNUMBER,
@@ -347,23 +347,23 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         }
                         if (!fISCHECKLOT)
                         {
-                            分流模型差异项42.ForEach(t => t.FLOT = string.Empty);
+                            targetGroups.ForEach(t => t.FLOT = string.Empty);
                         }
                         if (!fISCHECKAUX)
                         {
-                            分流模型差异项42.ForEach(t => t.FAUXPROPID = string.Empty);
+                            targetGroups.ForEach(t => t.FAUXPROPID = string.Empty);
                         }
                         if (!fISCHECKKFDATE)
                         {
-                            分流模型差异项42.ForEach(t => t.FKFDATE = string.Empty);
+                            targetGroups.ForEach(t => t.FKFDATE = string.Empty);
                         }
                         // Regrouping leaves out FMATERIALID, so matching against source lines goes
                         // by item number plus whichever attributes stay checked.
-                        var 分流模型年级项 = from t in 分流模型差异项42
+                        var regroupedTargets = from t in targetGroups
                                              group t by new { t.FITEMNUMBER, t.FLOT, t.FAUXPROPID, t.FKFDATE };
 
-                        List<BarCodeMsg<BD_BARCODERS2>> sourceMKUBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
-                        foreach (var g1 in 分流模型年级项)
+                        List<BarCodeMsg<BD_BARCODERS2>> sourceBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
+                        foreach (var g1 in regroupedTargets)
                         {
                             // Source lines are taken in entry order so earlier lines are filled
                             // first.
@@ -371,7 +371,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             // Allocation rewrites quantities and source fields on these barcode
                             // objects. m keeps the first slice, and each further slice is a new
                             // object made from m.
-                            List<BarCodeMsg<BD_BARCODERS2>> groupMKUBarcodeList = inventoryBarcodeList.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && b.FDEPTID == haveSourceGroup.Key.FDEPTID && b.FITEMNUMBER == g1.Key.FITEMNUMBER && haveSourceGroup.Any(g => g.FBARCODE == b.FBARCODE)).ToList().CreateDeepCopy();
+                            List<BarCodeMsg<BD_BARCODERS2>> groupBarcodeList = inventoryBarcodeList.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && b.FDEPTID == haveSourceGroup.Key.FDEPTID && b.FITEMNUMBER == g1.Key.FITEMNUMBER && haveSourceGroup.Any(g => g.FBARCODE == b.FBARCODE)).ToList().CreateDeepCopy();
 
                             // With a check on, the source lines must carry the same attribute
                             // value, or the group is rejected. The codes are narrowed to that
@@ -384,7 +384,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】中物料【{g1.Key.FITEMNUMBER}】，批次【{g1.Key.FLOT}】信息未找到!";
                                     return ret;
                                 }
-                                groupMKUBarcodeList = groupMKUBarcodeList.Where(p => p.FLOT == g1.Key.FLOT).ToList();
+                                groupBarcodeList = groupBarcodeList.Where(p => p.FLOT == g1.Key.FLOT).ToList();
                             }
                             if (fISCHECKAUX)
                             {
@@ -394,7 +394,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】中物料【{g1.Key.FITEMNUMBER}】，辅助属性【{g1.Key.FAUXPROPID}】信息未找到!";
                                     return ret;
                                 }
-                                groupMKUBarcodeList = groupMKUBarcodeList.Where(p => p.FAUXPROPID == g1.Key.FAUXPROPID).ToList();
+                                groupBarcodeList = groupBarcodeList.Where(p => p.FAUXPROPID == g1.Key.FAUXPROPID).ToList();
                             }
                             if (fISCHECKKFDATE)
                             {
@@ -406,13 +406,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】中物料【{g1.Key.FITEMNUMBER}】，保质日期【{g1.Key.FKFDATE}】信息未找到!";
                                     return ret;
                                 }
-                                groupMKUBarcodeList = groupMKUBarcodeList.Where(p => Convert.ToString(p.FKFDATE) == g1.Key.FKFDATE).ToList();
+                                groupBarcodeList = groupBarcodeList.Where(p => Convert.ToString(p.FKFDATE) == g1.Key.FKFDATE).ToList();
                             }
                             // Only with quantity control on: if the remaining lines total 8 and
                             // the scanned base quantity totals 10, the group is rejected.
-                            if (fISCONTROLQTY && sourceInfo.Sum(s => s.FBASEREMINANQTY) < groupMKUBarcodeList.Sum(m => m.FBASEQTY))
+                            if (fISCONTROLQTY && sourceInfo.Sum(s => s.FBASEREMINANQTY) < groupBarcodeList.Sum(m => m.FBASEQTY))
                             {
-                                ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】中物料【{g1.Key.FITEMNUMBER}】，扫描数量【{groupMKUBarcodeList.Sum(m=>m.FBASEQTY)}】大于可领数量【{sourceInfo.Sum(s=>s.FBASEREMINANQTY)}】!";
+                                ret.Message = $"生产领料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】中物料【{g1.Key.FITEMNUMBER}】，扫描数量【{groupBarcodeList.Sum(m=>m.FBASEQTY)}】大于可领数量【{sourceInfo.Sum(s=>s.FBASEREMINANQTY)}】!";
                                 return ret;
                             }
 
@@ -422,7 +422,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             // so the next code starts where this one stopped. For example,
                             // remaining 4, 3 and 5 with a code of 10 gives slices 4, 3 and 3, and
                             // leaves 0, 0 and 2.
-                            foreach (var m in groupMKUBarcodeList)
+                            foreach (var m in groupBarcodeList)
                             {
                                 decimal baseqty = m.FBASEQTY;
                                 bool first = true;
@@ -593,8 +593,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             }
                             // Split-off slices are listed before the codes that kept their first
                             // slice.
-                            sourceMKUBarcodeList.AddRange(tempQtyChildList);
-                            sourceMKUBarcodeList.AddRange(groupMKUBarcodeList);
+                            sourceBarcodeList.AddRange(tempQtyChildList);
+                            sourceBarcodeList.AddRange(groupBarcodeList);
                         }
                         // The head's department comes from the first source line, not from the
                         // group key.
@@ -605,14 +605,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             FINTERID = sourceHeadInterID,
                             FTYPEID = 2,
                             FDEPTID = sourceInfoList[0].FDEPTID,
-                            FTRANTYPE = _billType,
+                            FTRANTYPE = billType,
                             FSRCFORMID = haveSourceGroup.Key.FSRCFORMID,
                             FSRCBILLNO = haveSourceGroup.Key.FSRCBILLNO,
                             FISSYNTOERP = item.FCANSYNERP,
                             FCOMPANYID = orgID,
                             FISNOWSYNERP = item.FCHECKERPSTOCK,
                         });
-                        entryList.Add(sourceHeadInterID, sourceMKUBarcodeList);
+                        entryList.Add(sourceHeadInterID, sourceBarcodeList);
                     }
                     #endregion
                     // Every statement is collected here and executed together later; nothing runs
@@ -621,10 +621,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     // Stock deduction SQL is built from the pre-allocation snapshot. Any message
                     // returned stops the submission before anything executes.
-                    var comment = _pickMtrlRepository.GetUpdateInventoryQtySqlStr(request.orgID, inventoryBarcodeList, false, ref exeSqlStrList);
-                    if (!comment.IsNullOrWhiteSpace())
+                    var inventoryMessage = _pickMtrlRepository.GetUpdateInventoryQtySqlStr(request.orgID, inventoryBarcodeList, false, ref exeSqlStrList);
+                    if (!inventoryMessage.IsNullOrWhiteSpace())
                     {
-                        ret.Message = comment;
+                        ret.Message = inventoryMessage;
                         return ret;
                     }
                     int entryID = 1;
@@ -837,8 +837,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             {
                                 // Picked quantity is summed from FQTY, and picked base quantity
                                 // from FBASEQTY.
-                                decimal BASEQTY = item.Sum(m => m.FQTY);
-                                decimal BASEQTY2 = item.Sum(m => m.FBASEQTY);
+                                decimal pickedQty = item.Sum(m => m.FQTY);
+                                decimal pickedBaseQty = item.Sum(m => m.FBASEQTY);
 
                                 // Only these two source forms change T_PRD_PPBOMENTRY. Other forms
                                 // get entry rows but no picked-quantity update.
@@ -851,7 +851,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                                     FPICKEDBASEQTY=FPICKEDBASEQTY+{1},
                                                     FNOPICKEDQTY=FNOPICKEDQTY-{2},
                                                     FNOPICKEDBASEQTY=FNOPICKEDBASEQTY-{3}
-                                                WHERE FDETAILID='{4}';", EscapeSqlArgs(BASEQTY, BASEQTY2, BASEQTY, BASEQTY2, item.Key.FPPBOMDETAILID)));
+                                                WHERE FDETAILID='{4}';", EscapeSqlArgs(pickedQty, pickedBaseQty, pickedQty, pickedBaseQty, item.Key.FPPBOMDETAILID)));
                                         break;
                                 }
                             }
@@ -921,7 +921,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         #endregion
                     }
 
-                    exeSqlStrList.AddRange(CheckBill.UpdateBarStatus(_billType, updateBarcodeList));
+                    exeSqlStrList.AddRange(CheckBill.UpdateBarStatus(billType, updateBarcodeList));
 
                     #region WMS生单即刻同步ERP逻辑
                     List<string> needNowSyn = new List<string>();
