@@ -51,22 +51,22 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 {
 
                     //根据条码查找条码详细信息
-                    List<BarcodeCheckInfo> xTemp =await _pickMtrlRepository.GetBarcodeCheckInfoAsync(b.FBARCODE);
-                    if (xTemp.Count == 0)
+                    List<BarcodeCheckInfo> barcodeCheckInfoList =await _pickMtrlRepository.GetBarcodeCheckInfoAsync(b.FBARCODE);
+                    if (barcodeCheckInfoList.Count == 0)
                     {
                         msg.Message = $"条码【{b.FBARCODE}】信息未找到!";
                         return msg;
                     }
-                    if (xTemp.Count >1)
+                    if (barcodeCheckInfoList.Count >1)
                     {
                         msg.Message = $"条码【{b.FBARCODE}】信息存在多条记录!";
                         return msg;
                     }
 
-                    BarcodeCheckInfo xTemp1 = xTemp.FirstOrDefault();
+                    BarcodeCheckInfo barcodeCheckInfo = barcodeCheckInfoList.FirstOrDefault();
 
 
-                    if (xTemp1.FDELETED.ToBoolean())
+                    if (barcodeCheckInfo.FDELETED.ToBoolean())
                     {
                         msg.Message = $"条码【{b.FBARCODE}】已禁用!";
                         return msg;
@@ -74,15 +74,15 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
 
                     //不考虑箱码
-                    if (xTemp1.FBARTYPE.ToInt()<3)
+                    if (barcodeCheckInfo.FBARTYPE.ToInt()<3)
                     {
-                        if (xTemp1.FINBOX.ToBoolean())
+                        if (barcodeCheckInfo.FINBOX.ToBoolean())
                         {
                             msg.Message = $"条码【{b.FBARCODE}】不符规则，原因:已入箱!";
                             return msg;
                         }
                         //判断条码状态
-                        string checkMessage = CheckBill.CheckBarCodeStatus(currBillType, xTemp1.FSTOCKSTATUS.ToInt(), b.FBARCODE, string.Empty);
+                        string checkMessage = CheckBill.CheckBarCodeStatus(currBillType, barcodeCheckInfo.FSTOCKSTATUS.ToInt(), b.FBARCODE, string.Empty);
                         if (!string.IsNullOrEmpty(checkMessage))
                         {
 
@@ -144,12 +144,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>> barCodeMsgDic = new Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>>();
 
                 //根据源单将分组，形成一个钥匙分组 
-                var groupBySource = (from b in targetBarcodeMsgList
+                var noSourceGroups = (from b in targetBarcodeMsgList
                                      where b.FSRCFORMID.IsNullOrWhiteSpace()
                                      group b by new { b.FSRCFORMID, b.FSRCBILLNO, b.FID }).ToList();
 
                 //处理没有源单的条码
-                foreach (var noSourceGroup in groupBySource)
+                foreach (var noSourceGroup in noSourceGroups)
                 {
 
                     var currSelBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID.ToStringEx());
@@ -205,7 +205,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 List<BarCodeMsg<BD_BARCODERS2>> noSrc = targetBarcodeMsgList;
 
                 //每条条码单独处理
-                List<BarCodeMsg<BD_BARCODERS2>> noSrcResult = noSrc.Select(o => new BarCodeMsg<BD_BARCODERS2>
+                List<BarCodeMsg<BD_BARCODERS2>> inventoryBarcodeList = noSrc.Select(o => new BarCodeMsg<BD_BARCODERS2>
                 {
                     FUSEFULDATE = o.FUSEFULDATE,
                     FSTOCKSTATUSID = o.FSTOCKSTATUSID,
@@ -238,11 +238,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     FOWNERTYPEID = o.FOWNERTYPEID
                 }).ToList();
 
-                var groupBySourceNew = (from b in targetBarcodeMsgList
+                var sourceGroups = (from b in targetBarcodeMsgList
                                         where !b.FSRCFORMID.IsNullOrWhiteSpace()
                                         group b by new { b.FSRCFORMID, b.FSRCBILLNO, b.FSRCENTRYID, b.FID }).ToList();
 
-                foreach (var barcodeGroup in groupBySourceNew)
+                foreach (var barcodeGroup in sourceGroups)
                 {
 
                     BOS_SELBILL sourceBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == barcodeGroup.Key.FSRCFORMID);
@@ -337,7 +337,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     foreach (var entryGroupByTarget in targetGroupQuery)
                     {
                         List<SOURCEBILLINFO> srcQuery = sourceBillInfoList.Where(s => (s.FSRCENTRYID == barcodeGroup.Key.FSRCENTRYID && s.FMATERIALID == entryGroupByTarget.Key.FMATERIALID)).OrderBy(s =>s.FSRCENTRYID).ToList();
-                        List<BarCodeMsg<BD_BARCODERS2>> barCodeList = noSrcResult.Where(b => (b.FSRCFORMID == barcodeGroup.Key.FSRCFORMID 
+                        List<BarCodeMsg<BD_BARCODERS2>> barCodeList = inventoryBarcodeList.Where(b => (b.FSRCFORMID == barcodeGroup.Key.FSRCFORMID 
                         && b.FSRCBILLNO == barcodeGroup.Key.FSRCBILLNO 
                         && b.FSRCENTRYID == barcodeGroup.Key.FSRCENTRYID
                         && b.FMATERIALID == entryGroupByTarget.Key.FMATERIALID)).ToList().CreateDeepCopy();
@@ -400,9 +400,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             bool first = true;
                             for (int x = 0; x < srcQuery.Count && baseQty > 0; x++)
                             {
-                                decimal remian = srcQuery[x].FBASEREMINANQTY;
-                                if (remian <= 0 && isControlQty) continue;
-                                if (remian >= baseQty)
+                                decimal remain = srcQuery[x].FBASEREMINANQTY;
+                                if (remain <= 0 && isControlQty) continue;
+                                if (remain >= baseQty)
                                 {
                                     srcQuery[x].FBASEREMINANQTY -= baseQty;
                                     if (first)
@@ -496,8 +496,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                         if (first)
                                         {
                                             first = false;
-                                            barCode.FBASEQTY = remian;
-                                            barCode.FQTY = _pickMtrlRepository.GetQty2(barCode.FMATERIALID, barCode.FBASEUNITID, barCode.FUNITID, remian);//换算数量   
+                                            barCode.FBASEQTY = remain;
+                                            barCode.FQTY = _pickMtrlRepository.GetQty2(barCode.FMATERIALID, barCode.FBASEUNITID, barCode.FUNITID, remain);//换算数量   
 
                                             barCode.FSRCID = srcQuery[x].FSRCID;
                                             barCode.FSRCENTRYID = srcQuery[x].FSRCENTRYID;
@@ -515,8 +515,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                         else
                                         {
                                             BarCodeMsg<BD_BARCODERS2> barCode2 = barCode.CreateDeepCopy();
-                                            barCode2.FBASEQTY = remian;
-                                            barCode2.FQTY = _pickMtrlRepository.GetQty2(barCode.FMATERIALID, barCode.FBASEUNITID, barCode.FUNITID, remian);//换算数量 
+                                            barCode2.FBASEQTY = remain;
+                                            barCode2.FQTY = _pickMtrlRepository.GetQty2(barCode.FMATERIALID, barCode.FBASEUNITID, barCode.FUNITID, remain);//换算数量 
 
 
                                             barCode2.FSRCID = srcQuery[x].FSRCID;
@@ -534,7 +534,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                             adds.Add(barCode2);
                                         }
 
-                                        baseQty -= remian;
+                                        baseQty -= remain;
 
                                     }
                                 }
@@ -569,7 +569,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 var exeSqlStrList = new List<string>();
 
-                string errorMsg = _pickMtrlRepository.GetUpdateInventoryQtySqlStr(request.orgID, noSrcResult, true, ref exeSqlStrList);
+                string errorMsg = _pickMtrlRepository.GetUpdateInventoryQtySqlStr(request.orgID, inventoryBarcodeList, true, ref exeSqlStrList);
                 if (!errorMsg.IsNullOrWhiteSpace())
                 {
                     msg.Message = errorMsg;
