@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     billType = "PRD_FEEDMTRL";
                     string companyId;
 
-                    List<BarCodeMsg<BD_BARCODERS2>> baoxianxianList = new List<BarCodeMsg<BD_BARCODERS2>>();
+                    List<BarCodeMsg<BD_BARCODERS2>> expandBarcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
 
                     //获取出入库流程单据对应关系
                     List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
@@ -132,17 +132,17 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 x.FSRCID = bar.FSRCID;
                                 x.FSRCDETAILID = bar.FSRCDETAILID;
                             });
-                            baoxianxianList.AddRange(bar.FBOXINFO);
+                            expandBarcodeList.AddRange(bar.FBOXINFO);
                             continue;
                         }
 
-                        baoxianxianList.Add(bar);
+                        expandBarcodeList.Add(bar);
                     }
 
                     Dictionary<string, HEAD> headIdList = new Dictionary<string, HEAD>();
                     Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>> barDic = new Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>>();
 
-                    var groupList = (from b in baoxianxianList
+                    var groupList = (from b in expandBarcodeList
                                      where String.IsNullOrWhiteSpace(b.FSRCFORMID)
                                      group b by new { FSRCFORMID = b.FSRCFORMID, FSRCBILLNO = b.FSRCBILLNO, FID = b.FID } into g
                                      select new { Key = g.Key });
@@ -173,7 +173,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         List<BarCodeMsg<BD_BARCODERS2>> bars = new List<BarCodeMsg<BD_BARCODERS2>>();
 
-                        bars.AddRange(baoxianxianList.Where(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID
+                        bars.AddRange(expandBarcodeList.Where(o => o.FSRCFORMID == noSourceGroup.Key.FSRCFORMID
                             && o.FSRCBILLNO == noSourceGroup.Key.FSRCBILLNO && o.FID == noSourceGroup.Key.FID).ToList());
 
                         bars.ForEach(o =>
@@ -195,8 +195,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         barDic.Add(headIndex, bars);
                     }
 
-                    List<BarCodeMsg<BD_BARCODERS2>> updq = baoxianxianList;
-                    List<BarCodeMsg<BD_BARCODERS2>> updbar = updq
+                    List<BarCodeMsg<BD_BARCODERS2>> updq = expandBarcodeList;
+                    List<BarCodeMsg<BD_BARCODERS2>> inventoryBarcodeList = updq
                         .Select(o => new BarCodeMsg<BD_BARCODERS2>
                         {
                             FUSEFULDATE = o.FUSEFULDATE,
@@ -233,7 +233,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         }).ToList();
 
 
-                    var haveGroup = (from b in baoxianxianList
+                    var haveGroup = (from b in expandBarcodeList
                                      where !string.IsNullOrWhiteSpace(b.FSRCFORMID)
                                      group b by new { FSRCFORMID = b.FSRCFORMID, FSRCBILLNO = b.FSRCBILLNO, FSRCENTRYID = b.FSRCENTRYID, FDEPTID = b.FDEPTID } into g
                                      select new { Key = g.Key }).ToList();
@@ -291,24 +291,24 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             return ret;
                         }
 
-                        var isHvaeLot = t.FISCHECKLOT;
-                        var isHvaeFZSX = t.FISCHECKAUX;
-                        var isHvaeKFRQ = t.FISCHECKKFDATE;
-                        var isHvaeCOUNT = t.FISCONTROLQTY;
+                        var isCheckLot = t.FISCHECKLOT;
+                        var isCheckAux = t.FISCHECKAUX;
+                        var isCheckKFDate = t.FISCHECKKFDATE;
+                        var isControlQty = t.FISCONTROLQTY;
 
 
 
-                        var targetGroupNoLot = from b in baoxianxianList
+                        var targetGroupQuery = from b in expandBarcodeList
                                                where b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
                                                && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO
                                                && b.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID
                                                && b.FDEPTID == haveSourceGroup.Key.FDEPTID
                                                select new { Key = new { FMATERIALID = b.FMATERIALID, FITEMNUMBER = b.FITEMNUMBER, FLOT = b.FLOT, FAUXPROPID = b.FAUXPROPID, FKFDATE = b.FKFDATE } };
 
-                        List<TargetGroup> targetGroupNoLots = new List<TargetGroup>();
-                        foreach (var barcode in targetGroupNoLot)
+                        List<TargetGroup> targetGroups = new List<TargetGroup>();
+                        foreach (var barcode in targetGroupQuery)
                         {
-                            targetGroupNoLots.Add(new TargetGroup()
+                            targetGroups.Add(new TargetGroup()
                             {
                                 FMATERIALID = barcode.Key.FMATERIALID,
                                 FITEMNUMBER = barcode.Key.FITEMNUMBER,
@@ -318,20 +318,20 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             });
                         }
 
-                        if (!isHvaeLot)
+                        if (!isCheckLot)
                         {
-                            targetGroupNoLots.ForEach(tg => { tg.FLOT = String.Empty; });
+                            targetGroups.ForEach(tg => { tg.FLOT = String.Empty; });
                         }
-                        if (!isHvaeFZSX)
+                        if (!isCheckAux)
                         {
-                            targetGroupNoLots.ForEach(tg => { tg.FAUXPROPID = String.Empty; });
+                            targetGroups.ForEach(tg => { tg.FAUXPROPID = String.Empty; });
                         }
-                        if (!isHvaeKFRQ)
+                        if (!isCheckKFDate)
                         {
-                            targetGroupNoLots.ForEach(tg => { tg.FKFDATE = String.Empty; });
+                            targetGroups.ForEach(tg => { tg.FKFDATE = String.Empty; });
                         }
 
-                        var group = from o in targetGroupNoLots
+                        var group = from o in targetGroups
                                     group o by new
                                     {
                                         FMATERIALID = o.FMATERIALID,
@@ -347,11 +347,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         foreach (var entryGroup in group)
                         {
                             List<SOURCEBILLINFO> sourceList = boms.Where(s => s.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && s.FMATERIALID == entryGroup.Key.FMATERIALID).OrderBy(s => s.FSRCENTRYID).ToList();
-                            List<BarCodeMsg<BD_BARCODERS2>> barlist = Fendevo.NetCore.O3App.Shared.ObjectExtensions.CreateDeepCopy(updbar.Where(u => u.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
+                            List<BarCodeMsg<BD_BARCODERS2>> barlist = Fendevo.NetCore.O3App.Shared.ObjectExtensions.CreateDeepCopy(inventoryBarcodeList.Where(u => u.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID
                             && u.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO
                             && u.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && u.FDEPTID == haveSourceGroup.Key.FDEPTID
                             && u.FMATERIALID == entryGroup.Key.FMATERIALID).ToList());
-                            if (isHvaeLot)
+                            if (isCheckLot)
                             {
                                 sourceList = sourceList.Where(s => s.FLOT == entryGroup.Key.FLOT).ToList();
                                 if (sourceList == null || sourceList.Count <= 0)
@@ -366,7 +366,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 barlist = barlist.Where(b => b.FLOT == entryGroup.Key.FLOT).ToList();
                             }
 
-                            if (isHvaeFZSX)
+                            if (isCheckAux)
                             {
                                 sourceList = sourceList.Where(s => s.FAUXPROPID == entryGroup.Key.FAUXPROPID).ToList();
                                 if (sourceList == null || sourceList.Count <= 0)
@@ -381,7 +381,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 barlist = barlist.Where(b => b.FAUXPROPID == entryGroup.Key.FAUXPROPID).ToList();
                             }
 
-                            if (isHvaeKFRQ)
+                            if (isCheckKFDate)
                             {
                                 sourceList = sourceList.Where(s => s.FKFDATE == entryGroup.Key.FKFDATE).ToList();
                                 if (sourceList == null || sourceList.Count <= 0)
@@ -396,7 +396,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 barlist = barlist.Where(b => b.FKFDATE == entryGroup.Key.FKFDATE).ToList();
                             }
 
-                            if (isHvaeCOUNT)
+                            if (isControlQty)
                             {
                                 //判断转入总数与可转数量比较
                                 if (barlist.Sum(m => m.FBASEQTY) > sourceList.Sum(s => s.FBASEREMINANQTY))
@@ -680,7 +680,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     //扣减存量
 
-                    exeResult = _pickMtrlRepository.GetUpdateInventoryQtySqlStr(request.orgID, updbar, false, ref sqlStrList);
+                    exeResult = _pickMtrlRepository.GetUpdateInventoryQtySqlStr(request.orgID, inventoryBarcodeList, false, ref sqlStrList);
                     if (!exeResult.IsNullOrWhiteSpace())
                     {
                         retMsg.Message = exeResult;
@@ -699,7 +699,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         var barrs = barDic.First(b => b.Key == head.Key);
                         if (barrs.Value != null)
                         {
-                            var mater4 = barrs.Value.GroupBy(o => new
+                            var entryGroups = barrs.Value.GroupBy(o => new
                             {
                                 FUSEFULDATE = o.FUSEFULDATE,
                                 FSTOCKSTATUSID = o.FSTOCKSTATUSID,
@@ -741,7 +741,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             int replacegroup = 0;
                             string lastppbomId = string.Empty;
                             string FPPBOMDETAILID = string.Empty;
-                            foreach (var data in mater4)
+                            foreach (var data in entryGroups)
                             {
                                 string materialDetailId = Guid.NewGuid().ToString();
 
@@ -961,7 +961,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 });
                             }
 
-                            var mater5 = barrs.Value.Where(o => !String.IsNullOrEmpty(o.FSRCFORMID)
+                            var sourceGroups = barrs.Value.Where(o => !String.IsNullOrEmpty(o.FSRCFORMID)
                                 && o.FSRCFORMID != "null" && !String.IsNullOrEmpty(o.FSRCFORMID)).GroupBy(o => new
                                 {
                                     FSRCFORMID = o.FSRCFORMID,
@@ -969,7 +969,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     FPPBOMDETAILID = o.FSRCINFO.FPPBOMDETAILID
                                 });
 
-                            foreach (var data in mater5)
+                            foreach (var data in sourceGroups)
                             {
                                 var FQTY = data.Sum(o => o.FQTY);
                                 var FBASEQTY = data.Sum(o => o.FBASEQTY);
@@ -1071,9 +1071,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     sqlStrList.AddRange(CheckBill.UpdateBarStatus(billType, updateBarcodeList));
 
-                    List<string> upMsg = new List<string>();
+                    List<string> syncBillNoList = new List<string>();
 
-                    headIdList.Where(o => o.Value.FISSYNTOERP).ToList().ForEach(o => { upMsg.Add(o.Value.FBILLNO); });
+                    headIdList.Where(o => o.Value.FISSYNTOERP).ToList().ForEach(o => { syncBillNoList.Add(o.Value.FBILLNO); });
 
                     var rows = await _pickMtrlRepository.ExecuteTransactionAsync(sqlStrList);
                     if (rows == 0)
@@ -1083,14 +1083,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         ret = retMsg;
                         return ret;
                     }
-                    if (upMsg.Count > 0)
+                    if (syncBillNoList.Count > 0)
                     {
-                        ToERPResult jsonresult = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, upMsg);
+                        ToERPResult syncResult = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, syncBillNoList);
 
-                        if (jsonresult == null || !jsonresult.ExecuteResult)
+                        if (syncResult == null || !syncResult.ExecuteResult)
                         {
                             retMsg.Status = RetStatus.Success;
-                            ((Dictionary<string, object>)retMsg.Data).Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + jsonresult?.Message);
+                            ((Dictionary<string, object>)retMsg.Data).Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + syncResult?.Message);
                             ret = retMsg;
                             return ret;
                         }
