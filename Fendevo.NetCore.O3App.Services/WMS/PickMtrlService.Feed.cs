@@ -18,7 +18,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
      
         public async Task<RetMessage> FeedMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
-            RetMessage ret;
             string billType = String.Empty;
             string billTypeID = request.billTypeID;
 
@@ -33,8 +32,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 {
                     if (request.barcodeList == null || request.barcodeList.Count <= 0)
                     {
-                        ret = new RetMessage { Status = RetStatus.Failure, Message = "提交信息为空" };
-                        return ret;
+                        return new RetMessage { Status = RetStatus.Failure, Message = "提交信息为空" };
                     }
 
                     string exeResult;
@@ -48,8 +46,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
                     if (selBillList == null || selBillList.Count <= 0)
                     {
-                        ret = new RetMessage { Status = RetStatus.Failure, Message = "生产补料对应的出入库流程信息未找到" };
-                        return ret;
+                        return new RetMessage { Status = RetStatus.Failure, Message = "生产补料对应的出入库流程信息未找到" };
                     }
                     //验证条码
                     foreach (BarCodeMsg<BD_BARCODERS2> bar in request.barcodeList)
@@ -58,21 +55,18 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (result.Count == 0)
                         {
                             retMsg.Message = "条码【" + bar.FBARCODE + "】信息未找到!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
                         if (result.Count > 1)
                         {
                             retMsg.Message = "条码【" + bar.FBARCODE + "】信息存在多条记录!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
                         BarcodeCheckInfo check = result.FirstOrDefault();
                         if (check.FDELETED.ToBoolean())
                         {
                             retMsg.Message = "条码【" + bar.FBARCODE + "】已禁用!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
 
                         if (check.FBARTYPE.ToInt() < 3)//箱码不处理
@@ -80,16 +74,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             if (check.FINBOX.ToBoolean())
                             {
                                 retMsg.Message = "条码【" + bar.FBARCODE + "】不符规则，原因:已入箱!";
-                                ret = retMsg;
-                                return ret;
+                                return retMsg;
                             }
 
                             exeResult = CheckBill.CheckBarCodeStatus(billType, check.FSTOCKSTATUS.ToInt(), bar.FBARCODE);
                             if (!string.IsNullOrEmpty(exeResult))
                             {
                                 retMsg.Message = exeResult;
-                                ret = retMsg;
-                                return ret;
+                                return retMsg;
                             }
                         }
                     }
@@ -107,16 +99,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             {
                                 retMsg.Status = 0;
                                 retMsg.Message = "箱码【" + bar.FBARCODE + "】内条码信息不存在！";
-                                ret = retMsg;
-                                return ret;
+                                return retMsg;
                             }
 
                             bar.FBOXINFO.ForEach(x =>
                             {
-                                BarCodeMsg<BD_BARCODERS2> barCodeMsg = x;
-                                if (barCodeMsg.FSRCINFO == null)
+                                if (x.FSRCINFO == null)
                                 {
-                                    barCodeMsg.FSRCINFO = new BD_BARCODERS2();
+                                    x.FSRCINFO = new BD_BARCODERS2();
                                 }
 
                                 x.FISBOX = 1;
@@ -152,8 +142,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         retMsg.Message = _pickMtrlRepository.GetBillType(noSourceGroup.Key.FSRCFORMID, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(retMsg.Message))
                         {
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
 
                         string headIndex = TypeExtend.ToStringEx(Guid.NewGuid());
@@ -195,8 +184,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         barDic.Add(headIndex, bars);
                     }
 
-                    List<BarCodeMsg<BD_BARCODERS2>> updq = expandBarcodeList;
-                    List<BarCodeMsg<BD_BARCODERS2>> inventoryBarcodeList = updq
+                    List<BarCodeMsg<BD_BARCODERS2>> inventoryBarcodeList = expandBarcodeList
                         .Select(o => new BarCodeMsg<BD_BARCODERS2>
                         {
                             FUSEFULDATE = o.FUSEFULDATE,
@@ -243,8 +231,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (t == null)
                         {
                             retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】出入库流程单据信息未找到!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
 
                         string sql = CheckBill.GetSoureBillData(request.orgID, billType,
@@ -252,43 +239,37 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (StringExtensions.IsNullOrWhiteSpace(sql))
                         {
                             retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】查询信息未设置!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
-                        string lotStr = "";
 
                         List<SOURCEBILLINFO> boms = await _pickMtrlRepository.GetSourceBillDataAsync(sql);
                         if (boms == null || boms.Count <= 0)
                         {
                             retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】信息未找到!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
 
                         //判断可转数量
                         if (boms.All(b => b.FBASEREMINANQTY <= decimal.Zero))
                         {
                             retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】未领数量小于等于零!";
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
 
                         if (StringExtensions.IsNullOrWhiteSpace(request.orgID))
                         {
-                            lotStr = boms[0].FCOMPANYID;
+                            companyId = boms[0].FCOMPANYID;
                         }
                         else
                         {
-                            lotStr = request.orgID;
+                            companyId = request.orgID;
                         }
 
-                        companyId = lotStr;
 
                         retMsg.Message = _pickMtrlRepository.GetBillType(haveSourceGroup.Key.FSRCFORMID, boms.First().FBILLTYPEID, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(retMsg.Message))
                         {
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
 
                         var isCheckLot = t.FISCHECKLOT;
@@ -359,8 +340,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     if (haveSourceGroup.Key.FSRCFORMID.Equals("REP_PPBOM"))
                                     {
                                         retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】中物料【" + entryGroup.Key.FITEMNUMBER + "】，批次【" + entryGroup.Key.FLOT + "】信息未找到!";
-                                        ret = retMsg;
-                                        return ret;
+                                        return retMsg;
                                     }
                                 }
                                 barlist = barlist.Where(b => b.FLOT == entryGroup.Key.FLOT).ToList();
@@ -374,8 +354,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     if (haveSourceGroup.Key.FSRCFORMID.Equals("REP_PPBOM"))
                                     {
                                         retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】中物料【" + entryGroup.Key.FITEMNUMBER + "】，辅助属性【" + entryGroup.Key.FLOT + "】信息未找到!";
-                                        ret = retMsg;
-                                        return ret;
+                                        return retMsg;
                                     }
                                 }
                                 barlist = barlist.Where(b => b.FAUXPROPID == entryGroup.Key.FAUXPROPID).ToList();
@@ -389,8 +368,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     if (haveSourceGroup.Key.FSRCFORMID.Equals("REP_PPBOM"))
                                     {
                                         retMsg.Message = "生产补料异常:源单【" + haveSourceGroup.Key.FSRCBILLNO + "】中物料【" + entryGroup.Key.FITEMNUMBER + "】，保质日期【" + entryGroup.Key.FLOT + "】信息未找到!";
-                                        ret = retMsg;
-                                        return ret;
+                                        return retMsg;
                                     }
                                 }
                                 barlist = barlist.Where(b => b.FKFDATE == entryGroup.Key.FKFDATE).ToList();
@@ -404,8 +382,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     if (haveSourceGroup.Key.FSRCFORMID.Equals("REP_PPBOM"))
                                     {
                                         retMsg.Message = $"生产补料异常:源单【{haveSourceGroup.Key.FSRCBILLNO}】中物料【{entryGroup.Key.FITEMNUMBER}】，扫描数量【{barlist.Sum(m => m.FBASEQTY)}】大于可领数量【{sourceList.Sum(s => s.FBASEREMINANQTY)}】!";
-                                        ret = retMsg;
-                                        return ret;
+                                        return retMsg;
                                     }
                                 }
                             }
@@ -684,8 +661,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     if (!exeResult.IsNullOrWhiteSpace())
                     {
                         retMsg.Message = exeResult;
-                        ret = retMsg;
-                        return ret;
+                        return retMsg;
                     }
 
                     int entryID = 1;
@@ -824,7 +800,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 }
 
                                 //插入补料子表
-                                string FINTERID = head.Key;
                                 int iIsNewAdd;
 
                                 if (StringExtensions.IsNullOrEmpty(data.Key.FPPBOMDETAILID))
@@ -1018,8 +993,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                             head.Value.FDATE = StringExtensions.IsNullOrEmpty(request.FDate)
                                ? DateTime.Now : Convert.ToDateTime(request.FDate);
-                            HEAD head1 = head.Value;
-                            head1.FBILLNO = await _pickMtrlRepository.CreateBillNo(CheckBill.NewDataRow(head.Value), 1);
+                            head.Value.FBILLNO = await _pickMtrlRepository.CreateBillNo(CheckBill.NewDataRow(head.Value), 1);
 
                             string loginuser = LoginInfo.OperatorIdDic.ContainsKey("WHY") ? LoginInfo.OperatorIdDic["WHY"] : "";
                             sqlStr = $@"INSERT INTO T_PRD_FEEDMTRL
@@ -1080,8 +1054,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         retMsg.Status = 0;
                         retMsg.Message = "事务执行成功但是没有行被影响！";
-                        ret = retMsg;
-                        return ret;
+                        return retMsg;
                     }
                     if (syncBillNoList.Count > 0)
                     {
@@ -1091,23 +1064,20 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         {
                             retMsg.Status = RetStatus.Success;
                             ((Dictionary<string, object>)retMsg.Data).Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + syncResult?.Message);
-                            ret = retMsg;
-                            return ret;
+                            return retMsg;
                         }
                     }
                 }
                 retMsg.Status = RetStatus.Success;
                 ((Dictionary<string, object>)retMsg.Data).Add("data", "生产补料成功！");
-                ret = retMsg;
             }
             catch (Exception ex)
             {
                 retMsg.Status = RetStatus.Failure;
                 retMsg.Message = "生产补料异常," + ex.Message;
-                ret = retMsg;
             }
 
-            return ret;
+            return retMsg;
         }
 
         private static string EscapeSqlText(object value)
