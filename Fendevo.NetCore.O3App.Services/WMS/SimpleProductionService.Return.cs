@@ -26,7 +26,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// <returns></returns>
         public async Task<RetMessage> SimpleReturnMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
-            var type = request.billTypeID;
+            var billTypeID = request.billTypeID;
 
             RetMessage message = new RetMessage();
             message.Status = 0;
@@ -58,8 +58,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     string _fForOrg = request.orgID;
                     string _fBillType = "SP_RETURNMTRL";
 
-                    List<BOS_SELBILL> lstbillType = await _selBillRepository.QuerySelBill(request.orgID, billType);
-                    if (lstbillType == null || lstbillType.Count <= 0)
+                    List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
+                    if (selBillList == null || selBillList.Count <= 0)
                     {
                         message.Status = 0;
                         message.Message = "简单生产退料对应的出入库流程信息未找到";
@@ -165,36 +165,36 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     #endregion
 
                     //解析DTO信息
-                    Dictionary<string, HEAD> noSourceGroups = new Dictionary<string, HEAD>();
+                    Dictionary<string, HEAD> headDictionary = new Dictionary<string, HEAD>();
 
                     #region 2.2免源单
-                    var noSourceGroups_itemList = new Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>>();
+                    var entryDictionary = new Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>>();
                     var noSourceGroup_items = items_itemList.Where(o => o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(b => new { b.FSRCFORMID, b.FDEPTID });
                     foreach (var noSourceGroup in noSourceGroup_items.ToList())
                     {
-                        var _billType = lstbillType.FirstOrDefault(o => o.FSRCFORMID.IsNullOrWhiteSpace());
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID.IsNullOrWhiteSpace());
 
-                        message.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, lstbillType, out type);
+                        message.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, selBillList, out billTypeID);
 
                         if (!string.IsNullOrEmpty(message.Message))
                         {
                             return message;
                         }
 
-                        var tmp_guid = Guid.NewGuid().ToString();
-                        noSourceGroups.Add(tmp_guid, new HEAD
+                        var headId = Guid.NewGuid().ToString();
+                        headDictionary.Add(headId, new HEAD
                         {
-                            FBILLTYPEID = type,
-                            FINTERID = tmp_guid,
+                            FBILLTYPEID = billTypeID,
+                            FINTERID = headId,
                             FTYPEID = 2,
                             FDEPTID = noSourceGroup.Key.FDEPTID,
                             FTRANTYPE = billType,
-                            FISSYNTOERP = _billType.FCANSYNERP,
-                            FISNOWSYNERP = _billType.FCHECKERPSTOCK,
+                            FISSYNTOERP = selBill.FCANSYNERP,
+                            FISNOWSYNERP = selBill.FCHECKERPSTOCK,
                             FCOMPANYID = request.orgID
                         });
 
-                        noSourceGroups_itemList.Add(tmp_guid, noSourceGroup.ToList());
+                        entryDictionary.Add(headId, noSourceGroup.ToList());
                     }
 
                     #endregion
@@ -238,23 +238,23 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var itemOthersource_GroupCollection = items_itemList.Where(o => !o.FSRCFORMID.IsNullOrWhiteSpace()).GroupBy(o => new { o.FSRCFORMID, o.FSRCBILLNO, o.FDEPTID });
                     foreach (var sub in itemOthersource_GroupCollection.ToList())
                     {
-                        var _billType = lstbillType.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
-                        if (_billType == null)
+                        var selBill = selBillList.FirstOrDefault(o => o.FSRCFORMID == sub.Key.FSRCFORMID);
+                        if (selBill == null)
                         {
                             message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】出入库流程单据信息未找到!";
                             return message;
                         }
 
-                        var tmpStr = CheckBill.GetSoureBillData(_fForOrg, _fBillType, _billType.FSRCFORMID, sub.Key.FSRCBILLNO, 0);
+                        var sourceSql = CheckBill.GetSoureBillData(_fForOrg, _fBillType, selBill.FSRCFORMID, sub.Key.FSRCBILLNO, 0);
 
-                        if (tmpStr.IsNullOrWhiteSpace())
+                        if (sourceSql.IsNullOrWhiteSpace())
                         {
                             message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】查询信息未设置!";
                             return message;
                         }
 
                         string orgID = string.Empty;
-                        var queryData = _sourceContext.Database.SqlQuery<SOURCEBILLINFO>(tmpStr);
+                        var queryData = _sourceContext.Database.SqlQuery<SOURCEBILLINFO>(sourceSql);
 
                         if (queryData == null || queryData.Count <= 0)
                         {
@@ -274,7 +274,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 orgID = _fForOrg;
                         }
 
-                        message.Message = _simpleProductionRepository.GetBillType(sub.Key.FSRCFORMID, queryData.First().FBILLTYPEID, lstbillType, out type);
+                        message.Message = _simpleProductionRepository.GetBillType(sub.Key.FSRCFORMID, queryData.First().FBILLTYPEID, selBillList, out billTypeID);
 
                         if (!string.IsNullOrEmpty(message.Message))
                         {
@@ -297,17 +297,17 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             });
                         }
 
-                        if (!_billType.FISCHECKLOT)
+                        if (!selBill.FISCHECKLOT)
                         {
                             _lstTargetGroup.ForEach(o => o.FLOT = string.Empty);
                         }
 
-                        if (!_billType.FISCHECKAUX)
+                        if (!selBill.FISCHECKAUX)
                         {
                             _lstTargetGroup.ForEach(o => o.FAUXPROPID = string.Empty);
                         }
 
-                        if (!_billType.FISCHECKKFDATE)
+                        if (!selBill.FISCHECKKFDATE)
                         {
                             _lstTargetGroup.ForEach(o => o.FKFDATE = string.Empty);
                         }
@@ -325,80 +325,80 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         foreach (var bill in targetGroup)
                         {
-                            var hasSoures = queryData
+                            var sourceLines = queryData
                                 .Where(o => o.FMATERIALID.Equals(bill.Key.FMATERIALID)).OrderBy(o => o.FSRCENTRYID).ToList();
 
-                            var tmpQty = itemList.Where(o => o.FSRCFORMID == sub.Key.FSRCFORMID && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FDEPTID == sub.Key.FDEPTID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
+                            var materialBarcodes = itemList.Where(o => o.FSRCFORMID == sub.Key.FSRCFORMID && o.FSRCBILLNO.Equals(sub.Key.FSRCBILLNO) && o.FDEPTID == sub.Key.FDEPTID && o.FMATERIALID.Equals(bill.Key.FMATERIALID)).ToList().CreateDeepCopy();
 
-                            if (_billType.FISCHECKLOT)
+                            if (selBill.FISCHECKLOT)
                             {
-                                hasSoures = hasSoures
+                                sourceLines = sourceLines
                                     .Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
-                                if (hasSoures == null || hasSoures.Count <= 0)
+                                if (sourceLines == null || sourceLines.Count <= 0)
                                 {
                                     message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】中物料【" + bill.Key.FITEMNUMBER + "】，批次【" + bill.Key.FLOT + "】信息未找到!";
                                     return message;
                                 }
                                 else
                                 {
-                                    tmpQty = tmpQty.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
+                                    materialBarcodes = materialBarcodes.Where(o => o.FLOT.Equals(bill.Key.FLOT)).ToList();
                                 }
                             }
 
-                            if (_billType.FISCHECKAUX)
+                            if (selBill.FISCHECKAUX)
                             {
-                                hasSoures = hasSoures
+                                sourceLines = sourceLines
                                     .Where(o => o.FAUXPROPID.IsNullOrEmpty() || (!o.FAUXPROPID.IsNullOrEmpty() && o.FAUXPROPID.Equals(bill.Key.FAUXPROPID))).ToList();
-                                if (hasSoures == null || hasSoures.Count <= 0)
+                                if (sourceLines == null || sourceLines.Count <= 0)
                                 {
                                     message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】中物料【" + bill.Key.FITEMNUMBER + "】，辅助属性【" + bill.Key.FAUXPROPID + "】信息未找到!";
                                     return message;
                                 }
                                 else
                                 {
-                                    tmpQty = tmpQty.Where(o => o.FAUXPROPID.Equals(bill.Key.FAUXPROPID)).ToList();
+                                    materialBarcodes = materialBarcodes.Where(o => o.FAUXPROPID.Equals(bill.Key.FAUXPROPID)).ToList();
                                 }
                             }
 
-                            if (_billType.FISCHECKKFDATE)
+                            if (selBill.FISCHECKKFDATE)
                             {
-                                hasSoures = hasSoures
+                                sourceLines = sourceLines
                                     .Where(o => o.FKFPERIOD == 0 || (o.FKFPERIOD > 0 && !o.FKFDATE.IsNullOrEmpty() && o.FKFDATE.CompareTime(bill.Key.FKFDATE) == 0)).ToList();
-                                if (hasSoures == null || hasSoures.Count <= 0)
+                                if (sourceLines == null || sourceLines.Count <= 0)
                                 {
                                     message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】中物料【" + bill.Key.FITEMNUMBER + "】，保质日期【" + bill.Key.FKFDATE + "】信息未找到!";
                                     return message;
                                 }
                                 else
                                 {
-                                    tmpQty = tmpQty.Where(o => o.FKFDATE.Equals(bill.Key.FKFDATE)).ToList();
+                                    materialBarcodes = materialBarcodes.Where(o => o.FKFDATE.Equals(bill.Key.FKFDATE)).ToList();
                                 }
                             }
 
-                            if (_billType.FISCONTROLQTY)
+                            if (selBill.FISCONTROLQTY)
                             {
-                                if (tmpQty.Sum(o => o.FBASEQTY) > hasSoures.Sum(o => o.FBASEREMINANQTY))
+                                if (materialBarcodes.Sum(o => o.FBASEQTY) > sourceLines.Sum(o => o.FBASEREMINANQTY))
                                 {
-                                    message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】中物料【" + bill.Key.FITEMNUMBER + "】，扫描基本单位数量【" + tmpQty.Sum(o => o.FBASEQTY) + "】>可入库基本单位数量【" + hasSoures.Sum(o => o.FBASEREMINANQTY) + "】!";
+                                    message.Message = "简单生产退料：源单【" + sub.Key.FSRCBILLNO + "】中物料【" + bill.Key.FITEMNUMBER + "】，扫描基本单位数量【" + materialBarcodes.Sum(o => o.FBASEQTY) + "】>可入库基本单位数量【" + sourceLines.Sum(o => o.FBASEREMINANQTY) + "】!";
                                     return message;
                                 }
                             }
 
                             //找出对应该物料的条码并加减
-                            var orderillcustdetail = new List<BarCodeMsg<BD_BARCODERS2>>();
-                            foreach (var enty in tmpQty)
+                            var splitBarcodes = new List<BarCodeMsg<BD_BARCODERS2>>();
+                            foreach (var enty in materialBarcodes)
                             {
                                 decimal _fBaseQty = enty.FBASEQTY;
                                 bool _bFirst = true;
-                                for (int iNum = 0; iNum < hasSoures.Count && _fBaseQty > 0; iNum++)
+                                for (int iNum = 0; iNum < sourceLines.Count && _fBaseQty > 0; iNum++)
                                 {
-                                    decimal openQty = hasSoures[iNum].FBASEREMINANQTY;
+                                    decimal openQty = sourceLines[iNum].FBASEREMINANQTY;
                                     //扫描数量大于0且考虑库存的时候，剩余数大于0
-                                    if (openQty <= 0 && _billType.FISCONTROLQTY) continue;
+                                    if (openQty <= 0 && selBill.FISCONTROLQTY) continue;
                                     //剩余数量充足
                                     if (openQty >= _fBaseQty)
                                     {
-                                        hasSoures[iNum].FBASEREMINANQTY = openQty - _fBaseQty;
+                                        sourceLines[iNum].FBASEREMINANQTY = openQty - _fBaseQty;
                                         if (_bFirst)
                                         {
                                             _bFirst = false;
@@ -408,10 +408,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                                 , enty.FBASEUNITID
                                                 , enty.FUNITID
                                                 , _fBaseQty);
-                                            enty.FSRCID = hasSoures[iNum].FSRCID;
-                                            enty.FSRCENTRYID = hasSoures[iNum].FSRCENTRYID;
-                                            enty.FSRCDETAILID = hasSoures[iNum].FSRCDETAILID;
-                                            enty.FSRCBILLNO = hasSoures[iNum].FSRCBILLNO;
+                                            enty.FSRCID = sourceLines[iNum].FSRCID;
+                                            enty.FSRCENTRYID = sourceLines[iNum].FSRCENTRYID;
+                                            enty.FSRCDETAILID = sourceLines[iNum].FSRCDETAILID;
+                                            enty.FSRCBILLNO = sourceLines[iNum].FSRCBILLNO;
                                         }
                                         else
                                         {
@@ -422,18 +422,18 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                                 , tmpEnty.FBASEUNITID
                                                 , tmpEnty.FUNITID
                                                 , _fBaseQty);
-                                            tmpEnty.FSRCID = hasSoures[iNum].FSRCID;
-                                            tmpEnty.FSRCENTRYID = hasSoures[iNum].FSRCENTRYID;
-                                            tmpEnty.FSRCDETAILID = hasSoures[iNum].FSRCDETAILID;
-                                            tmpEnty.FSRCBILLNO = hasSoures[iNum].FSRCBILLNO;
-                                            orderillcustdetail.Add(tmpEnty);
+                                            tmpEnty.FSRCID = sourceLines[iNum].FSRCID;
+                                            tmpEnty.FSRCENTRYID = sourceLines[iNum].FSRCENTRYID;
+                                            tmpEnty.FSRCDETAILID = sourceLines[iNum].FSRCDETAILID;
+                                            tmpEnty.FSRCBILLNO = sourceLines[iNum].FSRCBILLNO;
+                                            splitBarcodes.Add(tmpEnty);
                                         }
                                         _fBaseQty = 0;
                                         break;
                                     }
                                     //剩余数量不足
-                                    hasSoures[iNum].FBASEREMINANQTY = 0;
-                                    if (iNum == hasSoures.Count - 1)
+                                    sourceLines[iNum].FBASEREMINANQTY = 0;
+                                    if (iNum == sourceLines.Count - 1)
                                     {
                                         if (_bFirst)
                                         {
@@ -444,10 +444,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                                 , enty.FBASEUNITID
                                                 , enty.FUNITID
                                                 , _fBaseQty);
-                                            enty.FSRCID = hasSoures[iNum].FSRCID;
-                                            enty.FSRCENTRYID = hasSoures[iNum].FSRCENTRYID;
-                                            enty.FSRCDETAILID = hasSoures[iNum].FSRCDETAILID;
-                                            enty.FSRCBILLNO = hasSoures[iNum].FSRCBILLNO;
+                                            enty.FSRCID = sourceLines[iNum].FSRCID;
+                                            enty.FSRCENTRYID = sourceLines[iNum].FSRCENTRYID;
+                                            enty.FSRCDETAILID = sourceLines[iNum].FSRCDETAILID;
+                                            enty.FSRCBILLNO = sourceLines[iNum].FSRCBILLNO;
                                         }
                                         else
                                         {
@@ -458,11 +458,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                                 , tmpEnty.FBASEUNITID
                                                 , tmpEnty.FUNITID
                                                 , _fBaseQty);
-                                            tmpEnty.FSRCID = hasSoures[iNum].FSRCID;
-                                            tmpEnty.FSRCENTRYID = hasSoures[iNum].FSRCENTRYID;
-                                            tmpEnty.FSRCDETAILID = hasSoures[iNum].FSRCDETAILID;
-                                            tmpEnty.FSRCBILLNO = hasSoures[iNum].FSRCBILLNO;
-                                            orderillcustdetail.Add(tmpEnty);
+                                            tmpEnty.FSRCID = sourceLines[iNum].FSRCID;
+                                            tmpEnty.FSRCENTRYID = sourceLines[iNum].FSRCENTRYID;
+                                            tmpEnty.FSRCDETAILID = sourceLines[iNum].FSRCDETAILID;
+                                            tmpEnty.FSRCBILLNO = sourceLines[iNum].FSRCBILLNO;
+                                            splitBarcodes.Add(tmpEnty);
                                         }
                                         _fBaseQty = 0;
                                         break;
@@ -476,10 +476,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                             , enty.FBASEUNITID
                                             , enty.FUNITID
                                             , openQty);
-                                        enty.FSRCID = hasSoures[iNum].FSRCID;
-                                        enty.FSRCENTRYID = hasSoures[iNum].FSRCENTRYID;
-                                        enty.FSRCDETAILID = hasSoures[iNum].FSRCDETAILID;
-                                        enty.FSRCBILLNO = hasSoures[iNum].FSRCBILLNO;
+                                        enty.FSRCID = sourceLines[iNum].FSRCID;
+                                        enty.FSRCENTRYID = sourceLines[iNum].FSRCENTRYID;
+                                        enty.FSRCDETAILID = sourceLines[iNum].FSRCDETAILID;
+                                        enty.FSRCBILLNO = sourceLines[iNum].FSRCBILLNO;
                                     }
                                     else
                                     {
@@ -490,35 +490,35 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                             , tmpEnty.FBASEUNITID
                                             , tmpEnty.FUNITID
                                             , openQty);
-                                        tmpEnty.FSRCID = hasSoures[iNum].FSRCID;
-                                        tmpEnty.FSRCENTRYID = hasSoures[iNum].FSRCENTRYID;
-                                        tmpEnty.FSRCDETAILID = hasSoures[iNum].FSRCDETAILID;
-                                        tmpEnty.FSRCBILLNO = hasSoures[iNum].FSRCBILLNO;
-                                        orderillcustdetail.Add(tmpEnty);
+                                        tmpEnty.FSRCID = sourceLines[iNum].FSRCID;
+                                        tmpEnty.FSRCENTRYID = sourceLines[iNum].FSRCENTRYID;
+                                        tmpEnty.FSRCDETAILID = sourceLines[iNum].FSRCDETAILID;
+                                        tmpEnty.FSRCBILLNO = sourceLines[iNum].FSRCBILLNO;
+                                        splitBarcodes.Add(tmpEnty);
                                     }
                                     _fBaseQty -= openQty;
                                 }
                             }
 
-                            tmp_itemList.AddRange(orderillcustdetail);
-                            tmp_itemList.AddRange(tmpQty);
+                            tmp_itemList.AddRange(splitBarcodes);
+                            tmp_itemList.AddRange(materialBarcodes);
                         }
 
-                        var tmp_guid = Guid.NewGuid().ToString();
-                        noSourceGroups.Add(tmp_guid, new HEAD
+                        var headId = Guid.NewGuid().ToString();
+                        headDictionary.Add(headId, new HEAD
                         {
-                            FBILLTYPEID = type,
-                            FINTERID = tmp_guid,
+                            FBILLTYPEID = billTypeID,
+                            FINTERID = headId,
                             FDEPTID = sub.Key.FDEPTID,
                             FTRANTYPE = _fBillType,
                             FSRCFORMID = sub.Key.FSRCFORMID,
                             FSRCBILLNO = sub.Key.FSRCBILLNO,
-                            FISSYNTOERP = _billType.FCANSYNERP,
-                            FISNOWSYNERP = _billType.FCHECKERPSTOCK,
+                            FISSYNTOERP = selBill.FCANSYNERP,
+                            FISNOWSYNERP = selBill.FCHECKERPSTOCK,
                             FCOMPANYID = orgID
                         });
 
-                        noSourceGroups_itemList.Add(tmp_guid, tmp_itemList);
+                        entryDictionary.Add(headId, tmp_itemList);
                     }
                     #endregion
 
@@ -527,11 +527,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     #region 3. 计算组内物料库存
 
                     List<string> exeSqlStrList = new List<string>();
-                    var tmpStr2 = APPWmsCommonFunc.CalculateInventory(_dbContext, request.orgID, itemList, true, ref exeSqlStrList);
-                    if (!tmpStr2.IsNullOrWhiteSpace())
+                    var inventoryMessage = APPWmsCommonFunc.CalculateInventory(_dbContext, request.orgID, itemList, true, ref exeSqlStrList);
+                    if (!inventoryMessage.IsNullOrWhiteSpace())
                     {
                         //处理单据失败
-                        message.Message = tmpStr2;
+                        message.Message = inventoryMessage;
                         return message;
                     }
 
@@ -541,12 +541,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     int entryID = 1;
                     sqlStr = string.Empty;
                     updateBarcodeList = new Dictionary<string, TBarStatus>();
-                    foreach (KeyValuePair<string, HEAD> head2 in noSourceGroups)
+                    foreach (KeyValuePair<string, HEAD> head2 in headDictionary)
                     {
-                        var tmp = noSourceGroups_itemList.First(o => o.Key.Equals(head2.Key));
-                        if (tmp.Value != null)
+                        var headEntries = entryDictionary.First(o => o.Key.Equals(head2.Key));
+                        if (headEntries.Value != null)
                         {
-                            var itemList2 = tmp.Value.GroupBy(o => new
+                            var itemList2 = headEntries.Value.GroupBy(o => new
                             {
                                 o.FUSEFULDATE,
                                 o.FSTOCKSTATUSID,
@@ -654,7 +654,7 @@ VALUES(
 
                                 //获取本单物料组绑定
                                 //由于箱码仅会存在一个物料的情况，因此可能出现存在一箱物料列表的情况，这种情况下需要区分开
-                                if (noSourceGroups_itemList.Any(x => x.Value.Any(p =>
+                                if (entryDictionary.Any(x => x.Value.Any(p =>
                                     p.FKEEPERTYPEID == data.Key.FKEEPERTYPEID
                                     && p.FKEEPERID == data.Key.FKEEPERID
                                     && p.FOWNERTYPEID == data.Key.FOWNERTYPEID
@@ -679,7 +679,7 @@ VALUES(
                                     && p.FSRCDETAILID == data.Key.FSRCDETAILID
                                     )))
                                 {
-                                    noSourceGroups_itemList.First(x => x.Value.Any(p =>
+                                    entryDictionary.First(x => x.Value.Any(p =>
                                         p.FKEEPERTYPEID == data.Key.FKEEPERTYPEID
                                         && p.FKEEPERID == data.Key.FKEEPERID
                                         && p.FOWNERTYPEID == data.Key.FOWNERTYPEID
@@ -730,7 +730,7 @@ VALUES(
                             }
 
                             entryID = 1;
-                            tmp.Value.ForEach(o =>
+                            headEntries.Value.ForEach(o =>
                             {
                                 o.FENTRYID = (entryID++).ToString();
                                 if (!updateBarcodeList.ContainsKey(o.FBARCODE))
@@ -801,7 +801,7 @@ VALUES(
                     #region 7.查看是否有需要ERP及时同步的
 
                     List<string> needNowSyn = new List<string>();
-                    noSourceGroups.Where(o => o.Value.FISSYNTOERP).ForEach(o =>
+                    headDictionary.Where(o => o.Value.FISSYNTOERP).ForEach(o =>
                     {
                         exeSqlStrList.Add(CheckBill.GetSynTask(billType, o.Value.FBILLNO, o.Key, o.Value.FISNOWSYNERP));
                         if (o.Value.FISNOWSYNERP) needNowSyn.Add(o.Key);
@@ -823,13 +823,13 @@ VALUES(
                         //判断是否存在需要ERP即时同步
                         if (needNowSyn.Count > 0)
                         {
-                            ToERPResult _retMsgStr = APPWmsCommonFunc.SubmitToERP(
+                            ToERPResult syncResult = APPWmsCommonFunc.SubmitToERP(
                                     LoginInfo.DBAias, request.TranType, needNowSyn);
 
-                            if (_retMsgStr == null || !_retMsgStr.ExecuteResult)
+                            if (syncResult == null || !syncResult.ExecuteResult)
                             {
                                 message.Status = 1;
-                                message.Data.Add("data", "WMS单号【" + string.Join(";", noSourceGroups.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产退料成功,同步ERP失败：" + _retMsgStr?.Message);
+                                message.Data.Add("data", "WMS单号【" + string.Join(";", headDictionary.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产退料成功,同步ERP失败：" + syncResult?.Message);
                                 return message;
                             }
                         }
