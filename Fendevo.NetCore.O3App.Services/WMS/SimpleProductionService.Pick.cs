@@ -20,7 +20,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             //记录新条码
             List<string> newBarList = new List<string>();
 
-            string billType = request.billTypeID;
+            string billTypeID = request.billTypeID;
 
             RetMessage res = new RetMessage() {
                 Status = 0,
@@ -41,14 +41,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     return retJson;
                 }
 
-                var billType_Inner = "SP_PICKMTRL";
+                var tranType = "SP_PICKMTRL";
                 var allBarcodeRelationList = new List<BarCodeMsg<BD_BARCODERS2>>();//整个条码集合(含箱码，箱码内条码)，用于修改关联条码需要更新的条码信息
                 var waitSaveBarcodes = new List<BarCodeMsg<BD_BARCODERS2>>();//记录需要保存的条码
 
-                await using (var cst = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
+                await using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
                 {
                     //从BOS检查单据流程中获取 -- 是否需要上传ERP
-                    List<BOS_SELBILL> selBList = await _selBillRepository.QuerySelBill(request.orgID, billType_Inner);
+                    List<BOS_SELBILL> selBList = await _selBillRepository.QuerySelBill(request.orgID, tranType);
                     if (selBList == null || selBList.Count <= 0)
                     {
                         retJson = new RetMessage()
@@ -63,7 +63,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     foreach (var barcode in request.barcodeList)
                     {
                         //判断条码在系统中是否存在
-                        var barcodeSysInfo = await _simpleProductionRepository.GetBarcodeCheckInfoAsync(cst, barcode.FBARCODE);
+                        var barcodeSysInfo = await _simpleProductionRepository.GetBarcodeCheckInfoAsync(context, barcode.FBARCODE);
                         if (barcodeSysInfo.Count == 0)
                         {
                             res.Message = string.Format("条码【{0}】信息未找到!", barcode.FBARCODE);
@@ -95,10 +95,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 return retJson;
                             }
                             //wms出入库单据: 必备条件: 检查 库存状态 是否满足规则
-                            var respStrIfBool = CheckBill.CheckBarCodeStatus(billType_Inner, barSys.FSTOCKSTATUS.ToInt(), barcode.FBARCODE);
-                            if (!string.IsNullOrEmpty(respStrIfBool))
+                            var statusMessage = CheckBill.CheckBarCodeStatus(tranType, barSys.FSTOCKSTATUS.ToInt(), barcode.FBARCODE);
+                            if (!string.IsNullOrEmpty(statusMessage))
                             {
-                                res.Message = respStrIfBool;
+                                res.Message = statusMessage;
                                 retJson = res;
                                 return retJson;
                             }
@@ -202,7 +202,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     //wms单据条码明细集合
                     Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>> entry2Dictionary = new Dictionary<string, List<BarCodeMsg<BD_BARCODERS2>>>();
                     //写表前组装数据: 财务组织、货主、保管者、仓库
-                    var noSourceGroup = waitSaveBarcodes
+                    var groupedBarcodes = waitSaveBarcodes
                         .GroupBy(b => new
                         {
                             FUSEFULDATE = b.FUSEFULDATE, //效期
@@ -269,7 +269,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         .GroupBy(b => new { b.FSRCFORMID, b.FDEPTID }).ToList();
                     foreach (var item in noSourceGroupByFORM)
                     {
-                        res.Message = _simpleProductionRepository.GetBillType(item.Key.FSRCFORMID, string.Empty, selBList, out billType);
+                        res.Message = _simpleProductionRepository.GetBillType(item.Key.FSRCFORMID, string.Empty, selBList, out billTypeID);
                         if (!string.IsNullOrEmpty(res.Message))
                         {
                             retJson = res;
@@ -280,17 +280,17 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         head_dic.Add(key, new HEAD()//写头表
                         {
-                            FBILLTYPEID = billType,
+                            FBILLTYPEID = billTypeID,
                             FINTERID = key,
                             FTYPEID = 2,
                             FDEPTID = item.Key.FDEPTID,
-                            FTRANTYPE = billType_Inner,
+                            FTRANTYPE = tranType,
                             FISSYNTOERP = selBList.FirstOrDefault().FCANSYNERP, //是否可以同步ERP
                             FISNOWSYNERP = selBList.FirstOrDefault().FCHECKERPSTOCK, //是否实时同步
                             FCOMPANYID = request.orgID
                         });
 
-                        entryDictionary.Add(key, noSourceGroup.Where(o => o.FSRCFORMID == item.Key.FSRCFORMID && o.FDEPTID == item.Key.FDEPTID).ToList());//写明细表
+                        entryDictionary.Add(key, groupedBarcodes.Where(o => o.FSRCFORMID == item.Key.FSRCFORMID && o.FDEPTID == item.Key.FDEPTID).ToList());//写明细表
                         entry2Dictionary.Add(key, waitSaveBarcodes.Where(o => o.FSRCFORMID == item.Key.FSRCFORMID && o.FDEPTID == item.Key.FDEPTID).ToList());//写条码明细表
                     }
                     #endregion
@@ -301,10 +301,10 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     List<string> exeSqlStrList = new List<string>();
 
                     //库存数据 变更 关联流程中的未出/未入
-                    string sqlRet = APPWmsCommonFunc.CalculateInventory<BD_BARCODERS2>(cst, request.orgID,  noSourceGroup, false, ref exeSqlStrList);
-                    if (!sqlRet.IsNullOrWhiteSpace())
+                    string inventoryMessage = APPWmsCommonFunc.CalculateInventory<BD_BARCODERS2>(context, request.orgID,  groupedBarcodes, false, ref exeSqlStrList);
+                    if (!inventoryMessage.IsNullOrWhiteSpace())
                     {
-                        res.Message = sqlRet;
+                        res.Message = inventoryMessage;
                         retJson = res;
                         return retJson;
                     }
@@ -344,7 +344,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         head.Value.FDATE = request.FDate.IsNullOrEmpty() ? DateTime.Now : Convert.ToDateTime(request.FDate);
 
-                        head.Value.FBILLNO = _simpleProductionRepository.CreateBillNo(cst,CheckBill.NewDataRow(head.Value), 1);
+                        head.Value.FBILLNO = _simpleProductionRepository.CreateBillNo(context,CheckBill.NewDataRow(head.Value), 1);
 
                         sqlStr = $@"INSERT INTO T_SP_PICKMTRL
                            (
@@ -402,15 +402,15 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         exeSqlStrList.AddRange(splitSqlList);
                     }
-                    exeSqlStrList.AddRange(CheckBill.UpdateBarStatus(billType_Inner, updateBarcodeList));
+                    exeSqlStrList.AddRange(CheckBill.UpdateBarStatus(tranType, updateBarcodeList));
                     #endregion
 
                     //从流程中提取必须保存立即同步ERP的 单据ID
                     List<string> needNowSyn = new List<string>();
                     head_dic.Where(o => o.Value.FISSYNTOERP).ForEach((q) => needNowSyn.Add(q.Key));
 
-                    var execBarRelation = await _simpleProductionRepository.ExecuteTransactionAsync(cst, exeSqlStrList);
-                    if (execBarRelation == 0)
+                    var rows = await _simpleProductionRepository.ExecuteTransactionAsync(context, exeSqlStrList);
+                    if (rows == 0)
                     {
                         res.Status = 0;
                         res.Message = "简单生产领料异常：保存单据时出现异常！";
@@ -420,11 +420,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         if (needNowSyn.Count > 0)
                         {
-                            ToERPResult wmsRet = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
-                            if (wmsRet == null || wmsRet.ExecuteResult == false)
+                            ToERPResult erpRet = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
+                            if (erpRet == null || erpRet.ExecuteResult == false)
                             {
                                 res.Status = 1; //保存成功
-                                ((Dictionary<string, object>)res.Data).Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + wmsRet?.Message);
+                                ((Dictionary<string, object>)res.Data).Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + erpRet?.Message);
                                 retJson = res;
                                 return retJson;
                             }
