@@ -38,7 +38,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var scanBoxList = new List<BarCodeMsg<BD_BARCODERS2>>();
                 var APPContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
 
-                RetMessage response = null;
 
 
                 #endregion
@@ -94,10 +93,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     foreach (var barCodeMsg in request.barcodeList)
                     {
                         barcodeList.Add(barCodeMsg);
-                        var vv = barCodeMsg;
-                        if (vv.FSRCINFO == null)
+                        if (barCodeMsg.FSRCINFO == null)
                         {
-                            vv.FSRCINFO = new BD_BARCODERS2();
+                            barCodeMsg.FSRCINFO = new BD_BARCODERS2();
                         }
 
                         if (barCodeMsg.FISBOX == 1)
@@ -110,10 +108,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             }
                             barCodeMsg.FBOXINFO.ForEach(x =>
                             {
-                                var vk = x;
-                                if (vk.FSRCINFO == null)
+                                if (x.FSRCINFO == null)
                                 {
-                                    vk.FSRCINFO = new BD_BARCODERS2();
+                                    x.FSRCINFO = new BD_BARCODERS2();
                                 }
 
                                 x.FISBOX = 1;
@@ -184,15 +181,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var groupBills = request.barcodeList.GroupBy(o => new { o.FDEPTID }).ToList();
                     foreach (var sub in groupBills)
                     {
-                        var createRetInfo = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, selBillList, out billTypeID);
-                        retInfo.Message = createRetInfo;
+                        retInfo.Message = _simpleProductionRepository.GetBillType(string.Empty, string.Empty, selBillList, out billTypeID);
                         if (!string.IsNullOrEmpty(retInfo.Message))
                         {
                             return retInfo;
                         }
 
-                        var newWMSNo = Guid.NewGuid();
-                        var newWMSNoStr = newWMSNo.ToString();
+                        var newWMSNoStr = Guid.NewGuid().ToString();
                         allBills.Add(newWMSNoStr, new HEAD
                         {
                             FBILLTYPEID = billTypeID,
@@ -280,7 +275,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         retInfo.Status = 0;
                         retInfo.Message = "简单生产退料异常：事务执行成功但是没有行被影响！";
-                        response = retInfo;
+                        return retInfo;
                     }
                     else
                     {
@@ -297,7 +292,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         retInfo.Status = 1;
                         ((Dictionary<string, object>)retInfo.Data).Add("data", "简单生产入库成功.");
-                        response = retInfo;
+                        return retInfo;
                     }
                 }
                 finally
@@ -305,7 +300,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     if (APPContext != null)
                         await APPContext.DisposeAsync();
                 }
-                return response;
             }
             catch (Exception ex)
             {

@@ -16,7 +16,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
     {
         public async Task<RetMessage> SimplePickMtrlSubmit(InputBarCode<BD_BARCODERS2> request)
         {
-            RetMessage retJson;
             //记录新条码
             List<string> newBarList = new List<string>();
 
@@ -33,12 +32,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 if (request.barcodeList == null || request.barcodeList.Count <= 0)
                 {
-                    retJson = new RetMessage()
+                    return new RetMessage()
                     {
                         Status = 0,
                         Message = "提交信息为空",
                     };
-                    return retJson;
                 }
 
                 var tranType = "SP_PICKMTRL";
@@ -51,12 +49,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     List<BOS_SELBILL> selBList = await _selBillRepository.QuerySelBill(request.orgID, tranType);
                     if (selBList == null || selBList.Count <= 0)
                     {
-                        retJson = new RetMessage()
+                        return new RetMessage()
                         {
                             Status = 0,
                             Message = "简单生产领料对应的出入库流程信息未找到",
                         };
-                        return retJson;
                     }
 
                     #region 检查条码状态
@@ -67,14 +64,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (barcodeSysInfo.Count == 0)
                         {
                             res.Message = string.Format("条码【{0}】信息未找到!", barcode.FBARCODE);
-                            retJson = res;
-                            return retJson;
+                            return res;
                         }
                         if (barcodeSysInfo.Count > 1)
                         {
                             res.Message = string.Format("条码【{0}】信息存在多条记录!", barcode.FBARCODE);
-                            retJson = res;
-                            return retJson;
+                            return res;
                         }
 
                         var barSys = barcodeSysInfo.FirstOrDefault();
@@ -82,8 +77,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (barSys.FDELETED.ToBoolean())
                         {
                             res.Message = string.Format("条码【{0}】已禁用!", barcode.FBARCODE);
-                            retJson = res;
-                            return retJson;
+                            return res;
                         }
                         //判断在系统中是否已入柜
                         if (barSys.FBARTYPE.ToInt() < 3)
@@ -91,16 +85,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             if (barSys.FINBOX.ToBoolean())
                             {
                                 res.Message = string.Format("条码【{0}】不符规则，原因:已入箱!", barcode.FBARCODE);
-                                retJson = res;
-                                return retJson;
+                                return res;
                             }
                             //wms出入库单据: 必备条件: 检查 库存状态 是否满足规则
                             var statusMessage = CheckBill.CheckBarCodeStatus(tranType, barSys.FSTOCKSTATUS.ToInt(), barcode.FBARCODE);
                             if (!string.IsNullOrEmpty(statusMessage))
                             {
                                 res.Message = statusMessage;
-                                retJson = res;
-                                return retJson;
+                                return res;
                             }
                         }
                     }
@@ -122,8 +114,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             {
                                 res.Status = 0;
                                 res.Message = string.Format("箱码【{0}】内条码信息不存在！", barcode.FBARCODE);
-                                retJson = res;
-                                return retJson;
+                                return res;
                             }
                             //处理箱码中条码的信息
                             barcode.FBOXINFO.ForEach(boxBarcode =>
@@ -177,8 +168,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         {
                             res.Status = 0;
                             res.Message = string.Format("自动拆分条码【{0}】失败！", barcode.FBARCODE);
-                            retJson = res;
-                            return retJson;
+                            return res;
                         }
 
                         //输出
@@ -272,8 +262,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         res.Message = _simpleProductionRepository.GetBillType(item.Key.FSRCFORMID, string.Empty, selBList, out billTypeID);
                         if (!string.IsNullOrEmpty(res.Message))
                         {
-                            retJson = res;
-                            return retJson;
+                            return res;
                         }
 
                         string key = System.Guid.NewGuid().ToStringEx();
@@ -305,8 +294,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     if (!inventoryMessage.IsNullOrWhiteSpace())
                     {
                         res.Message = inventoryMessage;
-                        retJson = res;
-                        return retJson;
+                        return res;
                     }
                     //组装sql语句 入库明细表头赋值
                     int entryID = 1;
@@ -414,7 +402,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         res.Status = 0;
                         res.Message = "简单生产领料异常：保存单据时出现异常！";
-                        retJson = res;
                     }
                     else
                     {
@@ -425,14 +412,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             {
                                 res.Status = 1; //保存成功
                                 ((Dictionary<string, object>)res.Data).Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + erpRet?.Message);
-                                retJson = res;
-                                return retJson;
+                                return res;
                             }
                         }
                         res.Status = 1;
                         ((Dictionary<string, object>)res.Data).Add("data", "简单生产领料成功！");
                         ((Dictionary<string, object>)res.Data).Add("request.barcodeList", newBarList);
-                        retJson = res;
                     }
                 }
 
@@ -441,10 +426,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 res.Status = 0;
                 res.Message = "简单生产领料异常：" + ex.Message;
-                retJson = res;
             }
             //返回
-            return retJson;
+            return res;
         }
     }
 }
