@@ -1063,13 +1063,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (syncResult == null || !syncResult.ExecuteResult)
                         {
                             retMsg.Status = RetStatus.Success;
-                            ((Dictionary<string, object>)retMsg.Data).Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + syncResult?.Message);
+                            retMsg.Data.Add("data", "WMS单号【" + string.Join(";", headIdList.Select(o => o.Value.FBILLNO).ToList()) + "】生产补料成功,同步ERP失败：" + syncResult?.Message);
                             return retMsg;
                         }
                     }
                 }
                 retMsg.Status = RetStatus.Success;
-                ((Dictionary<string, object>)retMsg.Data).Add("data", "生产补料成功！");
+                retMsg.Data.Add("data", "生产补料成功！");
             }
             catch (Exception ex)
             {

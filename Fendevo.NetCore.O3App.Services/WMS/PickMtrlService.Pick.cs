@@ -949,13 +949,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         if (resSyn == null || !resSyn.ExecuteResult)
                         {
                             ret.Status = 1;
-                            ((Dictionary<string, object>)ret.Data).Add("data", $"WMS单号【{string.Join(";", headList.Select(o => o.Value.FBILLNO).ToList())}】生产领料成功,同步ERP失败：{resSyn?.Message}");
+                            ret.Data.Add("data", $"WMS单号【{string.Join(";", headList.Select(o => o.Value.FBILLNO).ToList())}】生产领料成功,同步ERP失败：{resSyn?.Message}");
                             return ret;
                         }
                     }
 
                     ret.Status = 1;
-                    ((Dictionary<string, object>)ret.Data).Add("data", $"单号【{string.Join(",", headList.Select(o => o.Value.FBILLNO).ToList())}】生产领料成功！");
+                    ret.Data.Add("data", $"单号【{string.Join(",", headList.Select(o => o.Value.FBILLNO).ToList())}】生产领料成功！");
                     return ret;
                 }
                 catch (Exception ex)

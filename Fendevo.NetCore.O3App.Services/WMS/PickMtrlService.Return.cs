@@ -931,14 +931,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     if (syncResult == null || !syncResult.ExecuteResult)
                     {
                         msg.Status = 1;
-                        ((Dictionary<string, object>)msg.Data).Add("data", $"WMS单号【{string.Join(";", headDictionary.Select(o => o.Value.FBILLNO).ToList())}】生产退料成功,同步ERP失败：{syncResult?.Message}");
+                        msg.Data.Add("data", $"WMS单号【{string.Join(";", headDictionary.Select(o => o.Value.FBILLNO).ToList())}】生产退料成功,同步ERP失败：{syncResult?.Message}");
                         return msg;
                     }
                 }
 
 
                 msg.Status = 1;
-                ((Dictionary<string, object>)msg.Data).Add("data", "生产退料成功！");
+                msg.Data.Add("data", "生产退料成功！");
                 return msg;
 
 

@@ -285,13 +285,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             if (erpRet == null || erpRet.ExecuteResult == false)
                             {
                                 retInfo.Status = 1;
-                                ((Dictionary<string, object>)retInfo.Data).Add("data", $"WMS单号【{string.Join(";", allBills.Select(o => o.Value.FBILLNO).ToList())}】简单生产入库成功,同步ERP失败：{erpRet?.Message}");
+                                retInfo.Data.Add("data", $"WMS单号【{string.Join(";", allBills.Select(o => o.Value.FBILLNO).ToList())}】简单生产入库成功,同步ERP失败：{erpRet?.Message}");
                                 return retInfo;
                             }
                         }
 
                         retInfo.Status = 1;
-                        ((Dictionary<string, object>)retInfo.Data).Add("data", "简单生产入库成功.");
+                        retInfo.Data.Add("data", "简单生产入库成功.");
                         return retInfo;
                     }
                 }

@@ -172,12 +172,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         }
 
                         //输出
-                        splitSqlList.AddRange((((Dictionary<string, object>)autoSplitResult.Data)["sql"]) as List<string>);
-                        newBarList.AddRange((((Dictionary<string, object>)autoSplitResult.Data)["barcode"]) as List<string>);
+                        splitSqlList.AddRange(autoSplitResult.Data["sql"] as List<string>);
+                        newBarList.AddRange(autoSplitResult.Data["barcode"] as List<string>);
                         var newBarCode = barcode.FBARCODE;
-                        if ((((Dictionary<string, object>)autoSplitResult.Data)["barcode"] as List<string>).Count == 1)
+                        if ((autoSplitResult.Data["barcode"] as List<string>).Count == 1)
                         {
-                            newBarCode = (((Dictionary<string, object>)autoSplitResult.Data)["barcode"] as List<string>)[0];
+                            newBarCode = (autoSplitResult.Data["barcode"] as List<string>)[0];
                         }
                         waitSaveBarcodes.Where(o => o.FBARCODE == barcode.FBARCODE).ForEach((q) => q.FBARCODE = newBarCode);
                     }
@@ -411,13 +411,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             if (erpRet == null || erpRet.ExecuteResult == false)
                             {
                                 res.Status = 1; //保存成功
-                                ((Dictionary<string, object>)res.Data).Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + erpRet?.Message);
+                                res.Data.Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + erpRet?.Message);
                                 return res;
                             }
                         }
                         res.Status = 1;
-                        ((Dictionary<string, object>)res.Data).Add("data", "简单生产领料成功！");
-                        ((Dictionary<string, object>)res.Data).Add("request.barcodeList", newBarList);
+                        res.Data.Add("data", "简单生产领料成功！");
+                        res.Data.Add("request.barcodeList", newBarList);
                     }
                 }
 
