@@ -22,7 +22,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             string billTypeID = request.billTypeID;
 
             RetMessage retMsg = new RetMessage();
-            retMsg.Status = 0;
+            retMsg.Status = RetStatus.Failure;
             retMsg.Message = string.Empty;
             retMsg.Data = new Dictionary<string, object>();
 
@@ -97,7 +97,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         {
                             if (bar.FBOXINFO == null || bar.FBOXINFO.Count == 0)
                             {
-                                retMsg.Status = 0;
+                                retMsg.Status = RetStatus.Failure;
                                 retMsg.Message = "箱码【" + bar.FBARCODE + "】内条码信息不存在！";
                                 return retMsg;
                             }
@@ -1052,7 +1052,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var rows = await _pickMtrlRepository.ExecuteTransactionAsync(sqlStrList);
                     if (rows == 0)
                     {
-                        retMsg.Status = 0;
+                        retMsg.Status = RetStatus.Failure;
                         retMsg.Message = "事务执行成功但是没有行被影响！";
                         return retMsg;
                     }

@@ -34,14 +34,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 // Status stays 0 on every early return below, so a caller can rely on Status alone
                 // to tell rejection from success.
-                var ret = new RetMessage() { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+                var ret = new RetMessage() { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
 
                 try
                 {
                     if (request.barcodeList == null || request.barcodeList.Count == 0)
                     {
                         // This early return builds a fresh RetMessage whose Data is not set.
-                        return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                        return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
                     }
 
                     var billType = "PRD_PICKMTRL";
@@ -50,7 +50,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
                     if (selBillList == null || (selBillList?.Count ?? 0) == 0)
                     {
-                        return new RetMessage() { Status = 0, Message = "生产领料对应的出入库流程信息未找到" };
+                        return new RetMessage() { Status = RetStatus.Failure, Message = "生产领料对应的出入库流程信息未找到" };
                     }
 
 
@@ -117,7 +117,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         {
                             if (barCodeMsg.FBOXINFO == null || barCodeMsg.FBOXINFO.Count == 0)
                             {
-                                ret.Status = 0;
+                                ret.Status = RetStatus.Failure;
                                 ret.Message = $"箱码【{barCodeMsg.FBARCODE}】内条码信息不存在！";
                                 return ret;
                             }
@@ -936,7 +936,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     // completed.
                     if (rows == 0)
                     {
-                        ret.Status = 0;
+                        ret.Status = RetStatus.Failure;
                         ret.Message = "事务执行成功但是没有行被影响！";
                         return ret;
                     }
@@ -948,20 +948,20 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         var resSyn = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (resSyn == null || !resSyn.ExecuteResult)
                         {
-                            ret.Status = 1;
+                            ret.Status = RetStatus.Success;
                             ret.Data.Add("data", $"WMS单号【{string.Join(";", headList.Select(o => o.Value.FBILLNO).ToList())}】生产领料成功,同步ERP失败：{resSyn?.Message}");
                             return ret;
                         }
                     }
 
-                    ret.Status = 1;
+                    ret.Status = RetStatus.Success;
                     ret.Data.Add("data", $"单号【{string.Join(",", headList.Select(o => o.Value.FBILLNO).ToList())}】生产领料成功！");
                     return ret;
                 }
                 catch (Exception ex)
                 {
                     message = "生产领料异常," + ex.Message;
-                    ret.Status = 0;
+                    ret.Status = RetStatus.Failure;
                     ret.Message = message;
                     return ret;
                 }

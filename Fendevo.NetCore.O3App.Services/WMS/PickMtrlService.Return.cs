@@ -23,12 +23,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
 
             string billType = request.billTypeID;
-            RetMessage msg = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };     //返回消息体定义
+            RetMessage msg = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };     //返回消息体定义
             try
             {
                 if (request.barcodeList == null || request.barcodeList.Count <= 0)
                 {
-                    return new RetMessage { Status = 0, Message = "提交信息为空" };
+                    return new RetMessage { Status = RetStatus.Failure, Message = "提交信息为空" };
                 }
 
 
@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 List<BOS_SELBILL> selBillList =await _selBillRepository.QuerySelBill(request.orgID, currBillType);
                 if (selBillList == null || selBillList.Count <= 0)
                 {
-                    return new RetMessage { Status = 0, Message = "生产退料对应的出入库流程信息未找到" };
+                    return new RetMessage { Status = RetStatus.Failure, Message = "生产退料对应的出入库流程信息未找到" };
                 }
 
 
@@ -109,7 +109,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         if (b.FBOXINFO == null || b.FBOXINFO.Count == 0)
                         {
-                            msg.Status = 0;
+                            msg.Status = RetStatus.Failure;
                             msg.Message = $"箱码【{b.FBARCODE}】内条码信息不存在！";
                             return msg;
                         }
@@ -919,7 +919,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 //执行事物的所有SQL语句
                 if ((await _pickMtrlRepository.ExecuteTransactionAsync(exeSqlStrList)) == 0)
                 {
-                    msg.Status = 0;
+                    msg.Status = RetStatus.Failure;
                     msg.Message = "事务执行成功但是没有行被影响！";
                     return msg;
                 }
@@ -930,14 +930,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var syncResult = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                     if (syncResult == null || !syncResult.ExecuteResult)
                     {
-                        msg.Status = 1;
+                        msg.Status = RetStatus.Success;
                         msg.Data.Add("data", $"WMS单号【{string.Join(";", headDictionary.Select(o => o.Value.FBILLNO).ToList())}】生产退料成功,同步ERP失败：{syncResult?.Message}");
                         return msg;
                     }
                 }
 
 
-                msg.Status = 1;
+                msg.Status = RetStatus.Success;
                 msg.Data.Add("data", "生产退料成功！");
                 return msg;
 
@@ -947,7 +947,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             catch (Exception ex)
             {
-                msg.Status = 0;
+                msg.Status = RetStatus.Failure;
                 msg.Message = $"生产退料异常,{ex.Message}";
                 return msg;
             }

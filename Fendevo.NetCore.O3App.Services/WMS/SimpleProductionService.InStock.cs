@@ -22,7 +22,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             var billTypeID = request.billTypeID;
             RetMessage retInfo = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -31,7 +31,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 #region 初始化类
 
                 if (request.barcodeList == null || request.barcodeList.Count <= 0)
-                    return new RetMessage { Status = 0, Message = "提交信息为空" };
+                    return new RetMessage { Status = RetStatus.Failure, Message = "提交信息为空" };
 
                 var billType = "SP_INSTOCK";
                 var barcodeList = new List<BarCodeMsg<BD_BARCODERS2>>();
@@ -45,7 +45,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 {
                     var selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
                     if (selBillList == null || selBillList.Count <= 0)
-                        return new RetMessage { Status = 0, Message = "简单生产入库对应的出入库流程信息未找到" };
+                        return new RetMessage { Status = RetStatus.Failure, Message = "简单生产入库对应的出入库流程信息未找到" };
 
 
                     foreach (var item in request.barcodeList)
@@ -102,7 +102,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         {
                             if (barCodeMsg.FBOXINFO == null || barCodeMsg.FBOXINFO.Count == 0)
                             {
-                                retInfo.Status = 0;
+                                retInfo.Status = RetStatus.Failure;
                                 retInfo.Message = $"箱码【{barCodeMsg.FBARCODE}】内条码信息不存在！";
                                 return retInfo;
                             }
@@ -273,7 +273,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var transactionState = await _simpleProductionRepository.ExecuteTransactionAsync(APPContext, exeSqlList);
                     if (transactionState == 0)
                     {
-                        retInfo.Status = 0;
+                        retInfo.Status = RetStatus.Failure;
                         retInfo.Message = "简单生产退料异常：事务执行成功但是没有行被影响！";
                         return retInfo;
                     }
@@ -284,13 +284,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             var erpRet = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                             if (erpRet == null || erpRet.ExecuteResult == false)
                             {
-                                retInfo.Status = 1;
+                                retInfo.Status = RetStatus.Success;
                                 retInfo.Data.Add("data", $"WMS单号【{string.Join(";", allBills.Select(o => o.Value.FBILLNO).ToList())}】简单生产入库成功,同步ERP失败：{erpRet?.Message}");
                                 return retInfo;
                             }
                         }
 
-                        retInfo.Status = 1;
+                        retInfo.Status = RetStatus.Success;
                         retInfo.Data.Add("data", "简单生产入库成功.");
                         return retInfo;
                     }
@@ -303,7 +303,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             catch (Exception ex)
             {
-                retInfo.Status = 0;
+                retInfo.Status = RetStatus.Failure;
                 retInfo.Message = $"简单生产入库异常：{ex.Message}";
                 return retInfo;
             }

@@ -22,7 +22,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             string billTypeID = request.billTypeID;
 
             RetMessage res = new RetMessage() {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             }; ;
@@ -34,7 +34,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 {
                     return new RetMessage()
                     {
-                        Status = 0,
+                        Status = RetStatus.Failure,
                         Message = "提交信息为空",
                     };
                 }
@@ -51,7 +51,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         return new RetMessage()
                         {
-                            Status = 0,
+                            Status = RetStatus.Failure,
                             Message = "简单生产领料对应的出入库流程信息未找到",
                         };
                     }
@@ -112,7 +112,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         {
                             if (barcode.FBOXINFO == null || barcode.FBOXINFO.Count == 0)
                             {
-                                res.Status = 0;
+                                res.Status = RetStatus.Failure;
                                 res.Message = string.Format("箱码【{0}】内条码信息不存在！", barcode.FBARCODE);
                                 return res;
                             }
@@ -164,9 +164,9 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     };
                         //调用条码拆分函数
                         RetMessage autoSplitResult = await _barcodeService.SplitBarcode(splitInputDto);
-                        if (autoSplitResult.Status != 1)
+                        if (autoSplitResult.Status != RetStatus.Success)
                         {
-                            res.Status = 0;
+                            res.Status = RetStatus.Failure;
                             res.Message = string.Format("自动拆分条码【{0}】失败！", barcode.FBARCODE);
                             return res;
                         }
@@ -400,7 +400,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     var rows = await _simpleProductionRepository.ExecuteTransactionAsync(context, exeSqlStrList);
                     if (rows == 0)
                     {
-                        res.Status = 0;
+                        res.Status = RetStatus.Failure;
                         res.Message = "简单生产领料异常：保存单据时出现异常！";
                     }
                     else
@@ -410,12 +410,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             ToERPResult erpRet = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                             if (erpRet == null || erpRet.ExecuteResult == false)
                             {
-                                res.Status = 1; //保存成功
+                                res.Status = RetStatus.Success; //保存成功
                                 res.Data.Add("data", "WMS单号【" + string.Join(";", head_dic.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产领料成功,同步ERP失败：" + erpRet?.Message);
                                 return res;
                             }
                         }
-                        res.Status = 1;
+                        res.Status = RetStatus.Success;
                         res.Data.Add("data", "简单生产领料成功！");
                         res.Data.Add("request.barcodeList", newBarList);
                     }
@@ -424,7 +424,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
             catch (Exception ex)
             {
-                res.Status = 0;
+                res.Status = RetStatus.Failure;
                 res.Message = "简单生产领料异常：" + ex.Message;
             }
             //返回

@@ -29,7 +29,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             var billTypeID = request.billTypeID;
 
             RetMessage message = new RetMessage();
-            message.Status = 0;
+            message.Status = RetStatus.Failure;
             message.Message = string.Empty;
             message.Data = new Dictionary<string, object>();
 
@@ -38,7 +38,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 using var _sourceContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
 
                 if (request.barcodeList == null || request.barcodeList.Count <= 0)
-                    return new RetMessage { Status = 0, Message = "提交信息为空" };
+                    return new RetMessage { Status = RetStatus.Failure, Message = "提交信息为空" };
 
                 string billType = "SP_RETURNMTRL";
 
@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, billType);
                     if (selBillList == null || selBillList.Count <= 0)
                     {
-                        message.Status = 0;
+                        message.Status = RetStatus.Failure;
                         message.Message = "简单生产退料对应的出入库流程信息未找到";
                         return message;
                     }
@@ -132,7 +132,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             if (barCodeMsg.FBOXINFO == null || barCodeMsg.FBOXINFO.Count == 0)
                             {
                                 //该箱下没有条码信息!
-                                message.Status = 0;
+                                message.Status = RetStatus.Failure;
                                 message.Message = "箱码【" + barCodeMsg.FBARCODE + "】内条码信息不存在！";
                                 return message;
                             }
@@ -814,7 +814,7 @@ VALUES(
 
                     if (exeCount == 0)
                     {
-                        message.Status = 0;
+                        message.Status = RetStatus.Failure;
                         message.Message = "简单生产退料异常：事务执行成功但是没有行被影响！";
                         return message;
                     }
@@ -828,13 +828,13 @@ VALUES(
 
                             if (syncResult == null || !syncResult.ExecuteResult)
                             {
-                                message.Status = 1;
+                                message.Status = RetStatus.Success;
                                 message.Data.Add("data", "WMS单号【" + string.Join(";", headDictionary.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产退料成功,同步ERP失败：" + syncResult?.Message);
                                 return message;
                             }
                         }
 
-                        message.Status = 1;
+                        message.Status = RetStatus.Success;
 
                         message.Data.Add("data", "简单生产退料成功！");
                         return message;
@@ -847,7 +847,7 @@ VALUES(
             }
             catch (Exception e)
             {
-                message.Status = 0;
+                message.Status = RetStatus.Failure;
 
                 message.Message = "简单生产退料异常：" + e.Message;
 
