@@ -34,8 +34,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             string strSQL = string.Empty;
             List<string> exeSqlList = new List<string>();
             Dictionary<string, TBarStatus> updateBarcodeList = new Dictionary<string, TBarStatus>();
-            //定义返回数组
-            string[] strResult = new string[2];
             try
             {
                 foreach (KeyValuePair<string, HEAD> sub in dicHead)
@@ -47,8 +45,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         barCodeDic.First(o => o.Key.Equals(sub.Key)).Value.ForEach(o => {
 
                             #region 生成物料明细表主键
-                            Guid g = Guid.NewGuid();
-                            string materialDetailId = g.ToString();
+                            string materialDetailId = Guid.NewGuid().ToString();
                             #endregion
 
                             #region 分录行内容SQL拼写
@@ -232,8 +229,7 @@ VALUES(
                     }
                     #endregion
                 }
-                strResult = exeSqlList.Concat(CheckBill.UpdateBarStatus("SP_INSTOCK", updateBarcodeList)).ToArray();
-                return strResult;
+                return exeSqlList.Concat(CheckBill.UpdateBarStatus("SP_INSTOCK", updateBarcodeList)).ToArray();
             }
             catch (Exception exp)
             {
