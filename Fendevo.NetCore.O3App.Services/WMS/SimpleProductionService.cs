@@ -42,13 +42,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 return new RetMessage { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
             string tranType = "SP_OUTSTOCK";
-            var e = await this._selBillRepository.QuerySelBill(request.orgID, tranType);
-            if (e == null || e.Count <= 0)
+            var selBillList = await this._selBillRepository.QuerySelBill(request.orgID, tranType);
+            if (selBillList == null || selBillList.Count <= 0)
             {
                 return new RetMessage { Status = RetStatus.Failure, Message = "简单生产退库对应的出入库流程信息未找到" };
             }
             request.TranType = tranType;
-            return await this._simpleProductionRepository.SimpleOutStockSubmit(request, e);
+            return await this._simpleProductionRepository.SimpleOutStockSubmit(request, selBillList);
         }
     }
 }
