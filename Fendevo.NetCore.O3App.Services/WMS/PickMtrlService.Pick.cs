@@ -29,7 +29,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // lookups.
             using (var db = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
-                string message = null;
                 var billTypeID = request.billTypeID;
 
                 // Status stays 0 on every early return below, so a caller can rely on Status alone
@@ -328,7 +327,6 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         var fISCHECKAUX = item.FISCHECKAUX;
                         var fISCHECKKFDATE = item.FISCHECKKFDATE;
                         var fISCONTROLQTY = item.FISCONTROLQTY;
-                        var fISWHOLEOUT = item.FISWHOLEOUT;
                         //分流模型差异项
                         var targetGroupQuery = from g in expandBarcodeList
                                                where g.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && g.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && g.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && g.FDEPTID == haveSourceGroup.Key.FDEPTID
@@ -960,9 +958,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 }
                 catch (Exception ex)
                 {
-                    message = "生产领料异常," + ex.Message;
                     ret.Status = RetStatus.Failure;
-                    ret.Message = message;
+                    ret.Message = "生产领料异常," + ex.Message;
                     return ret;
                 }
             }
