@@ -202,10 +202,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 }
 
-                List<BarCodeMsg<BD_BARCODERS2>> noSrc = targetBarcodeMsgList;
-
                 //每条条码单独处理
-                List<BarCodeMsg<BD_BARCODERS2>> inventoryBarcodeList = noSrc.Select(o => new BarCodeMsg<BD_BARCODERS2>
+                List<BarCodeMsg<BD_BARCODERS2>> inventoryBarcodeList = targetBarcodeMsgList.Select(o => new BarCodeMsg<BD_BARCODERS2>
                 {
                     FUSEFULDATE = o.FUSEFULDATE,
                     FSTOCKSTATUSID = o.FSTOCKSTATUSID,
