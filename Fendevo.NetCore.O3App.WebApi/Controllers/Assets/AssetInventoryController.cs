@@ -23,11 +23,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Assets
     {
         private readonly IAssetInventoryService service;
         /// <summary>
-        /// The injected spotcheckService is the single service behind all three actions.
+        /// The injected assetInventoryService is the single service behind all three actions.
         /// </summary>
-        public AssetInventoryController(IMapper mapper, ILogger<AssetInventoryController> logger, IAssetInventoryService spotcheckService) : base(mapper, logger)
+        public AssetInventoryController(IMapper mapper, ILogger<AssetInventoryController> logger, IAssetInventoryService assetInventoryService) : base(mapper, logger)
         {
-            this.service = spotcheckService;
+            this.service = assetInventoryService;
         }
 
         /// <summary>

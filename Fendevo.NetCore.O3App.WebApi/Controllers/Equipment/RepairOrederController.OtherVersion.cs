@@ -14,10 +14,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
     public class RepairOrederController : BaseApiController<RepairOrederController>
     {
         private readonly IRepairOrderService service;
-        public RepairOrederController(IMapper mapper, ILogger<RepairOrederController> logger, IRepairOrderService spotcheckService)
+        public RepairOrederController(IMapper mapper, ILogger<RepairOrederController> logger, IRepairOrderService repairOrderService)
             : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = repairOrderService;
         }
 
         /// <summary>

@@ -26,11 +26,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
         /// </summary>
         /// <param name="mapper"></param>
         /// <param name="logger"></param>
-        /// <param name="spotcheckService"></param>
+        /// <param name="repairOrderService"></param>
         public RepairOrederController(IMapper mapper, ILogger<RepairOrederController> logger,
-            IRepairOrderService spotcheckService) : base(mapper, logger)
+            IRepairOrderService repairOrderService) : base(mapper, logger)
         {
-            this.service = spotcheckService;
+            this.service = repairOrderService;
         }
 
         #region 设备工单-保养

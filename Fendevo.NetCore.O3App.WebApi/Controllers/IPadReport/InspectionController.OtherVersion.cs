@@ -24,11 +24,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         public InspectionController(
             IMapper mapper,
             ILogger<InspectionController> logger,
-          IInspectionService spotcheckService
+          IInspectionService inspectionService
             ) : base(mapper, logger)
         {
 
-            service = spotcheckService;
+            service = inspectionService;
         }
 
         /// <summary>

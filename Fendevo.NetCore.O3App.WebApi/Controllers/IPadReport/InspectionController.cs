@@ -18,10 +18,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
     {
         private readonly IInspectionService service;
         public InspectionController(IMapper mapper, ILogger<InspectionController> logger
-            , IInspectionService spotcheckService)
+            , IInspectionService inspectionService)
             : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = inspectionService;
         }
 
         [HttpGet]

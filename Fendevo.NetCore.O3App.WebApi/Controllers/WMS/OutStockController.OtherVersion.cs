@@ -22,10 +22,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
     {
         private readonly IOutStockService service;
 
-        public OutStockController(IMapper mapper, ILogger<SelBillController> logger, IOutStockService spotcheckService) :
+        public OutStockController(IMapper mapper, ILogger<SelBillController> logger, IOutStockService outStockService) :
             base(mapper, logger)
         {
-            service = spotcheckService;
+            service = outStockService;
         }
 
         /// <summary>

@@ -26,10 +26,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         public OutStockController(
             IMapper mapper,
             ILogger<SelBillController> logger
-            , IOutStockService spotcheckService
+            , IOutStockService outStockService
             ) : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = outStockService;
         }
 
         //---出库

@@ -23,10 +23,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         /// </summary>
         /// <param name="mapper">映射构造器</param>
         /// <param name="logger">日志构造器</param>
-        /// <param name="spotcheckService">抽检服务</param>
-        public STKAPPINSPECTController(IMapper mapper, ILogger<STKAPPINSPECTController> logger, ISTKAPPINSPECTService spotcheckService) : base(mapper, logger)
+        /// <param name="inspectService">抽检服务</param>
+        public STKAPPINSPECTController(IMapper mapper, ILogger<STKAPPINSPECTController> logger, ISTKAPPINSPECTService inspectService) : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = inspectService;
         }
 
         /// <summary>普通物料 内包抽检获取AQL

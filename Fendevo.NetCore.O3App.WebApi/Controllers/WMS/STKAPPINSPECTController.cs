@@ -21,10 +21,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         private readonly ISTKAPPINSPECTService service;
         public STKAPPINSPECTController(IMapper mapper,
                                     ILogger<STKAPPINSPECTController> logger,
-                                    ISTKAPPINSPECTService spotcheckService)
+                                    ISTKAPPINSPECTService inspectService)
             : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = inspectService;
         }
 
         /// <summary>

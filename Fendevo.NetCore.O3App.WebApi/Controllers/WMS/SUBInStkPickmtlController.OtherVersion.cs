@@ -18,9 +18,9 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
     [Authorize]
     public class SUBInStkPickmtlController : BaseApiController<SelBillController>
     {
-        public SUBInStkPickmtlController(IMapper mapper, ILogger<SelBillController> logger, ISUBInStkPickmtlService spotcheckService) : base(mapper, logger)
+        public SUBInStkPickmtlController(IMapper mapper, ILogger<SelBillController> logger, ISUBInStkPickmtlService subInStkPickmtlService) : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = subInStkPickmtlService;
         }
 
         private readonly ISUBInStkPickmtlService service;

@@ -27,12 +27,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         /// <summary>
         /// 构造函数
         /// </summary>
-        /// <param name="spotcheckService"></param>
+        /// <param name="subInStkPickmtlService"></param>
         /// <param name="mapper"></param>
         /// <param name="logger"></param>
-        public SUBInStkPickmtlController(IMapper mapper, ILogger<SelBillController> logger, ISUBInStkPickmtlService spotcheckService) : base(mapper, logger)
+        public SUBInStkPickmtlController(IMapper mapper, ILogger<SelBillController> logger, ISUBInStkPickmtlService subInStkPickmtlService) : base(mapper, logger)
         {
-            service = spotcheckService;
+            service = subInStkPickmtlService;
         }
 
         /// <summary>
