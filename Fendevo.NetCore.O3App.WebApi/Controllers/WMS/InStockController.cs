@@ -53,7 +53,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         }
                         // Only the "data" entry is returned. If Data is not a Dictionary<string,
                         // dynamic>, the cast throws; if it has no "data" key, the lookup throws.
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "InStockSubmit"
                 );
@@ -78,7 +78,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "RetStockSubmit"
                 );

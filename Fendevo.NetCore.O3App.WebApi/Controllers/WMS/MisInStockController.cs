@@ -47,7 +47,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         }
                         // Unwraps Data["data"]. Data must be a Dictionary<string, dynamic> that
                         // holds that key, or the cast or the lookup throws.
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "MisInStockSubmit"
                 );

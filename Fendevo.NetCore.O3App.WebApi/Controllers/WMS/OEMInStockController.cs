@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         }
                         // Data must be a Dictionary<string, dynamic> with a "data" key, and only
                         // that entry reaches the client.
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "InStockSubmit"
                 );
@@ -79,7 +79,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "RetStockSubmit"
                 );

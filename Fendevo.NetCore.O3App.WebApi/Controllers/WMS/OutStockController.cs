@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         }
                         // The reply carries only Data["data"]. Data must be a Dictionary<string,
                         // dynamic> with that key, or the cast or the lookup throws.
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleOutStockSubmit"
                 );
@@ -80,7 +80,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleInStockSubmit"
                 );
@@ -106,7 +106,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleOutStockSuitSubmit"
                 );
@@ -132,7 +132,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleInStockSuitSubmit"
                 );
@@ -160,7 +160,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleCheckScanSourceBill"
                 );
@@ -185,7 +185,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleCheckScanCode"
                 );
@@ -206,16 +206,13 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var r = await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
-                        // The casts read orgID and barcodeList as declared on
-                        // InputBarCode<BD_BARCODERS2>. They differ from request.orgID and
-                        // request.barcodeList only if InputSalCheck hides those members.
-                        var result = await service.SaleCheckTemporaryStorage(request.FBILLNO, ((InputBarCode<BD_BARCODERS2>)request).orgID,
-                            ((InputBarCode<BD_BARCODERS2>)request).barcodeList);
+                        var result = await service.SaleCheckTemporaryStorage(request.FBILLNO, request.orgID,
+                            request.barcodeList);
                         if (result == null || result.Status == 0)
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleCheckTemporaryStorage"
                 );
@@ -232,15 +229,13 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var r = await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
-                        // The arguments are unpacked the same way as in SaleCheckTemporaryStorage.
-                        // Keep both calls in step if InputSalCheck changes.
-                        var result = await service.SaleCheckSubmit(request.FBILLNO, ((InputBarCode<BD_BARCODERS2>)request).orgID,
-                            ((InputBarCode<BD_BARCODERS2>)request).barcodeList);
+                        var result = await service.SaleCheckSubmit(request.FBILLNO, request.orgID,
+                            request.barcodeList);
                         if (result == null || result.Status == 0)
                         {
                             throw new O3AppException(result.Message);
                         }
-                        return (dynamic)((Dictionary<string, dynamic>)result.Data)["data"];
+                        return ((Dictionary<string, dynamic>)result.Data)["data"];
                     },
                 LoginInfo, "", "SaleCheckSubmit"
                 );
