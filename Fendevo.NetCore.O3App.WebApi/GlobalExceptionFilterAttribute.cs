@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Fendevo.NetCore.O3App.Shared;
@@ -30,7 +31,7 @@ namespace Fendevo.NetCore.O3App.WebApi
             {
                 Message = "系统出现异常：" + context.Exception.Message + "，请联系管理员。"
             };
-            context.Result = new ObjectResult(exception) { StatusCode = 500 };
+            context.Result = new ObjectResult(exception) { StatusCode = StatusCodes.Status500InternalServerError };
             
             return HandleExceptionAsync(context);
         }

@@ -86,7 +86,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                 response.Data = await coreProcess.Invoke(input);
                 response.Success = true;
                 response.Message = "执行成功";
-                response.StatusCode = StatusCodes.Status200OK.ToInt32();
+                response.StatusCode = StatusCodes.Status200OK;
                 stopWatch.Stop();
 
                 Logger.Info(extraInfo, requestId, "", callerName);
@@ -104,7 +104,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             {
                 response.Success = false;
                 response.Message = string.Join(';', e.Flatten().InnerExceptions.Select(ie => ie.Message));
-                response.StatusCode = StatusCodes.Status500InternalServerError.ToInt32();
+                response.StatusCode = StatusCodes.Status500InternalServerError;
                 stopWatch.Stop();
                 Logger.Error(e, extraInfo, requestId, "", callerName);
             }
@@ -112,7 +112,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             {
                 response.Success = false;
                 response.Message = e.Message;
-                response.StatusCode = StatusCodes.Status500InternalServerError.ToInt32();
+                response.StatusCode = StatusCodes.Status500InternalServerError;
                 stopWatch.Stop();
                 Logger.Error(e, extraInfo, requestId, "", callerName);
             }
@@ -150,7 +150,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                 await coreProcess.Invoke(input);
                 response.Success = true;
                 response.Message = "执行成功";
-                response.StatusCode = StatusCodes.Status200OK.ToInt32();
+                response.StatusCode = StatusCodes.Status200OK;
                 stopWatch.Stop();
                 extraInfo.Add("Elapsed", stopWatch.ElapsedMilliseconds.ToString());
                 extraInfo.Add("Response", response);
@@ -170,7 +170,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             {
                 response.Success = false;
                 response.Message = string.Join(';', e.Flatten().InnerExceptions.Select(ie => ie.Message));
-                response.StatusCode = StatusCodes.Status500InternalServerError.ToInt32();
+                response.StatusCode = StatusCodes.Status500InternalServerError;
                 stopWatch.Stop();
                 extraInfo.Add("Elapsed", stopWatch.ElapsedMilliseconds.ToString());
                 extraInfo.Add("Response", response);
@@ -180,7 +180,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             {
                 response.Success = false;
                 response.Message = e.Message;
-                response.StatusCode = StatusCodes.Status500InternalServerError.ToInt32();
+                response.StatusCode = StatusCodes.Status500InternalServerError;
                 stopWatch.Stop();
                 extraInfo.Add("Elapsed", stopWatch.ElapsedMilliseconds.ToString());
                 extraInfo.Add("Response", response);

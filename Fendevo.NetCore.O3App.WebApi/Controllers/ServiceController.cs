@@ -686,7 +686,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
             return new BaseResponse<object>
             {
                 Success = true,
-                StatusCode = 200,
+                StatusCode = StatusCodes.Status200OK,
                 Message = "幂等性测试！！！",
                 Data = _testList
             };

@@ -58,7 +58,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                     _memoryCache.Remove(_idempotentKey);
                     return;
                 }
-                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode != 200)
+                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode != StatusCodes.Status200OK)
                 {
                     _memoryCache.Remove(_idempotentKey);
                 }
@@ -75,7 +75,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
             if (_doCheck && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData idempotentData))
             {
                 var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
-                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode == 200)
+                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode == StatusCodes.Status200OK)
                 {
                     idempotentData.ProcessStatus = (int)ProcessStatusState.SUCCESS;
                     idempotentData.Result = Response;
@@ -129,7 +129,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                         context.Result = new ObjectResult(new BaseResponse<object>()
                         {
                             Success = false,
-                            StatusCode = 102,
+                            StatusCode = StatusCodes.Status102Processing,
                             Message = "提交失败！操作执行中，请勿重复提交！",
                             Data = "提交失败！操作执行中，请勿重复提交！"
                         });
@@ -141,7 +141,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                         context.Result = new ObjectResult(new BaseResponse<object>()
                         {
                             Success = true,
-                            StatusCode = 200,
+                            StatusCode = StatusCodes.Status200OK,
                             Message = "执行成功！",
                             Data = (idempotentData.Result as BaseResponse<object>).Data
                         });
@@ -206,7 +206,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                 if (Convert.ToDateTime(_date).ToString("yyyyMMdd").ToInt() <= Convert.ToDateTime(dtclose.Rows[0]["FDATE"]).ToString("yyyyMMdd").ToInt()) {
                     context.Result = new ObjectResult(new BaseResponse<object>() {
                         Success = false,
-                        StatusCode = 403,
+                        StatusCode = StatusCodes.Status403Forbidden,
                         Message = "现已关账，当前单据提交失败！",
                         Data = "现已关账，当前单据提交失败！"
                     });
@@ -225,7 +225,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                     context.Result = new ObjectResult(new BaseResponse<object>()
                     {
                         Success = false,
-                        StatusCode = 403,
+                        StatusCode = StatusCodes.Status403Forbidden,
                         Message = "已月结，当前单据提交失败！",
                         Data = "已月结，当前单据提交失败！"
                     });
@@ -238,7 +238,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                         context.Result = new ObjectResult(new BaseResponse<object>()
                         {
                             Success = false,
-                            StatusCode = 403,
+                            StatusCode = StatusCodes.Status403Forbidden,
                             Message = "已月结，当前单据提交失败！",
                             Data = "已月结，当前单据提交失败！"
                         });
@@ -257,7 +257,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                     context.Result = new ObjectResult(new BaseResponse<object>()
                     {
                         Success = false,
-                        StatusCode = 102,
+                        StatusCode = StatusCodes.Status102Processing,
                         Message = "提交失败！当前设备有未处理完成的当前单据，请勿重复提交！",
                         Data = "提交失败！当前设备有未处理完成的当前单据，请勿重复提交！"
                     });

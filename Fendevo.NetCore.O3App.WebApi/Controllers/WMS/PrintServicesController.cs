@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Mvc;
+using StatusCodes = Microsoft.AspNetCore.Http.StatusCodes;
 using Fendevo.Data;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Models;
@@ -191,7 +192,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     var barcodes = dbContext.Database.SqlQuery(sql);
                     if (barcodes.Rows.Count <= 0)
                     {
-                        return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：未查询任条码信息！", StatusCode = 400, Success = false };
+                        return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：未查询任条码信息！", StatusCode = StatusCodes.Status400BadRequest, Success = false };
                     }
                     else
                     {
@@ -199,17 +200,17 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         {
                             int barcodeCount = barcodes.AsEnumerable().Count(o => o["FBARCODE"].ToStringEx() == barcode);
                             if (barcodeCount <= 0)
-                                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：条码[" + barcode + "]信息未找到！", StatusCode = 400, Success = false };
+                                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：条码[" + barcode + "]信息未找到！", StatusCode = StatusCodes.Status400BadRequest, Success = false };
                             else if (barcodeCount > 1)
-                                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：条码[" + barcode + "]在条码主档中有多条记录！", StatusCode = 500, Success = false };
+                                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：条码[" + barcode + "]在条码主档中有多条记录！", StatusCode = StatusCodes.Status500InternalServerError, Success = false };
                             var barcodeInfo = barcodes.AsEnumerable().FirstOrDefault(o => o["FBARCODE"].ToStringEx() == barcode);
                             if (!model.OrgId.IsNullOrEmpty() && barcodeInfo["FCOMPANYID"].ToStringEx() != model.OrgId)
                             {
-                                return new BaseResponse<object> { Data =null, Message= "获取蓝牙打印配置失败：条码[" + barcode + "]的组织[" + barcodeInfo["FCOMPANYNAME"].ToStringEx() + "]与当前组织不同！", StatusCode = 500, Success = false };
+                                return new BaseResponse<object> { Data =null, Message= "获取蓝牙打印配置失败：条码[" + barcode + "]的组织[" + barcodeInfo["FCOMPANYNAME"].ToStringEx() + "]与当前组织不同！", StatusCode = StatusCodes.Status500InternalServerError, Success = false };
                             }
                             if (barcodeInfo["FDELETED"].ToBoolean())
                             {
-                                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：条码[" + barcode + "]已被禁用！", StatusCode = 500, Success = false };
+                                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：条码[" + barcode + "]已被禁用！", StatusCode = StatusCodes.Status500InternalServerError, Success = false };
                             }
                         }
                         switch (model.PrinterBrand)
@@ -251,7 +252,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                                 var printInfo = dbContext.Database.SqlQuery(configSql);
                                 if (printInfo.Rows.Count <= 0)
                                 {
-                                    return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：未找到指定的蓝牙打印机配置！", StatusCode = 400, Success = false };
+                                    return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：未找到指定的蓝牙打印机配置！", StatusCode = StatusCodes.Status400BadRequest, Success = false };
                                 }
                                 else
                                 {
@@ -260,7 +261,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                                     var groupInfo = group.FirstOrDefault();
                                     if (groupInfo == null)
                                     {
-                                        return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：未找到指定的蓝牙打印机配置！", StatusCode = 400, Success = false };
+                                        return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：未找到指定的蓝牙打印机配置！", StatusCode = StatusCodes.Status400BadRequest, Success = false };
                                     }
                                     IBluetoothPrintConfig masterCfg = new BluetoothPrintConfig_DT
                                     {
@@ -370,7 +371,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                                             noConfigBarcode.Add(barcode);
                                         }
                                     }
-                                    return new BaseResponse<object> { Data = new { PrintConfig = masterCfg, NoConfigBarcodes = noConfigBarcode }, Message = "获取蓝牙打印配置成功", StatusCode = 200, Success = true };
+                                    return new BaseResponse<object> { Data = new { PrintConfig = masterCfg, NoConfigBarcodes = noConfigBarcode }, Message = "获取蓝牙打印配置成功", StatusCode = StatusCodes.Status200OK, Success = true };
                                 }
                             case "TSC":
                             default:
@@ -434,7 +435,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                                     }
                                     List<IBluetoothPrintConfig> configPrinter = new List<IBluetoothPrintConfig>();
                                     configPrinter.Add(printerModel);
-                                    return new BaseResponse<object> { Data = configPrinter, Message = "获取蓝牙打印配置成功", StatusCode = 200, Success = true };
+                                    return new BaseResponse<object> { Data = configPrinter, Message = "获取蓝牙打印配置成功", StatusCode = StatusCodes.Status200OK, Success = true };
                                 }
 
                         }
@@ -444,7 +445,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             catch (Exception ex)
             {
 
-                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：" + ex.Message, StatusCode = 500, Success = false };
+                return new BaseResponse<object> { Data = null, Message = "获取蓝牙打印配置失败：" + ex.Message, StatusCode = StatusCodes.Status500InternalServerError, Success = false };
             }
 
         }
