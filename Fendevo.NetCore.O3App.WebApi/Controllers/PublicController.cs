@@ -34,8 +34,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
         public async Task<BaseResponse<dynamic>> OpenWin([FromBody] JObject request)
         {
             var p = await TryProcess(async input => {
-                var a = await service.OpenWin(input);
-                return a;
+                return await service.OpenWin(input);
             }, request);
             return p;
         }

@@ -46,8 +46,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
                 // appType is read from the enclosing method, not from input, so LoginInfo goes
                 // only to TryProcess itself. If appType is missing from the query string it binds
                 // as 0, which is neither of the listed types.
-                var result1 = await _service.GetLatestAppInfo(appType);
-                return result1;
+                return await _service.GetLatestAppInfo(appType);
             }, LoginInfo);
             return result;
         }
@@ -59,8 +58,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.GetAllImagePageView();
-                return Data;
+                return await _service.GetAllImagePageView();
             }, LoginInfo);
             return result;
         }
@@ -76,8 +74,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.GetAllStock(input);
-                return Data;
+                return await _service.GetAllStock(input);
             }, paramaters);
             return result;
         }
@@ -90,8 +87,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.GetAllFlexValues(input);
-                return Data;
+                return await _service.GetAllFlexValues(input);
             }, paramaters);
             return result;
         }
@@ -103,8 +99,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.GetAllPersonDiary(input);
-                return Data;
+                return await _service.GetAllPersonDiary(input);
             }, paramaters);
             return result;
         }
@@ -119,8 +114,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // The posted diary reaches the service as input, yet the response type is a list
                 // of diaries rather than the single edited entry.
-                var Data = await _service.UpdatePersonDiary(input);
-                return Data;
+                return await _service.UpdatePersonDiary(input);
             }, diary);
             return result;
         }
@@ -134,8 +128,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             // passed on unchanged.
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.DeletePersonDiary(input);
-                return Data;
+                return await _service.DeletePersonDiary(input);
             }, interId);
             return result;
         }
@@ -158,8 +151,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // The call carries no arguments, so whose items come back is not decided in this
                 // action.
-                var Data = await _service.GetAllPersonalMatters();
-                return Data;
+                return await _service.GetAllPersonalMatters();
             }, LoginInfo);
             return result;
         }
@@ -175,8 +167,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // The lambda reads the captured data instead of input, so the body reaches the
                 // service as a raw JObject with no typed model in between.
-                var Data = await _service.UpdatePersonalMatters(data);
-                return Data;
+                return await _service.UpdatePersonalMatters(data);
             }, data);
             return result;
         }
@@ -190,8 +181,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.QueryALLResource(input);
-                return Data;
+                return await _service.QueryALLResource(input);
             }, paramaters);
             return result;
         }
@@ -207,8 +197,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.QueryLoginUserInfo(input);
-                return Data;
+                return await _service.QueryLoginUserInfo(input);
             }, useNO);
             return result;
         }
@@ -223,8 +212,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             // still reaches the service.
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.Upload(input);
-                return Data;
+                return await _service.Upload(input);
             }, file);
             return result;
         }
@@ -239,8 +227,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // SData is taken from the closure, and the same object is also the value handed to
                 // TryProcess.
-                var Data = await _service.SysPrintIteam(SData);
-                return Data;
+                return await _service.SysPrintIteam(SData);
             }, SData);
             
             return result;
@@ -259,8 +246,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // The service receives SData, while TryProcess is handed LoginInfo, so input is
                 // not used here.
-                var Data = await _service.SysPrintBluetooth(SData);
-                return Data;
+                return await _service.SysPrintBluetooth(SData);
             }, LoginInfo);
             return result;
         }

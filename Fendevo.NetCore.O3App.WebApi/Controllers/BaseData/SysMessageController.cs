@@ -34,8 +34,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
                 // The service takes paging as a JSON string with the keys pageNum and pageCount,
                 // not as two ints. A separate anonymous object with the same values is what
                 // TryProcess gets. A missing query value binds as 0 and is sent on as 0.
-                var Data = await _service.GetAllUserMessageRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
-                return Data;
+                return await _service.GetAllUserMessageRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
             }, new { pageNum = pageNum, pageCount = pageCount });
             return result;
         }
@@ -49,8 +48,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // No account or paging is passed, so what the count covers is decided entirely by
                 // the service.
-                var Data = await _service.GetAllUserMessageUnReadCount();
-                return Data;
+                return await _service.GetAllUserMessageUnReadCount();
             }, LoginInfo);
             return result;
         }
@@ -61,8 +59,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             var result = await this.TryProcess(async input =>
             {
-                var Data = await _service.GetAllUserMessageRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
-                return Data;
+                return await _service.GetAllUserMessageRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
             }, new { pageNum = pageNum, pageCount = pageCount });
             return result;
         }
@@ -75,8 +72,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // The status change is keyed only by fInterid, wrapped as a JSON object with that
                 // single key.
-                var Data = await _service.UpdateMessageStatus(new { fInterid = fInterid }.ToJson());
-                return Data;
+                return await _service.UpdateMessageStatus(new { fInterid = fInterid }.ToJson());
             }, new { fInterid = fInterid });
             return result;
         }
@@ -91,8 +87,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             var result = await this.TryProcess(async input =>
             {
                 // News uses the same pageNum and pageCount JSON shape as the message lists.
-                var Data = await _service.GetAllNewsBulletinUnRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
-                return Data;
+                return await _service.GetAllNewsBulletinUnRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
             }, new { pageNum = pageNum, pageCount = pageCount });
             return result;
         }
@@ -110,8 +105,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
             {
                 // SData goes to the service through the closure and is also the argument given to
                 // TryProcess.
-                var Data = await _service.Notice(SData);
-                return Data;
+                return await _service.Notice(SData);
             }, SData);
             return result;
         }

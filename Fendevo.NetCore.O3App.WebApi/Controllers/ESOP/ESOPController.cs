@@ -28,8 +28,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.ESOP
         {
             return await TryProcess(async input =>
             {
-                var output = await service.GetAnnounceAndFile(input) ;
-                return output;
+                return await service.GetAnnounceAndFile(input) ;
             }, request);
         }
 
@@ -42,8 +41,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.ESOP
         {
             return await TryProcess(async input =>
             {
-                var output = await service.GetSourceAndCode(input);
-                return output;
+                return await service.GetSourceAndCode(input);
             }, stationCode);
         }
     }

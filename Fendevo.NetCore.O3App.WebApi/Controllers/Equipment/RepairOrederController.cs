@@ -49,15 +49,13 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // A query value the caller leaves out binds as null. Nothing here checks or
                 // defaults it.
-                var result = await service.GetEquipmentBasicData(new
+                return await service.GetEquipmentBasicData(new
                 {
                     basicType,
                     fNO,
                     fName,
                     type
                 }.ToJson());
-
-                return result;
             }, new
             {
                 basicType,
@@ -77,7 +75,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // PageNumber arrives as a string and is passed on unparsed, so this layer does not
                 // reject a non-numeric or negative value.
-                var result = await service.RepairOrder(new
+                return await service.RepairOrder(new
                 {
                     PageNumber,
                     BarNumber,
@@ -85,8 +83,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
                     fNO,
                     statusType
                 }.ToJson());
-
-                return result;
             }, new
             {
                 PageNumber,
@@ -105,13 +101,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
         {
             return await TryProcess(async (input) =>
             {
-                var result = await service.MaintenanceOrder(new
+                return await service.MaintenanceOrder(new
                 {
                     basicType,
                     billNO
                 }.ToJson());
-
-                return result;
             }, new
             {
                 basicType,
@@ -150,8 +144,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             return await TryProcess(async (input) =>
             {
                 // The bound body goes to the service as it is, with no validation in this action.
-                var result = await service.MaintenanceReport(SData);
-                return result;
+                return await service.MaintenanceReport(SData);
             }, SData);
 
         }
@@ -168,8 +161,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // This action takes the same body type as OrderReportAcceptance. Only the service
                 // method called here sets the two apart.
-                var result = await service.PartReportAcceptance(SData);
-                return result;
+                return await service.PartReportAcceptance(SData);
             }, SData);
         }
 
@@ -183,8 +175,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // The body type is shared with PartReportAcceptance, but this action calls the
                 // repair order acceptance on the service.
-                var result = await service.OrderReportAcceptance(SData);
-                return result;
+                return await service.OrderReportAcceptance(SData);
             }, SData);
         }
 
@@ -198,8 +189,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // DelOrderService takes the same DeleteBill body. Which records are deleted
                 // depends only on the service method called.
-                var result = await service.DelBodyAndSparePart(SData);
-                return result;
+                return await service.DelBodyAndSparePart(SData);
             }, SData);
         }
 
@@ -212,8 +202,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
         {
             return await TryProcess(async (input) =>
             {
-                var result = await service.DelOrderService(SData);
-                return result;
+                return await service.DelOrderService(SData);
             }, SData);
         }
 
@@ -226,8 +215,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             return await TryProcess(async (input) =>
             {
                 // The whole order request goes to the service in one call.
-                var result = await service.CreateOrder(SData);
-                return result;
+                return await service.CreateOrder(SData);
             }, SData);
         }
 

@@ -44,14 +44,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // The parameter names become the JSON keys the service reads. Renaming one changes
                 // that contract as well as the query string.
-                var result = await service.GetSparePart(new
+                return await service.GetSparePart(new
                 {
                     basicType,
                     equipID,
                     sparePartName
                 }.ToJson());
-
-                return result;
             }, new
             {
                 basicType,
@@ -70,8 +68,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // SparePartStorage and SparePartInventory accept the same body type. Only the
                 // service method decides whether stock is stored or counted.
-                var result = await service.SparePartStorage(SData);
-                return result;
+                return await service.SparePartStorage(SData);
             }, SData);
         }
 
@@ -83,8 +80,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
         {
             return await TryProcess(async (input) =>
             {
-                var result = await service.SparePartInventory(SData);
-                return result;
+                return await service.SparePartInventory(SData);
             }, SData);
         }
 

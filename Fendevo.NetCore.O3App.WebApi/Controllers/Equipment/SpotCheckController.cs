@@ -43,7 +43,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // pageIndex and pageSize stay strings and are passed on unparsed. Nothing here
                 // checks whether they are numeric or in range.
-                var result = await service.SpotTaskSearch(new
+                return await service.SpotTaskSearch(new
                 {
                     pageIndex,
                     pageSize,
@@ -51,8 +51,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
                     type,
                     searchData
                 }.ToJson());
-
-                return result;
             }, new
             {
                 pageIndex,
@@ -73,12 +71,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Equipment
             {
                 // finterid is the only key in the JSON object. Renaming the parameter renames the
                 // key the service reads.
-                var result = await service.SpotTaskSearchDetail(new
+                return await service.SpotTaskSearchDetail(new
                 {
                     finterid
                 }.ToJson());
-
-                return result;
             }, new
             {
                 finterid

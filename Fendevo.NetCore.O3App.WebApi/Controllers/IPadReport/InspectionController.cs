@@ -31,8 +31,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
             // object is also handed to TryProcess as the input argument.
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetFirstInspection(SData);
-                return result;
+                return await service.GetFirstInspection(SData);
             }, SData);
             return resultIdList;
         }
@@ -46,8 +45,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetFirstInspections(SData);
-                return result;
+                return await service.GetFirstInspections(SData);
             }, SData);
             return resultIdList;
         }
@@ -58,8 +56,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.SaveFirstInspection(SData);
-                return result;
+                return await service.SaveFirstInspection(SData);
             }, SData);
             return resultIdList;
         }
@@ -73,8 +70,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetProcessInspection(SData);
-                return result;
+                return await service.GetProcessInspection(SData);
             }, SData);
             return resultIdList;
         }
@@ -84,8 +80,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetProcessInspections(SData);
-                return result;
+                return await service.GetProcessInspections(SData);
             }, SData);
             return resultIdList;
         }
@@ -95,8 +90,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.ScanProcessCode(SData);
-                return result;
+                return await service.ScanProcessCode(SData);
             }, SData);
             return resultIdList;
         }
@@ -111,8 +105,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.SaveProcessInspection(SData);
-                return result;
+                return await service.SaveProcessInspection(SData);
             }, SData);
             return resultIdList;
         }
@@ -122,8 +115,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetAssignDocument(SData);
-                return result;
+                return await service.GetAssignDocument(SData);
             }, SData);
             return resultIdList;
         }
@@ -133,8 +125,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.DownAssignDocument(SData);
-                return result;
+                return await service.DownAssignDocument(SData);
             }, SData);
             return resultIdList;
         }
@@ -144,8 +135,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetAbnormalCall(SData);
-                return result;
+                return await service.GetAbnormalCall(SData);
             }, SData);
             return resultIdList;
         }
@@ -155,8 +145,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetAbnormalCalls(SData);
-                return result;
+                return await service.GetAbnormalCalls(SData);
             }, SData);
             return resultIdList;
         }
@@ -170,8 +159,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.DoAbnormalCall(SData);
-                return result;
+                return await service.DoAbnormalCall(SData);
             }, SData);
             return resultIdList;
         }

@@ -34,8 +34,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.QueryResourceByWorkCenter(input);
-                return result;
+                return await service.QueryResourceByWorkCenter(input);
             }, paramaters);
             return resultIdList;
         }
@@ -49,8 +48,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetTeamEmpTwo(input);
-                return result;
+                return await service.GetTeamEmpTwo(input);
             }, paramaters);
             return resultIdList;
         }
@@ -64,8 +62,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.ReloadReportHisReport(input);
-                return result;
+                return await service.ReloadReportHisReport(input);
             }, paramaters);
             return resultIdList;
         }
@@ -75,8 +72,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.ReloadReportHisReports(input);
-                return result;
+                return await service.ReloadReportHisReports(input);
             }, paramaters);
             return resultIdList;
         }
@@ -86,8 +82,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.ReloadSingeleResource(input);
-                return result;
+                return await service.ReloadSingeleResource(input);
             }, paramaters);
             return resultIdList;
         }
@@ -101,8 +96,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.ReloadSingeleResourceWeb(input);
-                return result;
+                return await service.ReloadSingeleResourceWeb(input);
             }, paramaters);
             return resultIdList;
         }
@@ -116,8 +110,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.SubmitResouces(input);
-                return result;
+                return await service.SubmitResouces(input);
             }, paramaters);
             return resultIdList;
         }
@@ -131,8 +124,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.DeleteResources(input);
-                return result;
+                return await service.DeleteResources(input);
             }, paramaters);
             return resultIdList;
         }
@@ -142,8 +134,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetBarcodeInfo(input);
-                return result;
+                return await service.GetBarcodeInfo(input);
             }, paramaters);
             return resultIdList;
         }
@@ -153,8 +144,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.CheckSNReportBarcode(input);
-                return result;
+                return await service.CheckSNReportBarcode(input);
             }, paramaters);
             return resultIdList;
         }
@@ -164,8 +154,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetConutByTCCode(input);
-                return result;
+                return await service.GetConutByTCCode(input);
             }, paramaters);
             return resultIdList;
         }
@@ -178,8 +167,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.ReLoadReportSystemParam();
-                return result;
+                return await service.ReLoadReportSystemParam();
             }, string.Empty);
             return resultIdList;
         }
@@ -192,8 +180,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             var resultIdList = await TryProcess(async (input) =>
             {
-                var result = await service.GetReportMessage(input);
-                return result;
+                return await service.GetReportMessage(input);
             }, paramaters);
             return resultIdList;
         }

@@ -42,8 +42,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
             // the service has to validate them.
             return await TryProcess(async input =>
             {
-                var output = await _service.SubmitEmployee(input);
-                return output;
+                return await _service.SubmitEmployee(input);
             }, paramaters);
         }
 
@@ -58,8 +57,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
             // callers cannot swap endpoints.
             return await TryProcess(async input =>
             {
-                var output = await _service.SubmitEmployeeWeb(input);
-                return output;
+                return await _service.SubmitEmployeeWeb(input);
             }, paramaters);
         }
         /// <summary>
@@ -71,8 +69,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.SubmitEmquipment(input);
-                return output;
+                return await _service.SubmitEmquipment(input);
             }, paramaters);
         }
         /// <summary>
@@ -84,8 +81,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessStartServices(input);
-                return output;
+                return await _service.ProcessStartServices(input);
             }, paramaters);
         }
 
@@ -98,8 +94,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessStartServicesWeb(input);
-                return output;
+                return await _service.ProcessStartServicesWeb(input);
             }, paramaters);
         }
         /// <summary>
@@ -111,8 +106,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessInputMould(input);
-                return output;
+                return await _service.ProcessInputMould(input);
             }, paramaters);
         }
         /// <summary>
@@ -124,8 +118,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessInputMaterialServices(input);
-                return output;
+                return await _service.ProcessInputMaterialServices(input);
             }, paramaters);
         }
         /// <summary>
@@ -137,8 +130,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessWarningCallServices(input);
-                return output;
+                return await _service.ProcessWarningCallServices(input);
             }, paramaters);
         }
 
@@ -153,8 +145,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
             // always gets the bound request object.
             return await TryProcess(async input =>
             {
-                var output = await _service.DoAbnormalCallWeb(SData);
-                return output;
+                return await _service.DoAbnormalCallWeb(SData);
             }, SData);
         }
 
@@ -169,8 +160,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
             // simply absent, and the service decides what that means.
             return await TryProcess(async input =>
             {
-                var output = await _service.CheckInspectionStatusServices(input);
-                return output;
+                return await _service.CheckInspectionStatusServices(input);
             }, paramaters);
         }
 
@@ -183,8 +173,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessChangeStateServices(input);
-                return output;
+                return await _service.ProcessChangeStateServices(input);
             }, paramaters);
         }
         /// <summary>
@@ -196,8 +185,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessAllCancelServices(input);
-                return output;
+                return await _service.ProcessAllCancelServices(input);
             }, paramaters);
         }
 
@@ -210,8 +198,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessAllCancelServicesWeb(input);
-                return output;
+                return await _service.ProcessAllCancelServicesWeb(input);
             }, paramaters);
         }
 
@@ -224,8 +211,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             return await TryProcess(async input =>
             {
-                var output = await _service.ProcessReportServices(input);
-                return output;
+                return await _service.ProcessReportServices(input);
             }, paramaters);
         }
 

@@ -42,8 +42,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
             {
                 // These lambdas use their input parameter, which is the request passed to
                 // TryProcess.
-                var p = await service.SearchQualityBill(input);
-                return p;
+                return await service.SearchQualityBill(input);
             }, request);
 
             return r;
@@ -56,8 +55,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
         {
             var r = await TryProcess(async (JObject input) =>
             {
-                var p = await service.GetQualityBill(input);
-                return p;
+                return await service.GetQualityBill(input);
             }, request);
 
             return r;
@@ -73,8 +71,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
             // model; each passes the whole body to its own service call.
             var r = await TryProcess(async (T_SFC_QUALITY input) =>
             {
-                var p = await service.SaveQualityBill(input);
-                return p;
+                return await service.SaveQualityBill(input);
             }, request);
 
             return r;
@@ -88,8 +85,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
             
             var r = await TryProcess(async (T_SFC_QUALITY input) =>
             {
-                var p = await service.QualityBillInspectionCompleted(input);
-                return p;
+                return await service.QualityBillInspectionCompleted(input);
             }, request);
 
             return r;
@@ -105,8 +101,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
             // here.
             var r = await TryProcess(async (JObject input) =>
             {
-                var p = await service.OpenWin(input); 
-                return p;
+                return await service.OpenWin(input);
             }, request);
 
             return r;

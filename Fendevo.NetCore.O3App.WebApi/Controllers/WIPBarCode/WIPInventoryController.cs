@@ -41,8 +41,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
             var r = await TryProcess(async (GetWIPSchemeFrom input) =>
             {
                 //获取数据
-                var p = await service.GetWIPScheme(SData);
-                return p;
+                return await service.GetWIPScheme(SData);
             }, SData);
 
             return r;
@@ -82,8 +81,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
             var r = await TryProcess(async (GetWIPSchemeFrom input) =>
             {
                 //执行头尾调拨
-                var p = await service.UpdateWIPBarcode(SData);
-                return p;
+                return await service.UpdateWIPBarcode(SData);
             }, SData);
             return r;
         }

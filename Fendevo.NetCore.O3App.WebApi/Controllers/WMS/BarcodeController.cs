@@ -40,9 +40,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             // so a failed lookup is not turned into an error here.
             var result = await this.TryProcess<Domain.Models.LoginRequest, Domain.UnitOfWork.WMS.Model.BarCodeMsg>(async (input) =>
             {
-                var result = await _barcodeService.GetBarCodeMsg(barcode, orgId, billType);
-
-                return result;
+                return await _barcodeService.GetBarCodeMsg(barcode, orgId, billType);
             }, LoginInfo);
             return result;
         }

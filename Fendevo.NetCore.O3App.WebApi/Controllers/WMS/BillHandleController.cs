@@ -34,8 +34,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var result = await this.TryProcess<Domain.Models.LoginRequest, List<TRAN_INFO>> (async (input) =>
             {
                 // The transaction list is returned straight from the service with no Status check.
-                var result = await _Service.QuerySelBill();
-                return result;
+                return await _Service.QuerySelBill();
             }, LoginInfo);
             return result;
         }

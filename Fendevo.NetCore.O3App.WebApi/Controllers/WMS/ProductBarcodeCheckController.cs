@@ -85,9 +85,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // Saving is left entirely to the service. This endpoint repeats none of
                 // CheckBarcode's matching on the listed items.
-                var result = await productBarcodeCheckService.SubmitSave(input);
-
-                return result;
+                return await productBarcodeCheckService.SubmitSave(input);
             }, barcodes);
             return response;
         }

@@ -40,8 +40,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var response = await this.TryProcess<getAQL, object>(async input =>
             {
                 // The result is typed as object, so its shape is whatever the service returns.
-                var result = await service.GetAQL(SData);
-                return result;
+                return await service.GetAQL(SData);
             }, SData);
             return response;
         }
@@ -56,8 +55,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             var response = await this.TryProcess<GetTestItems, DataTable>(async input =>
             {
-                var result = await service.GetTestItems(SData);
-                return result;
+                return await service.GetTestItems(SData);
             }, SData);
             return response;
         }
@@ -74,8 +72,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // Only the service's verdict is returned. The rule for what counts as qualified is
                 // applied in the service.
-                var result = await service.ValueIsQualified(SData);
-                return result;
+                return await service.ValueIsQualified(SData);
             }, SData);
             return response;
         }
@@ -90,8 +87,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             var response = await this.TryProcess<InStockInspectionListRequest, DataTable>(async input =>
             {
-                var result = await service.InStockInspectionList(SData);
-                return result;
+                return await service.InStockInspectionList(SData);
             }, SData);
             return response;
         }
@@ -108,8 +104,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // Sample quantity and the accept and reject values come back together in one
                 // FSampleQtyACRE, so a caller needs a single request for all three.
-                var result = await service.GetACRE(SData);
-                return result;
+                return await service.GetACRE(SData);
             }, SData);
             return response;
         }
@@ -124,8 +119,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             var response = await this.TryProcess<GetBDInformationParameter, List<GetBDInformation>>(async input =>
             {
-                var result = await service.GetBDInformation(SData);
-                return result;
+                return await service.GetBDInformation(SData);
             }, SData);
             return response;
         }
@@ -142,8 +136,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // The outcome is a plain bool. Any detail about why a barcode fails has to arrive
                 // through an exception from the service.
-                var result = await service.TestBarcode(SData);
-                return result;
+                return await service.TestBarcode(SData);
             }, SData);
             return response;
         }
@@ -159,8 +152,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             var response = await this.TryProcess<InspectionItems, System.Collections.Generic.List<InspectionItemsDetails>>(async input =>
             {
-                var result = await service.InspectionItems(SData);
-                return result;
+                return await service.InspectionItems(SData);
             }, SData);
             return response;
         }
@@ -177,8 +169,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var response = await this.TryProcess<InspectionItemsSubmit, string>(async input =>
             {
                 // The service's string result is returned unchanged as the response data.
-                var result = await service.InspectionItemsSubmit(SData);
-                return result;
+                return await service.InspectionItemsSubmit(SData);
             }, SData);
             return response;
         }
@@ -214,8 +205,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             // fields arrive together in one multipart request.
             var response = await this.TryProcess<UploadTestFile, string>(async input =>
             {
-                var result = await service.UploadTestFile(SData);
-                return result;
+                return await service.UploadTestFile(SData);
             }, SData);
             return response;
         }

@@ -39,8 +39,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var r = await TryProcess(async (STKStockScheme input) =>
             {
                 //获取数据
-                var p = await service.QuerySourceInvPrg(SData);
-                return p;
+                return await service.QuerySourceInvPrg(SData);
             }, SData);
             return r;
         }
@@ -55,8 +54,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var r = await TryProcess(async (Barcode_Inv input) =>
             {
                 //获取数据
-                var p = await service.SubmitBill(SData);
-                return p;
+                return await service.SubmitBill(SData);
             }, SData);
             return r;
         }
