@@ -33,10 +33,9 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
         [HttpPost]
         public async Task<BaseResponse<dynamic>> OpenWin([FromBody] JObject request)
         {
-            var p = await TryProcess(async input => {
+            return await TryProcess(async input => {
                 return await service.OpenWin(input);
             }, request);
-            return p;
         }
         
     }

@@ -41,14 +41,13 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<TBdAppversion>> GetLatestAppInfo(int appType)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // appType is read from the enclosing method, not from input, so LoginInfo goes
                 // only to TryProcess itself. If appType is missing from the query string it binds
                 // as 0, which is neither of the listed types.
                 return await _service.GetLatestAppInfo(appType);
             }, LoginInfo);
-            return result;
         }
 
         #endregion
@@ -56,11 +55,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         #region  轮播图
         public async Task<BaseResponse<List<T_BAS_IMAGEPAGEVIEW>>> CarouselMap()
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.GetAllImagePageView();
             }, LoginInfo);
-            return result;
         }
         #endregion
 
@@ -72,11 +70,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<T_BD_STOCK>>> SearchStock([FromQuery] Dictionary<string, string> paramaters)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.GetAllStock(input);
             }, paramaters);
-            return result;
         }
         #endregion
 
@@ -85,11 +82,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<BD_FLEXVALUES>>> SearchStockPlace([FromQuery] Dictionary<string, string> paramaters)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.GetAllFlexValues(input);
             }, paramaters);
-            return result;
         }
         #endregion
 
@@ -97,11 +93,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<T_BD_PERSONDIARY>>> PersonDiary([FromQuery] Dictionary<string, string> paramaters)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.GetAllPersonDiary(input);
             }, paramaters);
-            return result;
         }
 
 
@@ -110,13 +105,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpPost]
         public async Task<BaseResponse<List<T_BD_PERSONDIARY>>> EditPersonDiary([FromBody] T_BD_PERSONDIARY diary)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // The posted diary reaches the service as input, yet the response type is a list
                 // of diaries rather than the single edited entry.
                 return await _service.UpdatePersonDiary(input);
             }, diary);
-            return result;
         }
 
         #endregion
@@ -126,11 +120,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             // interId is a plain string. If it is absent from the query it binds as null and is
             // passed on unchanged.
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.DeletePersonDiary(input);
             }, interId);
-            return result;
         }
 
         #endregion
@@ -147,13 +140,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<T_BD_PERSONALMATTERS>>> PersonalMatters()
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // The call carries no arguments, so whose items come back is not decided in this
                 // action.
                 return await _service.GetAllPersonalMatters();
             }, LoginInfo);
-            return result;
         }
         /// <summary>
         /// 更新个人事项
@@ -163,13 +155,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpPost]
         public async Task<BaseResponse<List<T_BD_PERSONALMATTERS>>> PersonalMatter([FromBody] JObject data)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // The lambda reads the captured data instead of input, so the body reaches the
                 // service as a raw JObject with no typed model in between.
                 return await _service.UpdatePersonalMatters(data);
             }, data);
-            return result;
         }
 
 
@@ -179,11 +170,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<Basic>>> QueryResource([FromQuery] Dictionary<string, string> paramaters)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.QueryALLResource(input);
             }, paramaters);
-            return result;
         }
         #endregion 
         #region App 查询资料
@@ -195,11 +185,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<LoginRequest>> QueryLoginUserInfo(string useNO)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.QueryLoginUserInfo(input);
             }, useNO);
-            return result;
         }
 
         #endregion 
@@ -210,11 +199,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         {
             // file binds from a multipart form field named file. Without that field it is null and
             // still reaches the service.
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.Upload(input);
             }, file);
-            return result;
         }
 
         #endregion
@@ -223,14 +211,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<SysPrintData>>> SysPrintIteam(SysPrintIteam SData)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // SData is taken from the closure, and the same object is also the value handed to
                 // TryProcess.
                 return await _service.SysPrintIteam(SData);
             }, SData);
-            
-            return result;
         }
 
 
@@ -242,13 +228,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<Basic>>> QueryBluetooth(SysPrintIteam SData)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // The service receives SData, while TryProcess is handed LoginInfo, so input is
                 // not used here.
                 return await _service.SysPrintBluetooth(SData);
             }, LoginInfo);
-            return result;
         }
         #endregion
 

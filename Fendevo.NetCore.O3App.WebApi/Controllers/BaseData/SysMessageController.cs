@@ -29,14 +29,13 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<UserMessages>>> GetAllUserMessage(int pageNum, int pageCount)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // The service takes paging as a JSON string with the keys pageNum and pageCount,
                 // not as two ints. A separate anonymous object with the same values is what
                 // TryProcess gets. A missing query value binds as 0 and is sent on as 0.
                 return await _service.GetAllUserMessageRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
             }, new { pageNum = pageNum, pageCount = pageCount });
-            return result;
         }
         #endregion
 
@@ -44,37 +43,34 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<GetAllUserMessageUnReadCountDto>>> GetAllUserMessageUnReadCount()
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // No account or paging is passed, so what the count covers is decided entirely by
                 // the service.
                 return await _service.GetAllUserMessageUnReadCount();
             }, LoginInfo);
-            return result;
         }
         #endregion
 
         #region 根据账号获取已读取的消息
         public async Task<BaseResponse<List<UserMessages>>> GetAllUserMessageRead(int pageNum, int pageCount)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 return await _service.GetAllUserMessageRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
             }, new { pageNum = pageNum, pageCount = pageCount });
-            return result;
         }
         #endregion
 
         #region 更改消息状态
         public async Task<BaseResponse<List<UpdateMessageStatus>>> UpdateMessageStatus(string fInterid)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // The status change is keyed only by fInterid, wrapped as a JSON object with that
                 // single key.
                 return await _service.UpdateMessageStatus(new { fInterid = fInterid }.ToJson());
             }, new { fInterid = fInterid });
-            return result;
         }
         #endregion
 
@@ -84,12 +80,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<SYS_NEWS>>> GetAllNewsBulletinUnRead(int pageNum, int pageCount)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // News uses the same pageNum and pageCount JSON shape as the message lists.
                 return await _service.GetAllNewsBulletinUnRead(new { pageNum = pageNum, pageCount = pageCount }.ToJson());
             }, new { pageNum = pageNum, pageCount = pageCount });
-            return result;
         }
         #endregion
 
@@ -101,13 +96,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.BaseData
         [HttpGet]
         public async Task<BaseResponse<List<EnAnnou>>> Notice(GetNotice SData)
         {
-            var result = await this.TryProcess(async input =>
+            return await this.TryProcess(async input =>
             {
                 // SData goes to the service through the closure and is also the argument given to
                 // TryProcess.
                 return await _service.Notice(SData);
             }, SData);
-            return result;
         }
 
         #endregion

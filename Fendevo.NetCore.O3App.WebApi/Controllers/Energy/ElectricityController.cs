@@ -33,7 +33,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<Object>> getTreeList(int eType)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getTreeList(eType);
@@ -43,7 +43,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
         /// <summary>
@@ -52,7 +51,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<Object>> getElectricityOverView([FromQuery]string id)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getElectricityOverView(id);
@@ -62,7 +61,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
 
@@ -72,7 +70,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<object>> getUnitByPointNbr([FromQuery] string PointNbr)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getUnitByPointNbr(PointNbr);
@@ -82,7 +80,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
         /// <summary>
@@ -91,7 +88,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<object>> getWaterOverView([FromQuery]string id)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getWaterOverView(id);
@@ -101,7 +98,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
         /// <summary>
@@ -110,7 +106,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<object>> getGasOverView([FromQuery]string id)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getGasOverView(id);
@@ -120,7 +116,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
         /// <summary>
@@ -129,7 +124,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<Object>> getElectList([FromQuery]string id, [FromQuery] string startdate, [FromQuery] string enddate)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getElectList(id, startdate, enddate);
@@ -139,7 +134,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
 
@@ -149,7 +143,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<object>> getHistoryData([FromQuery]string boxNbr)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getHistoryData(boxNbr);
@@ -159,7 +153,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
         /// <summary>
@@ -168,7 +161,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<object>> getWaterList([FromQuery]string id, [FromQuery] string startdate, [FromQuery] string enddate)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getWaterList(id, startdate, enddate);
@@ -178,7 +171,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
         /// <summary>
@@ -187,7 +179,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
         [HttpGet]
         public async Task<BaseResponse<object>> getGasList([FromQuery]string id, [FromQuery] string startdate, [FromQuery] string enddate)
         {
-            var r = await TryProcess<LoginRequest, Object>(async input =>
+            return await TryProcess<LoginRequest, Object>(async input =>
             {
 
                 var response = await _ElectricityService.getGasList(id, startdate, enddate);
@@ -197,7 +189,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
                 }
                 return ((Dictionary<string, object>)response.Data)["data"];
             }, LoginInfo);
-            return r;
         }
 
     }

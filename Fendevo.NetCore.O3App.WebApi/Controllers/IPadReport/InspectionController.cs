@@ -29,11 +29,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         {
             // The delegate reads SData from the enclosing scope, not its input parameter. The same
             // object is also handed to TryProcess as the input argument.
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetFirstInspection(SData);
             }, SData);
-            return resultIdList;
         }
 
         /// <summary>
@@ -43,22 +42,20 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<dynamic>> GetFirstInspections(GetFirstInspection SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetFirstInspections(SData);
             }, SData);
-            return resultIdList;
         }
 
 
         [HttpPost]
         public async Task<BaseResponse<string>> SaveFirstInspection([FromBody] SaveFirstInspection SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.SaveFirstInspection(SData);
             }, SData);
-            return resultIdList;
         }
 
         /// <summary>
@@ -68,31 +65,28 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<List<dynamic>>> GetProcessInspection(GetFirstInspection SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetProcessInspection(SData);
             }, SData);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> GetProcessInspections(GetFirstInspection SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetProcessInspections(SData);
             }, SData);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> ScanProcessCode(ScanProcessCode SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.ScanProcessCode(SData);
             }, SData);
-            return resultIdList;
         }
 
         /// <summary>
@@ -103,51 +97,46 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [Fendevo.NetCore.O3App.WebApi.Filters.Idempotent]
         public async Task<BaseResponse<dynamic>> SaveProcessInspection([FromBody] SaveProcessInspection SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.SaveProcessInspection(SData);
             }, SData);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> GetAssignDocument(GetAssignDocument SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetAssignDocument(SData);
             }, SData);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> DownAssignDocument(DownAssignDocument SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.DownAssignDocument(SData);
             }, SData);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> GetAbnormalCall(GetAbnormalCall SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetAbnormalCall(SData);
             }, SData);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> GetAbnormalCalls(GetAbnormalCall SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetAbnormalCalls(SData);
             }, SData);
-            return resultIdList;
         }
 
         /// <summary>
@@ -157,11 +146,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpPost]
         public async Task<BaseResponse<string>> DoAbnormalCall([FromBody] DoAbnormalCall SData)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.DoAbnormalCall(SData);
             }, SData);
-            return resultIdList;
         }
     }
 }

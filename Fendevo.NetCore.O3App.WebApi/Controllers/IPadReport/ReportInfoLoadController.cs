@@ -32,11 +32,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<List<Basic>>> QueryResourceByWorkCenter([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.QueryResourceByWorkCenter(input);
             }, paramaters);
-            return resultIdList;
         }
 
         /// <summary>
@@ -46,11 +45,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<List<Basic>>> GetTeamFromEmp([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetTeamEmpTwo(input);
             }, paramaters);
-            return resultIdList;
         }
 
         /// <summary>
@@ -60,31 +58,28 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<List<ProductionAct>>> ReloadHisReport([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.ReloadReportHisReport(input);
             }, paramaters);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<dynamic>> ReloadHisReports([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.ReloadReportHisReports(input);
             }, paramaters);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<ProductionAct>> ReloadSingeleResource([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.ReloadSingeleResource(input);
             }, paramaters);
-            return resultIdList;
         }
 
         /// <summary>
@@ -94,11 +89,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<ProductionAct>> ReloadSingeleResourceWeb([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.ReloadSingeleResourceWeb(input);
             }, paramaters);
-            return resultIdList;
         }
 
         /// <summary>
@@ -108,11 +102,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpPost]
         public async Task<BaseResponse<List<ProductionAct>>> SubmitResouces([FromBody] JObject paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.SubmitResouces(input);
             }, paramaters);
-            return resultIdList;
         }
 
         /// <summary>
@@ -122,41 +115,37 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpPost]
         public async Task<BaseResponse<List<string>>> DeleteResources([FromBody] JObject paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.DeleteResources(input);
             }, paramaters);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<Dictionary<string, object>>> GetBarcodeInfo([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetBarcodeInfo(input);
             }, paramaters);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<bool>> CheckSNReportBarcode([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.CheckSNReportBarcode(input);
             }, paramaters);
-            return resultIdList;
         }
 
         [HttpGet]
         public async Task<BaseResponse<decimal>> GetConutByTCCode([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetConutByTCCode(input);
             }, paramaters);
-            return resultIdList;
         }
         /// <summary>
         /// Takes no parameters. string.Empty only fills TryProcess's input argument, and the
@@ -165,11 +154,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<Dictionary<string, object>>> ReLoadReportSystemParam()
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.ReLoadReportSystemParam();
             }, string.Empty);
-            return resultIdList;
         }
 
         /// <summary>
@@ -178,11 +166,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.IPadReport
         [HttpGet]
         public async Task<BaseResponse<object>> GetReportMessage([FromQuery] Dictionary<string, string> paramaters)
         {
-            var resultIdList = await TryProcess(async (input) =>
+            return await TryProcess(async (input) =>
             {
                 return await service.GetReportMessage(input);
             }, paramaters);
-            return resultIdList;
         }
     }
 }

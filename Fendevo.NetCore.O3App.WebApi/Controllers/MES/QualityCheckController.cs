@@ -38,14 +38,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
         [HttpPost]
         public async Task<BaseResponse<object>> SearchQualityBill([FromBody] JObject request)
         {
-            var r = await TryProcess(async (JObject input) =>
+            return await TryProcess(async (JObject input) =>
             {
                 // These lambdas use their input parameter, which is the request passed to
                 // TryProcess.
                 return await service.SearchQualityBill(input);
             }, request);
-
-            return r;
         }
         /// <summary>
         /// 返回检验单
@@ -53,12 +51,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
         [HttpPost]
         public async Task<BaseResponse<object>> GetQualityBill([FromBody] JObject request)
         {
-            var r = await TryProcess(async (JObject input) =>
+            return await TryProcess(async (JObject input) =>
             {
                 return await service.GetQualityBill(input);
             }, request);
-
-            return r;
         }
         /// <summary>
         /// 保存检验单
@@ -69,12 +65,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
             
             // Saving and completing inspection are separate endpoints over the same T_SFC_QUALITY
             // model; each passes the whole body to its own service call.
-            var r = await TryProcess(async (T_SFC_QUALITY input) =>
+            return await TryProcess(async (T_SFC_QUALITY input) =>
             {
                 return await service.SaveQualityBill(input);
             }, request);
-
-            return r;
         }
         /// <summary>
         /// 检验单检验完成
@@ -83,12 +77,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
         public async Task<BaseResponse<object>> QualityBillInspectionCompleted([FromBody] T_SFC_QUALITY request)
         {
             
-            var r = await TryProcess(async (T_SFC_QUALITY input) =>
+            return await TryProcess(async (T_SFC_QUALITY input) =>
             {
                 return await service.QualityBillInspectionCompleted(input);
             }, request);
-
-            return r;
         }
 
         /// <summary>
@@ -99,12 +91,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.MES
         {
             // The window request is passed on as raw JSON; its fields are read by the service, not
             // here.
-            var r = await TryProcess(async (JObject input) =>
+            return await TryProcess(async (JObject input) =>
             {
                 return await service.OpenWin(input);
             }, request);
-
-            return r;
         }
 
     }

@@ -38,13 +38,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
         {
             // GetWIPScheme and UpdateWIPBarcode return the service result unchecked; only
             // GetWIPBarcode tests Status.
-            var r = await TryProcess(async (GetWIPSchemeFrom input) =>
+            return await TryProcess(async (GetWIPSchemeFrom input) =>
             {
                 //获取数据
                 return await service.GetWIPScheme(SData);
             }, SData);
-
-            return r;
         }
         /// <summary>
         /// 老调仓接口，获取条码信息
@@ -54,7 +52,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
         {
             // The JObject body goes to the service as it is, and the same object is handed to
             // TryProcess.
-            var r = await TryProcess(async (JObject input) =>
+            return await TryProcess(async (JObject input) =>
             {
                 //1.获取条码信息
                 var p = await service.GetWIPBarcode(data);
@@ -67,7 +65,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
                 // holding that key, or this throws.
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, data);
-            return r;
         }
 
         /// <summary>
@@ -78,12 +75,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
         {
             // The head-to-tail transfer takes its body as GetWIPSchemeFrom, the same model the GET
             // query binds to.
-            var r = await TryProcess(async (GetWIPSchemeFrom input) =>
+            return await TryProcess(async (GetWIPSchemeFrom input) =>
             {
                 //执行头尾调拨
                 return await service.UpdateWIPBarcode(SData);
             }, SData);
-            return r;
         }
     }
 }

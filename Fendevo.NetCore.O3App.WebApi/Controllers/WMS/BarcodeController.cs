@@ -38,11 +38,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // Unlike the other actions, the service result is returned as is with no Status check,
             // so a failed lookup is not turned into an error here.
-            var result = await this.TryProcess<Domain.Models.LoginRequest, Domain.UnitOfWork.WMS.Model.BarCodeMsg>(async (input) =>
+            return await this.TryProcess<Domain.Models.LoginRequest, Domain.UnitOfWork.WMS.Model.BarCodeMsg>(async (input) =>
             {
                 return await _barcodeService.GetBarCodeMsg(barcode, orgId, billType);
             }, LoginInfo);
-            return result;
         }
         #endregion
 

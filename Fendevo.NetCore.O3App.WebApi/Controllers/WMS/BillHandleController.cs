@@ -31,12 +31,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<List<TRAN_INFO>>> QuerySelBill()
         {
-            var result = await this.TryProcess<Domain.Models.LoginRequest, List<TRAN_INFO>> (async (input) =>
+            return await this.TryProcess<Domain.Models.LoginRequest, List<TRAN_INFO>> (async (input) =>
             {
                 // The transaction list is returned straight from the service with no Status check.
                 return await _Service.QuerySelBill();
             }, LoginInfo);
-            return result;
         }
 
         /// <summary>

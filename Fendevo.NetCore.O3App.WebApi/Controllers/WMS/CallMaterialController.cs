@@ -27,7 +27,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpPost]
         public async Task<BaseResponse> GetCallBillInfo([FromBody]GetCallMaterialBillInfoPara para)
         {
-            var result = await TryProcess<LoginRequest, object>(async req =>
+            return await TryProcess<LoginRequest, object>(async req =>
             {
                 // para is forwarded unchanged. The reply's Data must be a Dictionary<string,
                 // object> with a "data" key, or the cast or lookup throws.
@@ -38,12 +38,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 }
                 return ((Dictionary<string, object>)(ret.Data))["data"];
             }, LoginInfo);
-            return result;
         }
         [HttpPost]
         public async Task<BaseResponse> CallMaterialSubmit([FromBody]List<CallMaterialSubmitHead> callBills)
         {
-            var result = await TryProcess<LoginRequest, object>(async req =>
+            return await TryProcess<LoginRequest, object>(async req =>
             {
                 // The whole list of call bills goes in one service call, so a single Status 0
                 // reply fails the whole request.
@@ -54,12 +53,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 }
                 return ((Dictionary<string, object>)(ret.Data))["data"];
             }, LoginInfo);
-            return result;
         }
         [HttpGet]
         public async Task<BaseResponse> CallMaterialQueryBarcode([FromQuery]string barcode)
         {
-            var result = await TryProcess<LoginRequest, object>(async req =>
+            return await TryProcess<LoginRequest, object>(async req =>
             {
                 // The barcode comes from the query string and is forwarded as given.
                 var ret = await _callMaterialService.CallMaterialQueryBarcode(barcode);
@@ -69,12 +67,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 }
                 return ((Dictionary<string, object>)(ret.Data))["data"];
             }, LoginInfo);
-            return result;
         }
         [HttpGet]
         public async Task<BaseResponse> StartSend([FromQuery]string billNo)
         {
-            var result = await TryProcess<LoginRequest, object>(async req =>
+            return await TryProcess<LoginRequest, object>(async req =>
             {
                 // Starts sending for one bill number taken from the query string, while SendTo
                 // below takes a list in the body.
@@ -85,12 +82,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 }
                 return ((Dictionary<string, object>)(ret.Data))["data"];
             }, LoginInfo);
-            return result;
         }
         [HttpPost]
         public async Task<BaseResponse> SendTo([FromBody]List<string> billNo)
         {
-            var result = await TryProcess<LoginRequest, object>(async req =>
+            return await TryProcess<LoginRequest, object>(async req =>
             {
                 // All bill numbers go in one call and come back as a single reply for the batch.
                 var ret = await _callMaterialService.SendTo(billNo);
@@ -100,7 +96,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 }
                 return ((Dictionary<string, object>)(ret.Data))["data"];
             }, LoginInfo);
-            return result;
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> InStockSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // The request is taken from the closure, so the lambda's LoginRequest
@@ -57,7 +57,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "InStockSubmit"
                 );
-            return r;
         }
         /// <summary>
         /// 手机入库退货提交
@@ -68,7 +67,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> RetStockSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // Follows the same contract as InStockSubmit: a zero Status fails, and
@@ -82,7 +81,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "RetStockSubmit"
                 );
-            return r;
         }
     }
 }

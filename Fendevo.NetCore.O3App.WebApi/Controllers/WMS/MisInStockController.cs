@@ -35,7 +35,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> MisInStockSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         var result = await service.MisInStockSubmit(request);
@@ -51,7 +51,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "MisInStockSubmit"
                 );
-            return r;
         }
         [HttpPost]
         [Idempotent]
@@ -59,7 +58,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The result type is the whole dictionary rather than dynamic, to match what the
             // lambda returns.
-            var r = await TryProcess<LoginRequest, Dictionary<string, dynamic>>(
+            return await TryProcess<LoginRequest, Dictionary<string, dynamic>>(
                 async  (input) =>
                     {
                         var result = await service.MisRetStockSubmit(request);
@@ -73,7 +72,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "MisRetStockSubmit"
                 );
-            return r;
         }
     }
 }

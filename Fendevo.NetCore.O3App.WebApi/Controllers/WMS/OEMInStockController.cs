@@ -40,7 +40,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> InStockSubmit([FromBody] InputBarCode<BD_BARCODERS5> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // The request comes from the closure, and the lambda's LoginRequest
@@ -58,7 +58,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "InStockSubmit"
                 );
-            return r;
         }
         /// <summary>
         /// OEM报工入库退货提交
@@ -69,7 +68,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> RetStockSubmit([FromBody] InputBarCode<BD_BARCODERS5> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // Uses the same failure and unwrapping rules as InStockSubmit, with
@@ -83,7 +82,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "RetStockSubmit"
                 );
-            return r;
         }
     }
 }

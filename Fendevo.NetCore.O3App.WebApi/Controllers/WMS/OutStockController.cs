@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> SaleOutStockSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         var result = await service.SaleOutStockSubmit(request);
@@ -58,7 +58,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleOutStockSubmit"
                 );
-            return r;
         }
         //---出库退货
         /// <summary>
@@ -72,7 +71,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // Despite its name, this is the sales shipment return submit, the counterpart of
             // SaleOutStockSubmit.
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         var result = await service.SaleInStockSubmit(request);
@@ -84,7 +83,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleInStockSubmit"
                 );
-            return r;
         }
 
         /// <summary>
@@ -96,7 +94,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> SaleOutStockSuitSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // This goes to its own service method, separate from SaleOutStockSubmit,
@@ -110,7 +108,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleOutStockSuitSubmit"
                 );
-            return r;
         }
 
         /// <summary>
@@ -122,7 +119,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<dynamic>> SaleInStockSuitSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // This is the return counterpart of SaleOutStockSuitSubmit, routed to its
@@ -136,7 +133,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleInStockSuitSubmit"
                 );
-            return r;
         }
 
         //---销售源单扫码
@@ -150,7 +146,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The body binds as a raw JObject, so any JSON shape is accepted here. The service
             // decides which keys it needs.
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         // There is no [Idempotent] on this action, so every repeated scan reaches
@@ -164,7 +160,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleCheckScanSourceBill"
                 );
-            return r;
         }
 
         //---出库商品扫码
@@ -177,7 +172,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         public async Task<BaseResponse<dynamic>> SaleCheckScanCode([FromBody] JObject request)
         {
             // Like the source-bill scan, this takes a raw JObject and has no repeat guard.
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         var result = await service.SaleCheckScanCode(request);
@@ -189,7 +184,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleCheckScanCode"
                 );
-            return r;
         }
 
         //---暂存提交
@@ -203,7 +197,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // Holds the scanned picking for bill FBILLNO. SaleCheckSubmit takes the same three
             // arguments to submit it.
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         var result = await service.SaleCheckTemporaryStorage(request.FBILLNO, request.orgID,
@@ -216,7 +210,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleCheckTemporaryStorage"
                 );
-            return r;
         }
         /// <summary>
         /// 销售出库提交
@@ -226,7 +219,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpPost]
         public async Task<BaseResponse<dynamic>> SaleCheckSubmit([FromBody] InputSalCheck<BD_BARCODERS2> request)
         {
-            var r = await TryProcess<LoginRequest, dynamic>(
+            return await TryProcess<LoginRequest, dynamic>(
                     async (input) =>
                     {
                         var result = await service.SaleCheckSubmit(request.FBILLNO, request.orgID,
@@ -239,7 +232,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     },
                 LoginInfo, "", "SaleCheckSubmit"
                 );
-            return r;
         }
     }
 }

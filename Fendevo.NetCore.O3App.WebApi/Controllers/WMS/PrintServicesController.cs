@@ -99,7 +99,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<DataTable>> QueryBluetooth([FromQuery]string orgId,[FromQuery]string printerBrand="")
         {
-            var response = await TryProcess<LoginRequest, DataTable>(async input =>
+            return await TryProcess<LoginRequest, DataTable>(async input =>
             {
                 await using (var dbContext = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
                 {
@@ -122,7 +122,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return printers;
                 }
             }, LoginInfo);
-            return response;
         }
 
         [HttpPost]

@@ -35,7 +35,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The barcodes are only compared here. The service is not called, so nothing is saved
             // by this check.
-            var response = await this.TryProcess<ProductBarcodeCheckRequest, bool>(async input =>
+            return await this.TryProcess<ProductBarcodeCheckRequest, bool>(async input =>
             {
                 // Inner and Outer are required in both modes. Only Middle may be omitted, and
                 // leaving it out selects the two-code comparison.
@@ -67,8 +67,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return await Task.FromResult(input.Inner.Equals(input.Outer) && input.Inner.Equals(input.Middle) && input.Middle.Equals(input.Outer));
                 }
             }, request);
-
-            return response;
         }
 
 
@@ -81,13 +79,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         public async Task<BaseResponse<bool>> SubmitSave([FromBody] List<ProductBarcodeCheckRequest> barcodes)
         { 
 
-            var response = await this.TryProcess<List<ProductBarcodeCheckRequest>, bool>(async input =>
+            return await this.TryProcess<List<ProductBarcodeCheckRequest>, bool>(async input =>
             {
                 // Saving is left entirely to the service. This endpoint repeats none of
                 // CheckBarcode's matching on the listed items.
                 return await productBarcodeCheckService.SubmitSave(input);
             }, barcodes);
-            return response;
         }
     }
 }

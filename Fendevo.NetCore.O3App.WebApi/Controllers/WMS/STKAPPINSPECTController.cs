@@ -37,12 +37,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // Each handler in this class passes SData as the TryProcess input and also reads SData
             // directly in the lambda. Both refer to the same object.
-            var response = await this.TryProcess<getAQL, object>(async input =>
+            return await this.TryProcess<getAQL, object>(async input =>
             {
                 // The result is typed as object, so its shape is whatever the service returns.
                 return await service.GetAQL(SData);
             }, SData);
-            return response;
         }
 
         /// <summary>
@@ -53,11 +52,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<DataTable>> GetTestItems(GetTestItems SData)
         {
-            var response = await this.TryProcess<GetTestItems, DataTable>(async input =>
+            return await this.TryProcess<GetTestItems, DataTable>(async input =>
             {
                 return await service.GetTestItems(SData);
             }, SData);
-            return response;
         }
 
         /// <summary>
@@ -68,13 +66,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<bool>> ValueIsQualified(ValueIsQualified SData)
         {
-            var response = await this.TryProcess<ValueIsQualified, bool>(async input =>
+            return await this.TryProcess<ValueIsQualified, bool>(async input =>
             {
                 // Only the service's verdict is returned. The rule for what counts as qualified is
                 // applied in the service.
                 return await service.ValueIsQualified(SData);
             }, SData);
-            return response;
         }
 
         /// <summary>
@@ -85,11 +82,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<DataTable>> InStockInspectionList(InStockInspectionListRequest SData)
         {
-            var response = await this.TryProcess<InStockInspectionListRequest, DataTable>(async input =>
+            return await this.TryProcess<InStockInspectionListRequest, DataTable>(async input =>
             {
                 return await service.InStockInspectionList(SData);
             }, SData);
-            return response;
         }
 
         /// <summary>
@@ -100,13 +96,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<FSampleQtyACRE>> GetACRE(GetACRE SData)
         {
-            var response = await this.TryProcess<GetACRE, FSampleQtyACRE>(async input =>
+            return await this.TryProcess<GetACRE, FSampleQtyACRE>(async input =>
             {
                 // Sample quantity and the accept and reject values come back together in one
                 // FSampleQtyACRE, so a caller needs a single request for all three.
                 return await service.GetACRE(SData);
             }, SData);
-            return response;
         }
 
         /// <summary>
@@ -117,11 +112,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<List<GetBDInformation>>> GetBDInformation(GetBDInformationParameter SData)
         {
-            var response = await this.TryProcess<GetBDInformationParameter, List<GetBDInformation>>(async input =>
+            return await this.TryProcess<GetBDInformationParameter, List<GetBDInformation>>(async input =>
             {
                 return await service.GetBDInformation(SData);
             }, SData);
-            return response;
         }
 
         /// <summary>
@@ -132,13 +126,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<bool>> TestBarcode(TestBarcode SData)
         {
-            var response = await this.TryProcess<TestBarcode, bool>(async input =>
+            return await this.TryProcess<TestBarcode, bool>(async input =>
             {
                 // The outcome is a plain bool. Any detail about why a barcode fails has to arrive
                 // through an exception from the service.
                 return await service.TestBarcode(SData);
             }, SData);
-            return response;
         }
 
 
@@ -150,11 +143,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpGet]
         public async Task<BaseResponse<System.Collections.Generic.List<InspectionItemsDetails>>> InspectionItems(InspectionItems SData)
         {
-            var response = await this.TryProcess<InspectionItems, System.Collections.Generic.List<InspectionItemsDetails>>(async input =>
+            return await this.TryProcess<InspectionItems, System.Collections.Generic.List<InspectionItemsDetails>>(async input =>
             {
                 return await service.InspectionItems(SData);
             }, SData);
-            return response;
         }
 
 
@@ -185,12 +177,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // This uses the TryProcess overload without a result type. Success carries no data,
             // and only the outcome is reported.
-            var response = await TryProcess<StkAppInspectSubmitRequest>(async input =>
+            return await TryProcess<StkAppInspectSubmitRequest>(async input =>
             {
                 await service.SubmitSTKAPPInspect(input);
             }, request);
-
-            return response;
         }
 
         /// <summary>
@@ -203,11 +193,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // [FromForm] binds UploadTestFile from a form post, so the file parts and the other
             // fields arrive together in one multipart request.
-            var response = await this.TryProcess<UploadTestFile, string>(async input =>
+            return await this.TryProcess<UploadTestFile, string>(async input =>
             {
                 return await service.UploadTestFile(SData);
             }, SData);
-            return response;
         }
 
 

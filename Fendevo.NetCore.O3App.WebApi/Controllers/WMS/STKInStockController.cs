@@ -40,7 +40,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The lambda builds the bill from the captured request; the LoginInfo passed to
             // TryProcess only fills its parameter.
-            var r = await TryProcess(async (LoginRequest input) =>
+            return await TryProcess(async (LoginRequest input) =>
             {
                 //1.创建生产入库发料单
                 var p = await service.STKInStockSubmit(request);
@@ -55,8 +55,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // indexer throws; only that entry reaches the caller.
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-
-            return r;
         }
 
         /// <summary>
@@ -66,7 +64,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<object>> PURRetStockSubmit([FromBody] InputBarCode<BD_BARCODERS1> request)
         {
-            var r = await TryProcess(async (LoginRequest input) =>
+            return await TryProcess(async (LoginRequest input) =>
             {
                 //1.创建生产退料入库单
                 var p = await service.PURRetStockSubmit(request);
@@ -78,8 +76,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
 
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-
-            return r;
         }
     }
 

@@ -40,14 +40,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The JSON body goes to the service unchanged, and the dictionary it returns is passed
             // back with no status check.
-            var r = await TryProcess(async (JObject input) =>
+            return await TryProcess(async (JObject input) =>
             {
                 //1.查询库存
                 Dictionary<string, object> p = await service.QueryInventory(request);
                 return p;
             }, request);
-
-            return r;
         }
     }
 

@@ -36,12 +36,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The service result is returned as it is; unlike the submit endpoints, there is no
             // Status check here, so failures depend on the service.
-            var r = await TryProcess(async (STKStockScheme input) =>
+            return await TryProcess(async (STKStockScheme input) =>
             {
                 //获取数据
                 return await service.QuerySourceInvPrg(SData);
             }, SData);
-            return r;
         }
          /// <summary>
         /// 仓位调拨提交单据
@@ -51,12 +50,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // The string from the service is passed back unchanged, with no result check in this
             // method.
-            var r = await TryProcess(async (Barcode_Inv input) =>
+            return await TryProcess(async (Barcode_Inv input) =>
             {
                 //获取数据
                 return await service.SubmitBill(SData);
             }, SData);
-            return r;
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         public async Task<BaseResponse<object>> STKTransferSubmit([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
             // The request comes from the closure; LoginInfo only satisfies the lambda's parameter.
-            var r = await TryProcess(async (LoginRequest input) =>
+            return await TryProcess(async (LoginRequest input) =>
             {
                 //1.创建调拨单
                 var p = await service.STKTransferSubmit(request);
@@ -53,8 +53,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // object> containing that key, or the cast or lookup throws.
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-
-            return r;
         }
     }
 

@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<object>> SUBInStkPickmtl([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess(async (LoginRequest input) =>
+            return await TryProcess(async (LoginRequest input) =>
             {
                 //1.创建STK生产发料单
                 var p = await service.SUBInStkPickmtl(request);
@@ -57,8 +57,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // dictionary, or a missing key, throws.
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-
-            return r;
         }
 
         /// <summary>
@@ -68,7 +66,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<object>> SUBOutStkPickmtl([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess(async (LoginRequest input) =>
+            return await TryProcess(async (LoginRequest input) =>
             {
                 //1.创建生产退料单
                 var p = await service.SUBOutStkPickmtl(request);
@@ -80,8 +78,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
 
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-
-            return r;
         }
     }
 

@@ -40,7 +40,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // LoginRequest is fully qualified here; the lambda reads the captured request, not
             // this parameter.
-            var r = await TryProcess(async (Fendevo.NetCore.O3App.Domain.Models.LoginRequest input) =>
+            return await TryProcess(async (Fendevo.NetCore.O3App.Domain.Models.LoginRequest input) =>
             {
                 //1.创建生产线发料单
                 var p = await service.SUBPICKMTRL(request);
@@ -55,8 +55,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // indexer throws; other entries are dropped.
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-
-            return r;
         }
 
         /// <summary>
@@ -66,7 +64,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<object>> SUBRETURNMTRL([FromBody] InputBarCode<BD_BARCODERS2> request)
         {
-            var r = await TryProcess(async (Fendevo.NetCore.O3App.Domain.Models.LoginRequest input) =>
+            return await TryProcess(async (Fendevo.NetCore.O3App.Domain.Models.LoginRequest input) =>
             {
                 //1.创建生产线退料单
                 var p = await service.SUBRETURNMTRL(request);
@@ -78,7 +76,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
 
                 return ((Dictionary<string, object>)p.Data)["data"];
             }, LoginInfo);
-            return r;
         }
     }
 }

@@ -38,12 +38,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         {
             // LoginInfo only fills TryProcess's input slot. The lambda ignores it and queries with
             // orgID and fNO taken straight from the query string.
-            var response = await this.TryProcess<LoginRequest, List<BOS_SELBILL>>(async input =>
+            return await this.TryProcess<LoginRequest, List<BOS_SELBILL>>(async input =>
             {
                 var result =await service.QuerySelBill(orgID, fNO);
                 return result;
             }, LoginInfo);
-            return response;
         }
 
         /// <summary>
@@ -54,7 +53,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpPost]
         public async Task<BaseResponse<List<object>>> QuerySourceBillInfo([FromBody]JObject data)
         {
-            var response = await this.TryProcess<LoginRequest, List<object>>(async input =>
+            return await this.TryProcess<LoginRequest, List<object>>(async input =>
             {
                 var result = await service.QuerySourceBillInfo(data);
                 // A status of 0 means the service refused, and its Message becomes the error text.
@@ -71,7 +70,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                      return new List<object>() { ((Dictionary<string, object>)result.Data)["data1"], ((Dictionary<string, object>)result.Data)["data2"] };
                 }
             }, LoginInfo);
-            return response;
         }
 
         /// <summary>
@@ -82,7 +80,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpPost]
         public async Task<BaseResponse<object>> QueryBarCode([FromBody]JObject data)
         {
-            var response = await this.TryProcess<LoginRequest, object>(async input =>
+            return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await service.QueryBarCode(data);
                 if (result == null || result.Status == 0)
@@ -96,7 +94,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return ((Dictionary<string, object>)result.Data)["data"];
                 }
             }, LoginInfo);
-            return response;
         }
 
 
@@ -108,7 +105,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpPost]
         public async Task<BaseResponse<object>> QueryStockStatus([FromBody]JObject data)
         {
-            var response = await this.TryProcess<LoginRequest, object>(async input =>
+            return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 // The JSON body goes to the service untouched, so this endpoint applies no checks
                 // on its fields.
@@ -124,7 +121,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return ((Dictionary<string, object>)result.Data)["data"];
                 }
             }, LoginInfo);
-            return response;
         }
 
         /// <summary>
@@ -135,7 +131,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [HttpPost]
         public async Task<BaseResponse<object>> QueryStockData([FromBody]JObject data)
         {
-            var response = await this.TryProcess<LoginRequest, object>(async input =>
+            return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 // This endpoint follows the same status rule as QueryStockStatus, where 0 fails
                 // and any other value succeeds, but it calls a different service query.
@@ -149,7 +145,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return ((Dictionary<string, object>)result.Data)["data"];
                 }
             }, LoginInfo);
-            return response;
         }
 
 

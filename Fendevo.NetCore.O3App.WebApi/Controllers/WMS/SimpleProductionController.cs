@@ -39,7 +39,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
 
             // The request comes from the closure. LoginInfo is only the input TryProcess receives,
             // and the lambda does not use it.
-            var response = await this.TryProcess<LoginRequest, Dictionary<string, object>>(async input =>
+            return await this.TryProcess<LoginRequest, Dictionary<string, object>>(async input =>
             {
                 var result = await _service.SimplePickMtrlSubmit(request);
                 // A status of 0 is a refusal, and its Message is raised as the error. Every other
@@ -56,8 +56,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return (Dictionary<string, object>)result.Data;
                 }
             }, LoginInfo);
-
-            return response;
         }
 
 
@@ -70,7 +68,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<object>> SimpleReturnMtrl([FromBody]InputBarCode<BD_BARCODERS2> request)
         {
-            var o = await this.TryProcess<LoginRequest, object>(async input =>
+            return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await _service.SimpleReturnMtrlSubmit(request);
                 if (result == null || result.Status == 0)
@@ -84,8 +82,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return ((Dictionary<string, object>)result.Data)["data"];
                 }
             }, LoginInfo);
-
-            return o;
         }
 
 
@@ -98,7 +94,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
         [Idempotent]
         public async Task<BaseResponse<object>> SimpleInStock([FromBody]InputBarCode<BD_BARCODERS2> request)
         {
-            var response = await this.TryProcess<LoginRequest, object>(async input =>
+            return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await _service.SimpleInStockSubmit(request);
                 if (result == null || result.Status == 0)
@@ -112,8 +108,6 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     return ((Dictionary<string, object>)result.Data)["data"];
                 }
             }, LoginInfo);
-
-            return response;
         }
 
         /// <summary>
