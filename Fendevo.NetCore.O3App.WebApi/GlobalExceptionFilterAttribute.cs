@@ -27,11 +27,11 @@ namespace Fendevo.NetCore.O3App.WebApi
         {
             Console.Error.WriteLine("系统出现异常：" + Environment.NewLine + ErrorFormatter.Format(context.Exception));
             Logger.Error(context.Exception, ErrorFormatter.Format(context.Exception), context.ActionDescriptor.DisplayName, context.Exception.GetType().Name, "OnExceptionAsync");
-            var exception = new BaseResponse
+            var response = new BaseResponse
             {
                 Message = "系统出现异常：" + context.Exception.Message + "，请联系管理员。"
             };
-            context.Result = new ObjectResult(exception) { StatusCode = StatusCodes.Status500InternalServerError };
+            context.Result = new ObjectResult(response) { StatusCode = StatusCodes.Status500InternalServerError };
             
             return HandleExceptionAsync(context);
         }

@@ -269,7 +269,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
         /// <returns></returns>
         protected string CreateBilllNO(string strJSON, string wPrgKey, string TableName, string FBillNOField, string KeyList, string ValueList)
         {
-            using APPServerContext p = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
+            using APPServerContext context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             System.Threading.Monitor.Enter(_billNoLock);
             try
             {
@@ -295,7 +295,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                 DataTable dtBase;
 
                 ////查询我的分录记录
-                DataTable dt = p.Database.SqlQuery(@" select * from SYS_LISTCODEENTRY where FCLASSTYPEID =" + p.GetDBParName("@PA1") + " order by FENTRYID ", p.CreateParameter("@PA1", wPrgKey));
+                DataTable dt = context.Database.SqlQuery(@" select * from SYS_LISTCODEENTRY where FCLASSTYPEID =" + context.GetDBParName("@PA1") + " order by FENTRYID ", context.CreateParameter("@PA1", wPrgKey));
 
 
                 if (dt.Rows.Count > 0) //如果有特定的单编规则
@@ -355,11 +355,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FInterID=T2.FInterID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + "  ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", FBillCode));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + "  ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", FBillCode));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 FBillCode = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -404,11 +404,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", FBillCode));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", FBillCode));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 FBillCode = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -448,11 +448,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         v = v.SubStringEx(0, FLENGHT, true);
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                 p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                 context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -469,7 +469,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         }
                     }
 
-                    var spSelect = p.SYS_LISTCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
+                    var spSelect = context.SYS_LISTCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
                     //查找特定单号规则，和ClassKey关联
                     sysListCodeNO sp = spSelect;
                     bool IsAdd = true;
@@ -492,12 +492,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         IsAdd = false;
                     }
 
-                    int i1 = 0;
+                    int attempts = 0;
                     do
                     {
                         StartNO = StartNO + 1;
-                        i1 = i1 + 1;
-                        if (i1 > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
+                        attempts = attempts + 1;
+                        if (attempts > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
 
                         FBillCode = "";
 
@@ -555,11 +555,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                     p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                     context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
 
                                                 if (dtBase.Rows.Count > 0)
                                                 {
@@ -604,10 +604,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ", p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ", context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                                 if (dtBase.Rows.Count > 0)
                                                 {
                                                     v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -647,11 +647,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             v = v.SubStringEx(0, FLENGHT, true);
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                    p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                    context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                                 if (dtBase.Rows.Count > 0)
                                                 {
                                                     v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -676,18 +676,18 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                             strSql = GetWhereSql(KeyList, ValueList, "=");
                         }
 
-                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + p.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
-                        dtBase = p.Database.SqlQuery(strSql, p.CreateParameter("@PA1", FBillCode));
+                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + context.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
+                        dtBase = context.Database.SqlQuery(strSql, context.CreateParameter("@PA1", FBillCode));
                     } while (dtBase.Rows.Count > 0);
 
                     sp.FSEQ = StartNO;
                     if (IsAdd == true)
                     {
-                        p.Add(sp);
+                        context.Add(sp);
                     }
                     else
                     {
-                        p.Update(sp);
+                        context.Update(sp);
                     }
 
                 }
@@ -697,7 +697,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                     DateTime dt_nowdate = DateTime.Now;
                     string mFBillCode = dt_nowdate.ToString("yyyyMMdd");
                     wKeyCode = mFBillCode;
-                    var spSelect = p.SYS_LISTCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
+                    var spSelect = context.SYS_LISTCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
                     //查找特定单号规则，和ClassKey关联
                     sysListCodeNO sp = spSelect;
                     bool IsAdd = true;
@@ -720,12 +720,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         IsAdd = false;
                     }
 
-                    int i1 = 0;
+                    int attempts = 0;
                     do
                     {
                         StartNO = StartNO + 1;
-                        i1 = i1 + 1;
-                        if (i1 > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
+                        attempts = attempts + 1;
+                        if (attempts > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
 
                         FBillCode = mFBillCode + StartNO.ToStringEx().PadLeft(4, '0');
                         strSql = "";
@@ -734,21 +734,21 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                             strSql = GetWhereSql(KeyList, ValueList, "=");
                         }
 
-                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + p.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
-                        dt = p.Database.SqlQuery(strSql, p.CreateParameter("@PA1", FBillCode));
+                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + context.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
+                        dt = context.Database.SqlQuery(strSql, context.CreateParameter("@PA1", FBillCode));
                     } while (dt.Rows.Count > 0);
 
                     sp.FSEQ = StartNO;
                     if (IsAdd == true)
                     {
-                        p.Add(sp);
+                        context.Add(sp);
                     }
                     else
                     {
-                        p.Update(sp);
+                        context.Update(sp);
                     }
                 }
-                p.SaveChanges();
+                context.SaveChanges();
                 return FBillCode;
             }
             catch (Exception ex)
@@ -775,7 +775,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
         /// <returns></returns>
         protected string CreateBatchNO(string strJSON, string wPrgKey, string TableName, string FBillNOField, string KeyList, string ValueList)
         {
-            using APPServerContext p = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
+            using APPServerContext context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {
                 Newtonsoft.Json.Linq.JObject joJSON = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(strJSON);
@@ -800,7 +800,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                 DataTable dtBase;
 
                 ////查询我的分录记录
-                DataTable dt = p.Database.SqlQuery("select * from SYS_BATCHCODEENTRY where FCLASSTYPEID =" + p.GetDBParName("@PA1") + " order by FENTRYID ", p.CreateParameter("@PA1", wPrgKey));
+                DataTable dt = context.Database.SqlQuery("select * from SYS_BATCHCODEENTRY where FCLASSTYPEID =" + context.GetDBParName("@PA1") + " order by FENTRYID ", context.CreateParameter("@PA1", wPrgKey));
 
 
                 if (dt.Rows.Count > 0) //如果有特定的批次编号规则
@@ -860,11 +860,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", FBillCode));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", FBillCode));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 FBillCode = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -909,11 +909,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", FBillCode));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", FBillCode));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 FBillCode = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -954,11 +954,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         v = v.SubStringEx(0, FLENGHT, true);
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -977,7 +977,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                     //由于要校验特定的编码是否已经存在,所以这里需要重新读取数据库
 
-                    var spSelect = p.SYS_BATCHCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
+                    var spSelect = context.SYS_BATCHCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
 
                     ////查找特定单号规则，和ClassKey关联
                     sysBatchCodeNO sp = spSelect;
@@ -1001,12 +1001,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         IsAdd = false;
                     }
 
-                    int i1 = 0;
+                    int attempts = 0;
                     do
                     {
                         StartNO = StartNO + 1;
-                        i1 = i1 + 1;
-                        if (i1 > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
+                        attempts = attempts + 1;
+                        if (attempts > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
 
                         FBillCode = "";
 
@@ -1063,11 +1063,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             }
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                 p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                 context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
 
                                                 if (dtBase.Rows.Count > 0)
                                                 {
@@ -1111,10 +1111,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             }
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ", p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ", context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                                 if (dtBase.Rows.Count > 0)
                                                 {
                                                     v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1155,11 +1155,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             v = v.SubStringEx(0, FLENGHT, true);
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                    p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                    context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                                 if (dtBase.Rows.Count > 0)
                                                 {
                                                     v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1184,20 +1184,20 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                             strSql = GetWhereSql(KeyList, ValueList, "=");
                         }
 
-                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + p.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
-                        dtBase = p.Database.SqlQuery(strSql, p.CreateParameter("@PA1", FBillCode));
+                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + context.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
+                        dtBase = context.Database.SqlQuery(strSql, context.CreateParameter("@PA1", FBillCode));
                     } while (dtBase.Rows.Count > 0);
 
 
                     sp.FSEQ = StartNO;
                     if (IsAdd == true)
                     {
-                        p.Add(sp);
+                        context.Add(sp);
 
                     }
                     else
                     {
-                        p.Update(sp);
+                        context.Update(sp);
                     }
 
                 }
@@ -1207,7 +1207,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                     DateTime dt_nowdate = DateTime.Now;
                     string mFBillCode = dt_nowdate.ToString("yyyyMMdd");
                     wKeyCode = mFBillCode;
-                    var spSelect = p.SYS_BATCHCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
+                    var spSelect = context.SYS_BATCHCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
 
                     //由于要校验特定的编码是否已经存在,所以这里需要重新读取数据库
 
@@ -1234,12 +1234,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         IsAdd = false;
                     }
 
-                    int i1 = 0;
+                    int attempts = 0;
                     do
                     {
                         StartNO = StartNO + 1;
-                        i1 = i1 + 1;
-                        if (i1 > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
+                        attempts = attempts + 1;
+                        if (attempts > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
 
 
                         FBillCode = mFBillCode + StartNO.ToString().PadLeft(4, '0');
@@ -1249,8 +1249,8 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         {
                             strSql = GetWhereSql(KeyList, ValueList, "=");
                         }
-                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + p.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
-                        dt = p.Database.SqlQuery(strSql, p.CreateParameter("@PA1", FBillCode));
+                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + context.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
+                        dt = context.Database.SqlQuery(strSql, context.CreateParameter("@PA1", FBillCode));
 
                     } while (dt.Rows.Count > 0);
 
@@ -1258,15 +1258,15 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                     if (IsAdd == true)
                     {
-                        p.Add(sp);
+                        context.Add(sp);
                     }
                     else
                     {
-                        p.Update(sp);
+                        context.Update(sp);
                     }
                 }
 
-                p.SaveChanges();
+                context.SaveChanges();
                 return FBillCode;
 
             }
@@ -1292,7 +1292,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
         /// <returns></returns>
         protected string CreateBarCodeNo(string strJSON, string wPrgKey, string TableName, string FBillNOField, string KeyList, string ValueList)
         {
-            using APPServerContext p = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
+            using APPServerContext context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             try
             {
                 Newtonsoft.Json.Linq.JObject joJSON = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(strJSON);
@@ -1317,7 +1317,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                 DataTable dtBase;
 
                 //查询我的分录记录
-                DataTable dt = p.Database.SqlQuery("select * from SYS_BARCODEENTRY where FCLASSTYPEID =" + p.GetDBParName("@PA1") + " order by FENTRYID ", p.CreateParameter("@PA1", wPrgKey));
+                DataTable dt = context.Database.SqlQuery("select * from SYS_BARCODEENTRY where FCLASSTYPEID =" + context.GetDBParName("@PA1") + " order by FENTRYID ", context.CreateParameter("@PA1", wPrgKey));
 
 
                 if (dt.Rows.Count > 0) //如果有特定的条码编号规则
@@ -1377,11 +1377,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", FBillCode));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", FBillCode));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 FBillCode = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1426,11 +1426,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", FBillCode));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", FBillCode));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 FBillCode = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1471,11 +1471,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                         v = v.SubStringEx(0, FLENGHT, true);
                                         if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                         {
-                                            dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                            dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                              p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                              context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                             if (dtBase.Rows.Count > 0)
                                             {
                                                 v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1493,7 +1493,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                     }
 
 
-                    var spSelect = p.SYS_BARCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
+                    var spSelect = context.SYS_BARCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
 
                     ////查找特定单号规则，和ClassKey关联
                     sysBarCodeNO sp = spSelect;
@@ -1517,12 +1517,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         IsAdd = false;
                     }
 
-                    int i1 = 0;
+                    int attempts = 0;
                     do
                     {
                         StartNO = StartNO + 1;
-                        i1 = i1 + 1;
-                        if (i1 > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
+                        attempts = attempts + 1;
+                        if (attempts > 1000) throw new Exception("单据编号已经循环超过1千次，有可能是死循环！");
 
                         FBillCode = "";
 
@@ -1579,11 +1579,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             }
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                 p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                 context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
 
                                                 if (dtBase.Rows.Count > 0)
                                                 {
@@ -1628,10 +1628,10 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
 
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ", p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ", context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                                 if (dtBase.Rows.Count > 0)
                                                 {
                                                     v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1670,11 +1670,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                                             v = v.SubStringEx(0, FLENGHT, true);
                                             if (string.IsNullOrEmpty(FCODECONTRAST) == false)
                                             {
-                                                dtBase = p.Database.SqlQuery(@" select T1.FCODE
+                                                dtBase = context.Database.SqlQuery(@" select T1.FCODE
                                                    from SYS_CODECONTRASTENTRY T1 
                                                      join SYS_CODECONTRAST T2 on T1.FINTERID=T2.FINTERID
-                                              where T2.FNUMBER=" + p.GetDBParName("@PA1") + " and T1.FVALUE=" + p.GetDBParName("@PA2") + " ",
-                                                    p.CreateParameter("@PA1", FCODECONTRAST), p.CreateParameter("@PA2", v));
+                                              where T2.FNUMBER=" + context.GetDBParName("@PA1") + " and T1.FVALUE=" + context.GetDBParName("@PA2") + " ",
+                                                    context.CreateParameter("@PA1", FCODECONTRAST), context.CreateParameter("@PA2", v));
                                                 if (dtBase.Rows.Count > 0)
                                                 {
                                                     v = dtBase.Rows[0]["FCODE"].ToStringEx();
@@ -1699,18 +1699,18 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                             strSql = GetWhereSql(KeyList, ValueList, "=");
                         }
 
-                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + p.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
-                        dtBase = p.Database.SqlQuery(strSql, p.CreateParameter("@PA1", FBillCode));
+                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + context.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
+                        dtBase = context.Database.SqlQuery(strSql, context.CreateParameter("@PA1", FBillCode));
                     } while (dtBase.Rows.Count > 0);
 
                     sp.FSEQ = StartNO;
                     if (IsAdd == true)
                     {
-                        p.Add(sp);
+                        context.Add(sp);
                     }
                     else
                     {
-                        p.Update(sp);
+                        context.Update(sp);
                     }
 
                 }
@@ -1721,7 +1721,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                     string mFBillCode = dt_nowdate.ToString("yyyyMMdd");
                     wKeyCode = mFBillCode;
 
-                    var spSelect = p.SYS_BARCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
+                    var spSelect = context.SYS_BARCODENO.SingleOrDefault(o => o.FCLASSTYPEID.Equals(wPrgKey) && o.FBILLCODE.Equals(wKeyCode));
                     //查找特定单号规则，和ClassKey关联
                     sysBarCodeNO sp = spSelect;
                     bool IsAdd = true;
@@ -1744,12 +1744,12 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                         IsAdd = false;
                     }
 
-                    int i1 = 0;
+                    int attempts = 0;
                     do
                     {
                         StartNO = StartNO + 1;
-                        i1 = i1 + 1;
-                        if (i1 > 3000) throw new Exception("单据编号已经循环超过3千次，有可能是死循环！");
+                        attempts = attempts + 1;
+                        if (attempts > 3000) throw new Exception("单据编号已经循环超过3千次，有可能是死循环！");
 
                         FBillCode = mFBillCode + StartNO.ToString().PadLeft(4, '0');
 
@@ -1759,21 +1759,21 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers
                             strSql = GetWhereSql(KeyList, ValueList, "=");
                         }
 
-                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + p.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
-                        dt = p.Database.SqlQuery(strSql, p.CreateParameter("@PA1", FBillCode));
+                        strSql = "select 1 from " + TableName + " nolock where " + FBillNOField + "=" + context.GetDBParName("@PA1") + " " + (strSql == "" ? "" : " and " + strSql);
+                        dt = context.Database.SqlQuery(strSql, context.CreateParameter("@PA1", FBillCode));
                     } while (dt.Rows.Count > 0);
 
                     sp.FSEQ = StartNO;
                     if (IsAdd == true)
                     {
-                        p.Add(sp);
+                        context.Add(sp);
                     }
                     else
                     {
-                        p.Update(sp);
+                        context.Update(sp);
                     }
                 }
-                p.SaveChanges();
+                context.SaveChanges();
                 return FBillCode;
             }
             catch (Exception ex)

@@ -51,14 +51,14 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
             }
             if(_doCheck && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData idempotentData))
             {
-                var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
+                var response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
                 if (idempotentData.ProcessStatus == (int)ProcessStatusState.SUCCESS)
                 {
                     //如果处理成功，则把该幂等值删除
                     _memoryCache.Remove(_idempotentKey);
                     return;
                 }
-                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode != StatusCodes.Status200OK)
+                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && response.StatusCode != StatusCodes.Status200OK)
                 {
                     _memoryCache.Remove(_idempotentKey);
                 }
@@ -74,11 +74,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
         {
             if (_doCheck && _memoryCache.TryGetValue(_idempotentKey, out IdempotentCacheData idempotentData))
             {
-                var Response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
-                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && Response.StatusCode == StatusCodes.Status200OK)
+                var response = JsonConvert.DeserializeObject<BaseResponse<object>>(JsonConvert.SerializeObject((context.Result as JsonResult)?.Value ?? (context.Result as ObjectResult)?.Value));
+                if (idempotentData.ProcessStatus == (int)ProcessStatusState.NOTSTART && response.StatusCode == StatusCodes.Status200OK)
                 {
                     idempotentData.ProcessStatus = (int)ProcessStatusState.SUCCESS;
-                    idempotentData.Result = Response;
+                    idempotentData.Result = response;
                 }
             }
         }
@@ -170,9 +170,9 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
         {
             context.HttpContext.Request.EnableBuffering();
             context.HttpContext.Request.Body.Position = 0;
-            StreamReader reader1 = new StreamReader(context.HttpContext.Request.Body);
+            StreamReader reader = new StreamReader(context.HttpContext.Request.Body);
 
-            string body = reader1.ReadToEnd();
+            string body = reader.ReadToEnd();
             context.HttpContext.Request.Body.Position = 0;
             // 判断关账
             var param = JsonConvert.DeserializeObject<InputBarCode<object>>(body);
@@ -246,11 +246,11 @@ namespace Fendevo.NetCore.O3App.WebApi.Filters
                     }
                 }
             }
-            if (context.HttpContext.Request.Headers.TryGetValue(IdempotentIpKeyHeaderName, out StringValues headerIp1) &&
-                context.HttpContext.Request.Headers.TryGetValue(IdempotentIdKeyHeaderName, out StringValues headerId1))
+            if (context.HttpContext.Request.Headers.TryGetValue(IdempotentIpKeyHeaderName, out StringValues headerIp) &&
+                context.HttpContext.Request.Headers.TryGetValue(IdempotentIdKeyHeaderName, out StringValues headerId))
             {
 
-                var headerIpValue = (string)headerIp1;
+                var headerIpValue = (string)headerIp;
                 _idempotentBillTypeKey = headerIpValue + ":" + _tranType;
                 if (_memoryCache.TryGetValue(_idempotentBillTypeKey, out string temp))
                 {
