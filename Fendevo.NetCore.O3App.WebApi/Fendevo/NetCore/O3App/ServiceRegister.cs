@@ -13,20 +13,20 @@ namespace Fendevo.NetCore.O3App
         public static void RegisteServices(WebHostBuilderContext builderContext,
             IServiceCollection services)
         {
-            var retSpace = typeof(ServiceRegister).Namespace;
-            var retLocation = Path.GetDirectoryName(typeof(ServiceRegister).Assembly.Location);
-            var retDir = new DirectoryInfo(retLocation);
+            var namespacePrefix = typeof(ServiceRegister).Namespace;
+            var programDirectory = Path.GetDirectoryName(typeof(ServiceRegister).Assembly.Location);
+            var programFolder = new DirectoryInfo(programDirectory);
             //取得程序目录内的所有程序集文件
-            var localDlls = retDir.EnumerateFiles("*.dll", SearchOption.TopDirectoryOnly);
+            var localDlls = programFolder.EnumerateFiles("*.dll", SearchOption.TopDirectoryOnly);
             Console.WriteLine($"Finded DllFiles: \n\t" + string.Join("\n\t", localDlls));
             var localAssemblies = localDlls
-                .Where(file => file.Name.StartsWith(retSpace) || file.Name.StartsWith("fendevo", StringComparison.CurrentCultureIgnoreCase))
+                .Where(file => file.Name.StartsWith(namespacePrefix) || file.Name.StartsWith("fendevo", StringComparison.CurrentCultureIgnoreCase))
                 .Select(file => Assembly.LoadFrom(file.FullName));
 
 
-            foreach (var Assembly in localAssemblies)
+            foreach (var assembly in localAssemblies)
             {
-                services.AddEnumerable(builderContext, Assembly);
+                services.AddEnumerable(builderContext, assembly);
             }
 
             services.AddSingleton<IConfigurationProvider>(
