@@ -5,6 +5,7 @@ using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.Model;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
 using System;
 using System.Collections.Generic;
@@ -93,9 +94,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WIPBarCode
                                 context.CreateParameter("@FINTERID", scheme.FINTERID), context.CreateParameter("@FWIPCODE", barcode));
                 if (codes.Count == 0)
                 {
-                    return new RetMessage { Status = 0, Message = "条码【" + barcode + "】信息未找到" };
+                    return new RetMessage { Status = RetStatus.Failure, Message = "条码【" + barcode + "】信息未找到" };
                 }
-                return new RetMessage { Status = 1, Message = string.Empty, Data = new Dictionary<string, object> { { "data", codes[0] } } };
+                return new RetMessage { Status = RetStatus.Success, Message = string.Empty, Data = new Dictionary<string, object> { { "data", codes[0] } } };
             }
         }
 

@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             string retData = string.Empty;
             RetMessage jsonRet = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -106,7 +106,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
 
                 ((Dictionary<string, object>)jsonRet.Data).Add("data", dtBillMaterial);
-                jsonRet.Status = 1;
+                jsonRet.Status = RetStatus.Success;
                 return jsonRet;
             }
         }
@@ -120,7 +120,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             RetMessage jsonRet = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -756,7 +756,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         }
                     }
                 }
-                jsonRet.Status = 1;
+                jsonRet.Status = RetStatus.Success;
                 ((Dictionary<string, object>)jsonRet.Data).Add("data", barCodeInfo);
                 return jsonRet;
             }
@@ -778,7 +778,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             RetMessage jsonRet = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1548,21 +1548,21 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         ToERPResult result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, tranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             ((Dictionary<string, object>)jsonRet.Data).Add("data", "WMS单号【" + fbillNo + "】审核成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
                     #endregion
 
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     ((Dictionary<string, object>)jsonRet.Data).Add("data", ($"单号【{fbillNo}】复核成功."));
                     return jsonRet;
                 }
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "复核异常," + ex.Message;
                 return jsonRet;
             }

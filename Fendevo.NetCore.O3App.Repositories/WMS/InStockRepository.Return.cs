@@ -25,7 +25,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             string billTypeId = request.billTypeID;
             RetMessage jsonRet = new RetMessage();
-            jsonRet.Status = 0;
+            jsonRet.Status = RetStatus.Failure;
             jsonRet.Message = string.Empty;
             jsonRet.Data = new Dictionary<string, object>();
 
@@ -800,19 +800,19 @@ VALUES(
                         ToERPResult result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】生产退库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     jsonRet.Data.Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】生产退库成功.");
                     return jsonRet;
                 }
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "生产退库异常," + ex.Message;
                 return jsonRet;
             }

@@ -28,7 +28,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             List<string> splitNewBarcodeList = new();
             var billTypeID = request.billTypeID;
-            RetMessage jsonRet = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            RetMessage jsonRet = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
@@ -152,10 +152,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         };
                         // 拆分条码
                         var splitBarcodeRet = await _barcodeService.SplitBarcode(splitInputDto);
-                        if (splitBarcodeRet.Status != 1)
+                        if (splitBarcodeRet.Status != RetStatus.Success)
                         {
                             // 拆分失败，报错
-                            jsonRet.Status = 0;
+                            jsonRet.Status = RetStatus.Failure;
                             jsonRet.Message = "自动拆分条码【" + barCodeMsg.FBARCODE + "】失败！";
                             return jsonRet;
                         }
@@ -923,13 +923,13 @@ VALUES(
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || result.ExecuteResult == false)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             retData.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】其他出库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
 
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     retData.Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】其他出库成功.");
                     retData.Add("request.barcodeList", splitNewBarcodeList);
                     return jsonRet;
@@ -938,7 +938,7 @@ VALUES(
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "其他出库异常," + ex.Message;
                 return jsonRet;
             }

@@ -37,7 +37,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         /// </summary>
         private async Task<RetMessage> Submit(InputBarCode<BD_BARCODERS2> request, List<BOS_SELBILL> selBillList, string table, bool isIn, string name)
         {
-            var ret = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var ret = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 try
@@ -228,7 +228,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                     //7.同步ERP
                     string billNos = string.Join(";", heads.Select(o => o.Value.FBILLNO));
-                    ret.Status = 1;
+                    ret.Status = RetStatus.Success;
                     if (needNowSyn.Count > 0)
                     {
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
@@ -243,7 +243,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 }
                 catch (Exception ex)
                 {
-                    ret.Status = 0;
+                    ret.Status = RetStatus.Failure;
                     ret.Message = name + "异常," + ex.Message;
                     return ret;
                 }
@@ -255,7 +255,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         /// </summary>
         public async Task<RetMessage> SaleCheckScanSourceBill(JObject request)
         {
-            var ret = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var ret = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 string billNo = request["FBILLNO"].ToStringEx();
@@ -273,7 +273,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 var scanned = context.Database.SqlQuery("SELECT FBARCODE,FMATERIALID,FQTY,FBASEQTY FROM T_SAL_OUTSTOCKCHECK WHERE FINTERID=" + context.GetDBParName("@FINTERID"),
                     context.CreateParameter("@FINTERID", interID));
                 ret.Data.Add("data", new { FINTERID = interID, FBILLNO = billNo, FSTATUS = head["FSTATUS"].ToInt(), ENTRY = entries, BARCODE = scanned });
-                ret.Status = 1;
+                ret.Status = RetStatus.Success;
                 return ret;
             }
         }
@@ -283,7 +283,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         /// </summary>
         public async Task<RetMessage> SaleCheckScanCode(JObject request)
         {
-            var ret = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var ret = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 string barcode = request["barCode"].ToStringEx().Trim();
@@ -331,7 +331,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     FLOT = row["FLOT"].ToStringEx(), FQTY = row["FQTY"].ToDecimal(), FBASEQTY = row["FBASEQTY"].ToDecimal(), FUNITID = row["FUNITID"].ToStringEx(),
                     FBASEUNITID = row["FBASEUNITID"].ToStringEx(), FSTOCKID = row["FSTOCKID"].ToStringEx(), FSTOCKLOCID = row["FSTOCKLOCID"].ToStringEx()
                 });
-                ret.Status = 1;
+                ret.Status = RetStatus.Success;
                 return ret;
             }
         }
@@ -341,7 +341,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         /// </summary>
         public async Task<RetMessage> SaleCheckTemporaryStorage(string FBILLNO, string orgID, List<BarCodeMsg<BD_BARCODERS2>> barcodeList)
         {
-            var ret = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var ret = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 var head = FindOutStock(context, FBILLNO, orgID, out string message);
@@ -352,7 +352,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 }
                 ret.Message = await Execute(context, Store(context, head["FINTERID"].ToStringEx(), barcodeList), new List<string>());
                 if (!string.IsNullOrEmpty(ret.Message)) return ret;
-                ret.Status = 1;
+                ret.Status = RetStatus.Success;
                 ret.Data.Add("data", $"单号【{FBILLNO}】暂存{barcodeList.Count}个条码.");
                 return ret;
             }
@@ -363,7 +363,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         /// </summary>
         public async Task<RetMessage> SaleCheckSubmit(string FBILLNO, string orgID, List<BarCodeMsg<BD_BARCODERS2>> barcodeList)
         {
-            var ret = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var ret = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
             {
                 var head = FindOutStock(context, FBILLNO, orgID, out string message);
@@ -403,7 +403,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 });
                 ret.Message = await Execute(context, commands, CheckBill.UpdateBarStatus("销售复核", status));
                 if (!string.IsNullOrEmpty(ret.Message)) return ret;
-                ret.Status = 1;
+                ret.Status = RetStatus.Success;
                 ret.Data.Add("data", $"单号【{FBILLNO}】复核成功.");
                 return ret;
             }

@@ -28,7 +28,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             string billTypeID = request.billTypeID;
             RetMessage jsonRet = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1074,14 +1074,14 @@ VALUES(
                     var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                     if (result == null || !result.ExecuteResult)
                     {
-                        jsonRet.Status = 1;  //成功返回值,前台判断是否停留
+                        jsonRet.Status = RetStatus.Success;  //成功返回值,前台判断是否停留
                         ((Dictionary<string, object>)jsonRet.Data).Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】外购退料成功,同步ERP失败：" + result?.Message);
                         return jsonRet;
                     }
                 }
                 #endregion
 
-                jsonRet.Status = 1;  //成功返回值,前台判断是否停留
+                jsonRet.Status = RetStatus.Success;  //成功返回值,前台判断是否停留
                 ((Dictionary<string, object>)jsonRet.Data).Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】外购退料成功.");
                 return jsonRet;
 
@@ -1092,7 +1092,7 @@ VALUES(
             {
                 // Any unexpected error before or after the transaction comes back as Status 0 with
                 // the exception text.
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "外购退料异常," + ex.Message;
                 return jsonRet;
             }

@@ -23,7 +23,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         public async Task<RetMessage> STKInStockSubmit(InputBarCode<BD_BARCODERS1> request, List<BOS_SELBILL> selBillList)
         {
             string billTypeID = request.billTypeID;
-            RetMessage jsonRet = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, dynamic>() };
+            RetMessage jsonRet = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, dynamic>() };
             try
             {
                 using (APPServerContext context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
@@ -970,20 +970,20 @@ VALUES(
                         ToERPResult result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】外购入库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
                     #endregion
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     jsonRet.Data.Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】外购入库成功.");
                     return jsonRet;
                 }
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "外购入库异常," + ex.Message;
                 return jsonRet;
             }

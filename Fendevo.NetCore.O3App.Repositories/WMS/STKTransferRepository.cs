@@ -30,7 +30,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             string billTypeID = request.billTypeID;
             string NoSourceBillTypeID = request.billTypeID;
-            var jsonRet = new RetMessage() { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var jsonRet = new RetMessage() { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
@@ -1229,7 +1229,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             ((Dictionary<string, object>)jsonRet.Data).Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】调拨成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
@@ -1237,14 +1237,14 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
 
                     #endregion
 
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     ((Dictionary<string, object>)jsonRet.Data).Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】调拨成功.");
                     return jsonRet;
                 }
             }
             catch (Exception e)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "调拨异常," + e.Message;
                 return jsonRet;
             }

@@ -27,7 +27,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         public async Task<RetMessage> SUBInStkPickmtl(InputBarCode<BD_BARCODERS2> request, List<BOS_SELBILL> selBillList)
         {
             string billTypeID = request.billTypeID;
-            RetMessage jsonRet = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            RetMessage jsonRet = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
 
             try
             {
@@ -754,7 +754,7 @@ VALUES(
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             jsonRet.Data.Add("data", $"WMS单号【{string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList())}】委外入库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
@@ -762,14 +762,14 @@ VALUES(
 
                     #endregion 执行事务操作
 
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     jsonRet.Data.Add("data", $"单号【{string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList())}】委外入库成功.");
                     return await Task.Run(() => jsonRet);
                 }
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "委外入库异常," + ex.Message;
                 return jsonRet;
             }

@@ -20,7 +20,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             string billTypeID = request.billTypeID;
             var jsonRet = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -786,20 +786,20 @@ VALUES(
                     var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                     if (result == null || !result.ExecuteResult)
                     {
-                        jsonRet.Status = 1;
+                        jsonRet.Status = RetStatus.Success;
                         jsonRet.Data.Add("data", $"WMS单号【{string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList())}】委外退货成功,同步ERP失败：{result?.Message}");
                         return jsonRet;
                     }
                     else
                     {
-                        jsonRet.Status = 1;
+                        jsonRet.Status = RetStatus.Success;
                         jsonRet.Data.Add("data", $"单号【{string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList())}】委外退货成功.");
                         return await Task.Run(() => jsonRet);
                     }
                 }
                 else
                 {
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     jsonRet.Data.Add("data", $"单号【{string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList())}】委外退货成功.");
                     return await Task.Run(() => jsonRet);
                 }
@@ -808,7 +808,7 @@ VALUES(
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "委外入库异常," + ex.Message;
                 return jsonRet;
             }

@@ -25,7 +25,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
 
             var billTypeID = request.billTypeID;
-            var jsonRet = new RetMessage() { Status = 0, Message = string.Empty, Data = new Dictionary<string, object> { } };
+            var jsonRet = new RetMessage() { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object> { } };
             try
             {
                 using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))//创建数据库上下文对象
@@ -1031,12 +1031,12 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             ((Dictionary<string, object>)jsonRet.Data).Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】委外领料成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     ((Dictionary<string, object>)jsonRet.Data).Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】委外领料成功.");
 
 
@@ -1046,7 +1046,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "委外领料异常," + ex.Message;
                 return jsonRet;
             }

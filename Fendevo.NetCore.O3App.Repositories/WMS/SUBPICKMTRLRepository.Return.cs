@@ -35,7 +35,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             var billTypeID = request.billTypeID;
             // Status stays 0 on every error path. Message carries the reason, and Data carries the
             // success text.
-            var jsonRet = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var jsonRet = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 using (var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID))
@@ -977,13 +977,13 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             // result may be null, in which case the sync error text is empty.
                             jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】委外退料成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     jsonRet.Data.Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】委外退料成功.");
                     // Task.Run only wraps the finished result.
                     return await Task.Run(() => jsonRet);
@@ -993,7 +993,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             {
                 // Any other exception ends here with Status 0. If it happens after the commit, the
                 // slips stay written.
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "委外退料异常," + ex.Message;
                 return jsonRet;
             }

@@ -28,7 +28,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             RetMessage jsonRet = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1652,7 +1652,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             }
             #endregion
 
-            jsonRet.Status = 1;  //正常扫描完条码
+            jsonRet.Status = RetStatus.Success;  //正常扫描完条码
             ((Dictionary<string, object>)jsonRet.Data).Add("data", barCodeInfo);
             return jsonRet;
         }

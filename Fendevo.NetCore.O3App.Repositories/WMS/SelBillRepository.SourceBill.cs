@@ -22,7 +22,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             string retData = string.Empty;
             RetMessage jsonRet = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -245,7 +245,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         jsonRet.Data.Add("data2", templist);
                         break;
                 }
-                jsonRet.Status = 1;
+                jsonRet.Status = RetStatus.Success;
                 return jsonRet;
             }
             finally

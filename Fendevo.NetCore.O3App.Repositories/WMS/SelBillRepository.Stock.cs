@@ -18,7 +18,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             RetMessage jsonRet = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -72,7 +72,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     location.FSTOCKSTATUSALL = await GetStockStatus(context, location.FSTOCKSTATUSTYPE, false);
                 }
                 jsonRet.Data.Add("data", location);
-                jsonRet.Status = 1;
+                jsonRet.Status = RetStatus.Success;
 
                 #endregion
 
@@ -88,7 +88,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
         {
             RetMessage jsonRet = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -97,7 +97,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             {
                 List<Basic> stocks = await GetStockStatus(context, string.Empty, true);
                 jsonRet.Data.Add("data", stocks);
-                jsonRet.Status = 1;
+                jsonRet.Status = RetStatus.Success;
                 return jsonRet;
             }
             finally

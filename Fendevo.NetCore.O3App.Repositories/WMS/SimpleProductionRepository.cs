@@ -97,7 +97,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             // Status 0 means failure. Every early return sets only Message.
             RetMessage jsonRet = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -931,20 +931,20 @@ VALUES(
                         var result = APPWmsCommonFunc.SubmitToERP(LoginInfo.DBAias, request.TranType, needNowSyn);
                         if (result == null || !result.ExecuteResult)
                         {
-                            jsonRet.Status = 1;
+                            jsonRet.Status = RetStatus.Success;
                             jsonRet.Data.Add("data", "WMS单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产退库成功,同步ERP失败：" + result?.Message);
                             return jsonRet;
                         }
                     }
 
-                    jsonRet.Status = 1;
+                    jsonRet.Status = RetStatus.Success;
                     jsonRet.Data.Add("data", "单号【" + string.Join(";", dicHead.Select(o => o.Value.FBILLNO).ToList()) + "】简单生产退库成功.");
                     return jsonRet;
                 }
             }
             catch (Exception ex)
             {
-                jsonRet.Status = 0;
+                jsonRet.Status = RetStatus.Failure;
                 jsonRet.Message = "简单生产退库异常," + ex.Message;
                 return jsonRet;
             }
