@@ -720,7 +720,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     //查询可用库存
                     string selectWhere = string.Empty;
                     decimal FQTY = 0, FBASEUNITQTY = 0, FSECUNITQTY = 0;
-                    if (barCodeInfo.FBARTYPE == 3)
+                    if (barCodeInfo.FBARTYPE == (int)BarcodeType.Box)
                     {
                         if (barCodeInfo.FISKFPERIOD.ToBoolean())
                         {

@@ -96,7 +96,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             jsonRet.Message = string.Format("条码【{0}】已禁用!", sub.FBARCODE); ;
                             return jsonRet;
                         }
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (selectDr["FBASEQTY"].ToDecimal() != sub.FBASEQTY)
                             {

@@ -112,7 +112,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             return jsonRet;
                         }
 
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (selectDr["FINBOX"].ToBoolean())
                             {
@@ -133,7 +133,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     var splitBarcodeSqlList = new List<string>();
                     // 判断是否需要自动拆分：数量不足的条码
                     var needSplitBarcodeList = barcodeEntry2
-                        .Where(o => o.FBARTYPE == 2 && o.FQTY < o.FADJUSTQTY)
+                        .Where(o => o.FBARTYPE == (int)BarcodeType.Material && o.FQTY < o.FADJUSTQTY)
                         .ToList();
 
                     foreach (var barCodeMsg in needSplitBarcodeList)

@@ -115,7 +115,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             jsonRet.Message = $"条码【{item.FBARCODE}】已禁用!";
                             return jsonRet;
                         }
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (selectDr["FINBOX"].ToBoolean())
                             {

@@ -11,6 +11,7 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
+using Fendevo.NetCore.O3App.Shared.Utils;
 
 namespace Fendevo.NetCore.O3App.Repositories.WMS
 {
@@ -86,7 +87,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             ret.Message = string.Format("条码【{0}】已禁用!", o.FBARCODE);
                             return ret;
                         }
-                        if (row["FBARTYPE"].ToInt() < 3)
+                        if (row["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (row["FBASEQTY"].ToDecimal() != o.FBASEQTY)
                             {

@@ -5,6 +5,7 @@ using Fendevo.NetCore.O3App.Domain.Interface;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
+using Fendevo.NetCore.O3App.Shared.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -121,7 +122,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     }
 
                     //是否箱码
-                    if (selectDr["FBARTYPE"].ToInt() < 3)
+                    if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                     {
                         // An item already packed in a box cannot be returned on its own.
                         if (selectDr["FINBOX"].ToBoolean())

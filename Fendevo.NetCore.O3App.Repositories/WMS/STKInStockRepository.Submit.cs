@@ -98,7 +98,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             jsonRet.Message = string.Format("条码【{0}】已禁用!", sub.FBARCODE);
                             return jsonRet;
                         }
-                        if (selectDr["FBARTYPE"].ToInt() < 3)  // 箱码的话就不判断
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)  // 箱码的话就不判断
                         {
                             if (selectDr["FINBOX"].ToBoolean())
                             {

@@ -130,7 +130,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             return jsonRet;
                         }
 
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             if (selectDr["FQTY"].ToDecimal() != sub.FQTY)
                             {

@@ -89,7 +89,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         jsonRet.Message = $"条码【{msg.FBARCODE}】已禁用!";
                         return jsonRet;
                     }
-                    if (TypeExtend.ToInt(selectDr["FBARTYPE"]) < 3)
+                    if (TypeExtend.ToInt(selectDr["FBARTYPE"]) < (int)BarcodeType.Box)
                     {
                         if (TypeExtend.ToBoolean(selectDr["FINBOX"]))
                         {

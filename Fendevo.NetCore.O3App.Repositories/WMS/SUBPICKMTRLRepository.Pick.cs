@@ -101,7 +101,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             return jsonRet;
                         }
 
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             //被装箱
                             if (selectDr["FINBOX"].ToBoolean())

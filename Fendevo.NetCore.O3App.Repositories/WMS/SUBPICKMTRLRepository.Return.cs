@@ -119,7 +119,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         }
                         // Only bar types below 3 get the in-box and stock-status checks. The rest
                         // need only exist and not be disabled.
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             //检查是否已经装箱
                             if (selectDr["FINBOX"].ToBoolean())

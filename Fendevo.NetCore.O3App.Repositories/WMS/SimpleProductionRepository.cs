@@ -186,7 +186,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             return jsonRet;
                         }
                         //如果是条码
-                        if (selectDr["FBARTYPE"].ToInt() < 3)
+                        if (selectDr["FBARTYPE"].ToInt() < (int)BarcodeType.Box)
                         {
                             // The scanned quantity must equal the stored one exactly. Any change
                             // since scanning rejects the submit.
