@@ -8,7 +8,7 @@ using Xunit;
 namespace Fendevo.NetCore.O3App.Test.Jobs
 {
     /// <summary>Runs apart from the other test of SYS_ENANNOU, whose newest rows both read.</summary>
-    [Collection("Jobs9Announcements")]
+    [Collection("Announcements")]
     public class ServiceControllerTest
     {
         private const string User = "J9SVCUSER";
