@@ -7,6 +7,7 @@ using Fendevo.NetCore.O3App.Domain.Models;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.BaseData.Model;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.Energy.IServices;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
 using Microsoft.AspNetCore.Mvc;
 using Fendevo.NetCore.O3App.WebApi.Models;
@@ -37,7 +38,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getTreeList(eType);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -55,7 +56,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getElectricityOverView(id);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -74,7 +75,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getUnitByPointNbr(PointNbr);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -92,7 +93,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getWaterOverView(id);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -110,7 +111,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getGasOverView(id);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -128,7 +129,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getElectList(id, startdate, enddate);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -147,7 +148,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getHistoryData(boxNbr);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -165,7 +166,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getWaterList(id, startdate, enddate);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }
@@ -183,7 +184,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.Energy
             {
 
                 var response = await _ElectricityService.getGasList(id, startdate, enddate);
-                if (response == null || response.Status == 0)
+                if (response == null || response.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(response.Message);
                 }

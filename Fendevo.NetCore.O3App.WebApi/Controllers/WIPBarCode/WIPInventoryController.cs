@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using Fendevo.NetCore.O3App.Domain;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WIPBarCode.Model;
+using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
 using Fendevo.NetCore.O3App.WebApi.Models;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WIPBarCode
                 //1.获取条码信息
                 var p = await service.GetWIPBarcode(data);
                 // Null or Status 0 is a failure; the message is null when there was no result.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }

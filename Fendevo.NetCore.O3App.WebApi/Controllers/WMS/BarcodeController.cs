@@ -58,7 +58,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var result = await _barcodeService.GetMESWorkOrderInfo(barcode);
                 // A reply with Status 0 counts as a failure, and its Message becomes the error
                 // text. The same check comes before every unwrap in this controller.
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -82,7 +82,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // Stock-taking lookups take no bill type, unlike GetBarcodeInfo below.
                 var result = await _barcodeService.GetStockTakingBarcodeInfo(barcode, orgId);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -104,7 +104,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Stock-taking adjustment imports use the same ImportBarcodeDto as ImportBarCode
                 // but a separate service call.
                 var result = await _barcodeService.ImportStockTakingBarCode(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -130,7 +130,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // billType is required by the service; isMix defaults to false when the query
                 // omits it.
                 var result = await _barcodeService.GetBarcodeInfo(barcode, billType, orgId, isMix);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -154,7 +154,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // isMix defaults to false here as well. The reply is checked for Status 0 like the
                 // others, but it is not unwrapped.
                 var result = await _barcodeService.GetBarcodeInfoIsAdd(barcode, orgId, isMix);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -178,7 +178,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var result = await this.TryProcess<Domain.Models.LoginRequest, object>(async (input) =>
             {
                 var result = await _barcodeService.SplitBarcode(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -211,7 +211,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Merging follows the same rule as splitting, but it always returns the "data"
                 // entry whatever the transaction type.
                 var result = await _barcodeService.MergeBarcode(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -235,7 +235,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Edits are passed to the service as received. A Status 0 reply fails the request
                 // before anything is returned.
                 var result = await _barcodeService.UpBarcodeInfo(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -257,7 +257,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var result = await this.TryProcess<Domain.Models.LoginRequest, object>(async (input) =>
             {
                 var result = await _barcodeService.ImportBarCode(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -281,7 +281,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Packing and unpacking follow the same rule: Status 0 fails the request,
                 // otherwise the "data" entry is returned.
                 var result = await _barcodeService.InBox(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }
@@ -301,7 +301,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var result = await this.TryProcess<Domain.Models.LoginRequest, object>(async (input) =>
             {
                 var result = await _barcodeService.OutBox(inputDto);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(result.Message);
                 }

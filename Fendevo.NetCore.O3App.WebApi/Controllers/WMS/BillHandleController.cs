@@ -52,7 +52,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // set by the service. A Status 0 reply becomes an error carrying the reply's
                 // Message.
                 var result = await _Service.QueryBillInfo(data);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -73,7 +73,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Barcode checks use the same unwrap: Data must be a Dictionary<string, object>
                 // with a "data" key.
                 var result = await _Service.QueryBarCode(data);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -94,7 +94,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Only orgID, tranType, fbillNo and barcodeList are forwarded; any other fields of
                 // the request are not used here.
                 var result = await _Service.CheckSubmit(request.orgID, request.tranType, request.fbillNo, request.barcodeList);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }

@@ -32,7 +32,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // para is forwarded unchanged. The reply's Data must be a Dictionary<string,
                 // object> with a "data" key, or the cast or lookup throws.
                 var ret = await _callMaterialService.GetCallBillInfo(para);
-                if (ret == null || ret.Status == 0)
+                if (ret == null || ret.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(ret.Message);
                 }
@@ -47,7 +47,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // The whole list of call bills goes in one service call, so a single Status 0
                 // reply fails the whole request.
                 var ret = await _callMaterialService.CallMaterialSubmit(callBills);
-                if (ret == null || ret.Status == 0)
+                if (ret == null || ret.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(ret.Message);
                 }
@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // The barcode comes from the query string and is forwarded as given.
                 var ret = await _callMaterialService.CallMaterialQueryBarcode(barcode);
-                if (ret == null || ret.Status == 0)
+                if (ret == null || ret.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(ret.Message);
                 }
@@ -76,7 +76,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Starts sending for one bill number taken from the query string, while SendTo
                 // below takes a list in the body.
                 var ret = await _callMaterialService.StartSend(billNo);
-                if (ret == null || ret.Status == 0)
+                if (ret == null || ret.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(ret.Message);
                 }
@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             {
                 // All bill numbers go in one call and come back as a single reply for the batch.
                 var ret = await _callMaterialService.SendTo(billNo);
-                if (ret == null || ret.Status == 0)
+                if (ret == null || ret.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(ret.Message);
                 }

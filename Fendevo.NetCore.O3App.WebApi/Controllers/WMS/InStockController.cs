@@ -47,7 +47,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         var result = await service.InStockSubmit(request);
                         // A zero Status counts as failure, just like a null result. The service's
                         // message is raised through O3AppException.
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -73,7 +73,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         // Follows the same contract as InStockSubmit: a zero Status fails, and
                         // only Data["data"] goes back.
                         var result = await service.RetStockSubmit(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }

@@ -41,7 +41,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         var result = await service.MisInStockSubmit(request);
                         // A null result or a zero Status is a failure, reported with the service's
                         // message.
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -62,7 +62,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 async  (input) =>
                     {
                         var result = await service.MisRetStockSubmit(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }

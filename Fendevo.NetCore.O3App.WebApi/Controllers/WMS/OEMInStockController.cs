@@ -48,7 +48,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         var result = await service.InStockSubmit(request);
                         // A zero Status means the service rejected the submit, and the exception
                         // carries the service's message.
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -74,7 +74,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         // Uses the same failure and unwrapping rules as InStockSubmit, with
                         // BD_BARCODERS5 rows.
                         var result = await service.RetStockSubmit(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }

@@ -48,7 +48,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         var result = await service.SaleOutStockSubmit(request);
                         // Every action here treats a null result or a zero Status as failure. Each
                         // throws O3AppException with the service's message inside TryProcess.
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -75,7 +75,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     async (input) =>
                     {
                         var result = await service.SaleInStockSubmit(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -100,7 +100,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         // This goes to its own service method, separate from SaleOutStockSubmit,
                         // even though the request type is the same.
                         var result = await service.SaleOutStockSuitSubmit(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -125,7 +125,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         // This is the return counterpart of SaleOutStockSuitSubmit, routed to its
                         // own service method.
                         var result = await service.SaleInStockSuitSubmit(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -152,7 +152,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                         // There is no [Idempotent] on this action, so every repeated scan reaches
                         // the service.
                         var result = await service.SaleCheckScanSourceBill(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -176,7 +176,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     async (input) =>
                     {
                         var result = await service.SaleCheckScanCode(request);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -202,7 +202,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     {
                         var result = await service.SaleCheckTemporaryStorage(request.FBILLNO, request.orgID,
                             request.barcodeList);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }
@@ -224,7 +224,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                     {
                         var result = await service.SaleCheckSubmit(request.FBILLNO, request.orgID,
                             request.barcodeList);
-                        if (result == null || result.Status == 0)
+                        if (result == null || result.Status == RetStatus.Failure)
                         {
                             throw new O3AppException(result.Message);
                         }

@@ -42,7 +42,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var res = await _pickInventoryService.GetPickInventoryDetail(para);
                 // Only Status 0 counts as failure. Any other status value, negative ones included,
                 // is returned as success.
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     // The service's Message becomes the exception text, so the error keeps the
                     // service's own wording.
@@ -72,7 +72,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Scanning and removing share this one endpoint. para is passed through unchanged,
                 // so the service decides which of the two happens.
                 var res = await _pickInventoryService.ScanOrRemoveBarcode(para);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -98,7 +98,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Unlike the other actions on this controller, splitting goes to the barcode
                 // service.
                 var res = await _barcodeService.SplitBarcode(para);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -124,7 +124,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // type is passed through unchecked. Per the summary, 0 lists delivery tasks and 1
                 // lists picking tasks; any other value reaches the service as is.
                 var res = await _pickInventoryService.GetPickTaskList(companyId,type);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -148,7 +148,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Claiming is keyed only by companyId and billNo. Which task is claimed depends on
                 // billNo alone within the company.
                 var res = await _pickInventoryService.TakePickTask(companyId,billNo);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -173,7 +173,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // The pallet is looked up by containerNo within companyId. Both come straight from
                 // the query string.
                 var res = await _pickInventoryService.GetContainerInfo(companyId, containerNo);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -197,7 +197,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Only the detail row id is sent; unlike the other lookups here, no companyId is
                 // passed.
                 var res = await _pickInventoryService.GetInventoryInfo(taskSubRowDetailId);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -221,7 +221,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // This only queries material data for the barcode. Recording a scan goes through
                 // PickTaskScanBarcode.
                 var res = await _pickInventoryService.QueryBarcode(companyId, barcode);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -246,7 +246,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // This records the delivery scan. PickTaskQueryBarcode is the lookup-only
                 // counterpart.
                 var res = await _pickInventoryService.ScanBarcode(para);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -270,7 +270,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Error reports use the same Status 0 failure rule and "data" unwrapping as every
                 // other action here.
                 var res = await _pickInventoryService.ErrorReport(para);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }

@@ -37,7 +37,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             return await TryProcess<LoginRequest, object>(async input =>
             {
                 var res = await _pickMtrlService.PickMtrlSubmit(request);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -63,7 +63,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Production returns also create a document, so they carry the same duplicate
                 // guard and the same Status 0 failure rule.
                 var res = await _pickMtrlService.ReturnMtrlSubmit(request);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }
@@ -88,7 +88,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // Line-feed scans create a purchase receipt document per the summary, so this
                 // action is marked [Idempotent] like the other two.
                 var res = await _pickMtrlService.FeedMtrlSubmit(request);
-                if (res == null || res.Status == 0)
+                if (res == null || res.Status == RetStatus.Failure)
                 {
                     throw new Domain.O3AppException(res.Message);
                 }

@@ -46,7 +46,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var p = await service.STKInStockSubmit(request);
                 // A null result and a Status of 0 both count as failure; the exception carries the
                 // service message, or null when there was no result.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }
@@ -69,7 +69,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 //1.创建生产退料入库单
                 var p = await service.PURRetStockSubmit(request);
                 // Same failure rule and Data shape as STKInStockSubmit.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }

@@ -44,7 +44,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var p = await service.STKTransferSubmit(request);
                 // A null result or Status 0 is a failure; with no result, the exception message is
                 // null.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }

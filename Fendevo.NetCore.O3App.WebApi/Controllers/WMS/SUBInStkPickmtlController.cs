@@ -48,7 +48,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var p = await service.SUBInStkPickmtl(request);
                 // Null or Status 0 means the bill was not created; the service message becomes the
                 // exception text.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }
@@ -71,7 +71,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 //1.创建生产退料单
                 var p = await service.SUBOutStkPickmtl(request);
                 // Same failure rule and return shape as SUBInStkPickmtl.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }

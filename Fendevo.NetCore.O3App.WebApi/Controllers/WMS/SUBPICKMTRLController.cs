@@ -46,7 +46,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var p = await service.SUBPICKMTRL(request);
                 // A null result or Status 0 aborts with the service message, which is null when no
                 // result came back.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }
@@ -69,7 +69,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 //1.创建生产线退料单
                 var p = await service.SUBRETURNMTRL(request);
                 // The failure rule and Data shape match SUBPICKMTRL.
-                if (p == null || p.Status == 0)
+                if (p == null || p.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(p?.Message);
                 }

@@ -58,7 +58,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var result = await service.QuerySourceBillInfo(data);
                 // A status of 0 means the service refused, and its Message becomes the error text.
                 // Any other status counts as success.
-                if (result == null||result.Status == 0)
+                if (result == null||result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -83,7 +83,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await service.QueryBarCode(data);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -110,7 +110,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // The JSON body goes to the service untouched, so this endpoint applies no checks
                 // on its fields.
                 var result = await service.QueryStockStatus(data);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -136,7 +136,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 // This endpoint follows the same status rule as QueryStockStatus, where 0 fails
                 // and any other value succeeds, but it calls a different service query.
                 var result = await service.QueryStockData(data);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }

@@ -44,7 +44,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
                 var result = await _service.SimplePickMtrlSubmit(request);
                 // A status of 0 is a refusal, and its Message is raised as the error. Every other
                 // status is success.
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -71,7 +71,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await _service.SimpleReturnMtrlSubmit(request);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -97,7 +97,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             return await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await _service.SimpleInStockSubmit(request);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
@@ -122,7 +122,7 @@ namespace Fendevo.NetCore.O3App.WebApi.Controllers.WMS
             var response = await this.TryProcess<LoginRequest, object>(async input =>
             {
                 var result = await _service.SimpleOutStockSubmit(request);
-                if (result == null || result.Status == 0)
+                if (result == null || result.Status == RetStatus.Failure)
                 {
                     throw new O3AppException(result.Message);
                 }
