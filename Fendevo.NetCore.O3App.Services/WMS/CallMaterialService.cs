@@ -44,7 +44,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = String.Empty,
                 Data = new Dictionary<string, object>(),
             };
@@ -154,7 +154,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
 
             // Status is 1 even when no bill matches, and the data is then an empty list.
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "获取叫料单信息成功！";
             result.Data.Add("data", callBills);
             return result;
@@ -174,7 +174,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // Status 0 at once, with no rollback of earlier work.
             var result = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = String.Empty,
                 Data = new Dictionary<string, object>(),
             };
@@ -1049,7 +1049,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // quantity changes and the issued flag stay written. Messages for several bills
                 // are joined with no separator.
                 result.Message += "发料单号" + callBill.CallBillNo +
-                                  (pickResult.Status == 0
+                                  (pickResult.Status == RetStatus.Failure
                                       ? "失败:" + pickResult.Message
                                       : "成功:" + pickResult.Data["data"].ToStringEx());
 
@@ -1057,7 +1057,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
             // Status is 1 whenever every bill gets past validation, even if the pick service
             // failed for some of them.
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Data.Add("data", "发料成功！" + result.Message);
             return result;
         }
@@ -1071,7 +1071,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = String.Empty,
                 Data = new Dictionary<string, object>(),
             };
@@ -1148,7 +1148,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 return result;
             }
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "获取条码信息成功";
             // Index 0 always exists here, because JudgeBarcode accepts only exactly one row.
             result.Data.Add("data", barcodeInfos[0]);
@@ -1164,7 +1164,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = String.Empty,
                 Data = new Dictionary<string, object>(),
             };
@@ -1173,7 +1173,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // updated and the method falls through with Status 0.
             if (LoginInfo.OperatorIdDic.IsNullOrEmpty() || LoginInfo.OperatorIdDic.Count() == 0)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "未找到承运人（业务员）信息！";
             }
             else
@@ -1188,7 +1188,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 await _callMaterialRepository.ExecuteSqlAsync(sql);
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "开始配送成功！";
                 result.Data.Add("data", "开始配送成功！");
             }
@@ -1205,7 +1205,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             var result = new RetMessage
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = String.Empty,
                 Data = new Dictionary<string, object>(),
             };
@@ -1243,7 +1243,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
             await _callMaterialRepository.ExecuteSqlAsync(sql);
 
-            result.Status = 1;
+            result.Status = RetStatus.Success;
             result.Message = "送达成功！";
             result.Data.Add("data", "送达成功！");
 

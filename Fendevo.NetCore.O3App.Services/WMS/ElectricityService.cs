@@ -51,7 +51,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             // Status starts at 0 and is set to 1 only after the data has been added. Every failure
             // is thrown instead of returned, so a caller never receives this object with Status 0.
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 // eType is an int, so formatting it cannot break the quoting and needs no
@@ -62,7 +62,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 // deserialize into a list of EnergyInfoDto.
                 var cmd = await _electricityRepository.GetInfoAsync(strSql,1);
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", JsonOperator.JsonDeserialize<List<EnergyInfoDto>>(cmd));
                 return result;
             }
@@ -76,7 +76,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
         public async Task<RetMessage> getElectricityOverView(string id)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 // The four queries run one after another, each awaited before the next is built.
@@ -193,7 +193,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 returnObj.Add("pointConfigList", Objarry);
 
                 result.Data.Add("data", returnObj);
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 return result;
             }
             catch (Exception ex)
@@ -207,14 +207,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         public async Task<RetMessage> getUnitByPointNbr(string PointNbr)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 var strSql = "SELECT FNAME FROM T_EC_DEVICEPDA where FDEVICE='" + EscapeSql(PointNbr) + "'";
 
                 var cmd = await _electricityRepository.GetUnit(strSql);
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", cmd);
                 return result;
             }
@@ -226,7 +226,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
         public async Task<RetMessage> getWaterOverView(string id)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 // As in the electricity overview, the first T_EC_WATEROVERVIEW row is required. An
@@ -266,7 +266,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     Objarry1.Add(item);
                 }
                 returnObj.Add("pointConfigList", Objarry1);
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", returnObj);
                 return result;
             }
@@ -278,7 +278,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
         public async Task<RetMessage> getGasOverView(string id)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 var strSql = "SELECT * FROM T_EC_GASOVERVIEW where FFACTORYMODELID='" + EscapeSql(id) + "'";
@@ -379,7 +379,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 }
                 returnObj.Add("pointConfigList", item4);
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", returnObj);
                 return result;
             }
@@ -396,7 +396,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         public async Task<RetMessage> getElectList(string id, string startdate, string enddate)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 // All three arguments are escaped. The dates keep their quotes, so any text MySQL
@@ -425,7 +425,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         Objarry.Add(item);
                     }
                 }
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", Objarry);
                 return result;
             }
@@ -440,7 +440,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         public async Task<RetMessage> getWaterList(string id, string startdate, string enddate)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 var strSql = "select * from T_EC_WATERLIST where FFACTORYMODELID='" + EscapeSql(id) + "' AND FSHOWTIME between '" + EscapeSql(startdate) + "' and '" + EscapeSql(enddate) + "'";
@@ -460,7 +460,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         Objarry.Add(item);
                     }
                 }
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", Objarry);
                 return result;
             }
@@ -475,7 +475,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         public async Task<RetMessage> getGasList(string id, string startdate, string enddate)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 var strSql = "select * from T_EC_GASLIST where FFACTORYMODELID='" + EscapeSql(id) + "' AND FSHOWTIME between '" + EscapeSql(startdate) + "' and '" + EscapeSql(enddate) + "'";
@@ -495,7 +495,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         Objarry.Add(item);
                     }
                 }
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", Objarry);
                 return result;
             }
@@ -511,7 +511,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         /// </summary>
         public async Task<RetMessage> getHistoryData(string boxNbr)
         {
-            var result = new RetMessage { Status = 0, Message = string.Empty, Data = new Dictionary<string, object>() };
+            var result = new RetMessage { Status = RetStatus.Failure, Message = string.Empty, Data = new Dictionary<string, object>() };
             try
             {
                 // Bounds are read from DateTime.Now separately for each day, with the same
@@ -565,7 +565,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     JObjarry3.Add(item);
                 }
                 returnObj.Add("yesterdayDataList", JObjarry3);
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Data.Add("data", returnObj);
                 return result;
             }

@@ -46,7 +46,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -55,13 +55,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             {
                 if (sourceFormId.IsNullOrEmpty())
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "拣货错误：源单类型未传递！";
                     return result;
                 }
                 if (sourceBillNo.IsNullOrEmpty())
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "拣货错误：源单编号未传递！";
                     return result;
                 }
@@ -170,14 +170,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 }
                 else
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "暂未有该单据的处理方案！";
                     return result;
                 }
 
                 if (sourceBillInfoTable.Rows.Count == 0)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "拣货错误，未查询到源单信息，请检查是否未审核或已禁用！";
                     return result;
                 }
@@ -461,7 +461,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                 #endregion 最后返回的冻结行列表 需将唯独返回的行 放在前面显示
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "拣货信息获取成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", pickInventoryResult);
                 return result;
@@ -481,7 +481,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -496,7 +496,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     DataTable dt = _pickInventoryRepository.SqlQuery(sqlStr);
                     if (dt.Rows.Count == 0)
                     {
-                        result.Status = 0;
+                        result.Status = RetStatus.Failure;
                         result.Message = "删除拣货信息失败，未找到当前拣货信息，可能已被他人删除！";
                         return result;
                     }
@@ -539,7 +539,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     await _pickInventoryRepository.ExecuteSqlAsync(sqlList);
 
-                    result.Status = 1;
+                    result.Status = RetStatus.Success;
                     ((Dictionary<string, object>)result.Data).Add("data", "删除拣货信息成功！");
                     return result;
                 }
@@ -550,7 +550,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 sqlList.Add(sqlStr);
                 await _pickInventoryRepository.ExecuteSqlAsync(sqlList);
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 ((Dictionary<string, object>)result.Data).Add("data", "扫码成功！");
                 return result;
             }
@@ -679,7 +679,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -779,13 +779,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     infoList.Add(list1);
                 }
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 ((Dictionary<string, object>)result.Data).Add("data", infoList);
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "获取拣货任务列表失败：" + ex.Message;
                 return result;
             }
@@ -801,7 +801,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -815,7 +815,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 DataTable dt = _pickInventoryRepository.SqlQuery(strSql);
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "认领拣货任务失败：未查询到当前单号的拣货任务单！";
                     return result;
                 }
@@ -845,14 +845,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             str = "待分播";
                             break;
                     }
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = $"该拣货任务状态为[{str}]，无法认领！";
                     return result;
                 }
                 string userId = LoginInfo.OperatorIdDic.ContainsKey("WHY") ? LoginInfo.OperatorIdDic["WHY"] : "";
                 if (userId.IsNullOrEmpty())
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "认领拣货任务失败：当前账户未绑定仓管员角色！";
                     return result;
                 }
@@ -862,14 +862,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                            WHERE FBILLNO='{SqlLiteral(taskBillNo)}'";
                 await _pickInventoryRepository.ExecuteSqlAsync(updateStr);
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "认领拣货任务成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", "认领拣货任务成功！");
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "认领拣货任务失败：" + ex.Message;
                 return result;
             }
@@ -885,7 +885,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
          {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -899,7 +899,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var list = await _pickInventoryRepository.SqlQueryAsync<PickTaskContainer>(strSql);
                 if (list == null || list.Count == 0)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "获取容器信息失败：未查询到当前容器！";
                     return result;
                 }
@@ -915,14 +915,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 DataTable dt = _pickInventoryRepository.SqlQuery(strSql2);
                 item.Materials.AddRange(dt.AsEnumerable().Select(o => o["FMATERIALID"].ToStringEx()));
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "获取容器信息成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", item);
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "获取容器信息失败：" + ex.Message;
                 return result;
             }
@@ -932,7 +932,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1009,19 +1009,19 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var list = await _pickInventoryRepository.SqlQueryAsync<PickTaskInventoryInfo>(strSql);
                 if (list == null || list.Count == 0)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "获取库存信息失败：未查询到任何可用库存！";
                     return result;
                 }
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "获取库存信息成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", list);
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "获取库存信息失败：" + ex.Message;
                 return result;
             }
@@ -1037,7 +1037,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1047,7 +1047,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var barcodeList = dt1.AsEnumerable().Select(o => o["FBARCODE"].ToStringEx()).ToList();
                 if (barcodeList.Contains(barcode))
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "该条码已被拣！";
                     return result;
                 }
@@ -1056,19 +1056,19 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 string judgeResult = JudgeBarcode(barcodeInfos);
                 if (!judgeResult.IsNullOrEmpty())
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = judgeResult;
                     return result;
                 }
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "获取条码信息成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", barcodeInfos[0]);
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "获取条码信息失败：" + ex.Message;
                 return result;
             }
@@ -1083,7 +1083,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1093,14 +1093,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 var currentInventoryRowInfo = _pickInventoryRepository.SqlQuery("SELECT * FROM T_STK_PICKTASTENTRY1 WHERE FDETAILID='" + SqlLiteral(para.InventoryRowDetailId) + "'");
                 if (currentInventoryRowInfo.Rows.Count == 0)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "未查询到当前行库存信息！";
                     return result;
                 }
                 var allScannedBarcodeTable = _pickInventoryRepository.SqlQuery("SELECT * FROM T_STK_PICKTASTENTRY2");
                 if (allScannedBarcodeTable.AsEnumerable().Select(o => o["FBARCODE"].ToStringEx()).ToList().Contains(para.Barcode))
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "该条码已被拣！";
                     return result;
                 }
@@ -1108,7 +1108,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 string judgeResult = JudgeBarcode(barcodeInfos);
                 if (!judgeResult.IsNullOrEmpty())
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = judgeResult;
                     return result;
                 }
@@ -1119,13 +1119,13 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 decimal totalQty = currentInventoryRowInfo.Rows[0]["FQTY"].ToDecimal();
                 if (scannedBarcodeQty == totalQty)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = "当前库存行已捡完！";
                     return result;
                 }
                 if (scannedBarcodeQty + para.Qty > totalQty)
                 {
-                    result.Status = 0;
+                    result.Status = RetStatus.Failure;
                     result.Message = $"当前库存行已扫数量{scannedBarcodeQty}+当前扫描数量{para.Qty}大于总数量{totalQty}！";
                     return result;
                 }
@@ -1226,14 +1226,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     }
                 }
 
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "扫码成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", "扫码成功！");
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "扫码失败：" + ex.Message;
                 return result;
             }
@@ -1248,7 +1248,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             RetMessage result = new RetMessage()
             {
-                Status = 0,
+                Status = RetStatus.Failure,
                 Message = string.Empty,
                 Data = new Dictionary<string, object>()
             };
@@ -1293,14 +1293,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                        )";
 
                 await _pickInventoryRepository.ExecuteSqlAsync(sqlStr);
-                result.Status = 1;
+                result.Status = RetStatus.Success;
                 result.Message = "异常上报成功！";
                 ((Dictionary<string, object>)result.Data).Add("data", "异常上报成功！");
                 return result;
             }
             catch (Exception ex)
             {
-                result.Status = 0;
+                result.Status = RetStatus.Failure;
                 result.Message = "异常上报失败：" + ex.Message;
                 return result;
             }

@@ -52,7 +52,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // lookup or posting happens.
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // This code is the key for the stock-flow rule lookup and is also stamped on the
@@ -63,7 +63,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // These services report failures this way and do not throw.
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "外购入库对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "外购入库对应的出入库流程信息未找到" };
             }
 
             // TranType is set only after both checks pass, so a refused request leaves it
@@ -81,7 +81,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // Returns use their own code, so they need their own configured rules, separate from
@@ -90,7 +90,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, tranType);
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "外购退料对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "外购退料对应的出入库流程信息未找到" };
             }
 
             request.TranType = tranType;

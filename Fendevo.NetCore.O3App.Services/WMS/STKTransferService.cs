@@ -50,7 +50,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // No barcodes means Status 0 and no database work.
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // The lookup and the request must carry this same code. The repository receives the
@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // exception.
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "调拨管理对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "调拨管理对应的出入库流程信息未找到" };
             }
 
             // Set only on the success path, so early returns leave the request untouched.

@@ -51,7 +51,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // An empty barcode list is answered with Status 0 before any lookup.
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // The receipt code is both the rule lookup key and the TranType given to the
@@ -62,7 +62,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // 0.
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "委外入库对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "委外入库对应的出入库流程信息未找到" };
             }
 
             request.TranType = tranType;
@@ -78,7 +78,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // Returns have their own code, so rules configured only for receipts do not let a
@@ -87,7 +87,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, tranType);
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "委外退货对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "委外退货对应的出入库流程信息未找到" };
             }
 
             // Stamped only after validation, so the repository always gets the type that was

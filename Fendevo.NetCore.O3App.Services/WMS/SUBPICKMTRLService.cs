@@ -51,7 +51,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // No barcodes means an immediate Status 0 with nothing queried.
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // The same code drives the rule lookup and is written to the request for the
@@ -61,7 +61,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             // An organisation with no rule for this type gets Status 0 instead of a posted issue.
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "委外领料对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "委外领料对应的出入库流程信息未找到" };
             }
 
             request.TranType = tranType;
@@ -77,7 +77,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
         {
             if (request.barcodeList == null || request.barcodeList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "提交信息为空" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "提交信息为空" };
             }
 
             // Material returns use a separate code, so they need rules of their own.
@@ -85,7 +85,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             List<BOS_SELBILL> selBillList = await _selBillRepository.QuerySelBill(request.orgID, tranType);
             if (selBillList == null || selBillList.Count <= 0)
             {
-                return new RetMessage() { Status = 0, Message = "委外退料对应的出入库流程信息未找到" };
+                return new RetMessage() { Status = RetStatus.Failure, Message = "委外退料对应的出入库流程信息未找到" };
             }
 
             // Set after both checks, so a refused request keeps its original TranType.

@@ -63,7 +63,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 data.Property("tranType") == null ||
                 data.Property("orgID") == null)
             {
-                return new RetMessage { Status = 0, Message = "传参信息错误，存在未定义的参数" };
+                return new RetMessage { Status = RetStatus.Failure, Message = "传参信息错误，存在未定义的参数" };
             }
 
             var result = await repository.QueryBarCode(data);
@@ -89,7 +89,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     ||  data.Property("tranType")?.Value.ToString().ToUpperEx()=="QM_STKAPPCHANGE"
                     ))
                 {
-                    return new RetMessage { Status = 0, Message = "传参信息错误，存在未定义的参数" };
+                    return new RetMessage { Status = RetStatus.Failure, Message = "传参信息错误，存在未定义的参数" };
                 }
             }
 
