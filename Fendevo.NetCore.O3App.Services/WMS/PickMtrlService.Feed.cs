@@ -69,7 +69,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             return retMsg;
                         }
 
-                        if (check.FBARTYPE.ToInt() < 3)//箱码不处理
+                        if (check.FBARTYPE.ToInt() < (int)BarcodeType.Box)//箱码不处理
                         {
                             if (check.FINBOX.ToBoolean())
                             {

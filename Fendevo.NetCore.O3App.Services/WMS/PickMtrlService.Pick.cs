@@ -83,7 +83,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                         // Only codes whose type is below 3 get the in-box and stock-status checks;
                         // other types skip both.
-                        if(barcodeCheckInfo.FBARTYPE.ToInt() < 3)
+                        if(barcodeCheckInfo.FBARTYPE.ToInt() < (int)BarcodeType.Box)
                         {
                             if (barcodeCheckInfo.FINBOX.ToBoolean())
                             {

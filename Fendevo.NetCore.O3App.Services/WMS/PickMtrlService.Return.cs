@@ -74,7 +74,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
 
                     //不考虑箱码
-                    if (barcodeCheckInfo.FBARTYPE.ToInt()<3)
+                    if (barcodeCheckInfo.FBARTYPE.ToInt()<(int)BarcodeType.Box)
                     {
                         if (barcodeCheckInfo.FINBOX.ToBoolean())
                         {

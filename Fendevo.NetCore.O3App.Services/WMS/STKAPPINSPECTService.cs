@@ -11,6 +11,7 @@ using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using System.Collections.Generic;
 using Fendevo.NetCore.O3App.Repositories.WMS;
 using Fendevo.NetCore.O3App.Shared;
+using Fendevo.NetCore.O3App.Shared.Utils;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using Fendevo.Data;
@@ -595,7 +596,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     if (barInfo.Count > 1) throw new O3AppException($"条码【{s.FBARCODE}】信息存在多条记录!");
                     var binInfo = barInfo.FirstOrDefault();
                     if (binInfo.FDELETED) throw new O3AppException($"条码【{s.FBARCODE}】已禁用!");
-                    if (binInfo.FBARTYPE < 3)
+                    if (binInfo.FBARTYPE < (int)BarcodeType.Box)
                     {
                         if (binInfo.FINBOX) throw new O3AppException($"条码【{s.FBARCODE}】不符规则，原因:已入箱!");
                         if (binInfo.FSTOCKSTATUS != 1 && request.Reason.ToInt() != 6)

@@ -9,6 +9,7 @@ using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IRepositories;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Shared;
+using Fendevo.NetCore.O3App.Shared.Utils;
 using Fendevo.NetCore.O3App.Repositories.WMS;
 using BD_BARCODERS2 = Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model.BD_BARCODERS2;
 
@@ -68,7 +69,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             retInfo.Message = $"条码【{item.FBARCODE}】已禁用!";
                             return retInfo;
                         }
-                        if (barcode.FBARTYPE.ToInt() < 3)
+                        if (barcode.FBARTYPE.ToInt() < (int)BarcodeType.Box)
                         {
                             if (barcode.FQTY != item.FQTY)
                             {

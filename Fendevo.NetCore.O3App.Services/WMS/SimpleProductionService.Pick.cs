@@ -8,6 +8,7 @@ using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.IServices;
 using Fendevo.NetCore.O3App.Domain.UnitOfWork.WMS.Model;
 using Fendevo.NetCore.O3App.Repositories.WMS;
 using Fendevo.NetCore.O3App.Shared;
+using Fendevo.NetCore.O3App.Shared.Utils;
 
 
 namespace Fendevo.NetCore.O3App.Services.WMS
@@ -80,7 +81,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             return res;
                         }
                         //判断在系统中是否已入柜
-                        if (barSys.FBARTYPE.ToInt() < 3)
+                        if (barSys.FBARTYPE.ToInt() < (int)BarcodeType.Box)
                         {
                             if (barSys.FINBOX.ToBoolean())
                             {
@@ -141,7 +142,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     //检查并处理 所有涉及上游扫码的可拆分条码
                     /*****************************************需要自动拆分的条码**********************************************/
                     List<string> splitSqlList = new List<string>();
-                    foreach (var barcode in waitSaveBarcodes.Where(o=>o.FBARTYPE == 2 && o.FQTY < o.FADJUSTQTY).ToList())
+                    foreach (var barcode in waitSaveBarcodes.Where(o=>o.FBARTYPE == (int)BarcodeType.Material && o.FQTY < o.FADJUSTQTY).ToList())
                     {
                         //自动拆分
                         var splitInputDto = new SplitInputDto();

@@ -98,7 +98,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             return message;
                         }
                         //1为一维码标签，2为二维码标签
-                        if (info.FBARTYPE.ToInt() < 3)
+                        if (info.FBARTYPE.ToInt() < (int)BarcodeType.Box)
                         {
                             //箱码不需要验证
                             if (info.FINBOX.ToBoolean())
