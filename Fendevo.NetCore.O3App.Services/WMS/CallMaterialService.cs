@@ -1295,7 +1295,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
             }
 
             // Only stock status 1 is accepted, and every other value is rejected.
-            if (barcodeInfo.FSTOCKSTATUS != 1)
+            if (barcodeInfo.FSTOCKSTATUS != (int)StockStatus.IN)
             {
                 result = "该条码非在库状态！";
                 return result;

@@ -1403,7 +1403,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 judgeResult = "该条码被装箱，请先拆箱！";
                 return judgeResult;
             }
-            if (barcodeInfo.FSTOCKSTATUS != 1)
+            if (barcodeInfo.FSTOCKSTATUS != (int)StockStatus.IN)
             {
                 judgeResult = "该条码非在库状态！";
                 return judgeResult;

@@ -599,7 +599,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     if (binInfo.FBARTYPE < (int)BarcodeType.Box)
                     {
                         if (binInfo.FINBOX) throw new O3AppException($"条码【{s.FBARCODE}】不符规则，原因:已入箱!");
-                        if (binInfo.FSTOCKSTATUS != 1 && request.Reason.ToInt() != 6)
+                        if (binInfo.FSTOCKSTATUS != (int)StockStatus.IN && request.Reason.ToInt() != 6)
                             throw new O3AppException($"条码【{s.FBARCODE}】不符规则，原因: 未处于入库状态!");
                     }
                 }
