@@ -95,6 +95,9 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                 {
                     throw new O3AppException("领用类型必填!");
                 }
+                // The stock check below refuses a take-out after the bill and some stock rows are
+                // written, so they are written in one transaction, which the refusal rolls back.
+                context.Database.BeginTransaction();
                 #region 领用表头
                 interID = Guid.NewGuid().ToStringEx();
                 //单据编号
@@ -179,6 +182,7 @@ namespace Fendevo.NetCore.O3App.Repositories.Equipment
                 }
 
 
+                context.Database.CommitTransaction();
                 return errMsg;
             }
             finally

@@ -38,11 +38,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal(15m, (decimal)Assert.Single(parts)["fqty"]);
             // a part with no stock row gets one
             Assert.Equal(3m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP2'").Rows[0][0]));
-            // a take-out beyond the stock is refused and leaves it; one of the whole stock empties it
-            var take = new { basicType = "-1", data = body.data, SData = new[] { new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 4, FNote = "" } } };
+            // a take-out beyond the stock is refused and leaves the stock of every part; one of the whole stock empties it
+            var take = new { basicType = "-1", data = body.data, SData = new[] { new { FSparePartID = "J10SP1", FAddStoragePrice = 1.0, FAmount = 1, FNote = "" }, new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 4, FNote = "" } } };
             Assert.Equal("备件领用失败，备件库存数量不足", (string)HostHttp.Post(client, "SparePart/SparePartStorage", take)["message"]);
             Assert.Equal(3m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP2'").Rows[0][0]));
-            take.SData[0] = new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 3, FNote = "" };
+            Assert.Equal(15m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP1'").Rows[0][0]));
+            take.SData[1] = new { FSparePartID = "J10SP2", FAddStoragePrice = 1.0, FAmount = 3, FNote = "" };
             Assert.True((bool)HostHttp.Post(client, "SparePart/SparePartStorage", take)["success"]);
             Assert.Equal(0m, Convert.ToDecimal(TestDb.Run("SELECT FCOUNT FROM T_ENG_SPAREINVENTORY WHERE FINTERID='J10SP2'").Rows[0][0]));
             Assert.Equal("领用类型必填!", (string)HostHttp.Post(client, "SparePart/SparePartStorage", new { basicType = "1", data = new { FAddStorageTypeID = "" }, SData = body.SData })["message"]);
