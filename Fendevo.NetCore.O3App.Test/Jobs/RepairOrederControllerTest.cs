@@ -53,6 +53,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             HostHttp.Post(client, "RepairOreder/MaintenanceReport", report);
             Assert.Equal(2, Convert.ToInt32(TestDb.Run("SELECT FORDERSTATUS FROM T_ENG_EPMTWOMANAGE WHERE FINTERID='J10RO1'").Rows[0][0]));
             Assert.Equal(1, TestDb.Run("SELECT * FROM T_ENG_EPMTWOMANAGEENTRY2 WHERE FRELATIONID='J10RO1B'").Rows.Count);
+
+            // a new line takes the number after the order's last line
+            report.repair[0] = new { FInterID = "J10RO1", FDetailID = "", FOrderStatus = "1", IsNew = true, FMachinePartID = "", FImage = "", FRequirements = "r", FNote = "n" };
+            HostHttp.Post(client, "RepairOreder/MaintenanceReport", report);
+            Assert.Equal(3, Convert.ToInt32(TestDb.Run("SELECT MAX(FENTRYID) FROM T_ENG_EPMTWOMANAGEENTRY1 WHERE FINTERID='J10RO1'").Rows[0][0]));
         }
 
         [Fact]
