@@ -977,6 +977,11 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     EscapeSql(codeAdd.FSRCINFO.FMODETAILID));
 
                         exeSqlStrList.Add(sqlStr);
+
+                        if (!updateBarcodeList.ContainsKey(codeAdd.FBARCODE))
+                            updateBarcodeList.Add(codeAdd.FBARCODE, new TBarStatus { FSTOCKID = codeAdd.FSTOCKID, FSTOCKLOCID = codeAdd.FSTOCKLOCID, FISBOX = codeAdd.FISBOX == 1, FSTOCKSTATUSID = codeAdd.FSTOCKSTATUSID });
+                        if (codeAdd.FISBOX == 1 && !updateBarcodeList.ContainsKey(codeAdd.FBOXBARCODE))
+                            updateBarcodeList.Add(codeAdd.FBOXBARCODE, new TBarStatus { FSTOCKID = codeAdd.FSTOCKID, FSTOCKLOCID = codeAdd.FSTOCKLOCID, FISBOX = true, FSTOCKSTATUSID = codeAdd.FSTOCKSTATUSID });
                     }
                     );
 
