@@ -147,7 +147,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                     {
                         continue;
                     }
-                    decimal? sum = 0;
+                    decimal? sum = 1;
                     foreach (var entryGroup in entryGroups)
                     {
                         // Source rows are matched on material, lot, auxiliary property and
@@ -186,7 +186,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                         // box FQTY 60 gives 60 / 20 = 3 boxes.
                         sum = pkValue == 100 && sourceData != null && sourceData.Length > 0 ? sourceData[0]["FASSISTTOTALQTY"].ToDecimal() : 1;
                     }
-                    // The divisor is whatever the entry-group loop last set. The rows summed are
+                    // The divisor is whatever the entry-group loop last set, or 1 when no entry
+                    // group found a source row, as in the no-source branch. The rows summed are
                     // matched on the group key without FID.
                     boxCount += haveSourceDatas.Where(b => b.FSRCFORMID == haveSourceGroup.Key.FSRCFORMID && b.FSRCBILLNO == haveSourceGroup.Key.FSRCBILLNO && b.FSRCENTRYID == haveSourceGroup.Key.FSRCENTRYID && b.FDEPTID == haveSourceGroup.Key.FDEPTID && b.FBOMID == haveSourceGroup.Key.FBOMID).Sum(a => a.FQTY / sum).ToDecimal();
 
