@@ -845,6 +845,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             , sum, sumBase, EscapeSqlText(updateMtrlSource.Key.FPPBOMDETAILID)));
                             }
                         }
+
+                        data.Value.ForEach(o =>
+                        {
+                            if (!updateBarcodeList.ContainsKey(o.FBARCODE))
+                                updateBarcodeList.Add(o.FBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = o.FISBOX == 1, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                            if (o.FISBOX == 1 && !updateBarcodeList.ContainsKey(o.FBOXBARCODE))
+                                updateBarcodeList.Add(o.FBOXBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = true, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                        });
                     }
 
                     entryID = 1;
