@@ -532,8 +532,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             if (isScan)
                                             {
                                                 isScan = false;
-                                                myItem.FBASEQTY = tempQty;
-                                                myItem.FQTY = GetMaterQty2(context, myItem.FMATERIALID, myItem.FBASEUNITID, myItem.FUNITID, tempQty, 6);
+                                                myItem.FBASEQTY = remainQty;
+                                                myItem.FQTY = GetMaterQty2(context, myItem.FMATERIALID, myItem.FBASEUNITID, myItem.FUNITID, remainQty, 6);
                                                 myItem.FSRCID = hisList[i].FSRCID;
                                                 myItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
                                                 myItem.FSRCDETAILID = hisList[i].FSRCDETAILID;
@@ -542,9 +542,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                             else
                                             {
                                                 var tNewItem = myItem.CreateDeepCopy();
-                                                tNewItem.FBASEQTY = tempQty;
+                                                tNewItem.FBASEQTY = remainQty;
                                                 tNewItem.FSECUNITQTY = 0;
-                                                tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, tempQty, 6);
+                                                tNewItem.FQTY = GetMaterQty2(context, tNewItem.FMATERIALID, tNewItem.FBASEUNITID, tNewItem.FUNITID, remainQty, 6);
                                                 tNewItem.FSRCID = hisList[i].FSRCID;
                                                 tNewItem.FSRCENTRYID = hisList[i].FSRCENTRYID;
                                                 tNewItem.FSRCDETAILID = hisList[i].FSRCDETAILID;

@@ -70,6 +70,25 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void A_return_larger_than_what_the_first_receipt_line_has_left_splits_over_both_lines()
+        {
+            var p = WmsRows.Prefix("SimpleProduction");
+            WmsRows.Barcode(p, 1, 5);
+            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID,FISCONTROLQTY) SELECT @p0,@p0,'SP_OUTSTOCK',@p0,'SP_INSTOCK','SP_OUTSTOCK',40,1,0,0,1,1,'',0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
+            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTSP_INSTOCK','J12BTSP_OUTSTOCK',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
+            TestDb.Run("INSERT INTO T_SP_INSTOCK (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,'J12BTSP_INSTOCK',@p1,'2031-03-01',0,40)", p + "R", p);
+            // Both receipt lines took in 5; 3 of the first have been returned, so 2 are left on it.
+            TestDb.Run("INSERT INTO T_SP_INSTOCKENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FREALQTY,FBASEREALQTY,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,5,5,'',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,5,5,'','')", p + "E1", p + "E2", p + "R", p + "M", p + "U");
+            TestDb.Run("INSERT INTO T_SP_OUTSTOCKENTRY (UID,FINTERID,FDETAILID,FSRCDETAILID,FMATERIALID,FREALQTY,FBASEREALQTY) VALUES (@p0,@p0,@p0,@p1,@p2,3,3)", p + "O", p + "E1", p + "M");
+            var scan = WmsRows.Scan(p);
+            (scan["FSRCFORMID"], scan["FSRCBILLNO"]) = ("SP_INSTOCK", p + "R");
+
+            Assert.Contains("简单生产退库成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleOutStock", WmsRows.Request(p, scan))["data"]);
+            var lines = TestDb.Run("SELECT GROUP_CONCAT(CONCAT(E.FSRCDETAILID,'/',CAST(E.FBASEREALQTY AS SIGNED)) ORDER BY E.FBASEREALQTY) FROM T_SP_OUTSTOCKENTRY E JOIN T_SP_OUTSTOCK H ON H.FINTERID=E.FINTERID WHERE E.FMATERIALID=@p0", p + "M");
+            Assert.Equal(p + "E1/2," + p + "E2/3", (string)lines.Rows[0][0]);
+        }
+
+        [Fact]
         public void A_return_of_no_source_barcodes_with_a_null_or_empty_source_form_writes_each_once()
         {
             var p = WmsRows.Prefix("SimpleProduction");
