@@ -968,10 +968,10 @@ VALUES(
 
             var exeSqlList = new List<string>()
                 {
-                    string.Format(@"DELETE FROM T_SP_RETURNMTRL WHERE {0}  ", null),
-                    string.Format(@"DELETE FROM T_SP_RETURNMTRLENTRY1 WHERE {0} ", null),
-                    string.Format(@"DELETE FROM SynchroTask WHERE {0} ", null),
-                    string.Format(@"DELETE FROM BD_BARCODERS2 WHERE {0} ", null),
+                    string.Format(@"DELETE FROM T_SP_RETURNMTRL WHERE FBILLNO='{0}'  ", headId?.Replace("'", "''")),
+                    string.Format(@"DELETE FROM T_SP_RETURNMTRLENTRY1 WHERE FBILLNO='{0}' ", entryId?.Replace("'", "''")),
+                    string.Format(@"DELETE FROM SynchroTask WHERE FBILLNO='{0}' ", headId?.Replace("'", "''")),
+                    string.Format(@"DELETE FROM BD_BARCODERS2 WHERE FBILLNO='{0}' ", entryId?.Replace("'", "''")),
 
                 };
 
