@@ -482,6 +482,14 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     #endregion
                 }
+                //更新关联条码(含箱码，箱码内条码)
+                barcodeList.Concat(inventoryList).Where(o => !updateBarcodeList.ContainsKey(o.FBARCODE)).ForEach(o => updateBarcodeList.Add(o.FBARCODE, new TBarStatus
+                {
+                    FSTOCKID = o.FSTOCKID,
+                    FSTOCKLOCID = o.FSTOCKLOCID,
+                    FISBOX = o.FISBOX == 1,
+                    FSTOCKSTATUSID = o.FSTOCKSTATUSID
+                }));
 
                 if (strSqlList.Count > 0)
                 {
