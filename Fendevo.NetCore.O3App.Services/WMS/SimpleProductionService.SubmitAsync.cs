@@ -665,6 +665,13 @@ VALUES(
                                 });
                             }
                         }
+                        list1.ForEach(o =>
+                        {
+                            if (!frm.updateBarcodeList.ContainsKey(o.FBARCODE))
+                                frm.updateBarcodeList.Add(o.FBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = o.FISBOX == 1, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                            if (o.FISBOX == 1 && !frm.updateBarcodeList.ContainsKey(o.FBOXBARCODE))
+                                frm.updateBarcodeList.Add(o.FBOXBARCODE, new TBarStatus { FSTOCKID = o.FSTOCKID, FSTOCKLOCID = o.FSTOCKLOCID, FISBOX = true, FSTOCKSTATUSID = o.FSTOCKSTATUSID });
+                        });
                     }
 
                     bill.Value.FDATE = request.FDate.IsNullOrEmpty() ? System.DateTime.Now : Convert.ToDateTime(request.FDate);

@@ -459,6 +459,14 @@ VALUES(
 
                     }
 
+                    //更新关联条码(含箱码，箱码内条码)
+                    barCodeList.Concat(barCodeListTransit).Where(o => !updateBarcodeList.ContainsKey(o.FBARCODE)).ForEach(o => updateBarcodeList.Add(o.FBARCODE, new TBarStatus
+                    {
+                        FSTOCKID = o.FSTOCKID,
+                        FSTOCKLOCID = o.FSTOCKLOCID,
+                        FISBOX = o.FISBOX == 1,
+                        FSTOCKSTATUSID = o.FSTOCKSTATUSID
+                    }));
                     exeSqlList.AddRange(CheckBill.UpdateBarStatus(billType, updateBarcodeList));
 
                     List<string> needNowSyn = new List<string>();
