@@ -617,8 +617,7 @@ VALUES(
 				}
 
 				// fQty is BaseQty converted from the base unit into the material's stock unit,
-				// rounded to 6 places. GetMaterQty returns non-positive quantities unchanged, so
-				// on the deduction path fQty equals BaseQty with no conversion. Example: a base
+				// rounded to 6 places, keeping its sign on the deduction path. Example: a base
 				// rate of 1/1, a stock rate of 12/1 and BaseQty 24 give 24 * 1 / 12 = 2.
 				decimal fQty = GetMaterQty(context, stkInventoryValue.MaterialID, stkInventoryValue.BaseUnitID, mStoreUnitId, stkInventoryValue.BaseQty, 6);
 
@@ -860,7 +859,7 @@ WHERE FCOMPANYID = '" + EscapeSql(stkInventoryValue.orgID) + "' " + strWhere;
 				throw new Exception("数量转换异常：第二单位为空!");
 			}
 
-			if (Qty <= 0)
+			if (Qty == 0)
 			{
 				return Qty;
 			}

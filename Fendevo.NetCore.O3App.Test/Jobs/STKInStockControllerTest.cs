@@ -19,6 +19,21 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void A_return_of_a_material_stocked_in_another_unit_takes_the_quantity_off_in_that_unit()
+        {
+            var p = WmsRows.Prefix("STKInStock");
+            WmsRows.Flow(p, "STK_INSTOCK");
+            WmsRows.Flow(p, "PUR_MRB");
+            WmsRows.Barcode(p, 0, 0, 12);
+            TestDb.Run("UPDATE T_BD_MATERIAL SET FSTOREUNITID=@p0 WHERE FINTERID=@p1", p + "DZ", p + "M");
+            TestDb.Run("INSERT INTO T_BD_UNITCONVERTRATE (UID,FUNITID,FCURRENTUNITID,FMATERIALID,FCONVERTNUMERATOR,FCONVERTDENOMINATOR) VALUES (@p0,@p0,@p0,'',1,1),(@p1,@p1,@p1,'',12,1)", p + "U", p + "DZ");
+
+            Assert.Contains("外购入库成功", (string)WmsRows.Post(p, "STKInStock/STKInStockSubmit", WmsRows.Request(p, WmsRows.Scan(p, null, 12)))["data"]);
+            Assert.Contains("外购退料成功", (string)WmsRows.Post(p, "STKInStock/PURRetStockSubmit", WmsRows.Request(p, WmsRows.Scan(p, null, 12)))["data"]);
+            Assert.Equal(0m, System.Convert.ToDecimal(TestDb.Run("SELECT FQTY FROM T_STK_INVENTORY WHERE FMATERIALID=@p0", p + "M").Rows[0][0]));
+        }
+
+        [Fact]
         public void A_disabled_barcode_is_refused()
         {
             var p = WmsRows.Prefix("STKInStock");
