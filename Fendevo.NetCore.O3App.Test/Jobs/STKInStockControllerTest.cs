@@ -34,6 +34,23 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void A_return_against_a_stock_in_takes_its_currency()
+        {
+            var p = WmsRows.Prefix("STKInStock");
+            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID) SELECT @p0,@p0,'PUR_MRB',@p0,'STK_INSTOCK','PUR_MRB',40,1,0,0,1,1,'' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWSTK_INSTOCKPUR_MRB");
+            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTSTK_INSTOCK','J12BTPUR_MRB',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWSTK_INSTOCKPUR_MRB");
+            WmsRows.Barcode(p, 1, 5);
+            TestDb.Run("INSERT INTO T_STK_INSTOCK (UID,FINTERID,FBILLNO,FBILLTYPEID,FSTATUS,FDELETED,FCOMPANYID,FCURRENCYID) VALUES (@p0,@p0,@p0,'J12BTSTK_INSTOCK',40,0,@p1,'PRE001')", p + "IN", p);
+            TestDb.Run("INSERT INTO T_STK_INSTOCKENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FREALQTY,FBASEUNITQTY,FLOT,FAUXPROPID) VALUES (@p0,@p1,1,@p0,@p2,@p3,5,5,'','')", p + "IND", p + "IN", p + "M", p + "U");
+            var scan = WmsRows.Scan(p);
+            scan["FSRCFORMID"] = "STK_INSTOCK";
+            scan["FSRCBILLNO"] = p + "IN";
+
+            Assert.Contains("外购退料成功", (string)WmsRows.Post(p, "STKInStock/PURRetStockSubmit", WmsRows.Request(p, scan))["data"]);
+            Assert.Equal("PRE001", TestDb.Run("SELECT FCURRENCYID FROM T_PUR_MRB WHERE FCOMPANYID=@p0", p).Rows[0][0]);
+        }
+
+        [Fact]
         public void A_disabled_barcode_is_refused()
         {
             var p = WmsRows.Prefix("STKInStock");

@@ -338,7 +338,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS.APP
                                 CONVERT(FLOAT,S.FTAXRATE) AS FTAXRATE,
                                 CONVERT(FLOAT,S.FDISCOUNTRATE) AS FDISCOUNTRATE,
                                 S2.FBILLTYPEID,
-                                S2.FSETTLEORGID AS FCURRENCYID, --结算组织
+                                S2.FCURRENCYID,
                                 CONVERT(FLOAT,S2.FEXCHANGERATE) AS FEXCHANGERATE,
                                 S2.FDATE,
                                 S2.FBILLNO AS FSRCBILLNO,
