@@ -309,9 +309,11 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             //处理财协库存(料架上没有用料,直接扣减掉)
             int RE6EntryID = 1;
             // Issued rows for materials that are not standard parts of this step's BOM are charged
-            // here. Each one that still has stock gets the full reported quantity, not quantity ×
-            // usage. Rows whose material is in the standard-part BOM, or is registered as a
-            // substitute, are skipped and handled by the loop below.
+            // here with the reported quantity, not quantity × usage. Each such material is charged
+            // that quantity once, spread over its issue rows in issue order, each row giving at
+            // most what it has left. Rows whose material is in the standard-part BOM, or is
+            // registered as a substitute, are skipped and handled by the loop below.
+            Dictionary<string, decimal> otherRemainQty = new Dictionary<string, decimal>();
             foreach (DataRow item in dtReportTB.Rows)
             {
                 if (dtPPBom.Select(string.Format("FMATERIALID='{0}'", item["FMATERIALID"])).Count() > 0
@@ -322,6 +324,13 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                 }
                 else
                 {
+                    string materialID = item["FMATERIALID"].ToStringEx();
+                    if (!otherRemainQty.ContainsKey(materialID))
+                        otherRemainQty[materialID] = passQty + badQty;
+                    decimal thisQty = Math.Min(item["FQTY"].ToDecimal(), otherRemainQty[materialID]);
+                    if (thisQty <= 0)
+                        continue;
+                    otherRemainQty[materialID] -= thisQty;
                     report6List.Add(new ReportEntry6
                     {
                         //默认条件
@@ -342,7 +351,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                         FBATCHNO = item["FBATCHNO"].ToStringEx(),
                         FEMPID = production.EmpDutys[0].FEmpID,
                         FOPTIME = DateTime.Now,
-                        FQTY = passQty+badQty,
+                        FQTY = thisQty,
                         FTYPE = "2",
                         FSNBARCODE = barCode,
                         C_USER = xAPServer.UserID,
@@ -350,7 +359,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                     });
                     // FOUTQTY and FMARGINQTY move by the same amount, so the margin always shrinks
                     // by exactly what is recorded as consumed.
-                    sbSql.Append($"UPDATE T_SFC_REPORTENTRY3 SET FOUTQTY=FOUTQTY+{passQty+badQty},FMARGINQTY=FMARGINQTY-{passQty+badQty} WHERE UID='{SqlText(item["UID"].ToStringEx())}';");
+                    sbSql.Append($"UPDATE T_SFC_REPORTENTRY3 SET FOUTQTY=FOUTQTY+{thisQty},FMARGINQTY=FMARGINQTY-{thisQty} WHERE UID='{SqlText(item["UID"].ToStringEx())}';");
                 }
             }
 

@@ -165,6 +165,32 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void A_report_charges_a_material_outside_the_bom_once_over_its_issue_rows()
+        {
+            Shop("RPCCTL_N", "RPCCTL_NR");
+            TestDb.Run("UPDATE T_SFC_FLOWCARDENTRY SET FPROCESSID='RPCCTL_NP' WHERE FDETAILID='RPCCTL_NFCD'");
+            TestDb.Run("DELETE FROM T_BD_MATERIAL WHERE FINTERID LIKE 'RPCCTL_NM%'");
+            TestDb.Run("INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME) VALUES ('RPCCTL_NM1','RPCCTL_NM1','part'),('RPCCTL_NMX','RPCCTL_NMX','glue')");
+            TestDb.Run("DELETE FROM T_PRD_PPBOM WHERE FINTERID='RPCCTL_NBOM'");
+            TestDb.Run("INSERT INTO T_PRD_PPBOM (FINTERID,FMOENTRYID) VALUES ('RPCCTL_NBOM',0)");
+            TestDb.Run("DELETE FROM T_PRD_PPBOMENTRY WHERE FINTERID='RPCCTL_NBOM'");
+            TestDb.Run("INSERT INTO T_PRD_PPBOMENTRY (FINTERID,FMATERIALID,FMATERIALTYPE,FOPERID,FNUMERATOR,FDENOMINATOR) VALUES ('RPCCTL_NBOM','RPCCTL_NM1','1','RPCCTL_NP',1,1)");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_N") + ",\"basicType\":1,\"data\":[\"RPCCTL_NE\"]}");
+            var reportId = (string)Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_N") + ",\"barType\":1,\"barCode\":\"RPCCTL_N-10\"}")["data"]["fReportID"];
+            // the part is issued in full; the glue, which the BOM does not name, in two rows of 6
+            TestDb.Run("DELETE FROM T_SFC_REPORTENTRY3 WHERE UID LIKE 'RPCCTL_NI%'");
+            TestDb.Run("INSERT INTO T_SFC_REPORTENTRY3 (FINTERID,FDETAILID,FCODE,FMATERIALID,FBATCHNO,FQTY,FOUTQTY,FMARGINQTY,UID,C_YMD) VALUES "
+                       + "(@p0,'RPCCTL_NI1','RPCCTL_N-10','RPCCTL_NM1','',50,0,50,'RPCCTL_NI1',NOW()),(@p0,'RPCCTL_NI2','RPCCTL_N-10','RPCCTL_NMX','',6,0,6,'RPCCTL_NI2',NOW() - INTERVAL 1 MINUTE),"
+                       + "(@p0,'RPCCTL_NI3','RPCCTL_N-10','RPCCTL_NMX','',6,0,6,'RPCCTL_NI3',NOW())", reportId);
+
+            var reported = Post("ReportProduce/ProcessReport", "{" + Resource("RPCCTL_N") + ",\"isClose\":0,\"basicType\":1,\"submitData\":{\"FReportID\":\"" + reportId
+                                + "\",\"FPassQty\":10,\"FBadQty\":0},\"data\":[]}");
+            Assert.True((bool)reported["success"], (string)reported["message"]);
+            var glue = TestDb.Run("SELECT FOUTQTY FROM T_SFC_REPORTENTRY3 WHERE UID IN ('RPCCTL_NI2','RPCCTL_NI3') ORDER BY UID");
+            Assert.Equal((6m, 4m), (Convert.ToDecimal(glue.Rows[0][0]), Convert.ToDecimal(glue.Rows[1][0])));
+        }
+
+        [Fact]
         public void SubmitEmployeeWeb_signs_the_named_employee_on_and_the_resource_off_without_a_list()
         {
             Shop("RPCCTL_F", "RPCCTL_FR");
