@@ -643,8 +643,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 
                 //开启事务
                 context.Database.BeginTransaction();
-                // The state upserts, the terminal assignment and the reload of reporting resources
-                // share one transaction, so a failure in any of them rolls back the claim.
+                // The state upserts and the terminal assignment share one transaction, so a failure
+                // in either rolls back the claim.
                 try
                 {
                     var sbSql = new StringBuilder();
@@ -684,14 +684,14 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                     await context.Database.SqlNonQueryAsync($"UPDATE T_ENG_RESOURCE SET FCOMPUTERID='{EscapeSql(phoneID)}' " +
                                                                     $"WHERE FNUMBER IN ('{string.Join("','", resourceList.Select(no => EscapeSql(no)))}') ");
 
+                    context.Database.CommitTransaction();
+
                     foreach(var item in resourceReportId)
                     {
-                        // This reload runs after the claim statements and inside the try block, so
-                        // a failure here also undoes the claim.
+                        // The reload reads through its own connection, so it runs once the claim
+                        // is committed and its locks are released.
                         reportList.AddRange(await GetReportDataFromDB(phoneID, item));
                     }
-
-                    context.Database.CommitTransaction();
                 }
                 catch (Exception ex)
                 {

@@ -33,6 +33,26 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void SubmitResouces_claims_a_shared_resource_mid_report_and_answers_it_as_claimed()
+        {
+            TestDb.User(User);
+            TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID='RILCTL_S'");
+            TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FCOMPUTERID,FISSHARE,FSTATUS,FDELETED,FISREPAIR) VALUES ('RILCTL_S','RILCTL_S','Press','RILCTL_OTHER',1,40,0,0)");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RILCTL_S'");
+            TestDb.Run("INSERT INTO T_SFC_RESOURCEWORKSTATE (FINTERID,FREPORTID,FSTATUSTIME,FCOMPUTERID) VALUES ('RILCTL_S','RILCTL_SREP','2020-06-01 08:00:00','RILCTL_OTHER')");
+            TestDb.Run("DELETE FROM T_SFC_ANDONWARNING WHERE FRESOURCEID='RILCTL_S'");
+            TestDb.Run("INSERT INTO T_SFC_ANDONWARNING (FINTERID,FRESOURCEID,FCALLTIME,FDULESTATUS) VALUES ('RILCTL_SW','RILCTL_S',NOW(),2)");
+
+            var answer = HostHttp.Post(ProgramHost.Client(User), "ReportInfoLoad/SubmitResouces", new { phoneID = "RILCTL_SPHONE", data = new[] { "RILCTL_S" } });
+            Assert.True((bool)answer["success"], (string)answer["message"]);
+            // the reload shows the resource with the claim's status time, as its state row now holds it
+            var state = TestDb.Run("SELECT FSTATUSTIME,FCOMPUTERID FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RILCTL_S'").Rows[0];
+            Assert.Equal("RILCTL_SPHONE", state["FCOMPUTERID"].ToString());
+            Assert.Equal((System.DateTime)state["FSTATUSTIME"], (System.DateTime)answer["data"][0]["workbegintime"]);
+            Assert.Single((JArray)answer["data"][0]["andoncallinfos"]);
+        }
+
+        [Fact]
         public void GetConutByTCCode_gives_the_turnover_code_rest_only_for_its_own_flow_card()
         {
             TestDb.User(User);
