@@ -308,8 +308,8 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
 
                     throw new O3AppException("【条码数量】传参信息错误，未定义", 400);
                 }
-                // The quantity must be at least 1, so a value of 0.5 is rejected.
-                if (paramaters["fQty"].ToStringEx().IsNullOrEmpty() || paramaters["fQty"].ToDecimal() < 1)
+                // The quantity must be greater than 0, so a value of 0.5 passes.
+                if (paramaters["fQty"].ToStringEx().IsNullOrEmpty() || paramaters["fQty"].ToDecimal() <= 0)
                 {
 
                     throw new O3AppException("【条码数量】应该大于0", 400);

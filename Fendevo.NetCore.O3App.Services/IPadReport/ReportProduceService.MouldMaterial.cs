@@ -300,9 +300,9 @@ namespace Fendevo.NetCore.O3App.Services.IPadReport
                 {
                     throw new O3AppException("【条码数量】传参信息错误，未定义", 400);
                 }
-                // The quantity must be at least 1. A value such as 0.5 is rejected as well as 0
-                // and negatives.
-                if (paramaters["fQty"].ToStringEx().IsNullOrEmpty() || paramaters["fQty"].ToDecimal() < 1m)
+                // The quantity must be greater than 0, so 0.5 passes while 0 and negatives are
+                // rejected.
+                if (paramaters["fQty"].ToStringEx().IsNullOrEmpty() || paramaters["fQty"].ToDecimal() <= 0m)
                 {
                     throw new O3AppException("【条码数量】应该大于0", 400);
                 }

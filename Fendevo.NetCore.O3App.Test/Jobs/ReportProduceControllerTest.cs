@@ -165,6 +165,28 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void ProcessInputMaterial_feeds_half_a_unit_of_a_material_barcode()
+        {
+            Shop("RPCCTL_P", "RPCCTL_PR");
+            TestDb.Run("UPDATE T_SFC_FLOWCARDENTRY SET FPROCESSID='RPCCTL_PP' WHERE FDETAILID='RPCCTL_PFCD'");
+            TestDb.Run("DELETE FROM T_BD_MATERIAL WHERE FINTERID='RPCCTL_PM'");
+            TestDb.Run("INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME) VALUES ('RPCCTL_PM','RPCCTL_PM','resin')");
+            TestDb.Run("DELETE FROM T_PRD_PPBOMENTRY WHERE FINTERID='RPCCTL_PBOM'");
+            TestDb.Run("INSERT INTO T_PRD_PPBOMENTRY (FINTERID,FMATERIALID,FMATERIALTYPE,FOPERID) VALUES ('RPCCTL_PBOM','RPCCTL_PM','1','RPCCTL_PP')");
+            TestDb.Run("DELETE FROM T_PRD_PPBOM WHERE FINTERID='RPCCTL_PBOM'");
+            TestDb.Run("INSERT INTO T_PRD_PPBOM (FINTERID,FMOENTRYID) VALUES ('RPCCTL_PBOM',0)");
+            TestDb.Run("DELETE FROM T_BD_BARCODERS WHERE FBARCODE='RPCCTL_PB'");
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FQTY,FBARTYPE) VALUES ('RPCCTL_PB','RPCCTL_PM',10,2)");
+            Post("ReportProduce/SubmitEmployee", "{" + Resource("RPCCTL_P") + ",\"basicType\":1,\"data\":[\"RPCCTL_PE\"]}");
+            Post("ReportProduce/ProcessStart", "{" + Resource("RPCCTL_P") + ",\"barType\":1,\"barCode\":\"RPCCTL_P-10\"}");
+            TestDb.Run("DELETE FROM T_SFC_REPORTENTRY3 WHERE FCODE='RPCCTL_P-10'");
+
+            var fed = Post("ReportProduce/ProcessInputMaterial", "{" + Resource("RPCCTL_P") + ",\"barType\":2,\"barCode\":\"RPCCTL_PB\",\"fBatchNO\":\"\",\"fQty\":0.5}");
+            Assert.True((bool)fed["success"], (string)fed["message"]);
+            Assert.Equal(0.5m, Convert.ToDecimal(TestDb.Run("SELECT FQTY FROM T_SFC_REPORTENTRY3 WHERE FCODE='RPCCTL_P-10'").Rows[0][0]));
+        }
+
+        [Fact]
         public void A_report_charges_a_material_outside_the_bom_once_over_its_issue_rows()
         {
             Shop("RPCCTL_N", "RPCCTL_NR");
