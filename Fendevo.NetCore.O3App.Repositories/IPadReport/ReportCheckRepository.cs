@@ -1076,6 +1076,16 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
 
                         break;
                     case 2://条码投料
+                        // As for a turnover code: the serial-start step at the SN's current process.
+                        dtCardEntry = xAPServer.Database.SqlQuery($@"
+                                                SELECT TOP 1 T1.FDETAILID,T1.FCODE,T1.FSTARTMODE,T1.FISREPORT,T2.FWIPSTATUS
+                                                FROM T_SFC_FLOWCARDENTRY(nolock) T1
+                                                LEFT JOIN T_SFC_BARCODESN(nolock) T2 ON T1.FPROCESSID = T2.FCURPROCESSID AND T1.FINTERID = T2.FSOURCEINTERID
+                                                WHERE T2.FSNCODE = '{SNCode}' AND T1.FSTARTMODE = 2 ");
+                        if (dtCardEntry.Rows.Count < 1)
+                        {
+                            throw new O3AppException($"资源【{resourceNo}】：输入的序列号不存在，请检查!", 404);
+                        }
                         break;
                 }
                 return dtCardEntry.Rows[0]["FDETAILID"].ToStringEx();
