@@ -1673,7 +1673,7 @@ namespace Fendevo.NetCore.O3App.Repositories
                 throw new Exception("数量转换异常：第一单位为空!");
             if (BaseUnitID.IsNullOrWhiteSpace())
                 throw new Exception("数量转换异常：第二单位为空!");
-            if (Qty <= 0)
+            if (Qty == 0)
                 return Qty;
             if (UnitID.Equals(BaseUnitID))
                 return Qty;

@@ -57,5 +57,18 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal("盘点成功", (string)WmsRows.Post(p, "STKStockScheme/SubmitBill", box)["data"]);
             Assert.Equal(3m, (decimal)TestDb.Run("SELECT SUM(FADJUSTQTY) FROM T_STK_STOCKSCHEMEENTRY1 WHERE FINTERID=@p0", p + "PD").Rows[0][0]);
         }
+
+        [Fact]
+        public void A_loss_is_written_in_the_stock_unit_as_a_gain_is()
+        {
+            var p = WmsRows.Prefix("STKStockScheme");
+            WmsRows.Barcode(p, 1, 5);
+            Scheme(p, 20);
+            TestDb.Run("UPDATE T_BD_MATERIAL SET FSTOREUNITID=@p1 WHERE FINTERID=@p0", p + "M", p + "K");
+            TestDb.Run("INSERT INTO T_BD_UNITCONVERTRATE (UID,FUNITID,FCURRENTUNITID,FMATERIALID,FCONVERTNUMERATOR,FCONVERTDENOMINATOR) VALUES (@p0,@p0,@p0,'',1,1),(@p1,@p1,@p1,'',5,1)", p + "U", p + "K");
+            var loss = new { sourceBillNO = p + "PD", orgid = p, submitData = new[] { new { FBARCODE = p + "B", FQTY = 0, FADJUSTQTY = -5, FSCSTOCKID = p + "S1", FSCSTOCKPLACEID = "" } } };
+            Assert.Equal("盘点成功", (string)WmsRows.Post(p, "STKStockScheme/SubmitBill", loss)["data"]);
+            Assert.Equal(-1m, (decimal)TestDb.Run("SELECT FADJUSTQTY FROM T_STK_STOCKSCHEMEENTRY1 WHERE FINTERID=@p0", p + "PD").Rows[0][0]);
+        }
     }
 }
