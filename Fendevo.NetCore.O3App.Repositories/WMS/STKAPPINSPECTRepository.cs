@@ -989,12 +989,12 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                         ,FINSPECTID='{3}'
                                                         ,FINSPECTDATE='{4}',FQCSTATE='{5}'
                                                         ,FSTATUS={6}{7}{8}
-                                                        ,FFILENO='{9}'
-                                                        ,FFILEAUXPROPID='{10}'
-                                                        ,FDRAWNO='{11}'
-                                                        ,FDRAWAUXPROPID='{12}'
-                                                        WHERE FINTERID='{13}';
-                                                        UPDATE T_BD_QM_CL_BARCODE SET FQCRESULT='{14}' WHERE FINTERID='{15}'",
+                                                        ,FFILENO=@FFILENO
+                                                        ,FFILEAUXPROPID=@FFILEAUXPROPID
+                                                        ,FDRAWNO=@FDRAWNO
+                                                        ,FDRAWAUXPROPID=@FDRAWAUXPROPID
+                                                        WHERE FINTERID=@FINTERID;
+                                                        UPDATE T_BD_QM_CL_BARCODE SET FQCRESULT='{9}' WHERE FINTERID=@FINTERID",
                                                    TypeExtend.ToStringEx(FQCRESULT),
                                                   TypeExtend.ToStringEx(FSYSQCRESULT),
                                                   TypeExtend.ToStringEx(UserItem.Rows[0]["FSALDEPTID"]),
@@ -1003,13 +1003,12 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                   TypeExtend.ToStringEx(FQCSTATE),
                                                   TypeExtend.ToInt(SData.FSTATUS),
                                                   qtySql, submitSql,
-                                                  SData.FFILENO,
-                                                  SData.FFILEAUXPROPID,
-                                                  SData.FDRAWNO,
-                                                  SData.FDRAWAUXPROPID,
-                                                  finterID,
-                                                  TypeExtend.ToStringEx(FQCRESULT),
-                                                  finterID));
+                                                  TypeExtend.ToStringEx(FQCRESULT)),
+                                                  context.CreateParameter("@FFILENO", TypeExtend.ToStringEx(SData.FFILENO)),
+                                                  context.CreateParameter("@FFILEAUXPROPID", TypeExtend.ToStringEx(SData.FFILEAUXPROPID)),
+                                                  context.CreateParameter("@FDRAWNO", TypeExtend.ToStringEx(SData.FDRAWNO)),
+                                                  context.CreateParameter("@FDRAWAUXPROPID", TypeExtend.ToStringEx(SData.FDRAWAUXPROPID)),
+                                                  context.CreateParameter("@FINTERID", finterID));
                 if (TypeExtend.ToStringEx(SData.FSTATUS) == "10")
                 {
                     reMsg = "暂存成功";
