@@ -698,12 +698,12 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     if (!TypeExtend.ToStringEx(repair[i]["FDETAILID"]).IsNullOrEmpty())
                     {
                         sql = $@"  UPDATE T_BD_QM_CL_ITEM 
-                                SET FAQL='{TypeExtend.ToStringEx(repair[i]["FAQL"])}',FTOOLID='{TypeExtend.ToStringEx(repair[i]["FTOOLID"])}'
-                                ,FQCRESULT='{TypeExtend.ToStringEx(repair[i]["FQCRESULT"])}',FQCSTD='{TypeExtend.ToStringEx(repair[i]["FQCSTD"])}'
+                                SET FAQL=@FAQL,FTOOLID=@FTOOLID
+                                ,FQCRESULT=@FQCRESULT,FQCSTD=@FQCSTD
                                 ,FQCCOUNT={TypeExtend.ToInt(repair[i]["FQCCOUNT"])},FAC={TypeExtend.ToDecimal(repair[i]["FAC"])},FRE={TypeExtend.ToDecimal(repair[i]["FRE"])}
-                                ,FSAMPLEQTY={TypeExtend.ToDecimal(repair[i]["FSAMPLEQTY"])},FSTDATA='{TypeExtend.ToStringEx(repair[i]["FSTDATA"])}'
-                                ,FSYSQCRESULT='{TypeExtend.ToStringEx(FQCRESULT)}',FNOTE='{TypeExtend.ToStringEx(repair[i]["FNOTE"])}'
-                                WHERE FDETAILID='{TypeExtend.ToStringEx(repair[i]["FDETAILID"])}';
+                                ,FSAMPLEQTY={TypeExtend.ToDecimal(repair[i]["FSAMPLEQTY"])},FSTDATA=@FSTDATA
+                                ,FSYSQCRESULT='{TypeExtend.ToStringEx(FQCRESULT)}',FNOTE=@FNOTE
+                                WHERE FDETAILID=@FDETAILID;
 ";
                     }
                     else
@@ -713,18 +713,21 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                 (UID,FINTERID,FDETAILID,FQCITEMID,FQCLEV,FSAMPLEQTY,FAC,FRE,FAQL,FQCMETHOD,FQCSTD,FQCCOUNT
                                 ,FQCRESULT,FSYSQCRESULT,FQCTOOLID,FTOOLID,FSTDATA,FUNITID,FENTRYID,FNOTE)
                                 VALUES
-                                ('{TypeExtend.ToStringEx(Guid.NewGuid())}','{finterID}','{TypeExtend.ToStringEx(repair[i]["FDETAILID"])}','{TypeExtend.ToStringEx(repair[i]["FQCITEMID"])}'
-                                ,'{TypeExtend.ToStringEx(repair[i]["FQCLEV"])}',{TypeExtend.ToDecimal(repair[i]["FSAMPLEQTY"])},{TypeExtend.ToDecimal(repair[i]["FAC"])},{TypeExtend.ToDecimal(repair[i]["FRE"])}
-                                ,'{TypeExtend.ToStringEx(repair[i]["FAQL"])}','{TypeExtend.ToStringEx(repair[i]["FQCMETHOD"])}','{TypeExtend.ToStringEx(repair[i]["FQCSTD"])}'
-                                ,{TypeExtend.ToInt(repair[i]["FQCCOUNT"])},'{TypeExtend.ToStringEx(repair[i]["FQCRESULT"])}','{TypeExtend.ToStringEx(FQCRESULT)}'
-                                ,'{TypeExtend.ToStringEx(repair[i]["FGROUPID"])}','{TypeExtend.ToStringEx(repair[i]["FTOOLID"])}'
-                                ,'{TypeExtend.ToStringEx(repair[i]["FSTDATA"])}','{TypeExtend.ToStringEx(repair[i]["FUNITID"])}'
-                                ,{fMaxEntryId++},'{TypeExtend.ToStringEx(repair[i]["FNOTE"])}');
+                                ('{TypeExtend.ToStringEx(Guid.NewGuid())}',@FINTERID,@FDETAILID,@FQCITEMID
+                                ,@FQCLEV,{TypeExtend.ToDecimal(repair[i]["FSAMPLEQTY"])},{TypeExtend.ToDecimal(repair[i]["FAC"])},{TypeExtend.ToDecimal(repair[i]["FRE"])}
+                                ,@FAQL,@FQCMETHOD,@FQCSTD
+                                ,{TypeExtend.ToInt(repair[i]["FQCCOUNT"])},@FQCRESULT,'{TypeExtend.ToStringEx(FQCRESULT)}'
+                                ,@FGROUPID,@FTOOLID
+                                ,@FSTDATA,@FUNITID
+                                ,{fMaxEntryId++},@FNOTE);
 ";
                     }
+                    var parameters = new List<object> { context.CreateParameter("@FINTERID", finterID) };
+                    parameters.AddRange(new[] { "FDETAILID", "FQCITEMID", "FQCLEV", "FAQL", "FQCMETHOD", "FQCSTD", "FQCRESULT", "FGROUPID", "FTOOLID", "FSTDATA", "FUNITID", "FNOTE", "FTOOLUNITID" }
+                        .Select(o => context.CreateParameter("@" + o, TypeExtend.ToStringEx(repair[i].GetValueOrDefault(o)))));
                     if (testValue != null && testValue.Count > 0)
                     {
-                        await context.Database.SqlNonQueryAsync("DELETE FROM T_BD_QM_CL_ITEM_ITEMS WHERE FBODYID='" + TypeExtend.ToStringEx(repair[i]["FDETAILID"]) + "'");
+                        await context.Database.SqlNonQueryAsync("DELETE FROM T_BD_QM_CL_ITEM_ITEMS WHERE FBODYID=@FDETAILID", context.CreateParameter("@FDETAILID", TypeExtend.ToStringEx(repair[i]["FDETAILID"])));
                         var fentryID = 1;
                         int FSAMPLEQTY = 1;
                         int FQCCOUNT = 0;
@@ -767,20 +770,16 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             sql = sql + string.Format(@"INSERT INTO T_BD_QM_CL_ITEM_ITEMS
                                       (UID,FINTERID,FDETAILID,FBODYID,FENTRYID,FQCITEMID,FQCTOOLID,FQCSEQ
                                       ,FQCVALUE,FSYSQCRESULT,FQCTIMES,FQCCOUNT,FMINIMUM,FMAXIMUM,FBARCODE,FQCRESULT,FUNITID,FTOOLUNITID,FJYVALUE)
-                                      VALUES('{0}','{1}','{2}'
-                                      ,'{3}',{4},'{5}','{6}'
-                                      ,'{7}','{8}','{9}',{10}
-                                      ,{11},{12},{13}
-                                      ,'{14}','{15}','{16}'
-                                      ,'{17}',{18});
+                                      VALUES('{0}',@FINTERID,'{1}'
+                                      ,@FDETAILID,{2},@FQCITEMID,@FTOOLID
+                                      ,'{3}','{4}','{5}',{6}
+                                      ,{7},{8},{9}
+                                      ,@FBARCODE{10},'{11}',@FUNITID
+                                      ,@FTOOLUNITID,{12});
 ",
                                       System.Guid.NewGuid(),
-                                      finterID,
                                       Guid.NewGuid(),//明细通过FDETAILID和动态表体检验项目条码进行关联.
-                                      TypeExtend.ToStringEx(repair[i]["FDETAILID"]),
                                       fentryID,
-                                      TypeExtend.ToStringEx(repair[i]["FQCITEMID"]),
-                                      TypeExtend.ToStringEx(repair[i]["FTOOLID"]),
                                       FQCSEQ,
                                       TypeExtend.ToDecimal(testValue[j]["FQCVALUE"]),
                                       TypeExtend.ToStringEx(FQCRESULT),
@@ -788,11 +787,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                       FQCCOUNT,
                                       TypeExtend.ToDecimal(repair[i]["FAC"]),
                                       TypeExtend.ToDecimal(repair[i]["FRE"]),
-                                      TypeExtend.ToStringEx(testValue[j]["FBARCODE"]),
+                                      j,
                                       TypeExtend.ToInt(testValue[j]["FQCRESULT"]) - 1,
-                                      TypeExtend.ToStringEx(repair[i]["FUNITID"]),
-                                      TypeExtend.ToStringEx(repair[i]["FTOOLUNITID"]),
                                       TypeExtend.ToDecimal(testiteam));
+                            parameters.Add(context.CreateParameter("@FBARCODE" + j, TypeExtend.ToStringEx(testValue[j]["FBARCODE"])));
                             T_BD_QM_CL_BARCODE = context.Database.SqlQuery(@" SELECT * FROM T_BD_QM_CL_BARCODE
                                                                              WHERE FBARCODE='" + TypeExtend.ToStringEx(testValue[j]["FBARCODE"]) + @"' 
                                                                              AND FINTERID='" + finterID + "'");
@@ -822,7 +820,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             }
                         }
                     }
-                    await context.Database.SqlNonQueryAsync(sql);
+                    await context.Database.SqlNonQueryAsync(sql, parameters.ToArray());
                     sql = "";
                 }
                 //条码检验信息
