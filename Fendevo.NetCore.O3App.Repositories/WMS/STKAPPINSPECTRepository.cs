@@ -664,7 +664,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 //删除行
                 if (deletedItem != null && deletedItem.Count > 0)
                 {
-                    await context.Database.SqlNonQueryAsync($@"DELETE FROM T_BD_QM_CL_ITEM WHERE FDETAILID IN ('{string.Join("','", deletedItem)}') ");
+                    await context.Database.SqlNonQueryAsync($@"DELETE FROM T_BD_QM_CL_ITEM WHERE FDETAILID IN ({string.Join(",", deletedItem.Select((o, k) => "@FDETAILID" + k))}) ",
+                        deletedItem.Select((o, k) => (object)context.CreateParameter("@FDETAILID" + k, o)).ToArray());
                 }
                 //修改内容
                 DataTable T_BD_QM_CL_BARCODE = new DataTable();

@@ -94,9 +94,10 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var client = ProgramHost.Client(p);
             Func<int, string> page = n => (string)HostHttp.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + p + "&PageNumber=" + n + "&BarNumber=1")["data"].Single()["fbillno"];
             Assert.Equal(new[] { p + "QN", p + "Q3" }, new[] { page(1), page(3) });
+            TestDb.Run("INSERT INTO T_BD_QM_CL_ITEM (FINTERID,FDETAILID) VALUES (@p0,@p1)", p + "Q", p + "O'B");
             var item = new { FDETAILID = "", FQCITEMID = p + "I", FQCMETHOD = "2", FQCSTD = "[10~20]", FAC = 0, FRE = 1, FSAMPLEQTY = 2, FQCCOUNT = 1, FQCLEV = "9", FAQL = "1.0", FUNITID = "", FTOOLUNITID = "", FTOOLID = "", FGROUPID = "", FSTDATA = "", FQCRESULT = "1", FNOTE = "O'Brien",
                 testValue = new[] { new { FBARCODE = p + "B", FQCVALUE = "15", FQCRESULT = "1" }, new { FBARCODE = p + "B", FQCVALUE = "25", FQCRESULT = "1" } } };
-            Assert.Equal("暂存成功", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", FFILENO = "O'B-1", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item, item } })["data"]);
+            Assert.Equal("暂存成功", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", FFILENO = "O'B-1", deletedItem = new[] { new { FDETAILID = p + "O'B" } }, scarpNum = new object[0], repair = new[] { item, item } })["data"]);
             var order = TestDb.Run("SELECT FSYSQCRESULT,FINSPECTID,FDEPTID,FSTATUS,FFILENO FROM T_BD_QM_CL WHERE FINTERID=@p0", p + "Q").Rows[0];
             Assert.Equal(("3", p + "ZJY", p + "D", 10, "O'B-1"), ((string)order[0], (string)order[1], (string)order[2], Convert.ToInt32(order[3]), (string)order[4]));
             Assert.Equal(new[] { "1-1 15", "2-1 25", "1-1 15", "2-1 25" }, TestDb.Run("SELECT CONCAT(FQCSEQ,' ',FQCVALUE) FROM T_BD_QM_CL_ITEM_ITEMS WHERE FINTERID=@p0 ORDER BY FBODYID,FENTRYID", p + "Q").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
