@@ -221,7 +221,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             {
                 try
                 {
-                    var sqlWhere = " WHERE T01.FLAUTYPE='" + SData.fType + "' AND T01.FCOMPANYID='" + SData.orgID + "' ";
+                    var sqlWhere = " WHERE T01.FLAUTYPE=@FLAUTYPE AND T01.FCOMPANYID=@FCOMPANYID ";
                     var fNo = TypeExtend.ToStringEx(SData.fNO);
                     var fStkinspectDetailIDList = new List<string>();
                     var fStkinspectDetailIDTable = new DataTable();
@@ -286,7 +286,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     {
                         throw new O3AppException("用户" + LoginInfo.UserID + "绑定职员任岗信息为空!!");
                     }
-                    T_BD_OPERATORENTRY = context.Database.SqlQuery(@"SELECT * FROM T_BD_OPERATORENTRY WHERE FSTAFFID='" + TypeExtend.ToStringEx(FSALDEPTID.Rows[0]["FSTAFFID"]) + "' AND FCOMPANYID='" + SData.orgID + "'");
+                    T_BD_OPERATORENTRY = context.Database.SqlQuery(@"SELECT * FROM T_BD_OPERATORENTRY WHERE FSTAFFID='" + TypeExtend.ToStringEx(FSALDEPTID.Rows[0]["FSTAFFID"]) + "' AND FCOMPANYID=@FCOMPANYID", context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)));
                     if (T_BD_OPERATORENTRY.Rows.Count == 0)
                     {
                         throw new O3AppException("用户" + LoginInfo.UserID + "绑定职员任岗业务员信息不存在(请检查组织信息是否匹配!!)");
@@ -327,10 +327,11 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             LEFT JOIN T_BD_FLEXSITEMDETAILV T03 on T01.FAUXPROPID = T03.FINTERID
                             {sqlWhere} AND T01.FSTATUS<>40
                             ) AS S
-                            WHERE S.RowNumber BETWEEN ({SData.PageNumber}-1)*{SData.BarNumber}+1 AND ({SData.PageNumber}*{SData.BarNumber})
+                            WHERE S.RowNumber BETWEEN (@PageNumber-1)*@BarNumber+1 AND (@PageNumber*@BarNumber)
                             ORDER BY RowNumber
                             ";
-                    var data = context.Database.SqlQuery(sql);
+                    var data = context.Database.SqlQuery(sql, context.CreateParameter("@FLAUTYPE", SData.fType), context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)),
+                        context.CreateParameter("@PageNumber", TypeExtend.ToDecimal(SData.PageNumber)), context.CreateParameter("@BarNumber", TypeExtend.ToDecimal(SData.BarNumber)));
                     return await Task.Run(() => data);
                 }
                 catch (Exception ex)

@@ -106,6 +106,18 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void An_order_of_an_organisation_with_a_quote_is_listed()
+        {
+            var p = BarcodeRows.Prefix("STKAPPINSPECT");
+            var o = p + "O'B";
+            BarcodeRows.Operators(p);
+            TestDb.Run("INSERT INTO T_BD_OPERATORENTRY (FINTERID,FDETAILID,FSTAFFID,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3)", p + "OPZJY", o + "ZJY", p + "F", o);
+            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p1,'2',@p2,0,'','',NOW())", o + "Q", o + "QN", o);
+            var client = ProgramHost.Client(p);
+            Assert.Equal(o + "QN", (string)HostHttp.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + Uri.EscapeDataString(o) + "&PageNumber=1&BarNumber=10")["data"].Single()["fbillno"]);
+        }
+
+        [Fact]
         public void A_user_without_an_employee_cannot_list_orders()
         {
             var p = BarcodeRows.Prefix("STKAPPINSPECT");
