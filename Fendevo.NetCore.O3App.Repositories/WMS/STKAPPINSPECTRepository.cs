@@ -233,25 +233,25 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             case "3":
                                 fStkinspectDetailIDTable = context.Database.SqlQuery($@"SELECT T01.FBODYID FROM T_QM_STKAPPINSPECTENTRY1 T01
                                                                                             LEFT JOIN T_QM_STKAPPINSPECT T02 ON T02.FINTERID=T01.FINTERID
-                                                                                            WHERE T01.FBARCODE='{fNo}' AND T02.FREASON<>5");
+                                                                                            WHERE T01.FBARCODE=@FNO AND T02.FREASON<>5", context.CreateParameter("@FNO", fNo));
                                 for (int i = 0; i < fStkinspectDetailIDTable.Rows.Count; i++)
                                 {
                                     fStkinspectDetailIDList.Add(TypeExtend.ToStringEx(fStkinspectDetailIDTable.Rows[i]["FBODYID"]));
                                 }
-                                sqlWhere += $" AND (T01.FBILLNO='{fNo}' OR T02.FNUMBER='{fNo}' OR T01.FSTKINSPECTDETAILID IN ('{string.Join("','",fStkinspectDetailIDList)}'))";
+                                sqlWhere += $" AND (T01.FBILLNO=@FNO OR T02.FNUMBER=@FNO OR T01.FSTKINSPECTDETAILID IN ('{string.Join("','",fStkinspectDetailIDList)}'))";
                                 break;
                             case "4":
                                 fStkinspectDetailIDTable = context.Database.SqlQuery($@"SELECT T01.FBODYID FROM T_QM_STKAPPINSPECTENTRY1 T01
                                                                                             LEFT JOIN T_QM_STKAPPINSPECT T02 ON T02.FINTERID=T01.FINTERID
-                                                                                            WHERE T01.FBARCODE='{fNo}' AND T02.FREASON=5");
+                                                                                            WHERE T01.FBARCODE=@FNO AND T02.FREASON=5", context.CreateParameter("@FNO", fNo));
                                 for (int i = 0; i < fStkinspectDetailIDTable.Rows.Count; i++)
                                 {
                                     fStkinspectDetailIDList.Add(TypeExtend.ToStringEx(fStkinspectDetailIDTable.Rows[i]["FBODYID"]));
                                 }
-                                sqlWhere += $" AND (T01.FBILLNO='{fNo}' OR T02.FNUMBER='{fNo}' OR T01.FSTKINSPECTDETAILID IN ('{string.Join("','", fStkinspectDetailIDList)}'))";
+                                sqlWhere += $" AND (T01.FBILLNO=@FNO OR T02.FNUMBER=@FNO OR T01.FSTKINSPECTDETAILID IN ('{string.Join("','", fStkinspectDetailIDList)}'))";
                                 break;
                             default:
-                                sqlWhere += " AND (T01.FBILLNO='" + fNo + "' OR T02.FNUMBER='" + fNo + "' OR EXISTS(SELECT FBARCODE FROM T_BD_BARCODERS WHERE FBARCODE='" + fNo + "' AND FMATERIALID=T02.FINTERID AND FLOT=T01.FLOT))";
+                                sqlWhere += " AND (T01.FBILLNO=@FNO OR T02.FNUMBER=@FNO OR EXISTS(SELECT FBARCODE FROM T_BD_BARCODERS WHERE FBARCODE=@FNO AND FMATERIALID=T02.FINTERID AND FLOT=T01.FLOT))";
                                 break;
                         }
                     }
@@ -330,7 +330,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             WHERE S.RowNumber BETWEEN (@PageNumber-1)*@BarNumber+1 AND (@PageNumber*@BarNumber)
                             ORDER BY RowNumber
                             ";
-                    var data = context.Database.SqlQuery(sql, context.CreateParameter("@FLAUTYPE", SData.fType), context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)),
+                    var data = context.Database.SqlQuery(sql, context.CreateParameter("@FLAUTYPE", SData.fType), context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)), context.CreateParameter("@FNO", fNo),
                         context.CreateParameter("@PageNumber", TypeExtend.ToDecimal(SData.PageNumber)), context.CreateParameter("@BarNumber", TypeExtend.ToDecimal(SData.BarNumber)));
                     return await Task.Run(() => data);
                 }

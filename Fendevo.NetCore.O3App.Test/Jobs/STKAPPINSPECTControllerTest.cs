@@ -106,7 +106,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void An_order_of_an_organisation_with_a_quote_is_listed()
+        public void An_order_of_an_organisation_with_a_quote_is_listed_and_found_by_its_number()
         {
             var p = BarcodeRows.Prefix("STKAPPINSPECT");
             var o = p + "O'B";
@@ -114,7 +114,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             TestDb.Run("INSERT INTO T_BD_OPERATORENTRY (FINTERID,FDETAILID,FSTAFFID,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3)", p + "OPZJY", o + "ZJY", p + "F", o);
             TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p1,'2',@p2,0,'','',NOW())", o + "Q", o + "QN", o);
             var client = ProgramHost.Client(p);
-            Assert.Equal(o + "QN", (string)HostHttp.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + Uri.EscapeDataString(o) + "&PageNumber=1&BarNumber=10")["data"].Single()["fbillno"]);
+            Assert.Equal(o + "QN", (string)HostHttp.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + Uri.EscapeDataString(o) + "&fNO=" + Uri.EscapeDataString(o + "QN") + "&PageNumber=1&BarNumber=10")["data"].Single()["fbillno"]);
         }
 
         [Fact]
