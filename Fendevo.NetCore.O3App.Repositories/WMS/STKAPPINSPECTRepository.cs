@@ -386,8 +386,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             LEFT JOIN T_BD_FLEXSITEMDETAILV T03 on T01.FAUXPROPID = T03.FINTERID
 							LEFT JOIN T_BAS_ASSISTANTDATAENTRY T04 on T01.FFILEAUXPROPID = T04.FINTERID
 							LEFT JOIN T_BAS_ASSISTANTDATAENTRY T05 on T01.FDRAWAUXPROPID = T05.FINTERID
-                            WHERE T01.FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'";
-                inspectionHeads = await context.Database.SqlQueryAsync<InspectionItemsDetails>(sql);
+                            WHERE T01.FINTERID=@FINTERID";
+                inspectionHeads = await context.Database.SqlQueryAsync<InspectionItemsDetails>(sql, context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(SData.finterID)));
                 if (inspectionHeads.Count > 0)
                 {
                     inspections.Add(inspectionHeads[0]);
@@ -398,10 +398,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 }
 
                 inspections[0].FISMODIFY = true;
-                string fstatus = context.Database.SqlQueryString($@"SELECT FSTATUS FROM T_BD_QM_CL WHERE FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'");
+                string fstatus = context.Database.SqlQueryString($@"SELECT FSTATUS FROM T_BD_QM_CL WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(SData.finterID)));
                 if (TypeExtend.ToInt(fstatus) < 20)
                 {
-                    string FINSPECTID = context.Database.SqlQueryString($@"SELECT FINSPECTID FROM T_BD_QM_CL WHERE FINTERID='{TypeExtend.ToStringEx(inspections[0].FINTERID)}'");
+                    string FINSPECTID = context.Database.SqlQueryString($@"SELECT FINSPECTID FROM T_BD_QM_CL WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(inspections[0].FINTERID)));
                     if (TypeExtend.ToStringEx(FINSPECTID) == "")
                     {
                         inspections[0].FISMODIFY = true;
@@ -437,7 +437,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         T_BD_OPERATORENTRY = context.Database.SqlQuery(@"SELECT T01.* FROM T_BD_OPERATORENTRY T01
                                                                             LEFT JOIN T_BD_OPERATOR T02 ON T01.FINTERID=T02.FINTERID
                                                                             WHERE T01.FSTAFFID='" + TypeExtend.ToStringEx(FSALDEPTID.Rows[0]["FSTAFFID"]) + @"' 
-                                                                            AND T01.FCOMPANYID='" + SData.orgID + "' AND T02.FOPERATORTYPE='ZJY'");
+                                                                            AND T01.FCOMPANYID=@FCOMPANYID AND T02.FOPERATORTYPE='ZJY'", context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)));
                         if (T_BD_OPERATORENTRY.Rows.Count == 0)
                         {
                             throw new O3AppException("用户" + LoginInfo.UserID + "绑定职员任岗业务员信息不存在!!");
@@ -496,9 +496,9 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         LEFT JOIN SYS_BASEDATAGROUP T04 ON T01.FQCTOOLID=T04.FINTERID
                         LEFT JOIN T_BD_UNIT T05 ON T01.FUNITID=T05.FINTERID
                         LEFT JOIN T_BD_UNIT T06 ON T03.FUNITID=T06.FINTERID
-                        WHERE T01.FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'
+                        WHERE T01.FINTERID=@FINTERID
                         ORDER BY FENTRYID";
-                DataTable T_BD_QM_CL_ITEM = context.Database.SqlQuery(sql);
+                DataTable T_BD_QM_CL_ITEM = context.Database.SqlQuery(sql, context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(SData.finterID)));
                 T_BD_QM_CL_ITEM.Columns.Add("testValue", typeof(DataTable));
                 T_BD_QM_CL_ITEM.Columns.Add("AQLlist", typeof(List<string>));
                 T_BD_QM_CL_ITEM.Columns.Add("ToolList", typeof(DataTable));
@@ -580,8 +580,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         LEFT JOIN T_BD_MATERIAL T03 ON T01.FMATERIALID=T03.FINTERID
                         LEFT JOIN T_BD_SUPPLIER T04 ON T01.FSUPPLIERID=T04.FINTERID
                         LEFT JOIN T_BD_CUSTOMER T05 ON T01.FCUSTOMERID=T05.FINTERID
-                        WHERE T01.FINTERID='{TypeExtend.ToStringEx(SData.finterID)}'";
-                inspections[0].Body3 = context.Database.SqlQuery(sql);
+                        WHERE T01.FINTERID=@FINTERID";
+                inspections[0].Body3 = context.Database.SqlQuery(sql, context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(SData.finterID)));
 
                 return inspections;
             }

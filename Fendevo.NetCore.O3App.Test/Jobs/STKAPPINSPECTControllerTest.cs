@@ -106,15 +106,17 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
-        public void An_order_of_an_organisation_with_a_quote_is_listed_and_found_by_its_number()
+        public void An_order_whose_id_number_and_organisation_hold_a_quote_is_found_and_read()
         {
             var p = BarcodeRows.Prefix("STKAPPINSPECT");
             var o = p + "O'B";
             BarcodeRows.Operators(p);
             TestDb.Run("INSERT INTO T_BD_OPERATORENTRY (FINTERID,FDETAILID,FSTAFFID,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3)", p + "OPZJY", o + "ZJY", p + "F", o);
-            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p1,'2',@p2,0,'','',NOW())", o + "Q", o + "QN", o);
+            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,C_YMD) VALUES (@p0,@p1,'2',@p2,0,'',@p3,NOW())", o + "Q", o + "QN", o, o + "ZJY");
             var client = ProgramHost.Client(p);
             Assert.Equal(o + "QN", (string)HostHttp.Get(client, "STKAPPINSPECT/InStockInspectionList?fType=2&orgID=" + Uri.EscapeDataString(o) + "&fNO=" + Uri.EscapeDataString(o + "QN") + "&PageNumber=1&BarNumber=10")["data"].Single()["fbillno"]);
+            var head = HostHttp.Get(client, "STKAPPINSPECT/InspectionItems?finterID=" + Uri.EscapeDataString(o + "Q") + "&orgID=" + Uri.EscapeDataString(o))["data"].Single();
+            Assert.Equal((o + "QN", true), ((string)head["fbillno"], (bool)head["fismodify"]));
         }
 
         [Fact]
