@@ -607,16 +607,17 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 int FQCRESULT = 0;
                 string finterID = SData.FINTERID;
                 string FQCSEQ = "";
-                decimal mqty = TypeExtend.ToDecimal(context.Database.SqlQuery("SELECT FMQTY FROM T_BD_QM_CL WHERE FINTERID='" + finterID + "'").Rows[0]["FMQTY"]);
-                decimal storedBarcodeQty = TypeExtend.ToDecimal(context.Database.SqlQuery("SELECT SUM(FQTY) AS FQTY FROM T_BD_QM_CL_BARCODE WHERE FINTERID='" + finterID + "'").Rows[0]["FQTY"]);
-                List<string> storedBarcodes = context.Database.SqlQuery("SELECT FBARCODE FROM T_BD_QM_CL_BARCODE WHERE FINTERID='" + finterID + "'").AsEnumerable().Select(o => TypeExtend.ToStringEx(o["FBARCODE"])).ToList();
+                decimal mqty = TypeExtend.ToDecimal(context.Database.SqlQuery("SELECT FMQTY FROM T_BD_QM_CL WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID)).Rows[0]["FMQTY"]);
+                decimal storedBarcodeQty = TypeExtend.ToDecimal(context.Database.SqlQuery("SELECT SUM(FQTY) AS FQTY FROM T_BD_QM_CL_BARCODE WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID)).Rows[0]["FQTY"]);
+                List<string> storedBarcodes = context.Database.SqlQuery("SELECT FBARCODE FROM T_BD_QM_CL_BARCODE WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID)).AsEnumerable().Select(o => TypeExtend.ToStringEx(o["FBARCODE"])).ToList();
                 var submitBarcodes = new List<string>();
                 submitBarcodes.AddRange(SData.scarpNum.Where(w => !TypeExtend.ToStringEx(w["FBARCODE"]).IsNullOrEmpty()).Select(o => TypeExtend.ToStringEx(o["FBARCODE"])).ToList());
                 submitBarcodes = submitBarcodes.Where(o => !o.IsNullOrWhiteSpace()).Distinct().ToList();
                 var newBarcodes = submitBarcodes.Where(o => !storedBarcodes.Contains(o)).ToList();
                 if (newBarcodes.Count > 0 && newBarcodes != null)
                 {
-                    decimal newBarcodeQty = TypeExtend.ToDecimal(context.Database.SqlQuery($"SELECT SUM(FQTY) AS FQTY FROM T_BD_BARCODERS WHERE FBARCODE IN ({string.Join(",", newBarcodes.Select(o => $"'{o}'"))})").Rows[0]["FQTY"]);
+                    decimal newBarcodeQty = TypeExtend.ToDecimal(context.Database.SqlQuery($"SELECT SUM(FQTY) AS FQTY FROM T_BD_BARCODERS WHERE FBARCODE IN ({string.Join(",", newBarcodes.Select((o, k) => "@FBARCODE" + k))})",
+                        newBarcodes.Select((o, k) => (object)context.CreateParameter("@FBARCODE" + k, o)).ToArray()).Rows[0]["FQTY"]);
                     if (newBarcodeQty + storedBarcodeQty > mqty)
                     {
                         throw new O3AppException("提交的条码数量总和大于送检数量，请检查！");
@@ -651,7 +652,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     T_BD_OPERATORENTRY = context.Database.SqlQuery(@"SELECT T01.* FROM T_BD_OPERATORENTRY T01
                                                                 LEFT JOIN T_BD_OPERATOR T02 ON T01.FINTERID=T02.FINTERID
                                                                 WHERE T01.FSTAFFID='" + TypeExtend.ToStringEx(FSTAFFTD.Rows[0]["FSTAFFID"]) + @"' 
-                                                                AND T01.FCOMPANYID='" + SData.orgID + "' AND T02.FOPERATORTYPE='ZJY'");
+                                                                AND T01.FCOMPANYID=@FCOMPANYID AND T02.FOPERATORTYPE='ZJY'", context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)));
                     if (T_BD_OPERATORENTRY.Rows.Count == 0)
                     {
                         throw new O3AppException("用户" + LoginInfo.UserID + "绑定职员任岗业务员信息不存在!!");
@@ -670,7 +671,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 }
                 //修改内容
                 DataTable T_BD_QM_CL_BARCODE = new DataTable();
-                int fMaxEntryId = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT MAX(FENTRYID) AS FMAXENTRYID FROM T_BD_QM_CL_ITEM WHERE FINTERID='{finterID}'")) + 1;
+                int fMaxEntryId = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT MAX(FENTRYID) AS FMAXENTRYID FROM T_BD_QM_CL_ITEM WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID))) + 1;
                 for (int i = 0; i < repair.Count; i++)
                 {
                     List<Dictionary<string, object>> testValue = JsonOperator.JsonDeserialize<List<Dictionary<string, object>>>(TypeExtend.ToStringEx(repair[i]["testValue"]));
@@ -733,10 +734,10 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         var fentryID = 1;
                         int FSAMPLEQTY = 1;
                         int FQCCOUNT = 0;
-                        var fbarcodeEntryid = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT MAX(FENTRYID) FROM T_BD_QM_CL_BARCODE WHERE FINTERID='{finterID}'"));
+                        var fbarcodeEntryid = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT MAX(FENTRYID) FROM T_BD_QM_CL_BARCODE WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID)));
                         for (int j = 0; j < testValue.Count; j++)
                         {
-                            string FMATERIALID = context.Database.SqlQueryString("SELECT FMATERIALID FROM T_BD_QM_CL WHERE FINTERID='" + TypeExtend.ToStringEx(finterID) + "'");
+                            string FMATERIALID = context.Database.SqlQueryString("SELECT FMATERIALID FROM T_BD_QM_CL WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(finterID)));
                             var testiteam = 0.0M;
                             if (!TypeExtend.ToStringEx(repair[i]["FTOOLUNITID"]).IsNullOrEmpty() && !TypeExtend.ToStringEx(repair[i]["FUNITID"]).IsNullOrEmpty())
                             {
@@ -794,30 +795,29 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                       TypeExtend.ToDecimal(testiteam));
                             parameters.Add(context.CreateParameter("@FBARCODE" + j, TypeExtend.ToStringEx(testValue[j]["FBARCODE"])));
                             T_BD_QM_CL_BARCODE = context.Database.SqlQuery(@" SELECT * FROM T_BD_QM_CL_BARCODE
-                                                                             WHERE FBARCODE='" + TypeExtend.ToStringEx(testValue[j]["FBARCODE"]) + @"' 
-                                                                             AND FINTERID='" + finterID + "'");
+                                                                             WHERE FBARCODE=@FBARCODE 
+                                                                             AND FINTERID=@FINTERID", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(testValue[j]["FBARCODE"])), context.CreateParameter("@FINTERID", finterID));
                             if (T_BD_QM_CL_BARCODE.Rows.Count <= 0)
                             {
-                                DataTable fBarcodeItem = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS WHERE FBARCODE='" + TypeExtend.ToStringEx(testValue[j]["FBARCODE"]) + "'");
+                                DataTable fBarcodeItem = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS WHERE FBARCODE=@FBARCODE", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(testValue[j]["FBARCODE"])));
                                 if (fBarcodeItem.Rows.Count > 0)
                                 {
                                     DataRow barcodeitem = fBarcodeItem.Rows[0];
                                     await context.Database.SqlNonQueryAsync(string.Format(@" INSERT INTO T_BD_QM_CL_BARCODE(UID,FINTERID,FDETAILID,FENTRYID,FBARCODE,FMATERIALID,FSUPPLIERID
                                                                 ,FUNITID,FQTY,FSCRAPQTY,FBADQTY)
-                                                                VALUES('{0}','{1}'
-                                                                ,'{2}',{3},'{4}'
-                                                                ,'{5}','{6}'
-                                                                ,'{7}',{8}
+                                                                VALUES('{0}',@FINTERID
+                                                                ,'{1}',{2},@FBARCODE
+                                                                ,'{3}','{4}'
+                                                                ,'{5}',{6}
                                                                 ,0,0);",
                                                         System.Guid.NewGuid(),
-                                                        finterID,
                                                         Guid.NewGuid(),
                                                         ++fbarcodeEntryid,
-                                                        TypeExtend.ToStringEx(testValue[j]["FBARCODE"]),
                                                         TypeExtend.ToStringEx(barcodeitem["FMATERIALID"]),
                                                         TypeExtend.ToStringEx(barcodeitem["FSUPPLYID"]),
                                                         TypeExtend.ToStringEx(barcodeitem["FUNITID"]),
-                                                        TypeExtend.ToDecimal(barcodeitem["FQTY"])));
+                                                        TypeExtend.ToDecimal(barcodeitem["FQTY"])),
+                                                        context.CreateParameter("@FINTERID", finterID), context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(testValue[j]["FBARCODE"])));
                                 }
                             }
                         }
@@ -826,32 +826,33 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     sql = "";
                 }
                 //条码检验信息
-                int fEntryid = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT ISNULL(MAX(FENTRYID),0) FROM T_BD_QM_CL_BARCODE WHERE FINTERID='{finterID}'"));
+                int fEntryid = TypeExtend.ToInt(context.Database.SqlQueryString($@"SELECT ISNULL(MAX(FENTRYID),0) FROM T_BD_QM_CL_BARCODE WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID)));
                 List<Dictionary<string, object>> scarpNum = SData.scarpNum;
+                var barcodeParameters = new List<object> { context.CreateParameter("@FINTERID", finterID) };
                 for (int i = 0; i < scarpNum.Count; i++)
                 {
+                    barcodeParameters.Add(context.CreateParameter("@FBARCODE" + i, TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])));
                     T_BD_QM_CL_BARCODE = context.Database.SqlQuery(@" SELECT * FROM T_BD_QM_CL_BARCODE
-                                                                             WHERE FBARCODE='" + TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"]) + @"' 
-                                                                             AND FINTERID='" + finterID + "'");
+                                                                             WHERE FBARCODE=@FBARCODE 
+                                                                             AND FINTERID=@FINTERID", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])), context.CreateParameter("@FINTERID", finterID));
                     if (T_BD_QM_CL_BARCODE.Rows.Count > 0)
                     {
                         sql = sql + string.Format(@"  UPDATE T_BD_QM_CL_BARCODE SET FSCRAPQTY=FSCRAPQTY+{0},FBADQTY=FBADQTY+{1}
-                            WHERE FBARCODE='{2}' AND FINTERID='{3}';
+                            WHERE FBARCODE=@FBARCODE{2} AND FINTERID=@FINTERID;
 ",
                             TypeExtend.ToDecimal(scarpNum[i]["FSCRAPQTY"]),
                             TypeExtend.ToInt(scarpNum[i]["FBADQTY"]),
-                            TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"]),
-                            finterID);
+                            i);
 
                     }
                     else
                     {
-                        DataTable fBarcodeItem = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS WHERE FBARCODE='" + TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"]) + "'");
+                        DataTable fBarcodeItem = context.Database.SqlQuery("SELECT * FROM T_BD_BARCODERS WHERE FBARCODE=@FBARCODE", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])));
                         DataRow barcodeitem = fBarcodeItem.Rows[0];
                         FQCRESULT = 1;
                         DataTable T_BD_QM_CL_ITEM_ITEMS = context.Database.SqlQuery(@" SELECT * FROM T_BD_QM_CL_ITEM_ITEMS
-                                                                                    WHERE FBARCODE='" + TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"]) + @"'
-                                                                                    AND FBODYID='" + TypeExtend.ToStringEx(repair[i]["FDETAILID"]) + "'");
+                                                                                    WHERE FBARCODE=@FBARCODE
+                                                                                    AND FBODYID=@FBODYID", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])), context.CreateParameter("@FBODYID", TypeExtend.ToStringEx(repair[i]["FDETAILID"])));
                         for (int j = 0; j < T_BD_QM_CL_ITEM_ITEMS.Rows.Count; j++)
                         {
                             if (TypeExtend.ToStringEx(T_BD_QM_CL_ITEM_ITEMS.Rows[j]["FQCRESULT"]) == "2")
@@ -865,35 +866,34 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         }
                         await context.Database.SqlNonQueryAsync(string.Format(@" INSERT INTO T_BD_QM_CL_BARCODE(UID,FINTERID,FDETAILID,FENTRYID,FBARCODE,FMATERIALID,FSUPPLIERID
                                                                 ,FUNITID,FQTY,FQCRESULT,FSCRAPQTY,FBADQTY)
-                                                                VALUES('{0}','{1}'
-                                                                ,'{2}',{3},'{4}'
-                                                                ,'{5}','{6}'
-                                                                ,'{7}',{8}
-                                                                ,'{9}',{10},{11})",
+                                                                VALUES('{0}',@FINTERID
+                                                                ,'{1}',{2},@FBARCODE
+                                                                ,'{3}','{4}'
+                                                                ,'{5}',{6}
+                                                                ,'{7}',{8},{9})",
                                                         System.Guid.NewGuid(),
-                                                        finterID,
                                                         Guid.NewGuid(),
                                                         ++fEntryid,
-                                                        TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"]),
                                                         TypeExtend.ToStringEx(barcodeitem["FMATERIALID"]),
                                                         TypeExtend.ToStringEx(barcodeitem["FSUPPLYID"]),
                                                         TypeExtend.ToStringEx(barcodeitem["FUNITID"]),
                                                         TypeExtend.ToDecimal(barcodeitem["FQTY"]),
                                                         TypeExtend.ToStringEx(FQCRESULT),
                                                         TypeExtend.ToDecimal(scarpNum[i]["FSCRAPQTY"]),
-                                                        TypeExtend.ToInt(scarpNum[i]["FBADQTY"])));
+                                                        TypeExtend.ToInt(scarpNum[i]["FBADQTY"])),
+                                                        context.CreateParameter("@FINTERID", finterID), context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])));
                     }
                     sql = sql + string.Format(@" UPDATE T_BD_BARCODERS SET FINSPECTDATE='{0}',FINSPECTID='{1}'
-                            WHERE FBARCODE='{2}';
+                            WHERE FBARCODE=@FBARCODE{2};
 ",
                   DateTime.Now,
                    TypeExtend.ToStringEx(UserItem.Rows[0]["FINSPECTID"]),
-                   TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"]));
+                   i);
                 }
 
                 if (sql != "")
                 {
-                    await context.Database.SqlNonQueryAsync(sql);
+                    await context.Database.SqlNonQueryAsync(sql, barcodeParameters.ToArray());
                 }
                 //修改测试结果.
                 FQCRESULT = 2;
@@ -904,7 +904,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 var qtySql = string.Empty;
                 //查询项目检验结果情况
                 DataTable ProjectStatus = context.Database.SqlQuery(@"SELECT FQCRESULT,FSYSQCRESULT FROM T_BD_QM_CL_ITEM 
-                                                                   WHERE FINTERID='" + finterID + "'");
+                                                                   WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", finterID));
                 var StayNum = 0;//(计算项目里面是否存在待定状态)
                 var UnknownNum = 0;//计算项目里面是否存在未知状态
                 var FQCSTATE = 3;
@@ -964,7 +964,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     FQCRESULT = 2;
                     FSYSQCRESULT = 2;
                 }
-                T_BD_QM_CL_BARCODE = context.Database.SqlQuery(@"SELECT * FROM T_BD_QM_CL_BARCODE WHERE FINTERID='" + TypeExtend.ToStringEx(SData.FINTERID) + "'");
+                T_BD_QM_CL_BARCODE = context.Database.SqlQuery(@"SELECT * FROM T_BD_QM_CL_BARCODE WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(SData.FINTERID)));
                 for (int i = 0; i < T_BD_QM_CL_BARCODE.Rows.Count; i++)
                 {
                     FSrcQty = FSrcQty + TypeExtend.ToInt(T_BD_QM_CL_BARCODE.Rows[i]["FSCRAPQTY"]);
