@@ -44,7 +44,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         {
                             if (TypeExtend.ToStringEx(SData.fGroupID) != "")
                             {
-                                sqlWhere = " WHERE FGROUPID='" + TypeExtend.ToStringEx(SData.fGroupID) + "'";
+                                sqlWhere = " WHERE FGROUPID=@FGROUPID";
                             }
                             sql = $@" SELECT FINTERID,FNUMBER,FNAME
                               FROM T_BD_CHECKTOOL
@@ -54,7 +54,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     default:
                         break;
                 }
-                var data = await context.Database.SqlQueryAsync<GetBDInformation>(sql);
+                var data = await context.Database.SqlQueryAsync<GetBDInformation>(sql, context.CreateParameter("@FGROUPID", TypeExtend.ToStringEx(SData.fGroupID)));
                 return data;
             }
         }

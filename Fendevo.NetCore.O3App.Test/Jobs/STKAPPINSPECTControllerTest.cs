@@ -56,11 +56,12 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
             TestDb.User(p);
-            TestDb.Run("INSERT INTO T_BD_CHECKTOOL (FINTERID,FNUMBER,FNAME,FGROUPID) VALUES (@p0,@p0,'caliper',@p1),(@p2,@p2,'gauge','other')", p + "T", p, p + "U");
+            TestDb.Run("INSERT INTO T_BD_CHECKTOOL (FINTERID,FNUMBER,FNAME,FGROUPID) VALUES (@p0,@p0,'caliper',@p1),(@p2,@p2,'gauge','other'),(@p3,@p3,'rule',@p4)", p + "T", p, p + "U", p + "V", p + "O'B");
             var client = ProgramHost.Client(p);
             Assert.Equal(50m, (decimal)HostHttp.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=50&FQCLEV=9&FAQL=1.0")["data"]["fsampleqty"]);
             Assert.Contains("送检数量为0", (string)HostHttp.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=0&FQCLEV=9&FAQL=1.0")["message"]);
             Assert.Equal(p + "T", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + p)["data"].Single()["fnumber"]);
+            Assert.Equal(p + "V", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + Uri.EscapeDataString(p + "O'B"))["data"].Single()["fnumber"]);
             Assert.Equal(16, HostHttp.Get(client, "STKAPPINSPECT/GetAQL?fType=7")["data"].Count());
         }
 
