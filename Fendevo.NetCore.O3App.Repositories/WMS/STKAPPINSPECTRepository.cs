@@ -120,8 +120,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                     LEFT JOIN T_BD_UNIT T02 ON T01.FUNITID=T02.FINTERID
                     LEFT JOIN SYS_BASEDATAGROUP T03 ON T01.FTESTINSTRUMENT=T03.FINTERID
 					LEFT JOIN T_QM_INSPECTSTANDARD T04 ON T01.FTESTSTANDARD = T04.FINTERID
-                    WHERE (T01.FCOMPANYID='" + SData.orgID + "' OR T01.FCOMPANYID='')";
-                TestItems = context.Database.SqlQuery(sql);
+                    WHERE (T01.FCOMPANYID=@FCOMPANYID OR T01.FCOMPANYID='')";
+                TestItems = context.Database.SqlQuery(sql, context.CreateParameter("@FCOMPANYID", TypeExtend.ToStringEx(SData.orgID)));
                 TestItems.Columns.Add("FSAMPLEQTY", typeof(decimal));
                 TestItems.Columns.Add("FAC", typeof(decimal));
                 TestItems.Columns.Add("FRE", typeof(decimal));

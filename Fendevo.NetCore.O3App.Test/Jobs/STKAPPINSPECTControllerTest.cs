@@ -62,6 +62,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Contains("送检数量为0", (string)HostHttp.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=0&FQCLEV=9&FAQL=1.0")["message"]);
             Assert.Equal(p + "T", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + p)["data"].Single()["fnumber"]);
             Assert.Equal(p + "V", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + Uri.EscapeDataString(p + "O'B"))["data"].Single()["fnumber"]);
+            TestDb.Run("INSERT INTO T_QM_INSPECTITEM (FINTERID,FNUMBER,FTESTLEVEL,FCOMPANYID) VALUES (@p0,@p0,'9',@p1)", p + "I", p + "O'B");
+            Assert.Equal(20m, (decimal)HostHttp.Get(client, "STKAPPINSPECT/GetTestItems?FMQTY=20&FINTERID=" + p + "&orgID=" + Uri.EscapeDataString(p + "O'B"))["data"].Single(r => (string)r["fqcitemnumber"] == p + "I")["fsampleqty"]);
             Assert.Equal(16, HostHttp.Get(client, "STKAPPINSPECT/GetAQL?fType=7")["data"].Count());
         }
 
