@@ -198,7 +198,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
             using var context = new APPServerContext(LoginInfo.DBAias, LoginInfo.UserID);
             {
                 var result = true;
-                string FMATERIALID = context.Database.SqlQueryString("SELECT FMATERIALID FROM T_BD_QM_CL WHERE FINTERID='"+ TypeExtend.ToStringEx(SData.FINTERID) + "'");
+                string FMATERIALID = context.Database.SqlQueryString("SELECT FMATERIALID FROM T_BD_QM_CL WHERE FINTERID=@FINTERID", context.CreateParameter("@FINTERID", TypeExtend.ToStringEx(SData.FINTERID)));
                 if(!TypeExtend.ToStringEx(SData.FTOOLUNITID).IsNullOrEmpty() && !TypeExtend.ToStringEx(SData.FUNITID).IsNullOrEmpty())
                 {
                     var testiteam = GetMaterQty2(context, TypeExtend.ToStringEx(FMATERIALID), TypeExtend.ToStringEx(SData.FTOOLUNITID), TypeExtend.ToStringEx(SData.FUNITID), TypeExtend.ToDecimal(SData.TestValue), 6);

@@ -35,10 +35,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         {
             var p = "J13INS" + Guid.NewGuid().ToString("N").Substring(0, 8);
             TestDb.User(p);
-            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FMATERIALID) VALUES (@p0,@p1)", p, p + "M");
+            TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FMATERIALID) VALUES (@p0,@p1),(@p2,@p1)", p, p + "M", p + "O'B");
             var client = ProgramHost.Client(p);
             Func<string, string, bool> judge = (std, value) => (bool)HostHttp.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=" + Uri.EscapeDataString(std) + "&TestValue=" + value + "&FUNITID=U&FTOOLUNITID=U&FINTERID=" + p)["data"];
             Assert.Equal(new[] { true, false, true, false }, new[] { judge("[10~20]", "15"), judge("[10~20]", "25"), judge(">=5", "5"), judge("<5", "5") });
+            Assert.True((bool)HostHttp.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=%5B10~20%5D&TestValue=15&FUNITID=U&FTOOLUNITID=U&FINTERID=" + Uri.EscapeDataString(p + "O'B"))["data"]);
             Assert.Contains("检验标准单位为空", (string)HostHttp.Get(client, "STKAPPINSPECT/ValueIsQualified?FQCSTD=1&TestValue=1&FINTERID=" + p)["message"]);
         }
 
