@@ -1735,7 +1735,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 await context.Database.SqlNonQueryAsync(@$" INSERT INTO T_BD_QM_CL_FILE(UID,FINTERID,FDETAILID,FENTRYID,FFILEURL,FNAME,FFILENAME,FDATEFILENAME)
                                                         VALUES('{Guid.NewGuid().ToStringEx()}','{SqlLiteral(SData.FINTERID.ToStringEx())}','{Guid.NewGuid().ToStringEx()}'
                                                         ,{fentryid.ToInt() + 1},'{SqlLiteral(pathWeServer + '\\' + uploadPath + '\\' + newFileName)}','{SqlLiteral(file.FileName.ToStringEx())}'
-                                                        ,'{newFileName}','{DateFileName}')");
+                                                        ,@FFILENAME,'{DateFileName}')", context.CreateParameter("@FFILENAME", newFileName));
 
                 // The upload is already finished; Task.Run only wraps the reply.
                 return await Task.Run(() =>

@@ -18,12 +18,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var client = ProgramHost.Client(p);
             for (var i = 0; i < 2; i++)
             {
-                var form = new MultipartFormDataContent { { new StringContent(p), "FINTERID" }, { new ByteArrayContent(new byte[] { 1, 2, 3 }), "file", "report.txt" } };
+                var form = new MultipartFormDataContent { { new StringContent(p), "FINTERID" }, { new ByteArrayContent(new byte[] { 1, 2, 3 }), "file", i == 0 ? "report.txt" : "report.o'b" } };
                 Assert.Equal("上传成功", (string)JObject.Parse(client.PostAsync("STKAPPINSPECT/UploadTestFile", form).Result.Content.ReadAsStringAsync().Result)["data"]);
             }
             var rows = TestDb.Run("SELECT FENTRYID,FNAME,FFILENAME,FDATEFILENAME FROM T_BD_QM_CL_FILE WHERE FINTERID=@p0 ORDER BY FENTRYID", p);
             Assert.Equal(new[] { 1, 2 }, rows.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["FENTRYID"])));
             Assert.Equal("report.txt", rows.Rows[0]["FNAME"]);
+            Assert.EndsWith(".o'b", (string)rows.Rows[1]["FFILENAME"]);
             var stored = Path.Combine("/tmp/apserver-files/TestFile", (string)rows.Rows[0]["FDATEFILENAME"], (string)rows.Rows[0]["FFILENAME"]);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(stored));
             var empty = new MultipartFormDataContent { { new StringContent(p), "FINTERID" } };
