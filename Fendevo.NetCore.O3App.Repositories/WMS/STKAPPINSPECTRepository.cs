@@ -852,7 +852,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         FQCRESULT = 1;
                         DataTable T_BD_QM_CL_ITEM_ITEMS = context.Database.SqlQuery(@" SELECT * FROM T_BD_QM_CL_ITEM_ITEMS
                                                                                     WHERE FBARCODE=@FBARCODE
-                                                                                    AND FBODYID=@FBODYID", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])), context.CreateParameter("@FBODYID", TypeExtend.ToStringEx(repair[i]["FDETAILID"])));
+                                                                                    AND FBODYID=@FBODYID", context.CreateParameter("@FBARCODE", TypeExtend.ToStringEx(scarpNum[i]["FBARCODE"])), context.CreateParameter("@FBODYID", i < repair.Count ? TypeExtend.ToStringEx(repair[i]["FDETAILID"]) : ""));
                         for (int j = 0; j < T_BD_QM_CL_ITEM_ITEMS.Rows.Count; j++)
                         {
                             if (TypeExtend.ToStringEx(T_BD_QM_CL_ITEM_ITEMS.Rows[j]["FQCRESULT"]) == "2")

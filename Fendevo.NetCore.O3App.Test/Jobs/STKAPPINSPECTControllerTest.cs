@@ -117,6 +117,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var o = p + "O'B";
             BarcodeRows.Operators(p);
             BarcodeRows.Barcode(p, o + "B", 5);
+            BarcodeRows.Barcode(p, p + "B2", 5);
             TestDb.Run("INSERT INTO T_BD_OPERATORENTRY (FINTERID,FDETAILID,FSTAFFID,FCOMPANYID) VALUES (@p0,@p1,@p2,@p3)", p + "OPZJY", p + "ZJY2", p + "F", o);
             TestDb.Run("INSERT INTO T_BD_QM_CL (FINTERID,FBILLNO,FLAUTYPE,FCOMPANYID,FSTATUS,FDEPTID,FINSPECTID,FMQTY,C_YMD) VALUES (@p0,@p1,'2',@p2,0,'',@p3,20,NOW())", o + "Q", o + "QN", o, p + "ZJY2");
             var client = ProgramHost.Client(p);
@@ -124,9 +125,9 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var head = HostHttp.Get(client, "STKAPPINSPECT/InspectionItems?finterID=" + Uri.EscapeDataString(o + "Q") + "&orgID=" + Uri.EscapeDataString(o))["data"].Single();
             Assert.Equal((o + "QN", true), ((string)head["fbillno"], (bool)head["fismodify"]));
             var item = new { FDETAILID = "", FQCMETHOD = "1", FQCSTD = "", FAC = 0, FRE = 1, FSAMPLEQTY = 1, FQCCOUNT = 1, FUNITID = "", FTOOLUNITID = "", testValue = new[] { new { FBARCODE = o + "B", FQCVALUE = "15", FQCRESULT = "1" } } };
-            Assert.Equal("暂存成功", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = o + "Q", orgID = o, FSTATUS = "10", deletedItem = new object[0], scarpNum = new[] { new { FBARCODE = o + "B", FSCRAPQTY = 0, FBADQTY = 0 } }, repair = new[] { item } })["data"]);
-            var barcode = TestDb.Run("SELECT B.FINSPECTID,Q.FQTY FROM T_BD_QM_CL_BARCODE Q JOIN T_BD_BARCODERS B ON B.FBARCODE=Q.FBARCODE WHERE Q.FINTERID=@p0", o + "Q").Rows.Cast<System.Data.DataRow>().Single();
-            Assert.Equal((p + "E", 5m), ((string)barcode[0], Convert.ToDecimal(barcode[1])));
+            Assert.Equal("暂存成功", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = o + "Q", orgID = o, FSTATUS = "10", deletedItem = new object[0], scarpNum = new[] { new { FBARCODE = o + "B", FSCRAPQTY = 0, FBADQTY = 0 }, new { FBARCODE = p + "B2", FSCRAPQTY = 0, FBADQTY = 0 } }, repair = new[] { item } })["data"]);
+            var barcodes = TestDb.Run("SELECT B.FINSPECTID,Q.FQTY FROM T_BD_QM_CL_BARCODE Q JOIN T_BD_BARCODERS B ON B.FBARCODE=Q.FBARCODE WHERE Q.FINTERID=@p0", o + "Q").Rows.Cast<System.Data.DataRow>();
+            Assert.Equal(new[] { (p + "E", 5m), (p + "E", 5m) }, barcodes.Select(r => ((string)r[0], Convert.ToDecimal(r[1]))));
         }
 
         [Fact]
