@@ -1,10 +1,26 @@
 using System;
+using System.Collections.Generic;
 using Xunit;
 
 namespace Fendevo.NetCore.O3App.Test.Jobs
 {
     public class SimpleProductionControllerTest
     {
+        /// <summary>A barcode of 5 in stock, a receipt with two lines of 5, and a return of the given quantity already made
+        /// against its first line; answers the barcode's scan against that receipt.</summary>
+        private static Dictionary<string, object> ReturnAgainstTwoReceiptLines(string p, int returned)
+        {
+            WmsRows.Barcode(p, 1, 5);
+            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID,FISCONTROLQTY) SELECT @p0,@p0,'SP_OUTSTOCK',@p0,'SP_INSTOCK','SP_OUTSTOCK',40,1,0,0,1,1,'',0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
+            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTSP_INSTOCK','J12BTSP_OUTSTOCK',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
+            TestDb.Run("INSERT INTO T_SP_INSTOCK (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,'J12BTSP_INSTOCK',@p1,'2031-03-01',0,40)", p + "R", p);
+            TestDb.Run("INSERT INTO T_SP_INSTOCKENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FREALQTY,FBASEREALQTY,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,5,5,'',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,5,5,'','')", p + "E1", p + "E2", p + "R", p + "M", p + "U");
+            TestDb.Run("INSERT INTO T_SP_OUTSTOCKENTRY (UID,FINTERID,FDETAILID,FSRCDETAILID,FMATERIALID,FREALQTY,FBASEREALQTY) VALUES (@p0,@p0,@p0,@p1,@p2,@p3,@p3)", p + "O", p + "E1", p + "M", returned);
+            var scan = WmsRows.Scan(p);
+            (scan["FSRCFORMID"], scan["FSRCBILLNO"]) = ("SP_INSTOCK", p + "R");
+            return scan;
+        }
+
         [Fact]
         public void A_simple_production_receipt_and_issue_move_the_barcode_in_and_out()
         {
@@ -52,16 +68,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void A_return_without_quantity_control_passes_over_a_receipt_line_already_returned()
         {
             var p = WmsRows.Prefix("SimpleProduction");
-            WmsRows.Barcode(p, 1, 5);
-            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID,FISCONTROLQTY) SELECT @p0,@p0,'SP_OUTSTOCK',@p0,'SP_INSTOCK','SP_OUTSTOCK',40,1,0,0,1,1,'',0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
-            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTSP_INSTOCK','J12BTSP_OUTSTOCK',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
-            TestDb.Run("INSERT INTO T_SP_INSTOCK (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,'J12BTSP_INSTOCK',@p1,'2031-03-01',0,40)", p + "R", p);
             // Both receipt lines took in 5; the first has been returned in full already.
-            TestDb.Run("INSERT INTO T_SP_INSTOCKENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FREALQTY,FBASEREALQTY,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,5,5,'',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,5,5,'','')", p + "E1", p + "E2", p + "R", p + "M", p + "U");
-            TestDb.Run("INSERT INTO T_SP_OUTSTOCKENTRY (UID,FINTERID,FDETAILID,FSRCDETAILID,FMATERIALID,FREALQTY,FBASEREALQTY) VALUES (@p0,@p0,@p0,@p1,@p2,5,5)", p + "O", p + "E1", p + "M");
-            var scan = WmsRows.Scan(p);
-            scan["FSRCFORMID"] = "SP_INSTOCK";
-            scan["FSRCBILLNO"] = p + "R";
+            var scan = ReturnAgainstTwoReceiptLines(p, 5);
 
             Assert.Contains("简单生产退库成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleOutStock", WmsRows.Request(p, scan))["data"]);
             var lines = TestDb.Run("SELECT E.FSRCDETAILID,E.FBASEREALQTY FROM T_SP_OUTSTOCKENTRY E JOIN T_SP_OUTSTOCK H ON H.FINTERID=E.FINTERID WHERE E.FMATERIALID=@p0", p + "M");
@@ -73,15 +81,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         public void A_return_larger_than_what_the_first_receipt_line_has_left_splits_over_both_lines()
         {
             var p = WmsRows.Prefix("SimpleProduction");
-            WmsRows.Barcode(p, 1, 5);
-            TestDb.Run("INSERT INTO T_BOS_SELBILL (UID,FINTERID,FNAME,FNUMBER,FSOURCETRANTYPE,FDESTTRANTYPE,FSTATUS,FISUSE,FDELETED,FDEFAULT,FCANSYNERP,FCHECKERPSTOCK,FCOMPANYID,FISCONTROLQTY) SELECT @p0,@p0,'SP_OUTSTOCK',@p0,'SP_INSTOCK','SP_OUTSTOCK',40,1,0,0,1,1,'',0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILL WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
-            TestDb.Run("INSERT INTO T_BOS_SELBILLENTRY (UID,FINTERID,FSOURCEID,FDESTID,FDEFAULT) SELECT @p0,@p0,'J12BTSP_INSTOCK','J12BTSP_OUTSTOCK',1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BOS_SELBILLENTRY WHERE FINTERID=@p0)", "J12FLOWSPINSTOCKOUTSTOCK");
-            TestDb.Run("INSERT INTO T_SP_INSTOCK (UID,FINTERID,FBILLNO,FBILLTYPEID,FCOMPANYID,FDATE,FDELETED,FSTATUS) VALUES (@p0,@p0,@p0,'J12BTSP_INSTOCK',@p1,'2031-03-01',0,40)", p + "R", p);
             // Both receipt lines took in 5; 3 of the first have been returned, so 2 are left on it.
-            TestDb.Run("INSERT INTO T_SP_INSTOCKENTRY (UID,FINTERID,FENTRYID,FDETAILID,FMATERIALID,FUNITID,FBASEUNITID,FREALQTY,FBASEREALQTY,FLOT,FAUXPROPID) VALUES (@p0,@p2,1,@p0,@p3,@p4,@p4,5,5,'',''),(@p1,@p2,2,@p1,@p3,@p4,@p4,5,5,'','')", p + "E1", p + "E2", p + "R", p + "M", p + "U");
-            TestDb.Run("INSERT INTO T_SP_OUTSTOCKENTRY (UID,FINTERID,FDETAILID,FSRCDETAILID,FMATERIALID,FREALQTY,FBASEREALQTY) VALUES (@p0,@p0,@p0,@p1,@p2,3,3)", p + "O", p + "E1", p + "M");
-            var scan = WmsRows.Scan(p);
-            (scan["FSRCFORMID"], scan["FSRCBILLNO"]) = ("SP_INSTOCK", p + "R");
+            var scan = ReturnAgainstTwoReceiptLines(p, 3);
 
             Assert.Contains("简单生产退库成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleOutStock", WmsRows.Request(p, scan))["data"]);
             var lines = TestDb.Run("SELECT GROUP_CONCAT(CONCAT(E.FSRCDETAILID,'/',CAST(E.FBASEREALQTY AS SIGNED)) ORDER BY E.FBASEREALQTY) FROM T_SP_OUTSTOCKENTRY E JOIN T_SP_OUTSTOCK H ON H.FINTERID=E.FINTERID WHERE E.FMATERIALID=@p0", p + "M");
