@@ -283,7 +283,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                 FSTOCKID = v.FSTOCKID,
                                 FSTOCKLOCID = v.FSTOCKLOCID,
                                 FISBOX = v.FISBOX == 1,
-                                FSTOCKSTATUSID = v.FSTOCKSTATUSID
+                                FSTOCKSTATUSID = v.FSTOCKSTATUSID,
+                                FBARTYPE = v.FBARTYPE
                             });
                         }
                         if (v.FISBOX == 1)
@@ -295,7 +296,8 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                                     FSTOCKID = v.FSTOCKID,
                                     FSTOCKLOCID = v.FSTOCKLOCID,
                                     FISBOX = v.FISBOX == 1,
-                                    FSTOCKSTATUSID = v.FSTOCKSTATUSID
+                                    FSTOCKSTATUSID = v.FSTOCKSTATUSID,
+                                    FBARTYPE = v.FBARTYPE
                                 });
                             }
                         }
