@@ -133,8 +133,8 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                         x.FSRCINFO = new BD_BARCODERS2();
                                     }
                                     // Box contents take the box's FID, supplier, department,
-                                    // customer, stock, location and source bill number, so they
-                                    // group and post together with the box.
+                                    // customer, stock, location, source form and source bill
+                                    // number, so they group and post together with the box.
                                     x.FISBOX = 1;
                                     x.FID = o.FID;
                                     x.FSUPPLYID = o.FSUPPLYID;
@@ -142,6 +142,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                     x.FCUSTID = o.FCUSTID;
                                     x.FSTOCKID = o.FSTOCKID;
                                     x.FSTOCKLOCID = o.FSTOCKLOCID;
+                                    x.FSRCFORMID = o.FSRCFORMID;
                                     x.FSRCBILLNO = o.FSRCBILLNO;
                                 });
                             }

@@ -90,6 +90,21 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void A_return_of_a_box_on_a_receipt_books_the_contents_sent_without_a_source_form()
+        {
+            var p = WmsRows.Prefix("SimpleProduction");
+            var box = ReturnAgainstTwoReceiptLines(p, 0);
+            TestDb.Run("INSERT INTO T_BD_BARCODERS (FBARCODE,FMATERIALID,FDELETED,FBARTYPE,FINBOX,FISBOX,FQTY,FSTOCKSTATUS,FCOMPANYID) VALUES (@p0,@p1,0,3,0,1,5,1,@p2)", p + "X", p + "M", p);
+            var content = WmsRows.Scan(p);
+            content["FBOXBARCODE"] = p + "X";
+            (box["FBARCODE"], box["FISBOX"], box["FBOXINFO"]) = (p + "X", 1, new[] { content });
+
+            Assert.Contains("简单生产退库成功", (string)WmsRows.Post(p, "SimpleProduction/SimpleOutStock", WmsRows.Request(p, box))["data"]);
+            var lines = TestDb.Run("SELECT GROUP_CONCAT(CONCAT(E.FSRCDETAILID,'/',CAST(E.FBASEREALQTY AS SIGNED))) FROM T_SP_OUTSTOCKENTRY E JOIN T_SP_OUTSTOCK H ON H.FINTERID=E.FINTERID WHERE E.FMATERIALID=@p0", p + "M");
+            Assert.Equal((p + "E1/5", 0m), (lines.Rows[0][0] as string, WmsRows.Stock(p, "S1")));
+        }
+
+        [Fact]
         public void A_return_of_no_source_barcodes_with_a_null_or_empty_source_form_writes_each_once()
         {
             var p = WmsRows.Prefix("SimpleProduction");
