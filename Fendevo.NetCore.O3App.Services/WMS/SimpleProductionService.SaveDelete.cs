@@ -986,42 +986,53 @@ VALUES(
             }
         }
 
+        // one lock for every instance: the counter is read and raised under it
+        private static readonly object _billNoLock = new object();
+
         public async Task<ResponseResult<string>> GetBillNo(BizPar bizPar)
         {
             var responseResult = new ResponseResult<string>(FineUI.MessageBoxIcon.Success, ErrorCode.S00000, ErrorCode.Success);
 
-            var userEntity = repository.SgDbConnection.SingleOrDefault<KUser>($"Select * from T_USER");//获取用户对象
-
-            var kcenter = "22";//如果没有配置 那么则为默认的配置
-
-            string[] cenp = new string[] { "22", "33", "44", "55" };
-
-            if (userEntity != null)
+            System.Threading.Monitor.Enter(_billNoLock);
+            try
             {
-                //这里表示为登陆账号中所选择的账套
+                var userEntity = repository.SgDbConnection.SingleOrDefault<KUser>($"Select * from T_USER");//获取用户对象
 
-                kcenter = cenp[userEntity.Fsetid - 1];
+                var kcenter = "22";//如果没有配置 那么则为默认的配置
+
+                string[] cenp = new string[] { "22", "33", "44", "55" };
+
+                if (userEntity != null)
+                {
+                    //这里表示为登陆账号中所选择的账套
+
+                    kcenter = cenp[userEntity.Fsetid - 1];
+                }
+
+                if (string.IsNullOrEmpty(userEntity.FMTRLRETBILLNO) || string.IsNullOrWhiteSpace(userEntity.FMTRLRETBILLNO))
+                {
+
+                    var execute = repository.ExecuteSqlTransaction(new List<string>() { $"UPDATE T_USER SET FMTRLRETBILLNO=0" }, RepositoryExecuteType.Save);
+                    userEntity.FMTRLRETBILLNO = "0";
+                }
+
+                var execute2 = repository.ExecuteSqlTransaction(new List<string>() { $"UPDATE T_USER SET FMTRLRETBILLNO=FMTRLRETBILLNO+1" }, RepositoryExecuteType.Save);
+
+                //新的编码格式
+
+                string prefixNumber = System.DateTime.Now.ToString("yyyyMMdd");
+                //自增长流水号=当前值+占位符
+                var no = string.Format(bizPar.repname + kcenter + prefixNumber + "{0:000}", Convert.ToInt32(userEntity.FMTRLRETBILLNO) + 1);
+
+                responseResult.Code = (int)Fendevo.NetCore.O3App.Shared.ErrorCode.S00000;
+                responseResult.MessageIcon = FineUI.MessageBoxIcon.Information;
+                responseResult.Result = no;
+                return responseResult;
             }
-
-            if (string.IsNullOrEmpty(userEntity.FMTRLRETBILLNO) || string.IsNullOrWhiteSpace(userEntity.FMTRLRETBILLNO))
+            finally
             {
-
-                var execute = repository.ExecuteSqlTransaction(new List<string>() { $"UPDATE T_USER SET FMTRLRETBILLNO=0" }, RepositoryExecuteType.Save);
-                userEntity.FMTRLRETBILLNO = "0";
+                System.Threading.Monitor.Exit(_billNoLock);
             }
-
-            var execute2 = repository.ExecuteSqlTransaction(new List<string>() { $"UPDATE T_USER SET FMTRLRETBILLNO=FMTRLRETBILLNO+1" }, RepositoryExecuteType.Save);
-
-            //新的编码格式
-
-            string prefixNumber = System.DateTime.Now.ToString("yyyyMMdd");
-            //自增长流水号=当前值+占位符
-            var no = string.Format(bizPar.repname + kcenter + prefixNumber + "{0:000}", Convert.ToInt32(userEntity.FMTRLRETBILLNO) + 1);
-
-            responseResult.Code = (int)Fendevo.NetCore.O3App.Shared.ErrorCode.S00000;
-            responseResult.MessageIcon = FineUI.MessageBoxIcon.Information;
-            responseResult.Result = no;
-            return responseResult;
 
         }
 
