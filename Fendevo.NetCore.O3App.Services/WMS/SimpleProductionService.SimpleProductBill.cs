@@ -400,6 +400,16 @@ namespace Fendevo.NetCore.O3App.Services.WMS
 
                     #region 单据档
                     entryID = 1;
+                    if (dicNoSource.Any(k => k.Key == head.Key))
+                    {
+                        var materialKvp = dicNoSource.First(k => k.Key == head.Key);
+                        if (materialKvp.Value != null)
+                        {
+                            materialKvp.Value.ForEach(row => AddPickMtrlEntrySql(row, head, ref entryID, exeSqlStrList));
+                        }
+                    }
+
+                    entryID = 1;
                     if (entry2Dictionary.Any(k => k.Key == head.Key))
                     {
                         var entryKvp = entry2Dictionary.First(k => k.Key == head.Key);
@@ -506,7 +516,7 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                 dicHead.Where(o => o.Value.FISSYNTOERP).ForEach(o => needNowSyn.Add(o.Value.FINTERID));
 
                 // All statements run in one transaction, in this order: inventory recalculation,
-                // binding rows, document heads, split statements, barcode status updates. Every
+                // binding rows, document entries and heads, split statements, barcode status updates. Every
                 // earlier return leaves the database untouched because nothing has executed yet. A
                 // result of 0 is treated as a failed save and falls through to the Fail return
                 // below.
