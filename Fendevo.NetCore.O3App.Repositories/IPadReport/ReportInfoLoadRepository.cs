@@ -517,9 +517,9 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             {
                 foreach (var resourceNO in resourceList)
                 {
-                    // Matching uses LIKE on the number or the name, so partial text can hit
-                    // several resources. Only Rows[0] is used, and with no ORDER BY the database
-                    // decides which row that is.
+                    // Matching is on the exact number, as in the terminal update below and in
+                    // DeleteResources. A resource joined to several work centres yields several
+                    // rows, and only Rows[0] is used.
                     var SQL = string.Format(@"
                                 SELECT
 	                                 S.FINTERID
@@ -539,7 +539,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                                 LEFT JOIN T_ENG_WORKCENTERENTRY S1 ON S.FINTERID = S1.FRESOURCEID
                                 LEFT JOIN T_ENG_WORKCENTER S2 ON S2.FINTERID=S1.FINTERID
                                 LEFT JOIN T_SFC_RESOURCEWORKSTATE S3 ON S.FINTERID=S3.FINTERID
-                                WHERE S.FNUMBER LIKE '%{0}%' OR S.FNAME LIKE '%{0}%'", EscapeSql(resourceNO));
+                                WHERE S.FNUMBER = '{0}'", EscapeSql(resourceNO));
                     var dtResult = context.Database.SqlQuery(SQL);
                     if (dtResult == null || !(dtResult.Rows.Count > 0))
                     {
@@ -679,8 +679,7 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                         await context.Database.SqlNonQueryAsync(sbSql.ToString());
                     }
 
-                    // This update matches exact numbers as given. An entry that matched above only
-                    // by name or by partial number does not get its terminal set here.
+                    // This update matches exact numbers as given, as the lookup above does.
                     await context.Database.SqlNonQueryAsync($"UPDATE T_ENG_RESOURCE SET FCOMPUTERID='{EscapeSql(phoneID)}' " +
                                                                     $"WHERE FNUMBER IN ('{string.Join("','", resourceList.Select(no => EscapeSql(no)))}') ");
 

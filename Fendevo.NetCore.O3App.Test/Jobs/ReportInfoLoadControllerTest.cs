@@ -53,6 +53,22 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void SubmitResouces_claims_the_resource_of_the_number_given_not_one_whose_number_holds_it()
+        {
+            TestDb.User(User);
+            TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID IN ('RILCTL_P10','RILCTL_P1')");
+            TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FCOMPUTERID,FISSHARE,FSTATUS,FDELETED,FISREPAIR) VALUES "
+                       + "('RILCTL_P10','RILCTL_P10','Press 10','',0,40,0,0),('RILCTL_P1','RILCTL_P1','Press 1','',0,40,0,0)");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID IN ('RILCTL_P10','RILCTL_P1')");
+
+            var answer = HostHttp.Post(ProgramHost.Client(User), "ReportInfoLoad/SubmitResouces", new { phoneID = "RILCTL_PPHONE", data = new[] { "RILCTL_P1" } });
+            Assert.True((bool)answer["success"], (string)answer["message"]);
+            Assert.Equal("RILCTL_P1", (string)answer["data"][0]["resourcesno"]);
+            Assert.Equal("RILCTL_P1", TestDb.Run("SELECT GROUP_CONCAT(FINTERID) FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID IN ('RILCTL_P10','RILCTL_P1') AND FCOMPUTERID='RILCTL_PPHONE'").Rows[0][0].ToString());
+            Assert.Equal("RILCTL_P1", TestDb.Run("SELECT GROUP_CONCAT(FINTERID) FROM T_ENG_RESOURCE WHERE FINTERID IN ('RILCTL_P10','RILCTL_P1') AND FCOMPUTERID='RILCTL_PPHONE'").Rows[0][0].ToString());
+        }
+
+        [Fact]
         public void GetConutByTCCode_gives_the_turnover_code_rest_only_for_its_own_flow_card()
         {
             TestDb.User(User);
