@@ -1044,8 +1044,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
             {
                 // The two TOP 1 subqueries are cross-joined, so if there is no team or no active
                 // shift, no row is returned. dtNow is formatted in the server culture before
-                // CONVERT parses it. BETWEEN needs begin to be no later than end, so a slice whose
-                // begin is later than its end never matches.
+                // CONVERT parses it. A slice whose begin is later than its end crosses midnight and
+                // holds the times from its begin on and up to its end.
                 var SQL = string.Format(@"
                                    SELECT O.*, OO.*
                                     FROM
@@ -1055,7 +1055,8 @@ namespace Fendevo.NetCore.O3App.Repositories.IPadReport
                                         LEFT JOIN T_PRD_SHIFTGROUP B ON B.FINTERID = A.FINTERID
                                         WHERE A.FEMPID = '{0}') O,
                                         (SELECT TOP 1 FINTERID AS FShiftID, FNUMBER AS FShiftNO, FNAME AS FShiftName
-                                        FROM T_ENG_SHIFTSLICE WHERE FSTATUS=40 AND (CONVERT(TIME, '{1}') BETWEEN FBegTime AND FEndTime)) OO ", EscapeSql(empId), dtNow);
+                                        FROM T_ENG_SHIFTSLICE WHERE FSTATUS=40 AND ((FBegTime <= FEndTime AND CONVERT(TIME, '{1}') BETWEEN FBegTime AND FEndTime)
+                                            OR (FBegTime > FEndTime AND (CONVERT(TIME, '{1}') >= FBegTime OR CONVERT(TIME, '{1}') <= FEndTime)))) OO ", EscapeSql(empId), dtNow);
                 dtResult = context.Database.SqlQuery(SQL);
 
                 return await Task.Run(() => dtResult);

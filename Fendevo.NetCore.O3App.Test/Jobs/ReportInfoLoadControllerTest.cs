@@ -69,6 +69,38 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void SubmitEmployee_takes_team_and_shift_from_a_night_shift_that_spans_midnight()
+        {
+            TestDb.User(User);
+            TestDb.Run("DELETE FROM T_ENG_RESOURCE WHERE FINTERID='RILCTL_N'");
+            TestDb.Run("INSERT INTO T_ENG_RESOURCE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,FISREPAIR) VALUES ('RILCTL_N','RILCTL_N','press',40,0,0)");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKSTATE WHERE FINTERID='RILCTL_N'");
+            TestDb.Run("INSERT INTO T_SFC_RESOURCEWORKSTATE (FINTERID,FSTATUSTIME,FREPORTQTY,FCOMPUTERID) VALUES ('RILCTL_N',NOW(),0,'RILCTL_NPHONE')");
+            TestDb.Run("DELETE FROM T_SFC_RESOURCEWORKEMP WHERE FRESOURCEID='RILCTL_N'");
+            TestDb.Run("DELETE FROM T_HR_EMPINFO WHERE FINTERID='RILCTL_NE'");
+            TestDb.Run("INSERT INTO T_HR_EMPINFO (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES ('RILCTL_NE','RILCTL_NE','worker',40,0,NOW())");
+            TestDb.Run("DELETE FROM T_PRD_SHIFTGROUP WHERE FINTERID='RILCTL_NT'");
+            TestDb.Run("INSERT INTO T_PRD_SHIFTGROUP (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD) VALUES ('RILCTL_NT','RILCTL_NT','team',40,0,NOW())");
+            TestDb.Run("DELETE FROM T_PRD_SHIFTGROUPENTRY WHERE FINTERID='RILCTL_NT'");
+            TestDb.Run("INSERT INTO T_PRD_SHIFTGROUPENTRY (FINTERID,FEMPID) VALUES ('RILCTL_NT','RILCTL_NE')");
+            // The only active shift begins at noon and ends a second before the next noon, so it
+            // crosses midnight and holds the time of the call whenever the test runs.
+            TestDb.Run("UPDATE T_ENG_SHIFTSLICE SET FSTATUS=0 WHERE FSTATUS=40");
+            TestDb.Run("DELETE FROM T_ENG_SHIFTSLICE WHERE FINTERID='RILCTL_NS'");
+            TestDb.Run("INSERT INTO T_ENG_SHIFTSLICE (FINTERID,FNUMBER,FNAME,FSTATUS,FDELETED,C_YMD,FBEGTIME,FENDTIME) VALUES ('RILCTL_NS','RILCTL_NS','night',40,0,NOW(),'12:00:00','11:59:59')");
+            try
+            {
+                var answer = HostHttp.Post(ProgramHost.Client(User), "ReportProduce/SubmitEmployee", new { phoneID = "RILCTL_NPHONE", resource = "RILCTL_N", basicType = 1, data = new[] { "RILCTL_NE" } });
+                Assert.True((bool)answer["success"], (string)answer["message"]);
+                Assert.Equal(("RILCTL_NT", "RILCTL_NS"), ((string)answer["data"]["teamno"], (string)answer["data"]["shiftno"]));
+            }
+            finally
+            {
+                TestDb.Run("DELETE FROM T_ENG_SHIFTSLICE WHERE FINTERID='RILCTL_NS'");
+            }
+        }
+
+        [Fact]
         public void GetConutByTCCode_gives_the_turnover_code_rest_only_for_its_own_flow_card()
         {
             TestDb.User(User);
