@@ -214,7 +214,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                             jsonRet.Message = "生产入库异常：源单【" + sub.Key.FSRCBILLNO + "】中信息未找到!";
                             return jsonRet;
                         }
-                        List<SOURCEBILLINFO> hisSourceBill = hisSourceBillTemp.Where(o => o.FBSTATUS >= 4).ToList();
+                        List<SOURCEBILLINFO> hisSourceBill = hisSourceBillTemp.Where(o => o.FBSTATUS >= 4 || sub.Key.FSRCFORMID == "PRD_MORPT").ToList();
                         if ((sub.Key.FSRCFORMID != "PRD_MORPT") && (hisSourceBill == null || hisSourceBill.Count <= 0))
                         {
                             jsonRet.Message = "生产入库异常：源单【" + sub.Key.FSRCBILLNO + "】中没有已经开工的订单!";
