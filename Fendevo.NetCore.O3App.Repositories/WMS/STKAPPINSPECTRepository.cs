@@ -162,6 +162,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                         "4.0","6.5", "10","15","25","40", "65",
                         "100", "150", "250", "400","650", "1000" };
                     }
+                    sqlWhere = string.Empty;
                     if (!TypeExtend.ToStringEx(TestItems.Rows[i]["FGROUPID"]).IsNullOrEmpty())
                     {
                         sqlWhere = " WHERE T01.FGROUPID='" + TypeExtend.ToStringEx(TestItems.Rows[i]["FGROUPID"]) + "'";
@@ -531,6 +532,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                                                                     WHERE FBODYID='{TypeExtend.ToStringEx(T_BD_QM_CL_ITEM.Rows[i]["FDETAILID"])}'
                                                                     ORDER BY FENTRYID");
                     T_BD_QM_CL_ITEM.Rows[i]["testValue"] = testValue;
+                    sqlWhere = string.Empty;
                     if (!TypeExtend.ToStringEx(T_BD_QM_CL_ITEM.Rows[i]["FGROUPID"]).IsNullOrEmpty())
                     {
                         sqlWhere = " WHERE T01.FGROUPID='" + TypeExtend.ToStringEx(T_BD_QM_CL_ITEM.Rows[i]["FGROUPID"]) + "'";
