@@ -678,6 +678,7 @@ namespace Fendevo.NetCore.O3App.Repositories.WMS
                 {
                     List<Dictionary<string, object>> testValue = JsonOperator.JsonDeserialize<List<Dictionary<string, object>>>(TypeExtend.ToStringEx(repair[i]["testValue"]));
                     decimal fBadNum = 0;
+                    FQCRESULT = 0;
                     if (TypeExtend.ToStringEx(repair[i]["FQCMETHOD"]) == "2")
                     {
                         //字段判断，并定义判断处理结果
