@@ -1539,12 +1539,12 @@ namespace Fendevo.NetCore.O3App.Services.WMS
                             /*FENTRYID*/ FSTKTestId++,
                             /*FDETAILID*/ Guid.NewGuid().ToString(),
                             /*FINTERID*/ bodyId,
-                            /*FSIZE*/ Convert.ToString(dr["FSIZE"]),
-                            /*FNAME*/ Convert.ToString(dr["FNAME"]),
-                            /*FURL*/ Convert.ToString(dr["FURL"]),
-                            /*FDESCRIPTION*/ Convert.ToString(dr["FDESCRIPTION"]),
-                            /*FFILENAME*/ Convert.ToString(dr["FFILENAME"]),
-                            /*FDATEFILENAME*/ Convert.ToString(dr["FDATEFILENAME"]));
+                            /*FSIZE*/ SqlLiteral(dr["FSIZE"]),
+                            /*FNAME*/ SqlLiteral(dr["FNAME"]),
+                            /*FURL*/ SqlLiteral(dr["FURL"]),
+                            /*FDESCRIPTION*/ SqlLiteral(dr["FDESCRIPTION"]),
+                            /*FFILENAME*/ SqlLiteral(dr["FFILENAME"]),
+                            /*FDATEFILENAME*/ SqlLiteral(dr["FDATEFILENAME"]));
                         sqlList.Add(script4);
                     }
                 }
