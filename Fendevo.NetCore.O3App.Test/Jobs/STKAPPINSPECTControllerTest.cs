@@ -64,8 +64,13 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Contains("送检数量为0", (string)HostHttp.Get(client, "STKAPPINSPECT/GetACRE?FMQTY=0&FQCLEV=9&FAQL=1.0")["message"]);
             Assert.Equal(p + "T", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + p)["data"].Single()["fnumber"]);
             Assert.Equal(p + "V", (string)HostHttp.Get(client, "STKAPPINSPECT/GetBDInformation?fType=1&fGroupID=" + Uri.EscapeDataString(p + "O'B"))["data"].Single()["fnumber"]);
-            TestDb.Run("INSERT INTO T_QM_INSPECTITEM (FINTERID,FNUMBER,FTESTLEVEL,FCOMPANYID) VALUES (@p0,@p0,'9',@p1)", p + "I", p + "O'B");
-            Assert.Equal(20m, (decimal)HostHttp.Get(client, "STKAPPINSPECT/GetTestItems?FMQTY=20&FINTERID=" + p + "&orgID=" + Uri.EscapeDataString(p + "O'B"))["data"].Single(r => (string)r["fqcitemnumber"] == p + "I")["fsampleqty"]);
+            TestDb.Run("INSERT INTO T_QM_INSPECTITEM (FINTERID,FNUMBER,FTESTLEVEL,FCOMPANYID,FTESTINSTRUMENT) VALUES (@p0,@p0,'9',@p1,@p2),(@p3,@p3,'9',@p1,'')", p + "I", p + "O'B", p + "G", p + "I2");
+            TestDb.Run("INSERT INTO SYS_BASEDATAGROUP (FINTERID,FNAME) VALUES (@p0,'calipers')", p + "G");
+            TestDb.Run("INSERT INTO T_QM_INSPECTINSTRUMENT (FINTERID,FNUMBER,FNAME,FGROUPID) VALUES (@p0,@p0,'caliper',@p1),(@p2,@p2,'eye','')", p + "T1", p + "G", p + "T2");
+            var testItems = HostHttp.Get(client, "STKAPPINSPECT/GetTestItems?FMQTY=20&FINTERID=" + p + "&orgID=" + Uri.EscapeDataString(p + "O'B"))["data"];
+            Assert.Equal(20m, (decimal)testItems.Single(r => (string)r["fqcitemnumber"] == p + "I")["fsampleqty"]);
+            Assert.Equal(new[] { p + "T1" }, testItems.Single(r => (string)r["fqcitemnumber"] == p + "I")["toollist"].Select(t => (string)t["fnumber"]));
+            Assert.Contains(p + "T2", testItems.Single(r => (string)r["fqcitemnumber"] == p + "I2")["toollist"].Select(t => (string)t["fnumber"]));
             Assert.Equal(16, HostHttp.Get(client, "STKAPPINSPECT/GetAQL?fType=7")["data"].Count());
         }
 
@@ -131,6 +136,23 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
         }
 
         [Fact]
+        public void Each_item_row_is_judged_and_given_tools_on_its_own()
+        {
+            var p = Order();
+            TestDb.Run("INSERT INTO SYS_BASEDATAGROUP (FINTERID,FNAME) VALUES (@p0,'calipers')", p + "G");
+            TestDb.Run("INSERT INTO T_QM_INSPECTINSTRUMENT (FINTERID,FNUMBER,FNAME,FGROUPID) VALUES (@p0,@p0,'caliper',@p1),(@p2,@p2,'eye','')", p + "T1", p + "G", p + "T2");
+            var client = ProgramHost.Client(p);
+            var item = new { FDETAILID = "", FQCMETHOD = "1", FQCSTD = "[10~20]", FAC = 0, FRE = 1, FSAMPLEQTY = 1, FQCCOUNT = 1, FUNITID = "", FTOOLUNITID = "", testValue = new[] { new { FBARCODE = p + "B", FQCVALUE = "15", FQCRESULT = "2" } } };
+            Assert.Equal("暂存成功", (string)HostHttp.Post(client, "STKAPPINSPECT/InspectionItemsSubmit", new { FINTERID = p + "Q", orgID = p, FSTATUS = "10", deletedItem = new object[0], scarpNum = new object[0], repair = new[] { item, item } })["data"]);
+            Assert.Equal(new[] { "0", "0" }, TestDb.Run("SELECT FSYSQCRESULT FROM T_BD_QM_CL_ITEM WHERE FINTERID=@p0 ORDER BY FENTRYID", p + "Q").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
+            Assert.Equal("2", (string)TestDb.Run("SELECT FSYSQCRESULT FROM T_BD_QM_CL WHERE FINTERID=@p0", p + "Q").Rows[0][0]);
+            TestDb.Run("UPDATE T_BD_QM_CL_ITEM SET FQCTOOLID=@p0 WHERE FINTERID=@p1 AND FENTRYID=1", p + "G", p + "Q");
+            var items = HostHttp.Get(client, "STKAPPINSPECT/InspectionItems?finterID=" + p + "Q&orgID=" + p)["data"].Single()["body1"];
+            Assert.Equal(new[] { p + "T1" }, items[0]["toollist"].Select(t => (string)t["fnumber"]));
+            Assert.Contains(p + "T2", items[1]["toollist"].Select(t => (string)t["fnumber"]));
+        }
+
+        [Fact]
         public void A_user_without_an_employee_cannot_list_orders()
         {
             var p = BarcodeRows.Prefix("STKAPPINSPECT");
@@ -143,6 +165,8 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             var p = BarcodeRows.Prefix("STKAPPINSPECT");
             BarcodeRows.Barcode(p, p + "B", 5);
             TestDb.Run("INSERT INTO T_STK_INVENTORY (FINTERID,FCOMPANYID,FSTOCKORGID,FMATERIALID,FSTOCKID,FSTOCKSTATUSID,FBASEUNITID,FQTY,FBASEUNITQTY,FKEEPERTYPEID,FKEEPERID,FOWNERTYPEID,FOWNERID) VALUES (@p0,@p1,@p1,@p2,@p3,'KCZT01_SYS',@p4,10,10,'ORG_Organizations',@p1,'ORG_Organizations',@p1)", p + "INV", p, p + "M", p + "S", p + "U");
+            TestDb.Run("INSERT INTO T_BD_MATERIALCHECKITEM (FINTERID,FMATERIALID) VALUES (@p0,@p1)", p + "MC", p + "M");
+            TestDb.Run("INSERT INTO T_BD_MCHECKTYPEFILE (FINTERID,FENTRYID,FNAME,FDESCRIPTION) VALUES (@p0,1,'O''Brien drawing','O''Brien')", p + "MC");
             var client = ProgramHost.Client(p);
             Func<decimal, JToken> submit = qty => HostHttp.Post(client, "STKAPPINSPECT/SubmitSTKAPPInspect", new { OrgId = p, DepId = p + "D", Reason = 1, BarcodeList = new[] { new {
                 FBARCODE = p + "B", FID = p + "M", FMATERIALID = p + "M", FITEMNAME = "J13 material", FSTOCKID = p + "S", FUNITID = p + "U", FBASEUNITID = p + "U", FQTY = qty, FBASEQTY = qty,
@@ -153,6 +177,7 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
             Assert.Equal((5m, p + "S", 40), (Convert.ToDecimal(entry[0]), (string)entry[1], Convert.ToInt32(entry[2])));
             Assert.Equal((5m, "3"), TestDb.Run("SELECT FMQTY,FLAUTYPE FROM T_BD_QM_CL WHERE FCOMPANYID=@p0", p).Rows.Cast<System.Data.DataRow>().Select(r => (Convert.ToDecimal(r[0]), Convert.ToString(r[1]))).Single());
             Assert.Equal("KCZT03_SYS", (string)TestDb.Run("SELECT FSTOCKSTATUSID FROM T_BD_BARCODERS WHERE FBARCODE=@p0", p + "B").Rows[0][0]);
+            Assert.Equal("O'Brien drawing", (string)TestDb.Run("SELECT F.FNAME FROM T_BD_MCHECKTYPEFILE F JOIN T_BD_QM_CL Q ON Q.FINTERID=F.FINTERID WHERE Q.FCOMPANYID=@p0", p).Rows[0][0]);
         }
     }
 }
