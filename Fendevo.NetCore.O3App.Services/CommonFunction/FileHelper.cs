@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using System.IO;
+using Fendevo.NetCore.O3App.Domain;
 using ODK.WPF.Helper;
 
 namespace Fendevo.NetCore.O3App.Services.CommonFunction
@@ -37,7 +38,7 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                     uploadDirInfo.Create();
 
                 // The reply is "key=value;" text. A reply containing "失败:" or "Error:" skips the
-                // download without writing a file or throwing.
+                // download without writing a file and is thrown as an O3AppException.
                 string fileInfoReply = webSvcClient.Service.GetFileInfo(serverfilepath, serverfilename);
 
                 if (!fileInfoReply.Contains("失败:") && !fileInfoReply.Contains("Error:"))
@@ -115,6 +116,8 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                         File.Move(tempFilePath, localfile);
                     }
                 }
+                else
+                    throw new O3AppException(fileInfoReply);
             }
             catch (Exception e)
             {

@@ -95,6 +95,11 @@ namespace Fendevo.NetCore.O3App.Test.Jobs
                 SourceFilePath = @"D:\Upload\EQPIC\FendevoTemp\" + day, SourceFileName = name, TargetFilePath = System.IO.Path.GetTempPath(), TargetFileName = "j9back-" + name, ServerIP = HostHttp.FileServerUrl
             });
             Assert.Equal("j9 picture", System.IO.File.ReadAllText(back));
+            var missing = Assert.Throws<Domain.O3AppException>(() => Services.CommonFunction.FileHelper.WebDownLoadFile(new Services.CommonFunction.FileUpDownInfo
+            {
+                SourceFilePath = @"D:\Upload\EQPIC\FendevoTemp\" + day, SourceFileName = "none-" + name, TargetFilePath = System.IO.Path.GetTempPath(), TargetFileName = "j9none-" + name, ServerIP = HostHttp.FileServerUrl
+            }));
+            Assert.Contains("不存在", missing.Message);
 
             var empty = Newtonsoft.Json.Linq.JObject.Parse(client.PostAsync("SysConfigData/Upload", new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.StringContent("x"), "other" } }).Result.Content.ReadAsStringAsync().Result);
             Assert.False((bool)empty.GetValue("success", StringComparison.OrdinalIgnoreCase));
