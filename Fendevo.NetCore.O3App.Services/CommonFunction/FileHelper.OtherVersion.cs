@@ -1,3 +1,4 @@
+using Fendevo.NetCore.O3App.Domain;
 using ODK.WPF.Helper;
 using System;
 using System.IO;
@@ -47,9 +48,9 @@ namespace Fendevo.NetCore.O3App.Services.CommonFunction
                 //Get FileInfo From WebServer
                 string Result = client.Service.GetFileInfo(SourceFilePath, SourceFileName);
 
-                // A reply containing "失败:" or "Error:" ends the method without throwing and
-                // without writing a file.
-                if (Result.Contains("失败:") || Result.Contains("Error:")) { return; }
+                // A reply containing "失败:" or "Error:" is thrown as an O3AppException without
+                // writing a file.
+                if (Result.Contains("失败:") || Result.Contains("Error:")) { throw new O3AppException(Result); }
 
                 Int64 FileLength = 0;
                 // The reply is read as "key=value" pairs separated by ';'. Keys match
